@@ -1,0 +1,57 @@
+using application.logic;
+using UnityEngine;
+
+namespace ui5
+{
+    public sealed class ScenesAndScheluderProjectScreen : EditProjectScreen
+    {
+        [SerializeField]
+        private ImportAndSyncTab contentPanelController;
+
+        protected override void Awake()
+        {
+            base.Awake();
+            ScreenState = ScreensEnum.PROJECT_SCENES_AND_SCHEDULER_SETTINGS_SCREEN;
+        }
+
+        protected override void Start()
+        {
+            base.Start();
+        }
+
+        protected override void WillDisappear()
+        {
+            base.WillDisappear();
+            contentPanelController.ViewWillDisappear();
+        }
+
+        protected override void DidDisappear()
+        {
+            base.DidDisappear();
+            contentPanelController.ViewDidDisappear();
+        }
+
+        protected override void WillAppear()
+        {
+            base.WillAppear();
+            contentPanelController.ViewWillAppear();
+        }
+
+        protected override void DidAppear()
+        {
+            base.DidAppear();
+            contentPanelController.ViewDidAppear();
+        }
+
+        protected override void ResetView()
+        {
+            base.ResetView();
+            contentPanelController.Reset();
+        }
+
+        protected override void Refresh()
+        {
+            base.Refresh();
+        }
+    }
+}

@@ -1,0 +1,5 @@
+using UnityEngine;
+
+public class SelectDocumentListBuilder : ListViewBuilder2<SelectDocumentElementModel, SelectDocumentElementView>
+{
+}

@@ -1,0 +1,3 @@
+public class MarkerListViewBuilder : ListViewBuilder<MarkerElement2, MarkerElementView>
+{
+}

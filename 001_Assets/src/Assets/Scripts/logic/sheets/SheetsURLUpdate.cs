@@ -1,0 +1,5 @@
+using UnityEngine;
+using UrlParameters.Data;
+public class SheetsURLUpdate : MonoBehaviour {
+    
+}

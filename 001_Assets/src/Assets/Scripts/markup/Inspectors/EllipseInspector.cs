@@ -1,0 +1,12 @@
+using UnityEngine;
+using iGUI;
+using iGUIEditor;
+using ui.common;
+
+
+namespace ui.markup
+{
+	public class ElipseleInspector : PrimitiveInspector
+	{
+	}
+}

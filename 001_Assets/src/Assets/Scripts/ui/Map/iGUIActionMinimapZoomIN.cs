@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class iGUIActionMinimapZoomIN : iGUI.iGUIAction
+{
+    public override void act(iGUI.iGUIElement caller)
+    {
+        aux.Singleton<iGUIMinimap>.Instance.ZoomIN();
+    }
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+using vib.Project;
+
+    public class UserNameWrapper : IGotName {
+        public UserNameWrapper(vib.Project.TeamUser user){
+            this.user = user;
+        }
+        public vib.Project.TeamUser user { get; private set;}
+        public string nameStr { get { return user.FullName; } }
+    }

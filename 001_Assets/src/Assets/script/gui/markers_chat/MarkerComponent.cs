@@ -1,0 +1,13 @@
+using vim;
+
+public class MarkerComponent 
+{
+    public Marker gameObj;
+    public vim.Marker data;
+
+    public MarkerComponent(Marker goMarker, vim.Marker markerData)
+    {
+        gameObj = goMarker;
+        data = markerData;
+    }
+}

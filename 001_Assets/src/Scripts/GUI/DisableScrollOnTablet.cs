@@ -1,0 +1,6 @@
+using UnityEngine;
+
+[RequireComponent(typeof(ui.iGUIScrollViewExtented))]
+public class DisableScrollOnTablet : MonoBehaviour
+{
+}

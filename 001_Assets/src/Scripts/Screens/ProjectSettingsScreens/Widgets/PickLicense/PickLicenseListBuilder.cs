@@ -1,0 +1,7 @@
+using UnityEngine;
+using aux;
+using vim;
+
+public class PickLicenseListBuilder : ReusableItemController5<PickLicenseModel, PickLicenseView>
+{
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+using aux;
+
+
+public class PickUserListBuilder : ReusableItemController5<PickUserModel, PickUserView>
+{
+}

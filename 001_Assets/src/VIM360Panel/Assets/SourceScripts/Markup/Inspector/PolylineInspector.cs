@@ -1,0 +1,6 @@
+namespace ui.markup
+{
+    public class PolylineInspector : PrimitiveInspector
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using ui.screens.common;
+
+namespace ui.screens.revisions
+{
+    [Flags]
+    public enum RevisionModelStateEnum
+    {
+        None = 0,
+        Current = 1 << 0,
+        Latest = 1 << 1,
+        Selected = 1 << 2
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class ShowBillboards : EventBase<ShowBillboards>
+{
+	public bool show;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class ShowContextButtons : EventBase<ShowContextButtons>
+{
+	public bool show;
+}

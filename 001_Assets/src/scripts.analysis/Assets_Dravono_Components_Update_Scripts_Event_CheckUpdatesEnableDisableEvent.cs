@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class CheckUpdatesEnableDisableEvent : EventBase<CheckUpdatesEnableDisableEvent>
+{
+	//	false - disabled 
+	public bool		enable;
+}

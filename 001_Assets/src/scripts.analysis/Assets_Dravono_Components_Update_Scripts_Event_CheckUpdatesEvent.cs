@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class CheckUpdatesEvent : EventBase<CheckUpdatesEvent>
+{
+	// Check for updates on server
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class AppStateChanged : EventBase<AppStateChanged>
+{
+	public AppState oldState;
+	public AppState newState;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class ChangeAppMode : EventBase<ChangeAppMode>
+{
+	public AppMode neededMode;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class ChangeAppState : EventBase<ChangeAppState>
+{
+	public AppState neededState;
+}

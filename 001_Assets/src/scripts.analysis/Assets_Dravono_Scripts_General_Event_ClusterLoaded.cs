@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class ClusterLoaded : EventBase<ClusterLoaded>
+{
+	public GameObject cluster;
+}

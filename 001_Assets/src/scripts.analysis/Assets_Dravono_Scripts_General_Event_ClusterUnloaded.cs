@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class ClusterUnloaded : EventBase<ClusterUnloaded>
+{
+	public GameObject cluster;
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class ReceiveAppState : EventBase<ReceiveAppState>
+{
+	public delegate void ReceiveAppStateCallback(AppState currentState);
+	public ReceiveAppStateCallback callback;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+internal class SVGViewerMouseEnterLeave : EventBase<SVGViewerMouseEnterLeave>
+{
+	public bool insideArea;
+}

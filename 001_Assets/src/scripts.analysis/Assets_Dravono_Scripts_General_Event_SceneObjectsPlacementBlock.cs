@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class SceneObjectsPlacementBlock : EventBase<SceneObjectsPlacementBlock>
+{
+	public bool block;
+}

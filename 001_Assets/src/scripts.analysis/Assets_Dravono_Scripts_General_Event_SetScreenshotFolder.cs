@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class SetScreenshotFolder : EventBase<SetScreenshotFolder>
+{
+	public PathMacroNames eWhereSave = PathMacroNames.CurrentProjectFolder;
+}

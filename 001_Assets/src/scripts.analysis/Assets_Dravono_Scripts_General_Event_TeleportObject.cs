@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class TeleportObject : EventBase<TeleportObject>
+{
+	public GameObject objectToTeleport;
+	public GameObject teleportTarget;
+}

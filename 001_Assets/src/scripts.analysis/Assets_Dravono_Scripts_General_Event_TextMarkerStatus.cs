@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class TextMarkerStatus : EventBase<TextMarkerStatus>
+{
+    public bool					active;		// TextMarker is active?
+	public bool					edit;		// Edit current TextMarker.
+}

@@ -1,0 +1,7 @@
+using System;
+using UnityEngine;
+
+public class InfoServiceObjRemoved : EventBase<InfoServiceObjRemoved>
+{
+	public System.Guid guid;
+}

@@ -1,0 +1,66 @@
+using System;
+
+using aux           = global::auxilary;
+using vim           = global::vim.storage;
+using vib           = global::vimf.bin;
+using iGUI          = global::iGUI;
+using shared         = global::shared;
+using application   = global::application;
+using services      = global::services;
+using ui5           = global::ui5;
+using self          = global::ui5.ImporterAssociatedFileView;
+
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Events;
+
+using ImportAndSync = global::ImportAndSync;
+
+namespace ui5
+{
+	[RequireComponent(typeof(RectTransform))]
+	public sealed class ImporterAssociatedFileView : MonoBehaviour, IView5
+	{
+        [SerializeField] private Text sourceFileName;
+		[SerializeField] private Text importerName;
+		[SerializeField] private Button changeImporterSettingsButton;
+		[SerializeField] private Button removeButton;
+
+		public event Action OnChangeImporterSettings;
+		public event Action OnRemoveAssociation;
+
+		private RectTransform rectTransform;
+
+		private void Awake()
+		{
+			rectTransform = this.transform as RectTransform;
+			changeImporterSettingsButton.onClick.AddListener( FierOnChangeImporterSettings );
+			removeButton.onClick.AddListener( FierOnRemoveAssociation );
+		}
+
+		public void FierOnChangeImporterSettings() { if(OnChangeImporterSettings != null) OnChangeImporterSettings(); }
+		public void FierOnRemoveAssociation() { if(OnRemoveAssociation != null) OnRemoveAssociation(); }
+
+		public void ResetEvents()
+		{
+			this.OnChangeImporterSettings = null;
+			this.OnRemoveAssociation = null;
+		}
+
+		public void Repaint( float y )
+		{
+			rectTransform.anchoredPosition = new Vector2( 0, -y );
+		}
+
+		public void Repaint( string fileName, string importerName )
+		{
+			sourceFileName.text = fileName;
+			this.importerName.text = importerName;
+		}
+
+		public void Repaint( bool isEditable )
+		{
+			changeImporterSettingsButton.interactable = isEditable;
+		}
+	}
+}

@@ -1,0 +1,12 @@
+namespace Notifier.protocol
+{
+    public enum ActorFlag
+    {
+        Editor = 1,
+        Dublicate = 2,
+        Ignore = 4,
+        Master = 8,
+        DisableCameraShare = 16,
+        DisableIssues = 32,
+    }
+}
