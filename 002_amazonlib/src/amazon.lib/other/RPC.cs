@@ -5,7 +5,7 @@ using vib;
 
 namespace DorviLin
 {
-    public class RPC
+    public partial class RPC
     {
         public enum Result
         {
@@ -13,7 +13,21 @@ namespace DorviLin
             Disconnected = -1,
             NotFound = -2,
             Dublicate = -3,
-            Exception = -4
+            Exception = -4,
+            // the names and codes later callers (001, 003) use
+            OK = Ok,
+            RESULT_OK = Ok,
+            ErrorIgnored = 1,
+            Timeout = -5,
+            ServerTimedOut = -6,
+            ConnectionError = -7,
+            ProtocolError = -8,
+            NotAllowed = -9,
+            ErrorAppNotFound = -10,
+            RequestReOpen = -11,
+            RequestLater = -12,
+            OpCancel = -13,
+            Canceled = -14
         }
 
         protected AppCommon owner;
