@@ -10,6 +10,15 @@ namespace amazon.lib
         UpdateItems = 5,
         PutViewpoints = 6,
         UpdateDB = 7,
+        Download = 8,
+        Force = 9,
+        // the names later callers (001) use for the same stages
+        Sync_CheckOUT = Checkout,
+        Sync_DownloadContent = Update,
+        Sync_DownloadItems = UpdateItems,
+        Sync_UploadContent = PrepareCommit,
+        Sync_UploadBinary = Commit,
+        Sync_UploadVisKit = PrepareUpdate,
     }
 
     public struct RevisionDesc
@@ -37,7 +46,9 @@ namespace amazon.lib
         Revert = 2,
         Replace = 3,
         ReplaceLocalCopy = 4,
-        RevertToRevision = 5
+        RevertToRevision = 5,
+        ResolveMine = 6,
+        ResolveTheirs = 7
     }
 
     public enum ProjectAccess
@@ -48,6 +59,22 @@ namespace amazon.lib
         COLLABORATE      = 1,
         EDIT             = 3,
         ADMIN            = EDIT,
-        OWNER            = 4
+        OWNER            = 4,
+        // the names later callers (001) use
+        None = NONE,
+        Unknown = NONE,
+        View = VIEW_ONLY,
+        VIEWER = VIEW_ONLY,
+        PUBLIC_ACCESS = -4,
+        COLLABORATOR = COLLABORATE,
+        Edit = EDIT,
+        Editor = EDIT,
+        Admin = ADMIN,
+        Owner = OWNER,
+        Full = OWNER,
+        delete = OWNER,
+        INVITED = -2,
+        WAITING_INVITE = -3,
+        LOCAL = 5
     }
 }

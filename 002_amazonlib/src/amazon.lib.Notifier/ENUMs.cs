@@ -6,6 +6,7 @@ namespace Notifier.protocol
         Dublicate = 2,
         Ignore = 4,
         Master = 8,
+        IsMaster = Master,
         DisableCameraShare = 16,
         DisableIssues = 32,
     }

@@ -36,6 +36,10 @@ namespace amazon.lib {
 			Sky = 8,
 			Watermark = 16,
 			Settings = 32,
+			Header = 64,
+			Scene = 128,
+			New = 256,
+			SyncVimed = 512,
 		}
 		
 		private struct ScreenshotInfo {

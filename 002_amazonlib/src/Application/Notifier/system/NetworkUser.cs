@@ -9,7 +9,8 @@ namespace amazon.lib.Notifier
     /// </summary>
     public class NetworkUser
     {
-        public enum CameraShareState : byte { Free = 0, Slave = 1, Master = 2, Ignore = 3 };
+        public enum CameraShareState : byte { Free = 0, Slave = 1, Master = 2, Ignore = 3,
+            OperationWithSelf = 4, Off = Free, InSession = Slave, User = Slave, Admin = Master }; // later names (001)
         public string UserId { get; protected internal set; }
         public bool   IsLocal { get; protected internal set; }
         public string FirstName { get; protected internal set; }
