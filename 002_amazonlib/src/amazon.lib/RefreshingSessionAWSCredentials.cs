@@ -33,7 +33,7 @@ namespace amazon.lib
 			if (string.IsNullOrEmpty(awsSecretAccessKey)) throw new ArgumentNullException("awsSecretAccessKey");
 			if (string.IsNullOrEmpty(token)) throw new ArgumentNullException("token");
 			this.currentUser = currentUser;
-			_currentState = new CredentialsRefreshState(
+			currentState = new CredentialsRefreshState(
 				credentials: new ImmutableCredentials(awsAccessKeyId, awsSecretAccessKey, token),
 				expiration: expiration
 				);

@@ -282,7 +282,7 @@ namespace amazon.lib
 			}
 		}
 
-		public class UserCancelException : System.Exception, AWSSDKUtils.IUserCancelException
+		public class UserCancelException : System.Exception, IUserCancelException
 		{
 			public UserCancelException()
 			{

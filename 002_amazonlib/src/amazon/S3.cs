@@ -1090,7 +1090,7 @@ namespace amazon.lib {
                     if (ui.displayMessageBox != null) {
                         ui.displayMessageBox(e.Message, "Error", true);
                     }
-                    if (e is AWSSDKUtils.IUserCancelException) {
+                    if (e is IUserCancelException) {
                         ui.res = Result.UserCanceled;
                     }
                     else {
@@ -1764,10 +1764,10 @@ namespace amazon.lib {
             public abstract void Dispose();
         }
 
-        internal class LocalClient : IAmazonS3, IDisposable, Amazon.Runtime.SharedInterfaces.ICoreAmazonS3 {
+        internal class LocalClient : AmazonS3Client, IAmazonS3, IDisposable, Amazon.Runtime.SharedInterfaces.ICoreAmazonS3 {
             private string destDir;
 
-            public LocalClient(string destDir) {
+            public LocalClient(string destDir) : base(new AnonymousAWSCredentials(), LocalClientBase.Config()) {
                 this.destDir = destDir.Replace('\\', Path.DirectorySeparatorChar);
                 if (this.destDir[this.destDir.Length - 1] != Path.DirectorySeparatorChar) {
                     this.destDir = this.destDir + Path.DirectorySeparatorChar;

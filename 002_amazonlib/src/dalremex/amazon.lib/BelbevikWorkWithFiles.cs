@@ -116,7 +116,7 @@ namespace amazon.lib
                 catch (Exception exc)
                 {
                     bool retry = item.attempCount++ < uploadState.maxUploadAttemps;
-                    if (exc is Amazon.Util.AWSSDKUtils.IUserCancelException)
+                    if (exc is Amazon.Util.IUserCancelException)
                     {
                         retry = false;
                         Log.Write("CANCELING uploading item '{0}'", toRelPath(item.LocalPath));

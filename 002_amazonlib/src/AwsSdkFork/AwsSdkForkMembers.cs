@@ -1,0 +1,193 @@
+// Members of the customised AWS SDK fork that 002 was written against and that the served AWSSDK.Core/AWSSDK.S3 3.7
+// (net45) lack, added in the fewest lines: new types in the fork's namespace Amazon.Util, and C# 14 extension members
+// where the code calls a member on a package type (AWSSDKUtils.ResetDispatcher, IClientConfig.Canceled,
+// TransferProgressArgs.IncrementTransferred). Written from their callers in 002; see issue 3 for the list of mends.
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Amazon.Runtime;
+using Amazon.Runtime.Internal;
+using Amazon.S3.Model;
+
+namespace Amazon.Util
+{
+    /// <summary>The platform the library runs on (the fork's Unity helper tells the callers).</summary>
+    public enum Runtime
+    {
+        Windows,
+        MacOS,
+        Linux,
+        UnityEditor,
+    }
+
+    /// <summary>The compressed texture format the platform's GPU takes natively.</summary>
+    public enum NativeTextureFormat
+    {
+        Dxt,
+        Pvrtc,
+        PVR,
+        ETC2,
+    }
+
+    /// <summary>What the fork knew of its host: platform, texture format, whether it runs inside the Unity viewer.</summary>
+    public static class UnityHelper
+    {
+        static bool? _unityRuntime;
+
+        /// <summary>The platform, from the OS; a Unity editor host sets UnityEditor.</summary>
+        public static Runtime Runtime { get; set; } = DetectRuntime();
+
+        /// <summary>Desktop GPUs take DXT; a mobile host sets its own.</summary>
+        public static NativeTextureFormat nativeTextureFormat { get; set; } = NativeTextureFormat.Dxt;
+
+        /// <summary>True inside the Unity viewer: the process has loaded the UnityEngine assembly.</summary>
+        public static bool UnityRuntime
+        {
+            get
+            {
+                if (_unityRuntime == null)
+                    _unityRuntime = AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "UnityEngine");
+                return _unityRuntime.Value;
+            }
+            set { _unityRuntime = value; }
+        }
+
+        /// <summary>The library talks to the test (devel/stage) services.</summary>
+        public static bool IsTestRuntime { get; set; }
+
+        static Runtime DetectRuntime()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                return Runtime.Windows;
+            if (Environment.OSVersion.Platform == PlatformID.MacOSX || System.IO.Directory.Exists("/System/Library/CoreServices"))
+                return Runtime.MacOS;
+            return Runtime.Linux;
+        }
+    }
+
+    /// <summary>Marks an exception that means "the user cancelled" (the fork nested it in AWSSDKUtils).</summary>
+    public interface IUserCancelException
+    {
+    }
+
+    /// <summary>Thrown by a request of a client whose config was cancelled (IClientConfig.Canceled).</summary>
+    public class ClientCanceledException : OperationCanceledException, IUserCancelException
+    {
+        public ClientCanceledException() : base("The request was cancelled by the user")
+        {
+        }
+    }
+
+    public static class AwsSdkForkMembers
+    {
+        static readonly ConditionalWeakTable<IClientConfig, object> _canceled = new ConditionalWeakTable<IClientConfig, object>();
+        static readonly FieldInfo _incrementField = typeof(TransferProgressArgs).GetField("_incrementTransferred", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        static AwsSdkForkMembers()
+        {
+            RuntimePipelineCustomizerRegistry.Instance.Register(new CancelCustomizer());
+        }
+
+        /// <summary>Runs the static constructor (registers the cancel check) when the assembly loads.</summary>
+        [ModuleInitializer]
+        internal static void Init()
+        {
+        }
+
+        extension(AWSSDKUtils)
+        {
+            /// <summary>The fork queued callbacks on a dispatcher; the net45 SDK calls back on its own threads, so there is none to reset.</summary>
+            public static void ResetDispatcher()
+            {
+            }
+        }
+
+        extension(IClientConfig config)
+        {
+            /// <summary>Once set, every further request of the clients using this config throws ClientCanceledException.</summary>
+            public bool Canceled
+            {
+                get
+                {
+                    object flag;
+                    return _canceled.TryGetValue(config, out flag);
+                }
+                set
+                {
+                    _canceled.Remove(config);
+                    if (value)
+                        _canceled.Add(config, true);
+                }
+            }
+        }
+
+        extension(TransferProgressArgs args)
+        {
+            /// <summary>The bytes transferred since the previous progress event (the SDK keeps it, without a getter).</summary>
+            public long IncrementTransferred
+            {
+                get { return (long)_incrementField.GetValue(args); }
+            }
+        }
+
+        class CancelCustomizer : IRuntimePipelineCustomizer
+        {
+            public string UniqueName { get { return "amazon.lib cancel"; } }
+
+            public void Customize(Type type, RuntimePipeline pipeline)
+            {
+                pipeline.AddHandler(new CancelHandler());
+            }
+        }
+
+        // the outermost handler: checks the flag before each request
+        class CancelHandler : PipelineHandler
+        {
+            public override void InvokeSync(IExecutionContext executionContext)
+            {
+                Check(executionContext);
+                base.InvokeSync(executionContext);
+            }
+
+            public override System.Threading.Tasks.Task<T> InvokeAsync<T>(IExecutionContext executionContext)
+            {
+                Check(executionContext);
+                return base.InvokeAsync<T>(executionContext);
+            }
+
+            static void Check(IExecutionContext executionContext)
+            {
+                if (executionContext.RequestContext.ClientConfig.Canceled)
+                    throw new ClientCanceledException();
+            }
+        }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    // the attribute C# needs for [ModuleInitializer]; net48 lacks it, the runtime runs module initializers all the same
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
+namespace amazon.lib
+{
+    /// <summary>
+    /// The AmazonS3Client that S3Sample.LocalClient derives from, so that it implements the package's IAmazonS3 with its
+    /// own members first and the rest fall to this base (the fork's IAmazonS3 was smaller).
+    /// </summary>
+    internal static class LocalClientBase
+    {
+        /// <summary>Where the base would send a request LocalClient does not serve itself: this machine, so that none leaves it.</summary>
+        internal static string ServiceURL = "http://127.0.0.1";
+
+        internal static Amazon.S3.AmazonS3Config Config()
+        {
+            return new Amazon.S3.AmazonS3Config { ServiceURL = ServiceURL };
+        }
+    }
+}
