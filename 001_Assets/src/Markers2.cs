@@ -20,7 +20,7 @@ using Plane = UnityEngine.Plane;
 using SSheet = vim.SSheet;
 using Vec3 = vim.Marker.Vector3;
 
-public class Markers2 : MonoBehaviour
+public partial class Markers2 : MonoBehaviour
 {
 	/// <summary>
 	/// Notify outer scripts if markers removed or added.

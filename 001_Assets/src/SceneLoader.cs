@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-public sealed class SceneLoader : MonoBehaviour
+public sealed partial class SceneLoader : MonoBehaviour
 {
 	public string LoadedSceneName { get; private set; }
 

@@ -198,6 +198,8 @@
 
             if (!String.IsNullOrEmpty (config.StartupSettings.ProjectToOpen) || !String.IsNullOrEmpty (config.StartupSettings.BucketName)) {
                 OpenPassedProject ();
+            } else if (config.StartupSettings.StartUpAction == config.StartupSettings.StartUpActionEnum.ShowProjectsWindow) {
+                application.logic.FeaturesController.Instance.CurrentState = application.logic.ScreensEnum.PROJECTS_GALLERY_SCREEN;
             }
         }
 

@@ -5,7 +5,7 @@ using application.logic;
 using amazon.lib.RevisionControl;
 
 namespace ui.screens {
-public sealed class ProjectRevisionsScreen: ui.common.Screen {
+public sealed partial class ProjectRevisionsScreen: ui.common.Screen {
     
     #region GUI elements
 

@@ -8,7 +8,7 @@ using vib;
 using common = ui.common;
 
 namespace ui.screens.gallery.mvc {
-public sealed class ProjectsScreen: GalleryScreen {
+public sealed partial class ProjectsScreen: GalleryScreen {
     #region GUI elements
 
     [SerializeField]

@@ -11,7 +11,7 @@ using Security = System.Security.Cryptography;
 
 using Org.BouncyCastle.Security.Certificates;
 
-public sealed class RevisionControl : MonoBehaviour, IDisposable
+public sealed partial class RevisionControl : MonoBehaviour, IDisposable
 {
 		public event Action<ITicket> TicketChanged;
 		public event System.Action<List<amazon.lib.RevisionControl.ProjectItem>> AddedProjects

@@ -2,7 +2,7 @@ using settings;
 using UnityEngine;
 
 // ReSharper disable once CheckNamespace
-public class SettingsService : MonoBehaviour
+public partial class SettingsService : MonoBehaviour
 {
 	public Camera[] cameras;
 

@@ -2,7 +2,7 @@ using UnityEngine;
 
 [RequireComponent(typeof(ui.common.Area))]
 [RequireComponent(typeof(ui.common.TransparencyAnimation))]
-public class MessageBoxWindow : MonoBehaviour
+public partial class MessageBoxWindow : MonoBehaviour
 {
     private enum MessageBoxState
     {

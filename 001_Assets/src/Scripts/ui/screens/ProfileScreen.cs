@@ -10,7 +10,7 @@ using ui.common;
 
 namespace ui.screens
 {
-	public class ProfileScreen : ui.common.Screen
+	public partial class ProfileScreen : ui.common.Screen
 	{
 		[SerializeField]
 		private ProfileAnimator animator;

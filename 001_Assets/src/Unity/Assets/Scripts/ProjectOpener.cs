@@ -12,7 +12,7 @@ using vib;
 using ui.screens;
 using Debug = UnityEngine.Debug;
 
-public sealed class ProjectOpener : MonoBehaviour
+public sealed partial class ProjectOpener : MonoBehaviour
 {
     public const string LastOpenProjectsKey = "last_open_projects_serialized";
     private const char saveDelimeter = 'Њ';

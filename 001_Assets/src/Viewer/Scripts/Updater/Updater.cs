@@ -12,7 +12,7 @@ using System.Xml;
 using application.logic;
 using Daltalia.Localization;
 
-public class Updater : MonoBehaviour
+public partial class Updater : MonoBehaviour
 {
     private static bool HasEditor { get { return amazon.lib.RevisionControl.IsEditorAvalable(); } }
 

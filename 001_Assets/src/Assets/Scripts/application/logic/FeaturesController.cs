@@ -8,7 +8,7 @@ namespace application.logic
 		/// <summary>
 		/// Базовый ФСМ для редактора.
 		/// </summary>
-		public sealed class FeaturesController : MonoBehaviour, IFiniteStateMachine<ScreensEnum>
+		public sealed partial class FeaturesController : MonoBehaviour, IFiniteStateMachine<ScreensEnum>
 		{
 				public event Func<ScreensEnum, ScreensEnum, bool> ChangeValidators;
 				public event Func<ScreensEnum, ScreensEnum, bool> UpdateHistoryValidators;

@@ -12,7 +12,7 @@ namespace services
 	/// <summary>
 	/// Represents account service.
 	/// </summary>
-	public sealed class AccountController : MonoBehaviour
+	public sealed partial class AccountController : MonoBehaviour
 	{
 		[SerializeField] Texture defaultAvatar;
 		Texture _avatar;

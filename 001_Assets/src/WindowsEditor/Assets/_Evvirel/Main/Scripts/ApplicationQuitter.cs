@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-public class ApplicationQuitter : MonoBehaviour
+public partial class ApplicationQuitter : MonoBehaviour
 {
     public event Action OnQuit;
 

@@ -1,0 +1,11 @@
+namespace services
+{
+	partial class AccountController
+	{
+		/// <summary>The scene's one AccountController (aux.Singleton).</summary>
+		public static AccountController Instance
+		{
+			get { return aux.Singleton<AccountController>.Instance; }
+		}
+	}
+}

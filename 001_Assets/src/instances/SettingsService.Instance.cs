@@ -1,0 +1,8 @@
+partial class SettingsService
+{
+	/// <summary>The scene's one SettingsService (aux.Singleton).</summary>
+	public static SettingsService Instance
+	{
+		get { return aux.Singleton<SettingsService>.Instance; }
+	}
+}
