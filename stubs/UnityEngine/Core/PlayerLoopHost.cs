@@ -1,0 +1,247 @@
+// Stand-in for the Unity engine (a host these machines lack): the player loop that the engine runs, driven by a
+// host (example/Viewer, tests). One Step is one frame: Start, Update, Invoke, coroutines, LateUpdate, OnGUI,
+// end-of-frame coroutines, deferred Destroy; Application.Quit ends Run after OnApplicationQuit.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+	public static class PlayerLoopHost
+	{
+		class InvokeEntry { public MonoBehaviour owner; public string method; public float at, rate; }
+
+		static readonly List<GameObject> gameObjects = new List<GameObject>();
+		static readonly List<Component> components = new List<Component>();
+		static readonly List<Coroutine> coroutines = new List<Coroutine>();
+		static readonly List<InvokeEntry> invokes = new List<InvokeEntry>();
+		static readonly List<KeyValuePair<Object, float>> destroyQueue = new List<KeyValuePair<Object, float>>();
+		static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
+		static readonly Queue<Event> events = new Queue<Event>();
+		static int endOfFrames;
+		static bool quitRequested;
+
+		// Seconds per frame; 0 = the real clock (and Run paces frames to Application.targetFrameRate, or 60).
+		public static float FixedDeltaTime { get; set; }
+		public static bool HasQuit { get; private set; }
+		public static bool InFrame { get; private set; }
+
+		// The folder under which the Application paths lie; PlayerPrefs are kept in persistentDataPath.
+		public static void SetDataFolder(string root)
+		{
+			root = Path.GetFullPath(root);
+			Application.dataPath = Path.Combine(root, "Data").Replace('\\', '/');
+			Application.streamingAssetsPath = Path.Combine(root, "Data", "StreamingAssets").Replace('\\', '/');
+			Application.persistentDataPath = Path.Combine(root, "Persistent").Replace('\\', '/');
+			Application.temporaryCachePath = Path.Combine(root, "Temp").Replace('\\', '/');
+			foreach (var d in new[] { Application.streamingAssetsPath, Application.persistentDataPath, Application.temporaryCachePath }) Directory.CreateDirectory(d);
+			PlayerPrefs.Load(Path.Combine(Application.persistentDataPath, "PlayerPrefs.txt"));
+		}
+
+		// Clears the scene, the clock, the input and the quit state (objects left behind count as destroyed).
+		public static void Reset()
+		{
+			foreach (var g in gameObjects) g.m_destroyed = true;
+			foreach (var c in components) c.m_destroyed = true;
+			gameObjects.Clear(); components.Clear(); coroutines.Clear(); invokes.Clear(); destroyQueue.Clear(); events.Clear();
+			quitRequested = HasQuit = false; Application.s_quitting = false;
+			Time.Reset(); Input.Reset();
+		}
+
+		/// <summary>Runs frames until Application.Quit or maxFrames (negative: no limit); returns the frames run.</summary>
+		public static int Run(int maxFrames = -1)
+		{
+			int n = 0;
+			var clock = System.Diagnostics.Stopwatch.StartNew();
+			while (!HasQuit && (maxFrames < 0 || n < maxFrames))
+			{
+				double start = clock.Elapsed.TotalSeconds;
+				Step(); n++;
+				if (FixedDeltaTime <= 0f)
+				{
+					int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
+					double left = 1.0 / fps - (clock.Elapsed.TotalSeconds - start);
+					if (left > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(left));
+				}
+			}
+			return n;
+		}
+
+		/// <summary>One frame of the player loop.</summary>
+		public static void Step()
+		{
+			if (HasQuit) return;
+			InFrame = true;
+			try
+			{
+				Time.NextFrame(FixedDeltaTime);
+				Input.NextFrame();
+				foreach (var b in Behaviours()) if (b.m_on && !b.m_started) { b.m_started = true; CallMessage(b, "Start", null); }
+				foreach (var b in Behaviours()) if (b.m_on && b.m_started) CallMessage(b, "Update", null);
+				RunInvokes();
+				ResumeCoroutines(false);
+				foreach (var b in Behaviours()) if (b.m_on && b.m_started) CallMessage(b, "LateUpdate", null);
+				var frameEvents = new List<Event>(events); events.Clear();
+				frameEvents.Add(new Event { type = EventType.Repaint });
+				foreach (var e in frameEvents)
+				{
+					OnGUI(new Event { type = EventType.Layout, mousePosition = e.mousePosition });
+					OnGUI(e);
+				}
+				Event.current = null;
+				endOfFrames++;
+				ResumeCoroutines(true);
+				ProcessDestroyQueue();
+			}
+			finally { InFrame = false; }
+			if (quitRequested) Quit();
+		}
+
+		// Input events (mouse, keys) that the next frame passes to OnGUI before its repaint.
+		public static void QueueEvent(Event e) { events.Enqueue(e); }
+
+		static void OnGUI(Event e)
+		{
+			Event.current = e;
+			foreach (var b in Behaviours()) if (b.m_on && b.m_started) CallMessage(b, "OnGUI", null);
+		}
+
+		static IEnumerable<MonoBehaviour> Behaviours() { return components.OfType<MonoBehaviour>().ToArray().Where(b => !b.m_destroyed); }
+		internal static IEnumerable<GameObject> LiveGameObjects() { return gameObjects.Where(g => !g.m_destroyed).ToArray(); }
+		internal static IEnumerable<Component> LiveComponents() { return components.Where(c => !c.m_destroyed).ToArray(); }
+		internal static void Register(GameObject go) { gameObjects.Add(go); }
+		internal static void Register(Component c) { components.Add(c); }
+
+		internal static void RequestQuit() { quitRequested = true; }
+		internal static void CancelQuit() { quitRequested = false; }
+		static void Quit()
+		{
+			Application.s_quitting = true;
+			foreach (var b in Behaviours()) CallMessage(b, "OnApplicationQuit", null);
+			if (!quitRequested) { Application.s_quitting = false; return; }
+			PlayerPrefs.Save();
+			foreach (var go in LiveGameObjects().Where(g => g.transform.parent == null)) go.DestroyNow();
+			coroutines.Clear(); invokes.Clear();
+			HasQuit = true;
+		}
+
+		internal static void QueueDestroy(Object obj, float delay) { destroyQueue.Add(new KeyValuePair<Object, float>(obj, Time.time + delay)); }
+		static void ProcessDestroyQueue()
+		{
+			var due = destroyQueue.Where(p => p.Value <= Time.time).ToList();
+			destroyQueue.RemoveAll(due.Contains);
+			foreach (var p in due) p.Key.DestroyNow();
+			gameObjects.RemoveAll(g => g.m_destroyed); components.RemoveAll(c => c.m_destroyed);
+		}
+
+		// Finds an instance method by name in the type or its bases, whatever its access.
+		internal static MethodInfo FindMethod(Type type, string name, int parameters)
+		{
+			string key = type.FullName + ":" + name + ":" + parameters;
+			MethodInfo m;
+			if (methods.TryGetValue(key, out m)) return m;
+			for (var t = type; t != null && m == null; t = t.BaseType)
+				m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+					.FirstOrDefault(x => x.Name == name && x.GetParameters().Length == parameters && !x.IsGenericMethod);
+			return methods[key] = m;
+		}
+
+		// Calls a message (Awake, Update, ...) if the script has it; a message returning IEnumerator runs as a coroutine.
+		internal static bool CallMessage(Behaviour target, string name, object arg)
+		{
+			var m = FindMethod(target.GetType(), name, 0);
+			object[] args = null;
+			if (m == null && arg != null) { m = FindMethod(target.GetType(), name, 1); args = new[] { arg }; }
+			if (m == null) return false;
+			try
+			{
+				var r = m.Invoke(target, args) as IEnumerator;
+				if (r != null && target is MonoBehaviour) StartCoroutine((MonoBehaviour)target, r, name);
+			}
+			catch (TargetInvocationException e) { Debug.LogException(e.InnerException, target); }
+			return true;
+		}
+
+		internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+		{
+			if (routine == null) { Debug.LogError("StartCoroutine: routine is null"); return null; }
+			if (owner.m_destroyed || owner.gameObject == null || !owner.gameObject.activeInHierarchy)
+			{
+				Debug.LogError("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!");
+				return null;
+			}
+			var c = new Coroutine(owner, routine, methodName);
+			coroutines.Add(c);
+			Advance(c);
+			return c;
+		}
+
+		// Runs the coroutine's top enumerator to its next yield; a yielded IEnumerator runs nested.
+		static void Advance(Coroutine c)
+		{
+			while (!c.m_done)
+			{
+				var top = c.m_stack.Peek();
+				bool moved;
+				try { moved = top.MoveNext(); }
+				catch (Exception e) { Debug.LogException(e, c.m_owner); Finish(c); return; }
+				if (!moved) { c.m_stack.Pop(); if (c.m_stack.Count == 0) Finish(c); continue; }
+				var y = top.Current;
+				var nested = y as IEnumerator;
+				if (nested != null) { c.m_stack.Push(nested); continue; }
+				c.m_wait = y; c.m_waitFrame = Time.frameCount; c.m_waitEndOfFrame = endOfFrames;
+				var ws = y as WaitForSeconds;
+				if (ws != null) c.m_resumeAt = Time.time + ws.m_Seconds;
+				return;
+			}
+		}
+		static void Finish(Coroutine c) { c.m_done = true; coroutines.Remove(c); }
+
+		static bool Ready(Coroutine c, bool endOfFrame)
+		{
+			var w = c.m_wait;
+			if (w is WaitForEndOfFrame) return endOfFrame && c.m_waitEndOfFrame < endOfFrames;
+			if (endOfFrame) return false;
+			if (w is Coroutine) return ((Coroutine)w).m_done;
+			if (w is AsyncOperation) return ((AsyncOperation)w).isDone;
+			if (w is WaitForSeconds) return Time.time >= c.m_resumeAt && Time.frameCount > c.m_waitFrame;
+			return Time.frameCount > c.m_waitFrame;
+		}
+
+		static void ResumeCoroutines(bool endOfFrame)
+		{
+			foreach (var c in coroutines.ToArray())
+				if (!c.m_done && !c.m_owner.m_destroyed && Ready(c, endOfFrame)) Advance(c);
+		}
+
+		internal static void StopCoroutines(MonoBehaviour owner, Func<Coroutine, bool> which)
+		{
+			foreach (var c in coroutines.Where(c => c.m_owner == (object)owner && which(c)).ToArray()) Finish(c);
+		}
+		internal static void StopCoroutinesOf(MonoBehaviour owner) { StopCoroutines(owner, c => true); }
+		internal static void StopCoroutinesOf(GameObject go)
+		{
+			foreach (var c in coroutines.Where(c => c.m_owner.m_gameObject == (object)go).ToArray()) Finish(c);
+		}
+
+		internal static void AddInvoke(MonoBehaviour owner, string method, float time, float rate)
+		{
+			invokes.Add(new InvokeEntry { owner = owner, method = method, at = Time.time + time, rate = rate });
+		}
+		internal static void CancelInvoke(MonoBehaviour owner, string method) { invokes.RemoveAll(i => i.owner == (object)owner && (method == null || i.method == method)); }
+		internal static bool IsInvoking(MonoBehaviour owner, string method) { return invokes.Any(i => i.owner == (object)owner && (method == null || i.method == method)); }
+		static void RunInvokes()
+		{
+			foreach (var i in invokes.ToArray())
+			{
+				if (i.owner.m_destroyed) { invokes.Remove(i); continue; }
+				if (i.at > Time.time || !invokes.Contains(i) || !i.owner.gameObject.activeInHierarchy) continue;
+				if (i.rate > 0f) i.at += i.rate; else invokes.Remove(i);
+				if (!CallMessage(i.owner, i.method, null)) Debug.LogError("Trying to Invoke method: " + i.owner.GetType().Name + "." + i.method + " couldn't be called.");
+			}
+		}
+	}
+}
