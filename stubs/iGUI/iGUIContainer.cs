@@ -1,0 +1,168 @@
+// Stand-in for the iGUI asset (a Unity GUI library no package serves), written from its callers in 001:
+// containers (panel, window, scroll view, custom container) and the root. A container's items are the elements
+// on its child objects, sorted by layer then order; it lays them out (free, vertical or horizontal) and passes
+// the GUI event down to them. iGUIRoot.OnGUI starts that pass each frame. Nothing draws.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace iGUI
+{
+	public class iGUIContainer : iGUIElement
+	{
+		public iGUILayout layout = iGUILayout.Free;
+		// Space around each item when the layout stacks them.
+		public RectOffset itemsMargin = new RectOffset();
+		public bool ignoreDisabledElements;
+
+		public override iGUIElement[] items { get { return fetchItems(false); } }
+		public int itemCount { get { return items.Length; } }
+
+		protected iGUIElement[] fetchItems(bool ignoreDisabled)
+		{
+			var list = new List<iGUIElement>();
+			foreach (Transform child in transform)
+			{
+				var el = child.GetComponent<iGUIElement>();
+				if (el != null && (!ignoreDisabled || (el.enabled && el.gameObject.activeSelf))) list.Add(el);
+			}
+			return list.OrderBy(x => x.layer).ThenBy(x => x.order).ToArray();
+		}
+		// Items are sorted on every read; kept for the callers that re-sort after a layer/order change.
+		public void sortItems() { }
+
+		// The rect the items are placed in.
+		public Rect contentRect { get { return padding.Remove(rect); } }
+		// How this container moves its items (a scroll view scrolls them).
+		public virtual Vector2 childOffset() { return Vector2.zero; }
+
+		public void removeElement(iGUIElement element)
+		{
+			if (element == null) return;
+			element.transform.SetParent(null);
+			Destroy(element.gameObject);
+			refreshRect();
+		}
+		public void removeAll()
+		{
+			foreach (var el in items) { el.transform.SetParent(null); Destroy(el.gameObject); }
+			refreshRect();
+		}
+
+		public override void refreshRect()
+		{
+			base.refreshRect();
+			beforeInitItems();
+			initItems();
+			afterInitItems();
+		}
+
+		protected virtual void beforeInitItems() { }
+		// Places the items: each refreshes its rect in this container; a stacking layout then moves them in a row.
+		protected virtual void initItems()
+		{
+			float at = 0f;
+			foreach (var el in fetchItems(true))
+			{
+				el.refreshRect();
+				if (layout == iGUILayout.Free) continue;
+				var r = el.rect;
+				if (layout == iGUILayout.Vertical) { at += itemsMargin.top; r.y = contentRect.y + at + el.margin.top; at += r.height + el.margin.vertical + itemsMargin.bottom; }
+				else { at += itemsMargin.left; r.x = contentRect.x + at + el.margin.left; at += r.width + el.margin.horizontal + itemsMargin.right; }
+				el.rect = r;
+			}
+		}
+		protected virtual void afterInitItems() { }
+
+		protected virtual void beforeDrawItems() { customDraw(); }
+		protected virtual void afterDrawItems() { }
+
+		public override void draw()
+		{
+			init();
+			e = Event.current;
+			beforeDraw();
+			beforeDrawItems();
+			foreach (var el in fetchItems(true))
+			{
+				if (e != null && e.type == EventType.Used) break;
+				el.draw();
+			}
+			afterDrawItems();
+			afterDraw();
+		}
+	}
+
+	public class iGUIPanel : iGUIContainer { }
+
+	public class iGUIWindow : iGUIContainer { }
+
+	// Base of the containers that 001 writes itself (ui.common.Area): drawing and events are theirs.
+	public class iGUICustomContainer : iGUIContainer { }
+
+	public class iGUIScrollView : iGUIContainer
+	{
+		public Vector2 scrollPosition;
+		// Height and width of the scrolled area (0: the view's own).
+		public float areaHeight, areaWidth;
+		public bool hideScrollBars, ignoreScrollBars;
+
+		public override Vector2 childOffset() { return -scrollPosition; }
+		float maxY { get { return Mathf.Max(0f, areaHeight - rect.height); } }
+
+		public void setAreaHeight(float height) { areaHeight = height; setVerticalScrollPosition(scrollPosition.y); }
+		public void setAreaWidth(float width) { areaWidth = width; }
+		public void setVerticalScrollPosition(float y) { scrollPosition.y = Mathf.Clamp(y, 0f, maxY); }
+		public void setHorizontalScrollPosition(float x) { scrollPosition.x = Mathf.Max(0f, x); }
+		public void scrollTo(Vector2 position) { scrollPosition = new Vector2(Mathf.Max(0f, position.x), Mathf.Clamp(position.y, 0f, maxY)); }
+
+		public override void draw()
+		{
+			e = Event.current;
+			if (e != null && e.type == EventType.ScrollWheel && getAbsoluteRect().Contains(e.mousePosition))
+			{
+				setVerticalScrollPosition(scrollPosition.y + e.delta.y * 20f);
+				e.Use();
+			}
+			base.draw();
+		}
+	}
+
+	public class iGUIRoot : iGUIContainer
+	{
+		public static iGUIRoot instance { get; private set; }
+		// The element under the mouse in the last event pass, and where the mouse was.
+		public static iGUIElement mouseOverElement { get; private set; }
+		public static Vector2 mainEventMousePosition { get; private set; }
+		public float dpiScale = 1f;
+		public float tooltipAppearTime = 1f;
+		[NonSerialized] public Action afterDrawCallback;
+
+		protected virtual void Awake() { instance = this; }
+		protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+		void OnGUI()
+		{
+			var ev = Event.current;
+			if (ev == null) return;
+			mainEventMousePosition = ev.mousePosition;
+			if (ev.type == EventType.Layout) refreshRect();
+			mouseOverElement = Hit(this, ev.mousePosition);
+			draw();
+			if (afterDrawCallback != null) afterDrawCallback();
+		}
+
+		// The topmost enabled element under a point.
+		static iGUIElement Hit(iGUIContainer c, Vector2 p)
+		{
+			foreach (var el in c.items.Reverse())
+			{
+				if (!el.enabled || !el.gameObject.activeInHierarchy || el.ignoreMouseOver || !el.getAbsoluteRect().Contains(p)) continue;
+				var inner = el is iGUIContainer ? Hit((iGUIContainer)el, p) : null;
+				return inner ?? el;
+			}
+			return null;
+		}
+	}
+}
