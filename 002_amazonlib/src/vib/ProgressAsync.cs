@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace vib
+{
+	// Progress of a long operation that runs on another thread: its value (0..1) and message, the operation it is in
+	// (with done and total amounts, e.g. bytes), a cancel request that the operation polls or listens to, and
+	// whether the operation has ended.
+	public interface ProgressAsyncInterface
+	{
+		void set(float value, string message = null);
+		float Get();
+		float Get(out string message);
+		void setOperation(int operation, long state, long total);
+		int GetOperation(out long state, out long total);
+		void CancelRequest();
+		bool isCancelRequest();
+		void AddCancelRequestListener(Action listener);
+		void RemCancelRequestListener(Action listener);
+		bool IsMainThreadUpdate();
+		bool TaskEnded { get; set; }
+	}
+
+	// Reports each change to update; with isMainThreadUpdate, through the synchronisation context of the thread
+	// that created it (the UI thread), when it has one.
+	public class ProgressAsyncBase : ProgressAsyncInterface
+	{
+		public enum Operation { None = 0, Download = 1, Upload = 2, Compress = 3, Extract = 4 }
+
+		protected readonly Action<ProgressAsyncInterface> update;
+		protected readonly bool isMainThreadUpdate;
+		protected float value, value_reported;
+		protected string message;
+		protected int operation;
+		protected long state, total;
+		readonly SynchronizationContext context;
+		readonly object sync = new object();
+		readonly List<Action> cancelListeners = new List<Action>();
+		volatile bool cancelRequested;
+		volatile bool taskEnded;
+
+		public ProgressAsyncBase(Action<ProgressAsyncInterface> update, bool isMainThreadUpdate)
+		{
+			this.update = update;
+			this.isMainThreadUpdate = isMainThreadUpdate;
+			if (isMainThreadUpdate)
+				context = SynchronizationContext.Current;
+		}
+
+		protected virtual void doUpdate()
+		{
+			if (update == null)
+				return;
+			value_reported = value;
+			if (context != null && context != SynchronizationContext.Current)
+				context.Post(_ => update(this), null);
+			else
+				update(this);
+		}
+
+		public void set(float value, string message = null)
+		{
+			lock (sync)
+			{
+				this.value = Math.Max(0f, Math.Min(1f, value));
+				if (message != null)
+					this.message = message;
+			}
+			doUpdate();
+		}
+
+		public float Get() { lock (sync) return value; }
+
+		public float Get(out string message)
+		{
+			lock (sync)
+			{
+				message = this.message;
+				return value;
+			}
+		}
+
+		public void setOperation(int operation, long state, long total)
+		{
+			lock (sync)
+			{
+				this.operation = operation;
+				this.state = state;
+				this.total = total;
+				if (total > 0)
+					value = Math.Min(1f, (float)state / total);
+			}
+			doUpdate();
+		}
+
+		public void setOperation(Operation operation, long state, long total)
+		{
+			setOperation((int)operation, state, total);
+		}
+
+		public int GetOperation(out long state, out long total)
+		{
+			lock (sync)
+			{
+				state = this.state;
+				total = this.total;
+				return operation;
+			}
+		}
+
+		public long getState() { lock (sync) return state; }
+		public long getTotal() { lock (sync) return total; }
+
+		public void CancelRequest()
+		{
+			Action[] listeners;
+			lock (sync)
+			{
+				if (cancelRequested)
+					return;
+				cancelRequested = true;
+				listeners = cancelListeners.ToArray();
+			}
+			foreach (var l in listeners)
+				l();
+		}
+
+		public bool isCancelRequest() { return cancelRequested; }
+
+		// a listener added after the cancel request runs at once
+		public void AddCancelRequestListener(Action listener)
+		{
+			lock (sync)
+			{
+				if (!cancelRequested)
+				{
+					cancelListeners.Add(listener);
+					return;
+				}
+			}
+			listener();
+		}
+
+		public void RemCancelRequestListener(Action listener)
+		{
+			lock (sync) cancelListeners.Remove(listener);
+		}
+
+		public bool IsMainThreadUpdate() { return isMainThreadUpdate; }
+
+		public bool TaskEnded
+		{
+			get { return taskEnded; }
+			set { taskEnded = value; if (value) doUpdate(); }
+		}
+	}
+
+	public class ProgressAsync : ProgressAsyncBase
+	{
+		public ProgressAsync(Action<ProgressAsyncInterface> update = null, bool isMainThreadUpdate = true)
+			: base(update, isMainThreadUpdate)
+		{
+		}
+	}
+}

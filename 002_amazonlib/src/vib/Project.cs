@@ -1,0 +1,329 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using ICSharpCode.SharpZipLib.Zip;
+using SQLite;
+
+namespace vib
+{
+	// A project as the product keeps it on disk: a project file (<name>.vimproj, a ZIP of items: the scene, settings,
+	// sky, watermark, misc files by type) and, in the v4 format, the folder of the same name beside it with its
+	// database (FolderStorage). It knows its parameters (Params) and its cloud id; amazon.lib.BelbevikProject gives the
+	// cloud side (revisions, upload, download, locks).
+	public abstract partial class Project : IDisposable
+	{
+		public const string PARAM_FILE_PARAMS = ".jalrinex/params";
+		public const string PARAM_FILE_SETTINGS = ".jalrinex/settings";
+		public const string PARAM_FILE_SKY = ".sky/panorama";
+		public const string PARAM_FILE_WATERMARK = "watermark";
+		public const string PARAM_FILE_TEMPLATE = ".jalrinex/template";
+
+		// raised with the project file's path when a project is closed
+		public static event Action<string> ProjectClosed;
+
+		public string ProjectPath { get; private set; }
+		public ProjectParams Params;
+		public FolderStorage storage;
+		protected ZipFile zip;
+		protected FileAccess access = FileAccess.ReadWrite;
+		protected readonly object zipLock = new object();
+		bool disposed;
+
+		protected Project(string path)
+		{
+			ProjectPath = string.IsNullOrEmpty(path) ? path : Path.GetFullPath(path);
+			Params = new ProjectParams();
+		}
+
+		public string Name { get { return Path.GetFileNameWithoutExtension(ProjectPath); } }
+
+		public string Title { get { return string.IsNullOrEmpty(Params.title) ? Name : Params.title; } }
+
+		// the cloud id of the project, null for a local one
+		public string Id { get { return string.IsNullOrEmpty(Params.bucketName) ? null : Params.bucketName; } }
+
+		public bool IsCloud { get { return Id != null; } }
+
+		public virtual bool IsLocal { get { return !IsCloud; } }
+
+		// the folder of the v4 format beside the project file
+		public string FolderPath
+		{
+			get { return Path.Combine(Path.GetDirectoryName(ProjectPath), Path.GetFileNameWithoutExtension(ProjectPath)); }
+		}
+
+		public bool IsFolderStorage { get { return storage != null; } }
+
+		public SQLiteConnection sqliteConnection { get { return storage == null ? null : storage.dbc; } }
+
+		public bool IsOpened { get { return zip != null || storage != null; } }
+
+		public ProjectReference Reference { get { return GetProjectReference(); } }
+
+		public ProjectReference GetProjectReference()
+		{
+			return new ProjectReference(Id, ProjectPath, Params.GetLocalStoragePath());
+		}
+
+		#region storage
+		// opens the project file as a ZIP of items (creating it when it is missing and access allows)
+		public bool OpenStorage(string path, FileAccess access, bool throwEx)
+		{
+			try
+			{
+				this.access = access;
+				if (!File.Exists(path))
+				{
+					if (access == FileAccess.Read)
+						throw new FileNotFoundException("no project file", path);
+					CreateZIPStorage(path);
+				}
+				else
+					lock (zipLock)
+						zip = new ZipFile(new FileStream(path, FileMode.Open, access, FileShare.ReadWrite));
+				if (FolderStorage.Exists(FolderPath))
+					storage = FolderStorage.Open(FolderPath);
+				return true;
+			}
+			catch (Exception e)
+			{
+				Log.Write("OpenStorage '{0}': {1}", path, e.Message);
+				if (throwEx)
+					throw;
+				return false;
+			}
+		}
+
+		// creates an empty project file at path (replacing one that is there)
+		public void CreateZIPStorage(string path, string bucketName = null, bool writable = true)
+		{
+			Utils.EnsureDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+			lock (zipLock)
+			{
+				if (zip != null)
+					zip.Close();
+				using (var fs = new FileStream(path, FileMode.Create, FileAccess.ReadWrite))
+				using (var zos = new ZipOutputStream(fs))
+				{
+					zos.Finish();
+				}
+				access = writable ? FileAccess.ReadWrite : FileAccess.Read;
+				zip = new ZipFile(new FileStream(path, FileMode.Open, access, FileShare.ReadWrite));
+			}
+			if (bucketName != null)
+				Params.bucketName = bucketName;
+		}
+
+		// opens the project file and, when there, the folder storage; creates the project when it is not there
+		protected void OpenFromFile(string bucketName, FileAccess access)
+		{
+			OpenStorage(ProjectPath, access, true);
+			if (bucketName != null)
+				Params.bucketName = bucketName;
+		}
+
+		protected void openOrCreateFolderStorage(string bucketName)
+		{
+			if (zip == null)
+				OpenStorage(ProjectPath, FileAccess.ReadWrite, true);
+			if (storage == null)
+				storage = FolderStorage.Exists(FolderPath) ? FolderStorage.Open(FolderPath) : FolderStorage.Create(FolderPath);
+			if (bucketName != null)
+				Params.bucketName = bucketName;
+		}
+
+		protected void openFolderStorage(string bucketName)
+		{
+			if (zip == null && File.Exists(ProjectPath))
+				OpenStorage(ProjectPath, FileAccess.ReadWrite, true);
+			storage = FolderStorage.Open(FolderPath);
+			if (bucketName != null)
+				Params.bucketName = bucketName;
+		}
+
+		static string entryName(string name) { return name.Replace('\\', '/').TrimStart('/'); }
+
+		public bool IsEntryExist(string name)
+		{
+			lock (zipLock)
+				return zip != null && zip.GetEntry(entryName(name)) != null;
+		}
+
+		public long GetEntrySize(string name)
+		{
+			lock (zipLock)
+			{
+				var e = zip == null ? null : zip.GetEntry(entryName(name));
+				return e == null ? -1 : e.Size;
+			}
+		}
+
+		public bool GetEntryCrc(string name, ref long crc)
+		{
+			lock (zipLock)
+			{
+				var e = zip == null ? null : zip.GetEntry(entryName(name));
+				if (e == null)
+					return false;
+				crc = e.Crc;
+				return true;
+			}
+		}
+
+		// a copy of the entry in memory and its date; null when there is no such entry
+		public MemoryStream ExtractFileToStream(string name, out DateTime date)
+		{
+			date = DateTime.MinValue;
+			lock (zipLock)
+			{
+				var e = zip == null ? null : zip.GetEntry(entryName(name));
+				if (e == null)
+					return null;
+				date = e.DateTime;
+				var ms = new MemoryStream((int)Math.Max(0, e.Size));
+				using (var s = zip.GetInputStream(e))
+					s.CopyTo(ms);
+				ms.Position = 0;
+				return ms;
+			}
+		}
+
+		public Stream GetFileStream(string name, ref DateTime date)
+		{
+			return ExtractFileToStream(name, out date);
+		}
+
+		// the item of the given type and name (MakePath), as a copy in memory
+		public MemoryStream GetItemStreamCopy(string name, out DateTime date, FileType fileType = FileType.Simple)
+		{
+			return ExtractFileToStream(MakePath(fileType, name), out date);
+		}
+
+		// writes (or replaces) an entry: from stream, or, when stream is null, by writer; the project file is
+		// rewritten at once
+		public void ReplaceFileInZIP(string name, Stream stream, DateTime? date = null, bool disposeStream = false, Action<Stream> writer = null)
+		{
+			if (access == FileAccess.Read)
+				throw new InvalidOperationException("the project is open read-only");
+			name = entryName(name);
+			var ms = new MemoryStream();
+			if (stream != null)
+			{
+				if (stream.CanSeek)
+					stream.Position = 0;
+				stream.CopyTo(ms);
+				if (disposeStream)
+					stream.Dispose();
+			}
+			else if (writer != null)
+				writer(ms);
+			ms.Position = 0;
+			lock (zipLock)
+			{
+				zip.BeginUpdate();
+				zip.Add(new StreamSource(ms), new ZipEntry(name) { DateTime = date ?? DateTime.Now });
+				zip.CommitUpdate();
+			}
+		}
+
+		public void DeleteFileFromZIP(string name)
+		{
+			lock (zipLock)
+			{
+				var e = zip.GetEntry(entryName(name));
+				if (e == null)
+					return;
+				zip.BeginUpdate();
+				zip.Delete(e);
+				zip.CommitUpdate();
+			}
+		}
+
+		// the names of the entries under a folder of the project file
+		public List<string> GetEntries(string dir)
+		{
+			var list = new List<string>();
+			dir = entryName(dir);
+			lock (zipLock)
+			{
+				if (zip == null)
+					return list;
+				foreach (ZipEntry e in zip)
+					if (e.IsFile && e.Name.StartsWith(dir, StringComparison.Ordinal))
+						list.Add(e.Name);
+			}
+			return list;
+		}
+
+		sealed class StreamSource : IStaticDataSource
+		{
+			readonly Stream stream;
+			public StreamSource(Stream stream) { this.stream = stream; }
+			public Stream GetSource() { return stream; }
+		}
+
+		// all changes are written when they are made; this keeps the callers' commit points
+		public void CommitUpdates()
+		{
+			writeRevisionParamsLocal(DateTime.Now, false, true);
+		}
+		#endregion
+
+		#region params
+		// the parameters kept in the project file (null when there are none)
+		public ProjectParams getRevisionParamsLocal()
+		{
+			DateTime date;
+			using (var ms = ExtractFileToStream(PARAM_FILE_PARAMS, out date))
+			{
+				if (ms == null || ms.Length == 0)
+					return null;
+				Params = ProjectParams.Read(ms);
+				return Params;
+			}
+		}
+
+		// writes Params to the project file, with the local date; needCommit marks local changes not yet committed
+		public void writeRevisionParamsLocal(DateTime localDate, bool needCommit, bool force)
+		{
+			if (access == FileAccess.Read || zip == null)
+				return;
+			Params.localDate = localDate;
+			if (needCommit)
+				Params.needCommit = true;
+			var ms = new MemoryStream();
+			Params.Write(ms);
+			ReplaceFileInZIP(PARAM_FILE_PARAMS, ms, localDate, true);
+		}
+		#endregion
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		protected virtual void Dispose(bool disposing)
+		{
+			if (disposed)
+				return;
+			disposed = true;
+			lock (zipLock)
+			{
+				if (zip != null)
+				{
+					zip.Close();
+					zip = null;
+				}
+			}
+			if (storage != null)
+			{
+				storage.Close();
+				storage = null;
+			}
+			var closed = ProjectClosed;
+			if (closed != null)
+				closed(ProjectPath);
+		}
+	}
+}

@@ -1,0 +1,138 @@
+namespace vib.db
+{
+	public enum ContentType
+	{
+		Undefined,
+		APP_SETTINGS,
+		BIN_CONSOLIDATED,
+		MISC_PLAN,
+		MISC_TEX_ETC,
+		MISC_TEX_PVR,
+		ORIGINAL_FILES,
+		PROD,
+		QUICK,
+		SCENE_DESCRIPTION,
+		SKYBOX,
+		SOURCE,
+		TEXT2D,
+		VIEWER_LIHTMAP,
+		VIEWER_PROPERTIES,
+		VIEWER_SCENE,
+		VIEWER_SCENE_DEF,
+		VIEWER_TEXTURE,
+		VIEWER_TEXTURE_DXT,
+		VIEWER_TEXTURE_PVRTC,
+		VIEWER_THUMB,
+		editorSceneSettings,
+		thumb512,
+		watermarkPicture,
+	}
+
+	public enum DocumentContentType
+	{
+		PATH,
+		LINK,
+		LOCATION,
+		EDITOR_CAD,
+		PREVIEW,
+		PROPERTIES,
+		PROPERTIES_USER,
+		vima,
+		vimb,
+		vimdx,
+		vimed,
+		viml,
+	}
+
+	public enum DocumentContentSubType
+	{
+		NONE,
+		SHEET,
+	}
+
+	public enum DocumentType
+	{
+		CAD_SCENE,
+		TRACK,
+		VIEWPOINT_FROM_COMMENT,
+		vimed,
+	}
+
+	public enum DocumentPartType
+	{
+		Document,
+		ViewPoint,
+	}
+
+	public enum ImportRecordType
+	{
+		task,
+		login,
+		error,
+		report,
+	}
+
+	public enum ProjectBranchType
+	{
+		Trunk,
+		main,
+		MAIN,
+		Main,
+		ACTUAL,
+		Active,
+		BRANCH_TYPE_BRANCH,
+		BRANCH_TYPE_MERGED,
+		CORE,
+		Changed,
+		FAILED,
+		LOCAL,
+		OTHER,
+		Private,
+		Removed,
+		SESSION,
+		SHARED,
+		ViewPoint,
+		Viewer,
+		vt_sync_folder,
+	}
+
+	public enum ProjectPropType
+	{
+		title,
+		Name,
+		Project_Name,
+		Project_Bucket,
+		SERVER,
+		Server_Access,
+		Server_Region,
+		server_region,
+		server_org,
+		server_org_before_detaching,
+		revision_before_detaching,
+		storage_type,
+		storage_path,
+		Storage_Type,
+		Storage_Location,
+		local_storage_path,
+		branch_id,
+		LastRevisionNumber,
+		latest_number_revision,
+		latest_number_revision2,
+		last_sync_revision_id,
+		CUR_REVISION_ID,
+		Current_Revision_Number,
+		Current_Revision_UUID,
+		PROJECT_PT_CURRENT_REVISION_NUMBER,
+		PROJECT_PT_VIEWPOINTS_ANIMATION,
+		CLD_SHARED_COMMITED_REV_NUM,
+		SCENE_VERSION,
+		USED_REV_ID,
+		cloud_api,
+		folderProvider,
+		is_temp_need_update,
+		s3_id,
+		show_thumbs_again,
+		title_need_commit,
+	}
+
+}

@@ -1,0 +1,138 @@
+using System;
+using SQLite;
+
+// The tables of a project's database (project.db in its folder), read and written with sqlite-net.
+// A revision (ProjectRev) owns the rows its commit created; contents and document contents keep the
+// location of their files as a serialised ItemLocation (location).
+namespace vib.db
+{
+	[Table("project_rev")]
+	public class ProjectRev
+	{
+		[PrimaryKey, AutoIncrement] public int id { get; set; }
+		[Indexed] public string uuid { get; set; }
+		public int number { get; set; }
+		public ProjectBranchType branch_type { get; set; }
+		public string branch_folder { get; set; }
+		public int parent_id { get; set; }
+		public string author { get; set; }
+		public DateTime created { get; set; }
+		public string notes { get; set; }
+		public string description { get; set; }
+		public string project_version { get; set; }
+		public string home_viewpoint_uuid { get; set; }
+		public long size { get; set; }
+	}
+
+	// one row per property type (id); the value is kept as text and read as string, int or bool
+	[Table("project_prop")]
+	public class ProjectProp
+	{
+		[PrimaryKey] public ProjectPropType id { get; set; }
+		public string value { get; set; }
+
+		[Ignore] public string asString { get { return value; } set { this.value = value; } }
+
+		[Ignore] public int asInt
+		{
+			get { int v; return int.TryParse(value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : -1; }
+			set { this.value = value.ToString(System.Globalization.CultureInfo.InvariantCulture); }
+		}
+
+		[Ignore] public bool asBool
+		{
+			get { return value == "1" || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase); }
+			set { this.value = value ? "1" : "0"; }
+		}
+	}
+
+	[Table("content")]
+	public class Content
+	{
+		[PrimaryKey, AutoIncrement] public int id { get; set; }
+		[Indexed] public string uuid { get; set; }
+		[Indexed] public int project_revision_id { get; set; }
+		public ContentType content_type { get; set; }
+		public byte[] location { get; set; }
+	}
+
+	[Table("document")]
+	public class Document
+	{
+		[PrimaryKey, AutoIncrement] public int id { get; set; }
+		[Indexed] public string uuid { get; set; }
+		public string external_uuid { get; set; }
+		public DocumentType type { get; set; }
+		public string name { get; set; }
+		public int created_project_revision_id { get; set; }
+		public int removed_project_revision_id { get; set; }
+	}
+
+	[Table("document_content")]
+	public class DocumentContent
+	{
+		[PrimaryKey, AutoIncrement] public int id { get; set; }
+		[Indexed] public string uuid { get; set; }
+		[Indexed] public int document_id { get; set; }
+		[Indexed] public int project_revision_id { get; set; }
+		public DocumentContentType type { get; set; }
+		public DocumentContentSubType sub_type { get; set; }
+		public byte[] location { get; set; }
+		public int link_responce { get; set; }
+	}
+
+	[Table("document_part")]
+	public class DocumentPart
+	{
+		[PrimaryKey, AutoIncrement] public int id { get; set; }
+		[Indexed] public string uuid { get; set; }
+		public string external_uuid { get; set; }
+		[Indexed] public int document_id { get; set; }
+		public DocumentPartType type { get; set; }
+		public string name { get; set; }
+		public int created_project_revision_id { get; set; }
+		public int removed_project_revision_id { get; set; }
+	}
+
+	[Table("document_part_content")]
+	public class DocumentPartContent
+	{
+		[PrimaryKey, AutoIncrement] public int id { get; set; }
+		[Indexed] public string uuid { get; set; }
+		[Indexed] public int document_part_id { get; set; }
+		[Indexed] public int project_revision_id { get; set; }
+		public DocumentContentType type { get; set; }
+		public DocumentContentSubType sub_type { get; set; }
+		public byte[] location { get; set; }
+	}
+
+	[Table("view_row")]
+	public class ViewRow
+	{
+		[PrimaryKey, AutoIncrement] public int id { get; set; }
+		[Indexed] public int project_rev_id { get; set; }
+		public int view_id { get; set; }
+	}
+
+	// a record of an import, a login or an error the project met
+	[Table("import")]
+	public class Import
+	{
+		[PrimaryKey, AutoIncrement] public int id { get; set; }
+		public ImportRecordType type { get; set; }
+		public DateTime date { get; set; }
+		public string bucketName { get; set; }
+		public string folderName { get; set; }
+		public string text { get; set; }
+	}
+
+	// a server answer kept for a document content link (DocumentContent.link_responce)
+	[Table("responce")]
+	public class Responce
+	{
+		[PrimaryKey, AutoIncrement] public int id { get; set; }
+		public string url { get; set; }
+		public string data { get; set; }
+		public DateTime date { get; set; }
+	}
+}
