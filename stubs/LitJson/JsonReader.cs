@@ -39,6 +39,7 @@ namespace LitJson
         State _state = State.Value;
         State _failedState;
         bool _failed;
+        bool _started;                  // a symbol was read: empty text has no value, and no error
 
         public JsonToken Token { get; private set; }
         public object Value { get; private set; }
@@ -85,7 +86,7 @@ namespace LitJson
             }
         }
 
-        /// <summary>Moves to the next token; false at the end of the text (after one whole value).</summary>
+        /// <summary>Moves to the next token; false at the end of the text (after one whole value, or at once for empty text).</summary>
         public bool Read()
         {
             Value = null;
@@ -94,7 +95,7 @@ namespace LitJson
                 int c = SkipWhitespace();
                 if (c < 0)
                 {
-                    if (_state == State.End)
+                    if (_state == State.End || !_started)
                     {
                         EndOfJson = true;
                         Token = JsonToken.None;
@@ -103,6 +104,7 @@ namespace LitJson
                     throw Fail("Unexpected end of JSON text");
                 }
                 _reader.Read();
+                _started = true;
                 switch (_state)
                 {
                     case State.End:
