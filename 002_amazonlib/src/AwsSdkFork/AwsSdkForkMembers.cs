@@ -1,7 +1,8 @@
 // Members of the customised AWS SDK fork that 002 was written against and that the served AWSSDK.Core/AWSSDK.S3 3.7
 // (net45) lack, added in the fewest lines: new types in the fork's namespace Amazon.Util, and C# 14 extension members
 // where the code calls a member on a package type (AWSSDKUtils.ResetDispatcher, IClientConfig.Canceled,
-// TransferProgressArgs.IncrementTransferred). Written from their callers in 002; see issue 3 for the list of mends.
+// IAmazonS3.BeginListObjects/EndListObjects, TransferProgressArgs.IncrementTransferred). Written from their callers
+// in 002; issue 3 lists the mends.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -119,6 +120,24 @@ namespace Amazon.Util
                     if (value)
                         _canceled.Add(config, true);
                 }
+            }
+        }
+
+        extension(Amazon.S3.IAmazonS3 client)
+        {
+            /// <summary>The fork's Begin/End pair (the net45 package has Task methods only): runs ListObjects on the thread pool.</summary>
+            public IAsyncResult BeginListObjects(ListObjectsRequest request, AsyncCallback callback, object state)
+            {
+                var task = System.Threading.Tasks.Task.Factory.StartNew(_ => client.ListObjects(request), state);
+                if (callback != null)
+                    task.ContinueWith(t => callback(t));
+                return task;
+            }
+
+            /// <summary>Waits for BeginListObjects and gives its response, or throws its exception.</summary>
+            public ListObjectsResponse EndListObjects(IAsyncResult asyncResult)
+            {
+                return ((System.Threading.Tasks.Task<ListObjectsResponse>)asyncResult).GetAwaiter().GetResult();
             }
         }
 
