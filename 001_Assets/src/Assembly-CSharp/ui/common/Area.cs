@@ -20,6 +20,8 @@ namespace ui.common
                 this.holder = holder;
             }
 
+            public int Priority { get { return holder.layer; } }
+
             public void Invoke(EventWrapper e)
             {
                 holder.ProcessEvent(e);
