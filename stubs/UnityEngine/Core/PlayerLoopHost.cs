@@ -29,14 +29,16 @@ namespace UnityEngine
 		public static bool HasQuit { get; private set; }
 		public static bool InFrame { get; private set; }
 
-		// The folder under which the Application paths lie; PlayerPrefs are kept in persistentDataPath.
+		// The player's data folder (Application.dataPath); StreamingAssets lies in it, and the persistent data (with the
+		// PlayerPrefs file) and the cache beside it, in Persistent and Temp.
 		public static void SetDataFolder(string root)
 		{
 			root = Path.GetFullPath(root);
-			Application.dataPath = Path.Combine(root, "Data").Replace('\\', '/');
-			Application.streamingAssetsPath = Path.Combine(root, "Data", "StreamingAssets").Replace('\\', '/');
-			Application.persistentDataPath = Path.Combine(root, "Persistent").Replace('\\', '/');
-			Application.temporaryCachePath = Path.Combine(root, "Temp").Replace('\\', '/');
+			Func<string, string> norm = p => p.Replace('\\', '/');
+			Application.dataPath = norm(root);
+			Application.streamingAssetsPath = norm(Path.Combine(root, "StreamingAssets"));
+			Application.persistentDataPath = norm(Path.Combine(root, "Persistent"));
+			Application.temporaryCachePath = norm(Path.Combine(root, "Temp"));
 			foreach (var d in new[] { Application.streamingAssetsPath, Application.persistentDataPath, Application.temporaryCachePath }) Directory.CreateDirectory(d);
 			PlayerPrefs.Load(Path.Combine(Application.persistentDataPath, "PlayerPrefs.txt"));
 		}
@@ -116,6 +118,8 @@ namespace UnityEngine
 		internal static void Register(Component c) { components.Add(c); }
 
 		internal static void RequestQuit() { quitRequested = true; }
+		/// <summary>Quits now, as closing the player window does: OnApplicationQuit, PlayerPrefs saved, every object destroyed.</summary>
+		public static void Shutdown() { if (HasQuit) return; quitRequested = true; Quit(); }
 		internal static void CancelQuit() { quitRequested = false; }
 		static void Quit()
 		{
