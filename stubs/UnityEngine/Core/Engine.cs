@@ -50,9 +50,9 @@ namespace UnityEngine
 	public static class Time
 	{
 		static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
-		static double lastReal;
-		public static float time { get; private set; }
-		public static float unscaledTime { get; private set; }
+		static double lastReal, s_time, s_unscaledTime;
+		public static float time { get { return (float)s_time; } }
+		public static float unscaledTime { get { return (float)s_unscaledTime; } }
 		public static float deltaTime { get; private set; }
 		public static float unscaledDeltaTime { get; private set; }
 		public static float smoothDeltaTime { get { return deltaTime; } }
@@ -68,10 +68,10 @@ namespace UnityEngine
 			float dt = fixedStep > 0f ? fixedStep : (frameCount == 0 ? 0.02f : (float)Math.Min(now - lastReal, maximumDeltaTime));
 			lastReal = now;
 			frameCount++;
-			unscaledDeltaTime = dt; unscaledTime += dt;
-			deltaTime = dt * timeScale; time += deltaTime;
+			unscaledDeltaTime = dt; s_unscaledTime += dt;
+			deltaTime = dt * timeScale; s_time += (double)dt * timeScale;
 		}
-		internal static void Reset() { time = unscaledTime = deltaTime = unscaledDeltaTime = 0f; frameCount = 0; timeScale = 1f; }
+		internal static void Reset() { s_time = s_unscaledTime = 0; deltaTime = unscaledDeltaTime = 0f; frameCount = 0; timeScale = 1f; }
 	}
 
 	public static class Application

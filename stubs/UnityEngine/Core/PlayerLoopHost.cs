@@ -29,14 +29,14 @@ namespace UnityEngine
 		public static bool HasQuit { get; private set; }
 		public static bool InFrame { get; private set; }
 
-		// The player's data folder (Application.dataPath); StreamingAssets lies in it, and the persistent data (with the
-		// PlayerPrefs file) and the cache beside it, in Persistent and Temp.
+		// The player's folder: Data (Application.dataPath) with Data/StreamingAssets, and beside it Persistent
+		// (persistentDataPath, with the PlayerPrefs file) and Temp (temporaryCachePath).
 		public static void SetDataFolder(string root)
 		{
 			root = Path.GetFullPath(root);
 			Func<string, string> norm = p => p.Replace('\\', '/');
-			Application.dataPath = norm(root);
-			Application.streamingAssetsPath = norm(Path.Combine(root, "StreamingAssets"));
+			Application.dataPath = norm(Path.Combine(root, "Data"));
+			Application.streamingAssetsPath = norm(Path.Combine(root, "Data", "StreamingAssets"));
 			Application.persistentDataPath = norm(Path.Combine(root, "Persistent"));
 			Application.temporaryCachePath = norm(Path.Combine(root, "Temp"));
 			foreach (var d in new[] { Application.streamingAssetsPath, Application.persistentDataPath, Application.temporaryCachePath }) Directory.CreateDirectory(d);
@@ -108,7 +108,7 @@ namespace UnityEngine
 		static void OnGUI(Event e)
 		{
 			Event.current = e;
-			foreach (var b in Behaviours()) if (b.m_on && b.m_started) CallMessage(b, "OnGUI", null);
+			foreach (var b in Behaviours()) if (b.m_on && b.m_started) { GUILayout.Reset(); CallMessage(b, "OnGUI", null); }
 		}
 
 		static IEnumerable<MonoBehaviour> Behaviours() { return components.OfType<MonoBehaviour>().ToArray().Where(b => !b.m_destroyed); }
