@@ -29,14 +29,16 @@ namespace UnityEngine
 		public static bool HasQuit { get; private set; }
 		public static bool InFrame { get; private set; }
 
-		// The folder under which the Application paths lie; PlayerPrefs are kept in persistentDataPath.
+		// The player's folder: Data (Application.dataPath) with Data/StreamingAssets, and beside it Persistent
+		// (persistentDataPath, with the PlayerPrefs file) and Temp (temporaryCachePath).
 		public static void SetDataFolder(string root)
 		{
 			root = Path.GetFullPath(root);
-			Application.dataPath = Path.Combine(root, "Data").Replace('\\', '/');
-			Application.streamingAssetsPath = Path.Combine(root, "Data", "StreamingAssets").Replace('\\', '/');
-			Application.persistentDataPath = Path.Combine(root, "Persistent").Replace('\\', '/');
-			Application.temporaryCachePath = Path.Combine(root, "Temp").Replace('\\', '/');
+			Func<string, string> norm = p => p.Replace('\\', '/');
+			Application.dataPath = norm(Path.Combine(root, "Data"));
+			Application.streamingAssetsPath = norm(Path.Combine(root, "Data", "StreamingAssets"));
+			Application.persistentDataPath = norm(Path.Combine(root, "Persistent"));
+			Application.temporaryCachePath = norm(Path.Combine(root, "Temp"));
 			foreach (var d in new[] { Application.streamingAssetsPath, Application.persistentDataPath, Application.temporaryCachePath }) Directory.CreateDirectory(d);
 			PlayerPrefs.Load(Path.Combine(Application.persistentDataPath, "PlayerPrefs.txt"));
 		}
@@ -106,7 +108,7 @@ namespace UnityEngine
 		static void OnGUI(Event e)
 		{
 			Event.current = e;
-			foreach (var b in Behaviours()) if (b.m_on && b.m_started) CallMessage(b, "OnGUI", null);
+			foreach (var b in Behaviours()) if (b.m_on && b.m_started) { GUILayout.Reset(); CallMessage(b, "OnGUI", null); }
 		}
 
 		static IEnumerable<MonoBehaviour> Behaviours() { return components.OfType<MonoBehaviour>().ToArray().Where(b => !b.m_destroyed); }
@@ -116,6 +118,8 @@ namespace UnityEngine
 		internal static void Register(Component c) { components.Add(c); }
 
 		internal static void RequestQuit() { quitRequested = true; }
+		/// <summary>Quits now, as closing the player window does: OnApplicationQuit, PlayerPrefs saved, every object destroyed.</summary>
+		public static void Shutdown() { if (HasQuit) return; quitRequested = true; Quit(); }
 		internal static void CancelQuit() { quitRequested = false; }
 		static void Quit()
 		{
