@@ -1,0 +1,58 @@
+// Stand-in for the iGUI asset's extended elements that 001 names outside namespace iGUI, written from their
+// callers: iGUIButtonExtended (a button whose look comes from a ButtonStyle; iGUIToggleButtonExtented derives
+// from it) and iGUIScrollViewExtented (a scroll view with a message for when it is empty and timed scrolling).
+// Nothing draws.
+using System.Collections;
+using iGUI;
+using UnityEngine;
+
+[System.Serializable]
+public class ButtonStyle
+{
+	public Texture2D normalBackground, hoverBackground, activeBackground;
+	public Color textColor = Color.black;
+}
+
+public class iGUIButtonExtended : iGUIButton
+{
+	public ButtonStyle styleData;
+	protected int id;
+
+	protected virtual void Awake() { UpdateStyle(); }
+
+	protected virtual void UpdateStyle() { UpdateStyle(styleData); }
+	protected void UpdateStyle(ButtonStyle data)
+	{
+		if (data == null) return;
+		style.normal.background = data.normalBackground;
+		style.hover.background = data.hoverBackground;
+		style.active.background = data.activeBackground;
+		style.normal.textColor = style.hover.textColor = style.active.textColor = data.textColor;
+	}
+}
+
+public class iGUIScrollViewExtented : iGUIScrollView
+{
+	// What the view says while it holds no items.
+	public string NoElementsMessage = "";
+
+	// Scrolls to the position over the given seconds (at once when 0).
+	public void scrollTo(Vector2 position, float time = 0.3f)
+	{
+		StopAllCoroutines();
+		if (time <= 0f || !isActiveAndEnabled) { base.scrollTo(position); return; }
+		StartCoroutine(ScrollOverTime(position, time));
+	}
+	public void scrollToVertical(float y, float time) { scrollTo(new Vector2(scrollPosition.x, y), time); }
+
+	IEnumerator ScrollOverTime(Vector2 to, float time)
+	{
+		var from = scrollPosition;
+		for (float t = 0f; t < time; t += Time.deltaTime)
+		{
+			base.scrollTo(Vector2.Lerp(from, to, t / time));
+			yield return null;
+		}
+		base.scrollTo(to);
+	}
+}
