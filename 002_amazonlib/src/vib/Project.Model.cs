@@ -51,49 +51,15 @@ namespace vib
 			public override int GetHashCode() { return guid != null ? guid.GetHashCode() : id ^ (title ?? "").GetHashCode(); }
 		}
 
-		// orders screenshots by date, then by title
-		public class ScreenshotComparer : IComparer<MiscFileItem>
+		// orders screenshots (kept as JSON of MiscFileItem) by title, as their equality compares them
+		public class ScreenshotComparer : IComparer<string>
 		{
-			public int Compare(MiscFileItem x, MiscFileItem y)
+			public int Compare(string x, string y)
 			{
-				int c = x.date.CompareTo(y.date);
-				return c != 0 ? c : string.CompareOrdinal(x.title, y.title);
+				var a = LitJson.JsonMapper.ToObject<MiscFileItem>(x);
+				var b = LitJson.JsonMapper.ToObject<MiscFileItem>(y);
+				return string.CompareOrdinal(a.title, b.title);
 			}
-		}
-
-		// a document of the project: its id, its path in the documents tree, when it was created
-		public interface IDocument
-		{
-			string UUID { get; }
-			string path { get; }
-			DateTime created { get; }
-		}
-
-		public abstract class Document : IDocument
-		{
-			public string UUID { get; set; }
-			public string path { get; set; }
-			public DateTime created { get; set; }
-			public string Name { get { return path == null ? null : path.Substring(path.LastIndexOf('/') + 1); } }
-
-			public override string ToString() { return path ?? UUID; }
-		}
-
-		// a 2D sheet; its body (the drawing) comes in one of several forms
-		public class Sheet : Document
-		{
-			public enum BodyTypeEnum { LEGACY, Tiles, Tiled, SVG, Pages, COLLADA, BULL_SHEET, VDF_ESX_6_5 }
-
-			public BodyTypeEnum BodyType;
-			public int PageNumber;
-			public float ViewScale = 1f;
-			public bool Is3d;
-		}
-
-		// a recorded camera track (video tour)
-		public class Track : Document
-		{
-			public float duration;
 		}
 
 		// a camera position saved in the project
@@ -105,18 +71,6 @@ namespace vib
 			public Vector3 position;
 			public Vector3 direction;
 			public Vector3 up;
-		}
-
-		// what changed in a document, for the documents-list events
-		public class DocumentChange
-		{
-			[Flags]
-			public enum Fields { None = 0, NAME = 1, CONTENT = 2, Body = 4 }
-
-			public IDocument doc;
-			public Fields fields;
-
-			public string UUID { get { return doc == null ? null : doc.UUID; } }
 		}
 
 		// the scene's properties as the viewer shows them

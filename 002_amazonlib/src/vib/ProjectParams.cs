@@ -41,7 +41,7 @@ namespace vib
 		[DataMember] public int watermarkRevision = -1;
 		[DataMember] public int skyRevision = -1;
 		[DataMember] public int settingsRevision = -1;
-		[DataMember] public uint vimedCRC, watermarkCRC, skyCRC, settingsCRC;
+		[DataMember] public long vimedCRC, watermarkCRC, skyCRC, settingsCRC;
 		[DataMember] public CloudStorage cloudStorage;
 		[DataMember] public List<Project.MiscFilesGroup> miscFiles;
 		[DataMember] public string lastScene;

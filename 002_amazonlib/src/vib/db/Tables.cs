@@ -125,14 +125,4 @@ namespace vib.db
 		public string folderName { get; set; }
 		public string text { get; set; }
 	}
-
-	// a server answer kept for a document content link (DocumentContent.link_responce)
-	[Table("responce")]
-	public class Responce
-	{
-		[PrimaryKey, AutoIncrement] public int id { get; set; }
-		public string url { get; set; }
-		public string data { get; set; }
-		public DateTime date { get; set; }
-	}
 }

@@ -1,0 +1,33 @@
+using System.IO;
+
+namespace vib
+{
+	// Opening and creating projects: a project is an amazon.lib.BelbevikProject (the project with its cloud side).
+	public abstract partial class Project
+	{
+		public static Project Open(string pathOrName, string bucketName = null, bool readOnly = false, bool throwEx = false)
+		{
+			return amazon.lib.BelbevikProject.Open(pathOrName, bucketName, readOnly, throwEx);
+		}
+
+		public static Project Open(ProjectReference reference, string bucketName = null, bool readOnly = false, bool throwEx = false)
+		{
+			return Open(reference.FilePath, bucketName ?? reference.BucketName, readOnly, throwEx);
+		}
+
+		public static Project Create(string pathOrName, string bucketName = null, FileAccess access = FileAccess.ReadWrite)
+		{
+			return amazon.lib.BelbevikProject.Create(pathOrName, bucketName, access);
+		}
+
+		public static Project OpenOrCreateFolderStorage(string pathOrName, string bucketName = null)
+		{
+			return amazon.lib.BelbevikProject.OpenOrCreateFolderStorage(pathOrName, bucketName);
+		}
+
+		public static Project OpenFolderStorage(string pathOrName, string bucketName = null)
+		{
+			return amazon.lib.BelbevikProject.OpenFolderStorage(pathOrName, bucketName);
+		}
+	}
+}
