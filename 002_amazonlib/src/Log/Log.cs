@@ -49,6 +49,12 @@ public static class Log
 		Write(args == null || args.Length == 0 ? format : string.Format(format, args));
 	}
 
+	// a detail line (the same log)
+	public static void Write1(string format, params object[] args)
+	{
+		Write(format, args);
+	}
+
 	public static void PushIndent(int n)
 	{
 		lock (sync) { indents.Push(n); indent += n; }

@@ -1,4 +1,4 @@
-using vib.Utils;
+using static vib.Utils;
 using System.Globalization;
 using System.Management;
 using System.Net.NetworkInformation;

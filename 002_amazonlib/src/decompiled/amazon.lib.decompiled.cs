@@ -11,7 +11,7 @@ using difference;
 using vib;
 using vib.db;
 using vib.scene;
-using vib.Utils;
+using static vib.Utils;
 using vim;
 
 namespace amazon.lib

@@ -31,15 +31,16 @@ namespace vib
 			byte[] location { get; }
 		}
 
-		public class Content : IContent
+		// a content; as a row it is the db.Content it was made from
+		public class Content : db.Content, IContent
 		{
 			public Project project { get; private set; }
-			public int id;
-			public db.ContentType content_type;
 			public db.Responce responce;
 			// the subtypes of the paths, in path order (an empty list: every path is of subtype _)
 			protected ContentSubtype[] subtypes = new ContentSubtype[0];
-			protected vim.ItemsLocation locations;
+			vim.ItemsLocation parsed;
+
+			public Content() { }
 
 			public Content(Project project, int id, db.ContentType type, byte[] location, db.Responce responce = null)
 			{
@@ -47,7 +48,17 @@ namespace vib
 				this.id = id;
 				content_type = type;
 				this.responce = responce;
-				locations = ParseLocations(location);
+				this.location = location;
+			}
+
+			vim.ItemsLocation locations
+			{
+				get
+				{
+					if (parsed == null)
+						parsed = ParseLocations(location);
+					return parsed;
+				}
 			}
 
 			public static vim.ItemsLocation ParseLocations(byte[] location)
@@ -59,8 +70,6 @@ namespace vib
 					l.items = new List<vim.ItemLocation>();
 				return l;
 			}
-
-			public byte[] location { get { return vim.ItemsLocation.SerializeToBytes(locations); } }
 
 			public int Pathes() { return locations.items.Count; }
 
@@ -74,6 +83,7 @@ namespace vib
 				while (locations.items.Count <= index)
 					locations.items.Add(new vim.ItemLocation());
 				locations.items[index] = location;
+				this.location = vim.ItemsLocation.SerializeToBytes(locations);
 			}
 
 			public bool IsEmpty(int index)
@@ -145,7 +155,8 @@ namespace vib
 			// the content's type when it belongs to the branch (has a row of its revision), else Undefined
 			public virtual db.ContentType GetItemType(db.ProjectRev branch, SQLiteConnection dbc, List<int> viewRows)
 			{
-				return dbc.Table<db.Content>().Where(r => r.id == id && r.project_revision_id == branch.id).Count() > 0
+				int myId = id;
+				return dbc.Table<db.Content>().Where(r => r.id == myId && r.project_revision_id == branch.id).Count() > 0
 					? content_type : db.ContentType.Undefined;
 			}
 		}
@@ -166,7 +177,8 @@ namespace vib
 
 			public override db.ContentType GetItemType(db.ProjectRev branch, SQLiteConnection dbc, List<int> viewRows)
 			{
-				return dbc.Table<db.DocumentContent>().Where(r => r.id == id && r.project_revision_id == branch.id).Count() > 0
+				int myId = id;
+				return dbc.Table<db.DocumentContent>().Where(r => r.id == myId && r.project_revision_id == branch.id).Count() > 0
 					? db.ContentType.SOURCE : db.ContentType.Undefined;
 			}
 		}

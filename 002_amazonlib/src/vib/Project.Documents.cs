@@ -14,15 +14,15 @@ namespace vib
 			DateTime created { get; }
 		}
 
-		public abstract class Document : IDocument
+		// a document; as a row it is the db.Document it was made from
+		public class Document : db.Document, IDocument
 		{
 			public Project project;
-			public int id;
-			public string UUID { get; set; }
-			public List<string> path { get; set; }
-			public DateTime created { get; set; }
+			public string UUID { get { return uuid; } }
+			[SQLite.Ignore] public List<string> path { get; set; }
+			[SQLite.Ignore] public DateTime created { get; set; }
 
-			protected Document() { path = new List<string>(); }
+			public Document() { path = new List<string>(); }
 
 			public string Name { get { return path == null || path.Count == 0 ? null : path[path.Count - 1]; } }
 

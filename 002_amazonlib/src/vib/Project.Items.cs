@@ -51,12 +51,15 @@ namespace vib
 			public readonly FileType Type;
 			public readonly string Dir;
 			public readonly string Ext;
+			// a misc file of the project (screenshots, tracks, sheets, views...) that the cloud lists apart
+			public readonly bool IsMiscFile;
 
-			public ItemInfo(FileType type, string dir, string ext)
+			public ItemInfo(FileType type, string dir, string ext, bool isMiscFile = false)
 			{
 				Type = type;
 				Dir = dir;
 				Ext = ext;
+				IsMiscFile = isMiscFile;
 			}
 		}
 
@@ -66,27 +69,27 @@ namespace vib
 		public static readonly ItemInfo[] ItemsInfo = {
 			new ItemInfo(FileType.UNDEFINED, "", ""),
 			new ItemInfo(FileType.Simple, "", ""),
-			new ItemInfo(FileType.SCREENSHOT, ".screenshots/", ".jpg"),
-			new ItemInfo(FileType.TRACK, ".tracks/", ".track"),
-			new ItemInfo(FileType.TRACK_PREVIEW_IMAGE, ".tracks/preview/", ".jpg"),
-			new ItemInfo(FileType.TRACK_JPG, ".tracks/jpg/", ".jpg"),
-			new ItemInfo(FileType.TRACK_SOUND, ".tracks/sound/", ".ogg"),
-			new ItemInfo(FileType.SHEET, ".sheets/", ""),
-			new ItemInfo(FileType.SHEET_TILE_IMAGE, ".sheets/tiles/", ""),
-			new ItemInfo(FileType.VIEW, ".views/", ""),
-			new ItemInfo(FileType.VP, ".vp/", ""),
-			new ItemInfo(FileType.VIEWPOINT, ".viewpoints/", ""),
-			new ItemInfo(FileType.OBJECT_VIEWPOINT, ".viewpoints/objects/", ""),
-			new ItemInfo(FileType.Marker, ".markers/", ""),
-			new ItemInfo(FileType.Watermark, ".watermark/", ""),
-			new ItemInfo(FileType.Scene, "", ".vim"),
+			new ItemInfo(FileType.SCREENSHOT, ".screenshots/", ".jpg", true),
+			new ItemInfo(FileType.TRACK, ".tracks/", ".track", true),
+			new ItemInfo(FileType.TRACK_PREVIEW_IMAGE, ".tracks/preview/", ".jpg", true),
+			new ItemInfo(FileType.TRACK_JPG, ".tracks/jpg/", ".jpg", true),
+			new ItemInfo(FileType.TRACK_SOUND, ".tracks/sound/", ".ogg", true),
+			new ItemInfo(FileType.SHEET, ".sheets/", "", true),
+			new ItemInfo(FileType.SHEET_TILE_IMAGE, ".sheets/tiles/", "", true),
+			new ItemInfo(FileType.VIEW, ".views/", "", true),
+			new ItemInfo(FileType.VP, ".vp/", "", true),
+			new ItemInfo(FileType.VIEWPOINT, ".viewpoints/", "", true),
+			new ItemInfo(FileType.OBJECT_VIEWPOINT, ".viewpoints/objects/", "", true),
+			new ItemInfo(FileType.Marker, ".markers/", "", true),
+			new ItemInfo(FileType.Watermark, ".watermark/", "", true),
+			new ItemInfo(FileType.Scene, ".vims/", ".vim"),
 			new ItemInfo(FileType.vzs, ".vzs/", ".vzs"),
 			new ItemInfo(FileType.VimTable, ".vimtable/", ""),
 			new ItemInfo(FileType.ORIGINAL, ".original/", ""),
-			new ItemInfo(FileType.Template, ".template/", ""),
-			new ItemInfo(FileType.Attached, ".attached/", ""),
+			new ItemInfo(FileType.Template, ".template/", "", true),
+			new ItemInfo(FileType.Attached, ".attached/", "", true),
 			new ItemInfo(FileType.DocContentImage, ".doccontent/", ".jpg"),
-			new ItemInfo(FileType.PreviewImage, ".preview/", ".jpg"),
+			new ItemInfo(FileType.PreviewImage, ".preview/", ".jpg", true),
 			new ItemInfo(FileType.Thumbnail, ".thumbnails/", ".jpg"),
 			new ItemInfo(FileType.Image, ".images/", ".jpg"),
 			new ItemInfo(FileType.screenshotMetadata, ".screenshots/meta/", ".json"),
@@ -138,7 +141,7 @@ namespace vib
 		}
 
 		// the name of an item without its type's folder
-		public static string GetShortName(string path, FileType type)
+		public string GetShortName(string path, FileType type)
 		{
 			var dir = ItemsInfo[(int)type].Dir;
 			path = path.Replace('\\', '/');

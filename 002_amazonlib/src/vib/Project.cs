@@ -10,7 +10,7 @@ namespace vib
 	// sky, watermark, misc files by type) and, in the v4 format, the folder of the same name beside it with its
 	// database (FolderStorage). It knows its parameters (Params) and its cloud id; amazon.lib.BelbevikProject gives the
 	// cloud side (revisions, upload, download, locks).
-	public abstract partial class Project : IDisposable
+	public abstract partial class Project : IDisposable, IEnumerable<ProjectEntry>
 	{
 		public const string PARAM_FILE_PARAMS = ".jalrinex/params";
 		public const string PARAM_FILE_SETTINGS = ".jalrinex/settings";
@@ -27,7 +27,8 @@ namespace vib
 		protected ZipFile zip;
 		protected FileAccess access = FileAccess.ReadWrite;
 		protected readonly object zipLock = new object();
-		bool disposed;
+		protected bool _disposed;
+		bool updating;
 
 		protected Project(string path)
 		{
@@ -199,12 +200,12 @@ namespace vib
 			return ExtractFileToStream(MakePath(fileType, name), out date);
 		}
 
-		// writes (or replaces) an entry: from stream, or, when stream is null, by writer; the project file is
-		// rewritten at once
-		public void ReplaceFileInZIP(string name, Stream stream, DateTime? date = null, bool disposeStream = false, Action<Stream> writer = null)
+		// writes (or replaces) an entry: from stream, or, when stream is null, by writer. Inside an update
+		// (TryBeginUpdate .. CommitUpdates) the entry is written when the update is committed; else at once.
+		public bool ReplaceFileInZIP(string name, Stream stream, DateTime? date = null, bool disposeStream = false, Action<Stream> writer = null)
 		{
-			if (access == FileAccess.Read)
-				throw new InvalidOperationException("the project is open read-only");
+			if (access == FileAccess.Read || zip == null)
+				return false;
 			name = entryName(name);
 			var ms = new MemoryStream();
 			if (stream != null)
@@ -220,9 +221,33 @@ namespace vib
 			ms.Position = 0;
 			lock (zipLock)
 			{
-				zip.BeginUpdate();
+				bool batch = updating;
+				if (!batch)
+					zip.BeginUpdate();
 				zip.Add(new StreamSource(ms), new ZipEntry(name) { DateTime = date ?? DateTime.Now });
-				zip.CommitUpdate();
+				if (!batch)
+					zip.CommitUpdate();
+			}
+			return true;
+		}
+
+		public bool beginReplaceFileInZIP(string name, Stream stream)
+		{
+			TryBeginUpdate();
+			return ReplaceFileInZIP(name, stream, null, true);
+		}
+
+		// adds a file of the disk as an entry
+		public void Add(string fileName, string name)
+		{
+			lock (zipLock)
+			{
+				bool batch = updating;
+				if (!batch)
+					zip.BeginUpdate();
+				zip.Add(fileName, entryName(name));
+				if (!batch)
+					zip.CommitUpdate();
 			}
 		}
 
@@ -230,13 +255,106 @@ namespace vib
 		{
 			lock (zipLock)
 			{
-				var e = zip.GetEntry(entryName(name));
+				var e = zip == null ? null : zip.GetEntry(entryName(name));
 				if (e == null)
 					return;
-				zip.BeginUpdate();
+				bool batch = updating;
+				if (!batch)
+					zip.BeginUpdate();
 				zip.Delete(e);
+				if (!batch)
+					zip.CommitUpdate();
+			}
+		}
+
+		// starts an update of the project file: the changes that follow are written together by CommitUpdates
+		public bool TryBeginUpdate()
+		{
+			lock (zipLock)
+			{
+				if (zip == null || access == FileAccess.Read)
+					return false;
+				if (!updating)
+				{
+					zip.BeginUpdate();
+					updating = true;
+				}
+				return true;
+			}
+		}
+
+		public void CommitUpdates()
+		{
+			lock (zipLock)
+			{
+				if (!updating)
+					return;
+				updating = false;
 				zip.CommitUpdate();
 			}
+		}
+
+		public void FlushAndSave() { CommitUpdates(); }
+
+		// drops the changes of the update in progress
+		public void AbortChanges()
+		{
+			lock (zipLock)
+			{
+				if (!updating)
+					return;
+				updating = false;
+				zip.AbortUpdate();
+			}
+		}
+
+		public IEnumerator<ProjectEntry> GetEnumerator()
+		{
+			var list = new List<ProjectEntry>();
+			lock (zipLock)
+				if (zip != null)
+					foreach (ZipEntry e in zip)
+						list.Add(new ProjectEntry(e.Name, e.IsFile, e.Size, e.DateTime));
+			return list.GetEnumerator();
+		}
+
+		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
+
+		// the size of the project file's entries
+		public long GetProjectSize()
+		{
+			long size = 0;
+			foreach (var e in this)
+				size += e.Size;
+			return size;
+		}
+
+		public MindTouch.IO.ChunkedMemoryStream ExtractFileToChunkedStream(string name, out DateTime date, out long crc)
+		{
+			crc = 0;
+			GetEntryCrc(name, ref crc);
+			using (var ms = ExtractFileToStream(name, out date))
+			{
+				if (ms == null)
+					return null;
+				var cms = new MindTouch.IO.ChunkedMemoryStream();
+				ms.CopyTo(cms);
+				cms.Position = 0;
+				return cms;
+			}
+		}
+
+		// the CRC-32 of the stream's content (from its start when resetPosition), added to crc
+		public static void UpdateCRC(ref ICSharpCode.SharpZipLib.Checksum.Crc32 crc, Stream stream, bool resetPosition)
+		{
+			if (resetPosition && stream.CanSeek)
+				stream.Position = 0;
+			var buf = new byte[64 * 1024];
+			int n;
+			while ((n = stream.Read(buf, 0, buf.Length)) > 0)
+				crc.Update(new ArraySegment<byte>(buf, 0, n));
+			if (resetPosition && stream.CanSeek)
+				stream.Position = 0;
 		}
 
 		// the names of the entries under a folder of the project file
@@ -262,11 +380,6 @@ namespace vib
 			public Stream GetSource() { return stream; }
 		}
 
-		// all changes are written when they are made; this keeps the callers' commit points
-		public void CommitUpdates()
-		{
-			writeRevisionParamsLocal(DateTime.Now, false, true);
-		}
 		#endregion
 
 		#region params
@@ -297,6 +410,12 @@ namespace vib
 		}
 		#endregion
 
+		protected void ThrowIfDisposed()
+		{
+			if (_disposed)
+				throw new ObjectDisposedException(ProjectPath);
+		}
+
 		public void Dispose()
 		{
 			Dispose(true);
@@ -305,13 +424,18 @@ namespace vib
 
 		protected virtual void Dispose(bool disposing)
 		{
-			if (disposed)
+			if (_disposed)
 				return;
-			disposed = true;
+			_disposed = true;
 			lock (zipLock)
 			{
 				if (zip != null)
 				{
+					if (updating)
+					{
+						updating = false;
+						zip.CommitUpdate();
+					}
 					zip.Close();
 					zip = null;
 				}
@@ -324,6 +448,23 @@ namespace vib
 			var closed = ProjectClosed;
 			if (closed != null)
 				closed(ProjectPath);
+		}
+	}
+
+	// an entry of the project file
+	public class ProjectEntry
+	{
+		public readonly string Name;
+		public readonly bool IsFile;
+		public readonly long Size;
+		public readonly DateTime DateTime;
+
+		public ProjectEntry(string name, bool isFile, long size, DateTime date)
+		{
+			Name = name;
+			IsFile = isFile;
+			Size = size;
+			DateTime = date;
 		}
 	}
 }

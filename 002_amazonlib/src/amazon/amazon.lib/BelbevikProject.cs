@@ -3,16 +3,12 @@ using System.IO;
 using System.Threading;
 using System.Web;
 using vim4;
-using vim4.AWS;
 using vib;
 using vib.scene;
 using System.Collections.Specialized;
 using amazon.lib.db;
-using vim4.systembus;
-using vim4.cloudbus;
 using SQLite;
 using System.Xml.Serialization;
-using vim4.core.analytics;
 using amazon.lib;
 using System.Collections.Generic;
 

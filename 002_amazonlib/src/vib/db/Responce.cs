@@ -15,5 +15,6 @@ namespace vib.db
 		public byte[] location { get; set; }
 		public string name { get; set; }
 		public int project_revision_id { get; set; }
+		public int number { get; set; }
 	}
 }

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.IO;
 using System.Linq;
 using vib;
-using vib.auxilary;
 using Amazon.S3.Internal;
 using LitJson;
 using vim;

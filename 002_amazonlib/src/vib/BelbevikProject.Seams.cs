@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using vib;
+using amazon.lib.db;
+
+namespace amazon.lib
+{
+	// The fields of BelbevikProject's nested helper classes that the decompiled pieces use and no piece declares:
+	// the commit scan (er: the project, the branch being committed and what it gathers), and the closures of the
+	// update's saving of document part contents (fo, with its outer scope fd).
+	internal partial class BelbevikProject
+	{
+		private sealed partial class er
+		{
+			public BelbevikProject zx;
+			public vib.db.ProjectRev branch;
+			// the number the cloud gave the committed revision
+			public int commit_branch_number;
+			public List<IContent> all_content = new List<IContent>();
+			public IContent trumbContent;
+			public List<ContentJsonTo> contentsJson = new List<ContentJsonTo>();
+			public List<DocumentJsonTo> docsJson = new List<DocumentJsonTo>();
+			public List<DocumentContentJsonTo> documentContentsJson = new List<DocumentContentJsonTo>();
+			public List<DocumentPartJsonTo> docPartsJson = new List<DocumentPartJsonTo>();
+			public List<DocumentPartContentJsonTo> documentPartContentsJson = new List<DocumentPartContentJsonTo>();
+		}
+
+		private sealed partial class fo
+		{
+			public fd abl;
+		}
+
+		private sealed class fd
+		{
+			public BelbevikProject aar;
+		}
+	}
+}
