@@ -3,19 +3,21 @@ using UnityEngine;
 using aux;
 using application.logic;
 using ui.common;
+using ui.text;
 
 namespace ui.screens
 {
 	/// <summary>
-	/// The login screen: shown over the current screen when the cloud wants an authorization
-	/// (no stored session, expired ticket, logout); it logs in and then calls again those who asked for it.
+	/// The login screen: shown over the current screen when the cloud wants an authorization (no stored session,
+	/// an expired ticket, a logout). Once the user is authorized (he logged in here, or a stored session came back)
+	/// it hides and calls again those who asked for it.
 	/// </summary>
 	public sealed class LoginScreen : ui.common.Screen
 	{
 		[SerializeField]
-		private Element login;
+		private TextControl login;
 		[SerializeField]
-		private Element password;
+		private TextControl password;
 		[SerializeField]
 		private Element loginButton;
 		[SerializeField]
@@ -39,7 +41,7 @@ namespace ui.screens
 				OriginalState = value;
 				if (!OriginalState)
 				{
-					Debug.Log("Login screen: authorization needed");
+					Debug.Log("Login screen: the cloud wants an authorization");
 					Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.MODAL_SCREEN;
 				}
 				else
@@ -71,27 +73,35 @@ namespace ui.screens
 				errorMessage.Title = UserText.loginInformationHasExpired;
 				return false;
 			}
+			Authorized();
+			return true;
+		}
+
+		private void Authorized()
+		{
+			if (Minimized)
+				return;
+			Debug.Log("Login screen: authorized");
 			errorMessage.Title = string.Empty;
-			password.Title = string.Empty;
+			password.Value = string.Empty;
 			Minimized = true;
 
 			var action = onAuthorized;
 			onAuthorized = null;
 			if (action != null)
 				action();
-			return true;
 		}
 
 		protected override void Awake()
 		{
 			base.Awake();
-			loginButton.clickCallback += () => Login(login.Title, password.Title);
-		}
-
-		protected override void ProcessStateChanging(ScreensEnum from, ScreensEnum to)
-		{
-			if (from == ScreensEnum.MODAL_SCREEN && !Minimized && !Singleton<RevisionControl>.Instance.NeedAuthorization)
-				Minimized = true;
+			loginButton.clickCallback += () => Login(login.Value, password.Value);
+			password.enterKeyCallback += field => Login(login.Value, password.Value);
+			Singleton<RevisionControl>.Instance.TicketChanged += ticket =>
+			{
+				if (!Singleton<RevisionControl>.Instance.NeedAuthorization)
+					Authorized();
+			};
 		}
 	}
 }
