@@ -22,6 +22,7 @@ namespace UnityEngine
 		static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
 		static readonly Queue<Event> events = new Queue<Event>();
 		static int endOfFrames;
+		static float fixedTime;
 		static bool quitRequested;
 
 		// Seconds per frame; 0 = the real clock (and Run paces frames to Application.targetFrameRate, or 60).
@@ -49,7 +50,7 @@ namespace UnityEngine
 			foreach (var g in gameObjects) g.m_destroyed = true;
 			foreach (var c in components) c.m_destroyed = true;
 			gameObjects.Clear(); components.Clear(); coroutines.Clear(); invokes.Clear(); destroyQueue.Clear(); events.Clear();
-			quitRequested = HasQuit = false; Application.s_quitting = false;
+			quitRequested = HasQuit = false; Application.s_quitting = false; fixedTime = 0f;
 			Time.Reset(); Input.Reset();
 		}
 
@@ -82,6 +83,11 @@ namespace UnityEngine
 				Time.NextFrame(FixedDeltaTime);
 				Input.NextFrame();
 				foreach (var b in Behaviours()) if (b.m_on && !b.m_started) { b.m_started = true; CallMessage(b, "Start", null); }
+				for (fixedTime += Time.deltaTime; fixedTime >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f; fixedTime -= Time.fixedDeltaTime)
+				{
+					foreach (var b in Behaviours()) if (b.m_on && b.m_started) CallMessage(b, "FixedUpdate", null);
+					ResumeCoroutines(false, true);
+				}
 				foreach (var b in Behaviours()) if (b.m_on && b.m_started) CallMessage(b, "Update", null);
 				RunInvokes();
 				ResumeCoroutines(false);
@@ -101,6 +107,10 @@ namespace UnityEngine
 			finally { InFrame = false; }
 			if (quitRequested) Quit();
 		}
+
+		/// <summary>Tells every behaviour that the player lost or regained focus, or was paused (OnApplicationFocus/OnApplicationPause).</summary>
+		public static void SetFocus(bool focused) { foreach (var b in Behaviours()) CallMessage(b, "OnApplicationFocus", focused); }
+		public static void SetPaused(bool paused) { foreach (var b in Behaviours()) CallMessage(b, "OnApplicationPause", paused); }
 
 		// Input events (mouse, keys) that the next frame passes to OnGUI before its repaint.
 		public static void QueueEvent(Event e) { events.Enqueue(e); }
@@ -204,9 +214,10 @@ namespace UnityEngine
 		}
 		static void Finish(Coroutine c) { c.m_done = true; coroutines.Remove(c); }
 
-		static bool Ready(Coroutine c, bool endOfFrame)
+		static bool Ready(Coroutine c, bool endOfFrame, bool fixedStep)
 		{
 			var w = c.m_wait;
+			if (fixedStep) return w is WaitForFixedUpdate;
 			if (w is WaitForEndOfFrame) return endOfFrame && c.m_waitEndOfFrame < endOfFrames;
 			if (endOfFrame) return false;
 			if (w is Coroutine) return ((Coroutine)w).m_done;
@@ -215,10 +226,10 @@ namespace UnityEngine
 			return Time.frameCount > c.m_waitFrame;
 		}
 
-		static void ResumeCoroutines(bool endOfFrame)
+		static void ResumeCoroutines(bool endOfFrame, bool fixedStep = false)
 		{
 			foreach (var c in coroutines.ToArray())
-				if (!c.m_done && !c.m_owner.m_destroyed && Ready(c, endOfFrame)) Advance(c);
+				if (!c.m_done && !c.m_owner.m_destroyed && Ready(c, endOfFrame, fixedStep)) Advance(c);
 		}
 
 		internal static void StopCoroutines(MonoBehaviour owner, Func<Coroutine, bool> which)

@@ -227,3 +227,49 @@ namespace UnityEngine.Rendering
 		public void Release() { }
 	}
 }
+
+namespace UnityEngine
+{
+	public static class GeometryUtility
+	{
+		// The camera's six frustum planes (left, right, bottom, top, near, far), normals pointing inwards.
+		public static Plane[] CalculateFrustumPlanes(Camera camera) { return CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix); }
+		public static Plane[] CalculateFrustumPlanes(Matrix4x4 m)
+		{
+			var r0 = m.GetRow(0); var r1 = m.GetRow(1); var r2 = m.GetRow(2); var r3 = m.GetRow(3);
+			var planes = new Plane[6]; var rows = new[] { r3 + r0, r3 - r0, r3 + r1, r3 - r1, r3 + r2, r3 - r2 };
+			for (int i = 0; i < 6; i++) { var n = new Vector3(rows[i].x, rows[i].y, rows[i].z); float len = n.magnitude; planes[i] = new Plane(n / len, rows[i].w / len); }
+			return planes;
+		}
+		// True when the box is at least partly on the inner side of every plane.
+		public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
+		{
+			foreach (var p in planes)
+			{
+				var n = p.normal; var c = bounds.center; var e = bounds.extents;
+				float r = e.x * Mathf.Abs(n.x) + e.y * Mathf.Abs(n.y) + e.z * Mathf.Abs(n.z);
+				if (p.GetDistanceToPoint(c) + r < 0f) return false;
+			}
+			return true;
+		}
+	}
+}
+
+namespace UnityEngine.VR
+{
+	public enum VRDeviceType { None, Stereo, Split, Oculus, PlayStationVR, Morpheus = 4 }
+	// No headset here: a device asked for is remembered; the host may say one is present.
+	public static class VRSettings
+	{
+		public static bool enabled { get; set; }
+		public static VRDeviceType loadedDevice { get; set; }
+		public static bool isDeviceActive { get { return enabled && loadedDevice != VRDeviceType.None; } }
+		public static float renderScale { get; set; } = 1f;
+		public static string loadedDeviceName { get { return loadedDevice == VRDeviceType.None ? "" : loadedDevice.ToString(); } }
+	}
+	public static class VRDevice
+	{
+		public static bool isPresent { get { return VRSettings.isDeviceActive; } }
+		public static string model { get { return VRSettings.loadedDeviceName; } }
+	}
+}
