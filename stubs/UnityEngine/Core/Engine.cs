@@ -81,11 +81,16 @@ namespace UnityEngine
 		public static event LogCallback logMessageReceived;
 		public static event LogCallback logMessageReceivedThreaded;
 		[Obsolete] public static void RegisterLogCallback(LogCallback handler) { logMessageReceived += handler; }
+		// logMessageReceived runs on the loop's thread: logs from other threads wait for the next frame.
+		static readonly System.Collections.Concurrent.ConcurrentQueue<Action> pendingLogs = new System.Collections.Concurrent.ConcurrentQueue<Action>();
 		internal static void RaiseLog(string condition, string trace, LogType type)
 		{
 			var t = logMessageReceivedThreaded; if (t != null) t(condition, trace, type);
-			var h = logMessageReceived; if (h != null) h(condition, trace, type);
+			if (!PlayerLoopHost.OnLoopThread) { pendingLogs.Enqueue(() => RaiseLog(condition, trace, type, true)); return; }
+			RaiseLog(condition, trace, type, true);
 		}
+		static void RaiseLog(string condition, string trace, LogType type, bool onLoop) { var h = logMessageReceived; if (h != null) h(condition, trace, type); }
+		internal static void FlushLogs() { Action a; while (pendingLogs.TryDequeue(out a)) a(); }
 
 		public static RuntimePlatform platform { get; set; } = Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
 		public static bool isEditor { get { return platform == RuntimePlatform.WindowsEditor || platform == RuntimePlatform.OSXEditor || platform == RuntimePlatform.LinuxEditor; } }

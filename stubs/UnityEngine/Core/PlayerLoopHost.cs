@@ -29,6 +29,9 @@ namespace UnityEngine
 		public static float FixedDeltaTime { get; set; }
 		public static bool HasQuit { get; private set; }
 		public static bool InFrame { get; private set; }
+		static int loopThread;
+		// The thread that runs the frames (before the first frame, any thread counts as it).
+		internal static bool OnLoopThread { get { return loopThread == 0 || loopThread == System.Threading.Thread.CurrentThread.ManagedThreadId; } }
 
 		// The player's folder: Data (Application.dataPath) with Data/StreamingAssets, and beside it Persistent
 		// (persistentDataPath, with the PlayerPrefs file) and Temp (temporaryCachePath).
@@ -50,7 +53,7 @@ namespace UnityEngine
 			foreach (var g in gameObjects) g.m_destroyed = true;
 			foreach (var c in components) c.m_destroyed = true;
 			gameObjects.Clear(); components.Clear(); coroutines.Clear(); invokes.Clear(); destroyQueue.Clear(); events.Clear();
-			quitRequested = HasQuit = false; Application.s_quitting = false; fixedTime = 0f;
+			quitRequested = HasQuit = false; Application.s_quitting = false; fixedTime = 0f; loopThread = 0;
 			Time.Reset(); Input.Reset();
 		}
 
@@ -78,8 +81,10 @@ namespace UnityEngine
 		{
 			if (HasQuit) return;
 			InFrame = true;
+			loopThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
 			try
 			{
+				Application.FlushLogs();
 				Time.NextFrame(FixedDeltaTime);
 				Input.NextFrame();
 				foreach (var b in Behaviours()) if (b.m_on && !b.m_started) { b.m_started = true; CallMessage(b, "Start", null); }
