@@ -58,5 +58,6 @@ namespace UnityEngine
 	public enum OperatingSystemFamily { Other, MacOSX, Windows, Linux }
 	public enum DeviceType { Unknown, Handheld, Console, Desktop }
 	public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+	public enum TouchScreenKeyboardType { Default, ASCIICapable, NumbersAndPunctuation, URL, NumberPad, PhonePad, NamePhonePad, EmailAddress }
 	public enum ThreadPriority { Low, BelowNormal, Normal, High = 4 }
 }
