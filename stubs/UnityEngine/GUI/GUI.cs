@@ -86,6 +86,7 @@ namespace UnityEngine
 		public static void Box(Rect r, string text, GUIStyle style) { }
 		public static void Box(Rect r, GUIContent content, GUIStyle style) { }
 		public static void Box(Rect r, Texture image) { }
+		public static void Box(Rect r, Texture image, GUIStyle style) { }
 		public static void DrawTexture(Rect r, Texture image) { }
 		public static void DrawTexture(Rect r, Texture image, ScaleMode scaleMode) { }
 		public static void DrawTexture(Rect r, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
