@@ -825,7 +825,7 @@ public sealed partial class SceneBuilder2 {
 
             _storage = value;
             if (_storage != null) {
-                _storage.AddUpdateEventHandler(new ZipFile.UpdateEventHandler(iOSUpdateEventHandler));
+                _storage.AddUpdateEventHandler(iOSUpdateEventHandler);
             }
         }
     }
