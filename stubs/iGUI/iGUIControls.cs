@@ -46,41 +46,62 @@ namespace iGUI
 	// Base of the elements that 001 writes itself (iGUIAreaButton): drawing and events are theirs.
 	public class iGUICustomElement : iGUIElement { }
 
-	// The sliders: T is float or int; the value stays within min..max.
+	// The sliders: T is float or int; the value stays within min..max (and under allowedMax). A press or drag on the
+	// slider moves the value to the mouse (newValue); releasing after a drag raises dragEndCallback and onDragEnd.
 	public abstract class iGUISlider<T> : iGUIElement where T : struct, System.IComparable<T>
 	{
 		public T value, min, max;
+		// The value a drag points at.
+		public T newValue;
+		// How far the value may be dragged (the rest of the range shows but is not reachable yet).
+		public float allowedMax = float.PositiveInfinity;
 		public bool vertical;
-		public iGUIAction[] onValueChange;
-		[System.NonSerialized] public iGUIEventCallback valueChangeCallback;
+		public iGUIAction[] onValueChange, onDragEnd;
+		[System.NonSerialized] public iGUIEventCallback valueChangeCallback, dragEndCallback;
+		bool dragging;
 
 		public override List<string> getEventNames()
 		{
 			base.getEventNames();
 			eventNames.Add("ValueChange");
+			eventNames.Add("DragEnd");
 			return eventNames;
 		}
-		protected override void afterInit() { initActions(onValueChange); }
+		protected override void afterInit() { initActions(onValueChange); initActions(onDragEnd); }
 
-		public void setValue(T newValue)
+		public void setValue(T v)
 		{
-			if (newValue.CompareTo(min) < 0) newValue = min;
-			if (newValue.CompareTo(max) > 0) newValue = max;
-			if (newValue.Equals(value)) return;
-			value = newValue;
+			if (v.CompareTo(min) < 0) v = min;
+			if (v.CompareTo(max) > 0) v = max;
+			if (ToFloat(v) > allowedMax) v = FromFloat(allowedMax);
+			if (v.Equals(value)) return;
+			value = v;
 			executeEvent("ValueChange");
 			if (valueChangeCallback != null) valueChangeCallback(this);
 			executeActions(onValueChange);
 		}
 
 		static float ToFloat(T v) { return System.Convert.ToSingle(v); }
-		static T FromFloat(float v) { return (T)System.Convert.ChangeType(typeof(T) == typeof(int) ? (object)Mathf.RoundToInt(v) : v, typeof(T)); }
+		static T FromFloat(float v) { return (T)System.Convert.ChangeType(typeof(T) == typeof(int) ? (object)(int)v : v, typeof(T)); }
 
 		protected override void customDraw()
 		{
+			if (e.type == EventType.MouseUp && dragging)
+			{
+				dragging = false;
+				executeEvent("DragEnd");
+				if (dragEndCallback != null) dragEndCallback(this);
+				executeActions(onDragEnd);
+				return;
+			}
+			if (passive) return;
 			var r = getAbsoluteRect();
+			var type = e.type;
 			float v = vertical ? GUI.VerticalSlider(r, ToFloat(value), ToFloat(min), ToFloat(max)) : GUI.HorizontalSlider(r, ToFloat(value), ToFloat(min), ToFloat(max));
-			setValue(FromFloat(v));
+			if (e.type != EventType.Used || (type != EventType.MouseDown && type != EventType.MouseDrag)) return;
+			dragging = true;
+			newValue = FromFloat(typeof(T) == typeof(int) ? Mathf.Round(v) : v);
+			setValue(newValue);
 		}
 	}
 	public class iGUIFloatHorizontalSlider : iGUISlider<float> { public iGUIFloatHorizontalSlider() { max = 1f; } }
