@@ -24,6 +24,14 @@ namespace amazon.lib
 			public List<DocumentPartContentJsonTo> documentPartContentsJson = new List<DocumentPartContentJsonTo>();
 		}
 
+		// the next batch of a category's text chunks from the cloud's database, read from chunksIter on
+		IDictionary<ulong, string> LoadRemoteChunksListCore(string category, ref IEnumerator<ulong> chunksIter, out bool hasMoreItems)
+		{
+			IDictionary<ulong, string> chunks;
+			hasMoreItems = S3Sample.DBClient.GetChunksBatch(category, out chunks, chunksIter);
+			return chunks;
+		}
+
 		private sealed partial class fo
 		{
 			public fd abl;

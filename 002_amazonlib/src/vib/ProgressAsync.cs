@@ -16,6 +16,7 @@ namespace vib
 		int GetOperation(out long state, out long total);
 		void CancelRequest();
 		bool isCancelRequest();
+		bool isCanceled { get; }
 		void AddCancelRequestListener(Action listener);
 		void RemCancelRequestListener(Action listener);
 		bool IsMainThreadUpdate();
@@ -127,6 +128,8 @@ namespace vib
 		}
 
 		public bool isCancelRequest() { return cancelRequested; }
+
+		public bool isCanceled { get { return cancelRequested; } }
 
 		// a listener added after the cancel request runs at once
 		public void AddCancelRequestListener(Action listener)

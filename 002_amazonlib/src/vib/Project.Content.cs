@@ -16,7 +16,7 @@ namespace vib
 			Project project { get; }
 			int Pathes();
 			vim.ItemLocation GetLocation(int index);
-			void UpdateLocation(int index, vim.ItemLocation location);
+			bool UpdateLocation(int index, vim.ItemLocation location);
 			bool IsEmpty(int index);
 			string LocalPathByIndex(int index);
 			string FullLocalPathByIndex(int index, string branchFolder = null);
@@ -78,12 +78,15 @@ namespace vib
 				return index >= 0 && index < locations.items.Count ? locations.items[index] : null;
 			}
 
-			public void UpdateLocation(int index, vim.ItemLocation location)
+			public bool UpdateLocation(int index, vim.ItemLocation location)
 			{
+				if (index < 0)
+					return false;
 				while (locations.items.Count <= index)
 					locations.items.Add(new vim.ItemLocation());
 				locations.items[index] = location;
 				this.location = vim.ItemsLocation.SerializeToBytes(locations);
+				return true;
 			}
 
 			public bool IsEmpty(int index)

@@ -102,7 +102,7 @@ namespace vib
 			return null;
 		}
 
-		public string getEntryNameFromThumb(string thumbName, FileType fileType)
+		public static string getEntryNameFromThumb(string thumbName, FileType fileType)
 		{
 			return FromThumbnailName(thumbName);
 		}

@@ -61,7 +61,7 @@ namespace vib
 
 		public virtual Result EndDownloadFile(IAsyncResult asyncResult) { return endTransfer(asyncResult); }
 
-		public virtual IAsyncResult BeginUploadFile(string keyOrPath, string inputFilePath, AsyncCallback callback, object @object, EventArgs progress = null)
+		public virtual IAsyncResult BeginUploadFile(string keyOrPath, string inputFilePath, AsyncCallback callback = null, object @object = null, EventArgs progress = null)
 		{
 			return beginTransfer(() => {
 				using (var fs = File.OpenRead(inputFilePath))
@@ -70,7 +70,7 @@ namespace vib
 			}, callback, @object);
 		}
 
-		public virtual IAsyncResult BeginUploadFile(string keyOrPath, Stream stream, AsyncCallback callback, object @object, EventArgs progress = null)
+		public virtual IAsyncResult BeginUploadFile(string keyOrPath, Stream stream, AsyncCallback callback = null, object @object = null, EventArgs progress = null)
 		{
 			return beginTransfer(() => { ReplaceFileInZIP(keyOrPath, stream); return Result.OK; }, callback, @object);
 		}

@@ -204,7 +204,7 @@ namespace vib
 		}
 
 		// removes a branch: its rows and its folder (updateCurrent: the current revision becomes the last main one)
-		public amazon.lib.ResultInfo Prj4_deleteBranch(db.ProjectRev branch, bool updateCurrent)
+		public bool Prj4_deleteBranch(db.ProjectRev branch, bool updateCurrent)
 		{
 			var res = try_transaction_commit(dbc => {
 				dbc.Execute("DELETE FROM content WHERE project_revision_id = ?", branch.id);
@@ -228,7 +228,43 @@ namespace vib
 				currentProjectRev = last == 0 ? null : db4.Find<db.ProjectRev>(last);
 				Prj4_PropSet(db.ProjectPropType.branch_id, last);
 			}
-			return res;
+			return res.IsSucceeded;
+		}
+
+		// a new branch from the current revision (or the last main one); copyRevisionFiles: the branch gets its
+		// own folder with a copy of the project folder's files; syncProjectToBranch: it becomes the current revision
+		public db.ProjectRev Prj4_createRevisionBranch(db.ProjectBranchType type, bool copyRevisionFiles, bool syncProjectToBranch)
+		{
+			var parent = currentProjectRev;
+			if (parent == null)
+			{
+				int last = Prj4_QueryLastRevision(db.ProjectBranchType.main);
+				parent = last == 0 ? null : db4.Find<db.ProjectRev>(last);
+			}
+			var branch = new db.ProjectRev {
+				uuid = Guid.NewGuid().ToString("N"), branch_type = type, parent_id = parent == null ? 0 : parent.id,
+				number = parent == null ? 0 : parent.number, created = DateTime.Now.ToUniversalTime(),
+				author = parent == null ? null : parent.author, project_version = parent == null ? ProjectParams.ClassVersion : parent.project_version,
+				home_viewpoint_uuid = parent == null ? null : parent.home_viewpoint_uuid,
+			};
+			lock (db4)
+				db4.Insert(branch);
+			if (copyRevisionFiles)
+			{
+				branch.branch_folder = "branch_" + branch.id;
+				var from = parent == null || string.IsNullOrEmpty(parent.branch_folder) ? null : Path.Combine(FolderPath, parent.branch_folder);
+				if (from != null && Directory.Exists(from))
+					Utils.DirectoryCopy(from, Path.Combine(FolderPath, branch.branch_folder), true, null);
+				else
+					Utils.EnsureDirectory(Path.Combine(FolderPath, branch.branch_folder));
+				db4.Update(branch);
+			}
+			if (syncProjectToBranch)
+			{
+				currentProjectRev = branch;
+				Prj4_PropSet(db.ProjectPropType.branch_id, branch.id);
+			}
+			return branch;
 		}
 
 		// sets the home view point of the current revision
@@ -315,6 +351,30 @@ namespace vib
 					list.Add(new db.Responce { id = doc.id, document_id = doc.id, content_id = c.id, uuid = doc.uuid, external_uuid = doc.external_uuid, document_type = doc.type, name = doc.name, type = contentType, sub_type = c.sub_type, location = c.location });
 			}
 			return list;
+		}
+
+		// the contents of the current revision, as contents (rows)
+		protected List<Content> _contents { get { return Prj4_AllContent().Cast<Content>().ToList(); } }
+
+		// the thumbnail content of the last main revision before the branch
+		protected IContent queryLastRevisionThumbContent(SQLiteConnection dbc, db.ProjectRev branch)
+		{
+			int last = Prj4_QueryLastRevision(db.ProjectBranchType.main);
+			var rev = last == 0 ? null : dbc.Find<db.ProjectRev>(last);
+			var r = rev == null ? null : queryContent(db.ContentType.thumb512, rev);
+			return r == null ? null : createContent(r.id, db.ContentType.thumb512, r.location, r);
+		}
+
+		// the content of that type of the document part at the revision (null: the current one)
+		public db.Responce queryDocumentPartContent(int documentPartId, db.DocumentContentType type, db.ProjectRev rev)
+		{
+			foreach (var id in revisionChain(revOrCurrent(rev)))
+			{
+				var c = db4.Table<db.DocumentPartContent>().Where(r => r.document_part_id == documentPartId && r.type == type && r.project_revision_id == id).FirstOrDefault();
+				if (c != null)
+					return new db.Responce { id = c.id, content_id = c.id, uuid = c.uuid, type = c.type, sub_type = c.sub_type, location = c.location, project_revision_id = id };
+			}
+			return null;
 		}
 
 		// the contents of the current revision

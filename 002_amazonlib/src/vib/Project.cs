@@ -61,9 +61,14 @@ namespace vib
 
 		public ProjectReference Reference { get { return GetProjectReference(); } }
 
+		// the reference, made once (set to null when what it names changed)
+		protected ProjectReference projectReference;
+
 		public ProjectReference GetProjectReference()
 		{
-			return new ProjectReference(Id, ProjectPath, Params.GetLocalStoragePath());
+			if (projectReference == null)
+				projectReference = new ProjectReference(Id, ProjectPath, Params.GetLocalStoragePath());
+			return projectReference;
 		}
 
 		#region storage

@@ -225,8 +225,8 @@ namespace amazon.lib
 				if(categoryLoadedTextChunks == null)
 					categoryLoadedTextChunks = new Dictionary<string, LoadedDBChunks>();
 			}
-			LoadChunksDelegate ld = (out Result res) => {
-				var chunks = LoadRemoteChunksListCore(category, chunksSet, out res);
+			LoadChunksDelegate ld = (ref IEnumerator<UInt64> chunksIter, out bool hasMoreItems) => {
+				var chunks = LoadRemoteChunksListCore(category, ref chunksIter, out hasMoreItems);
 				return chunks;
 			};
 			return new LoadFilterDB(skipDelegate, ld, chunksSet, locallyChangedChunksSet, conflicts);
@@ -527,7 +527,7 @@ namespace amazon.lib
 					foreach(var item in lstLocal) {
 						try {
 							var lData = JsonMapper.ToObject(item);
-							if(lData.GetJsonType() == JsonType.None) {
+							if(lData.GetJsonType() == LitJson.JsonType.None) {
 								DeleteItemAndPreview(FromThumbnailName(ProjectFile.ExtractName(item)));
 								deleteSome = true;
 							}
