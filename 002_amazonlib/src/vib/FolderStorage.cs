@@ -41,7 +41,7 @@ namespace vib
 			dbc.CreateTable<db.DocumentPartContent>();
 			dbc.CreateTable<db.ViewRow>();
 			dbc.CreateTable<db.Import>();
-			dbc.CreateTable<db.Responce>();
+			dbc.CreateTable<amazon.lib.CloudFileFingerprint>();
 			foreach (db.ProjectPropType t in Enum.GetValues(typeof(db.ProjectPropType)))
 				if (dbc.Find<db.ProjectProp>(t) == null)
 					dbc.Insert(new db.ProjectProp { id = t });

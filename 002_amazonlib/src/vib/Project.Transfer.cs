@@ -61,7 +61,7 @@ namespace vib
 
 		public virtual Result EndDownloadFile(IAsyncResult asyncResult) { return endTransfer(asyncResult); }
 
-		public virtual IAsyncResult BeginUploadFile(string keyOrPath, string inputFilePath, AsyncCallback callback = null, object @object = null, EventArgs progress = null)
+		public virtual IAsyncResult BeginUploadFile(string keyOrPath, string inputFilePath, AsyncCallback callback, object @object, EventArgs progress = null)
 		{
 			return beginTransfer(() => {
 				using (var fs = File.OpenRead(inputFilePath))
@@ -70,12 +70,14 @@ namespace vib
 			}, callback, @object);
 		}
 
-		public virtual IAsyncResult BeginUploadFile(string keyOrPath, Stream stream, AsyncCallback callback = null, object @object = null, EventArgs progress = null)
+		public virtual IAsyncResult BeginUploadFile(string keyOrPath, Stream stream, AsyncCallback callback, object @object, EventArgs progress = null)
 		{
 			return beginTransfer(() => { ReplaceFileInZIP(keyOrPath, stream); return Result.OK; }, callback, @object);
 		}
 
 		public virtual Result EndUploadFile(IAsyncResult asyncResult) { return endTransfer(asyncResult); }
+
+		public IAsyncResult BeginUploadFile(string keyOrPath, string inputFilePath) { return BeginUploadFile(keyOrPath, inputFilePath, null, null); }
 
 		// the items names[start..count) of the given type; an item that is missing stays null
 		public virtual MemoryStream[] DownloadItems(IList<string> names, out Result res, FileType fileType = FileType.UNDEFINED, int start = 0, int count = -1)

@@ -208,9 +208,9 @@ namespace vib
 		{
 			var res = try_transaction_commit(dbc => {
 				dbc.Execute("DELETE FROM content WHERE project_revision_id = ?", branch.id);
-				dbc.Execute("DELETE FROM document_content WHERE project_revision_id = ?", branch.id);
-				dbc.Execute("DELETE FROM document_part_content WHERE project_revision_id = ?", branch.id);
-				dbc.Execute("DELETE FROM document_part WHERE created_project_revision_id = ?", branch.id);
+				dbc.Execute("DELETE FROM documentcontent WHERE project_revision_id = ?", branch.id);
+				dbc.Execute("DELETE FROM documentpartcontent WHERE project_revision_id = ?", branch.id);
+				dbc.Execute("DELETE FROM documentpart WHERE created_project_revision_id = ?", branch.id);
 				dbc.Execute("DELETE FROM document WHERE created_project_revision_id = ?", branch.id);
 				dbc.Execute("DELETE FROM view_row WHERE project_rev_id = ?", branch.id);
 				dbc.Delete<db.ProjectRev>(branch.id);

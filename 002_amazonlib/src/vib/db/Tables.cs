@@ -68,7 +68,7 @@ namespace vib.db
 		public int removed_project_revision_id { get; set; }
 	}
 
-	[Table("document_content")]
+	[Table("documentcontent")]
 	public class DocumentContent
 	{
 		[PrimaryKey, AutoIncrement] public int id { get; set; }
@@ -81,7 +81,7 @@ namespace vib.db
 		public int link_responce { get; set; }
 	}
 
-	[Table("document_part")]
+	[Table("documentpart")]
 	public class DocumentPart
 	{
 		[PrimaryKey, AutoIncrement] public int id { get; set; }
@@ -94,7 +94,7 @@ namespace vib.db
 		public int removed_project_revision_id { get; set; }
 	}
 
-	[Table("document_part_content")]
+	[Table("documentpartcontent")]
 	public class DocumentPartContent
 	{
 		[PrimaryKey, AutoIncrement] public int id { get; set; }
