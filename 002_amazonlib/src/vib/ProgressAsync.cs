@@ -29,7 +29,8 @@ namespace vib
 	{
 		public enum Operation { None = 0, Download = 1, Upload = 2, Compress = 3, Extract = 4 }
 
-		protected readonly Action<ProgressAsyncInterface> update;
+		// told each change (subscribers may add themselves: update += ...)
+		public Action<ProgressAsyncInterface> update;
 		protected readonly bool isMainThreadUpdate;
 		protected float value, value_reported;
 		protected string message;
@@ -54,10 +55,11 @@ namespace vib
 			if (update == null)
 				return;
 			value_reported = value;
+			var u = update;
 			if (context != null && context != SynchronizationContext.Current)
-				context.Post(_ => update(this), null);
+				context.Post(_ => u(this), null);
 			else
-				update(this);
+				u(this);
 		}
 
 		public void set(float value, string message = null)

@@ -23,8 +23,57 @@ namespace vib
 			public int MemberId;
 			public string EMail;
 			public string FullName;
+			public string Role;
 			public int AccessLevel = -1;
 			public bool Invited;
+			public bool Frozen;
+
+			public TeamUser() { }
+
+			// from the web API's team entry
+			public TeamUser(LitJson.JsonData d)
+			{
+				UserId = getInt(d, "id", "user_id");
+				MemberId = getInt(d, "member_id", "license_member_id");
+				EMail = getString(d, "email");
+				FullName = getString(d, "fullname", "full_name");
+				if (string.IsNullOrEmpty(FullName))
+					FullName = (getString(d, "firstname") + " " + getString(d, "lastname")).Trim();
+				Role = getString(d, "role");
+				AccessLevel = d.Keys.Contains("access_level") || d.Keys.Contains("access") ? getInt(d, "access_level", "access") : -1;
+				Invited = getBool(d, "invited", "pending");
+				Frozen = getBool(d, "frozen");
+			}
+
+			static LitJson.JsonData get(LitJson.JsonData d, string[] keys)
+			{
+				foreach (var k in keys)
+					if (d.Keys.Contains(k) && d[k] != null)
+						return d[k];
+				return null;
+			}
+
+			static string getString(LitJson.JsonData d, params string[] keys)
+			{
+				var v = get(d, keys);
+				return v == null ? null : v.ToString();
+			}
+
+			static int getInt(LitJson.JsonData d, params string[] keys)
+			{
+				int i;
+				var v = get(d, keys);
+				return v != null && int.TryParse(v.ToString(), out i) ? i : 0;
+			}
+
+			static bool getBool(LitJson.JsonData d, params string[] keys)
+			{
+				var v = get(d, keys);
+				return v != null && (v.ToString() == "1" || v.ToString().ToLowerInvariant() == "true");
+			}
+
+			// a member to show: known by an e-mail and not frozen
+			public bool IsValid() { return !string.IsNullOrEmpty(EMail) && !Frozen; }
 
 			public override string ToString() { return string.Format("{0} <{1}> ({2})", FullName, EMail, AccessLevel); }
 		}
@@ -36,7 +85,7 @@ namespace vib
 			public int id;
 			public string guid;
 			public string title;
-			public string type;
+			public FileType type;
 			public string previewImageLink;
 			public string fullImageLink;
 			public DateTime date;

@@ -105,7 +105,7 @@ namespace vib
 			if (thumbnail != null)
 				ReplaceFileInZIP(ToThumbnailName(path) + (thumbnailExt ?? ""), thumbnail, date, disposeStream);
 			if (answer != null)
-				answer(Result.OK, new MiscFileItem { guid = GetShortName(path, fileType), title = Path.GetFileNameWithoutExtension(path), type = ItemsInfo[(int)fileType].Dir, date = date ?? DateTime.Now });
+				answer(Result.OK, new MiscFileItem { guid = GetShortName(path, fileType), title = Path.GetFileNameWithoutExtension(path), type = fileType, date = date ?? DateTime.Now });
 			return path;
 		}
 
@@ -123,7 +123,7 @@ namespace vib
 				foreach (ICSharpCode.SharpZipLib.Zip.ZipEntry e in zip)
 					if (e.IsFile && e.Name.StartsWith(dir, StringComparison.Ordinal) && !IsThumbnailName(e.Name)
 						&& GetTypeFromPath(e.Name) == fileType)
-						list.Add(new MiscFileItem { guid = e.Name.Substring(dir.Length), title = Path.GetFileNameWithoutExtension(e.Name), type = dir, date = e.DateTime, size = e.Size });
+						list.Add(new MiscFileItem { guid = e.Name.Substring(dir.Length), title = Path.GetFileNameWithoutExtension(e.Name), type = fileType, date = e.DateTime, size = e.Size });
 			}
 			return Result.OK;
 		}

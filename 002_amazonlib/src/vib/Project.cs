@@ -55,6 +55,9 @@ namespace vib
 
 		public bool IsFolderStorage { get { return storage != null; } }
 
+		// the project file's archive (null when it is not open)
+		public ZipFile zipManager { get { return zip; } }
+
 		public SQLiteConnection sqliteConnection { get { return storage == null ? null : storage.dbc; } }
 
 		public bool IsOpened { get { return zip != null || storage != null; } }

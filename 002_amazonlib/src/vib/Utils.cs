@@ -185,6 +185,19 @@ namespace vib
 				Log.writeLogEvent += line => { lock (writer) writer.WriteLine(line); };
 			}
 
+			// the application's log files, newest first
+			public static void RequestLogFiles(Action<List<string>> answer)
+			{
+				var list = new List<string>();
+				if (Directory.Exists(LogFolder))
+				{
+					var files = new List<FileInfo>(new DirectoryInfo(LogFolder).GetFiles("*.log"));
+					files.Sort((a, b) => b.LastWriteTimeUtc.CompareTo(a.LastWriteTimeUtc));
+					list.AddRange(files.ConvertAll(f => f.FullName));
+				}
+				answer(list);
+			}
+
 			// once a day, deletes the oldest log files until they take no more than maxTotalSize bytes
 			public static void Cleanup(long maxTotalSize, Func<string> getLastCleanupDate, Action<string> setLastCleanupDate)
 			{

@@ -114,15 +114,55 @@ namespace vib.db
 		public int view_id { get; set; }
 	}
 
-	// a record of an import, a login or an error the project met
+	// a record of the scheduled CAD import (WorkingFolderDB): a task started, its report (result and the times
+	// of its steps, in ticks), the last login, an error
 	[Table("import")]
 	public class Import
 	{
 		[PrimaryKey, AutoIncrement] public int id { get; set; }
-		public ImportRecordType type { get; set; }
+		[Indexed] public ImportRecordType type { get; set; }
 		public DateTime date { get; set; }
 		public string bucketName { get; set; }
 		public string folderName { get; set; }
-		public string text { get; set; }
+		public string cad_uuid { get; set; }
+		public string cad_file_path { get; set; }
+		public string project_title { get; set; }
+		public int result { get; set; }
+		public string result_info { get; set; }
+		public string user_info { get; set; }
+		public long update_time { get; set; }
+		public long export_time { get; set; }
+		public long convert_time { get; set; }
+		public long commit_time { get; set; }
+	}
+
+	// the project a CAD file (by its id and path) is linked to
+	[Table("project_link")]
+	public class ProjectLink
+	{
+		[PrimaryKey, AutoIncrement] public int id { get; set; }
+		public string bucketName { get; set; }
+		public string folderName { get; set; }
+		[Indexed] public string cad_id { get; set; }
+		public string cad_file_path { get; set; }
+
+		// empty values as null, the path in one form
+		public void Normalise()
+		{
+			if (string.IsNullOrEmpty(bucketName)) bucketName = null;
+			if (string.IsNullOrEmpty(folderName)) folderName = null;
+			if (string.IsNullOrEmpty(cad_id)) cad_id = null;
+			cad_file_path = string.IsNullOrEmpty(cad_file_path) ? null : System.IO.Path.GetFullPath(cad_file_path);
+		}
+	}
+
+	// a viewer that was connected to a project (by folder and revision name)
+	[Table("connected_viewer")]
+	public class ConnectedViewer
+	{
+		[PrimaryKey, AutoIncrement] public int id { get; set; }
+		public string folderName { get; set; }
+		public string revisionName { get; set; }
+		public DateTime date { get; set; }
 	}
 }
