@@ -53,6 +53,8 @@ namespace vib
 			public CadContent body;
 			public CadContent property;
 			public CadContent user_property;
+			// the links of the CAD file's scene (its scene tree)
+			public vim.LinkLocation link;
 			public db.Responce link_responce;
 		}
 

@@ -91,6 +91,9 @@ namespace vib
 			public DateTime date;
 			public long size;
 
+			// what names the item in the lists: its guid, else its id
+			public string Key { get { return guid ?? id.ToString(System.Globalization.CultureInfo.InvariantCulture); } }
+
 			public override bool Equals(object obj)
 			{
 				var o = obj as MiscFileItem;
