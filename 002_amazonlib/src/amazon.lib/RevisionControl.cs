@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using vib;
-using vib.Utils;
+using static vib.Utils;
 using DorviLin;
 using LitJson;
 

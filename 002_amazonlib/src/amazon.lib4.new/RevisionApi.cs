@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using System.Linq;
 using System.Diagnostics;
 
-using Amazon.Changezoom;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;
@@ -22,7 +21,6 @@ using amazon.lib.v2;
 using System.IO;
 using System.Threading;
 using DorviLin;
-using Vim3DControl;
 
 using LitJson;
 using amazon.lib.db;
@@ -30,7 +28,6 @@ using amazon.lib.db;
 using ICSharpCode.SharpZipLib.Zip;
 using vim;
 
-using Revizto;
 using System.Collections.Concurrent;
 
 namespace amazon.lib

@@ -9,7 +9,7 @@ using System.Threading;
 using vib;
 using vib.difference;
 using vib.scene;
-using vib.Utils;
+using static vib.Utils;
 
 namespace amazon.lib
 {

@@ -7,7 +7,7 @@ using System.Net;
 using LitJson;
 using vim;
 using vib;
-using vib.Utils;
+using static vib.Utils;
 using Amazon.S3;
 using ICSharpCode.SharpZipLib.Zip;
 
@@ -773,7 +773,7 @@ namespace amazon.lib
             answer?.Invoke(res.res);
         }
 
-        static internal Result EditThumbnail(MemoryStream screenshotStream, string contentType, ProjectParams Params)
+        static internal Result EditThumbnail(MemoryStream screenshotStream, string contentType, vib.ProjectParams Params)
         {
             return Try(() =>
             {

@@ -9,7 +9,6 @@ using Amazon.S3.Util;
 using LitJson;
 using vib;
 using vim;
-using vim.ui;
 
 namespace amazon.lib
 {

@@ -63,7 +63,7 @@ namespace amazon.lib
 		//S3 API helpers
 		private delegate ResultInfo Delegate_ProjectTeamShare(ProjectReference projectReference, string member_id);
 		private delegate ICollection<S3Sample.ProjectInfo> Delegate_ListProjects(ITicket ticket, int page, int commentsAtPage, out Result res, out int total, bool hideBadProjects = true, BelbevikProgressArgs progress = null);
-		private delegate Result Delegate_EditThumbnail(MemoryStream screenshotStream, string contentType, ProjectParams Params);
+		private delegate Result Delegate_EditThumbnail(MemoryStream screenshotStream, string contentType, vib.ProjectParams Params);
 
 		internal delegate void NameMakerDelegate(List<string> list, string sAnnot);
 

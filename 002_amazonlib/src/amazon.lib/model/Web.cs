@@ -670,6 +670,21 @@ namespace amazon.lib
 		}
 	}
 
+	public static partial class Web
+	{
+		/// <summary>The usage statistics events of the web API.</summary>
+		public static class Stats
+		{
+			/// <summary>Sends events (JSON) in the current statistics session.</summary>
+			public static ResultInfo TrackEvent(JsonData events)
+			{
+				ResultInfo res;
+				Request(Methods.stats, out res, "action", "track", "session", v2.RevisionControl.SessionId ?? string.Empty, "data", events.ToJson());
+				return res;
+			}
+		}
+	}
+
 	/// <summary>The proxy the web requests go through.</summary>
 	public class ProxySetting
 	{

@@ -7,7 +7,6 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using vib.scene;
 using vim;
-using wsclient;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Linq;

@@ -73,7 +73,7 @@ namespace amazon.lib
             public long CacheSize                     { get;  protected internal set; }
             public string CacheRevitFilePath          { get;  protected internal set; }
 
-            public ProjectParams Parameters           { get; private set; }
+            public vib.ProjectParams Parameters           { get; private set; }
 
             public bool HadBeenDetached
             {

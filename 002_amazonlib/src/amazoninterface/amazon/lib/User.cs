@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Amazon;
 using LitJson;
 using Amazon.Runtime;
-using S3Sample;
+using static amazon.lib.S3Sample;
 
 namespace amazon.lib
 {

@@ -3,14 +3,12 @@ using vim;
 using vib;
 using vib.db;
 using DorviLin;
-using vib.auth;
 using amazon.lib.Notifier;
 using System.Threading;
 using System.IO;
 #if vimar_4_13
 using vimar;
 #else
-using vimeta;
 #endif
 
 namespace amazon.lib {

@@ -1,4 +1,4 @@
-using S3Sample;
+using static amazon.lib.S3Sample;
 using System;
 using System.Collections;
 using System.Collections.Generic;

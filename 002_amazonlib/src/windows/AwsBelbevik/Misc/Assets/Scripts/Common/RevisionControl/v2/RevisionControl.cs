@@ -13,12 +13,9 @@ using Amazon.S3;
 using System.Threading;
 using ICSharpCode.SharpZipLib.Zip;
 using Amazon.Util;
-using amazon.lib.Plattform;
-using vim.SCENE;
 using vib;
 using vim;
 using Process = vib.Utils.Process;
-using vim.WEB3;
 
 namespace amazon.lib
 {
