@@ -57,6 +57,34 @@ namespace DorviLin
             RequestLogFiles(files => answer(MsgStrings.SerializeToBytes(new MsgStrings { list = files ?? new List<string>() })));
         }
 
+        /// <summary>Asks the share service's uploader to convert a project to the v4 format (its viewer scene too, if asked).</summary>
+        public void requestConvert2to4(vib.ProjectReference projectReference, bool convertViewer, Action<amazon.lib.ResultInfo> answer)
+        {
+            var share = appShare;
+            if (share == null)
+            {
+                answer(new amazon.lib.ResultInfo(amazon.lib.Result.ERR_NO_UPLOADER, "no share service"));
+                return;
+            }
+            var args = new UpdaterArgs
+            {
+                bucket = projectReference.BucketName,
+                folder = projectReference.FolderName,
+                shared_location_path = projectReference.LocalStoragePath,
+                convert_viewer = convertViewer,
+            };
+            rpc.task(share, "rpcTaskConvert2to4", UpdaterArgs.SerializeToBytes(args), (res, data) =>
+            {
+                if (res != RPC.Result.Ok || data == null)
+                    answer(new amazon.lib.ResultInfo(amazon.lib.Result.ErrorRpcProtocol, "rpcTaskConvert2to4: " + res));
+                else
+                {
+                    var a = UpdaterArgs.Deserialize(data);
+                    answer(new amazon.lib.ResultInfo((amazon.lib.Result)a.result, a.result_info));
+                }
+            }, new RPC.ProgressAsync());
+        }
+
         /// <summary>The share service tells who holds a lock host: [lock host id, folder, peer id (0: free)].</summary>
         public void rpcActionLockHost(AppCommon from, byte[] data)
         {

@@ -103,7 +103,7 @@ namespace amazon.lib
       return incLong(0, arr, (int)stream.Length);
     }
 
-		public static ulong file(ulong hash, string fileSystemFullName, int len, byte[] buff = null, bool rethrow=false)
+		public static ulong file(ulong hash, string fileSystemFullName, int len = -1, byte[] buff = null, bool rethrow=false)
 		{
 			var fileInfo = new FileInfo(fileSystemFullName);
 			int bytesRead = (int)fileInfo.Length;

@@ -91,6 +91,7 @@ namespace vim
 			projectReference = reference;
 			cache = new Cache();
 			cache.OpenProject(reference);
+			UserInfo.ProjectRefOpen(reference);
 			var ev = OnProjectAfterLoad;
 			if (ev != null) ev();
 		}
@@ -104,6 +105,7 @@ namespace vim
 			cache.CloseProject();
 			cache = null;
 			projectReference = null;
+			UserInfo.ProjectRefClose();
 		}
 
 		/// <summary>Writes the cache of the open project.</summary>

@@ -24,6 +24,10 @@ namespace vim
 		public int belbevik_id = -1;
 		public string Title;
 		public TypeEnum type;
+		/// <summary>A track's sound, length and first frame.</summary>
+		public string soundLink;
+		public float durationSec;
+		public string firstFrame;
 		public string previewImageLink;
 		public string fullImageLink;
 		public DateTime created;
@@ -157,6 +161,8 @@ namespace vim
 			public List<vib.Project.MiscFileItem> items = new List<vib.Project.MiscFileItem>();
 			public Dictionary<string, SViewPoint> views = new Dictionary<string, SViewPoint>();
 			public string homeViewpoint;
+			/// <summary>The project's sheets description (synced: as the cloud has it).</summary>
+			public SSheets sheets;
 			internal string folder;
 
 			public Cache Copy()
@@ -166,6 +172,7 @@ namespace vim
 					items = new List<vib.Project.MiscFileItem>(items),
 					views = new Dictionary<string, SViewPoint>(views),
 					homeViewpoint = homeViewpoint,
+					sheets = sheets,
 					folder = folder,
 				};
 			}

@@ -203,6 +203,8 @@ namespace vim
 		public string nodeName;
 		public string owningSourceId;
 		public DateTime dateModifiedUTC;
+		/// <summary>As the cloud has it (not changed here since).</summary>
+		public bool synced;
 		public List<SSheetDocument> documents = new List<SSheetDocument>();
 		public List<SSheets> nodes = new List<SSheets>();
 		public List<SSheet> sheets = new List<SSheet>();

@@ -6,7 +6,7 @@ namespace amazon.lib
 	/// Progress of a storage operation as a tree: a child covers a share (scale) of its parent from the parent's
 	/// value when it was made; its value 0..1 moves the parent's. Canceled is the process-wide stop request.
 	/// </summary>
-	public class BelbevikProgressArgs
+	public class BelbevikProgressArgs : EventArgs
 	{
 		static bool canceled;
 
@@ -68,6 +68,7 @@ namespace amazon.lib
 			{
 				var ev = Changed;
 				if (ev != null) ev(value, Message);
+				RevisionControl.onProgress(this);
 			}
 		}
 

@@ -23,6 +23,12 @@ namespace amazon.lib
 			this.ex = exception;
 		}
 
+		/// <summary>A bare result where its info is asked for.</summary>
+		public static implicit operator ResultInfo(Result res)
+		{
+			return new ResultInfo(res);
+		}
+
 		/// <summary>A new success answer (a new object each time: callers add to its info).</summary>
 		public static ResultInfo Ok
 		{

@@ -20,6 +20,15 @@ namespace amazon.lib
 			item,
 		}
 
+		/// <summary>Operations reported beside the transfer stages (SyncOperation): a project being edited.</summary>
+		public static class Counter
+		{
+			public enum eOperation
+			{
+				vimProjEdit = 100,
+			}
+		}
+
 		/// <summary>Where the running operation stands.</summary>
 		public class ScoreInfo
 		{
@@ -115,17 +124,17 @@ namespace amazon.lib
 		}
 
 		/// <summary>A counter of one object moved to or from the storage; its bytes count when it is disposed.</summary>
-		public static Counter ProcessS3(long size, float compressRatio = 1f, objType category = objType.unknown)
+		public static amazon.lib.Counter ProcessS3(long size, float compressRatio = 1f, objType category = objType.unknown)
 		{
 			var c = current;
-			return new Counter(size, compressRatio, c, c != null ? c.stopWatch.ElapsedMilliseconds : 0, 1, category);
+			return new amazon.lib.Counter(size, compressRatio, c, c != null ? c.stopWatch.ElapsedMilliseconds : 0, 1, category);
 		}
 
 		/// <summary>A counter of a file transfer in progress (transferred of total bytes).</summary>
-		public static Counter ProcessFile(long transferredBytes, long totalBytes, float compressRatio, objType category)
+		public static amazon.lib.Counter ProcessFile(long transferredBytes, long totalBytes, float compressRatio, objType category)
 		{
 			var c = current;
-			var counter = new Counter(c, 0, totalBytes, compressRatio, c != null ? c.stopWatch.ElapsedMilliseconds : 0, 1, category);
+			var counter = new amazon.lib.Counter(c, 0, totalBytes, compressRatio, c != null ? c.stopWatch.ElapsedMilliseconds : 0, 1, category);
 			counter.UpdateTransfered(transferredBytes, compressRatio);
 			counter.Completed = transferredBytes >= totalBytes;
 			return counter;

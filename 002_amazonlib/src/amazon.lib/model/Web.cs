@@ -32,7 +32,7 @@ namespace amazon.lib
 			screenShotCreate, screenShotDelete, screenShotList, statisticsCrashFeedbackBatch, stats,
 			trackAdd, trackList, trackRemoveByName, updateThumbnail,
 			userAuthAndRedirect, userData, userEdit, userGet, userGetLimits, userInviteAccept, userInviteReject, userInvites,
-			userLicenses, userLogout, userRegister, userAuth, userCheckTicket,
+			userLicenses, userLogout, userRegister, userAuth, userCheckTicket, serverNodes,
 			viewpointAdd, viewpointAddBatch, viewpointEdit, viewpointEditBatch, viewpointEditById, viewpointGet, viewpointList,
 			viewpointRemove, viewpointRemoveBatch,
 		}

@@ -4,7 +4,7 @@ using LitJson;
 namespace amazon.lib.v2
 {
 	/// <summary>The statistics session of this device with the web API (its id goes with the stats and crash reports).</summary>
-	public static class RevisionControl
+	public static partial class RevisionControl
 	{
 		public static readonly object sessionStartLock = new object();
 

@@ -44,7 +44,7 @@ namespace amazon.lib
 		{
 			if (string.IsNullOrEmpty(userId))
 			{
-				if (answer != null) answer(new ResultInfo(vim.Result.KeyFieldIsNotExist, null, null), null, true);
+				if (answer != null) answer(new ResultInfo(Result.KeyFieldIsNotExist, null, null), null, true);
 				return;
 			}
 			Web.RequestTry(Web.Methods.userGet, (resInfo, data, CompletedSynchronously) =>
@@ -52,7 +52,7 @@ namespace amazon.lib
 			                	UserInfo user = null;
 			                	try
 			                	{
-			                		if (resInfo.res == vim.Result.OK)
+			                		if (resInfo.res == Result.OK)
 			                		{
 			                			user = new UserInfo(data);
 			                		}
