@@ -7,6 +7,7 @@ using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Zip.Compression;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
+using ICSharpCode.SharpZipLib;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Diagnostics;
