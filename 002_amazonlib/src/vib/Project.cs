@@ -55,15 +55,23 @@ namespace vib
 
 		public bool IsFolderStorage { get { return storage != null; } }
 
+		// the project file's archive (null when it is not open)
+		public ZipFile zipManager { get { return zip; } }
+
 		public SQLiteConnection sqliteConnection { get { return storage == null ? null : storage.dbc; } }
 
 		public bool IsOpened { get { return zip != null || storage != null; } }
 
 		public ProjectReference Reference { get { return GetProjectReference(); } }
 
+		// the reference, made once (set to null when what it names changed)
+		protected ProjectReference projectReference;
+
 		public ProjectReference GetProjectReference()
 		{
-			return new ProjectReference(Id, ProjectPath, Params.GetLocalStoragePath());
+			if (projectReference == null)
+				projectReference = new ProjectReference(Id, ProjectPath, Params.GetLocalStoragePath());
+			return projectReference;
 		}
 
 		#region storage
