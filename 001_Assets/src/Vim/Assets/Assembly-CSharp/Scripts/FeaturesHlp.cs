@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-public class FeaturesHlp : MonoBehaviour
+public partial class FeaturesHlp : MonoBehaviour
 {
 	private Features.FlyMode flyMode = new Features.FlyMode();
 	private Features.CollisionsDetector collisionsDetector = new Features.CollisionsDetector();

@@ -1,0 +1,92 @@
+using System.Collections.Generic;
+using UnityEngine;
+using aux;
+using application.logic;
+using ui.common;
+
+namespace ui.screens
+{
+	/// <summary>
+	/// The progress screen: runs the queued long operations (ProgressScreen.Run) one after the other, a step a
+	/// frame, showing their name, information and progress; shown while one runs. A failed step asks the user
+	/// whether to go on.
+	/// </summary>
+	public sealed class ProgressScreenController : ui.common.Screen
+	{
+		[SerializeField]
+		private Element operation;
+		[SerializeField]
+		private Element information;
+		[SerializeField]
+		private Element progress;
+
+		private readonly Queue<@async.EnumerableProcess> queue = new Queue<@async.EnumerableProcess>();
+		private @async.EnumerableProcess current;
+		private bool asked;
+
+		public static ProgressScreenController Instance
+		{
+			get { return Singleton<ProgressScreenController>.Instance; }
+		}
+
+		public override bool Minimized
+		{
+			get { return OriginalState; }
+			set
+			{
+				if (OriginalState == value)
+					return;
+				OriginalState = value;
+				if (!OriginalState)
+					Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.PROGRESS_SCREEN;
+				else
+					Singleton<FeaturesController>.Instance.RevertState();
+			}
+		}
+
+		public bool QueueProcess(@async.EnumerableProcess process)
+		{
+			if (process == null)
+				return false;
+			queue.Enqueue(process);
+			Minimized = false;
+			return true;
+		}
+
+		private void Update()
+		{
+			if (current == null)
+			{
+				if (queue.Count == 0)
+					return;
+				current = queue.Dequeue();
+				asked = false;
+				Debug.Log("Progress: " + current);
+			}
+
+			current.Step();
+			operation.Title = current.OperationName;
+			information.Title = current.Information;
+			progress.Title = string.Format("{0:P0}", current.Progress);
+
+			if (current.IsWaitingForDecision && !asked)
+			{
+				asked = true;
+				var process = current;
+				Trace.Confirmation(process.Information, UserText.Continue, UserText.Cancel, ok =>
+				{
+					process.ProvideUserDecision(ok ? MessageBoxWindow.UserDecisionEnum.Ok : MessageBoxWindow.UserDecisionEnum.Cancel, null);
+					asked = false;
+					return true;
+				});
+			}
+
+			if (!current.IsFinished)
+				return;
+			Debug.Log("Progress: done " + current);
+			current = null;
+			if (queue.Count == 0)
+				Minimized = true;
+		}
+	}
+}
