@@ -165,7 +165,7 @@ public class MouseLookAdvanced : MonoBehaviour
 
 		//if mode vrViewer, no mouseMove
 		if (aux.Singleton<ViewerIglooControllerBridge>.Instance.iglooModeIsActive == true) {
-			if (aux.Singleton<ViewerIglooControllerBridge>.Instance.IglooController != IglooMangerEnum.VRViewerCardboard) {
+			if (aux.Singleton<ViewerIglooControllerBridge>.Instance.IglooController != ViewerIglooControllerEnumeration.VRViewerCardboard) {
 				return;
 			}
 		} 

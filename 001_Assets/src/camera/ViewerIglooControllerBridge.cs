@@ -1,0 +1,42 @@
+using UnityEngine;
+
+/// <summary>
+/// The Igloo (immersive dome) display system's controllers of the viewer's camera.
+/// </summary>
+public enum ViewerIglooControllerEnumeration
+{
+	ViewerControler,
+	TRUE_VR,
+	VRViewerCardboard
+}
+
+/// <summary>
+/// The bridge to an Igloo (immersive dome) display system: whether the viewer shows through it, and which
+/// controller drives the camera then. No Igloo system is attached here, so its mode stays off until switched.
+/// </summary>
+public class ViewerIglooControllerBridge : MonoBehaviour
+{
+	public bool iglooModeIsActive;
+
+	public ViewerIglooControllerEnumeration IglooController = ViewerIglooControllerEnumeration.ViewerControler;
+
+	public bool CamerasEnabled { get; private set; }
+
+	public static ViewerIglooControllerBridge Instance
+	{
+		get { return aux.Singleton<ViewerIglooControllerBridge>.Instance; }
+	}
+
+	/// <summary>Turns the Igloo mode on or off.</summary>
+	public void SwitchIglooController()
+	{
+		iglooModeIsActive = !iglooModeIsActive;
+		Debug.Log("Igloo mode: " + (iglooModeIsActive ? "on" : "off"));
+	}
+
+	/// <summary>Turns the Igloo cameras on or off (with the viewer's camera).</summary>
+	public void SetEnableCameras(bool enable)
+	{
+		CamerasEnabled = enable;
+	}
+}
