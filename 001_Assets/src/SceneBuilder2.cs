@@ -152,13 +152,6 @@ public sealed partial class SceneBuilder2
 		Exist
 	}
 
-	private enum ClippingSegmentPlaneType
-	{
-		NO_CLIP,
-		EMPTY,
-		SEGMENT
-	}
-
 	private enum SupportedTextureFormat
 	{
 		UNKNOWN = -1,

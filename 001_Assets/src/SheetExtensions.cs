@@ -11,6 +11,7 @@ using vitm.markup;
 using aux;
 using ui.common;
 using iGUI;
+using Vector2 = UnityEngine.Vector2;
 
 public class SheetCreateMarker: MonoBehaviour
 {

@@ -5,6 +5,8 @@ using UnityEngine;
 using System.Linq;
 using vim = vim_cs_cor.vim;
 using aux;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public static class SheetsHelper
 {

@@ -12,6 +12,7 @@ using vib.aux;
 
 
 using aux = vib.aux;
+using Vector3 = UnityEngine.Vector3;
 
 public class TrackingModelImplementation : IDisposable, TrackingModel
 {

@@ -11,6 +11,7 @@ using aux;
 using amazon.lib;
 
 using Debug = UnityEngine.Debug;
+using Vector3 = UnityEngine.Vector3;
 
 public class SceneSheet : MonoBehaviour {
     public event Action<String, String, Vector3> sheetChanged;

@@ -54,3 +54,7 @@ namespace vitro { internal static class NamespaceMarker { } }
 namespace vitm.markup { internal static class NamespaceMarker { } }
 namespace vitmCommon { internal static class NamespaceMarker { } }
 namespace vibCommon.common { internal static class NamespaceMarker { } }
+namespace AssemblyCSharp { internal static class NamespaceMarker { } }
+namespace vib.logics { internal static class NamespaceMarker { } }
+namespace vim.desktop { internal static class NamespaceMarker { } }
+namespace vim.drivers { internal static class NamespaceMarker { } }

@@ -23,6 +23,7 @@ using quaternion = UnityEngine.Quaternion;
 using int3 = vim.format.int3;
 using float3 = UnityEngine.Vector3;
 using Debug = UnityEngine.Debug;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder2 {
     /// <summary>

@@ -6,6 +6,7 @@ using ui.common;
 
 using aux;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 public class SectionCut : MonoBehaviour
 {

@@ -6,6 +6,7 @@ using vib.description;
 using vim;
 using Material = vib.description.Material;
 using Mesh = UnityEngine.Mesh;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Effects
 {

@@ -11,6 +11,7 @@ using amazon.lib;
 
 using aux;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 
 

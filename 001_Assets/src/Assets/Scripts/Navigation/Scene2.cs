@@ -5,6 +5,7 @@ using application.logic;
 using ui.screens;
 using vim;
 using layers;
+using Vector3 = UnityEngine.Vector3;
 
 public class Scene2: Scene
 {

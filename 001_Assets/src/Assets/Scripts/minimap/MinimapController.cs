@@ -4,6 +4,7 @@ using System.Collections;
 using UnityEngine;
 using vim;
 using iGUI;
+using Vector3 = UnityEngine.Vector3;
 
 // class for navigate 2d map
 // example: if u wanna activate map from point "A" to point "B"

@@ -5,6 +5,7 @@ using UnityEngine;
 
 using vim;
 using aux;
+using Vector3 = UnityEngine.Vector3;
 
 #pragma warning disable IDE0082 // Convert typeof to 'nameof'
 

@@ -6,6 +6,8 @@ using iGUI;
 using ui.common;
 using UnityEngine;
 using vib;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 public class SectionCube : MonoBehaviour
 {

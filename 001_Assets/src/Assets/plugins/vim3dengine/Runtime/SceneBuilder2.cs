@@ -13,6 +13,8 @@ using Obj = SceneBuilder2.Obj;
 using Plane = UnityEngine.Plane;
 using Rect = UnityEngine.Rect;
 using Texture = UnityEngine.Texture;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder2
 {

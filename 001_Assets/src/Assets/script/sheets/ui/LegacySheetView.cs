@@ -5,6 +5,7 @@ using vim;
 using aux;
 using amazon.lib;
 using iGUI;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Sheet view for legacy sheets

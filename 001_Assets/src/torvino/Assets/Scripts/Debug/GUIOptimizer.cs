@@ -2,6 +2,7 @@ using vim;
 using aux;
 using System;
 using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
 
 class GUIOptimizer : MonoBehaviour
 {

@@ -8,6 +8,8 @@ using Notifier.protocol;
 using UnityEngine;
 using vib;
 using vim;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 public class NetworkClient : NetworkBaseClient
 {

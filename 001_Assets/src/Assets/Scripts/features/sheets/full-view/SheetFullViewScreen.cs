@@ -10,6 +10,7 @@ using amazon.lib;
 using iGUI;
 using UnityEngine;
 using application.logic;
+using Vector2 = UnityEngine.Vector2;
 
 public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl
 {

@@ -5,6 +5,7 @@ using UnityEngine;
 using vib.Project;
 using vim;
 using aux;
+using Vector3 = UnityEngine.Vector3;
 
 namespace ui.panel
 {

@@ -8,6 +8,7 @@ using UnityEngine;
 using vim;
 using vim.desktop;
 using vim.drivers;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder2 {
 	

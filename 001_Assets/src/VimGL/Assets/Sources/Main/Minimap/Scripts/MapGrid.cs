@@ -4,6 +4,7 @@ using aux;
 using iGUI;
 using UnityEngine;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 public partial class MapGrid : MonoBehaviour
 {   
