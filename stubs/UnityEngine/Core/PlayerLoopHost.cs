@@ -50,9 +50,9 @@ namespace UnityEngine
 		// Clears the scene, the clock, the input and the quit state (objects left behind count as destroyed).
 		public static void Reset()
 		{
-			foreach (var g in gameObjects) g.m_destroyed = true;
-			foreach (var c in components) c.m_destroyed = true;
-			gameObjects.Clear(); components.Clear(); coroutines.Clear(); invokes.Clear(); destroyQueue.Clear(); events.Clear();
+			lock (gameObjects) { foreach (var g in gameObjects) g.m_destroyed = true; gameObjects.Clear(); }
+			lock (components) { foreach (var c in components) c.m_destroyed = true; components.Clear(); }
+			coroutines.Clear(); invokes.Clear(); destroyQueue.Clear(); events.Clear();
 			quitRequested = HasQuit = false; Application.s_quitting = false; fixedTime = 0f; loopThread = 0;
 			Time.Reset(); Input.Reset();
 		}
@@ -126,11 +126,12 @@ namespace UnityEngine
 			foreach (var b in Behaviours()) if (b.m_on && b.m_started) { GUILayout.Reset(); CallMessage(b, "OnGUI", null); }
 		}
 
-		static IEnumerable<MonoBehaviour> Behaviours() { return components.OfType<MonoBehaviour>().ToArray().Where(b => !b.m_destroyed); }
-		internal static IEnumerable<GameObject> LiveGameObjects() { return gameObjects.Where(g => !g.m_destroyed).ToArray(); }
-		internal static IEnumerable<Component> LiveComponents() { return components.Where(c => !c.m_destroyed).ToArray(); }
-		internal static void Register(GameObject go) { gameObjects.Add(go); }
-		internal static void Register(Component c) { components.Add(c); }
+		// The scene's lists are locked: the engine forbids touching the scene off its thread, some callers do anyway.
+		static IEnumerable<MonoBehaviour> Behaviours() { lock (components) return components.OfType<MonoBehaviour>().ToArray().Where(b => !b.m_destroyed); }
+		internal static IEnumerable<GameObject> LiveGameObjects() { lock (gameObjects) return gameObjects.Where(g => !g.m_destroyed).ToArray(); }
+		internal static IEnumerable<Component> LiveComponents() { lock (components) return components.Where(c => !c.m_destroyed).ToArray(); }
+		internal static void Register(GameObject go) { lock (gameObjects) gameObjects.Add(go); }
+		internal static void Register(Component c) { lock (components) components.Add(c); }
 
 		internal static void RequestQuit() { quitRequested = true; }
 		/// <summary>Quits now, as closing the player window does: OnApplicationQuit, PlayerPrefs saved, every object destroyed.</summary>
@@ -147,13 +148,14 @@ namespace UnityEngine
 			HasQuit = true;
 		}
 
-		internal static void QueueDestroy(Object obj, float delay) { destroyQueue.Add(new KeyValuePair<Object, float>(obj, Time.time + delay)); }
+		internal static void QueueDestroy(Object obj, float delay) { lock (destroyQueue) destroyQueue.Add(new KeyValuePair<Object, float>(obj, Time.time + delay)); }
 		static void ProcessDestroyQueue()
 		{
-			var due = destroyQueue.Where(p => p.Value <= Time.time).ToList();
-			destroyQueue.RemoveAll(due.Contains);
+			List<KeyValuePair<Object, float>> due;
+			lock (destroyQueue) { due = destroyQueue.Where(p => p.Value <= Time.time).ToList(); destroyQueue.RemoveAll(due.Contains); }
 			foreach (var p in due) p.Key.DestroyNow();
-			gameObjects.RemoveAll(g => g.m_destroyed); components.RemoveAll(c => c.m_destroyed);
+			lock (gameObjects) gameObjects.RemoveAll(g => g.m_destroyed);
+			lock (components) components.RemoveAll(c => c.m_destroyed);
 		}
 
 		// Finds an instance method by name in the type or its bases, whatever its access.
@@ -161,11 +163,11 @@ namespace UnityEngine
 		{
 			string key = type.FullName + ":" + name + ":" + parameters;
 			MethodInfo m;
-			if (methods.TryGetValue(key, out m)) return m;
+			lock (methods) if (methods.TryGetValue(key, out m)) return m;
 			for (var t = type; t != null && m == null; t = t.BaseType)
 				m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
 					.FirstOrDefault(x => x.Name == name && x.GetParameters().Length == parameters && !x.IsGenericMethod);
-			return methods[key] = m;
+			lock (methods) return methods[key] = m;
 		}
 
 		// Calls a message (Awake, Update, ...) if the script has it; a message returning IEnumerator runs as a coroutine.
