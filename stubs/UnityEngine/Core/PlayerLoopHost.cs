@@ -47,14 +47,14 @@ namespace UnityEngine
 			PlayerPrefs.Load(Path.Combine(Application.persistentDataPath, "PlayerPrefs.txt"));
 		}
 
-		// Clears the scene, the clock, the input and the quit state (objects left behind count as destroyed).
+		// Clears the scene, the clock, the input, the screen (1280x720) and the quit state (objects left behind count as destroyed).
 		public static void Reset()
 		{
 			lock (gameObjects) { foreach (var g in gameObjects) g.m_destroyed = true; gameObjects.Clear(); }
 			lock (components) { foreach (var c in components) c.m_destroyed = true; components.Clear(); }
 			coroutines.Clear(); invokes.Clear(); destroyQueue.Clear(); events.Clear();
 			quitRequested = HasQuit = false; Application.s_quitting = false; fixedTime = 0f; loopThread = 0;
-			Time.Reset(); Input.Reset();
+			Time.Reset(); Input.Reset(); Screen.SetResolution(1280, 720, false);
 		}
 
 		/// <summary>Runs frames until Application.Quit or maxFrames (negative: no limit); returns the frames run.</summary>
