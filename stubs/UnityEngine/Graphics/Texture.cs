@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (a host these machines lack): textures hold their size and pixels; nothing renders.
-// LoadImage reads PNG fully (and the size of JPEG); EncodeToPNG writes a real PNG.
+// LoadImage reads PNG itself and other formats (JPEG, ...) through System.Drawing; EncodeToPNG writes a real PNG,
+// EncodeToJPG a real JPEG through System.Drawing (PNG where that library is missing).
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -22,7 +23,6 @@ namespace UnityEngine
 	public sealed class Texture2D : Texture
 	{
 		Color32[] m_pixels;
-		byte[] m_encoded; bool m_encodedIsJpg;
 		public TextureFormat format { get; private set; }
 		public int mipmapCount { get; private set; } = 1;
 		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
@@ -39,44 +39,41 @@ namespace UnityEngine
 
 		public Color GetPixel(int x, int y) { x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1); return m_pixels[y * width + x]; }
 		public Color GetPixelBilinear(float u, float v) { return GetPixel((int)(u * width), (int)(v * height)); }
-		public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) { m_pixels[y * width + x] = c; m_encoded = null; } }
+		public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) { m_pixels[y * width + x] = c; } }
 		public Color[] GetPixels() { return m_pixels.Select(p => (Color)p).ToArray(); }
 		public Color[] GetPixels(int x, int y, int w, int h) { var r = new Color[w * h]; for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) r[j * w + i] = GetPixel(x + i, y + j); return r; }
 		public void SetPixels(Color[] colors) { SetPixels32(colors.Select(c => (Color32)c).ToArray()); }
 		public void SetPixels(int x, int y, int w, int h, Color[] colors) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]); }
 		public Color32[] GetPixels32() { return (Color32[])m_pixels.Clone(); }
-		public void SetPixels32(Color32[] colors) { if (colors.Length != width * height) throw new ArgumentException("Array size must be at least width*height"); m_pixels = (Color32[])colors.Clone(); m_encoded = null; }
+		public void SetPixels32(Color32[] colors) { if (colors.Length != width * height) throw new ArgumentException("Array size must be at least width*height"); m_pixels = (Color32[])colors.Clone(); }
 		public byte[] GetRawTextureData() { var b = new byte[m_pixels.Length * 4]; for (int i = 0; i < m_pixels.Length; i++) { b[i * 4] = m_pixels[i].r; b[i * 4 + 1] = m_pixels[i].g; b[i * 4 + 2] = m_pixels[i].b; b[i * 4 + 3] = m_pixels[i].a; } return b; }
 		public void LoadRawTextureData(byte[] data)
 		{
 			int bpp = format == TextureFormat.RGB24 ? 3 : 4;
 			for (int i = 0; i < m_pixels.Length && (i + 1) * bpp <= data.Length; i++)
 				m_pixels[i] = format == TextureFormat.ARGB32 ? new Color32(data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3], data[i * 4]) : new Color32(data[i * bpp], data[i * bpp + 1], data[i * bpp + 2], bpp == 4 ? data[i * bpp + 3] : (byte)255);
-			m_encoded = null;
 		}
 		public void Apply() { }
 		public void Apply(bool updateMipmaps) { }
 		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-		public bool Resize(int w, int h) { width = w; height = h; m_pixels = new Color32[w * h]; m_encoded = null; return true; }
+		public bool Resize(int w, int h) { width = w; height = h; m_pixels = new Color32[w * h]; return true; }
 		public bool Resize(int w, int h, TextureFormat f, bool mipmap) { format = f; return Resize(w, h); }
 		public void ReadPixels(Rect source, int destX, int destY) { }
 		public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) { }
 		public void Compress(bool highQuality) { }
 
-		/// <summary>PNG is decoded; JPEG gives its size (the pixels stay grey) and keeps its bytes for EncodeToJPG.</summary>
 		public bool LoadImage(byte[] data) { return LoadImage(data, false); }
 		public bool LoadImage(byte[] data, bool markNonReadable)
 		{
 			if (data == null || data.Length < 8) return false;
 			int w, h; Color32[] px;
-			if (ImageCodec.DecodePng(data, out w, out h, out px)) { width = w; height = h; m_pixels = px; m_encoded = data; m_encodedIsJpg = false; return true; }
-			if (ImageCodec.JpegSize(data, out w, out h)) { Resize(w, h); m_encoded = data; m_encodedIsJpg = true; return true; }
+			if (ImageCodec.DecodePng(data, out w, out h, out px) || ImageCodec.DecodeWithDrawing(data, out w, out h, out px)) { width = w; height = h; m_pixels = px; return true; }
+			if (ImageCodec.JpegSize(data, out w, out h)) { Resize(w, h); return true; }
 			return false;
 		}
-		public byte[] EncodeToPNG() { return m_encoded != null && !m_encodedIsJpg ? m_encoded : ImageCodec.EncodePng(width, height, m_pixels); }
-		// No JPEG encoder here: bytes loaded from a JPEG come back as they were, anything else as PNG.
-		public byte[] EncodeToJPG() { return m_encoded != null && m_encodedIsJpg ? m_encoded : EncodeToPNG(); }
-		public byte[] EncodeToJPG(int quality) { return EncodeToJPG(); }
+		public byte[] EncodeToPNG() { return ImageCodec.EncodePng(width, height, m_pixels); }
+		public byte[] EncodeToJPG() { return EncodeToJPG(75); }
+		public byte[] EncodeToJPG(int quality) { return ImageCodec.EncodeJpg(width, height, m_pixels, quality) ?? EncodeToPNG(); }
 	}
 
 	static class ImageCodec
@@ -121,8 +118,8 @@ namespace UnityEngine
 				o += 12 + len;
 			}
 			int ch = ctype == 0 ? 1 : ctype == 2 ? 3 : ctype == 3 ? 1 : ctype == 4 ? 2 : 4;
+			if (depth != 8 || interlace != 0) return false;
 			px = new Color32[w * h];
-			if (depth != 8 || interlace != 0) return true;
 			var inflated = new MemoryStream();
 			var zs = idat.ToArray();
 			using (var ds = new DeflateStream(new MemoryStream(zs, 2, zs.Length - 2), CompressionMode.Decompress)) ds.CopyTo(inflated);
@@ -150,6 +147,51 @@ namespace UnityEngine
 			return true;
 		}
 		static int Paeth(int a, int b, int c) { int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c); return pa <= pb && pa <= pc ? a : pb <= pc ? b : c; }
+
+		// Formats the own decoder does not read (JPEG, GIF, BMP, 16-bit or interlaced PNG), through System.Drawing (libgdiplus under Mono).
+		public static bool DecodeWithDrawing(byte[] d, out int w, out int h, out Color32[] px)
+		{
+			w = h = 0; px = null;
+			try
+			{
+				using (var bmp = new System.Drawing.Bitmap(new MemoryStream(d)))
+				{
+					w = bmp.Width; h = bmp.Height; px = new Color32[w * h];
+					var bits = bmp.LockBits(new System.Drawing.Rectangle(0, 0, w, h), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+					var row = new byte[w * 4];
+					for (int y = 0; y < h; y++)
+					{
+						System.Runtime.InteropServices.Marshal.Copy(bits.Scan0 + y * bits.Stride, row, 0, row.Length);
+						for (int x = 0; x < w; x++) px[(h - 1 - y) * w + x] = new Color32(row[x * 4 + 2], row[x * 4 + 1], row[x * 4], row[x * 4 + 3]);
+					}
+					bmp.UnlockBits(bits);
+				}
+				return true;
+			}
+			catch (Exception) { return false; }
+		}
+		public static byte[] EncodeJpg(int w, int h, Color32[] px, int quality)
+		{
+			try
+			{
+				using (var bmp = new System.Drawing.Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+				{
+					var bits = bmp.LockBits(new System.Drawing.Rectangle(0, 0, w, h), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+					var row = new byte[bits.Stride];
+					for (int y = 0; y < h; y++)
+					{
+						for (int x = 0; x < w; x++) { var c = px[(h - 1 - y) * w + x]; row[x * 3] = c.b; row[x * 3 + 1] = c.g; row[x * 3 + 2] = c.r; }
+						System.Runtime.InteropServices.Marshal.Copy(row, 0, bits.Scan0 + y * bits.Stride, row.Length);
+					}
+					bmp.UnlockBits(bits);
+					var codec = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders().First(e => e.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
+					var ps = new System.Drawing.Imaging.EncoderParameters(1);
+					ps.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Mathf.Clamp(quality, 1, 100));
+					var ms = new MemoryStream(); bmp.Save(ms, codec, ps); return ms.ToArray();
+				}
+			}
+			catch (Exception) { return null; }
+		}
 
 		public static bool JpegSize(byte[] d, out int w, out int h)
 		{
