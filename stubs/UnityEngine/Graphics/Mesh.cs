@@ -92,7 +92,6 @@ namespace UnityEngine
 
 	public class MeshFilter : Component
 	{
-		Mesh m_mesh;
 		public Mesh sharedMesh { get; set; }
 		public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
 	}
