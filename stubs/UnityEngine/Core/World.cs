@@ -53,6 +53,35 @@ namespace UnityEngine
 	{
 		public Mesh sharedMesh { get; set; }
 		public bool convex { get; set; }
+		// A ray hits the mesh's nearest triangle (Moller-Trumbore in the mesh's space), with its index, barycentric point and uv.
+		internal override bool RaycastShape(Ray ray, out RaycastHit hit, float maxDistance)
+		{
+			hit = new RaycastHit();
+			if (sharedMesh == null || convex) return base.RaycastShape(ray, out hit, maxDistance);
+			var w2l = transform.worldToLocalMatrix; var l2w = transform.localToWorldMatrix;
+			Vector3 o = w2l.MultiplyPoint3x4(ray.origin), d = w2l.MultiplyVector(ray.direction);
+			var v = sharedMesh.vertices; var uv = sharedMesh.uv; float best = float.MaxValue; bool found = false;
+			for (int s = 0; s < sharedMesh.subMeshCount; s++)
+			{
+				if (sharedMesh.GetTopology(s) != MeshTopology.Triangles) continue;
+				var t = sharedMesh.GetTriangles(s);
+				for (int i = 0; i + 2 < t.Length; i += 3)
+				{
+					Vector3 a = v[t[i]], e1 = v[t[i + 1]] - a, e2 = v[t[i + 2]] - a, p = Vector3.Cross(d, e2);
+					float det = Vector3.Dot(e1, p); if (Mathf.Abs(det) < 1E-12f) continue;
+					var q = o - a; float bu = Vector3.Dot(q, p) / det; if (bu < 0f || bu > 1f) continue;
+					var r = Vector3.Cross(q, e1); float bv = Vector3.Dot(d, r) / det; if (bv < 0f || bu + bv > 1f) continue;
+					float k = Vector3.Dot(e2, r) / det; if (k < 0f || k >= best) continue;
+					var world = l2w.MultiplyPoint3x4(o + d * k); float dist = (world - ray.origin).magnitude; if (dist > maxDistance) continue;
+					best = k; found = true;
+					hit.point = world; hit.distance = dist; hit.triangleIndex = i / 3; hit.barycentricCoordinate = new Vector3(1f - bu - bv, bu, bv);
+					hit.normal = l2w.MultiplyVector(Vector3.Cross(e1, e2)).normalized;
+					if (uv.Length == v.Length) hit.textureCoord = uv[t[i]] * (1f - bu - bv) + uv[t[i + 1]] * bu + uv[t[i + 2]] * bv;
+				}
+			}
+			hit.collider = this;
+			return found;
+		}
 		public override Bounds bounds { get { if (sharedMesh == null) return base.bounds; var lb = sharedMesh.bounds; var m = transform.localToWorldMatrix; var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero); for (int i = 0; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)))); return b; } }
 	}
 

@@ -84,10 +84,12 @@ namespace UnityEngine
 		// The world-space box that raycasts hit: the renderer's bounds, or a unit box at the transform.
 		public virtual Bounds bounds { get { var r = GetComponent<Renderer>(); return r != null ? r.bounds : new Bounds(transform.position, transform.lossyScale); } }
 		public Vector3 ClosestPointOnBounds(Vector3 p) { return bounds.ClosestPoint(p); }
-		public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
+		public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) { hit = new RaycastHit(); return enabled && RaycastShape(ray, out hit, maxDistance); }
+		// The world box's near face is hit (a mesh collider tests its triangles instead).
+		internal virtual bool RaycastShape(Ray ray, out RaycastHit hit, float maxDistance)
 		{
 			hit = new RaycastHit(); float d;
-			if (!enabled || !bounds.IntersectRay(ray, out d) || d > maxDistance) return false;
+			if (!bounds.IntersectRay(ray, out d) || d > maxDistance) return false;
 			d = Mathf.Max(0f, d); hit.distance = d; hit.point = ray.GetPoint(d); hit.collider = this; hit.normal = -ray.direction;
 			return true;
 		}
