@@ -102,7 +102,14 @@ namespace UnityEngine
 		public static bool isQuitting { get { return s_quitting; } }
 		public static int targetFrameRate { get; set; } = -1;
 		public static StackTraceLogType stackTraceLogType { get; set; }
-		public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+		// The host's user interface language (English when it names none the engine knows).
+		public static SystemLanguage systemLanguage { get; set; } = HostLanguage();
+		static SystemLanguage HostLanguage()
+		{
+			SystemLanguage l;
+			var name = CultureInfo.CurrentUICulture.EnglishName.Split(' ', '(')[0];
+			return Enum.TryParse(name, out l) ? l : SystemLanguage.English;
+		}
 		public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
 		public static string version { get; set; } = "1.0";
 		public static string unityVersion { get { return "5.6.0f3"; } }
@@ -320,7 +327,16 @@ namespace UnityEngine
 
 	public static class SystemInfo
 	{
-		public static string deviceUniqueIdentifier { get { return (Environment.MachineName + "-" + Environment.UserName).GetHashCode().ToString("x8"); } }
+		// A stable hash of the machine's id (/etc/machine-id where there is one, else its name).
+		public static string deviceUniqueIdentifier
+		{
+			get
+			{
+				string id = File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : Environment.MachineName;
+				using (var sha = System.Security.Cryptography.SHA1.Create())
+					return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(id)).Select(b => b.ToString("x2")));
+			}
+		}
 		public static string deviceModel { get { return "PC"; } }
 		public static string deviceName { get { return Environment.MachineName; } }
 		public static DeviceType deviceType { get { return DeviceType.Desktop; } }
@@ -328,7 +344,15 @@ namespace UnityEngine
 		public static OperatingSystemFamily operatingSystemFamily { get { return Environment.OSVersion.Platform == PlatformID.Win32NT ? OperatingSystemFamily.Windows : OperatingSystemFamily.Linux; } }
 		public static string processorType { get { return Environment.Is64BitProcess ? "x64" : "x86"; } }
 		public static int processorCount { get { return Environment.ProcessorCount; } }
-		public static int systemMemorySize { get; set; } = 8192;
+		// In megabytes, from /proc/meminfo where there is one.
+		public static int systemMemorySize
+		{
+			get
+			{
+				try { var line = File.ReadAllLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:")); return (int)(long.Parse(line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]) / 1024); }
+				catch (Exception) { return 8192; }
+			}
+		}
 		public static int graphicsMemorySize { get; set; } = 1024;
 		public static string graphicsDeviceName { get { return "None (no renderer)"; } }
 		public static string graphicsDeviceVersion { get { return "None"; } }
