@@ -3,6 +3,7 @@ using aux;
 using iGUI;
 using ui.common;
 using UnityEngine;
+using Screen = UnityEngine.Screen;
 using application.logic;
 using ui.screens.gallery.mvc;
 

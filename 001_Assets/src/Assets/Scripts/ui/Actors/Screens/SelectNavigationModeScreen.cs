@@ -3,6 +3,7 @@ using application.logic;
 using device;
 using settings;
 using ui.common;
+using Screen = ui.common.Screen;
 using UnityEngine;
 
 namespace ui.screens

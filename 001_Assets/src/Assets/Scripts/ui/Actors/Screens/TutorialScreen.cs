@@ -2,6 +2,7 @@ using application.logic;
 using device;
 using iGUI;
 using ui.common;
+using Screen = ui.common.Screen;
 using UnityEngine;
 
 namespace ui.screens

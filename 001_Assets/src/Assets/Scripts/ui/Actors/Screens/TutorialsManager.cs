@@ -3,6 +3,7 @@ using application.logic;
 using UnityEngine;
 using System.Collections;
 using ui.common;
+using Screen = ui.common.Screen;
 using settings;
 
 namespace ui.screens

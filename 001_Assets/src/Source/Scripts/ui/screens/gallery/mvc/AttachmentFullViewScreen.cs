@@ -11,6 +11,7 @@ using aux;
 
 using application.logic;
 using ui.common;
+using Screen = ui.common.Screen;
 
 namespace ui.screens.gallery.mvc{	
     public sealed class AttachmentFullViewScreen : Screen {
