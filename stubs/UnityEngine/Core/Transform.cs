@@ -155,7 +155,8 @@ namespace UnityEngine
 		public Vector3 anchoredPosition3D { get { var a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); } set { anchoredPosition = value; localPosition = new Vector3(localPosition.x, localPosition.y, value.z); } }
 		public Rect rect
 		{
-			get { var size = Vector2.Scale(ParentRect.size, m_anchorMax - m_anchorMin) + m_sizeDelta; return new Rect(-Vector2.Scale(m_pivot, size), size); }
+			// A root canvas drawn over the screen covers the screen.
+			get { if (parent == null) { var c = GetComponent<Canvas>(); if (c != null && c.renderMode != RenderMode.WorldSpace) return new Rect(-Screen.width / 2f, -Screen.height / 2f, Screen.width, Screen.height); } var size = Vector2.Scale(ParentRect.size, m_anchorMax - m_anchorMin) + m_sizeDelta; return new Rect(-Vector2.Scale(m_pivot, size), size); }
 		}
 		public Vector2 offsetMin
 		{

@@ -48,9 +48,80 @@ namespace UnityEngine.EventSystems
 			}
 			finally { alreadySelecting = false; }
 		}
-		public bool IsPointerOverGameObject() { return false; }
-		public bool IsPointerOverGameObject(int pointerId) { return false; }
-		public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) { raycastResults.Clear(); }
+		public bool IsPointerOverGameObject() { return Raycast(Input.mousePosition) != null; }
+		public bool IsPointerOverGameObject(int pointerId) { return IsPointerOverGameObject(); }
+		public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
+		{
+			raycastResults.Clear();
+			var top = Raycast(eventData.position);
+			if (top != null) raycastResults.Add(new RaycastResult { gameObject = top, screenPosition = eventData.position });
+		}
+
+		// The mouse as the host sets it (Input) reaches the UI: enter/exit as the pointer moves, down/up/click on
+		// button 0, scroll; the object under it is the topmost raycast target of the canvases.
+		GameObject m_hover, m_pressed; Vector2 m_lastPosition;
+		protected virtual void Update()
+		{
+			if (current != this) return;
+			Vector2 pos = Input.mousePosition; var hit = Raycast(pos);
+			var data = new PointerEventData(this) { position = pos, delta = pos - m_lastPosition, button = PointerEventData.InputButton.Left, pointerEnter = hit, scrollDelta = Input.mouseScrollDelta };
+			m_lastPosition = pos;
+			if (hit != m_hover)
+			{
+				ExecuteEvents.ExecuteHierarchy(m_hover, data, ExecuteEvents.pointerExitHandler);
+				ExecuteEvents.ExecuteHierarchy(hit, data, ExecuteEvents.pointerEnterHandler);
+				m_hover = hit;
+			}
+			if (Input.GetMouseButtonDown(0))
+			{
+				data.pressPosition = pos;
+				m_pressed = ExecuteEvents.ExecuteHierarchy(hit, data, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
+				if (m_pressed == null) SetSelectedGameObject(null, data);
+			}
+			if (Input.GetMouseButtonUp(0) && m_pressed != null)
+			{
+				data.pointerPress = m_pressed;
+				ExecuteEvents.Execute(m_pressed, data, ExecuteEvents.pointerUpHandler);
+				var click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
+				if (click != null && click == ExecuteEvents.GetEventHandler<IPointerClickHandler>(m_pressed)) ExecuteEvents.Execute(click, data, ExecuteEvents.pointerClickHandler);
+				m_pressed = null;
+			}
+			if (data.scrollDelta.sqrMagnitude > 0f) ExecuteEvents.ExecuteHierarchy<IScrollHandler>(hit, data, (h, d) => h.OnScroll((PointerEventData)d));
+		}
+
+		// The topmost active raycast target whose rect holds the screen point: later canvases (by sorting order) and
+		// later objects in the hierarchy lie on top; a CanvasGroup that does not block raycasts hides its objects.
+		internal static GameObject Raycast(Vector2 screen)
+		{
+			GameObject best = null; var bestKey = new List<int>();
+			foreach (var g in Object.FindObjectsOfType<UI.Graphic>())
+			{
+				if (!g.raycastTarget || !g.isActiveAndEnabled || g.rectTransform == null) continue;
+				var canvas = g.canvas; if (canvas == null || !Holds(g.rectTransform, canvas.rootCanvas, screen) || !Blocks(g.transform)) continue;
+				var key = new List<int> { canvas.rootCanvas.sortingOrder };
+				for (var t = g.transform; t != null; t = t.parent) key.Insert(1, t.GetSiblingIndex());
+				if (best == null || Compare(key, bestKey) > 0) { best = g.gameObject; bestKey = key; }
+			}
+			return best;
+		}
+		static bool Holds(RectTransform rt, Canvas root, Vector2 screen)
+		{
+			var corners = new Vector3[4]; rt.GetWorldCorners(corners);
+			Camera cam = root.renderMode == RenderMode.ScreenSpaceOverlay ? null : root.worldCamera ?? Camera.main;
+			Func<Vector3, Vector2> toScreen = w => cam != null ? (Vector2)cam.WorldToScreenPoint(w) : (Vector2)root.transform.InverseTransformPoint(w) + new Vector2(Screen.width / 2f, Screen.height / 2f);
+			Vector2 a = toScreen(corners[0]), b = toScreen(corners[2]);
+			return Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y)).Contains(screen);
+		}
+		static bool Blocks(Transform t)
+		{
+			for (; t != null; t = t.parent) { var g = t.GetComponent<CanvasGroup>(); if (g != null && g.enabled) { if (!g.blocksRaycasts) return false; if (g.ignoreParentGroups) break; } }
+			return true;
+		}
+		static int Compare(List<int> a, List<int> b)
+		{
+			for (int i = 0; i < Math.Min(a.Count, b.Count); i++) if (a[i] != b[i]) return a[i].CompareTo(b[i]);
+			return a.Count.CompareTo(b.Count);
+		}
 	}
 
 	public class BaseEventData
