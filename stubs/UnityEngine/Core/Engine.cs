@@ -19,6 +19,7 @@ namespace UnityEngine
 			string text = message == null ? "Null" : message.ToString();
 			var w = type == LogType.Log ? Console.Out : Console.Error;
 			w.WriteLine(type == LogType.Log ? text : type + ": " + text);
+			if (type == LogType.Exception && !string.IsNullOrEmpty(trace)) w.WriteLine(trace);
 			if (inHandler) return;
 			inHandler = true;
 			try { Application.RaiseLog(text, trace ?? "", type); } finally { inHandler = false; }
