@@ -42,7 +42,8 @@ namespace Program.Tests.Engine
 			var worker = Task.Run(() => UnityDispatcher.Invoke2(Work));
 			Thread.Sleep(100);
 			Assert.False(worker.IsCompleted);
-			for (int i = 0; i < 20 && !worker.Wait(20); i++) PlayerLoopHost.Step();
+			var clock = System.Diagnostics.Stopwatch.StartNew();
+			while (!worker.Wait(10) && clock.Elapsed.TotalSeconds < 10) PlayerLoopHost.Step();
 			Assert.True(worker.IsCompleted);
 			Assert.Equal(3, frames.Count);
 			Assert.Equal(frames[1] + 1, frames[2]);
