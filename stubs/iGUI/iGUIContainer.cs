@@ -137,7 +137,7 @@ namespace iGUI
 		public static Vector2 mainEventMousePosition { get; private set; }
 		public float dpiScale = 1f;
 		public float tooltipAppearTime = 1f;
-		[NonSerialized] public Action afterDrawCallback;
+		[NonSerialized] public iGUIEventCallback afterDrawCallback;
 
 		protected virtual void Awake() { instance = this; }
 		protected virtual void OnDestroy() { if (instance == this) instance = null; }
@@ -150,7 +150,7 @@ namespace iGUI
 			if (ev.type == EventType.Layout) refreshRect();
 			mouseOverElement = Hit(this, ev.mousePosition);
 			draw();
-			if (afterDrawCallback != null) afterDrawCallback();
+			if (afterDrawCallback != null) afterDrawCallback(this);
 		}
 
 		// The topmost enabled element under a point.

@@ -21,6 +21,8 @@ namespace iGUI
 		public Rect containerRect;
 		public Rect scaledRect;
 		public Vector2 scaledCenter;
+		// The rect's centre, kept with the rect.
+		protected Vector2 m_center;
 		public Vector2 scale = Vector2.one;
 		public float rotation;
 		public bool isRectStatic = true;
@@ -120,7 +122,7 @@ namespace iGUI
 			baseRect = generateRect(containerRect, positionAndSize);
 			rect = baseRect;
 			scaledRect = rect;
-			scaledCenter = rect.center;
+			scaledCenter = m_center = rect.center;
 		}
 
 		// The rect on screen: rect moved by the scroll of the containers.

@@ -76,5 +76,34 @@ namespace Program.Tests.Controls
 			Press(2f, 110f);
 			Assert.Equal(30f, bar.rect.width, 1);
 		}
+
+		// ScrollSyncronization (001): a scroll view shown with its reference and scrolled with it; wheeling it scrolls the reference.
+		[Fact]
+		public void SynchronizedScrollViewFollowsItsReferenceAndLeadsItWhenWheeled()
+		{
+			PlayerLoopHost.Reset();
+			var root = new GameObject("root").AddComponent<iGUIRoot>();
+			var reference = Add<iGUIScrollView>(root, "list", new Rect(0f, 100f, 400f, 300f));
+			var header = Add<iGUIScrollView>(root, "numbers", new Rect(400f, 100f, 50f, 300f));
+			header.gameObject.SetActive(false);
+			var sync = header.gameObject.AddComponent<ScrollSyncronization>();
+			sync.reference = reference;
+			sync.deltaHeight = 0f;
+			header.gameObject.SetActive(true);
+			reference.setAreaHeight(1000f);
+			reference.setVerticalScrollPosition(200f);
+			PlayerLoopHost.Run(2);
+			Assert.Equal(200f, header.scrollPosition.y);
+
+			PlayerLoopHost.QueueEvent(new Event { type = EventType.ScrollWheel, mousePosition = new Vector2(420f, 200f), delta = new Vector2(0f, 5f) });
+			PlayerLoopHost.Run(2);
+			Assert.True(header.scrollPosition.y > 200f);
+			Assert.Equal(header.scrollPosition.y, reference.scrollPosition.y);
+
+			reference.setEnabled(false);
+			header.setEnabled(false);
+			reference.setEnabled(true);
+			Assert.True(header.enabled);
+		}
 	}
 }
