@@ -23,6 +23,7 @@ namespace iGUI
 		public Vector2 scaledCenter;
 		// The rect's centre, kept with the rect.
 		protected Vector2 m_center;
+		// How much the element is drawn enlarged about its centre (its rect stays).
 		public Vector2 scale = Vector2.one;
 		public float rotation;
 		public bool isRectStatic = true;
@@ -82,26 +83,20 @@ namespace iGUI
 		public void setHeight(float height) { positionAndSize.height = height; refreshRect(); }
 		public void setMargin(RectOffset value) { margin = value; refreshRect(); }
 		public void setPadding(RectOffset value) { padding = value; refreshRect(); }
-		public void setScale(Vector2 value) { scale = value; refreshRect(); }
+		public void setScale(float value) { scale = new Vector2(value, value); }
 		public void setOpacity(float value) { opacity = value; }
 		public void setLayer(int value) { layer = value; if (container != null) container.sortItems(); }
 		public void setOrder(int value) { order = value; if (container != null) container.sortItems(); }
 		public void setBackgroundColor(Color value) { backgroundColor = value; }
 		public void setLabelColor(Color value) { labelColor = value; }
 
-		// The rect in the container's space, from positionAndSize, margin and scale.
+		// The rect in the container's space, from positionAndSize and margin.
 		protected Rect generateRect(Rect inRect, Rect pos)
 		{
 			float w = Resolve(pos.width, inRect.width), h = Resolve(pos.height, inRect.height);
 			float x = Mathf.Abs(pos.x) <= 1f ? pos.x * (inRect.width - w) : pos.x;
 			float y = Mathf.Abs(pos.y) <= 1f ? pos.y * (inRect.height - h) : pos.y;
-			var r = new Rect(inRect.x + x + margin.left, inRect.y + y + margin.top, w - margin.horizontal, h - margin.vertical);
-			if (scale != Vector2.one)
-			{
-				var c = r.center;
-				r = new Rect(c.x - r.width * scale.x * 0.5f, c.y - r.height * scale.y * 0.5f, r.width * scale.x, r.height * scale.y);
-			}
-			return r;
+			return new Rect(inRect.x + x + margin.left, inRect.y + y + margin.top, w - margin.horizontal, h - margin.vertical);
 		}
 		static float Resolve(float v, float whole) { return Mathf.Abs(v) <= 1f ? v * whole : v; }
 
