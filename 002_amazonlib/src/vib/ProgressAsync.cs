@@ -16,6 +16,7 @@ namespace vib
 		int GetOperation(out long state, out long total);
 		void CancelRequest();
 		bool isCancelRequest();
+		bool isCanceled { get; }
 		void AddCancelRequestListener(Action listener);
 		void RemCancelRequestListener(Action listener);
 		bool IsMainThreadUpdate();
@@ -28,7 +29,8 @@ namespace vib
 	{
 		public enum Operation { None = 0, Download = 1, Upload = 2, Compress = 3, Extract = 4 }
 
-		protected readonly Action<ProgressAsyncInterface> update;
+		// told each change (subscribers may add themselves: update += ...)
+		public Action<ProgressAsyncInterface> update;
 		protected readonly bool isMainThreadUpdate;
 		protected float value, value_reported;
 		protected string message;
@@ -53,10 +55,11 @@ namespace vib
 			if (update == null)
 				return;
 			value_reported = value;
+			var u = update;
 			if (context != null && context != SynchronizationContext.Current)
-				context.Post(_ => update(this), null);
+				context.Post(_ => u(this), null);
 			else
-				update(this);
+				u(this);
 		}
 
 		public void set(float value, string message = null)
@@ -127,6 +130,8 @@ namespace vib
 		}
 
 		public bool isCancelRequest() { return cancelRequested; }
+
+		public bool isCanceled { get { return cancelRequested; } }
 
 		// a listener added after the cancel request runs at once
 		public void AddCancelRequestListener(Action listener)

@@ -23,8 +23,57 @@ namespace vib
 			public int MemberId;
 			public string EMail;
 			public string FullName;
+			public string Role;
 			public int AccessLevel = -1;
 			public bool Invited;
+			public bool Frozen;
+
+			public TeamUser() { }
+
+			// from the web API's team entry
+			public TeamUser(LitJson.JsonData d)
+			{
+				UserId = getInt(d, "id", "user_id");
+				MemberId = getInt(d, "member_id", "license_member_id");
+				EMail = getString(d, "email");
+				FullName = getString(d, "fullname", "full_name");
+				if (string.IsNullOrEmpty(FullName))
+					FullName = (getString(d, "firstname") + " " + getString(d, "lastname")).Trim();
+				Role = getString(d, "role");
+				AccessLevel = d.Keys.Contains("access_level") || d.Keys.Contains("access") ? getInt(d, "access_level", "access") : -1;
+				Invited = getBool(d, "invited", "pending");
+				Frozen = getBool(d, "frozen");
+			}
+
+			static LitJson.JsonData get(LitJson.JsonData d, string[] keys)
+			{
+				foreach (var k in keys)
+					if (d.Keys.Contains(k) && d[k] != null)
+						return d[k];
+				return null;
+			}
+
+			static string getString(LitJson.JsonData d, params string[] keys)
+			{
+				var v = get(d, keys);
+				return v == null ? null : v.ToString();
+			}
+
+			static int getInt(LitJson.JsonData d, params string[] keys)
+			{
+				int i;
+				var v = get(d, keys);
+				return v != null && int.TryParse(v.ToString(), out i) ? i : 0;
+			}
+
+			static bool getBool(LitJson.JsonData d, params string[] keys)
+			{
+				var v = get(d, keys);
+				return v != null && (v.ToString() == "1" || v.ToString().ToLowerInvariant() == "true");
+			}
+
+			// a member to show: known by an e-mail and not frozen
+			public bool IsValid() { return !string.IsNullOrEmpty(EMail) && !Frozen; }
 
 			public override string ToString() { return string.Format("{0} <{1}> ({2})", FullName, EMail, AccessLevel); }
 		}
@@ -36,11 +85,14 @@ namespace vib
 			public int id;
 			public string guid;
 			public string title;
-			public string type;
+			public FileType type;
 			public string previewImageLink;
 			public string fullImageLink;
 			public DateTime date;
 			public long size;
+
+			// what names the item in the lists: its guid, else its id
+			public string Key { get { return guid ?? id.ToString(System.Globalization.CultureInfo.InvariantCulture); } }
 
 			public override bool Equals(object obj)
 			{
@@ -51,49 +103,15 @@ namespace vib
 			public override int GetHashCode() { return guid != null ? guid.GetHashCode() : id ^ (title ?? "").GetHashCode(); }
 		}
 
-		// orders screenshots by date, then by title
-		public class ScreenshotComparer : IComparer<MiscFileItem>
+		// orders screenshots (kept as JSON of MiscFileItem) by title, as their equality compares them
+		public class ScreenshotComparer : IComparer<string>
 		{
-			public int Compare(MiscFileItem x, MiscFileItem y)
+			public int Compare(string x, string y)
 			{
-				int c = x.date.CompareTo(y.date);
-				return c != 0 ? c : string.CompareOrdinal(x.title, y.title);
+				var a = LitJson.JsonMapper.ToObject<MiscFileItem>(x);
+				var b = LitJson.JsonMapper.ToObject<MiscFileItem>(y);
+				return string.CompareOrdinal(a.title, b.title);
 			}
-		}
-
-		// a document of the project: its id, its path in the documents tree, when it was created
-		public interface IDocument
-		{
-			string UUID { get; }
-			string path { get; }
-			DateTime created { get; }
-		}
-
-		public abstract class Document : IDocument
-		{
-			public string UUID { get; set; }
-			public string path { get; set; }
-			public DateTime created { get; set; }
-			public string Name { get { return path == null ? null : path.Substring(path.LastIndexOf('/') + 1); } }
-
-			public override string ToString() { return path ?? UUID; }
-		}
-
-		// a 2D sheet; its body (the drawing) comes in one of several forms
-		public class Sheet : Document
-		{
-			public enum BodyTypeEnum { LEGACY, Tiles, Tiled, SVG, Pages, COLLADA, BULL_SHEET, VDF_ESX_6_5 }
-
-			public BodyTypeEnum BodyType;
-			public int PageNumber;
-			public float ViewScale = 1f;
-			public bool Is3d;
-		}
-
-		// a recorded camera track (video tour)
-		public class Track : Document
-		{
-			public float duration;
 		}
 
 		// a camera position saved in the project
@@ -105,18 +123,6 @@ namespace vib
 			public Vector3 position;
 			public Vector3 direction;
 			public Vector3 up;
-		}
-
-		// what changed in a document, for the documents-list events
-		public class DocumentChange
-		{
-			[Flags]
-			public enum Fields { None = 0, NAME = 1, CONTENT = 2, Body = 4 }
-
-			public IDocument doc;
-			public Fields fields;
-
-			public string UUID { get { return doc == null ? null : doc.UUID; } }
 		}
 
 		// the scene's properties as the viewer shows them

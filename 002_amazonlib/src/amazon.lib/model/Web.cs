@@ -32,7 +32,7 @@ namespace amazon.lib
 			screenShotCreate, screenShotDelete, screenShotList, statisticsCrashFeedbackBatch, stats,
 			trackAdd, trackList, trackRemoveByName, updateThumbnail,
 			userAuthAndRedirect, userData, userEdit, userGet, userGetLimits, userInviteAccept, userInviteReject, userInvites,
-			userLicenses, userLogout, userRegister, userAuth, userCheckTicket,
+			userLicenses, userLogout, userRegister, userAuth, userCheckTicket, serverNodes,
 			viewpointAdd, viewpointAddBatch, viewpointEdit, viewpointEditBatch, viewpointEditById, viewpointGet, viewpointList,
 			viewpointRemove, viewpointRemoveBatch,
 		}
@@ -667,6 +667,21 @@ namespace amazon.lib
 		{
 			lock (backgroundListeners)
 				backgroundListeners.RemoveAll(l => !l());
+		}
+	}
+
+	public static partial class Web
+	{
+		/// <summary>The usage statistics events of the web API.</summary>
+		public static class Stats
+		{
+			/// <summary>Sends events (JSON) in the current statistics session.</summary>
+			public static ResultInfo TrackEvent(JsonData events)
+			{
+				ResultInfo res;
+				Request(Methods.stats, out res, "action", "track", "session", v2.RevisionControl.SessionId ?? string.Empty, "data", events.ToJson());
+				return res;
+			}
 		}
 	}
 
