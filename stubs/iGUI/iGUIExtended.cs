@@ -1,7 +1,7 @@
-// Stand-in for the iGUI asset's extended elements that 001 names outside namespace iGUI, written from their
-// callers: iGUIButtonExtended (a button whose look comes from a ButtonStyle; iGUIToggleButtonExtented derives
-// from it) and iGUIScrollViewExtented (a scroll view with a message for when it is empty and timed scrolling).
-// Nothing draws.
+// Stand-in for the extended iGUI elements that 001 names outside namespace iGUI and no first-commit file defines,
+// written from their callers and kept beside the elements they extend: iGUIButtonExtended (a button whose look
+// comes from a ButtonStyle; iGUIToggleButtonExtented derives from it) and ui.iGUIScrollViewExtented (callers name
+// it in namespace ui: a scroll view with a message for when it is empty, and timed scrolling). Nothing draws.
 using System.Collections;
 using iGUI;
 using UnityEngine;
@@ -31,28 +31,31 @@ public class iGUIButtonExtended : iGUIButton
 	}
 }
 
-public class iGUIScrollViewExtented : iGUIScrollView
+namespace ui
 {
-	// What the view says while it holds no items.
-	public string NoElementsMessage = "";
-
-	// Scrolls to the position over the given seconds (at once when 0).
-	public void scrollTo(Vector2 position, float time = 0.3f)
+	public class iGUIScrollViewExtented : iGUIScrollView
 	{
-		StopAllCoroutines();
-		if (time <= 0f || !isActiveAndEnabled) { base.scrollTo(position); return; }
-		StartCoroutine(ScrollOverTime(position, time));
-	}
-	public void scrollToVertical(float y, float time) { scrollTo(new Vector2(scrollPosition.x, y), time); }
+		// What the view says while it holds no items.
+		public string NoElementsMessage = "";
 
-	IEnumerator ScrollOverTime(Vector2 to, float time)
-	{
-		var from = scrollPosition;
-		for (float t = 0f; t < time; t += Time.deltaTime)
+		// Scrolls to the position over the given seconds (at once when 0).
+		public void scrollTo(Vector2 position, float time = 0.3f)
 		{
-			base.scrollTo(Vector2.Lerp(from, to, t / time));
-			yield return null;
+			StopAllCoroutines();
+			if (time <= 0f || !isActiveAndEnabled) { base.scrollTo(position); return; }
+			StartCoroutine(ScrollOverTime(position, time));
 		}
-		base.scrollTo(to);
+		public void scrollToVertical(float y, float time) { scrollTo(new Vector2(scrollPosition.x, y), time); }
+
+		IEnumerator ScrollOverTime(Vector2 to, float time)
+		{
+			var from = scrollPosition;
+			for (float t = 0f; t < time; t += Time.deltaTime)
+			{
+				base.scrollTo(Vector2.Lerp(from, to, t / time));
+				yield return null;
+			}
+			base.scrollTo(to);
+		}
 	}
 }
