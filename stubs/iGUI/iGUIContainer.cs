@@ -29,8 +29,6 @@ namespace iGUI
 			}
 			return list.OrderBy(x => x.layer).ThenBy(x => x.order).ToArray();
 		}
-		// Items are sorted on every read; kept for the callers that re-sort after a layer/order change.
-		public void sortItems() { }
 
 		// The rect the items are placed in.
 		public Rect contentRect { get { return padding.Remove(rect); } }
@@ -104,17 +102,15 @@ namespace iGUI
 	public class iGUIScrollView : iGUIContainer
 	{
 		public Vector2 scrollPosition;
-		// Height and width of the scrolled area (0: the view's own).
-		public float areaHeight, areaWidth;
+		// Height of the scrolled area.
+		public float areaHeight;
 		public bool hideScrollBars, ignoreScrollBars;
 
 		public override Vector2 childOffset() { return -scrollPosition; }
 		float maxY { get { return Mathf.Max(0f, areaHeight - rect.height); } }
 
 		public void setAreaHeight(float height) { areaHeight = height; setVerticalScrollPosition(scrollPosition.y); }
-		public void setAreaWidth(float width) { areaWidth = width; }
 		public void setVerticalScrollPosition(float y) { scrollPosition.y = Mathf.Clamp(y, 0f, maxY); }
-		public void setHorizontalScrollPosition(float x) { scrollPosition.x = Mathf.Max(0f, x); }
 		public void scrollTo(Vector2 position) { scrollPosition = new Vector2(Mathf.Max(0f, position.x), Mathf.Clamp(position.y, 0f, maxY)); }
 
 		public override void draw()

@@ -12,7 +12,6 @@ namespace iGUI
 	public class iGUIImage : iGUIElement
 	{
 		public Texture image;
-		public void setImage(Texture value) { image = value; }
 	}
 
 	public class iGUIButton : iGUIElement

@@ -42,7 +42,6 @@ namespace iGUI
 		public string tooltip = "";
 		// The child elements (containers list theirs; a plain element has none).
 		public virtual iGUIElement[] items { get { return new iGUIElement[0]; } }
-		public iGUIAction[] onEnable, onDisable, onMouseOver, onMouseOut;
 
 		// The nearest container and the root above this element in the transform hierarchy.
 		public iGUIContainer container { get { return Above<iGUIContainer>(transform.parent); } }
@@ -62,8 +61,8 @@ namespace iGUI
 		{
 			if (enabled == value) return;
 			enabled = value;
-			if (value) { executeEvent("Enable"); if (enableCallback != null) enableCallback(this); executeActions(onEnable); }
-			else { executeEvent("Disable"); if (disableCallback != null) disableCallback(this); executeActions(onDisable); }
+			if (value) { executeEvent("Enable"); if (enableCallback != null) enableCallback(this); }
+			else { executeEvent("Disable"); if (disableCallback != null) disableCallback(this); }
 		}
 
 		public void setPositionAndSize(Rect value) { positionAndSize = value; refreshRect(); }
@@ -82,13 +81,11 @@ namespace iGUI
 		public void setWidth(float width) { positionAndSize.width = width; refreshRect(); }
 		public void setHeight(float height) { positionAndSize.height = height; refreshRect(); }
 		public void setMargin(RectOffset value) { margin = value; refreshRect(); }
-		public void setPadding(RectOffset value) { padding = value; refreshRect(); }
 		public void setScale(float value) { scale = new Vector2(value, value); }
 		public void setOpacity(float value) { opacity = value; }
-		public void setLayer(int value) { layer = value; if (container != null) container.sortItems(); }
-		public void setOrder(int value) { order = value; if (container != null) container.sortItems(); }
+		public void setLayer(int value) { layer = value; }
+		public void setOrder(int value) { order = value; }
 		public void setBackgroundColor(Color value) { backgroundColor = value; }
-		public void setLabelColor(Color value) { labelColor = value; }
 
 		// The rect in the container's space, from positionAndSize and margin.
 		protected Rect generateRect(Rect inRect, Rect pos)
@@ -183,8 +180,8 @@ namespace iGUI
 			if (over != wasOver)
 			{
 				wasOver = over;
-				if (over) { executeEvent("MouseOver"); if (mouseOverCallback != null) mouseOverCallback(this); executeActions(onMouseOver); }
-				else { executeEvent("MouseOut"); if (mouseOutCallback != null) mouseOutCallback(this); executeActions(onMouseOut); }
+				if (over) { executeEvent("MouseOver"); if (mouseOverCallback != null) mouseOverCallback(this); }
+				else { executeEvent("MouseOut"); if (mouseOutCallback != null) mouseOutCallback(this); }
 			}
 			beforeDraw();
 			customDraw();
