@@ -13,6 +13,11 @@ namespace vib
 		float Get();
 		float Get(out string message);
 		void setOperation(int operation, long state, long total);
+		void setOperation(ProgressAsyncBase.Operation operation, long state, long total);
+		long getState();
+		long getTotal();
+		// the least change of the value that is reported
+		float Threshold { get; set; }
 		int GetOperation(out long state, out long total);
 		void CancelRequest();
 		bool isCancelRequest();
@@ -66,9 +71,13 @@ namespace vib
 		{
 			lock (sync)
 			{
-				this.value = Math.Max(0f, Math.Min(1f, value));
+				value = Math.Max(0f, Math.Min(1f, value));
+				bool small = Threshold > 0 && message == null && Math.Abs(value - value_reported) < Threshold && value < 1f;
+				this.value = value;
 				if (message != null)
 					this.message = message;
+				if (small)
+					return;
 			}
 			doUpdate();
 		}
@@ -112,6 +121,8 @@ namespace vib
 			}
 		}
 
+		public float Threshold { get; set; }
+
 		public long getState() { lock (sync) return state; }
 		public long getTotal() { lock (sync) return total; }
 
@@ -130,6 +141,8 @@ namespace vib
 		}
 
 		public bool isCancelRequest() { return cancelRequested; }
+
+		public void Cancel() { CancelRequest(); }
 
 		public bool isCanceled { get { return cancelRequested; } }
 

@@ -256,13 +256,31 @@ namespace vib
 		}
 
 		// the start camera of the viewer is the view point's
-		public void refreshParamsCamposByViewpoint(ViewPoint vp)
+		public void refreshParamsCamposByViewpoint(vim.SViewPoint vp)
 		{
-			if (vp == null)
+			if (vp == null || vp.camera == null)
 				return;
-			var p = vp.position;
-			var d = vp.direction;
-			Params.campos = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4} {5}", p.x, p.y, p.z, d.x, d.y, d.z);
+			Params.campos = LitJson.JsonMapper.ToJson(vp.camera);
+		}
+
+		// per misc file group: the items the project file holds against those its parameters list (as synchronised)
+		public IDictionary<string, difference.Changes> GetChanges(Func<List<string>, IEnumerable<string>, difference.Changes> getChanges)
+		{
+			var map = new Dictionary<string, difference.Changes>();
+			foreach (var info in miscItems)
+			{
+				var listed = getLocalCopyMiscFiles(info.Dir, false) ?? new List<string>();
+				var held = GetFilesList(info.Type);
+				var ch = getChanges(listed, held);
+				if (ch != null && ((ch.inserted != null && ch.inserted.Count > 0) || (ch.deleted != null && ch.deleted.Count > 0)))
+					map[info.Dir] = ch;
+			}
+			return map;
+		}
+
+		public bool HasViewerChanges(Func<List<string>, IEnumerable<string>, difference.Changes> getChanges)
+		{
+			return Params.needCommit || GetChanges(getChanges).Count > 0;
 		}
 		#endregion
 

@@ -18,8 +18,8 @@ namespace vib
 		public const string PARAM_FILE_WATERMARK = "watermark";
 		public const string PARAM_FILE_TEMPLATE = ".jalrinex/template";
 
-		// raised with the project file's path when a project is closed
-		public static event Action<string> ProjectClosed;
+		// told the reference of each project that is closed
+		public static Action<ProjectReference> ProjectClosed;
 
 		public string ProjectPath { get; private set; }
 		public ProjectParams Params;
@@ -38,7 +38,11 @@ namespace vib
 
 		public string Name { get { return Path.GetFileNameWithoutExtension(ProjectPath); } }
 
-		public string Title { get { return string.IsNullOrEmpty(Params.title) ? Name : Params.title; } }
+		public string Title
+		{
+			get { return string.IsNullOrEmpty(Params.title) ? Name : Params.title; }
+			set { Params.title = value; }
+		}
 
 		// the cloud id of the project, null for a local one
 		public string Id { get { return string.IsNullOrEmpty(Params.bucketName) ? null : Params.bucketName; } }
@@ -455,7 +459,7 @@ namespace vib
 			}
 			var closed = ProjectClosed;
 			if (closed != null)
-				closed(ProjectPath);
+				closed(GetProjectReference());
 		}
 	}
 

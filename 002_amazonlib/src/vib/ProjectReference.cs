@@ -12,8 +12,8 @@ namespace vib
 		public const string Extension = ".vimproj";
 
 		public string BucketName { get; private set; }
-		public string FilePath { get; private set; }
-		public string LocalStoragePath { get; private set; }
+		public string FilePath { get; set; }
+		public string LocalStoragePath { get; set; }
 
 		public ProjectReference(string filePath) : this(null, filePath, null) { }
 
@@ -35,6 +35,9 @@ namespace vib
 		}
 
 		public bool IsLocalStorage { get { return LocalStoragePath != null; } }
+
+		// the local copy stays, as a local project
+		public void DetachFromCloud() { BucketName = null; }
 
 		public bool IsCloudProject() { return BucketName != null; }
 
