@@ -34,9 +34,6 @@ namespace vib
 				&& (File.Exists(reference.FilePath) || FolderStorage.Exists(reference.FolderPath));
 		}
 
-		// a project of the 3.99 layout: the folder storage alone
-		public static Project OpenFolderStorageV3_99(string pathOrName) { return OpenFolderStorage(pathOrName, null); }
-
 		#region revisions
 		public bool Prj4_selectRevisonById(int id)
 		{

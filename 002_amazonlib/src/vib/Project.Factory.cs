@@ -29,5 +29,8 @@ namespace vib
 		{
 			return amazon.lib.BelbevikProject.OpenFolderStorage(pathOrName, bucketName);
 		}
+
+		// a project of the 3.99 layout: the folder storage alone
+		public static Project OpenFolderStorageV3_99(string pathOrName) { return OpenFolderStorage(pathOrName, null); }
 	}
 }
