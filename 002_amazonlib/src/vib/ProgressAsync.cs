@@ -10,6 +10,8 @@ namespace vib
 	public interface ProgressAsyncInterface
 	{
 		void set(float value, string message = null);
+		// adds to the value
+		void inc(float step);
 		float Get();
 		float Get(out string message);
 		void setOperation(int operation, long state, long total);
@@ -81,6 +83,8 @@ namespace vib
 			}
 			doUpdate();
 		}
+
+		public void inc(float step) { set(Get() + step); }
 
 		public float Get() { lock (sync) return value; }
 

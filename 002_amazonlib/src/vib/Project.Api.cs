@@ -149,18 +149,25 @@ namespace vib
 			return c == null ? null : c.LocalPathByIndex(0);
 		}
 
-		// puts a file into the project folder (as localName) and makes it the content's only path
-		public void Prj4_UpdateContent(string localName, string fullPath, IContent content)
+		// puts a file into the project folder (as localName) as the content of that type of the current revision
+		public void Prj4_UpdateContent(string localName, string fullPath, db.ContentType type)
 		{
+			var content = GetContent(type) ?? createContent(0, type, null);
 			var dst = Path.Combine(Prj4_currentBranchFolderPath(), localName);
 			Utils.EnsureDirectory(Path.GetDirectoryName(dst));
 			if (!string.Equals(Path.GetFullPath(fullPath), Path.GetFullPath(dst), StringComparison.OrdinalIgnoreCase))
 				File.Copy(fullPath, dst, true);
-			content.UpdateLocation(0, Utils.LocalItemLocation(localName, Prj4_currentBranchFolderPath()));
-			var c = content as Content;
-			if (c != null && currentProjectRev != null)
+			if (currentProjectRev != null)
 				lock (db4)
-					saveContent(c, db4, currentProjectRev.id, 0, Prj4_currentBranchFolderPath(), localName);
+					saveContent(content, db4, currentProjectRev.id, 0, Prj4_currentBranchFolderPath(), localName);
+		}
+
+		// the content of that type of the revision gets localName (a file of folder) at index
+		public static void saveContent(db.ContentType type, SQLiteConnection dbc, int revisionId, int index, string folder, string localName)
+		{
+			var row = dbc.Table<db.Content>().Where(r => r.content_type == type && r.project_revision_id == revisionId).FirstOrDefault();
+			var content = new Content(null, row == null ? 0 : row.id, type, row == null ? null : row.location);
+			saveContent(content, dbc, revisionId, index, folder, localName);
 		}
 
 		// writes the content's row for the revision: its location with localName (in folder) at index

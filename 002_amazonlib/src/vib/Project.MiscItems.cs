@@ -30,10 +30,10 @@ namespace vib
 			return Params.version != null && Params.version.StartsWith("v1.5", StringComparison.Ordinal);
 		}
 
-		// the cloud path of a scene item (isProjItem: an item of the project itself, as settings)
-		public string getCloudScenePath(string fileName, string revision, bool isProjItem)
+		// the path of a scene item in the project's cloud folder (isProjItem: an item of the project itself, as settings)
+		public static string getCloudScenePath(string fileName, string revision, bool isProjItem)
 		{
-			var path = (Params.bucketName ?? Name) + "/" + (isProjItem ? "" : TypePrefix) + fileName;
+			var path = (isProjItem ? "" : TypePrefix) + fileName;
 			return string.IsNullOrEmpty(revision) ? path : path + "/" + revision;
 		}
 

@@ -12,7 +12,7 @@ namespace vib
 		public static Action<vim.UserInfo.Capabilities> WriteUserCapsFunc;
 
 		// copies a folder (with its sub-folders when copySubDirs); progress counts the files
-		public static Result DirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs, ProgressAsyncInterface progress)
+		public static Result DirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs, ProgressAsyncInterface progress = null)
 		{
 			var dir = new DirectoryInfo(sourceDirName);
 			if (!dir.Exists)

@@ -166,3 +166,35 @@ namespace vib.db
 		public DateTime date { get; set; }
 	}
 }
+
+// The viewer's object properties database (props.db of a converted project): strings by hash, each object's
+// property keys and values, the objects' property hierarchy and their place in the scene.
+namespace vib.db
+{
+	public class StringsDictionary
+	{
+		[PrimaryKey] public uint Id { get; set; }
+		public string Value { get; set; }
+	}
+
+	public class PropertyKeysValues
+	{
+		public long Id { get; set; }
+		public uint GroupKeyId { get; set; }
+		public uint KeyId { get; set; }
+		public uint ValueId { get; set; }
+	}
+
+	public class ObjectPropertiesHierarchy
+	{
+		public long Id { get; set; }
+		public long ParentProperties { get; set; }
+	}
+
+	public class ObjectsInSceneHierarchy
+	{
+		public long EvvirelId { get; set; }
+		public long PropsId { get; set; }
+		public int SceneIndex { get; set; }
+	}
+}

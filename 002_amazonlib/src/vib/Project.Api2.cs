@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SQLite;
+using amazon.lib;
+
+namespace vib
+{
+	public abstract partial class Project
+	{
+		// the project's thumbnail (a thumb512 content)
+		public class Trumb : Content
+		{
+			public Trumb() { }
+			public Trumb(Project project, db.Responce r) : base(project, r.id, db.ContentType.thumb512, r.location, r) { }
+		}
+
+		public Trumb Prj4_GetTrumb()
+		{
+			var r = storage == null ? null : queryContent(db.ContentType.thumb512, null);
+			return r == null ? null : new Trumb(this, r);
+		}
+
+		// the scene description kept by the project (Data), the imported one apart
+		public class SceneDesc
+		{
+			public vim.SceneDescContent Data;
+		}
+
+		static string sceneDescFile(bool import) { return import ? "scene_desc_import.bin" : "scene_desc.bin"; }
+
+		public SceneDesc Prj4_GetSceneDesc(bool import)
+		{
+			var c = GetContent(db.ContentType.SCENE_DESCRIPTION);
+			int i = import ? 1 : 0;
+			if (c == null || c.IsEmpty(i) || !c.IsLocalExistByIndex(i))
+				return null;
+			return new SceneDesc { Data = vim.SceneDescContent.Deserialize(File.ReadAllBytes(c.FullLocalPathByIndex(i))) };
+		}
+
+		public void Prj4_UpdateSceneDesc(vim.SceneDescContent data, bool import)
+		{
+			if (data == null || storage == null || currentProjectRev == null)
+				return;
+			var name = sceneDescFile(import);
+			File.WriteAllBytes(Path.Combine(Prj4_currentBranchFolderPath(), name), vim.SceneDescContent.SerializeToBytes(data));
+			var content = GetContent(db.ContentType.SCENE_DESCRIPTION) ?? createContent(0, db.ContentType.SCENE_DESCRIPTION, null);
+			lock (db4)
+				saveContent(content, db4, currentProjectRev.id, import ? 1 : 0, Prj4_currentBranchFolderPath(), name);
+		}
+
+		// a view point of the revision (a document part of that kind) by its uuid or its external uuid
+		public ViewPoint Prj4_GetViewPoint(string uuid, db.ProjectRev rev)
+		{
+			if (storage == null || string.IsNullOrEmpty(uuid))
+				return null;
+			var chain = revisionChain(revOrCurrent(rev));
+			var part = db4.Table<db.DocumentPart>().Where(p => p.type == db.DocumentPartType.ViewPoint && (p.uuid == uuid || p.external_uuid == uuid)).ToList()
+				.FirstOrDefault(p => p.created_project_revision_id == 0 || chain.Contains(p.created_project_revision_id));
+			return part == null ? null : new ViewPoint { UUID = part.uuid, title = part.name };
+		}
+
+		public int Prj4_QueryLastRevisionNumber(db.ProjectBranchType type)
+		{
+			int id = Prj4_QueryLastRevision(type);
+			var rev = id == 0 ? null : db4.Find<db.ProjectRev>(id);
+			return rev == null ? -1 : rev.number;
+		}
+
+		// the project stays as a local one: its cloud properties are kept as "before detaching" and cleared
+		public ResultInfo prj4_cloud_to_local()
+		{
+			if (storage == null)
+				return new ResultInfo(Result.InvalidOperation, "not a v4 project");
+			Prj4_PropSet(db.ProjectPropType.server_org_before_detaching, Params.bucketName);
+			Prj4_PropSet(db.ProjectPropType.revision_before_detaching, Params.revision);
+			Prj4_PropSet(db.ProjectPropType.server_org, (string)null);
+			Prj4_PropSet(db.ProjectPropType.s3_id, (string)null);
+			Prj4_PropSet(db.ProjectPropType.Project_Bucket, (string)null);
+			projectReference = null;
+			return ResultInfo.Ok;
+		}
+
+		// the misc file lists are the cloud's: a detached project keeps only its own (not yet uploaded) items
+		public void DetachMiscFiles()
+		{
+			if (Params.miscFiles == null)
+				return;
+			foreach (var g in Params.miscFiles.Where(g => g.items != null))
+				g.items.RemoveAll(IsJsonString);
+		}
+
+		// writes the parameters (with their author) to the project file
+		public void WriteProjectParams(string author, DateTime date, bool needCommit = false)
+		{
+			Params.author = author;
+			writeRevisionParamsLocal(date, needCommit, true);
+		}
+
+		// closes the project: its pending changes are kept when allowed, else dropped (revert: always dropped)
+		public void RevertOrDispose(bool allowSave, bool revert = false)
+		{
+			if (!allowSave || revert)
+				AbortChanges();
+			else
+				CommitUpdates();
+			Dispose();
+		}
+	}
+}
