@@ -82,6 +82,48 @@ namespace vib
 			return ResultInfo.Ok;
 		}
 
+		// a copy of a cloud project made local: the revisions after revision go, then as prj4_cloud_to_local()
+		public ResultInfo prj4_cloud_to_local(int revision, bool excludeEditorContent)
+		{
+			if (storage == null)
+				return new ResultInfo(Result.InvalidOperation, "not a v4 project");
+			if (revision >= 0)
+				foreach (var rev in db4.Table<db.ProjectRev>().ToList().Where(r => r.number > revision))
+					Prj4_deleteBranch(rev, true);
+			var res = prj4_cloud_to_local();
+			return res.IsSucceeded ? prj4_local_to_local(excludeEditorContent) : res;
+		}
+
+		// a copy of a local project; excludeEditorContent: without the CAD files' editor scenes
+		public ResultInfo prj4_local_to_local(bool excludeEditorContent)
+		{
+			if (storage == null)
+				return new ResultInfo(Result.InvalidOperation, "not a v4 project");
+			if (excludeEditorContent)
+				try_transaction_commit(dbc => {
+					dbc.Execute("DELETE FROM documentcontent WHERE type = ? OR type = ?", (int)db.DocumentContentType.EDITOR_CAD, (int)db.DocumentContentType.vimed);
+					return ResultInfo.Ok;
+				});
+			projectReference = null;
+			return ResultInfo.Ok;
+		}
+
+		// the folder storage opened again (after another process changed it)
+		public void ReOpenStorage()
+		{
+			if (storage != null)
+				storage.Close();
+			storage = FolderStorage.Open(FolderPath);
+		}
+
+		// the main revisions, oldest first
+		public List<db.ProjectRev> Prj4_GetListRevisions()
+		{
+			if (storage == null)
+				return null;
+			return db4.Table<db.ProjectRev>().ToList().Where(r => isMain(r.branch_type)).OrderBy(r => r.number).ToList();
+		}
+
 		// the misc file lists are the cloud's: a detached project keeps only its own (not yet uploaded) items
 		public void DetachMiscFiles()
 		{
