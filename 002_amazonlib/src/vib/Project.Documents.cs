@@ -12,6 +12,9 @@ namespace vib
 			string UUID { get; }
 			List<string> path { get; }
 			DateTime created { get; }
+			// the document's main content (a sheet's drawing, a track's files, a CAD file's scene)
+			IContent Body { get; }
+			void Remove();
 		}
 
 		// a document; as a row it is the db.Document it was made from
@@ -21,8 +24,40 @@ namespace vib
 			public string UUID { get { return uuid; } }
 			[SQLite.Ignore] public List<string> path { get; set; }
 			[SQLite.Ignore] public DateTime created { get; set; }
+			[SQLite.Ignore] public IContent Body { get; set; }
 
 			public Document() { path = new List<string>(); }
+
+			// the name changed since the document was read or saved
+			public bool IsChanged() { return string.Join("/", path.ToArray()) != (name ?? ""); }
+
+			public string GetDescription() { return description; }
+
+			public List<string> GetDescriptions()
+			{
+				return string.IsNullOrEmpty(description) ? new List<string>() : new List<string>(description.Split('\n'));
+			}
+
+			public void SetDescription(string text) { description = text; }
+
+			// writes the document's row (its place in the tree as its name)
+			public void SaveChanges()
+			{
+				name = string.Join("/", path.ToArray());
+				lock (project.db4)
+					project.db4.InsertOrReplace(new db.Document { id = id, uuid = uuid, external_uuid = external_uuid, type = type, name = name,
+						description = description, created_project_revision_id = created_project_revision_id, removed_project_revision_id = removed_project_revision_id });
+				raise(OnDocumentListChanged, new List<DocumentChange> { new DocumentChange { doc = this, fields = DocumentChange.Fields.NAME } });
+			}
+
+			// the document is removed from the current revision on
+			public void Remove()
+			{
+				removed_project_revision_id = project.currentProjectRev == null ? -1 : project.currentProjectRev.id;
+				lock (project.db4)
+					project.db4.Execute("UPDATE document SET removed_project_revision_id = ? WHERE id = ?", removed_project_revision_id, id);
+				raise(OnDocumentListRemoved, new List<IDocument> { this });
+			}
 
 			public string Name { get { return path == null || path.Count == 0 ? null : path[path.Count - 1]; } }
 
@@ -35,8 +70,10 @@ namespace vib
 			public enum BodyTypeEnum { LEGACY, Tiles, Tiled, SVG, Pages, COLLADA, BULL_SHEET, VDF_ESX_6_5 }
 
 			public BodyTypeEnum BodyType;
-			public IContent Body;
 			public int PageNumber;
+			public float Rotation;
+			// the sheet's description (ports, camera reference) when it has one
+			public vim.SSheet sheet;
 			public float ViewScale = 1f;
 			public bool Is3d;
 		}
@@ -44,7 +81,14 @@ namespace vib
 		// a recorded camera track (video tour): its info and its sound
 		public class Track : Document
 		{
-			public IContent Body;
+			// what the track's info tells: its duration and its first frame (JSON)
+			public class TrackInfo
+			{
+				public long DurationMS;
+				public string FirstFrame;
+			}
+
+			public TrackInfo body = new TrackInfo();
 		}
 
 		// a CAD file of the project: its scene (body), its properties, the user's properties

@@ -114,25 +114,16 @@ namespace vib
 			}
 		}
 
-		// a camera position saved in the project
+		// a view point saved in the project: its place in the documents tree and what it shows
 		[Serializable]
 		public class ViewPoint
 		{
 			public string UUID;
 			public string title;
-			public Vector3 position;
-			public Vector3 direction;
-			public Vector3 up;
+			public List<string> path = new List<string>();
+			public vim.SViewPoint sViewPoint;
 		}
 
-		// the scene's properties as the viewer shows them
-		[Serializable]
-		public class ViewerSceneProps
-		{
-			public string title;
-			public string author;
-			public DateTime date;
-			public long size;
-		}
+
 	}
 }

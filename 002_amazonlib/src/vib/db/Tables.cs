@@ -64,6 +64,7 @@ namespace vib.db
 		public string external_uuid { get; set; }
 		public DocumentType type { get; set; }
 		public string name { get; set; }
+		public string description { get; set; }
 		public int created_project_revision_id { get; set; }
 		public int removed_project_revision_id { get; set; }
 	}
