@@ -2,32 +2,19 @@ using System;
 
 namespace amazon.lib
 {
-	/// <summary>Members the RevisionControl pieces call on one another that no piece declares.</summary>
+	/// <summary>The backing fields the decompiled RevisionControl pieces use and no piece declares.</summary>
 	public static partial class RevisionControl
 	{
-		/// <summary>Progress of the running storage operation (its root BelbevikProgressArgs' changes).</summary>
-		public static event EventHandler<BelbevikProgressArgs> progressCallback;
+		/// <summary>progressCallback's handlers (amazon.res piece).</summary>
+		static EventHandler<BelbevikProgressArgs> pz;
+		/// <summary>OnCurrentUserLogin's and OnCurrentUserLogout's handlers (app-version4 piece).</summary>
+		static Action qa, qb;
 
+		/// <summary>A root progress changed: progressCallback's handlers are told.</summary>
 		internal static void onProgress(BelbevikProgressArgs args)
 		{
-			var ev = progressCallback;
+			var ev = pz;
 			if (ev != null) ev(null, args);
-		}
-
-		/// <summary>Whether sync and commit report statistics (the host's setting).</summary>
-		public static bool SendStatistics = true;
-
-		/// <summary>Counts an event of a project in the statistics (kind: "model", ...).</summary>
-		public static void AddStatsEvent(string bucketName, string kind)
-		{
-			if (SendStatistics)
-				vim.Statistics.AddStat(vim.StatActionType.SyncStatistics, "project", bucketName + ":" + kind);
-		}
-
-		/// <summary>Try with a result of a ResultInfo kind.</summary>
-		internal static T Try<T>(Func<T> func, string methodId = null, int numAttemps = -1) where T : ResultInfo
-		{
-			return (T)Try((Func<ResultInfo>)(() => func()), methodId, numAttemps);
 		}
 	}
 }

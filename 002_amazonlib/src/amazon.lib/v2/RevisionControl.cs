@@ -54,9 +54,12 @@ namespace amazon.lib.v2
 			return StatsSessionStart2().res;
 		}
 
+		/// <summary>Sends a statistics record (key, JSON value) to the server.</summary>
 		public static ResultInfo SendStats(string key, string value)
 		{
-			return amazon.lib.RevisionControl.SendStats(key, value);
+			ResultInfo res;
+			Web.Request(Web.Methods.stats, out res, "key", key, "value", value, "session", SessionId ?? string.Empty);
+			return res;
 		}
 	}
 }
