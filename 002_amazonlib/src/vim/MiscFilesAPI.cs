@@ -406,7 +406,7 @@ namespace vim
 		}
 
 		/// <summary>Writes the loaded files of the project to its cache folder.</summary>
-		public bool FlushCache(vib.Project project, bool force)
+		public bool FlushCache(vib.Project project, bool deferred)
 		{
 			if (cache.folder == null && project != null)
 				cache.folder = Cache.FolderOf(project.GetProjectReference());

@@ -709,7 +709,8 @@ namespace amazon.lib
         static public void Request_ProjectGet(ProjectReference projectReference, Action<Result, JsonData> answer)
         {
             var caller = new Delegate_ProjectGet(doProjectGet);
-            caller.BeginInvoke(projectReference, out var data, delegate (IAsyncResult ar)
+            JsonData data;
+            caller.BeginInvoke(projectReference, out data, delegate (IAsyncResult ar)
             {
                 try
                 {

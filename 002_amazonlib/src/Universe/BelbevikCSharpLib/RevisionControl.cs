@@ -676,7 +676,7 @@ namespace amazon.lib
 
         private static Result CheckProjectVersion(string version)
         {
-            string[] localVersion = ProjectParams.ClassVersion.Split('.');
+            string[] localVersion = vib.ProjectParams.ClassVersion.Split('.');
             string[] remoteVersion = version.Split('.');
             if (string.CompareOrdinal(localVersion[0], remoteVersion[0]) < 0)
             {

@@ -1,4 +1,3 @@
-using static amazon.lib.S3Sample;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -627,7 +627,7 @@ namespace amazon.lib
 									return new ResultInfo(Result.LocalStorageFolderNotExist, null, e);
 								}
 							}
-							res = S3Sample.Process(user, () => PutNewProject4(project, userComments, progress), fallback, S3Sample.ProcessFlags.ConnectS3, FuncName: "PutNewProject4");
+							res = S3Sample.Process(user, () => PutNewProject4(project, userComments, progress), fallback, S3Sample.ProcessFlags.ConnectS3, funcName: "PutNewProject4");
 						}
 						else
 						{
@@ -679,11 +679,11 @@ namespace amazon.lib
 
 							if (projectHeader != null) //no vim_editor folder, so we have new project)
 							{
-								res = S3Sample.ProcessExisting(user, project, () => new ResultInfo(PutProject4(project, userComments, progress)), S3Sample.ProcessFlags.ConnectS3, FuncName: "PutProject");
+								res = S3Sample.ProcessExisting(user, project, () => new ResultInfo(PutProject4(project, userComments, progress)), S3Sample.ProcessFlags.ConnectS3, funcName: "PutProject");
 							}
 							else
 							{
-								res = S3Sample.Process(user, () => new ResultInfo(PutProject4(project, userComments, progress)), fallback, S3Sample.ProcessFlags.ConnectS3, FuncName: "PutNewProject");
+								res = S3Sample.Process(user, () => new ResultInfo(PutProject4(project, userComments, progress)), fallback, S3Sample.ProcessFlags.ConnectS3, funcName: "PutNewProject");
 							}
 						}
 					}
