@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using amazon.lib;
+using Xunit;
+
+namespace Program.Tests.Amazonlib
+{
+	// The web API client posts a method to the server the settings name and reads its answer's result code.
+	public class WebTests
+	{
+		static int freePort()
+		{
+			var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
+		[Fact]
+		public void RequestPostsFieldsAndReadsResultAndData()
+		{
+			int port = freePort();
+			var listener = new HttpListener();
+			listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+			listener.Start();
+			string path = null, body = null;
+			var server = Task.Run(() =>
+			{
+				for (int i = 0; i < 2; i++)
+				{
+					var ctx = listener.GetContext();
+					path = ctx.Request.Url.AbsolutePath;
+					using (var r = new StreamReader(ctx.Request.InputStream)) body = r.ReadToEnd();
+					string answer = path == "/project/getList"
+						? "{\"result\":0,\"data\":[{\"id\":\"b1\"}]}"
+						: "{\"result\":" + (int)Result.Server_InvalidTicket + ",\"message\":\"expired\"}";
+					var bytes = Encoding.UTF8.GetBytes(answer);
+					ctx.Response.ContentType = "application/json";
+					ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+					ctx.Response.Close();
+				}
+			});
+			try
+			{
+				Web.ServerUrl = "http://127.0.0.1:" + port + "/";
+				bool invalidTicket = false;
+				Action onInvalid = () => invalidTicket = true;
+				Web.OnInvalidTicket += onInvalid;
+
+				ResultInfo res;
+				var data = Web.Request(Web.Methods.projectGetList, out res, Web.PROJECT_ID_TAG, "a b");
+				Assert.True(res.IsOk);
+				Assert.Equal("/project/getList", path);
+				Assert.Contains("project_id=a%20b", body);
+				Assert.Equal("b1", (string)data["data"][0]["id"]);
+				Assert.True(Web.LastConnected);
+
+				Web.Request(Web.Methods.userGet, out res);
+				Assert.Equal(Result.Server_InvalidTicket, res.res);
+				Assert.Equal("expired", res.info);
+				Assert.True(invalidTicket);
+				Web.OnInvalidTicket -= onInvalid;
+				Assert.True(server.Wait(5000));
+			}
+			finally
+			{
+				listener.Stop();
+				Web.ServerUrl = null;
+			}
+		}
+	}
+}
