@@ -55,6 +55,18 @@ namespace LitJson
         public bool IsDouble { get { return _type == JsonType.Double; } }
         public bool IsBoolean { get { return _type == JsonType.Boolean; } }
 
+        /// <summary>The value as an int (a number, or a string holding one); InvalidCastException otherwise.</summary>
+        public int GetInt()
+        {
+            return (int)this;
+        }
+
+        /// <summary>The value as a string (a number's or boolean's text too).</summary>
+        public string GetString()
+        {
+            return (string)this;
+        }
+
         public JsonType GetJsonType()
         {
             return _type;

@@ -10,6 +10,7 @@ using System.Runtime.CompilerServices;
 using Amazon.Runtime;
 using Amazon.Runtime.Internal;
 using Amazon.S3.Model;
+using Amazon.Util;
 
 namespace Amazon.Util
 {
@@ -79,107 +80,108 @@ namespace Amazon.Util
         {
         }
     }
+}
 
-    public static class AwsSdkForkMembers
+// The extension members in the global namespace, so that every caller sees them without a using.
+public static class AwsSdkForkMembers
+{
+    static readonly ConditionalWeakTable<IClientConfig, object> _canceled = new ConditionalWeakTable<IClientConfig, object>();
+    static readonly FieldInfo _incrementField = typeof(TransferProgressArgs).GetField("_incrementTransferred", BindingFlags.Instance | BindingFlags.NonPublic);
+
+    static AwsSdkForkMembers()
     {
-        static readonly ConditionalWeakTable<IClientConfig, object> _canceled = new ConditionalWeakTable<IClientConfig, object>();
-        static readonly FieldInfo _incrementField = typeof(TransferProgressArgs).GetField("_incrementTransferred", BindingFlags.Instance | BindingFlags.NonPublic);
+        RuntimePipelineCustomizerRegistry.Instance.Register(new CancelCustomizer());
+    }
 
-        static AwsSdkForkMembers()
+    /// <summary>Runs the static constructor (registers the cancel check) when the assembly loads.</summary>
+    [ModuleInitializer]
+    internal static void Init()
+    {
+    }
+
+    extension(AWSSDKUtils)
+    {
+        /// <summary>The fork queued callbacks on a dispatcher; the net45 SDK calls back on its own threads, so there is none to reset.</summary>
+        public static void ResetDispatcher()
         {
-            RuntimePipelineCustomizerRegistry.Instance.Register(new CancelCustomizer());
         }
+    }
 
-        /// <summary>Runs the static constructor (registers the cancel check) when the assembly loads.</summary>
-        [ModuleInitializer]
-        internal static void Init()
+    extension(IClientConfig config)
+    {
+        /// <summary>Once set, every further request of the clients using this config throws ClientCanceledException.</summary>
+        public bool Canceled
         {
-        }
-
-        extension(AWSSDKUtils)
-        {
-            /// <summary>The fork queued callbacks on a dispatcher; the net45 SDK calls back on its own threads, so there is none to reset.</summary>
-            public static void ResetDispatcher()
+            get
             {
+                object flag;
+                return _canceled.TryGetValue(config, out flag);
             }
-        }
-
-        extension(IClientConfig config)
-        {
-            /// <summary>Once set, every further request of the clients using this config throws ClientCanceledException.</summary>
-            public bool Canceled
+            set
             {
-                get
-                {
-                    object flag;
-                    return _canceled.TryGetValue(config, out flag);
-                }
-                set
-                {
-                    _canceled.Remove(config);
-                    if (value)
-                        _canceled.Add(config, true);
-                }
+                _canceled.Remove(config);
+                if (value)
+                    _canceled.Add(config, true);
             }
         }
+    }
 
-        extension(Amazon.S3.IAmazonS3 client)
+    extension(Amazon.S3.IAmazonS3 client)
+    {
+        /// <summary>The fork's Begin/End pair (the net45 package has Task methods only): runs ListObjects on the thread pool.</summary>
+        public IAsyncResult BeginListObjects(ListObjectsRequest request, AsyncCallback callback, object state)
         {
-            /// <summary>The fork's Begin/End pair (the net45 package has Task methods only): runs ListObjects on the thread pool.</summary>
-            public IAsyncResult BeginListObjects(ListObjectsRequest request, AsyncCallback callback, object state)
-            {
-                var task = System.Threading.Tasks.Task.Factory.StartNew(_ => client.ListObjects(request), state);
-                if (callback != null)
-                    task.ContinueWith(t => callback(t));
-                return task;
-            }
-
-            /// <summary>Waits for BeginListObjects and gives its response, or throws its exception.</summary>
-            public ListObjectsResponse EndListObjects(IAsyncResult asyncResult)
-            {
-                return ((System.Threading.Tasks.Task<ListObjectsResponse>)asyncResult).GetAwaiter().GetResult();
-            }
+            var task = System.Threading.Tasks.Task.Factory.StartNew(_ => client.ListObjects(request), state);
+            if (callback != null)
+                task.ContinueWith(t => callback(t));
+            return task;
         }
 
-        extension(TransferProgressArgs args)
+        /// <summary>Waits for BeginListObjects and gives its response, or throws its exception.</summary>
+        public ListObjectsResponse EndListObjects(IAsyncResult asyncResult)
         {
-            /// <summary>The bytes transferred since the previous progress event (the SDK keeps it, without a getter).</summary>
-            public long IncrementTransferred
-            {
-                get { return (long)_incrementField.GetValue(args); }
-            }
+            return ((System.Threading.Tasks.Task<ListObjectsResponse>)asyncResult).GetAwaiter().GetResult();
+        }
+    }
+
+    extension(TransferProgressArgs args)
+    {
+        /// <summary>The bytes transferred since the previous progress event (the SDK keeps it, without a getter).</summary>
+        public long IncrementTransferred
+        {
+            get { return (long)_incrementField.GetValue(args); }
+        }
+    }
+
+    class CancelCustomizer : IRuntimePipelineCustomizer
+    {
+        public string UniqueName { get { return "amazon.lib cancel"; } }
+
+        public void Customize(Type type, RuntimePipeline pipeline)
+        {
+            pipeline.AddHandler(new CancelHandler());
+        }
+    }
+
+    // the outermost handler: checks the flag before each request
+    class CancelHandler : PipelineHandler
+    {
+        public override void InvokeSync(IExecutionContext executionContext)
+        {
+            Check(executionContext);
+            base.InvokeSync(executionContext);
         }
 
-        class CancelCustomizer : IRuntimePipelineCustomizer
+        public override System.Threading.Tasks.Task<T> InvokeAsync<T>(IExecutionContext executionContext)
         {
-            public string UniqueName { get { return "amazon.lib cancel"; } }
-
-            public void Customize(Type type, RuntimePipeline pipeline)
-            {
-                pipeline.AddHandler(new CancelHandler());
-            }
+            Check(executionContext);
+            return base.InvokeAsync<T>(executionContext);
         }
 
-        // the outermost handler: checks the flag before each request
-        class CancelHandler : PipelineHandler
+        static void Check(IExecutionContext executionContext)
         {
-            public override void InvokeSync(IExecutionContext executionContext)
-            {
-                Check(executionContext);
-                base.InvokeSync(executionContext);
-            }
-
-            public override System.Threading.Tasks.Task<T> InvokeAsync<T>(IExecutionContext executionContext)
-            {
-                Check(executionContext);
-                return base.InvokeAsync<T>(executionContext);
-            }
-
-            static void Check(IExecutionContext executionContext)
-            {
-                if (executionContext.RequestContext.ClientConfig.Canceled)
-                    throw new ClientCanceledException();
-            }
+            if (executionContext.RequestContext.ClientConfig.Canceled)
+                throw new ClientCanceledException();
         }
     }
 }

@@ -1039,7 +1039,7 @@ namespace amazon.lib {
                         BucketName = ProjectsBucket,
                         Key = ui.key,
                         FilePath = ui.filePath,
-                        Timeout = new TimeSpan(0, 0, 0, 0, HUNDRED_TWENTY_FIVE_MINUTES),
+                        // Timeout = 125 min: the served TransferUtilityUploadRequest has no Timeout; GetS3Config gives the client the same
                         StorageClass = storageClass,
                     };
                     var request = utilityUploadRequest;
