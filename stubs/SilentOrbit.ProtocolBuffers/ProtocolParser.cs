@@ -158,6 +158,8 @@ namespace SilentOrbit.ProtocolBuffers
         public static byte[] ReadBytes(Stream stream)
         {
             uint length = ReadUInt32(stream);
+            if (stream.CanSeek && length > stream.Length - stream.Position)
+                throw new EndOfStreamException("Length " + length + " runs past the end of the stream");
             var buffer = new byte[length];
             int offset = 0;
             while (offset < buffer.Length)
