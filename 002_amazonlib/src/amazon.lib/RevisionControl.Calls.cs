@@ -11,6 +11,11 @@ namespace amazon.lib
 			return ProcessException(e, project, false, Result.ExceptionError);
 		}
 
+		private static Result ProcessException(Exception e, BelbevikProject project, bool disposeEnabled)
+		{
+			return ProcessException(e, project, disposeEnabled, Result.ExceptionError);
+		}
+
 		private static ResultInfo ProcessExceptionInfo(Exception e, BelbevikProject project)
 		{
 			return ProcessExceptionInfo(e, project, false, Result.ExceptionError);

@@ -877,7 +877,7 @@ namespace amazon.lib
 
 			try
 			{
-				vib.BelbevikProject project = _project as vib.BelbevikProject;
+				BelbevikProject project = _project as BelbevikProject;
 
 				BelbevikProject.ClearProjectInfoCache();
 				BelbevikProjectInfo cpi;

@@ -96,7 +96,7 @@ namespace amazon.lib {
 
             public bool isMultipartUpload = true;
             public Settings() {
-                var mode = (Mode)Utils.GlobalConfig.GetSettingsMode();
+                var mode = (Mode)vib.Utils.GlobalConfig.GetSettingsMode();
                 UseSSL = true;
                 switch (mode) {
                     case Mode.Devel:
@@ -167,7 +167,7 @@ namespace amazon.lib {
             fi = new System.IO.FileInfo(path);
             string dir = Path.GetDirectoryName(path);
             string fileName = Path.GetFileName(key);
-            string metaPath = Utils.ChangeExtension(Path.Combine(dir, fileName), MetadataExt);
+            string metaPath = vib.Utils.ChangeExtension(Path.Combine(dir, fileName), MetadataExt);
             TryReadMetadata(metaPath, out Metadata);
             return stream;
         }
@@ -1468,7 +1468,7 @@ namespace amazon.lib {
                 funcName = func.Method.Name;
             }
             ResultInfo res;
-            using (var slog = ShowLog ? new Utils.LogStopwatch(string.Format("processing {0}", funcName)) : null) {
+            using (var slog = ShowLog ? new vib.Utils.LogStopwatch(string.Format("processing {0}", funcName)) : null) {
                  res = func();
                 if (ShowLog) {
                     Log.WriteTotalSize();
@@ -1515,7 +1515,7 @@ namespace amazon.lib {
 		        config.ServiceURL = "http://" + settings.S3ServiceURL;
 	        }
 	        config.SignatureVersion = "4"; //s3-sig-v4-aws
-	        config.ConnectionLimit = Utils.GlobalConfig.GetConnectionLimit();
+	        config.ConnectionLimit = vib.Utils.GlobalConfig.GetConnectionLimit();
 	        config.Timeout = config.ReadWriteTimeout = new TimeSpan(2, 5, 0);
 
             Log.Write("S3 Config : timeout={0}ms, MaxIdleTime={1}/{2}ms", config.Timeout, config.MaxIdleTime, ServicePointManager.MaxServicePointIdleTime);
@@ -1857,7 +1857,7 @@ namespace amazon.lib {
                             response.DeletedObjects.Add(new DeletedObject { Key = keyVersion.Key });
                             string dir = Path.GetDirectoryName(filePath);
                             string fileName = Path.GetFileName(keyVersion.Key);
-                            string metaPath = Utils.ChangeExtension(Path.Combine(dir, fileName), MetadataExt);
+                            string metaPath = vib.Utils.ChangeExtension(Path.Combine(dir, fileName), MetadataExt);
                             if (File.Exists(metaPath)) {
                                 File.Delete(metaPath);
                             }
@@ -1947,7 +1947,7 @@ namespace amazon.lib {
                 var fi = new System.IO.FileInfo(filePath);
                 string dir = Path.GetDirectoryName(filePath);
                 string fileName = Path.GetFileName(request.Key);
-                string metaPath = Utils.ChangeExtension(Path.Combine(dir, fileName), MetadataExt);
+                string metaPath = vib.Utils.ChangeExtension(Path.Combine(dir, fileName), MetadataExt);
                 NameValueCollection metadata;
                 TryReadMetadata(metaPath, out metadata);
                 if (metadata != null) {
@@ -1993,7 +1993,7 @@ namespace amazon.lib {
             }
 
             private string GetKey(System.IO.FileInfo fi) {
-                string key = Utils.MakeRelativePath(destDir, fi.FullName);
+                string key = vib.Utils.MakeRelativePath(destDir, fi.FullName);
                 key = key.Replace('\\', '/');
                 return key;
             }
@@ -2001,13 +2001,13 @@ namespace amazon.lib {
             public ListObjectsResponse EndListObjects(IAsyncResult asyncResult) {
                 var result = (System.Runtime.Remoting.Messaging.AsyncResult)asyncResult;
                 var getFiles = (GetFilesDelegate)result.AsyncDelegate;
-                using (new Utils.LogStopwatch("EndListObjects")) {
+                using (new vib.Utils.LogStopwatch("EndListObjects")) {
                     try {
                         string[] files = getFiles.EndInvoke(asyncResult);
                         var lst = new ListObjectsResponse();
                         lst.S3Objects.Capacity = files.Length;
                         var fileList = new List<string>(files);
-                        Utils.Parallel.ForEach(fileList, file => {
+                        vib.Utils.Parallel.ForEach(fileList, file => {
                             var fi = new System.IO.FileInfo(file);
                             if (string.Equals(fi.Extension, MetadataExt, StringComparison.OrdinalIgnoreCase)) {
                                 return;
@@ -2111,7 +2111,7 @@ namespace amazon.lib {
                     Directory.CreateDirectory(dir);
                 }
                 if (request.Metadata.Count > 0) {
-                    string metaPath = Utils.ChangeExtension(Path.Combine(dir, fileName), MetadataExt);
+                    string metaPath = vib.Utils.ChangeExtension(Path.Combine(dir, fileName), MetadataExt);
                     if (File.Exists(metaPath)) {
                         File.Delete(metaPath);
                     }

@@ -180,11 +180,14 @@ namespace vim
 	public class TrackLocation
 	{
 		public string file_name;
+		/// <summary>The track's length and its first frame (preview image name).</summary>
+		public float durationMS;
+		public string firstFrame;
 		public List<ItemLocation> items = new List<ItemLocation>();
 
 		public static byte[] SerializeToBytes(TrackLocation l)
 		{
-			return Pb.ToBytes(l, (s, x) => { Pb.String(s, 1, x.file_name); LocationList.Write(s, 2, x.items); });
+			return Pb.ToBytes(l, (s, x) => { Pb.String(s, 1, x.file_name); LocationList.Write(s, 2, x.items); Pb.Double(s, 3, x.durationMS); Pb.String(s, 4, x.firstFrame); });
 		}
 
 		public static TrackLocation Deserialize(byte[] buf)
@@ -194,6 +197,8 @@ namespace vim
 			Pb.Read(buf, (f, w, s) =>
 			{
 				if (f == 1) { l.file_name = Pb.ReadString(s); return true; }
+				if (f == 3) { l.durationMS = (float)Pb.ReadDouble(s); return true; }
+				if (f == 4) { l.firstFrame = Pb.ReadString(s); return true; }
 				return LocationList.Read(f, 2, s, ref items);
 			});
 			l.items = items ?? new List<ItemLocation>();

@@ -12,6 +12,10 @@ namespace vim
 		{
 			raw = 0,
 			zip = 1,
+			/// <summary>The elements are files of their own (not spans of one blob).</summary>
+			separated_files = 2,
+			/// <summary>An asset bundle of the viewer.</summary>
+			bundle = 3,
 		}
 
 		public string path;
@@ -116,6 +120,9 @@ namespace vim
 	{
 		public int DB_SceneIndex;
 		public long DB_PropsId;
+		/// <summary>Its object's description (index in objectsDescrip) and the entry in it (-1: none).</summary>
+		public int obj_descriptor_index = -1;
+		public int descriptor_index = -1;
 	}
 
 	/// <summary>Where the project stands on the earth.</summary>
@@ -177,7 +184,7 @@ namespace vim
 			writeStored(stream, 9, d.colliders);
 			writeStored(stream, 10, d.objectsDescrip);
 			foreach (var o in d.objectsCollider)
-				Pb.Bytes(stream, 11, Pb.ToBytes(o, (s, x) => { Pb.Long(s, 1, x.DB_SceneIndex); Pb.Long(s, 2, x.DB_PropsId); }));
+				Pb.Bytes(stream, 11, Pb.ToBytes(o, (s, x) => { Pb.Long(s, 1, x.DB_SceneIndex); Pb.Long(s, 2, x.DB_PropsId); Pb.Long(s, 3, x.obj_descriptor_index + 1); Pb.Long(s, 4, x.descriptor_index + 1); }));
 			if (d.tree_objects != null) Pb.Bytes(stream, 12, Pb.ToBytes<StoredDef>(d.tree_objects, StoredDef.Write));
 			if (d.tree_colliders != null) Pb.Bytes(stream, 13, Pb.ToBytes<StoredDef>(d.tree_colliders, StoredDef.Write));
 			var l = d.project_location ?? new SProjectLocation();
@@ -218,6 +225,8 @@ namespace vim
 						{
 							if (f2 == 1) { oc.DB_SceneIndex = Pb.ReadInt(s2); return true; }
 							if (f2 == 2) { oc.DB_PropsId = Pb.ReadLong(s2); return true; }
+							if (f2 == 3) { oc.obj_descriptor_index = Pb.ReadInt(s2) - 1; return true; }
+							if (f2 == 4) { oc.descriptor_index = Pb.ReadInt(s2) - 1; return true; }
 							return false;
 						});
 						d.objectsCollider.Add(oc);

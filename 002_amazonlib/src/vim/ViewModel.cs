@@ -116,6 +116,12 @@ namespace vim
 			return JsonMapper.ToObject<SViewPoint>(System.Text.Encoding.UTF8.GetString(data));
 		}
 
+		public static SViewPoint Deserialize(Stream stream)
+		{
+			using (var reader = new StreamReader(stream))
+				return JsonMapper.ToObject<SViewPoint>(reader.ReadToEnd());
+		}
+
 		/// <summary>Reads a view written length-delimited (after an operation) into vp.</summary>
 		public static SViewPoint DeserializeLengthDelimited(Stream stream, SViewPoint vp)
 		{
@@ -245,11 +251,15 @@ namespace vim
 		/// <summary>Folder the tiles are kept in.</summary>
 		public string folder;
 
-		/// <summary>A tile's image as a stream (null when it is not there).</summary>
-		public Stream RequestTile(string tileId)
+		/// <summary>Reads a tile's image on a worker thread: answer(stream), null when it is not there.</summary>
+		public IAsyncResult RequestTile(string tileId, Action<Stream> answer)
 		{
 			string path = Path.Combine(folder ?? string.Empty, tileId + SSheet.IMAGE_EXT);
-			return File.Exists(path) ? File.OpenRead(path) : null;
+			return System.Threading.Tasks.Task.Run(() =>
+			{
+				using (var s = File.Exists(path) ? File.OpenRead(path) : null)
+					answer(s);
+			});
 		}
 
 		public void Close()

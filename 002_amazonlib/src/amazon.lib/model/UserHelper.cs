@@ -19,3 +19,24 @@ namespace amazon.lib
 		}
 	}
 }
+
+namespace amazon.lib
+{
+	/// <summary>The access a project's header must give for an operation.</summary>
+	public static class AccessLevel
+	{
+		/// <summary>Committing changes.</summary>
+		public const ProjectAccess WRITE_ACCESS = ProjectAccess.COLLABORATE;
+	}
+
+	/// <summary>The access levels operations need.</summary>
+	public static class ProjectAccessLevel
+	{
+		public const ProjectAccess View = ProjectAccess.VIEW_ONLY;
+		public const ProjectAccess Collaborate = ProjectAccess.COLLABORATE;
+		public const ProjectAccess Edit = ProjectAccess.EDIT;
+		/// <summary>Inviting and removing members, changing their access.</summary>
+		public const ProjectAccess ManageUsers = ProjectAccess.ADMIN;
+		public const ProjectAccess Owner = ProjectAccess.OWNER;
+	}
+}

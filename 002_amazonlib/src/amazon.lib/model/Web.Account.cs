@@ -44,10 +44,15 @@ namespace amazon.lib
 		/// <summary>Whether a ticket is still accepted by the server.</summary>
 		public static Result CheckTicket(ITicket ticket)
 		{
-			if (ticket == null)
+			return ticket == null ? Result.ERROR_NO_CREDENTIALS : CheckTicket(ticket.Value);
+		}
+
+		public static Result CheckTicket(string ticketValue)
+		{
+			if (string.IsNullOrEmpty(ticketValue))
 				return Result.ERROR_NO_CREDENTIALS;
 			Result res;
-			Request(Methods.userCheckTicket, out res, TICKET_TAG, ticket.Value);
+			Request(Methods.userCheckTicket, out res, TICKET_TAG, ticketValue);
 			return res;
 		}
 
@@ -104,13 +109,13 @@ namespace amazon.lib
 		}
 
 		/// <summary>The storage user of the current account for a new project (on a licence, or the user's own).</summary>
-		internal static ResultInfo CreateUserForNewProject(out User user, vib.Project project, int licenseId)
+		internal static ResultInfo CreateUserForNewProject(out User user, vib.Project project, string licenseId)
 		{
 			var res = User.GetUser(out user, false, project.Params.bucketName);
-			if (!res.IsOk || licenseId < 0)
+			if (!res.IsOk || string.IsNullOrEmpty(licenseId))
 				return res;
 			ResultInfo lic;
-			Request(Methods.licenseTeam, out lic, "lid", licenseId.ToString(), PROJECT_ID_TAG, project.Params.bucketName ?? string.Empty);
+			Request(Methods.licenseTeam, out lic, "lid", licenseId, PROJECT_ID_TAG, project.Params.bucketName ?? string.Empty);
 			return lic.IsSucceeded ? res : lic;
 		}
 	}

@@ -293,11 +293,16 @@ namespace amazon.lib
 		/// <summary>Posts a method with its name/value parameters and files; returns the answer's JSON.</summary>
 		public static JsonData Request(Methods method, List<MultipartFormDataItem> files, out ResultInfo resInfo, params string[] prms)
 		{
+			return request(method, files, TimeoutMs, out resInfo, prms);
+		}
+
+		static JsonData request(Methods method, List<MultipartFormDataItem> files, int timeoutMs, out ResultInfo resInfo, string[] prms)
+		{
 			string url = null;
 			try
 			{
 				url = methodUrl(method);
-				var request = createRequest(url, "POST", TimeoutMs);
+				var request = createRequest(url, "POST", timeoutMs);
 				if (files != null && files.Count > 0)
 					writeMultipart(request, files, prms);
 				else
@@ -340,6 +345,12 @@ namespace amazon.lib
 		public static JsonData Request(Methods method, out ResultInfo resInfo, params string[] prms)
 		{
 			return Request(method, null, out resInfo, prms);
+		}
+
+		/// <summary>A request with its own timeout (ms).</summary>
+		public static JsonData Request(Methods method, int timeoutMs, out ResultInfo resInfo, params string[] prms)
+		{
+			return request(method, null, timeoutMs > 0 ? timeoutMs : TimeoutMs, out resInfo, prms);
 		}
 
 		public static JsonData Request(Methods method, out Result res, params string[] prms)

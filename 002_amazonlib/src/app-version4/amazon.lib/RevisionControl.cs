@@ -427,7 +427,7 @@ namespace amazon.lib
 			throw new NotSupportedException();
 		}
 
-		public static vib.Project Update(vib.ProjectReference reference, out ResultInfo res, out bool projectUpdated, bool sendStats, int revision, vib.ProgressAsyncInterface progress = null)
+		public static vib.Project Update(vib.ProjectReference reference, out ResultInfo res, out bool projectUpdated, bool sendStats = true, int revision = -1, vib.ProgressAsyncInterface progress = null)
 		{
 			BelbevikProjectInfo info;
 			res = BelbevikProject.GetHeader(reference, out info);

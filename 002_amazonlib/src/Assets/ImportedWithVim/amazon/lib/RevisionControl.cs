@@ -1,3 +1,4 @@
+using static amazon.lib.S3Sample;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -160,7 +161,7 @@ namespace amazon.lib
 
                     while (iFile < files.Length)
                     {
-                        FileInfo fi = files[iFile];
+                        System.IO.FileInfo fi = files[iFile];
 
                         try
                         {
