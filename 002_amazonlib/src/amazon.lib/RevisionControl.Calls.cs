@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace amazon.lib
 {
@@ -14,6 +15,29 @@ namespace amazon.lib
 		private static Result ProcessException(Exception e, BelbevikProject project, bool disposeEnabled)
 		{
 			return ProcessException(e, project, disposeEnabled, Result.ExceptionError);
+		}
+
+		/// <summary>Makes the short names of changed files for a commit's comment (amazon.res piece: its
+		/// NameMakerDelegate); the names of one list follow its annotation, comma-separated.</summary>
+		class FileItemNameMaker
+		{
+			public vib.Project.FileType fileType;
+			public string ss = string.Empty;
+			int i;
+
+			public void makeFileNameDelegate(List<string> list, string sAnnot)
+			{
+				if (list.Count == 0)
+					return;
+				ss += sAnnot;
+				foreach (string name in list)
+				{
+					if (i > 0)
+						ss += ',';
+					ss += extractName(name, fileType);
+					i++;
+				}
+			}
 		}
 
 		private static ResultInfo ProcessExceptionInfo(Exception e, BelbevikProject project)

@@ -138,12 +138,12 @@ namespace amazon.lib
 		}
 
 		/// <summary>The ids of the chunks a category gained (null when the changes are unknown: all are to be taken).</summary>
-		public static List<ulong> GetInsertedChunks(IDictionary<string, Changes> categoryChanges, string category)
+		public static HashSet<ulong> GetInsertedChunks(IDictionary<string, Changes> categoryChanges, string category)
 		{
 			Changes changes;
 			if (categoryChanges == null || !categoryChanges.TryGetValue(category, out changes))
 				return null;
-			var ids = new List<ulong>();
+			var ids = new HashSet<ulong>();
 			if (changes.inserted != null)
 				foreach (var s in changes.inserted)
 				{

@@ -80,6 +80,19 @@ namespace amazon.lib
 				counter.Flush();
 		}
 
+		/// <summary>Moves the value on by delta, for a part whose unpacked size per byte is sizeRatio.</summary>
+		public void Increment(float delta, string message, float sizeRatio)
+		{
+			SizeRatio = sizeRatio;
+			SetValue(value + delta, message);
+		}
+
+		/// <summary>The value an inner transfer reports (0..1), with its message, size and what it is.</summary>
+		public void SetInner(float innerValue, string message, string size, object description)
+		{
+			SetValue(innerValue, string.Format("{0} {1} {2}", message, size, description).Trim());
+		}
+
 		public override string ToString()
 		{
 			return string.Format("{0} {1:0.##}", Name, value);

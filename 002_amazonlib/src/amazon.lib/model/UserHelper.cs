@@ -40,3 +40,20 @@ namespace amazon.lib
 		public const ProjectAccess Owner = ProjectAccess.OWNER;
 	}
 }
+
+namespace amazon.lib
+{
+	public static class BucketExtensions
+	{
+		/// <summary>A cloud project id (bucket name): 3-63 lower-case letters, digits, dots and dashes, starting and ending with a letter or digit.</summary>
+		public static bool isValidBucket(this string bucketName)
+		{
+			if (string.IsNullOrEmpty(bucketName) || bucketName.Length < 3 || bucketName.Length > 63)
+				return false;
+			foreach (char c in bucketName)
+				if (!(c >= 'a' && c <= 'z' || c >= '0' && c <= '9' || c == '.' || c == '-'))
+					return false;
+			return char.IsLetterOrDigit(bucketName[0]) && char.IsLetterOrDigit(bucketName[bucketName.Length - 1]);
+		}
+	}
+}

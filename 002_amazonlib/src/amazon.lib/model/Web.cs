@@ -517,6 +517,27 @@ namespace amazon.lib
 			}
 		}
 
+		/// <summary>Copies what an address serves into a stream, with the response headers into metadata (if given) and progress to 1 when done.</summary>
+		public static Result downloadStream(string url, Stream output, NameValueCollection metadata, BelbevikProgressArgs progress)
+		{
+			try
+			{
+				var request = createRequest(url, "GET", TimeoutMs);
+				using (var response = request.GetResponse())
+				using (var s = response.GetResponseStream())
+				{
+					if (metadata != null) metadata.Add(response.Headers);
+					s.CopyTo(output);
+				}
+				if (progress != null) progress.SetValue(1f);
+				return Result.OK;
+			}
+			catch (Exception e)
+			{
+				return fromException(e).res;
+			}
+		}
+
 		/// <summary>Downloads an address into a file on a worker thread, retried; answer(result, response headers, completedSynchronously).</summary>
 		public static void DownloadFileTry(string url, string outputFileName, int timeoutMs, Action<ResultInfo, NameValueCollection, bool> answer)
 		{

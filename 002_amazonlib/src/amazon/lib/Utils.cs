@@ -2803,7 +2803,7 @@ namespace amazon.lib
             return output;
         }
 
-        internal static Stream CompressToChunkedStream(Stream s, BelbevikProgressArgs progress)
+        internal static Stream CompressToChunkedStream(this Stream s, BelbevikProgressArgs progress)
         {
             var output = new MindTouch.IO.ChunkedMemoryStream();
             var compress_stream = new ICSharpCode.SharpZipLib.Zip.Compression.Streams.DeflaterOutputStream(output);
@@ -2898,7 +2898,7 @@ namespace amazon.lib
             }
         }
 
-        internal static MindTouch.IO.ChunkedMemoryStream Decompress2ChunkedStream(Stream input, byte[] tmp_buffer = null, MindTouch.IO.ChunkedMemoryStream tmpDecompStream = null)
+        internal static MindTouch.IO.ChunkedMemoryStream Decompress2ChunkedStream(this Stream input, byte[] tmp_buffer = null, MindTouch.IO.ChunkedMemoryStream tmpDecompStream = null)
         {
             if (input.CanSeek)
                 input.Position = 0;

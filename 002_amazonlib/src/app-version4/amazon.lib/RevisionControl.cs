@@ -189,7 +189,7 @@ namespace amazon.lib
 					if ((hideBadProjects && (revisionInfo == null || idInfo == null)))
 						continue;
 
-					S3Sample.ProjectInfo prI = new S3Sample.ProjectInfo();
+					S3Sample.ProjectInfo prI = new S3Sample.ProjectInfo(null);
 					prI.name = (string)titleInfo;
 					prI.revision = -1;
 					pr.TryGetValue("archived", out prI.archived);
