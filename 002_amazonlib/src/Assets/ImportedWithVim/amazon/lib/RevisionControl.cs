@@ -161,7 +161,7 @@ namespace amazon.lib
 
                     while (iFile < files.Length)
                     {
-                        FileInfo fi = files[iFile];
+                        System.IO.FileInfo fi = files[iFile];
 
                         try
                         {
