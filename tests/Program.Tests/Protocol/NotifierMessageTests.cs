@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Notifier.protocol;
@@ -46,6 +47,15 @@ namespace Program.Tests.Protocol
 
 			Assert.Equal(5, read.eventCode.val);
 			Assert.Equal(new byte[] { 9 }, read.args);
+		}
+
+		[Fact]
+		public void TruncatedFrameIsRejected()
+		{
+			var bytes = Msg.SerializeToBytes(new Msg { actorId = new ObjInt(3), args = new byte[10] });
+			Array.Resize(ref bytes, bytes.Length - 3);
+
+			Assert.Throws<EndOfStreamException>(() => Msg.Deserialize(bytes));
 		}
 	}
 }
