@@ -298,7 +298,7 @@ namespace amazon.lib
 										{
 											try
 											{
-												Utils.EnsureDirectory(path_main_root);
+												vib.Utils.EnsureDirectory(path_main_root);
 												File.Move(path, path_main_root);
 											}
 											catch (Exception e)

@@ -133,6 +133,37 @@ namespace vib
 				g.items.RemoveAll(IsJsonString);
 		}
 
+		// every row gets a new uuid: a local project uploaded as a new cloud project shares none with other copies
+		public void Prj4_RenameGuids()
+		{
+			try_transaction_commit(dbc => {
+				foreach (var t in new[] { "project_rev", "content", "document", "documentcontent", "documentpart", "documentpartcontent" })
+					foreach (var id in dbc.QueryScalars<int>("SELECT id FROM " + t))
+						dbc.Execute("UPDATE " + t + " SET uuid = ? WHERE id = ?", Guid.NewGuid().ToString("N"), id);
+				return ResultInfo.Ok;
+			});
+			if (currentProjectRev != null)
+				currentProjectRev = db4.Find<db.ProjectRev>(currentProjectRev.id);
+		}
+
+		// a local project about to be uploaded: its title, scene kind and shared location as the upload gives them
+		public void updateProjectForUploadV4(string name, bool isFullScene, string sharedLocationPath)
+		{
+			Prj4_UpdateTitle(name, true);
+			Prj4_PropSet(db.ProjectPropType.SCENE_VERSION, isFullScene ? 1 : 0);
+			Prj4_PropSet(db.ProjectPropType.storage_path, string.IsNullOrEmpty(sharedLocationPath) ? null : sharedLocationPath);
+			Prj4_PropSet(db.ProjectPropType.storage_type, string.IsNullOrEmpty(sharedLocationPath) ? null : "local");
+			Params.cloudStorage = string.IsNullOrEmpty(sharedLocationPath) ? null : new ProjectParams.CloudStorage { api = "local", localDir = sharedLocationPath };
+			projectReference = null;
+		}
+
+		// when the project was synchronised last
+		public void SetDate(DateTime date)
+		{
+			Params.syncDate = date.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+			writeRevisionParamsLocal(Params.localDate == DateTime.MinValue ? date : Params.localDate, false, true);
+		}
+
 		// writes the parameters (with their author) to the project file
 		public void WriteProjectParams(string author, DateTime date, bool needCommit = false)
 		{

@@ -112,11 +112,12 @@ namespace vib
 		}
 
 		// the title, kept in the project's properties (needCommit: the cloud has to learn it with the next commit)
-		public void Prj4_UpdateTitle(string title, bool needCommit)
+		public amazon.lib.ResultInfo Prj4_UpdateTitle(string title, bool needCommit)
 		{
 			Params.title = title;
-			Prj4_PropSet(db.ProjectPropType.title, title);
-			Prj4_PropSet(db.ProjectPropType.title_need_commit, needCommit);
+			projectReference = null;
+			var res = Prj4_PropSet(db.ProjectPropType.title, title);
+			return res.IsSucceeded ? Prj4_PropSet(db.ProjectPropType.title_need_commit, needCommit) : res;
 		}
 
 		// the parameters of a v4 project from its properties (those of the project file first, when it has them)

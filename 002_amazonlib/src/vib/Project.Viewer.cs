@@ -115,6 +115,8 @@ namespace vib
 					|| db4.Table<db.Document>().Where(r => r.created_project_revision_id == currentProjectRev.id).Count() > 0);
 		}
 
+		public bool prj4_is_viewer_branch_changed() { return Prj4_IsViewerBranchChanged(); }
+
 		// the viewer's branch records when it changed last
 		public void Prj4_UpdateViewerBranchChanges()
 		{

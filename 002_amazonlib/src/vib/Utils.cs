@@ -250,6 +250,28 @@ namespace vib
 			return sb.ToString().Trim();
 		}
 
+		public static bool TryDeleteFile(string path)
+		{
+			try
+			{
+				if (File.Exists(path))
+					File.Delete(path);
+				return true;
+			}
+			catch (Exception e)
+			{
+				Log.Write("TryDeleteFile '{0}': {1}", path, e.Message);
+				return false;
+			}
+		}
+
+		// "1:02.345" (minutes when there are, seconds, milliseconds)
+		public static string MillisecToString(long ms)
+		{
+			var t = TimeSpan.FromMilliseconds(ms);
+			return t.TotalMinutes >= 1 ? string.Format("{0}:{1:00}.{2:000}", (int)t.TotalMinutes, t.Seconds, t.Milliseconds) : string.Format("{0}.{1:000}s", t.Seconds, t.Milliseconds);
+		}
+
 		public static string DataSizeToString(long size)
 		{
 			return Log.appendSizeString(null, size);

@@ -270,7 +270,7 @@ namespace amazon.lib
                                             {
                                                 using (var fs = System.IO.File.OpenRead(tmpName))
                                                 {
-                                                    var bytes = Utils.Decompress2Bytes(fs);
+                                                    var bytes = Utils.Decompress(fs);
                                                     fs.Close();
                                                     using (var ms = new System.IO.MemoryStream(bytes))
                                                     {

@@ -87,7 +87,7 @@ namespace amazon.lib
                     var it = ar.AsyncState as UploadItem;
                     if (it != null)
                     {
-                        Log.Write("EndUploadItem [{3}] : '{0}', {2}, time={1}", toRelPath(item.LocalPath), Utils.MillisecToString(item.sw.ElapsedMilliseconds), Log.appendSizeString(null, item.size), r);
+                        Log.Write("EndUploadItem [{3}] : '{0}', {2}, time={1}", toRelPath(item.LocalPath), vib.Utils.MillisecToString(item.sw.ElapsedMilliseconds), Log.appendSizeString(null, item.size), r);
                         postUploadFunc(item);
                     }
                     while (uploadState.currentUploadsSize < 104857600L && uploadState.uploadItemsQueue.Count > 0 && uploadState.numUploadTasks < uploadState.max_upload_tasks)
@@ -313,7 +313,7 @@ namespace amazon.lib
                             return r;
                         }
                         if (it.compressed && !it.noRemoveCompress)
-                            Utils.TryDeleteFile(it.localCPath);
+                            vib.Utils.TryDeleteFile(it.localCPath);
                     }
                 }
                 catch

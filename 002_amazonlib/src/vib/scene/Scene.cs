@@ -15,6 +15,12 @@ namespace vib.scene
 		public List<Texture> Textures = new List<Texture>();
 		public List<Light> Lights = new List<Light>();
 		public List<LightMapTexture> LightMaps = new List<LightMapTexture>();
+
+		// the scene's texture of that file (null when there is none)
+		public Texture getTexture(string fileName)
+		{
+			return Textures.Find(t => t.FileName == fileName);
+		}
 	}
 
 	// Reads a scene file (as Serializer writes it) and tells what it finds to its listeners (a SceneBuilder);
