@@ -93,7 +93,7 @@ namespace vib
 				}
 				else
 					lock (zipLock)
-						zip = new ZipFile(new FileStream(path, FileMode.Open, access, FileShare.ReadWrite));
+						zip = new ZipFile(openFile(path, FileMode.Open, access));
 				if (FolderStorage.Exists(FolderPath))
 					storage = FolderStorage.Open(FolderPath);
 				return true;
@@ -105,6 +105,12 @@ namespace vib
 					throw;
 				return false;
 			}
+		}
+
+		// the project file: one holder may write it (the others may only read it while it is held)
+		static FileStream openFile(string path, FileMode mode, FileAccess access)
+		{
+			return new FileStream(path, mode, access, access == FileAccess.Read ? FileShare.ReadWrite : FileShare.Read);
 		}
 
 		// creates an empty project file at path (replacing one that is there)
@@ -121,7 +127,7 @@ namespace vib
 					zos.Finish();
 				}
 				access = writable ? FileAccess.ReadWrite : FileAccess.Read;
-				zip = new ZipFile(new FileStream(path, FileMode.Open, access, FileShare.ReadWrite));
+				zip = new ZipFile(openFile(path, FileMode.Open, access));
 			}
 			if (bucketName != null)
 				Params.bucketName = bucketName;
