@@ -104,6 +104,12 @@ namespace DorviLin
         /// <summary>RPC messages: requests to this process go to the master's link; answers to the link that waits for them.</summary>
         public override void OnInputMsg(AppMirrorClient src, Router.Msg msg)
         {
+            var viewer = src as AppViewerMirrorClient;
+            if ((msg.type & Router.Msg.TYPE_MASK) == Router.Msg.TYPE_DEFAULT && viewer != null && msg.buf != null)
+            {
+                viewer.onViewerMsg(MsgViewer.Deserialize(msg.buf));
+                return;
+            }
             if ((msg.type & Router.Msg.TYPE_MASK) != Router.Msg.TYPE_RPC)
                 return;
             MsgRPC msgRPC = MsgRPC.Deserialize(msg.buf);

@@ -81,6 +81,20 @@ namespace DorviLin
         {
             get { return peer_id; }
         }
+
+        /// <summary>The project the viewer has open (null: none), its window.</summary>
+        public ProjectRef projectRef;
+        public ulong hwnd;
+
+        internal void onViewerMsg(MsgViewer msg)
+        {
+            switch (msg.code)
+            {
+                case MsgViewer.Code.HWND: hwnd = msg.hwnd; break;
+                case MsgViewer.Code.ProjectOpened: projectRef = msg.projectRef; break;
+                case MsgViewer.Code.ProjectClosed: projectRef = null; break;
+            }
+        }
     }
 
     /// <summary>A CAD plugin app (Revit, AutoCAD, ...): its active document, and a second link for large transfers.</summary>
