@@ -322,6 +322,9 @@ namespace vib
 				var link = queryDocumentContent(row.id, db.DocumentContentType.LINK, null);
 				cad.link_responce = link;
 				cad.link = link == null || link.location == null ? null : vim.LinkLocation.Deserialize(link.location);
+				var imp = db4.Table<db.DocumentContent>().Where(r => r.document_id == row.id && r.type == db.DocumentContentType.LOCATION).FirstOrDefault();
+				cad.import_local = imp == null || imp.location == null ? null : vim.ImportLocalLocation.Deserialize(imp.location);
+				cad.Body = cad.body;
 				list.Add(cad);
 			}
 			return list;

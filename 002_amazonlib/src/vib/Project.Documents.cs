@@ -100,6 +100,39 @@ namespace vib
 			// the links of the CAD file's scene (its scene tree)
 			public vim.LinkLocation link;
 			public db.Responce link_responce;
+			// where the CAD file is imported from on this computer, and the schedule of its import (null: none)
+			public vim.ImportLocalLocation import_local;
+
+			// keeps where the CAD file is imported from (save: in the project's database, a LOCATION content)
+			public bool ImportLocalUpdate(vim.ImportLocalLocation location, bool save)
+			{
+				import_local = location;
+				if (!save)
+					return true;
+				if (project == null || project.storage == null)
+					return false;
+				var bytes = vim.ImportLocalLocation.SerializeToBytes(location);
+				int rev = project.currentProjectRev == null ? 0 : project.currentProjectRev.id;
+				lock (project.db4)
+				{
+					var row = project.db4.Table<db.DocumentContent>().Where(r => r.document_id == id && r.type == db.DocumentContentType.LOCATION).FirstOrDefault();
+					if (row == null)
+						project.db4.Insert(new db.DocumentContent { uuid = Guid.NewGuid().ToString("N"), document_id = id, project_revision_id = rev, type = db.DocumentContentType.LOCATION, location = bytes });
+					else
+					{
+						row.location = bytes;
+						project.db4.Update(row);
+					}
+				}
+				return true;
+			}
+
+			// the CAD file at that path is the one this document is imported from
+			public bool IsLocalImported(string path)
+			{
+				return import_local != null && !string.IsNullOrEmpty(import_local.cad_file_path) && !string.IsNullOrEmpty(path)
+					&& string.Equals(System.IO.Path.GetFullPath(import_local.cad_file_path), System.IO.Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase);
+			}
 		}
 
 		// what changed in a document, for the documents-list events
