@@ -74,6 +74,8 @@ namespace vib
 			public float Rotation;
 			// the sheet's description (ports, camera reference) when it has one
 			public vim.SSheet sheet;
+			// the tags the user gave the sheet
+			public List<string> tags = new List<string>();
 			public float ViewScale = 1f;
 			public bool Is3d;
 		}

@@ -162,6 +162,9 @@ namespace vib
 			}
 		}
 
+		// gathers what the statistics tell of the machine (the application sets it)
+		public static Func<SystemInfo> GetHardwareInfo;
+
 		// what the crash and statistics reports tell of the machine
 		public class SystemInfo
 		{
