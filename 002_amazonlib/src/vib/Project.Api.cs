@@ -63,7 +63,7 @@ namespace vib
 			if (id != 0)
 				return Prj4_selectRevisonById(id);
 			currentProjectRev = null;
-			return Prj4_createRevisionBranch(db.ProjectBranchType.ViewPoint, false, true) != null;
+			return Prj4_createRevisionBranch(db.ProjectBranchType.ViewPoint, false, true);
 		}
 
 		public void Prj4_deleteBranches(db.ProjectBranchType type)
@@ -93,7 +93,7 @@ namespace vib
 				Prj4_PropSet(db.ProjectPropType.storage_type, "local");
 			}
 			projectReference = null;
-			var rev = currentProjectRev ?? Prj4_createRevisionBranch(db.ProjectBranchType.LOCAL, false, true);
+			var rev = currentProjectRev ?? createRevisionBranch(db.ProjectBranchType.LOCAL, false, true);
 			writeRevisionParamsLocal(DateTime.Now, true, true);
 			return rev;
 		}

@@ -234,8 +234,15 @@ namespace vib
 
 		// a new branch from the current revision (or the last main one); copyRevisionFiles: the branch gets its
 		// own folder with a copy of the project folder's files; syncProjectToBranch: it becomes the current revision
-		public db.ProjectRev Prj4_createRevisionBranch(db.ProjectBranchType type, bool copyRevisionFiles, bool syncProjectToBranch)
+		public bool Prj4_createRevisionBranch(db.ProjectBranchType type, bool copyRevisionFiles, bool syncProjectToBranch)
 		{
+			return createRevisionBranch(type, copyRevisionFiles, syncProjectToBranch) != null;
+		}
+
+		db.ProjectRev createRevisionBranch(db.ProjectBranchType type, bool copyRevisionFiles, bool syncProjectToBranch)
+		{
+			if (storage == null)
+				return null;
 			var parent = currentProjectRev;
 			if (parent == null)
 			{

@@ -22,6 +22,27 @@ namespace vib.db
 		public string project_version { get; set; }
 		public string home_viewpoint_uuid { get; set; }
 		public long size { get; set; }
+		// how the viewer of this revision is launched (the GUI keeps it)
+		public string viewer_launch_cmd { get; set; }
+
+		// what names the revision: its number for a main revision, else its kind and id
+		[Ignore] public string Name
+		{
+			get
+			{
+				bool main = branch_type == ProjectBranchType.main || branch_type == ProjectBranchType.MAIN || branch_type == ProjectBranchType.Main || branch_type == ProjectBranchType.Trunk;
+				return main ? number.ToString(System.Globalization.CultureInfo.InvariantCulture) : branch_type + "_" + id;
+			}
+		}
+
+		public sealed class ViewerData
+		{
+			readonly ProjectRev rev;
+			internal ViewerData(ProjectRev rev) { this.rev = rev; }
+			public string viewerLaunchCmd { get { return rev.viewer_launch_cmd; } set { rev.viewer_launch_cmd = value; } }
+		}
+
+		[Ignore] public ViewerData viewerData { get { return new ViewerData(this); } }
 	}
 
 	// one row per property type (id); the value is kept as text and read as string, int or bool
