@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using vib;
+
+namespace DorviLin
+{
+    /// <summary>How a CAD app shows a clash when a marker is viewed.</summary>
+    [Flags]
+    public enum ClashView
+    {
+        None = 0,
+        Isolate = 1,
+        SectionBox = 2,
+        Transparent = 4,
+    }
+
+    /// <summary>
+    /// The viewer's app on the service's link (one a process): it holds the lock of the project it has open,
+    /// knows whether another app holds its database, and asks the share service for what the viewer needs.
+    /// </summary>
+    public class ViewerMaster : AppViewerMaster
+    {
+        public static ViewerMaster instance { get; private set; }
+
+        /// <summary>Another app took (true) or left (false) the database of the viewer's project.</summary>
+        public static event Action<bool> OnLockHostDB;
+
+        /// <summary>A marker the CAD app proposed is to be created in the viewer.</summary>
+        public static event Action<vim.SMarker> OnCreateNewMarker;
+
+        const string LockHostDB = "LockHostDB";
+        const string LockHostProject = "LockHostProject";
+
+        ProgressAsyncInterface projectLock;
+        string lockedFolder;
+        vim.SMarker cadMarker;
+        bool connectEnabled = true;
+
+        ViewerMaster(string custom_id)
+            : base(custom_id, 0)
+        {
+        }
+
+        /// <summary>The viewer starts: its app connects to the service (when there is one).</summary>
+        public static void OnAwake()
+        {
+            if (instance != null)
+                return;
+            instance = new ViewerMaster(System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
+            ServiceClient.Singleton.Init(instance, newAppMirror);
+            ServiceClient.Singleton.Begin(10, string.Empty, connected =>
+            {
+                var share = instance.appShare;
+                if (connected && share != null)
+                    share.eventOnLockHost += instance.onLockHost;
+            });
+        }
+
+        public static void OnAppQuit()
+        {
+            if (instance == null)
+                return;
+            instance.LoadedProjectUnLock();
+            ServiceClient.Singleton.End();
+        }
+
+        public static void CreateNewMarker(vim.SMarker marker)
+        {
+            var ev = OnCreateNewMarker;
+            if (ev != null) ev(marker);
+        }
+
+        void onLockHost(string lockHostId, string folder, int peer_id)
+        {
+            if (lockHostId != LockHostDB || !string.Equals(folder, lockedFolder, StringComparison.OrdinalIgnoreCase))
+                return;
+            var ev = OnLockHostDB;
+            if (ev != null) vim.MainThreadActions.Add(() => ev(peer_id != 0));
+        }
+
+        /// <summary>Whether another app (the uploader, the editor) holds the database of the viewer's project.</summary>
+        public bool IsLockHostDB
+        {
+            get
+            {
+                var share = appShare;
+                return share != null && lockedFolder != null && share.IsLockHost(LockHostDB, lockedFolder);
+            }
+        }
+
+        /// <summary>Holds the open project's lock, so the other apps find this viewer for it (without a service: nothing to hold).</summary>
+        public bool LoadedProjectLock(Project project, bool readOnly = false)
+        {
+            LoadedProjectUnLock();
+            if (project == null)
+                return false;
+            lockedFolder = project.GetProjectReference().FolderName;
+            var share = appShare;
+            if (share == null || !ServiceClient.Singleton.IsConnected)
+                return true;
+            projectLock = share.rpc.requestLock(share, "rpcLockHostProject", MsgArg.SerializeToBytes(new MsgArg { asString = lockedFolder }),
+                (prs, peerId) => { }, prs => { }, (prs, peerId) => { }, res => { projectLock = null; });
+            return true;
+        }
+
+        public void LoadedProjectUnLock()
+        {
+            var l = projectLock;
+            projectLock = null;
+            if (l != null)
+                l.CancelRequest();
+            lockedFolder = null;
+        }
+
+        /// <summary>Whether the caches of the working folder may be cleared (no service, or no other app on it).</summary>
+        public bool IsEnableGC()
+        {
+            if (!ServiceClient.Singleton.IsConnected)
+                return true;
+            foreach (var app in ServiceClient.Singleton.apps)
+                if (app is AppMirrorClient && !(app is AppShareMirrorClient) && ((AppCommon)app).IsConnected)
+                    return false;
+            return true;
+        }
+
+        /// <summary>The share service turns a shared folder's path into its UNC form: answer(path), the path itself when it cannot.</summary>
+        public void ValidateUNC(string path, Action<string> answer)
+        {
+            var share = appShare;
+            if (share == null)
+            {
+                answer(path);
+                return;
+            }
+            rpc.request(share, "rpcRequestValidateUNC", MsgArg.SerializeToBytes(new MsgArg { asString = path }), (res, data) =>
+            {
+                string unc = res == RPC.Result.Ok && data != null ? MsgArg.Deserialize(data).asString : null;
+                vim.MainThreadActions.Add(() => answer(string.IsNullOrEmpty(unc) ? path : unc));
+            });
+        }
+
+        /// <summary>Asks the share service to import a model file (IFC, FBX) into the open project.</summary>
+        public void ActivateImport(string path)
+        {
+            var share = appShare;
+            if (share != null)
+                rpc.action("rpcActionActivateImport", MsgArg.SerializeToBytes(new MsgArg { asString = path }), share);
+        }
+
+        /// <summary>Lets the share service connect other apps to this viewer (or not).</summary>
+        public void onEnableConnect(bool enable)
+        {
+            connectEnabled = enable;
+            var share = appShare;
+            if (share != null)
+                rpc.action("rpcOnEnableConnect", MsgArg.SerializeToBytes(new MsgArg { asBool = new MsgArgBool { val = enable } }), share);
+        }
+
+        /// <summary>Asks the share service to stop and start the viewer again (after its folder moved).</summary>
+        public void onExitServiceAndStartViewer()
+        {
+            var share = appShare;
+            if (share != null)
+                rpc.action("rpcOnExitServiceAndStartViewer", null, share);
+        }
+
+        /// <summary>Starts the project editor on the open project (from a button: its caller is ignored).</summary>
+        public void LauchEditor(object caller = null)
+        {
+            var share = appShare;
+            if (share != null)
+                rpc.request(share, "rpcRequestLaunchEditor", MsgArg.SerializeToBytes(new MsgArg { asString = "-from_viewer" }), (res, data) => { });
+        }
+
+        /// <summary>A marker a CAD app sent to be created (kept until the viewer asks for it).</summary>
+        public void rpcActionSMarker(AppCommon from, byte[] data)
+        {
+            var api = vim.SMarkerApi.Deserialize(data);
+            cadMarker = api.markers.Count > 0 ? api.markers[0] : null;
+        }
+
+        public vim.SMarker RequestSMarkerFromCad()
+        {
+            var m = cadMarker;
+            cadMarker = null;
+            return m;
+        }
+    }
+}
