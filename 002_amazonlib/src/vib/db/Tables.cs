@@ -64,6 +64,7 @@ namespace vib.db
 		public string external_uuid { get; set; }
 		public DocumentType type { get; set; }
 		public string name { get; set; }
+		public string description { get; set; }
 		public int created_project_revision_id { get; set; }
 		public int removed_project_revision_id { get; set; }
 	}
@@ -164,5 +165,37 @@ namespace vib.db
 		public string folderName { get; set; }
 		public string revisionName { get; set; }
 		public DateTime date { get; set; }
+	}
+}
+
+// The viewer's object properties database (props.db of a converted project): strings by hash, each object's
+// property keys and values, the objects' property hierarchy and their place in the scene.
+namespace vib.db
+{
+	public class StringsDictionary
+	{
+		[PrimaryKey] public uint Id { get; set; }
+		public string Value { get; set; }
+	}
+
+	public class PropertyKeysValues
+	{
+		public long Id { get; set; }
+		public uint GroupKeyId { get; set; }
+		public uint KeyId { get; set; }
+		public uint ValueId { get; set; }
+	}
+
+	public class ObjectPropertiesHierarchy
+	{
+		public long Id { get; set; }
+		public long ParentProperties { get; set; }
+	}
+
+	public class ObjectsInSceneHierarchy
+	{
+		public long EvvirelId { get; set; }
+		public long PropsId { get; set; }
+		public int SceneIndex { get; set; }
 	}
 }
