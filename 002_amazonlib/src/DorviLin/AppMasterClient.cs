@@ -58,7 +58,7 @@ namespace DorviLin
         }
 
         /// <summary>Asks the share service's uploader to convert a project to the v4 format (its viewer scene too, if asked).</summary>
-        public void requestConvert2to4(vib.ProjectReference projectReference, bool convertViewer, Action<amazon.lib.ResultInfo> answer)
+        public void requestConvert2to4(vib.ProjectReference projectReference, bool convertViewer, Action<amazon.lib.ResultInfo> answer, vib.ProgressAsyncInterface progress = null)
         {
             var share = appShare;
             if (share == null)
@@ -82,7 +82,7 @@ namespace DorviLin
                     var a = UpdaterArgs.Deserialize(data);
                     answer(new amazon.lib.ResultInfo((amazon.lib.Result)a.result, a.result_info));
                 }
-            }, new RPC.ProgressAsync());
+            }, progress ?? new RPC.ProgressAsync());
         }
 
         /// <summary>The share service tells who holds a lock host: [lock host id, folder, peer id (0: free)].</summary>

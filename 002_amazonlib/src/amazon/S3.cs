@@ -25,7 +25,7 @@ using vim;
 using Object = vib.scene.Object;
 
 namespace amazon.lib {
-    public class S3Sample {
+    public partial class S3Sample {
         [System.Flags]
         internal enum ProcessFlags {
             None = 0,

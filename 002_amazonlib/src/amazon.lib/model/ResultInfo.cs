@@ -40,10 +40,10 @@ namespace amazon.lib
 			get { return res == Result.OK; }
 		}
 
-		/// <summary>Succeeded: done, or nothing had to be done.</summary>
+		/// <summary>Succeeded: done, or done with a remark (not changed, skipped, a warning: the results above 0).</summary>
 		public bool IsSucceeded
 		{
-			get { return res == Result.OK || res == Result.NotChanged || res == Result.Skipped || res == Result.SKIP; }
+			get { return res >= Result.OK; }
 		}
 
 		/// <summary>The result and its text for the RPC link (the exception travels as its message).</summary>
