@@ -212,7 +212,7 @@ namespace amazon.lib
                 foreach (KeyValuePair<string, vim.BlobDef> file in itemFiles)
                 {
                     string fullCloudObjectName = cloudPathName + file.Value.hash.ToString(CultureInfo.InvariantCulture);
-                    var objinfo = S3Sample.GetObjectInfo(fullCloudObjectName);
+                    var objinfo = S3Sample.GetObjectInfo(fullCloudObjectName, false);
                     if (objinfo != null)
                     {
                         totalFilesSize += objinfo.size;

@@ -49,6 +49,14 @@ public static class Log
 		Write(args == null || args.Length == 0 ? format : string.Format(format, args));
 	}
 
+	// a line about a transfer of size bytes (counted while counting)
+	public static void Write(int size, string format, params object[] args)
+	{
+		if (counting)
+			Interlocked.Add(ref countedBytes, size);
+		Write(format, args);
+	}
+
 	// a detail line (the same log)
 	public static void Write1(string format, params object[] args)
 	{

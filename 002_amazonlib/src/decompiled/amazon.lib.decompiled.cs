@@ -590,7 +590,7 @@ namespace amazon.lib
 		public override IDisposable CreateClient(out Result res, bool finishS3TaskOnDispose = true)
 		{
 			User user;
-			res = User.GetUser(null, out user, force: false, base.Params.bucketName);
+			res = User.GetUser(null, out user, false, base.Params.bucketName);
 			if (user == null)
 			{
 				return null;
@@ -657,7 +657,7 @@ namespace amazon.lib
 					int num2 = 3;
 					while (true)
 					{
-						data = Web.Request(Web.Methods.projectGet, out var res, requestParams.Get());
+						data = Web.Request(Web.Methods.projectGet, out ResultInfo res, requestParams.Get());
 						if (res.res == Result.OK)
 						{
 							break;

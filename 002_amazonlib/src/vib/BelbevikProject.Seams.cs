@@ -9,6 +9,9 @@ namespace amazon.lib
 	// update's saving of document part contents (fo, with its outer scope fd).
 	internal partial class BelbevikProject
 	{
+		// the project keeps only a reduced set of its files locally (the rest stays in the cloud)
+		internal bool FileSystemReduced { get { return !Params.SyncVimed; } }
+
 		private sealed partial class er
 		{
 			public BelbevikProject zx;

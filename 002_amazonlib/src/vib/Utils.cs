@@ -225,6 +225,29 @@ namespace vib
 		{
 		}
 
+		// work on many items at once, as many at a time as the configuration allows
+		public static class Parallel
+		{
+			public static void ForEach<T>(IEnumerable<T> items, Action<T> action)
+			{
+				ForEach(items, action, GlobalConfig.GetConnectionLimit());
+			}
+
+			public static void ForEach<T>(IEnumerable<T> items, Action<T> action, int maxAtATime)
+			{
+				var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, maxAtATime) };
+				System.Threading.Tasks.Parallel.ForEach(items, options, action);
+			}
+		}
+
+		// path relative to the folder fromDir (path itself when it is not under it)
+		public static string MakeRelativePath(string fromDir, string path)
+		{
+			var root = Path.GetFullPath(fromDir).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
+			var full = Path.GetFullPath(path);
+			return full.StartsWith(root, StringComparison.Ordinal) ? full.Substring(root.Length) : path;
+		}
+
 		public static void EnsureDirectory(string path)
 		{
 			if (!string.IsNullOrEmpty(path) && !Directory.Exists(path))

@@ -252,8 +252,8 @@ namespace amazon.lib
 					try {
 						string s3Key = MakeItemPath(fileType, names[i]);
 						MemoryStream ms = new MemoryStream();
-						var result = S3Sample.ReadingAnObject(s3Key, ms, "", progress.Child(progressStep));
-						if(result == Result.OK) {
+						var result = S3Sample.ReadingAnObject(s3Key, ms, "");
+						if(result) {
 							ms.Position = 0;
 							streams[i] = ms;
 						}
@@ -291,7 +291,7 @@ namespace amazon.lib
 			using(var szFile = GetItemStreamCopy(shortName, out vimed, FileType.TRACK)) {
 				if(szFile != null) {
 					var compressedStream = Utils.Compress(szFile.GetBuffer(), (int)szFile.Length);
-					S3Sample.BeginWritingAnObject(MakeItemPath(FileType.TRACK, shortName), compressedStream, callback: ar => {
+					S3Sample.BeginWritingAnObject(MakeItemPath(FileType.TRACK, shortName), compressedStream, "", callback: ar => {
 						compressedStream.Dispose();
 						}, metadata: metadata);
 				}
@@ -343,7 +343,7 @@ namespace amazon.lib
 				return id;
 			}
 			S3Sample.BeginWritingAnObject(title, 
-				stream, 
+				stream, "", 
 				metadata: new[] { "hash", entryId}, 
 				callback: ar => {
 					stream.Dispose();
@@ -407,7 +407,7 @@ namespace amazon.lib
 						if(fileType == FileType.TRACK) {
 							ProcessTrackEntry(miscFileName, ref szFile, ref metadata);
 						}
-						S3Sample.BeginWritingAnObject(miscFileName, szFile, 
+						S3Sample.BeginWritingAnObject(miscFileName, szFile, "", 
 							metadata: metadata, 
 							callback: ar => {
 							szFile.Dispose();
@@ -449,7 +449,7 @@ namespace amazon.lib
 				foreach(var tn in remotedThumbnails) {
 					if(tn.StartsWith(thumbName)) {
 						ms = new MemoryStream();
-						S3Sample.ReadingAnObject(thumbName, ms);
+						S3Sample.ReadingAnObject(thumbName, ms, "");
 						SaveItem(filename, null, FileType.UNDEFINED, mark, ms);
 						break;
 					}

@@ -1248,7 +1248,7 @@ namespace amazon.lib
                         Serializer.Write(mesh, w);
                         using (var compressed = Utils.Compress(ms.GetBuffer(), (int)ms.Length))
                         {
-                            bw.Add(mesh.Hash.ToString(), compressed, MeshesCategory);
+                            bw.Add(mesh.Hash.ToString(), compressed, MeshesCategory, null);
                         }
 
                         item.IncrementProgress();
@@ -1295,7 +1295,7 @@ namespace amazon.lib
 
         private void AddStatisticEntry(string category, int nObjects, long size = 0, bool bLoad = false)
         {
-            Statistics.Instance.Add("scene" + (bLoad ? "Update" : "Commit") + "_" + GetHashCode().ToString(System.Globalization.CultureInfo.InvariantCulture), category, nObjects, size);
+            vim.Statistics.Instance.Add("scene" + (bLoad ? "Update" : "Commit") + "_" + GetHashCode().ToString(System.Globalization.CultureInfo.InvariantCulture), category, nObjects, size);
         }
     }
 }
