@@ -162,6 +162,9 @@ namespace vib
 			}
 		}
 
+		// gathers what the statistics tell of the machine (the application sets it)
+		public static Func<SystemInfo> GetHardwareInfo;
+
 		// what the crash and statistics reports tell of the machine
 		public class SystemInfo
 		{
@@ -222,6 +225,29 @@ namespace vib
 		{
 		}
 
+		// work on many items at once, as many at a time as the configuration allows
+		public static class Parallel
+		{
+			public static void ForEach<T>(IEnumerable<T> items, Action<T> action)
+			{
+				ForEach(items, action, GlobalConfig.GetConnectionLimit());
+			}
+
+			public static void ForEach<T>(IEnumerable<T> items, Action<T> action, int maxAtATime)
+			{
+				var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, maxAtATime) };
+				System.Threading.Tasks.Parallel.ForEach(items, options, action);
+			}
+		}
+
+		// path relative to the folder fromDir (path itself when it is not under it)
+		public static string MakeRelativePath(string fromDir, string path)
+		{
+			var root = Path.GetFullPath(fromDir).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
+			var full = Path.GetFullPath(path);
+			return full.StartsWith(root, StringComparison.Ordinal) ? full.Substring(root.Length) : path;
+		}
+
 		public static void EnsureDirectory(string path)
 		{
 			if (!string.IsNullOrEmpty(path) && !Directory.Exists(path))
@@ -248,6 +274,28 @@ namespace vib
 			foreach (var c in name)
 				sb.Append(Array.IndexOf(invalidFileChars, c) >= 0 || c == '#' || c == '&' ? '_' : c);
 			return sb.ToString().Trim();
+		}
+
+		public static bool TryDeleteFile(string path)
+		{
+			try
+			{
+				if (File.Exists(path))
+					File.Delete(path);
+				return true;
+			}
+			catch (Exception e)
+			{
+				Log.Write("TryDeleteFile '{0}': {1}", path, e.Message);
+				return false;
+			}
+		}
+
+		// "1:02.345" (minutes when there are, seconds, milliseconds)
+		public static string MillisecToString(long ms)
+		{
+			var t = TimeSpan.FromMilliseconds(ms);
+			return t.TotalMinutes >= 1 ? string.Format("{0}:{1:00}.{2:000}", (int)t.TotalMinutes, t.Seconds, t.Milliseconds) : string.Format("{0}.{1:000}s", t.Seconds, t.Milliseconds);
 		}
 
 		public static string DataSizeToString(long size)

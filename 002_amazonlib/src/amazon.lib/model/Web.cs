@@ -293,11 +293,16 @@ namespace amazon.lib
 		/// <summary>Posts a method with its name/value parameters and files; returns the answer's JSON.</summary>
 		public static JsonData Request(Methods method, List<MultipartFormDataItem> files, out ResultInfo resInfo, params string[] prms)
 		{
+			return request(method, files, TimeoutMs, out resInfo, prms);
+		}
+
+		static JsonData request(Methods method, List<MultipartFormDataItem> files, int timeoutMs, out ResultInfo resInfo, string[] prms)
+		{
 			string url = null;
 			try
 			{
 				url = methodUrl(method);
-				var request = createRequest(url, "POST", TimeoutMs);
+				var request = createRequest(url, "POST", timeoutMs);
 				if (files != null && files.Count > 0)
 					writeMultipart(request, files, prms);
 				else
@@ -340,6 +345,12 @@ namespace amazon.lib
 		public static JsonData Request(Methods method, out ResultInfo resInfo, params string[] prms)
 		{
 			return Request(method, null, out resInfo, prms);
+		}
+
+		/// <summary>A request with its own timeout (ms).</summary>
+		public static JsonData Request(Methods method, int timeoutMs, out ResultInfo resInfo, params string[] prms)
+		{
+			return request(method, null, timeoutMs > 0 ? timeoutMs : TimeoutMs, out resInfo, prms);
 		}
 
 		public static JsonData Request(Methods method, out Result res, params string[] prms)
@@ -499,6 +510,27 @@ namespace amazon.lib
 					s.CopyTo(output);
 					return Result.OK;
 				}
+			}
+			catch (Exception e)
+			{
+				return fromException(e).res;
+			}
+		}
+
+		/// <summary>Copies what an address serves into a stream, with the response headers into metadata (if given) and progress to 1 when done.</summary>
+		public static Result downloadStream(string url, Stream output, NameValueCollection metadata, BelbevikProgressArgs progress)
+		{
+			try
+			{
+				var request = createRequest(url, "GET", TimeoutMs);
+				using (var response = request.GetResponse())
+				using (var s = response.GetResponseStream())
+				{
+					if (metadata != null) metadata.Add(response.Headers);
+					s.CopyTo(output);
+				}
+				if (progress != null) progress.SetValue(1f);
+				return Result.OK;
 			}
 			catch (Exception e)
 			{

@@ -22,6 +22,27 @@ namespace vib.db
 		public string project_version { get; set; }
 		public string home_viewpoint_uuid { get; set; }
 		public long size { get; set; }
+		// how the viewer of this revision is launched (the GUI keeps it)
+		public string viewer_launch_cmd { get; set; }
+
+		// what names the revision: its number for a main revision, else its kind and id
+		[Ignore] public string Name
+		{
+			get
+			{
+				bool main = branch_type == ProjectBranchType.main || branch_type == ProjectBranchType.MAIN || branch_type == ProjectBranchType.Main || branch_type == ProjectBranchType.Trunk;
+				return main ? number.ToString(System.Globalization.CultureInfo.InvariantCulture) : branch_type + "_" + id;
+			}
+		}
+
+		public sealed class ViewerData
+		{
+			readonly ProjectRev rev;
+			internal ViewerData(ProjectRev rev) { this.rev = rev; }
+			public string viewerLaunchCmd { get { return rev.viewer_launch_cmd; } set { rev.viewer_launch_cmd = value; } }
+		}
+
+		[Ignore] public ViewerData viewerData { get { return new ViewerData(this); } }
 	}
 
 	// one row per property type (id); the value is kept as text and read as string, int or bool
@@ -64,6 +85,7 @@ namespace vib.db
 		public string external_uuid { get; set; }
 		public DocumentType type { get; set; }
 		public string name { get; set; }
+		public string description { get; set; }
 		public int created_project_revision_id { get; set; }
 		public int removed_project_revision_id { get; set; }
 	}
@@ -164,5 +186,37 @@ namespace vib.db
 		public string folderName { get; set; }
 		public string revisionName { get; set; }
 		public DateTime date { get; set; }
+	}
+}
+
+// The viewer's object properties database (props.db of a converted project): strings by hash, each object's
+// property keys and values, the objects' property hierarchy and their place in the scene.
+namespace vib.db
+{
+	public class StringsDictionary
+	{
+		[PrimaryKey] public uint Id { get; set; }
+		public string Value { get; set; }
+	}
+
+	public class PropertyKeysValues
+	{
+		public long Id { get; set; }
+		public uint GroupKeyId { get; set; }
+		public uint KeyId { get; set; }
+		public uint ValueId { get; set; }
+	}
+
+	public class ObjectPropertiesHierarchy
+	{
+		public long Id { get; set; }
+		public long ParentProperties { get; set; }
+	}
+
+	public class ObjectsInSceneHierarchy
+	{
+		public long EvvirelId { get; set; }
+		public long PropsId { get; set; }
+		public int SceneIndex { get; set; }
 	}
 }
