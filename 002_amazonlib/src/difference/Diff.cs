@@ -19,7 +19,7 @@ namespace difference
         }
 
         /// <summary>Above this many edits the middle part is taken as replaced whole (keeps the search's memory bounded).</summary>
-        public static int MaxEdits = 4096;
+        public static int MaxEdits = 2048;
 
         public static Item[] DiffText(string textA, string textB)
         {
