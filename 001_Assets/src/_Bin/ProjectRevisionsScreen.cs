@@ -2,7 +2,7 @@ using UnityEngine;
 using aux;
 using amazon.lib;
 using application.logic;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
 namespace ui.screens {
 public sealed partial class ProjectRevisionsScreen: ui.common.Screen {

@@ -1,4 +1,4 @@
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using UnityEngine;
 
 namespace ui.common

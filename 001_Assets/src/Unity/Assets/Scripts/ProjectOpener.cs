@@ -420,12 +420,12 @@ public sealed partial class ProjectOpener : MonoBehaviour
         }
     }
 
-    public bool Open(RevisionControl.ProjectItem item, bool loadCacheOnly = false)
+    public bool Open(amazon.lib.RevisionControl.ProjectItem item, bool loadCacheOnly = false)
     {
         return Open(item, -1, null, loadCacheOnly);
     }
 
-    public bool Open(RevisionControl.ProjectItem item, int revision, string version = null, bool loadCacheOnly = false)
+    public bool Open(amazon.lib.RevisionControl.ProjectItem item, int revision, string version = null, bool loadCacheOnly = false)
     {
         if (item == null) return false;
         bool open = Open(item.Title, item.Reference, revision, version, loadCacheOnly);
@@ -1649,7 +1649,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         ProjectTitle = LoadedProject.Title;
     }
 
-    private IEnumerable<float> makeCurrent(RevisionControl.ProjectItem item, int revision, string version)
+    private IEnumerable<float> makeCurrent(amazon.lib.RevisionControl.ProjectItem item, int revision, string version)
     {
 
         while (Singleton<RevisionControl>.Instance.Is_BackgroudUpdateProject())
@@ -1845,7 +1845,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         LoadedProject = project;
     }
 
-    public bool MakeCurrent(RevisionControl.ProjectItem item, int revision, string version)
+    public bool MakeCurrent(amazon.lib.RevisionControl.ProjectItem item, int revision, string version)
     {
         if (item == null || Buzy) return false;
 
