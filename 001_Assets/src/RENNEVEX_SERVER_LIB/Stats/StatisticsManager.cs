@@ -6,7 +6,8 @@ using threading;
 using UnityEngine;
 using vib;
 using Debug = UnityEngine.Debug;
-using RevisionControl = amazon.lib.v2.RevisionControl;
+using StatsRevisionControl = amazon.lib.v2.RevisionControl;
+using Utils = vib.Utils;
 
 internal sealed class StatisticsManager : MonoBehaviour
 {
@@ -24,8 +25,8 @@ internal sealed class StatisticsManager : MonoBehaviour
     void Start()
     {
         Singleton<ApplicationQuitter>.Instance.OnQuit += OnAppQuit;
-        RevisionControl.ReadDeviceIdFunc += () => PlayerPrefs.GetString(deviceIdKey, string.Empty);
-        RevisionControl.WriteDeviceIdFunc += key => PlayerPrefs.SetString(deviceIdKey, key);
+        StatsRevisionControl.ReadDeviceIdFunc += () => PlayerPrefs.GetString(deviceIdKey, string.Empty);
+        StatsRevisionControl.WriteDeviceIdFunc += key => PlayerPrefs.SetString(deviceIdKey, key);
 
         Utils.GetHardwareInfo = () =>
         {
@@ -35,7 +36,7 @@ internal sealed class StatisticsManager : MonoBehaviour
         };
 
         Utils.SystemInfo info;
-        RevisionControl.TryReadDeviceId(out info);
+        StatsRevisionControl.TryReadDeviceId(out info);
         currentTime = autoSendInterval;
         IEnumerator enumerator = StartSession(() => { coroutine = null; });
         coroutine = StartCoroutine(enumerator);
@@ -51,7 +52,7 @@ internal sealed class StatisticsManager : MonoBehaviour
                 yield return new WaitForSeconds(sendingRequestInterval);
             }
 
-            result = RevisionControl.StatsSessionStart(null);
+            result = StatsRevisionControl.StatsSessionStart(null);
             Debug.LogFormat("session was stated: {0}", result);
         }
     }

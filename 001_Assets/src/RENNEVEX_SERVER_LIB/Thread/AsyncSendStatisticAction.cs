@@ -24,7 +24,7 @@ namespace threading
             {
                 try
                 {
-                    var res = RevisionControl.SendStats(sendKey, data);
+                    var res = amazon.lib.v2.RevisionControl.SendStats(sendKey, data);
                     return res.res;
                 }
                 catch (Exception e)

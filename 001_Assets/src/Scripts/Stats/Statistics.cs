@@ -8,6 +8,7 @@ using UnityEngine;
 using vib;
 using vim;
 using Time = UnityEngine.Time;
+using Utils = vib.Utils;
 
 public static class Statistics
 {
@@ -128,7 +129,7 @@ public static class Statistics
 
     private static ulong time2stamp(double seconds)
     {
-        var time = RevisionControl.ConvertToUnixTimestamp(DateTime.UtcNow);
+        var time = amazon.lib.RevisionControl.ConvertToUnixTimestamp(DateTime.UtcNow);
         return Convert.ToUInt64(Math.Floor(time - seconds));
     }
 
