@@ -19,6 +19,7 @@
     using ui.common;
 
     using UnityEngine;
+    using Screen = UnityEngine.Screen;
 
     public class Platform : MonoBehaviour
     {
@@ -399,7 +400,7 @@
                     if (Directory.Exists(dest)) {
                         Directory.Delete(dest, true);
                     }
-                    var log = UnityHelpers.CopyDirectory(source, dest);
+                    var log = UnityHelpers.CopyDirectory(source, dest, true);
                     Debug.LogFormat("demo project has copied: {0} => {1},\n{2}", source, dest, log);
                 } catch (Exception ex) {
                     Debug.LogException(ex);

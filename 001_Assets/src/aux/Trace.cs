@@ -18,9 +18,14 @@ namespace aux
 
 		public static void Error(string message)
 		{
+			Error(message, UserText.OK);
+		}
+
+		public static void Error(string message, string title)
+		{
 			Debug.LogError(message);
 			if (ErrorReceiver != null)
-				ErrorReceiver(message, UserText.OK);
+				ErrorReceiver(message, title);
 		}
 
 		public static void Warning(string message)

@@ -10,7 +10,7 @@ namespace ui.common {
 		protected Vector2 expandedPosition;
 		protected Vector2 minimizedPosition;
 
-		public enum AnimationEnum {None, Up, Down, Left, Right}
+		public enum AnimationEnum {None, Up, Down, Left, Right, Slow, Medium}
 
 		[SerializeField]
 		private AnimationEnum _animationType;
