@@ -6,7 +6,7 @@ using ui;
 using application.gui.common;
 
 using vim;
-using vib.Project;
+using static vib.Project;
 using aux;
 using amazon.lib;
 

@@ -10,7 +10,7 @@ using ui;
 using vim;
 using Json = JsonFx.Json.JsonReader;
 
-using vib.Project;
+using static vib.Project;
 using aux;
 
 using amazon.lib;

@@ -3,7 +3,7 @@ using System.Linq;
 using application.logic;
 using aux;
 using UnityEngine;
-using vib.Project;
+using static vib.Project;
 using vim4;
 
 /// <summary>

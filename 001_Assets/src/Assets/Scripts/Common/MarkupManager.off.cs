@@ -11,7 +11,7 @@ using UnityEngine;
 using vim.Address;
 using vim.Controller;
 using vim.Exceptions;
-using vim.Marker;
+using static vim.Marker;
 using vim.OrderManager;
 using vim.Sketch;
 using vim.VimMarkup;

@@ -7,7 +7,7 @@ using iGUI;
 using ui.common;
 using UnityEngine;
 using vim;
-using vib.Project;
+using static vib.Project;
 
 [RequireComponent(typeof(iGUIElement))]
 public class MarkerInfoWatchers : MonoBehaviour

@@ -1,5 +1,5 @@
 using UnityEngine;
-using vib.Project;
+using static vib.Project;
 
     public class UserNameWrapper : IGotName {
         public UserNameWrapper(vib.Project.TeamUser user){

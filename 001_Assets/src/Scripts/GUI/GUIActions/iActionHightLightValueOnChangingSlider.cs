@@ -3,7 +3,7 @@ using iGUI;
 
 using aux;
 using settings;
-using settings.Paramerters;
+using static settings.Paramerters;
 
 [RequireComponent(typeof(iGUIContainer))]
 public class iActionHightLightValueOnChangingSlider : iGUIAction 

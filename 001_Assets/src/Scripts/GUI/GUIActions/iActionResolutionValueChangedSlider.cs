@@ -1,7 +1,7 @@
 using UnityEngine;
 using iGUI;
 using settings;
-using settings.Paramerters;
+using static settings.Paramerters;
 using aux;
 
 [RequireComponent(typeof(iGUIIntHorizontalSlider))]

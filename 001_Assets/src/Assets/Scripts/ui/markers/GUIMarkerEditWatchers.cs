@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using iGUI;
-using vib.Project;
+using static vib.Project;
 using ui.common;
 
 [RequireComponent(typeof(iGUIElement))]

@@ -1,6 +1,6 @@
 using iGUI;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 public class MarkerAttachPDF : iGUIStyleController, IGotBackground, iMarkerAttachmentElement
 {

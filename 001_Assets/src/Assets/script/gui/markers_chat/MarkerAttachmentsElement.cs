@@ -4,7 +4,7 @@ using System.Linq;
 using aux;
 using iGUI;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 public class MarkerAttachmentsElement : MonoBehaviour, IGotBackground, iChatElement
 {

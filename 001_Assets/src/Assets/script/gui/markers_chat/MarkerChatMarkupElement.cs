@@ -4,7 +4,7 @@ using aux;
 using iGUI;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using ui.text;
 
 public class MarkerChatMarkupElement : MonoBehaviour, IGotBackground, iChatElement

@@ -6,7 +6,7 @@ using iGUI;
 using services;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using ui.text;
 
 public class MarkerChatTextElement : MonoBehaviour, IGotBackground, iChatElement

@@ -2,7 +2,7 @@ using ui5;
 using System.Collections.Generic;
 using System;
 using UnityEngine;
-using vib.Project;
+using static vib.Project;
 using aux;
 using UnityEngine.UI;
 using System.IO;

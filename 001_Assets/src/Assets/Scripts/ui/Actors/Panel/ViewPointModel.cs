@@ -2,7 +2,7 @@ using System;
 using global::system;
 using iGUI;
 using UnityEngine;
-using vib.Project;
+using static vib.Project;
 using vim;
 using aux;
 using Vector3 = UnityEngine.Vector3;

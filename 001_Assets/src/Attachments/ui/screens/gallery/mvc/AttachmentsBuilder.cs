@@ -2,7 +2,7 @@ namespace ui.screens.gallery.mvc
 {
 	using System;
 	using System.Collections.Generic;
-	using vim.Marker;
+	using static vim.Marker;
 	using vim;
 	using aux;
 	

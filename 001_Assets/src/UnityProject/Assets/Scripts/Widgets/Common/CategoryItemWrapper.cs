@@ -4,7 +4,7 @@ using iGUI;
 
 using aux;
 
-using SceneBuilder2;
+using static SceneBuilder2;
 
 using vim;
 

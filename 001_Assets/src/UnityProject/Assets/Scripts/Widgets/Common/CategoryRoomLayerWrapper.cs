@@ -2,7 +2,7 @@ using System;
 
 using iGUI;
 
-using LayersTable;
+using static LayersTable;
 using LayersTable.Common;
 
 using UnityEngine;

@@ -2,23 +2,23 @@ using UnityEngine;
 using System.Collections;
 using iGUI;
 using System.Collections.Generic;
-using LayersTable;
+using static LayersTable;
 using aux;
 using vim;
-using SceneBuilder2;
+using static SceneBuilder2;
 using ui.common;
 using System;
 using Global = aux.Global;
 
 using aux;
 
-using SceneBuilder2;
+using static SceneBuilder2;
 
 using UnityEngine;
 
 using vim;
 using aux;
-using SceneBuilder2;
+using static SceneBuilder2;
 using ui.common;
 
 [RequireComponent(typeof(iGUIElement))]

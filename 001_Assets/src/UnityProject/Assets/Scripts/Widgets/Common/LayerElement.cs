@@ -4,7 +4,7 @@ using iGUI;
 using System;
 using System.Collections.Generic;
 
-using LayersTable;
+using static LayersTable;
 
 using ui.common;
 using aux;

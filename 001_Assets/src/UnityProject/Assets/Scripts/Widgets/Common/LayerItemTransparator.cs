@@ -1,6 +1,6 @@
 using UnityEngine;
-using SceneBuilder2;
-using LayersTable;
+using static SceneBuilder2;
+using static LayersTable;
 using aux;
 
 public class LayerItemsTransparator

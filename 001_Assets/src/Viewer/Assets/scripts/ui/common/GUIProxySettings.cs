@@ -4,7 +4,7 @@ using iGUI;
 using UnityEngine;
 using ui.common;
 using ui.proxy;
-using vib.Utils;
+using static vib.Utils;
 using DorviLin;
 using ui.text;
 

@@ -5,7 +5,7 @@ using iGUI;
 using services;
 using UnityEngine;
 using ui;
-using vib.Project;
+using static vib.Project;
 using vim;
 using Daltalia.Localization;
 using Marker = vim.Marker;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using aux;
 using services;
 using ui;
-using vib.Project;
+using static vib.Project;
 using vim;
 using vim.Persistence;
 using Daltalia.Localization;

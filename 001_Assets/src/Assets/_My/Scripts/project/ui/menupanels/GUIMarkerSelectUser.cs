@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using ui.common;
 using UnityEngine;
 using vib.platform;
-using vib.Project;
+using static vib.Project;
 using aux;
 using System.Linq;
 

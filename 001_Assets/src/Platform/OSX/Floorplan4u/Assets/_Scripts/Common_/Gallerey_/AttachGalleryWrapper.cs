@@ -1,4 +1,4 @@
-using vim.Marker;
+using static vim.Marker;
 using System;
 
 namespace ui.screens.gallery
