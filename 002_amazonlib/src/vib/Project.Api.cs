@@ -34,9 +34,6 @@ namespace vib
 				&& (File.Exists(reference.FilePath) || FolderStorage.Exists(reference.FolderPath));
 		}
 
-		// a project of the 3.99 layout: the folder storage alone
-		public static Project OpenFolderStorageV3_99(string pathOrName) { return OpenFolderStorage(pathOrName, null); }
-
 		#region revisions
 		public bool Prj4_selectRevisonById(int id)
 		{
@@ -66,7 +63,7 @@ namespace vib
 			if (id != 0)
 				return Prj4_selectRevisonById(id);
 			currentProjectRev = null;
-			return Prj4_createRevisionBranch(db.ProjectBranchType.ViewPoint, false, true) != null;
+			return Prj4_createRevisionBranch(db.ProjectBranchType.ViewPoint, false, true);
 		}
 
 		public void Prj4_deleteBranches(db.ProjectBranchType type)
@@ -96,7 +93,7 @@ namespace vib
 				Prj4_PropSet(db.ProjectPropType.storage_type, "local");
 			}
 			projectReference = null;
-			var rev = currentProjectRev ?? Prj4_createRevisionBranch(db.ProjectBranchType.LOCAL, false, true);
+			var rev = currentProjectRev ?? createRevisionBranch(db.ProjectBranchType.LOCAL, false, true);
 			writeRevisionParamsLocal(DateTime.Now, true, true);
 			return rev;
 		}
@@ -152,18 +149,25 @@ namespace vib
 			return c == null ? null : c.LocalPathByIndex(0);
 		}
 
-		// puts a file into the project folder (as localName) and makes it the content's only path
-		public void Prj4_UpdateContent(string localName, string fullPath, IContent content)
+		// puts a file into the project folder (as localName) as the content of that type of the current revision
+		public void Prj4_UpdateContent(string localName, string fullPath, db.ContentType type)
 		{
+			var content = GetContent(type) ?? createContent(0, type, null);
 			var dst = Path.Combine(Prj4_currentBranchFolderPath(), localName);
 			Utils.EnsureDirectory(Path.GetDirectoryName(dst));
 			if (!string.Equals(Path.GetFullPath(fullPath), Path.GetFullPath(dst), StringComparison.OrdinalIgnoreCase))
 				File.Copy(fullPath, dst, true);
-			content.UpdateLocation(0, Utils.LocalItemLocation(localName, Prj4_currentBranchFolderPath()));
-			var c = content as Content;
-			if (c != null && currentProjectRev != null)
+			if (currentProjectRev != null)
 				lock (db4)
-					saveContent(c, db4, currentProjectRev.id, 0, Prj4_currentBranchFolderPath(), localName);
+					saveContent(content, db4, currentProjectRev.id, 0, Prj4_currentBranchFolderPath(), localName);
+		}
+
+		// the content of that type of the revision gets localName (a file of folder) at index
+		public static void saveContent(db.ContentType type, SQLiteConnection dbc, int revisionId, int index, string folder, string localName)
+		{
+			var row = dbc.Table<db.Content>().Where(r => r.content_type == type && r.project_revision_id == revisionId).FirstOrDefault();
+			var content = new Content(null, row == null ? 0 : row.id, type, row == null ? null : row.location);
+			saveContent(content, dbc, revisionId, index, folder, localName);
 		}
 
 		// writes the content's row for the revision: its location with localName (in folder) at index
@@ -256,13 +260,31 @@ namespace vib
 		}
 
 		// the start camera of the viewer is the view point's
-		public void refreshParamsCamposByViewpoint(ViewPoint vp)
+		public void refreshParamsCamposByViewpoint(vim.SViewPoint vp)
 		{
-			if (vp == null)
+			if (vp == null || vp.camera == null)
 				return;
-			var p = vp.position;
-			var d = vp.direction;
-			Params.campos = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4} {5}", p.x, p.y, p.z, d.x, d.y, d.z);
+			Params.campos = LitJson.JsonMapper.ToJson(vp.camera);
+		}
+
+		// per misc file group: the items the project file holds against those its parameters list (as synchronised)
+		public IDictionary<string, difference.Changes> GetChanges(Func<List<string>, IEnumerable<string>, difference.Changes> getChanges)
+		{
+			var map = new Dictionary<string, difference.Changes>();
+			foreach (var info in miscItems)
+			{
+				var listed = getLocalCopyMiscFiles(info.Dir, false) ?? new List<string>();
+				var held = GetFilesList(info.Type);
+				var ch = getChanges(listed, held);
+				if (ch != null && ((ch.inserted != null && ch.inserted.Count > 0) || (ch.deleted != null && ch.deleted.Count > 0)))
+					map[info.Dir] = ch;
+			}
+			return map;
+		}
+
+		public bool HasViewerChanges(Func<List<string>, IEnumerable<string>, difference.Changes> getChanges)
+		{
+			return Params.needCommit || GetChanges(getChanges).Count > 0;
 		}
 		#endregion
 
@@ -300,6 +322,9 @@ namespace vib
 				var link = queryDocumentContent(row.id, db.DocumentContentType.LINK, null);
 				cad.link_responce = link;
 				cad.link = link == null || link.location == null ? null : vim.LinkLocation.Deserialize(link.location);
+				var imp = db4.Table<db.DocumentContent>().Where(r => r.document_id == row.id && r.type == db.DocumentContentType.LOCATION).FirstOrDefault();
+				cad.import_local = imp == null || imp.location == null ? null : vim.ImportLocalLocation.Deserialize(imp.location);
+				cad.Body = cad.body;
 				list.Add(cad);
 			}
 			return list;

@@ -112,11 +112,12 @@ namespace vib
 		}
 
 		// the title, kept in the project's properties (needCommit: the cloud has to learn it with the next commit)
-		public void Prj4_UpdateTitle(string title, bool needCommit)
+		public amazon.lib.ResultInfo Prj4_UpdateTitle(string title, bool needCommit)
 		{
 			Params.title = title;
-			Prj4_PropSet(db.ProjectPropType.title, title);
-			Prj4_PropSet(db.ProjectPropType.title_need_commit, needCommit);
+			projectReference = null;
+			var res = Prj4_PropSet(db.ProjectPropType.title, title);
+			return res.IsSucceeded ? Prj4_PropSet(db.ProjectPropType.title_need_commit, needCommit) : res;
 		}
 
 		// the parameters of a v4 project from its properties (those of the project file first, when it has them)
@@ -233,8 +234,15 @@ namespace vib
 
 		// a new branch from the current revision (or the last main one); copyRevisionFiles: the branch gets its
 		// own folder with a copy of the project folder's files; syncProjectToBranch: it becomes the current revision
-		public db.ProjectRev Prj4_createRevisionBranch(db.ProjectBranchType type, bool copyRevisionFiles, bool syncProjectToBranch)
+		public bool Prj4_createRevisionBranch(db.ProjectBranchType type, bool copyRevisionFiles, bool syncProjectToBranch)
 		{
+			return createRevisionBranch(type, copyRevisionFiles, syncProjectToBranch) != null;
+		}
+
+		db.ProjectRev createRevisionBranch(db.ProjectBranchType type, bool copyRevisionFiles, bool syncProjectToBranch)
+		{
+			if (storage == null)
+				return null;
 			var parent = currentProjectRev;
 			if (parent == null)
 			{

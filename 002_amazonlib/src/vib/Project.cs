@@ -18,8 +18,8 @@ namespace vib
 		public const string PARAM_FILE_WATERMARK = "watermark";
 		public const string PARAM_FILE_TEMPLATE = ".jalrinex/template";
 
-		// raised with the project file's path when a project is closed
-		public static event Action<string> ProjectClosed;
+		// told the reference of each project that is closed
+		public static Action<ProjectReference> ProjectClosed;
 
 		public string ProjectPath { get; private set; }
 		public ProjectParams Params;
@@ -38,7 +38,11 @@ namespace vib
 
 		public string Name { get { return Path.GetFileNameWithoutExtension(ProjectPath); } }
 
-		public string Title { get { return string.IsNullOrEmpty(Params.title) ? Name : Params.title; } }
+		public string Title
+		{
+			get { return string.IsNullOrEmpty(Params.title) ? Name : Params.title; }
+			set { Params.title = value; }
+		}
 
 		// the cloud id of the project, null for a local one
 		public string Id { get { return string.IsNullOrEmpty(Params.bucketName) ? null : Params.bucketName; } }
@@ -89,7 +93,7 @@ namespace vib
 				}
 				else
 					lock (zipLock)
-						zip = new ZipFile(new FileStream(path, FileMode.Open, access, FileShare.ReadWrite));
+						zip = new ZipFile(openFile(path, FileMode.Open, access));
 				if (FolderStorage.Exists(FolderPath))
 					storage = FolderStorage.Open(FolderPath);
 				return true;
@@ -101,6 +105,12 @@ namespace vib
 					throw;
 				return false;
 			}
+		}
+
+		// the project file: one holder may write it (the others may only read it while it is held)
+		static FileStream openFile(string path, FileMode mode, FileAccess access)
+		{
+			return new FileStream(path, mode, access, access == FileAccess.Read ? FileShare.ReadWrite : FileShare.Read);
 		}
 
 		// creates an empty project file at path (replacing one that is there)
@@ -117,7 +127,7 @@ namespace vib
 					zos.Finish();
 				}
 				access = writable ? FileAccess.ReadWrite : FileAccess.Read;
-				zip = new ZipFile(new FileStream(path, FileMode.Open, access, FileShare.ReadWrite));
+				zip = new ZipFile(openFile(path, FileMode.Open, access));
 			}
 			if (bucketName != null)
 				Params.bucketName = bucketName;
@@ -455,7 +465,7 @@ namespace vib
 			}
 			var closed = ProjectClosed;
 			if (closed != null)
-				closed(ProjectPath);
+				closed(GetProjectReference());
 		}
 	}
 

@@ -189,7 +189,7 @@ namespace amazon.lib
 					if ((hideBadProjects && (revisionInfo == null || idInfo == null)))
 						continue;
 
-					S3Sample.ProjectInfo prI = new S3Sample.ProjectInfo();
+					S3Sample.ProjectInfo prI = new S3Sample.ProjectInfo(null);
 					prI.name = (string)titleInfo;
 					prI.revision = -1;
 					pr.TryGetValue("archived", out prI.archived);
@@ -427,7 +427,7 @@ namespace amazon.lib
 			throw new NotSupportedException();
 		}
 
-		public static vib.Project Update(vib.ProjectReference reference, out ResultInfo res, out bool projectUpdated, bool sendStats, int revision, vib.ProgressAsyncInterface progress = null)
+		public static vib.Project Update(vib.ProjectReference reference, out ResultInfo res, out bool projectUpdated, bool sendStats = true, int revision = -1, vib.ProgressAsyncInterface progress = null)
 		{
 			BelbevikProjectInfo info;
 			res = BelbevikProject.GetHeader(reference, out info);
