@@ -79,21 +79,16 @@ namespace vib
 		}
 
 		#region storage
-		// opens the project file as a ZIP of items (creating it when it is missing and access allows)
+		// opens the project file as a ZIP of items (false, or the exception when throwEx, if it cannot be)
 		public bool OpenStorage(string path, FileAccess access, bool throwEx)
 		{
 			try
 			{
 				this.access = access;
 				if (!File.Exists(path))
-				{
-					if (access == FileAccess.Read)
-						throw new FileNotFoundException("no project file", path);
-					CreateZIPStorage(path);
-				}
-				else
-					lock (zipLock)
-						zip = new ZipFile(openFile(path, FileMode.Open, access));
+					throw new FileNotFoundException("no project file", path);
+				lock (zipLock)
+					zip = new ZipFile(openFile(path, FileMode.Open, access));
 				if (FolderStorage.Exists(FolderPath))
 					storage = FolderStorage.Open(FolderPath);
 				return true;
@@ -136,14 +131,19 @@ namespace vib
 		// opens the project file and, when there, the folder storage; creates the project when it is not there
 		protected void OpenFromFile(string bucketName, FileAccess access)
 		{
-			OpenStorage(ProjectPath, access, true);
+			if (!File.Exists(ProjectPath) && access != FileAccess.Read)
+				CreateZIPStorage(ProjectPath);
+			else
+				OpenStorage(ProjectPath, access, true);
 			if (bucketName != null)
 				Params.bucketName = bucketName;
 		}
 
 		protected void openOrCreateFolderStorage(string bucketName)
 		{
-			if (zip == null)
+			if (zip == null && !File.Exists(ProjectPath))
+				CreateZIPStorage(ProjectPath);
+			else if (zip == null)
 				OpenStorage(ProjectPath, FileAccess.ReadWrite, true);
 			if (storage == null)
 				storage = FolderStorage.Exists(FolderPath) ? FolderStorage.Open(FolderPath) : FolderStorage.Create(FolderPath);
