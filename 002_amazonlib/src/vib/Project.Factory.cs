@@ -10,6 +10,16 @@ namespace vib
 			return amazon.lib.BelbevikProject.Open(pathOrName, bucketName, readOnly, throwEx);
 		}
 
+		// doLoad: for work (written to), else for a look (read only); autoClose: its files are closed once its
+		// parameters are read
+		public static Project Open(string pathOrName, string bucketName, bool doLoad, bool autoClose, bool throwEx = false)
+		{
+			var p = Open(pathOrName, bucketName, !doLoad, throwEx);
+			if (p != null && autoClose)
+				p.CloseStorage();
+			return p;
+		}
+
 		public static Project Open(ProjectReference reference, string bucketName = null, bool readOnly = false, bool throwEx = false)
 		{
 			return Open(reference.FilePath, bucketName ?? reference.BucketName, readOnly, throwEx);

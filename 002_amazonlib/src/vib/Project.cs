@@ -428,6 +428,25 @@ namespace vib
 		}
 		#endregion
 
+		// the project file and database are closed; what was read stays
+		public void CloseStorage()
+		{
+			CommitUpdates();
+			lock (zipLock)
+			{
+				if (zip != null)
+				{
+					zip.Close();
+					zip = null;
+				}
+			}
+			if (storage != null)
+			{
+				storage.Close();
+				storage = null;
+			}
+		}
+
 		protected void ThrowIfDisposed()
 		{
 			if (_disposed)
