@@ -11,6 +11,7 @@ using Xunit;
 namespace Program.Tests.Amazonlib
 {
 	// The issue tracker's web API (MarkerWebAPI) asks the server for a project's team; the answer comes on the main thread.
+	[Collection("Web server address")]
 	public class MarkerWebApiTests
 	{
 		[Fact]

@@ -9,6 +9,7 @@ using Xunit;
 namespace Program.Tests.Amazonlib
 {
 	// The web API client posts a method to the server the settings name and reads its answer's result code.
+	[Collection("Web server address")] // Web.ServerUrl is one for the process: these tests take turns
 	public class WebTests
 	{
 		static int freePort()
