@@ -1764,7 +1764,7 @@ namespace amazon.lib {
             public abstract void Dispose();
         }
 
-        internal class LocalClient : AmazonS3Client, IAmazonS3, IDisposable, Amazon.Runtime.SharedInterfaces.ICoreAmazonS3 {
+        internal partial class LocalClient : AmazonS3Client, IAmazonS3, IDisposable, Amazon.Runtime.SharedInterfaces.ICoreAmazonS3 {
             private string destDir;
 
             public LocalClient(string destDir) : base(new AnonymousAWSCredentials(), LocalClientBase.Config()) {
