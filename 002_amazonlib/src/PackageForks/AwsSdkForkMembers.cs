@@ -14,21 +14,30 @@ using Amazon.Util;
 
 namespace Amazon.Util
 {
-    /// <summary>The platform the library runs on (the fork's Unity helper tells the callers).</summary>
-    public enum Runtime
+    /// <summary>
+    /// The runtimes the fork's Unity helper named. 001 hands UnityHelper.Runtime to vim.HostApp.set as a
+    /// vim.HostApp.Runtime, so these are that enum's values under the fork's names.
+    /// </summary>
+    public static class Runtime
     {
-        Windows,
-        MacOS,
-        Linux,
-        UnityEditor,
+        public const vim.HostApp.Runtime Windows = vim.HostApp.Runtime.Windows;
+        public const vim.HostApp.Runtime OSX = vim.HostApp.Runtime.OSX;
+        public const vim.HostApp.Runtime MacOS = vim.HostApp.Runtime.OSX;
+        public const vim.HostApp.Runtime Android = vim.HostApp.Runtime.Android;
+        public const vim.HostApp.Runtime iOS = vim.HostApp.Runtime.iOS;
+        /// <summary>Inside the Unity editor (vim's Unity host).</summary>
+        public const vim.HostApp.Runtime UnityEditor = vim.HostApp.Runtime.Unity;
     }
 
-    /// <summary>The compressed texture format the platform's GPU takes natively.</summary>
+    /// <summary>The texture format the platform's GPU takes natively; the fork's versions named them differently.</summary>
     public enum NativeTextureFormat
     {
+        RGB_RGBA,
         Dxt,
+        DXT5_RGBA = Dxt,
         Pvrtc,
-        PVR,
+        PVR = Pvrtc,
+        PVRTC_4bpp_RGBA = Pvrtc,
         ETC2,
     }
 
@@ -37,11 +46,14 @@ namespace Amazon.Util
     {
         static bool? _unityRuntime;
 
-        /// <summary>The platform, from the OS; a Unity editor host sets UnityEditor.</summary>
-        public static Runtime Runtime { get; set; } = DetectRuntime();
+        /// <summary>The platform, from the OS (Mono elsewhere than Windows and macOS); the viewer sets its own.</summary>
+        public static vim.HostApp.Runtime Runtime { get; set; } = DetectRuntime();
 
-        /// <summary>Desktop GPUs take DXT; a mobile host sets its own.</summary>
+        /// <summary>Desktop GPUs take DXT; the viewer sets its platform's.</summary>
         public static NativeTextureFormat nativeTextureFormat { get; set; } = NativeTextureFormat.Dxt;
+
+        /// <summary>The fork raised it on its worker threads for an Android player's thread fix; no Android player runs here.</summary>
+        public static event Action fixDetachThreadAndroidPlayer431EventHandler;
 
         /// <summary>True inside the Unity viewer: the process has loaded the UnityEngine assembly.</summary>
         public static bool UnityRuntime
@@ -58,13 +70,13 @@ namespace Amazon.Util
         /// <summary>The library talks to the test (devel/stage) services.</summary>
         public static bool IsTestRuntime { get; set; }
 
-        static Runtime DetectRuntime()
+        static vim.HostApp.Runtime DetectRuntime()
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                return Runtime.Windows;
+                return Util.Runtime.Windows;
             if (Environment.OSVersion.Platform == PlatformID.MacOSX || System.IO.Directory.Exists("/System/Library/CoreServices"))
-                return Runtime.MacOS;
-            return Runtime.Linux;
+                return Util.Runtime.OSX;
+            return vim.HostApp.Runtime.Mono;
         }
     }
 
