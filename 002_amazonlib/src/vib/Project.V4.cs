@@ -232,6 +232,15 @@ namespace vib
 			return res.IsSucceeded;
 		}
 
+		// the same (syncProject: the current revision becomes the last main one when it was the branch)
+		public bool Prj4_deleteBranch(db.ProjectRev branch, bool syncProject, ProgressAsyncInterface progress = null)
+		{
+			var done = Prj4_deleteBranch(branch, updateCurrent: syncProject);
+			if (progress != null)
+				progress.set(1f);
+			return done;
+		}
+
 		// a new branch from the current revision (or the last main one); copyRevisionFiles: the branch gets its
 		// own folder with a copy of the project folder's files; syncProjectToBranch: it becomes the current revision
 		public bool Prj4_createRevisionBranch(db.ProjectBranchType type, bool copyRevisionFiles, bool syncProjectToBranch)

@@ -232,6 +232,51 @@ namespace vib
 			raise(OnDocumentListClosed, db4.Table<db.Document>().ToList().Select(d => (IDocument)toDocument(d)).ToList());
 		}
 
+		// queued requests run one after the other on a worker thread; each answers OK when its work went through
+		public class RequestQueue
+		{
+			readonly object sync = new object();
+			System.Threading.Tasks.Task last = System.Threading.Tasks.Task.FromResult(true);
+
+			public ProgressAsyncInterface PushRequest(Func<ProgressAsyncInterface, bool> work, Action<Result> answer)
+			{
+				var progress = new ProgressAsync(null, false);
+				lock (sync)
+					last = last.ContinueWith(_ => {
+						Result res;
+						try { res = progress.isCancelRequest() ? Result.Canceled : work(progress) ? Result.OK : Result.Canceled; }
+						catch (Exception e) { Log.Write("request: {0}", e); res = Result.Failed; }
+						progress.TaskEnded = true;
+						if (answer != null)
+							answer(res);
+					});
+				return progress;
+			}
+		}
+
+		// the imports of models into the project (the GUI's requests wait for the running one)
+		public readonly RequestQueue reqImport = new RequestQueue();
+
+		// a model the CAD plugin exported (filePath) becomes the import branch's source; its thumbnail replaces the
+		// old one. NoChanges when the source is the same file; NoViewerOpened when the project has no viewer branch yet
+		public RequestImportModelResult Prj4_requestImportModel(string filePath, string oldThumbnailPath, long stream_id, long result_bytes, long shared_size, long original_bytes)
+		{
+			if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath) || storage == null)
+				return RequestImportModelResult.Error;
+			if (Prj4_QueryLastRevision(db.ProjectBranchType.ViewPoint) == 0)
+				return RequestImportModelResult.NoViewerOpened;
+			var current = GetContent(db.ContentType.SOURCE);
+			if (current != null && current.IsLocalExistByIndex(0) && Hash.file(0, current.FullLocalPathByIndex(0), -1, null) == Hash.file(0, filePath, -1, null))
+				return RequestImportModelResult.NoChanges;
+			if (!Prj4_createRevisionBranch(db.ProjectBranchType.vt_sync_folder, false, true))
+				return RequestImportModelResult.Error;
+			Prj4_UpdateContent(Path.GetFileName(filePath), filePath, db.ContentType.SOURCE);
+			if (!string.IsNullOrEmpty(oldThumbnailPath) && File.Exists(oldThumbnailPath))
+				using (var s = File.OpenRead(oldThumbnailPath))
+					Prj4_UpdateTrumb(s, "image/jpeg", true);
+			return RequestImportModelResult.Ok;
+		}
+
 		// the markers may be written again (resultOk: what was written is kept)
 		public void Prj4_unlockMarkersWrite(bool resultOk)
 		{

@@ -18,7 +18,7 @@ namespace vib
 		public static class GlobalConfig
 		{
 			[Flags]
-			public enum LogFlag { None = 0, NetLog = 1, DbLog = 2 }
+			public enum LogFlag { None = 0, NetLog = 1, DbLog = 2, Progress = 4 }
 
 			public enum SettingsMode { Release = 0, Devel = 1, Stage = 2 }
 
@@ -110,6 +110,15 @@ namespace vib
 			{
 				Set("working_folder", folder);
 				workingFolder = folder;
+			}
+
+			// the proxy the web requests go through (proxy_on, proxy_host, proxy_port, proxy_user, proxy_password)
+			public static amazon.lib.ProxySetting GetProxySettings()
+			{
+				return new amazon.lib.ProxySetting {
+					IsOn = Get("proxy_on") == "1", host = Get("proxy_host"), port = getInt("proxy_port", 0),
+					UserName = Get("proxy_user"), Password = Get("proxy_password"),
+				};
 			}
 
 			public static bool HasLogFlags(LogFlag flags) { return ((LogFlag)getInt("log_flags", 0) & flags) == flags; }
