@@ -1,43 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Amazon.S3.Model;
 
 namespace amazon.lib
 {
-	/// <summary>The per-file form of ProcessExisting the update piece of RevisionControl calls; the local storage's task forms.</summary>
+	/// <summary>The per-file form of ProcessExisting the update piece of RevisionControl calls.</summary>
 	public partial class S3Sample
 	{
-		/// <summary>The package's transfer utility calls the task forms: the local storage serves them itself (none reaches the network).</summary>
-		internal partial class LocalClient
-		{
-			public override Task<PutObjectResponse> PutObjectAsync(PutObjectRequest request, CancellationToken cancellationToken = default(CancellationToken))
-			{
-				return Task.Run(() => PutObject(request), cancellationToken);
-			}
-
-			public override Task<GetObjectResponse> GetObjectAsync(GetObjectRequest request, CancellationToken cancellationToken = default(CancellationToken))
-			{
-				return Task.Run(() => GetObject(request), cancellationToken);
-			}
-
-			public override Task<GetObjectMetadataResponse> GetObjectMetadataAsync(GetObjectMetadataRequest request, CancellationToken cancellationToken = default(CancellationToken))
-			{
-				return Task.Run(() => GetObjectMetadata(request), cancellationToken);
-			}
-
-			public override Task<DeleteObjectResponse> DeleteObjectAsync(DeleteObjectRequest request, CancellationToken cancellationToken = default(CancellationToken))
-			{
-				return Task.Run(() => DeleteObject(request), cancellationToken);
-			}
-
-			public override Task<ListObjectsResponse> ListObjectsAsync(ListObjectsRequest request, CancellationToken cancellationToken = default(CancellationToken))
-			{
-				return Task.Run(() => ListObjects(request), cancellationToken);
-			}
-		}
-
 		/// <summary>Called for each file of the project's cloud listing; a result below 0 stops the operation.</summary>
 		internal delegate Result FileFunc(BelbevikProject project, bool uploadMode, MiscFileInfo file, int index, FilesProgress progress);
 
