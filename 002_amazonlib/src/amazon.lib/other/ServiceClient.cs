@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace DorviLin
 {
-    public class ServiceClient
+    public partial class ServiceClient
     {
         static ServiceClient singleton = new ServiceClient();
         public static ServiceClient Singleton
