@@ -8,6 +8,35 @@ namespace vim
 	public abstract class Storage : IDisposable
 	{
 		public SceneDef sceneDef;
+		Action<bool> updateHandlers;
+
+		/// <summary>Told when the storage's content is being replaced (true) and when it is done (false).</summary>
+		public void AddUpdateEventHandler(Action<bool> handler)
+		{
+			updateHandlers += handler;
+		}
+
+		public void RemoveUpdateEventHandler(Action<bool> handler)
+		{
+			updateHandlers -= handler;
+		}
+
+		/// <summary>Reads the scene's definition again (its files were replaced), telling the update handlers.</summary>
+		public void Reload()
+		{
+			var h = updateHandlers;
+			if (h != null) h(true);
+			try
+			{
+				sceneDef = readDefinition();
+			}
+			finally
+			{
+				if (h != null) h(false);
+			}
+		}
+
+		protected abstract SceneDef readDefinition();
 
 		/// <summary>A file of the scene (null when there is none).</summary>
 		public abstract Stream OpenEntry(string name);
@@ -26,19 +55,26 @@ namespace vim
 	public class FolderStorage : Storage
 	{
 		readonly string folder;
+		readonly string definitionFileName;
 
-		FolderStorage(string folder)
+		FolderStorage(string folder, string definitionFileName)
 		{
 			this.folder = folder;
+			this.definitionFileName = definitionFileName;
 		}
 
 		/// <summary>Opens the scene of a folder by its definition file (FileNotFoundException when it is missing).</summary>
 		public static FolderStorage Open(string folder, string definitionFileName)
 		{
-			var storage = new FolderStorage(folder);
-			using (var s = File.OpenRead(Path.Combine(folder, definitionFileName)))
-				storage.sceneDef = SceneDef.Deserialize(s);
+			var storage = new FolderStorage(folder, definitionFileName);
+			storage.sceneDef = storage.readDefinition();
 			return storage;
+		}
+
+		protected override SceneDef readDefinition()
+		{
+			using (var s = File.OpenRead(Path.Combine(folder, definitionFileName)))
+				return SceneDef.Deserialize(s);
 		}
 
 		public override Stream OpenEntry(string name)
@@ -67,9 +103,14 @@ namespace vim
 			if (entry == null)
 				return null;
 			var storage = new ZipStorage(zip);
-			using (var s = zip.GetInputStream(entry))
-				storage.sceneDef = SceneDef.Deserialize(s);
+			storage.sceneDef = storage.readDefinition();
 			return storage;
+		}
+
+		protected override SceneDef readDefinition()
+		{
+			using (var s = zip.GetInputStream(zip.GetEntry("scene")))
+				return SceneDef.Deserialize(s);
 		}
 
 		public override Stream OpenEntry(string name)
