@@ -41,5 +41,13 @@ namespace Program.Tests.Protocol
 			Assert.Equal(row.content_type, back.content_type);
 			Assert.Equal(row.location, back.location);
 		}
+
+		// the callers catch JsonException for a record the web API sent broken or of the wrong shape
+		[Fact]
+		public void BrokenRecordThrowsJsonException()
+		{
+			Assert.Throws<JsonException>(() => JsonMapper.ToObject<ProjectRevJson>("{\"uuid\":\"r-7\",\"number\":7"));
+			Assert.Throws<JsonException>(() => JsonMapper.ToObject<ProjectRevJson>("{\"uuid\":\"r-7\",\"number\":\"seven\"}"));
+		}
 	}
 }
