@@ -145,6 +145,7 @@ namespace vib
 			}
 			if (!string.IsNullOrEmpty(bucketName))
 				Params.bucketName = bucketName;
+			projectReference = null;
 			return Params;
 		}
 

@@ -68,14 +68,15 @@ namespace vib
 
 		public ProjectReference Reference { get { return GetProjectReference(); } }
 
-		// the reference, made once (set to null when what it names changed)
+		// the reference, made again when what it names changed
 		protected ProjectReference projectReference;
 
 		public ProjectReference GetProjectReference()
 		{
-			if (projectReference == null)
-				projectReference = new ProjectReference(Id, ProjectPath, Params.GetLocalStoragePath());
-			return projectReference;
+			var r = projectReference;
+			if (r == null || r.BucketName != Id || r.FilePath != ProjectPath || r.LocalStoragePath != Params.GetLocalStoragePath())
+				projectReference = r = new ProjectReference(Id, ProjectPath, Params.GetLocalStoragePath());
+			return r;
 		}
 
 		#region storage
@@ -410,6 +411,7 @@ namespace vib
 				if (ms == null || ms.Length == 0)
 					return null;
 				Params = ProjectParams.Read(ms);
+				projectReference = null;
 				return Params;
 			}
 		}
