@@ -12,7 +12,8 @@ namespace vib
 	public abstract partial class Project
 	{
 		public static event Action OnViewerSceneChanged;
-		public static event Action OnViewerBranchChanged;
+		// told whether the viewer's branch holds changes not yet committed
+		public static event Action<bool> OnViewerBranchChanged;
 		public static event Action OnEditorSettingsChanged;
 		public static event Action<ViewPoint> OnHomeViewPointChanged;
 		public static event Action<List<IDocument>> OnDocumentListAdded;
@@ -42,7 +43,7 @@ namespace vib
 				return false;
 			currentProjectRev = rev;
 			Prj4_PropSet(db.ProjectPropType.branch_id, rev.id);
-			raise(OnViewerBranchChanged);
+			raise(OnViewerBranchChanged, Prj4_IsViewerBranchChanged());
 			return true;
 		}
 

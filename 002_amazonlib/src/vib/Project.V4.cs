@@ -112,7 +112,7 @@ namespace vib
 		}
 
 		// the title, kept in the project's properties (needCommit: the cloud has to learn it with the next commit)
-		public amazon.lib.ResultInfo Prj4_UpdateTitle(string title, bool needCommit)
+		public amazon.lib.ResultInfo Prj4_UpdateTitle(string title, bool needCommit = true)
 		{
 			Params.title = title;
 			projectReference = null;

@@ -125,7 +125,7 @@ namespace vib
 			currentProjectRev.created = DateTime.Now.ToUniversalTime();
 			lock (db4)
 				db4.Update(currentProjectRev);
-			raise(OnViewerBranchChanged);
+			raise(OnViewerBranchChanged, Prj4_IsViewerBranchChanged());
 		}
 
 		public void Prj4_CreateViewerRevision() { Prj4_createRevisionBranch(db.ProjectBranchType.ViewPoint, false, true); }
@@ -212,14 +212,15 @@ namespace vib
 			return ResultInfo.Ok;
 		}
 
-		// the documents the update brought (from revision from_revision on) are told to the viewer, but those excluded
-		public void Prj4_documentsCacheApplyChangesAfterUpdate(int from_revision, List<string> exclude)
+		// the documents the update brought (made by revisions from number from_revision on) are told to the viewer,
+		// but those of the revision excludedRevision (uuid: the one the viewer shows already)
+		public void Prj4_documentsCacheApplyChangesAfterUpdate(int from_revision, string excludedRevision)
 		{
 			if (storage == null)
 				return;
 			var added = db4.Table<db.Document>().ToList()
-				.Where(d => { var r = db4.Find<db.ProjectRev>(d.created_project_revision_id); return r != null && r.number >= from_revision; })
-				.Where(d => exclude == null || !exclude.Contains(d.uuid)).Select(d => (IDocument)toDocument(d)).ToList();
+				.Where(d => { var r = db4.Find<db.ProjectRev>(d.created_project_revision_id); return r != null && r.number >= from_revision && r.uuid != excludedRevision; })
+				.Select(d => (IDocument)toDocument(d)).ToList();
 			if (added.Count > 0)
 				raise(OnDocumentListAdded, added);
 		}

@@ -22,11 +22,11 @@ namespace vib
 			[DataMember] public string localDir;
 		}
 
-		// a camera position and direction (the start camera of the viewer)
+		// a camera: its position, direction and up (the start camera of the viewer)
 		[Serializable, DataContract]
 		public class CamLoc
 		{
-			[DataMember] public float x, y, z, dx, dy, dz;
+			[DataMember] public Vector3 pos, dir, up;
 		}
 
 		[DataMember] public string version = ClassVersion;
