@@ -25,7 +25,9 @@ namespace BribeRo
             Night = 2,
             Clashes = 3,
             Markers = 4,
-            Edit = 5
+            Edit = 5,
+            User = Export, // rpcRequestExport's name for a user's export
+            ViewerUpdate, ConvertViewerUpdate, ConvertToDB // exportMarkers' kinds (live4d piece)
         };
 
     

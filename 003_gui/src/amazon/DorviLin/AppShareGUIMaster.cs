@@ -49,7 +49,7 @@ namespace BribeRo {
                 }
             }
 
-            void doEnd(RPC.Result rpcRes, ResultInfo resInfo, string user_info) {
+            void doEnd(RPC.Result rpcRes, ResultInfo resInfo, string user_info = null) {
                 var saved_ended = ended;
                 ended = null;
 

@@ -1119,11 +1119,13 @@ namespace BribeRo
             }
         }
 
+#if false // ExportType is one enum, in AppShareGUIMaster.cs.cs; COM and UPDATE_SKP are used nowhere
         enum ExportType
         {
             COM = 0,
             UPDATE_SKP = 1
         }
+#endif
 
         public string projectFolder(ProjectReference projectReference)
         {

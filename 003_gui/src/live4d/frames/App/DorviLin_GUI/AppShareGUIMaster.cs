@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using WinWF = System.Windows.Forms;
-using LocResources = DorviLin.Properties.LocResources;
+// using LocResources = DorviLin.Properties.LocResources; (unused here; the texts are LocResources.Resources, in 003)
 
 using amazon.lib;
 using DorviLin;
@@ -268,6 +268,7 @@ namespace BribeRo {
 			requestLock();
 		}
 
+#if false // launchViewer repeat: the fuller one is in Service/BribeRo/BribeRo/AppShareGUIMaster.cs
 		protected void launchViewer(Project project, string viewer_arg, Action<ResultInfo, AppViewerMirrorClient> answer) {
 			Action<ResultInfo, AppViewerMirrorClient> doAnswer = (res, viewer) => answer(res, viewer);
 			requestFindViewer(project, (viewer) => {
@@ -308,13 +309,16 @@ namespace BribeRo {
 				}
 			});
 		}
+#endif
 
+#if false // ExportType is one enum, in AppShareGUIMaster.cs.cs, with the members used here
 		enum ExportType {
 			ViewerUpdate,
 			ConvertViewerUpdate,
 			ConvertToLocal,
 			ConvertToDB,
 		}
+#endif
 
 		void exportMarkers(Action<RPC.Result, ResultInfo, ProgressAsyncInterface, Project> answer, Action<ProgressAsyncInterface, Project> viewerUpdate, Action<Project, ProgressAsyncInterface> convert, ExportType exportType, ProjectReference projectReference, bool convertViewer) {
 			lockDB(projectReference, (rpcRes, lockProgress) => MainThreadActions.Add(() => {

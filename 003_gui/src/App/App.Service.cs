@@ -1,0 +1,58 @@
+using System;
+using System.Linq;
+using DorviLin;
+using vib.Utils;
+
+namespace BribeRo
+{
+	// The App's link to the local service: the ShareGUI master (AppShareGUIMaster) connected through ServiceClient,
+	// the windows its jobs open, and the start of each job (HostStartup).
+	public partial class App
+	{
+		public static AppShareGUIMaster ShareGUI;
+
+		public MarkersWindow markersWindow;
+		public ProjectsWindow projectsWindow;
+		public NightWindow nightWindow;
+		public ClashesWindow clashesWindow;
+
+		const int serviceConnectTimeoutSec = 30;
+		const long maxLogBytes = 10 * 1024 * 1024;
+		const string keyLastLogCleanup = "gui.last.log.cleanup";
+
+		// amazon.lib's main thread is the dispatcher's; "-shedule_debug" runs the scheduled import once, at hand.
+		partial void StartService(string[] args)
+		{
+			new DispatcherMainThreadActions(Dispatcher);
+			var master = new AppShareGUIMaster(new AppConfig { type = AppType.ShareGUI, major_version = 1, minor_version = 0, custom_id = "BribeRo" });
+			ServiceClient.Singleton.Init(master);
+			ServiceClient.Singleton.Begin(serviceConnectTimeoutSec, "", connected =>
+			{
+				if (!connected)
+					OpAppExit(-1);
+			});
+			if (args.Contains("-shedule_debug"))
+				Dispatcher.BeginInvoke(new Action(master.ImportSheduleDebug));
+		}
+
+		partial void EndService()
+		{
+			ServiceClient.Singleton.End();
+		}
+
+		// The service gave this GUI its job (`action`: gui_export, gui_edit, gui_shedule, gui_uploader, ...): start the
+		// log named after it (and drop old logs past maxLogBytes), then let the master answer log requests that waited.
+		public void HostStartup(string action, bool log = false, bool cleanupLogs = false)
+		{
+			if (log)
+			{
+				LogHelper.InitializeLog(action);
+				if (cleanupLogs)
+					LogHelper.Cleanup(maxLogBytes,
+						() => Usr.getRegistryValue(keyLastLogCleanup) is byte[] b ? Usr.getUtf8String(b) : string.Empty,
+						s => Usr.setRegistryValue(keyLastLogCleanup, s));
+			}
+			ShareGUI?.OnHostInited();
+		}
+	}
+}
