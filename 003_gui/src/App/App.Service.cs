@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using DorviLin;
-using vib.Utils;
+using static vib.Utils;
 
 namespace BribeRo
 {

@@ -12,7 +12,7 @@ using static DorviLin.RPC;
 using DorviLin.Storage;
 using vib;
 using static vib.Project;
-using vib.Utils;
+using static vib.Utils;
 using amazon.lib;
 using static amazon.lib.RevisionControl;
 using LocResources;

@@ -9,7 +9,7 @@ using amazon.lib;
 using DorviLin;
 using vib;
 using vib.db;
-using vib.Utils;
+using static vib.Utils;
 using vim;
 using LocResources;
 
