@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+
+namespace vib
+{
+	// The project's people and documents as the viewer and the GUI show them: team members, misc files
+	// (screenshots, tracks, views), sheets, tracks and CAD documents.
+	public abstract partial class Project
+	{
+		public enum ContentSubtype
+		{
+			_ = 0, imgThumb, imgStilStream, tx, RASTER, VDF, Sheet, S_PV, JSON_FOLDER, WORKING_SHEET,
+			TrackingInfo, TrackingSoundFile, NGT_UserInitiated,
+		}
+
+		public enum RequestImportModelResult { Ok, NoChanges, Error, Later, NoViewerOpened }
+
+		// a member of the project's team; AccessLevel holds an amazon.lib.ProjectAccess value (-1: no rights yet)
+		[Serializable]
+		public class TeamUser
+		{
+			public int UserId;
+			public int MemberId;
+			public string EMail;
+			public string FullName;
+			public int AccessLevel = -1;
+			public bool Invited;
+
+			public override string ToString() { return string.Format("{0} <{1}> ({2})", FullName, EMail, AccessLevel); }
+		}
+
+		// a misc file of the project (screenshot, track, view, sheet) as the cloud lists it; type is its FileType's folder
+		[Serializable]
+		public class MiscFileItem
+		{
+			public int id;
+			public string guid;
+			public string title;
+			public string type;
+			public string previewImageLink;
+			public string fullImageLink;
+			public DateTime date;
+			public long size;
+
+			public override bool Equals(object obj)
+			{
+				var o = obj as MiscFileItem;
+				return o != null && (guid != null ? guid == o.guid : id == o.id && title == o.title);
+			}
+
+			public override int GetHashCode() { return guid != null ? guid.GetHashCode() : id ^ (title ?? "").GetHashCode(); }
+		}
+
+		// orders screenshots (kept as JSON of MiscFileItem) by title, as their equality compares them
+		public class ScreenshotComparer : IComparer<string>
+		{
+			public int Compare(string x, string y)
+			{
+				var a = LitJson.JsonMapper.ToObject<MiscFileItem>(x);
+				var b = LitJson.JsonMapper.ToObject<MiscFileItem>(y);
+				return string.CompareOrdinal(a.title, b.title);
+			}
+		}
+
+		// a camera position saved in the project
+		[Serializable]
+		public class ViewPoint
+		{
+			public string UUID;
+			public string title;
+			public Vector3 position;
+			public Vector3 direction;
+			public Vector3 up;
+		}
+
+		// the scene's properties as the viewer shows them
+		[Serializable]
+		public class ViewerSceneProps
+		{
+			public string title;
+			public string author;
+			public DateTime date;
+			public long size;
+		}
+	}
+}
