@@ -61,7 +61,7 @@ namespace vib
 
 		public virtual Result EndDownloadFile(IAsyncResult asyncResult) { return endTransfer(asyncResult); }
 
-		public virtual IAsyncResult BeginUploadFile(string keyOrPath, string inputFilePath, AsyncCallback callback = null, object @object = null, EventArgs progress = null)
+		public virtual IAsyncResult BeginUploadFile(string keyOrPath, string inputFilePath, AsyncCallback callback, object @object, EventArgs progress = null)
 		{
 			return beginTransfer(() => {
 				using (var fs = File.OpenRead(inputFilePath))
@@ -70,12 +70,14 @@ namespace vib
 			}, callback, @object);
 		}
 
-		public virtual IAsyncResult BeginUploadFile(string keyOrPath, Stream stream, AsyncCallback callback = null, object @object = null, EventArgs progress = null)
+		public virtual IAsyncResult BeginUploadFile(string keyOrPath, Stream stream, AsyncCallback callback, object @object, EventArgs progress = null)
 		{
 			return beginTransfer(() => { ReplaceFileInZIP(keyOrPath, stream); return Result.OK; }, callback, @object);
 		}
 
 		public virtual Result EndUploadFile(IAsyncResult asyncResult) { return endTransfer(asyncResult); }
+
+		public IAsyncResult BeginUploadFile(string keyOrPath, string inputFilePath) { return BeginUploadFile(keyOrPath, inputFilePath, null, null); }
 
 		// the items names[start..count) of the given type; an item that is missing stays null
 		public virtual MemoryStream[] DownloadItems(IList<string> names, out Result res, FileType fileType = FileType.UNDEFINED, int start = 0, int count = -1)
@@ -103,7 +105,7 @@ namespace vib
 			if (thumbnail != null)
 				ReplaceFileInZIP(ToThumbnailName(path) + (thumbnailExt ?? ""), thumbnail, date, disposeStream);
 			if (answer != null)
-				answer(Result.OK, new MiscFileItem { guid = GetShortName(path, fileType), title = Path.GetFileNameWithoutExtension(path), type = ItemsInfo[(int)fileType].Dir, date = date ?? DateTime.Now });
+				answer(Result.OK, new MiscFileItem { guid = GetShortName(path, fileType), title = Path.GetFileNameWithoutExtension(path), type = fileType, date = date ?? DateTime.Now });
 			return path;
 		}
 
@@ -121,7 +123,7 @@ namespace vib
 				foreach (ICSharpCode.SharpZipLib.Zip.ZipEntry e in zip)
 					if (e.IsFile && e.Name.StartsWith(dir, StringComparison.Ordinal) && !IsThumbnailName(e.Name)
 						&& GetTypeFromPath(e.Name) == fileType)
-						list.Add(new MiscFileItem { guid = e.Name.Substring(dir.Length), title = Path.GetFileNameWithoutExtension(e.Name), type = dir, date = e.DateTime, size = e.Size });
+						list.Add(new MiscFileItem { guid = e.Name.Substring(dir.Length), title = Path.GetFileNameWithoutExtension(e.Name), type = fileType, date = e.DateTime, size = e.Size });
 			}
 			return Result.OK;
 		}

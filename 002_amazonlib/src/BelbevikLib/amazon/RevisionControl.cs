@@ -7,7 +7,7 @@ using System.Net;
 using LitJson;
 using vim;
 using vib;
-using vib.Utils;
+using static vib.Utils;
 using Amazon.S3;
 using ICSharpCode.SharpZipLib.Zip;
 
@@ -709,7 +709,8 @@ namespace amazon.lib
         static public void Request_ProjectGet(ProjectReference projectReference, Action<Result, JsonData> answer)
         {
             var caller = new Delegate_ProjectGet(doProjectGet);
-            caller.BeginInvoke(projectReference, out var data, delegate (IAsyncResult ar)
+            JsonData data;
+            caller.BeginInvoke(projectReference, out data, delegate (IAsyncResult ar)
             {
                 try
                 {
@@ -773,7 +774,7 @@ namespace amazon.lib
             answer?.Invoke(res.res);
         }
 
-        static internal Result EditThumbnail(MemoryStream screenshotStream, string contentType, ProjectParams Params)
+        static internal Result EditThumbnail(MemoryStream screenshotStream, string contentType, vib.ProjectParams Params)
         {
             return Try(() =>
             {
