@@ -63,7 +63,7 @@ namespace vib
 			if (id != 0)
 				return Prj4_selectRevisonById(id);
 			currentProjectRev = null;
-			return Prj4_createRevisionBranch(db.ProjectBranchType.ViewPoint, false, true) != null;
+			return Prj4_createRevisionBranch(db.ProjectBranchType.ViewPoint, false, true);
 		}
 
 		public void Prj4_deleteBranches(db.ProjectBranchType type)
@@ -93,7 +93,7 @@ namespace vib
 				Prj4_PropSet(db.ProjectPropType.storage_type, "local");
 			}
 			projectReference = null;
-			var rev = currentProjectRev ?? Prj4_createRevisionBranch(db.ProjectBranchType.LOCAL, false, true);
+			var rev = currentProjectRev ?? createRevisionBranch(db.ProjectBranchType.LOCAL, false, true);
 			writeRevisionParamsLocal(DateTime.Now, true, true);
 			return rev;
 		}
@@ -322,6 +322,9 @@ namespace vib
 				var link = queryDocumentContent(row.id, db.DocumentContentType.LINK, null);
 				cad.link_responce = link;
 				cad.link = link == null || link.location == null ? null : vim.LinkLocation.Deserialize(link.location);
+				var imp = db4.Table<db.DocumentContent>().Where(r => r.document_id == row.id && r.type == db.DocumentContentType.LOCATION).FirstOrDefault();
+				cad.import_local = imp == null || imp.location == null ? null : vim.ImportLocalLocation.Deserialize(imp.location);
+				cad.Body = cad.body;
 				list.Add(cad);
 			}
 			return list;
