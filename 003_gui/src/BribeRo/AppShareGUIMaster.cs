@@ -199,7 +199,7 @@ namespace BribeRo
                     {
                       if (!cancel && !back)
                       {
-                        if (!this.doCreateBranch(project))
+                        if (!doCreateBranch(project))
                         {
                           amazon.lib.ResultInfo resInfo = new amazon.lib.ResultInfo(Result.ExportError, "Not create import branch");
                           SLog.Write(resInfo.ToString());
@@ -764,7 +764,7 @@ namespace BribeRo
             {
               string folderPath = (string) null;
               if (!string.IsNullOrEmpty(dbProjectImportRec.folderName))
-                folderPath = Path.Combine(Utils.GlobalConfig.WorkingFolder, dbProjectImportRec.folderName);
+                folderPath = Path.Combine(vib.Utils.GlobalConfig.WorkingFolder, dbProjectImportRec.folderName);
               if (!string.IsNullOrEmpty(folderPath) && Directory.Exists(folderPath))
               {
                 if (string.IsNullOrEmpty(dbProjectImportRec.bucketName))
@@ -785,7 +785,7 @@ namespace BribeRo
               }
               else if (!string.IsNullOrEmpty(dbProjectImportRec.bucketName))
               {
-                folderPath = Path.Combine(Utils.GlobalConfig.WorkingFolder, dbProjectImportRec.bucketName);
+                folderPath = Path.Combine(vib.Utils.GlobalConfig.WorkingFolder, dbProjectImportRec.bucketName);
                 if (Directory.Exists(folderPath))
                 {
                   dbProjectImportRec.folderName = dbProjectImportRec.bucketName;

@@ -13,6 +13,7 @@ using vib;
 using vim;
 using Convert = System.Convert;
 using Task = System.Threading.Tasks.Task;
+using Action = System.Action; // Microsoft.Win32.TaskScheduler has an Action too
 
 namespace BribeRo
 {
@@ -320,6 +321,9 @@ namespace BribeRo
         
         void tryConvert2to4AndSync(ProjectReference projectReference, bool lockBefore, ExportType exportType, Action<RPC.Result, ResultInfo, ProgressAsyncInterface, Project> syncAnswer)
         {
+            ProgressAsyncInterface lockDBProgress = null; // (mend) the body names these three, no piece declares them: see AppShareGUIMaster.Sync.cs
+            Action<ProgressAsyncInterface, Project> viewerUpdate = (lockProgress, prj) => lockAndAnswer(projectReference, lockBefore, prj, syncAnswer);
+            Action<Project, ProgressAsyncInterface> convert = (prj, lockProgress) => convertAndAnswer(projectReference, lockBefore, prj, syncAnswer);
             ThreadPool.QueueUserWorkItem(_state2 =>
             {
                 ProjectReference prjRef = new ProjectReference(projectReference.BucketName, projectReference.FilePath, projectReference.LocalStoragePath);

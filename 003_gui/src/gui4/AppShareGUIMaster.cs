@@ -9,7 +9,7 @@ using System.Windows.Threading;
 using vib;
 using vib.db;
 using vim;
-using vim.Desktop;
+// using vim.Desktop; (no 002 file declares vim.Desktop; nothing here needs it)
 
 namespace BribeRo
 {
@@ -776,7 +776,7 @@ namespace BribeRo
 
 				stat_cad_id = cadScene.import_local.cad_id;
 				string name = @"Software\Daltalia LLC\Evvirel4\CADs\" + cadScene.import_local.cad_id;
-				string cadPath = Utils.RegGetString(Utils.HKEY_LOCAL_MACHINE, name, "Location");
+				string cadPath = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_LOCAL_MACHINE, name, "Location");
 				if (String.IsNullOrEmpty(cadPath))
 				{
 					doEnd(DorviLin.RPC.Result.ErrorIgnored,

@@ -9,7 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using static DorviLin.RPC;
-using DorviLin.Storage;
+// using DorviLin.Storage; (no 002 file declares DorviLin.Storage; nothing here needs it)
 using vib;
 using static vib.Project;
 using static vib.Utils;
@@ -23,6 +23,8 @@ using System.Net;
 using DorviLin;
 using System.IO;
 using System.Text.RegularExpressions;
+using Result = amazon.lib.Result; // RPC.Result (using static DorviLin.RPC) and amazon.lib.Result are both in scope
+using ProgressAsync = DorviLin.RPC.ProgressAsync; // RPC.ProgressAsync (what callers pass) and vib.ProgressAsync are both in scope
 
 namespace BribeRo
 {
