@@ -172,6 +172,17 @@ namespace DorviLin
                 rpc.request(share, "rpcRequestLaunchEditor", MsgArg.SerializeToBytes(new MsgArg { asString = "-from_viewer" }), (res, data) => { });
         }
 
+        /// <summary>Opens the issues of the viewer's project (with the service running: the same local issue tracker).</summary>
+        public amazon.lib.Result DoMarkersApi_OpenProject(ProjectReference projectReference, Project project, bool keepProjectPtr, bool enableEvents, bool readOnly)
+        {
+            return vim.Marker.api.OpenProject(projectReference, project, keepProjectPtr, enableEvents, readOnly);
+        }
+
+        public void DoMarkersApi_FlushCache(Project project, bool commit)
+        {
+            vim.Marker.api.FlushCache(project, commit);
+        }
+
         /// <summary>A marker a CAD app sent to be created (kept until the viewer asks for it).</summary>
         public void rpcActionSMarker(AppCommon from, byte[] data)
         {

@@ -68,9 +68,23 @@ namespace vim
 			get { return web; }
 		}
 
-		public bool IsOpen
+		public bool IsOpen()
 		{
-			get { return projectReference != null; }
+			return projectReference != null;
+		}
+
+		bool syncing;
+
+		/// <summary>Whether the list of the open project's issues is being read from the server.</summary>
+		public bool IsSyncingList()
+		{
+			return syncing;
+		}
+
+		/// <summary>When the issues of a project were last written here (DateTime.MinValue: never).</summary>
+		public DateTime ProjectLastAccess(vib.ProjectReference reference)
+		{
+			return Cache.LastWrite(reference);
 		}
 
 		public vib.ProjectReference CurrentProjectReference()
@@ -81,6 +95,43 @@ namespace vim
 		public Cache getCache()
 		{
 			return cache;
+		}
+
+		/// <summary>Opens the issues of a project (the viewer's and the GUI's form: the project itself is not kept).</summary>
+		public amazon.lib.Result OpenProject(vib.ProjectReference reference, vib.Project project, bool keepProjectPtr, bool enableEvents, bool readOnly)
+		{
+			OpenProject(reference);
+			return amazon.lib.Result.OK;
+		}
+
+		/// <summary>Writes the open project's issues (commit: as they are to be sent).</summary>
+		public void FlushCache(vib.Project project, bool commit)
+		{
+			FlushCache();
+		}
+
+		/// <summary>Reads the issues changed on the server since the last synchronisation into the cache; answer(result, percent).</summary>
+		public void SyncList(Action<Result, int> answer)
+		{
+			if (web == null || projectReference == null)
+			{
+				answer(Result.Failed, 100);
+				return;
+			}
+			syncing = true;
+			var op = new SMarkerOperation { code = SMarkerOperation.Code.ChangesFastGet, projectReference = projectReference, synchronized = cache.Synchronized };
+			web.MarkerOperationExec(op, (res, done) =>
+			{
+				syncing = false;
+				if (res == Result.Ok && cache != null)
+				{
+					if (done.out_markers != null)
+						foreach (var m in done.out_markers)
+							cache.Apply(new SMarkerOperation { code = m.deleted ? SMarkerOperation.Code.MarkerDelete : SMarkerOperation.Code.MarkerSync, out_marker = m }, false);
+					cache.Synchronized = done.synchronized;
+				}
+				answer(res, 100);
+			});
 		}
 
 		/// <summary>Opens the issues of a project (its local cache).</summary>
@@ -128,7 +179,7 @@ namespace vim
 			{
 				if (res == Result.Ok)
 				{
-					if (cache != null) cache.Apply(done);
+					if (cache != null) cache.Apply(done, true);
 					var ev = OnMarkerOperation;
 					if (ev != null) ev(done);
 				}
@@ -146,7 +197,7 @@ namespace vim
 		public void RemoteMarkerOperation(SMarkerOperation op)
 		{
 			if (cache != null)
-				cache.Apply(op);
+				cache.Apply(op, false);
 			var ev = OnRemoteMarkerOperation;
 			if (ev != null) ev(op);
 		}
@@ -165,6 +216,28 @@ namespace vim
 			string folder;
 			bool cloud;
 			readonly List<SMarker> markers = new List<SMarker>();
+			readonly LinkedList<SMarkerOperation> logChanges = new LinkedList<SMarkerOperation>();
+
+			/// <summary>Server time of the last synchronisation of the list.</summary>
+			public string Synchronized;
+
+			/// <summary>Whether operations were done here since the cache was last written.</summary>
+			public bool Changed
+			{
+				get { lock (markers) return logChanges.Count > 0; }
+			}
+
+			/// <summary>The operations done here since the cache was last written (oldest first).</summary>
+			public LinkedList<SMarkerOperation> getLogChanges()
+			{
+				lock (markers) return new LinkedList<SMarkerOperation>(logChanges);
+			}
+
+			internal static DateTime LastWrite(vib.ProjectReference reference)
+			{
+				string path = Path.Combine(folderOf(reference), markersFile);
+				return File.Exists(path) ? File.GetLastWriteTime(path) : DateTime.MinValue;
+			}
 
 			public List<SMarker> Markers
 			{
@@ -229,14 +302,16 @@ namespace vim
 				cloud = false;
 			}
 
-			/// <summary>Brings a done operation into the cache.</summary>
-			public void Apply(SMarkerOperation op)
+			/// <summary>Brings a done operation into the cache (local: done here, kept in the log of changes).</summary>
+			public void Apply(SMarkerOperation op, bool local)
 			{
 				var m = op.out_marker ?? op.in_marker;
 				if (m == null)
 					return;
 				lock (markers)
 				{
+					if (local)
+						logChanges.AddLast(op);
 					int i = markers.FindIndex(x => x.guid == m.guid);
 					if (op.code == SMarkerOperation.Code.MarkerDelete)
 					{
@@ -262,6 +337,8 @@ namespace vim
 							sb.Append(i == 0 ? "" : ",").Append(SMarker.ToJson(markers[i], true, cloud));
 					sb.Append(']');
 					File.WriteAllText(Path.Combine(folder, markersFile), sb.ToString(), Encoding.UTF8);
+					lock (markers)
+						logChanges.Clear();
 					ok = true;
 				}
 				if (answer != null) answer(ok);

@@ -526,7 +526,7 @@ namespace DorviLin {
     }
   }
 
-  public class MsgArgBool {
+  public partial class MsgArgBool {
     public bool val { get; set; }
     public static MsgArgBool Deserialize(System.IO.Stream stream) {
       MsgArgBool instance = new MsgArgBool();
