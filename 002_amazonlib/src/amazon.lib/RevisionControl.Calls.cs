@@ -46,3 +46,39 @@ namespace amazon.lib
 		}
 	}
 }
+
+namespace amazon.lib
+{
+	/// <summary>The forms in which the export GUI calls RevisionControl.</summary>
+	public static partial class RevisionControl
+	{
+		/// <summary>Where another app opens a project under a title: a file in the working folder's "open" folder (made if missing).</summary>
+		public static string CreateAppOpenProjectPath(string title)
+		{
+			string name = string.IsNullOrEmpty(title) ? "project" : title;
+			foreach (char c in System.IO.Path.GetInvalidFileNameChars())
+				name = name.Replace(c, '_');
+			string folder = System.IO.Path.Combine(vib.Utils.GlobalConfig.WorkingFolder, "open");
+			System.IO.Directory.CreateDirectory(folder);
+			return System.IO.Path.Combine(folder, name + ".vimproj");
+		}
+
+		/// <summary>Makes a cloud project a local one (DetachFromCloud) on a worker thread; answer(result).</summary>
+		public static void RequestConvertToLocal(vib.ProjectReference projectReference, Action<ResultInfo> answer)
+		{
+			System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+			{
+				ResultInfo res;
+				try
+				{
+					res = DetachFromCloud(projectReference, false);
+				}
+				catch (Exception e)
+				{
+					res = new ResultInfo(Result.ExceptionError, e.Message, e);
+				}
+				if (answer != null) answer(res);
+			});
+		}
+	}
+}

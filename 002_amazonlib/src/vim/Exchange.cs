@@ -35,7 +35,7 @@ namespace vim
 	}
 
 	/// <summary>An export (or import) of a CAD document into a project: what, where, and its answer (res, error_message).</summary>
-	public class ExportArgs
+	public partial class ExportArgs
 	{
 		public string project_folder_name;
 		public string bucket_name;

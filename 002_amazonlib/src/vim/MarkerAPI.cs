@@ -110,9 +110,12 @@ namespace vim
 			FlushCache();
 		}
 
-		/// <summary>Reads the issues changed on the server since the last synchronisation into the cache; answer(result, percent).</summary>
-		public void SyncList(Action<Result, int> answer)
+		/// <summary>Reads the issues changed on the server since the last synchronisation into the cache; answer(result, percent).
+		/// all: from the start (the whole list), not only what changed since the last synchronisation.</summary>
+		public void SyncList(Action<Result, int> answer, bool all = false)
 		{
+			if (all && cache != null)
+				cache.Synchronized = null;
 			if (web == null || projectReference == null)
 			{
 				answer(Result.Failed, 100);
@@ -303,7 +306,7 @@ namespace vim
 			}
 
 			/// <summary>Brings a done operation into the cache (local: done here, kept in the log of changes).</summary>
-			public void Apply(SMarkerOperation op, bool local)
+			public void Apply(SMarkerOperation op, bool local = true)
 			{
 				var m = op.out_marker ?? op.in_marker;
 				if (m == null)

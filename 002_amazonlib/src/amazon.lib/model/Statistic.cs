@@ -11,7 +11,7 @@ namespace amazon.lib
 			Statistics.AddStat(action);
 		}
 
-		public static void Add(StatActionType action, float seconds, Dictionary<string, string> parameters)
+		public static void Add(StatActionType action, float seconds, Dictionary<string, string> parameters = null)
 		{
 			Statistics.AddStat(action, seconds, parameters);
 		}
