@@ -13,7 +13,7 @@ namespace vim
 	/// </summary>
 	public class SMarker
 	{
-		public const int marker_session_schema_version = 4;
+		public const string marker_session_schema_version = "4";
 		public static readonly DateTime dateZero = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 		const string dateFormat = "yyyy-MM-dd HH:mm:ss";
 

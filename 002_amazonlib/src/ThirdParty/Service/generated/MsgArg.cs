@@ -5,7 +5,7 @@ using SilentOrbit.ProtocolBuffers;
 
 namespace DorviLin
 {
-	public class MsgArg
+	public partial class MsgArg
 	{
 		public MsgArgInt asInt { get; set; }
 		
@@ -103,6 +103,9 @@ namespace DorviLin
 					case 58:
 						instance.asBinary = ProtocolParser.ReadBytes(stream);
 						continue;
+					case BelbevikProjectRevKey:
+						instance.asBelbevikProjectRev = MsgBelbevikProjectRev.DeserializeLengthDelimited(stream);
+						continue;
 					default:
 						Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
 						uint fieldId = key.Field;
@@ -163,6 +166,9 @@ namespace DorviLin
 						continue;
 					case 58:
 						instance.asBinary = ProtocolParser.ReadBytes(stream);
+						continue;
+					case BelbevikProjectRevKey:
+						instance.asBelbevikProjectRev = MsgBelbevikProjectRev.DeserializeLengthDelimited(stream);
 						continue;
 					default:
 						Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -225,6 +231,9 @@ namespace DorviLin
 						continue;
 					case 58:
 						instance.asBinary = ProtocolParser.ReadBytes(stream);
+						continue;
+					case BelbevikProjectRevKey:
+						instance.asBelbevikProjectRev = MsgBelbevikProjectRev.DeserializeLengthDelimited(stream);
 						continue;
 					default:
 						Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -309,6 +318,7 @@ namespace DorviLin
 				stream.WriteByte(58);
 				ProtocolParser.WriteBytes(stream, instance.asBinary);
 			}
+			SerializeBelbevikProjectRev(stream, instance);
 		}
 		
 		public static byte[] SerializeToBytes(MsgArg instance)
