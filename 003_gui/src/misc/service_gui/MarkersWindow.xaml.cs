@@ -8,13 +8,13 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using DorviLin.RPC;
-using DorviLin.Storage;
+using static DorviLin.RPC;
+// using DorviLin.Storage; (no 002 file declares DorviLin.Storage; nothing here needs it)
 using vib;
-using vib.Project;
-using vib.Utils;
+using static vib.Project;
+using static vib.Utils;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using LocResources;
 using vim;
 using System.Collections.ObjectModel;
@@ -23,6 +23,8 @@ using System.Net;
 using DorviLin;
 using System.IO;
 using System.Text.RegularExpressions;
+using Result = amazon.lib.Result; // RPC.Result (using static DorviLin.RPC) and amazon.lib.Result are both in scope
+using ProgressAsync = DorviLin.RPC.ProgressAsync; // RPC.ProgressAsync (what callers pass) and vib.ProgressAsync are both in scope
 
 namespace BribeRo
 {
