@@ -112,7 +112,7 @@ namespace vib
 		}
 
 		// the title, kept in the project's properties (needCommit: the cloud has to learn it with the next commit)
-		public amazon.lib.ResultInfo Prj4_UpdateTitle(string title, bool needCommit)
+		public amazon.lib.ResultInfo Prj4_UpdateTitle(string title, bool needCommit = true)
 		{
 			Params.title = title;
 			projectReference = null;
@@ -145,6 +145,7 @@ namespace vib
 			}
 			if (!string.IsNullOrEmpty(bucketName))
 				Params.bucketName = bucketName;
+			projectReference = null;
 			return Params;
 		}
 
@@ -230,6 +231,15 @@ namespace vib
 				Prj4_PropSet(db.ProjectPropType.branch_id, last);
 			}
 			return res.IsSucceeded;
+		}
+
+		// the same (syncProject: the current revision becomes the last main one when it was the branch)
+		public bool Prj4_deleteBranch(db.ProjectRev branch, bool syncProject, ProgressAsyncInterface progress = null)
+		{
+			var done = Prj4_deleteBranch(branch, updateCurrent: syncProject);
+			if (progress != null)
+				progress.set(1f);
+			return done;
 		}
 
 		// a new branch from the current revision (or the last main one); copyRevisionFiles: the branch gets its

@@ -125,7 +125,7 @@ namespace vib
 			currentProjectRev.created = DateTime.Now.ToUniversalTime();
 			lock (db4)
 				db4.Update(currentProjectRev);
-			raise(OnViewerBranchChanged);
+			raise(OnViewerBranchChanged, Prj4_IsViewerBranchChanged());
 		}
 
 		public void Prj4_CreateViewerRevision() { Prj4_createRevisionBranch(db.ProjectBranchType.ViewPoint, false, true); }
@@ -212,14 +212,15 @@ namespace vib
 			return ResultInfo.Ok;
 		}
 
-		// the documents the update brought (from revision from_revision on) are told to the viewer, but those excluded
-		public void Prj4_documentsCacheApplyChangesAfterUpdate(int from_revision, List<string> exclude)
+		// the documents the update brought (made by revisions from number from_revision on) are told to the viewer,
+		// but those of the revision excludedRevision (uuid: the one the viewer shows already)
+		public void Prj4_documentsCacheApplyChangesAfterUpdate(int from_revision, string excludedRevision)
 		{
 			if (storage == null)
 				return;
 			var added = db4.Table<db.Document>().ToList()
-				.Where(d => { var r = db4.Find<db.ProjectRev>(d.created_project_revision_id); return r != null && r.number >= from_revision; })
-				.Where(d => exclude == null || !exclude.Contains(d.uuid)).Select(d => (IDocument)toDocument(d)).ToList();
+				.Where(d => { var r = db4.Find<db.ProjectRev>(d.created_project_revision_id); return r != null && r.number >= from_revision && r.uuid != excludedRevision; })
+				.Select(d => (IDocument)toDocument(d)).ToList();
 			if (added.Count > 0)
 				raise(OnDocumentListAdded, added);
 		}
@@ -230,6 +231,51 @@ namespace vib
 			if (storage == null)
 				return;
 			raise(OnDocumentListClosed, db4.Table<db.Document>().ToList().Select(d => (IDocument)toDocument(d)).ToList());
+		}
+
+		// queued requests run one after the other on a worker thread; each answers OK when its work went through
+		public class RequestQueue
+		{
+			readonly object sync = new object();
+			System.Threading.Tasks.Task last = System.Threading.Tasks.Task.FromResult(true);
+
+			public ProgressAsyncInterface PushRequest(Func<ProgressAsyncInterface, bool> work, Action<Result> answer)
+			{
+				var progress = new ProgressAsync(null, false);
+				lock (sync)
+					last = last.ContinueWith(_ => {
+						Result res;
+						try { res = progress.isCancelRequest() ? Result.Canceled : work(progress) ? Result.OK : Result.Canceled; }
+						catch (Exception e) { Log.Write("request: {0}", e); res = Result.Failed; }
+						progress.TaskEnded = true;
+						if (answer != null)
+							answer(res);
+					});
+				return progress;
+			}
+		}
+
+		// the imports of models into the project (the GUI's requests wait for the running one)
+		public readonly RequestQueue reqImport = new RequestQueue();
+
+		// a model the CAD plugin exported (filePath) becomes the import branch's source; its thumbnail replaces the
+		// old one. NoChanges when the source is the same file; NoViewerOpened when the project has no viewer branch yet
+		public RequestImportModelResult Prj4_requestImportModel(string filePath, string oldThumbnailPath, long stream_id, long result_bytes, long shared_size, long original_bytes)
+		{
+			if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath) || storage == null)
+				return RequestImportModelResult.Error;
+			if (Prj4_QueryLastRevision(db.ProjectBranchType.ViewPoint) == 0)
+				return RequestImportModelResult.NoViewerOpened;
+			var current = GetContent(db.ContentType.SOURCE);
+			if (current != null && current.IsLocalExistByIndex(0) && Hash.file(0, current.FullLocalPathByIndex(0), -1, null) == Hash.file(0, filePath, -1, null))
+				return RequestImportModelResult.NoChanges;
+			if (!Prj4_createRevisionBranch(db.ProjectBranchType.vt_sync_folder, false, true))
+				return RequestImportModelResult.Error;
+			Prj4_UpdateContent(Path.GetFileName(filePath), filePath, db.ContentType.SOURCE);
+			if (!string.IsNullOrEmpty(oldThumbnailPath) && File.Exists(oldThumbnailPath))
+				using (var s = File.OpenRead(oldThumbnailPath))
+					Prj4_UpdateTrumb(s, "image/jpeg", true);
+			return RequestImportModelResult.Ok;
 		}
 
 		// the markers may be written again (resultOk: what was written is kept)

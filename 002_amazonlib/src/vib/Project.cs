@@ -68,32 +68,28 @@ namespace vib
 
 		public ProjectReference Reference { get { return GetProjectReference(); } }
 
-		// the reference, made once (set to null when what it names changed)
+		// the reference, made again when what it names changed
 		protected ProjectReference projectReference;
 
 		public ProjectReference GetProjectReference()
 		{
-			if (projectReference == null)
-				projectReference = new ProjectReference(Id, ProjectPath, Params.GetLocalStoragePath());
-			return projectReference;
+			var r = projectReference;
+			if (r == null || r.BucketName != Id || r.FilePath != ProjectPath || r.LocalStoragePath != Params.GetLocalStoragePath())
+				projectReference = r = new ProjectReference(Id, ProjectPath, Params.GetLocalStoragePath());
+			return r;
 		}
 
 		#region storage
-		// opens the project file as a ZIP of items (creating it when it is missing and access allows)
+		// opens the project file as a ZIP of items (false, or the exception when throwEx, if it cannot be)
 		public bool OpenStorage(string path, FileAccess access, bool throwEx)
 		{
 			try
 			{
 				this.access = access;
 				if (!File.Exists(path))
-				{
-					if (access == FileAccess.Read)
-						throw new FileNotFoundException("no project file", path);
-					CreateZIPStorage(path);
-				}
-				else
-					lock (zipLock)
-						zip = new ZipFile(openFile(path, FileMode.Open, access));
+					throw new FileNotFoundException("no project file", path);
+				lock (zipLock)
+					zip = new ZipFile(openFile(path, FileMode.Open, access));
 				if (FolderStorage.Exists(FolderPath))
 					storage = FolderStorage.Open(FolderPath);
 				return true;
@@ -136,14 +132,19 @@ namespace vib
 		// opens the project file and, when there, the folder storage; creates the project when it is not there
 		protected void OpenFromFile(string bucketName, FileAccess access)
 		{
-			OpenStorage(ProjectPath, access, true);
+			if (!File.Exists(ProjectPath) && access != FileAccess.Read)
+				CreateZIPStorage(ProjectPath);
+			else
+				OpenStorage(ProjectPath, access, true);
 			if (bucketName != null)
 				Params.bucketName = bucketName;
 		}
 
 		protected void openOrCreateFolderStorage(string bucketName)
 		{
-			if (zip == null)
+			if (zip == null && !File.Exists(ProjectPath))
+				CreateZIPStorage(ProjectPath);
+			else if (zip == null)
 				OpenStorage(ProjectPath, FileAccess.ReadWrite, true);
 			if (storage == null)
 				storage = FolderStorage.Exists(FolderPath) ? FolderStorage.Open(FolderPath) : FolderStorage.Create(FolderPath);
@@ -410,6 +411,7 @@ namespace vib
 				if (ms == null || ms.Length == 0)
 					return null;
 				Params = ProjectParams.Read(ms);
+				projectReference = null;
 				return Params;
 			}
 		}
@@ -427,6 +429,25 @@ namespace vib
 			ReplaceFileInZIP(PARAM_FILE_PARAMS, ms, localDate, true);
 		}
 		#endregion
+
+		// the project file and database are closed; what was read stays
+		public void CloseStorage()
+		{
+			CommitUpdates();
+			lock (zipLock)
+			{
+				if (zip != null)
+				{
+					zip.Close();
+					zip = null;
+				}
+			}
+			if (storage != null)
+			{
+				storage.Close();
+				storage = null;
+			}
+		}
 
 		protected void ThrowIfDisposed()
 		{
