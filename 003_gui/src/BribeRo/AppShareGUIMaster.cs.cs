@@ -362,7 +362,7 @@ namespace BribeRo
                 }
 
                 bool isAborted = false;
-                Project project = amazon.lib.RevisionControl.Update(prjRef, ref resInfoSync, ref isAborted, false, -1, null);
+                Project project = amazon.lib.RevisionControl.Update(prjRef, out resInfoSync, out isAborted, false, -1, null);
                 MainThreadActions.Add(() =>
                 {
                     projectReference.LocalStoragePath = prjRef.LocalStoragePath;
