@@ -100,7 +100,7 @@ namespace BribeRo
                                                                     new ResultInfo(amazon.lib.Result.ErrorLockProject, null), null);
                                                                 return;
                                                             }
-                                                            vim.Utils.stopWatch(100, requestLock);
+                                                            vib.Utils.stopWatch(100, requestLock);
 
                                                         }
                                                         else
@@ -128,7 +128,7 @@ namespace BribeRo
                     return;
                 }
                 Markers.FadeMarkersGet fg;
-                AppViewerMirrorClient.FillFadeMarkersGet(project, out fg);
+                Markers.FillFadeMarkersGet(project, out fg);
 
                 appShare.rpc.request(name: "rpcRequestLoadFadeMarkers", bytes: FadeMarkers.SerializeToBytes(fg), timeout: null, priority: 1,
                     answer: delegate (RPC.Result rpcRes, byte[] data)
@@ -428,7 +428,7 @@ namespace BribeRo
                                                                 answer.Invoke(RPC.Result.Ok, new ResultInfo(amazon.lib.Result.ErrorLockProject), AppViewerMirrorClient.PeerId.NoPeer);
                                                                 return;
                                                             }
-                                                            vim.Utils.stopWatch(100, requestLock);
+                                                            vib.Utils.stopWatch(100, requestLock);
 
                                                         }
                                                         else
@@ -505,10 +505,10 @@ namespace BribeRo
                                                             if (try_counter > 2)
                                                             {
                                                                 project.Prj4_unlockMarkersWrite(resultOk: false);
-                                                                answer.Invoke(RPC.Result.Ok, new ResultInfo(amazon.lib.Result.ErrorLockProject), lockTrancferProgress.peerId);
+                                                                answer.Invoke(RPC.Result.Ok, new ResultInfo(amazon.lib.Result.ErrorLockProject), lockPeerId(lockTrancferProgress));
                                                                 return;
                                                             }
-                                                            vim.Utils.stopWatch(100, requestLock);
+                                                            vib.Utils.stopWatch(100, requestLock);
 
                                                         }
                                                         else
