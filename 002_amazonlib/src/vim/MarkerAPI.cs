@@ -101,6 +101,7 @@ namespace vim
 		public amazon.lib.Result OpenProject(vib.ProjectReference reference, vib.Project project, bool keepProjectPtr, bool enableEvents, bool readOnly)
 		{
 			OpenProject(reference);
+			this.readOnly = readOnly;
 			return amazon.lib.Result.OK;
 		}
 
@@ -112,13 +113,13 @@ namespace vim
 
 		/// <summary>Reads the issues changed on the server since the last synchronisation into the cache; answer(result, percent).
 		/// all: from the start (the whole list), not only what changed since the last synchronisation.</summary>
-		public void SyncList(Action<Result, int> answer, bool all = false)
+		public void SyncList(Action<amazon.lib.Result, int> answer, bool all = false)
 		{
 			if (all && cache != null)
 				cache.Synchronized = null;
 			if (web == null || projectReference == null)
 			{
-				answer(Result.Failed, 100);
+				if (answer != null) answer(amazon.lib.Result.Failed, 100);
 				return;
 			}
 			syncing = true;
@@ -132,8 +133,9 @@ namespace vim
 						foreach (var m in done.out_markers)
 							cache.Apply(new SMarkerOperation { code = m.deleted ? SMarkerOperation.Code.MarkerDelete : SMarkerOperation.Code.MarkerSync, out_marker = m }, false);
 					cache.Synchronized = done.synchronized;
+					markersChanged();
 				}
-				answer(res, 100);
+				if (answer != null) answer(res, 100);
 			});
 		}
 
@@ -145,6 +147,8 @@ namespace vim
 			projectReference = reference;
 			cache = new Cache();
 			cache.OpenProject(reference);
+			loaded.Clear();
+			readOnly = false;
 			UserInfo.ProjectRefOpen(reference);
 			var ev = OnProjectAfterLoad;
 			if (ev != null) ev();
@@ -158,6 +162,7 @@ namespace vim
 			if (ev != null) ev();
 			cache.CloseProject();
 			cache = null;
+			loaded.Clear();
 			projectReference = null;
 			UserInfo.ProjectRefClose();
 		}

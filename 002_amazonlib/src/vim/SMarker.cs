@@ -30,6 +30,35 @@ namespace vim
 		public Snapshot snapshot;
 		/// <summary>Fields the server sent that this class does not name.</summary>
 		public JsonData fields;
+		/// <summary>A CAD application's issue: its camera, sheet, selected objects (authoring tool ids) and sections.</summary>
+		public CameraTransform camera;
+		public SheetLink sheet;
+		public List<string> selections;
+		public SSections sections;
+
+		/// <summary>The sheet a CAD application names with an issue.</summary>
+		public class SheetLink
+		{
+			public string name, number, guid, port_id;
+			public int id;
+			public float aspect = 1;
+			public Vector3 position;
+		}
+
+		public List<Marker.Selection> getSelections()
+		{
+			return selections == null ? null : selections.ConvertAll(id => new Marker.Selection(id));
+		}
+
+		/// <summary>The section planes in the viewer's form (schema version: how the CAD application wrote them).</summary>
+		public List<Marker.Plane> getSectioncuts(int version)
+		{
+			var res = new List<Marker.Plane>();
+			if (sections != null)
+				foreach (var p in sections.planes)
+					res.Add(new Marker.Plane(new Marker.Vector3(p.normal.x, p.normal.y, p.normal.z), p.dist));
+			return res;
+		}
 
 		public string GUID
 		{
