@@ -30,6 +30,18 @@ partial class RevisionControl
 		set { amazon.lib.RevisionControl.cloudProjectsPath = value; }
 	}
 
+	/// <summary>A project was made here: the projects list gets it.</summary>
+	public static void OpProjectListProjectCreated(Project project)
+	{
+		amazon.lib.RevisionControl.OpProjectListProjectCreated(project);
+	}
+
+	/// <summary>A local project went to the cloud: its item in the projects list changes.</summary>
+	public static void OpProjectListProjectUploaded(Project project)
+	{
+		amazon.lib.RevisionControl.OpProjectListProjectUploaded(project);
+	}
+
 	public static Project OpenProjectByPath(string pathName, bool readOnly = false)
 	{
 		return amazon.lib.RevisionControl.OpenProjectByPath(pathName, readOnly);

@@ -310,6 +310,8 @@ namespace vim
 		}
 
 		public string GUID { get { return data.guid; } }
+		/// <summary>The number in the project (the server gives it; 0 until then).</summary>
+		public int Id { get { return data.id; } }
 		public string Reporter { get { return data.reporter; } set { data.reporter = value; } }
 		public string Assigned { get { return data.assigned; } set { data.assigned = value; } }
 		public string Title { get { return data.title; } set { data.title = value; } }

@@ -154,6 +154,12 @@ namespace vim
 			public static class FolderStorage
 			{
 				public static string folder_path = Path.Combine(Path.GetTempPath(), ".miscfiles_cache");
+
+				/// <summary>The project files are kept under the app's working (cache) folder.</summary>
+				public static void SetWorkingFolder(string workingFolder)
+				{
+					folder_path = Path.Combine(workingFolder, ".miscfiles_cache");
+				}
 			}
 
 			const string itemsFile = "items.json";

@@ -18,6 +18,8 @@ namespace vim
 		const string dateFormat = "yyyy-MM-dd HH:mm:ss";
 
 		public string guid;
+		/// <summary>The number in the project.</summary>
+		public int id;
 		public int version;
 		public string title;
 		public int status;
@@ -131,6 +133,7 @@ namespace vim
 			var m = new SMarker();
 			m.fields = o;
 			m.guid = str(o, "uuid");
+			m.id = num(o, "id");
 			m.version = num(o, "version");
 			m.title = str(o, "title");
 			m.status = num(o, "status");
@@ -164,6 +167,7 @@ namespace vim
 				foreach (var p in m.fields.Properties())
 					o[p.Key] = p.Value;
 			o["uuid"] = m.guid;
+			if (m.id != 0) o["id"] = m.id;
 			o["version"] = m.version;
 			o["title"] = m.title ?? string.Empty;
 			o["status"] = m.status;

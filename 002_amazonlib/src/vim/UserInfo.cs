@@ -133,6 +133,16 @@ namespace vim
 			}
 		}
 
+		/// <summary>Another user as a collaboration room knows them.</summary>
+		public UserInfo(string userId, string firstName, string lastName, string avatarUrl, string email)
+		{
+			UserId = userId;
+			FirstName = firstName;
+			LastName = lastName;
+			AvatarUrl = avatarUrl;
+			EMail = email;
+		}
+
 		public string FullName
 		{
 			get { return string.Join(" ", new[] { FirstName, LastName }).Trim(); }

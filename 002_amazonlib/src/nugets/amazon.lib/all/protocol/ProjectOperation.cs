@@ -8,6 +8,7 @@ namespace Notifier.protocol
         public enum Code
         {
             UpdateRevision = 1,
+            Updated = UpdateRevision,
         }
         
         
