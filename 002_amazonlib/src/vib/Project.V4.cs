@@ -53,25 +53,7 @@ namespace vib
 
 		amazon.lib.ResultInfo transaction(Func<SQLiteConnection, amazon.lib.ResultInfo> action, bool rollback)
 		{
-			var dbc = db4;
-			lock (dbc)
-			{
-				dbc.BeginTransaction();
-				try
-				{
-					var res = action(dbc);
-					if (!rollback && res != null && res.IsSucceeded)
-						dbc.Commit();
-					else
-						dbc.Rollback();
-					return res;
-				}
-				catch
-				{
-					dbc.Rollback();
-					throw;
-				}
-			}
+			return WorkingFolderDB.transaction(db4, action, rollback);
 		}
 
 		#region properties

@@ -24,11 +24,12 @@ namespace vib
 			dbc.CreateTable<ConnectedViewer>();
 		}
 
-		public amazon.lib.ResultInfo try_transaction_commit(Func<SQLiteConnection, amazon.lib.ResultInfo> action) { return transaction(action, false); }
+		public amazon.lib.ResultInfo try_transaction_commit(Func<SQLiteConnection, amazon.lib.ResultInfo> action) { return transaction(dbc, action, false); }
 
-		public amazon.lib.ResultInfo try_transaction_rollback(Func<SQLiteConnection, amazon.lib.ResultInfo> action) { return transaction(action, true); }
+		public amazon.lib.ResultInfo try_transaction_rollback(Func<SQLiteConnection, amazon.lib.ResultInfo> action) { return transaction(dbc, action, true); }
 
-		amazon.lib.ResultInfo transaction(Func<SQLiteConnection, amazon.lib.ResultInfo> action, bool rollback)
+		// one transaction on a project's or the working folder's database: committed when the action succeeds and rollback is not asked
+		internal static amazon.lib.ResultInfo transaction(SQLiteConnection dbc, Func<SQLiteConnection, amazon.lib.ResultInfo> action, bool rollback)
 		{
 			lock (dbc)
 			{
