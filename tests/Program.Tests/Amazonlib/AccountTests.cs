@@ -15,13 +15,8 @@ namespace Program.Tests.Amazonlib
 		[Fact]
 		public void UserInfoIsReadFromTheServerAndAnEmptyIdIsRefused()
 		{
-			var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			var listener = new HttpListener();
-			listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-			listener.Start();
+			int port;
+			var listener = LocalServer.Start(out port);
 			string body = null;
 			var server = Task.Run(() =>
 			{

@@ -12,22 +12,11 @@ namespace Program.Tests.Amazonlib
 	[Collection("Web server address")] // Web.ServerUrl is one for the process: these tests take turns
 	public class WebTests
 	{
-		static int freePort()
-		{
-			var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
-		}
-
 		[Fact]
 		public void RequestPostsFieldsAndReadsResultAndData()
 		{
-			int port = freePort();
-			var listener = new HttpListener();
-			listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-			listener.Start();
+			int port;
+			var listener = LocalServer.Start(out port);
 			string path = null, body = null;
 			var server = Task.Run(() =>
 			{
