@@ -8,7 +8,7 @@ namespace aux
 	/// <summary>
 	/// Reflection over settings objects (their public read-write properties and fields, kept in PlayerPrefs) and JSON.
 	/// </summary>
-	public static class TypeHelper
+	public static partial class TypeHelper
 	{
 		public static MemberInfo[] GetFields(Type type)
 		{

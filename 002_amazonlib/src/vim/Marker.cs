@@ -111,18 +111,19 @@ namespace vim
 		/// <summary>The sheet an issue was made on, and where on it (and in 3D when the sheet maps onto the model).</summary>
 		public class Sheet
 		{
-			public string Name, Number, Guid, PortId, SheetUUID;
+			public string Name, Number, Guid, PortId, UUID;
 			public int Id;
-			public Vector2 ViewCenter, MarkerPosition;
-			public float ViewZoom, Aspect;
+			/// <summary>The sheet's view centre and scale, and where the issue stands on it.</summary>
+			public Vector2 ViewCenter, ViewMarker;
+			public float ViewScale, Aspect;
 			public Vector3 Position3d;
 			public bool Is3d;
 
-			public Sheet(string name, string number, int id, string guid, Vector2 viewCenter, float viewZoom, Vector2 markerPosition,
-				string portId, Vector3 position3d, bool is3d, float aspect, string sheetUUID)
+			public Sheet(string name, string number, int id, string guid, Vector2 viewCenter, float viewScale, Vector2 viewMarker,
+				string portId, Vector3 position3d, bool is3d, float aspect, string uuid)
 			{
-				Name = name; Number = number; Id = id; Guid = guid; ViewCenter = viewCenter; ViewZoom = viewZoom;
-				MarkerPosition = markerPosition; PortId = portId; Position3d = position3d; Is3d = is3d; Aspect = aspect; SheetUUID = sheetUUID;
+				Name = name; Number = number; Id = id; Guid = guid; ViewCenter = viewCenter; ViewScale = viewScale;
+				ViewMarker = viewMarker; PortId = portId; Position3d = position3d; Is3d = is3d; Aspect = aspect; UUID = uuid;
 			}
 
 			/// <summary>The sheet a CAD application sent with an issue.</summary>
