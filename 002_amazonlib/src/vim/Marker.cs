@@ -18,8 +18,8 @@ namespace vim
 
 		public enum VisibilityEnum
 		{
-			PUBLIC = 0,
-			PRIVATE = 1,
+			PUBLIC = 0, Public = PUBLIC,
+			PRIVATE = 1, Private = PRIVATE,
 		}
 
 		/// <summary>What changed in an issue (OnMarkerChanged); the upper-case names are the same values.</summary>
@@ -135,13 +135,15 @@ namespace vim
 		//----- comments ---------------------------------------
 		public abstract class Comment
 		{
-			public string Guid = System.Guid.NewGuid().ToString();
-			public string Author;
+			public string GUID = System.Guid.NewGuid().ToString();
+			public string Reporter;
 			public DateTime Created = DateTime.UtcNow;
 			public int Order;
 			public bool Unread;
+			/// <summary>Sent to the server (false while it waits to be sent).</summary>
+			public bool isPosted;
 
-			protected Comment(string author) { Author = author; }
+			protected Comment(string reporter) { Reporter = reporter; }
 		}
 
 		public class TextComment : Comment
@@ -158,13 +160,13 @@ namespace vim
 			/// <summary>The MIME type of each MimeObj.</summary>
 			public static readonly string[] Mime = { "image/jpeg", "image/png", "application/pdf", "application/octet-stream" };
 
-			public string MimeType, FileName;
+			public string MimeType, Filename;
 			public long Size;
-			public Stream Data, DataSmall;
+			public Stream Data_original, Data_small;
 
 			protected BaseAttachmentComment(string author, string mime, long size, string fileName, Stream data, Stream small) : base(author)
 			{
-				MimeType = mime; Size = size; FileName = fileName; Data = data; DataSmall = small;
+				MimeType = mime; Size = size; Filename = fileName; Data_original = data; Data_small = small;
 			}
 
 			public MimeEnum MimeKind
@@ -194,9 +196,9 @@ namespace vim
 		/// <summary>The picture of an issue (the original and a small copy).</summary>
 		public class Snapshot
 		{
-			public string FileName;
-			public Stream Data, DataSmall;
-			public Snapshot(string fileName, Stream data, Stream small) { FileName = fileName; Data = data; DataSmall = small; }
+			public string Filename;
+			public Stream Data_original, Data_small;
+			public Snapshot(string fileName, Stream data, Stream small) { Filename = fileName; Data_original = data; Data_small = small; }
 		}
 
 		//----- markups ---------------------------------------
@@ -277,7 +279,7 @@ namespace vim
 		public List<Plane> Sectioncuts;
 		public Sheet sheet;
 		/// <summary>The clash (of a clash test) the issue was made from; null for a plain issue.</summary>
-		public ClashTest Clash;
+		public ClashTest clash;
 		public List<Markup> Markups;
 		public List<Comment> Comments = new List<Comment>();
 		public List<string> Watchers = new List<string>();
@@ -291,7 +293,7 @@ namespace vim
 		{
 			data = new SMarker { guid = guid ?? System.Guid.NewGuid().ToString(), reporter = reporter, created = DateTime.UtcNow };
 			Camera = camera; this.snapshot = snapshot; Selections = selections; Sectioncuts = sectioncuts ?? new List<Plane>();
-			this.sheet = sheet; Clash = clash; Markups = markups ?? new List<Markup>();
+			this.sheet = sheet; this.clash = clash; Markups = markups ?? new List<Markup>();
 		}
 
 		public Marker(string reporter, CameraTransform camera, Snapshot snapshot, List<Selection> selections, List<Plane> sectioncuts,
@@ -323,7 +325,18 @@ namespace vim
 
 		public bool IsExistClash()
 		{
-			return Clash != null;
+			return clash != null;
+		}
+
+		/// <summary>The markups comment whose markups the issue shows (the latest one; null when none).</summary>
+		public string MarkupsCommentGUID
+		{
+			get
+			{
+				for (int i = Comments.Count - 1; i >= 0; i--)
+					if (Comments[i] is MarkupsComment) return Comments[i].GUID;
+				return null;
+			}
 		}
 
 		public bool IsSheetMarker()

@@ -92,7 +92,11 @@ namespace vim
 		{
 			cacheOnly(marker, comments);
 			var list = comments.ConvertAll(toSComment);
-			Exec(new SMarkerOperation { code = SMarkerOperation.Code.CommentAdds, in_marker = marker.data, in_comments = list }, null);
+			Exec(new SMarkerOperation { code = SMarkerOperation.Code.CommentAdds, in_marker = marker.data, in_comments = list }, (res, done) =>
+			{
+				if (res == Result.Ok)
+					foreach (var c in comments) c.isPosted = true;
+			});
 			var ev = OnMarkerAddedComments;
 			if (ev != null) ev(marker, comments);
 		}
@@ -109,7 +113,7 @@ namespace vim
 
 		static SMarker.Comment toSComment(Marker.Comment c)
 		{
-			var s = new SMarker.Comment { guid = c.Guid, author = c.Author, order = c.Order, created = c.Created };
+			var s = new SMarker.Comment { guid = c.GUID, author = c.Reporter, order = c.Order, created = c.Created };
 			var text = c as Marker.TextComment;
 			var file = c as Marker.BaseAttachmentComment;
 			if (text != null)
@@ -118,7 +122,7 @@ namespace vim
 			{
 				s.type = c is Marker.MarkupsComment ? SMarker.Comment.CommentType.Markup
 					: file.MimeType != null && file.MimeType.StartsWith("image/") ? SMarker.Comment.CommentType.Image : SMarker.Comment.CommentType.File;
-				s.filename = file.FileName;
+				s.filename = file.Filename;
 				s.mime_type = file.MimeType;
 			}
 			return s;
@@ -183,7 +187,7 @@ namespace vim
 			{
 				if (res == Result.Ok && done.out_comments != null)
 				{
-					var added = done.out_comments.ConvertAll(c => (Marker.Comment)new Marker.TextComment(c.author, c.text) { Guid = c.guid, Created = c.created, Unread = true });
+					var added = done.out_comments.ConvertAll(c => (Marker.Comment)new Marker.TextComment(c.author, c.text) { GUID = c.guid, Created = c.created, Unread = true });
 					cacheOnly(marker, added);
 					marker.UnreadComments += added.Count;
 					var ev = OnMarkerAddedComments;
@@ -277,26 +281,26 @@ namespace vim
 		public void RequestAttachment(Marker marker, Marker.Comment comment, bool small, Action<amazon.lib.Result, string> answer, bool force)
 		{
 			var file = comment as Marker.BaseAttachmentComment;
-			var stream = file == null ? null : small && file.DataSmall != null ? file.DataSmall : file.Data;
+			var stream = file == null ? null : small && file.Data_small != null ? file.Data_small : file.Data_original;
 			if (file == null || stream == null)
 			{
 				answer(amazon.lib.Result.NotFound, null);
 				return;
 			}
-			answer(amazon.lib.Result.OK, save(marker, (small ? "small_" : "") + comment.Guid + "_" + file.FileName, stream, force));
+			answer(amazon.lib.Result.OK, save(marker, (small ? "small_" : "") + comment.GUID + "_" + file.Filename, stream, force));
 		}
 
 		/// <summary>Gets an issue's snapshot (small: its small copy) to a local file; answer(result, file path).</summary>
 		public void RequestSnapshot(Marker marker, bool small, Action<amazon.lib.Result, string> answer)
 		{
 			var s = marker.snapshot;
-			var stream = s == null ? null : small && s.DataSmall != null ? s.DataSmall : s.Data;
+			var stream = s == null ? null : small && s.Data_small != null ? s.Data_small : s.Data_original;
 			if (stream == null)
 			{
 				answer(amazon.lib.Result.NotFound, null);
 				return;
 			}
-			answer(amazon.lib.Result.OK, save(marker, (small ? "small_" : "") + s.FileName, stream, false));
+			answer(amazon.lib.Result.OK, save(marker, (small ? "small_" : "") + s.Filename, stream, false));
 		}
 
 		static string save(Marker marker, string name, Stream stream, bool force)
