@@ -64,6 +64,18 @@ namespace aux
 			return marker.Deadline == DateTime.MinValue ? DateTime.MinValue : marker.Deadline.ToLocalTime();
 		}
 
+		/// <summary>No due date is set (the issue model keeps DateTime.MinValue then).</summary>
+		public static bool IsDeadlineNone(this DateTime deadline)
+		{
+			return deadline == DateTime.MinValue;
+		}
+
+		/// <summary>Names as one line, comma separated.</summary>
+		public static string FormString(List<string> names)
+		{
+			return string.Join(", ", names.ToArray());
+		}
+
 		/// <summary>Whether the issue has something the user has not seen (itself or comments).</summary>
 		public static bool ShowNotification(this vim.Marker marker)
 		{
