@@ -7,7 +7,7 @@ using UnityEngine;
 /// its highlight, the list's selection mode (normal, export, delete, multi-select) and whether it is picked in it.
 /// Its view raises the clicks through the on* callbacks.
 /// </summary>
-public class MarkerElement2
+public class MarkerElement2 : IViewLogic<MarkerElementView>
 {
 	public enum State
 	{
@@ -50,7 +50,21 @@ public class MarkerElement2
 	public MarkerComponent markerComponent { get; private set; }
 
 	/// <summary>Hidden by the list's filter.</summary>
-	public bool isFiltered;
+	public bool isFiltered { get; set; }
+
+	/// <summary>The list row that shows this issue now (null while scrolled out of sight).</summary>
+	public MarkerElementView view { get; private set; }
+
+	public void SetView(MarkerElementView view)
+	{
+		this.view = view;
+		view.Show(this);
+	}
+
+	public void ForgetView()
+	{
+		view = null;
+	}
 
 	public eHighlight highlight { get; private set; }
 
@@ -67,11 +81,15 @@ public class MarkerElement2
 	public void Refresh(MarkerComponent markerComponent)
 	{
 		this.markerComponent = markerComponent;
+		if (view != null)
+			view.Show(this);
 	}
 
 	public void SetHighlight(eHighlight value)
 	{
 		highlight = value;
+		if (view != null)
+			view.Show(this);
 	}
 
 	public void RefreshState(State value)
