@@ -14,6 +14,9 @@ using CustomMaterials = vib.materials.CustomMaterials;
 
 using Matrix4x4 = UnityEngine.Matrix4x4;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
+using Vector4 = UnityEngine.Vector4;
 
 public sealed partial class SceneBuilder2
 {

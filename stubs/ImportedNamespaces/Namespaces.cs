@@ -10,3 +10,6 @@ namespace InControl { internal static class NamespaceMarker { } }
 namespace Mono.Xml { internal static class NamespaceMarker { } }
 namespace LZ4s { internal static class NamespaceMarker { } }
 namespace SimpleJSON { internal static class NamespaceMarker { } }
+// Amazon.CognitoIdentity (AWSSDK.CognitoIdentity is not served): SceneBuilder2 imports it, calls none of its members.
+namespace Amazon.CognitoIdentity { internal static class NamespaceMarker { } }
+namespace Amazon.CognitoIdentity.Model { internal static class NamespaceMarker { } }

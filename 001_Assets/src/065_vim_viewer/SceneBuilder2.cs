@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
 
 using iGUI;
 

@@ -103,11 +103,11 @@ namespace vim
 		}
 	}
 
-	public class TextureDef : StoredDef { }
-	public class LodDef : StoredDef { }
-	public class ColliderDef : StoredDef { }
+	public partial class TextureDef : StoredDef { }
+	public partial class LodDef : StoredDef { }
+	public partial class ColliderDef : StoredDef { }
 	public class ObjectDescripDef : StoredDef { }
-	public class TreeDef : StoredDef { }
+	public partial class TreeDef : StoredDef { }
 
 	/// <summary>A mesh: its levels of detail.</summary>
 	public class MeshDef
@@ -116,7 +116,7 @@ namespace vim
 	}
 
 	/// <summary>An object's collider: the scene it belongs to and its properties row in the project database.</summary>
-	public class ObjectColliderDef
+	public partial class ObjectColliderDef
 	{
 		public int DB_SceneIndex;
 		public long DB_PropsId;
@@ -138,7 +138,7 @@ namespace vim
 	/// The definition of a viewer scene (format 2, the "scene" file): its blobs and, by kind, its elements with
 	/// where their data is. Kept as protobuf.
 	/// </summary>
-	public class SceneDef
+	public partial class SceneDef
 	{
 		public const int MajorVersion = 2;
 		public const int MinorVersion = 0;

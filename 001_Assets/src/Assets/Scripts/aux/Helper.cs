@@ -4,6 +4,7 @@ using device;
 using iGUI;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace aux
 {

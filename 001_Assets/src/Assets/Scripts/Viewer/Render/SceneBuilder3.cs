@@ -6,6 +6,8 @@ using UnityEngine;
 using vim;
 using aux;
 using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
+using Vector4 = UnityEngine.Vector4;
 
 #pragma warning disable IDE0082 // Convert typeof to 'nameof'
 
