@@ -149,6 +149,7 @@ public sealed partial class SceneBuilder2
 	private enum ScreenShotState
 	{
 		None,
+		OFF = None,
 		Interval,
 		Request,
 		ExistInterval,

@@ -6,6 +6,7 @@ using System.Threading;
 using UnityEngine;
 using vim;
 using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 using iGUI;
 
@@ -941,7 +942,7 @@ public sealed partial class SceneBuilder2
 	private List<TextureDef> selectTexturesDef()
 	{
 		List<TextureDef> texturesDef = this.sceneDef.textures;
-		SupportedTextureFormat format = this.supportedTextureFormat;
+		SupportedTextureFormat format = supportedTextureFormat;
 		if (format != SupportedTextureFormat.DXT)
 		{
 			// normal

@@ -20,6 +20,32 @@ namespace vim
 		public float r, g, b, a;
 	}
 
+	public struct Vector3d
+	{
+		public double x, y, z;
+
+		public Vector3d(double x, double y, double z)
+		{
+			this.x = x;
+			this.y = y;
+			this.z = z;
+		}
+	}
+
+	/// <summary>A placement's axes (the scaled columns of its rotation) and origin.</summary>
+	public partial class Transform_d
+	{
+		Vector3d column(int c)
+		{
+			return new Vector3d(rotation[c] * scale, rotation[3 + c] * scale, rotation[6 + c] * scale);
+		}
+
+		public Vector3d BasisX { get { return column(0); } }
+		public Vector3d BasisY { get { return column(1); } }
+		public Vector3d BasisZ { get { return column(2); } }
+		public Vector3d Orig { get { return new Vector3d(position[0], position[1], position[2]); } }
+	}
+
 	/// <summary>A rotation matrix, row by row (m row column).</summary>
 	public struct Matrix3x3
 	{
@@ -145,13 +171,16 @@ namespace vim
 		}
 
 		public ImageFormat format;
+		/// <summary>The texture's source file (null when it has none).</summary>
+		public string original;
 		public int width;
 		public int height;
 	}
 
 	public partial class LodDef
 	{
-		public bool exist;
+		/// <summary>Which vertex attributes the level has (flags; 0: it has no data).</summary>
+		public int exist;
 		public int verticesCount;
 		public List<SurfaceDef> surfaces = new List<SurfaceDef>();
 		public bool exist_normals;

@@ -5,7 +5,7 @@ using ICSharpCode.SharpZipLib.Zip;
 namespace vim
 {
 	/// <summary>The files of a viewer scene (format 2) with its definition (sceneDef).</summary>
-	public abstract class Storage : IDisposable
+	public abstract partial class Storage : IDisposable
 	{
 		public SceneDef sceneDef;
 		Action<bool> updateHandlers;
@@ -52,7 +52,7 @@ namespace vim
 	}
 
 	/// <summary>A scene kept as files in a folder; the definition is one of them.</summary>
-	public class FolderStorage : Storage
+	public partial class FolderStorage : Storage
 	{
 		readonly string folder;
 		readonly string definitionFileName;

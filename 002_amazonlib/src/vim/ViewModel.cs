@@ -194,7 +194,7 @@ namespace vim
 	}
 
 	/// <summary>A placement (double precision): translation, rotation (3x3, rows) and scale.</summary>
-	public class Transform_d
+	public partial class Transform_d
 	{
 		public double[] position = new double[3];
 		public double[] rotation = { 1, 0, 0, 0, 1, 0, 0, 0, 1 };

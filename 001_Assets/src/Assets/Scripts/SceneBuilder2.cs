@@ -611,6 +611,7 @@ public sealed partial class SceneBuilder2 {
 
     enum ClippingSegmentPlaneType {
         EMPTY,
+        ALL_NEGATIVE = EMPTY,
         NO_CLIP,
         SEGMENT,
     }

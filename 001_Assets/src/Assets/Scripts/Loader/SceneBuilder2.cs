@@ -12,6 +12,7 @@ using amazon.lib;
 using aux;
 using vim;
 using Vector3 = UnityEngine.Vector3;
+using Vector4 = UnityEngine.Vector4;
 
 
 

@@ -16,6 +16,7 @@ namespace vib
 		Skybox = 11,
 		Water = 12,
 		Backlighter = 13,
+		Terrain = 15,
 		SelfIluminated = 14
 	}
 }

@@ -249,7 +249,7 @@ public sealed partial class SceneBuilder2
         }
     }
 
-    public class ColliderMem
+    public partial class ColliderMem
     {
         public vim.ColliderDef def;
         [NonSerialized] public IntPtr bvhPtr = IntPtr.Zero;

@@ -12,6 +12,8 @@ using UnityEngine;
 
 using vib;
 using vim;
+using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 
 
 using aux;
@@ -729,7 +731,7 @@ public sealed unsafe partial class SceneBuilder2
                         textureMem.error = true;
                         int _errorCode = errorCode;
                         UnityDispatcher.BeginInvoke(() => {
-                            SB.OnRequestSceneError("Load Texture " + (textureMem.texture_def.original != null ? textureMem.texture_def.original : "empty"), new Exception(String.Format("Error {0}", _errorCode)));                                        
+                            SB.OnRequestSceneError("Load Texture " + (textureMem.def.original != null ? textureMem.def.original : "empty"), new Exception(String.Format("Error {0}", _errorCode)));                                        
                         });
                     }
                     else
