@@ -66,12 +66,12 @@ namespace vim
 			public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 		}
 
-		/// <summary>A section plane of the view: points p with dot(normal, p) + distance &gt;= 0 stay.</summary>
+		/// <summary>A section plane of the view: points p with dot(normal, p) + dist &gt;= 0 stay.</summary>
 		public class Plane
 		{
 			public Vector3 normal;
-			public float distance;
-			public Plane(Vector3 normal, float distance) { this.normal = normal; this.distance = distance; }
+			public float dist;
+			public Plane(Vector3 normal, float dist) { this.normal = normal; this.dist = dist; }
 		}
 
 		/// <summary>Where the camera stands and looks.</summary>
