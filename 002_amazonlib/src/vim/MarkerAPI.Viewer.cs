@@ -277,7 +277,7 @@ namespace vim
 			if (ev != null && added.Count > 0) ev(added);
 		}
 
-		/// <summary>Gets a file of an issue's comment (small: its small copy) to a local file; answer(result, file path).</summary>
+		/// <summary>Gets a file of an issue's comment (small: its small copy) to a local file; answer(ACTION_COMPLETE, file path) once it is there.</summary>
 		public void RequestAttachment(Marker marker, Marker.Comment comment, bool small, Action<amazon.lib.Result, string> answer, bool force)
 		{
 			var file = comment as Marker.BaseAttachmentComment;
@@ -287,10 +287,10 @@ namespace vim
 				answer(amazon.lib.Result.NotFound, null);
 				return;
 			}
-			answer(amazon.lib.Result.OK, save(marker, (small ? "small_" : "") + comment.GUID + "_" + file.Filename, stream, force));
+			answer(amazon.lib.Result.ACTION_COMPLETE, save(marker, (small ? "small_" : "") + comment.GUID + "_" + file.Filename, stream, force));
 		}
 
-		/// <summary>Gets an issue's snapshot (small: its small copy) to a local file; answer(result, file path).</summary>
+		/// <summary>Gets an issue's snapshot (small: its small copy) to a local file; answer(ACTION_COMPLETE, file path) once it is there.</summary>
 		public void RequestSnapshot(Marker marker, bool small, Action<amazon.lib.Result, string> answer)
 		{
 			var s = marker.snapshot;
@@ -300,7 +300,7 @@ namespace vim
 				answer(amazon.lib.Result.NotFound, null);
 				return;
 			}
-			answer(amazon.lib.Result.OK, save(marker, (small ? "small_" : "") + s.Filename, stream, false));
+			answer(amazon.lib.Result.ACTION_COMPLETE, save(marker, (small ? "small_" : "") + s.Filename, stream, false));
 		}
 
 		static string save(Marker marker, string name, Stream stream, bool force)
