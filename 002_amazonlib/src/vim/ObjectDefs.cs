@@ -212,6 +212,9 @@ namespace vim
 
 	public partial class ObjectColliderDef
 	{
+		/// <summary>The object's name and its family's (e.g. "Rooms"); the viewer puts an empty string for none.</summary>
+		public string name;
+		public string family_name;
 		public int collider_index;
 		public Vector3 position;
 		public Matrix3x3 rotation;

@@ -58,6 +58,12 @@ namespace ui.text
 			}
 		}
 
+		/// <summary>What the field shows: its value (a password field masks it).</summary>
+		public virtual GUIContent Content
+		{
+			get { return new GUIContent(Value); }
+		}
+
 		public bool Focused { get; private set; }
 
 		public void SetDefaultColor(Color color)

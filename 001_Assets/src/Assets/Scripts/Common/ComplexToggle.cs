@@ -6,10 +6,10 @@ using common = ui.common;
 public class ComplexToggle : MonoBehaviour
 {
 	[SerializeField]
-	private common.Element clickerOn;
+	private ui.common.Element clickerOn;
 	
 	[SerializeField]
-	private common.Element clickerOff;
+	private ui.common.Element clickerOff;
 	
 	[SerializeField]
 	private iGUIElement viewOn;

@@ -7,6 +7,7 @@ using aux;
 using static SceneBuilder2;
 
 using vim;
+using layers;
 
 using UnityEngine;
 

@@ -3,7 +3,7 @@ using System;
 using iGUI;
 
 using static LayersTable;
-using LayersTable.Common;
+using layers;
 
 using aux;
 

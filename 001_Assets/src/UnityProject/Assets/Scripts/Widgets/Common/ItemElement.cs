@@ -8,7 +8,7 @@ using vim;
 using static SceneBuilder2;
 using ui.common;
 using System;
-using Global = aux.Global;
+using Color = UnityEngine.Color;
 
 using aux;
 
