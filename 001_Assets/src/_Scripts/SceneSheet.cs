@@ -6,6 +6,8 @@ using ui;
 using application.gui.common;
 
 using vim;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 using static vib.Project;
 using aux;
 using amazon.lib;

@@ -8,6 +8,7 @@ using UnityEngine;
 using ui;
 
 using vim;
+using Vector2 = UnityEngine.Vector2;
 using Json = JsonFx.Json.JsonReader;
 
 using static vib.Project;

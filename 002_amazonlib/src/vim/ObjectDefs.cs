@@ -215,6 +215,8 @@ namespace vim
 		/// <summary>The object's name and its family's (e.g. "Rooms"); the viewer puts an empty string for none.</summary>
 		public string name;
 		public string family_name;
+		/// <summary>The discipline (architecture, structure, ...) the object belongs to, as the project numbers them.</summary>
+		public int discipline;
 		public int collider_index;
 		public Vector3 position;
 		public Matrix3x3 rotation;

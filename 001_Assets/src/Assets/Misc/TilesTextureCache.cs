@@ -4,6 +4,7 @@ using System.IO;
 using amazon.lib;
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
 using Object = UnityEngine.Object;
 
 public class TilesTextureCache : MonoBehaviour

@@ -1,5 +1,7 @@
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 using System.Linq;
 using System.Collections.Generic;
 using iGUI;

@@ -2,6 +2,7 @@ using project.settings;
 using UnityEngine;
 using aux;
 using vim;
+using Color = UnityEngine.Color;
 using ui5;
 using threading;
 using UnityEngine.UI;

@@ -6,6 +6,7 @@ using UnityEngine;
 using ralveto.db;
 using ralveto.Project;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 
 public class RevisionSheetPreview : MonoBehaviour

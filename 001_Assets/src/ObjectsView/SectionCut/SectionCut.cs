@@ -6,6 +6,8 @@ using ui.common;
 
 using aux;
 using vim;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 
 public class SectionCut : MonoBehaviour

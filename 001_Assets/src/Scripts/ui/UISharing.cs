@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using Daltalia.Localization;
 using vib;
 using vim;
+using Color = UnityEngine.Color;
 using application.logic;
 using UnityEngine;
 using UnityEngine.UI;

@@ -5,6 +5,7 @@ using UnityEngine;
 using network;
 using ui.common;
 using vim;
+using Color = UnityEngine.Color;
 using services;
 
 public class MarkerAttachImage : MonoBehaviour, IGotBackground, iMarkerAttachmentElement {

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 
 public class MPCallout : MarkupShape {

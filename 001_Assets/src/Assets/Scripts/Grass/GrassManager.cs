@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using aux;
 using vib.description;
 using vim;
+using Color = UnityEngine.Color;
 using Material = vib.description.Material;
 using Mesh = UnityEngine.Mesh;
 using Vector3 = UnityEngine.Vector3;

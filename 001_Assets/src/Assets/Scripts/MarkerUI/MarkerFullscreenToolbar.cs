@@ -3,6 +3,7 @@ using iGUI;
 using UnityEngine;
 using ui.common;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 public class MarkerFullscreenToolbar : MonoBehaviour
 {

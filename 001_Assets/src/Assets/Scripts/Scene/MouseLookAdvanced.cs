@@ -1,5 +1,6 @@
 using UnityEngine;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 using vim;
 using settings;
 

@@ -3,6 +3,8 @@ using System.Collections;
 
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 using iGUI;
 using Vector3 = UnityEngine.Vector3;
 

@@ -5,6 +5,7 @@ using System.Linq;
 using UnityEngine;
 using iGUI;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 using aux;
 using ui.common;
 using application.logic;

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Helper class that is used to translate coordinate between zoom and non zoom levels

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 using aux;
 using iGUI;
 

@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vib;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 using vim4;
 using Sheet = vib.Project.Sheet;
 

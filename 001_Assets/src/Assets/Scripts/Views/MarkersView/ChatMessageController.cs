@@ -4,6 +4,7 @@ using System;
 using ui.common;
 using System.Collections.Generic;
 using vim;
+using Color = UnityEngine.Color;
 using System.IO;
 
 [RequireComponent(typeof(iGUIElement))]

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using aux;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 
 

@@ -4,6 +4,7 @@ using aux;
 using iGUI;
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
 using static vim.Marker;
 using ui.text;
 

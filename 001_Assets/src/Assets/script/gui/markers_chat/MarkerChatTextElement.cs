@@ -6,6 +6,7 @@ using iGUI;
 using services;
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
 using static vim.Marker;
 using ui.text;
 

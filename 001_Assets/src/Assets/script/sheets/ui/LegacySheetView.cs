@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 using aux;
 using amazon.lib;
 using iGUI;

@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vib;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 using vitro;
 
 public class SettingsProjectThumbnail : MonoBehaviour {

@@ -565,7 +565,7 @@ public sealed unsafe partial class SceneBuilder2
                 return;
             }
 
-            Scene.vimRoot.LightingType = env.type;
+            Scene.vimRoot.LightingType = (vib.description.Environment.LightingType)env.type;
             sun.shadows = (env.type == vim.EnvironmentDef.LightingType.full) ? LightShadows.None : LightShadows.Soft;
             lightingType = (env.type == vim.EnvironmentDef.LightingType.full) ? "FullLight" : "Ambient";
             sun.type = LightType.Directional;

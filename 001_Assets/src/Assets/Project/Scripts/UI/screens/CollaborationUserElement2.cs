@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using vim;
+using Color = UnityEngine.Color;
 
 namespace collaboration {
 [RequireComponent(typeof(iGUI.iGUIPanel))]

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using ui.screens;
 using vim;
+using Color = UnityEngine.Color;
 using Obj = SceneBuilder2.Obj;
 using ObjectColliderMem = SceneBuilder2.ObjectColliderMem;
 

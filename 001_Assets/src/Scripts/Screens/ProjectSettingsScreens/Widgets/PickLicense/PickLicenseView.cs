@@ -3,6 +3,7 @@ using aux;
 using UnityEngine;
 
 using vim;
+using Vector2 = UnityEngine.Vector2;
 using vi4unity;
 using License = vim.UserInfo.License;
 

@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 using vib;
 using amazon.lib;
 using System;

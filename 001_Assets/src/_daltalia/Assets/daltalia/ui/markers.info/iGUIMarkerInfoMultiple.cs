@@ -7,6 +7,7 @@ using UnityEngine;
 using ui;
 using static vib.Project;
 using vim;
+using Color = UnityEngine.Color;
 using Daltalia.Localization;
 using Marker = vim.Marker;
 using vim.Persistence;

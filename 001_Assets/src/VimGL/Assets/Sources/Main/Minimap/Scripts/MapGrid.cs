@@ -4,6 +4,8 @@ using aux;
 using iGUI;
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 
 public partial class MapGrid : MonoBehaviour

@@ -4,6 +4,7 @@ using aux;
 using iGUI;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 public class MapRooms : MonoBehaviour
 {
