@@ -18,8 +18,8 @@ namespace vim
 
 		public enum VisibilityEnum
 		{
-			PUBLIC = 0,
-			PRIVATE = 1,
+			PUBLIC = 0, Public = PUBLIC,
+			PRIVATE = 1, Private = PRIVATE,
 		}
 
 		/// <summary>What changed in an issue (OnMarkerChanged); the upper-case names are the same values.</summary>
@@ -66,12 +66,12 @@ namespace vim
 			public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 		}
 
-		/// <summary>A section plane of the issue's view: points p with dot(normal, p) + distance &gt;= 0 stay.</summary>
+		/// <summary>A section plane of the issue's view: points p with dot(normal, p) + dist &gt;= 0 stay.</summary>
 		public class Plane
 		{
 			public Vector3 normal;
-			public float distance;
-			public Plane(Vector3 normal, float distance) { this.normal = normal; this.distance = distance; }
+			public float dist;
+			public Plane(Vector3 normal, float dist) { this.normal = normal; this.dist = dist; }
 		}
 
 		/// <summary>Where the issue's camera stands and looks.</summary>
@@ -111,18 +111,19 @@ namespace vim
 		/// <summary>The sheet an issue was made on, and where on it (and in 3D when the sheet maps onto the model).</summary>
 		public class Sheet
 		{
-			public string Name, Number, Guid, PortId, SheetUUID;
+			public string Name, Number, Guid, PortId, UUID;
 			public int Id;
-			public Vector2 ViewCenter, MarkerPosition;
-			public float ViewZoom, Aspect;
+			/// <summary>The sheet's view centre and scale, and where the issue stands on it.</summary>
+			public Vector2 ViewCenter, ViewMarker;
+			public float ViewScale, Aspect;
 			public Vector3 Position3d;
 			public bool Is3d;
 
-			public Sheet(string name, string number, int id, string guid, Vector2 viewCenter, float viewZoom, Vector2 markerPosition,
-				string portId, Vector3 position3d, bool is3d, float aspect, string sheetUUID)
+			public Sheet(string name, string number, int id, string guid, Vector2 viewCenter, float viewScale, Vector2 viewMarker,
+				string portId, Vector3 position3d, bool is3d, float aspect, string uuid)
 			{
-				Name = name; Number = number; Id = id; Guid = guid; ViewCenter = viewCenter; ViewZoom = viewZoom;
-				MarkerPosition = markerPosition; PortId = portId; Position3d = position3d; Is3d = is3d; Aspect = aspect; SheetUUID = sheetUUID;
+				Name = name; Number = number; Id = id; Guid = guid; ViewCenter = viewCenter; ViewScale = viewScale;
+				ViewMarker = viewMarker; PortId = portId; Position3d = position3d; Is3d = is3d; Aspect = aspect; UUID = uuid;
 			}
 
 			/// <summary>The sheet a CAD application sent with an issue.</summary>
@@ -134,13 +135,15 @@ namespace vim
 		//----- comments ---------------------------------------
 		public abstract class Comment
 		{
-			public string Guid = System.Guid.NewGuid().ToString();
-			public string Author;
+			public string GUID = System.Guid.NewGuid().ToString();
+			public string Reporter;
 			public DateTime Created = DateTime.UtcNow;
 			public int Order;
 			public bool Unread;
+			/// <summary>Sent to the server (false while it waits to be sent).</summary>
+			public bool isPosted;
 
-			protected Comment(string author) { Author = author; }
+			protected Comment(string reporter) { Reporter = reporter; }
 		}
 
 		public class TextComment : Comment
@@ -157,13 +160,13 @@ namespace vim
 			/// <summary>The MIME type of each MimeObj.</summary>
 			public static readonly string[] Mime = { "image/jpeg", "image/png", "application/pdf", "application/octet-stream" };
 
-			public string MimeType, FileName;
+			public string MimeType, Filename;
 			public long Size;
-			public Stream Data, DataSmall;
+			public Stream Data_original, Data_small;
 
 			protected BaseAttachmentComment(string author, string mime, long size, string fileName, Stream data, Stream small) : base(author)
 			{
-				MimeType = mime; Size = size; FileName = fileName; Data = data; DataSmall = small;
+				MimeType = mime; Size = size; Filename = fileName; Data_original = data; Data_small = small;
 			}
 
 			public MimeEnum MimeKind
@@ -193,9 +196,9 @@ namespace vim
 		/// <summary>The picture of an issue (the original and a small copy).</summary>
 		public class Snapshot
 		{
-			public string FileName;
-			public Stream Data, DataSmall;
-			public Snapshot(string fileName, Stream data, Stream small) { FileName = fileName; Data = data; DataSmall = small; }
+			public string Filename;
+			public Stream Data_original, Data_small;
+			public Snapshot(string fileName, Stream data, Stream small) { Filename = fileName; Data_original = data; Data_small = small; }
 		}
 
 		//----- markups ---------------------------------------
@@ -276,7 +279,7 @@ namespace vim
 		public List<Plane> Sectioncuts;
 		public Sheet sheet;
 		/// <summary>The clash (of a clash test) the issue was made from; null for a plain issue.</summary>
-		public ClashTest Clash;
+		public ClashTest clash;
 		public List<Markup> Markups;
 		public List<Comment> Comments = new List<Comment>();
 		public List<string> Watchers = new List<string>();
@@ -290,7 +293,7 @@ namespace vim
 		{
 			data = new SMarker { guid = guid ?? System.Guid.NewGuid().ToString(), reporter = reporter, created = DateTime.UtcNow };
 			Camera = camera; this.snapshot = snapshot; Selections = selections; Sectioncuts = sectioncuts ?? new List<Plane>();
-			this.sheet = sheet; Clash = clash; Markups = markups ?? new List<Markup>();
+			this.sheet = sheet; this.clash = clash; Markups = markups ?? new List<Markup>();
 		}
 
 		public Marker(string reporter, CameraTransform camera, Snapshot snapshot, List<Selection> selections, List<Plane> sectioncuts,
@@ -322,7 +325,18 @@ namespace vim
 
 		public bool IsExistClash()
 		{
-			return Clash != null;
+			return clash != null;
+		}
+
+		/// <summary>The markups comment whose markups the issue shows (the latest one; null when none).</summary>
+		public string MarkupsCommentGUID
+		{
+			get
+			{
+				for (int i = Comments.Count - 1; i >= 0; i--)
+					if (Comments[i] is MarkupsComment) return Comments[i].GUID;
+				return null;
+			}
 		}
 
 		public bool IsSheetMarker()
