@@ -42,6 +42,18 @@ partial class RevisionControl
 		amazon.lib.RevisionControl.OpProjectListProjectUploaded(project);
 	}
 
+	/// <summary>Gets one tile of a tiled sheet image; answer(stream) with its bytes.</summary>
+	public static System.IAsyncResult RequestSheetTile(vim.TiledImage tileImage, string tileId, System.Action<System.IO.Stream> answer)
+	{
+		return amazon.lib.RevisionControl.RequestSheetTile(tileImage, tileId, answer);
+	}
+
+	/// <summary>Removes a project from this computer (its cache and its item in the list).</summary>
+	public static ResultInfo RemoveProject(ProjectReference reference)
+	{
+		return amazon.lib.RevisionControl.RemoveProject(reference);
+	}
+
 	public static Project OpenProjectByPath(string pathName, bool readOnly = false)
 	{
 		return amazon.lib.RevisionControl.OpenProjectByPath(pathName, readOnly);
