@@ -19,6 +19,7 @@ using Object = UnityEngine.Object;
 using Plane = UnityEngine.Plane;
 using SSheet = vim.SSheet;
 using Vec3 = vim.Marker.Vector3;
+using Marker = overrides.Marker;
 using Vector3 = UnityEngine.Vector3;
 
 public partial class Markers2 : MonoBehaviour

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using UnityEngine;
-using vim = vim_cs_cor.vim;
+// using vim = vim_cs_cor.vim; (vim is the library's own namespace here)
 using System.Collections.Generic;
 using System.Linq;
 using vibCommon.common;

@@ -3,7 +3,7 @@ using vib;
 using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
-using vim = vim_cs_cor.vim;
+// using vim = vim_cs_cor.vim; (vim is the library's own namespace here)
 using aux;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;

@@ -58,3 +58,6 @@ namespace AssemblyCSharp { internal static class NamespaceMarker { } }
 namespace vib.logics { internal static class NamespaceMarker { } }
 namespace vim.desktop { internal static class NamespaceMarker { } }
 namespace vim.drivers { internal static class NamespaceMarker { } }
+namespace vim.Persistence { internal static class NamespaceMarker { } }
+namespace vim.Items { internal static class NamespaceMarker { } }
+namespace vib.platform { internal static class NamespaceMarker { } }

@@ -22,19 +22,20 @@ namespace vim
 			PRIVATE = 1, Private = PRIVATE,
 		}
 
-		/// <summary>What changed in an issue (OnMarkerChanged); the upper-case names are the same values.</summary>
+		/// <summary>What changed in an issue (OnMarkerChanged, DiffComment): flags; the other names are the same values.</summary>
+		[Flags]
 		public enum Field
 		{
 			none = 0, NONE = none,
-			title = 1, TITLE = title, NAME = title,
-			status = 2,
-			assigned = 3, ASSIGNEE = assigned,
-			reporter = 4,
-			watchers = 5,
-			deadline = 6,
-			tags = 7,
-			access = 8,
-			comments = 9,
+			title = 1, TITLE = title, NAME = title, Title = title,
+			status = 2, Status = status,
+			assigned = 4, ASSIGNEE = assigned, Assigned = assigned,
+			reporter = 8, Reporter = reporter,
+			watchers = 16, Watchers = watchers,
+			deadline = 32, Deadline = deadline,
+			tags = 64, Tags = tags,
+			access = 128, Visibility = access,
+			comments = 256,
 		}
 
 		/// <summary>An issue operation a user may be allowed (IsEnable); the lower-case names are the same values.</summary>
@@ -179,6 +180,18 @@ namespace vim
 		{
 			public AttachmentComment(string author, string mime, long size, string fileName, Stream data, Stream small)
 				: base(author, mime, size, fileName, data, small) { }
+		}
+
+		/// <summary>A change of the issue's fields, shown in its chat: the issue before and after.</summary>
+		public class DiffComment : Comment
+		{
+			public Marker Prev, New;
+			public Field Fields;
+
+			public DiffComment(string author, Marker prev, Marker next, Field fields) : base(author)
+			{
+				Prev = prev; New = next; Fields = fields;
+			}
 		}
 
 		/// <summary>A screenshot with markups drawn over it.</summary>

@@ -6,6 +6,7 @@ using ui.screens;
 using vim;
 using layers;
 using Vector3 = UnityEngine.Vector3;
+using Marker = overrides.Marker;
 
 public class Scene2: Scene
 {

@@ -2,6 +2,7 @@ using UnityEngine;
 using System.Collections;
 using common;
 
+namespace overrides {
 public class Marker : MonoBehaviour
 {
 		private Transform _transform;
@@ -157,4 +158,5 @@ public class Marker : MonoBehaviour
 				mRenderer.enabled = visible;
 				disableColliderFlags.Set(0, !visible, false);
 		}
+}
 }

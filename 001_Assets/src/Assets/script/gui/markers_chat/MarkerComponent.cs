@@ -1,4 +1,5 @@
 using vim;
+using Marker = overrides.Marker;
 
 public class MarkerComponent 
 {
