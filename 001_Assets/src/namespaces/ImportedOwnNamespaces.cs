@@ -61,3 +61,7 @@ namespace vim.drivers { internal static class NamespaceMarker { } }
 namespace vim.Persistence { internal static class NamespaceMarker { } }
 namespace vim.Items { internal static class NamespaceMarker { } }
 namespace vib.platform { internal static class NamespaceMarker { } }
+namespace Launcher.Common.Analytics { internal static class NamespaceMarker { } }
+namespace vib.dependencyInterface { internal static class NamespaceMarker { } }
+namespace amazon.lib.dialogs { internal static class NamespaceMarker { } }
+namespace amazon.lib.pages { internal static class NamespaceMarker { } }

@@ -12,6 +12,7 @@ public class PDVFSheetView : MonoBehaviour, ISheetView, IBasicSheetView, IGestur
 	[SerializeField]
 	private ui.common.Element img;
 	public event Action OnDoubleClick = delegate{ };
+	public Action OnPositionChanged { get; set; }
 	
 	private DocumentView docView;
 	private UnityEngine.Vector3 lastMousePosition;
@@ -62,6 +63,8 @@ public class PDVFSheetView : MonoBehaviour, ISheetView, IBasicSheetView, IGestur
 	{
 		if(mupContainer.Count > 0)
 			mupContainer[mupContainer.Count - 1].OnSheetPositionUpdated();
+		if (OnPositionChanged != null)
+			OnPositionChanged();
 	}
 
 	private void Awake()

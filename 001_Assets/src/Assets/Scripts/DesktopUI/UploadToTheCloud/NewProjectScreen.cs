@@ -169,7 +169,7 @@ namespace ui5 {
 
             bool isCloudEnabled = PublishTo != PublishToEnum.Local && PublishTo != PublishToEnum.None;
 
-            RevisionControl.CreateProjectParams projectParams = new RevisionControl.CreateProjectParams {
+            amazon.lib.RevisionControl.CreateProjectParams projectParams = new amazon.lib.RevisionControl.CreateProjectParams {
                 name = ProjectName,
                 is_cloud = isCloudEnabled,
                 is_full_scene = isCloudEnabled ? WhatToUpload == WhatToUploadEnum.FullScene : true,
@@ -223,7 +223,7 @@ namespace ui5 {
 
         }
 
-        private System.Collections.Generic.IEnumerable<float> UploadFileImpl(RevisionControl.CreateProjectParams projectParams, ProgressAsync progressAsync, Action<ResultInfo, Project> answer) {
+        private System.Collections.Generic.IEnumerable<float> UploadFileImpl(amazon.lib.RevisionControl.CreateProjectParams projectParams, ProgressAsync progressAsync, Action<ResultInfo, Project> answer) {
             float value = 0f;
             progressAsync.update += context => {
                 value = context.Get();
