@@ -4,7 +4,7 @@ using iGUI;
 using ui.common;
 using ui.text;
 using UnityEngine;
-using Type = ui.text.Type;
+// using Type = ui.text.Type; (unused here, and ui.text has no Type)
 
 [RequireComponent(typeof(iGUIElement))]
 public class GUIEditMarkerTitle : MonoBehaviour
