@@ -1,4 +1,4 @@
-using ui.screens.common;
+// using ui.screens.common; (no such namespace; nothing here uses it)
 
 namespace ui.screens.gallery
 {

@@ -1,5 +1,5 @@
 using System;
-using ui.screens.common;
+// using ui.screens.common; (no such namespace; nothing here uses it)
 
 namespace ui.screens.revisions
 {
