@@ -61,3 +61,9 @@ namespace vim.drivers { internal static class NamespaceMarker { } }
 namespace vim.Persistence { internal static class NamespaceMarker { } }
 namespace vim.Items { internal static class NamespaceMarker { } }
 namespace vib.platform { internal static class NamespaceMarker { } }
+namespace vim.Address { internal static class NamespaceMarker { } }
+namespace vim.Controller { internal static class NamespaceMarker { } }
+namespace vim.Exceptions { internal static class NamespaceMarker { } }
+namespace vim.OrderManager { internal static class NamespaceMarker { } }
+namespace vim.Sketch { internal static class NamespaceMarker { } }
+namespace vim.VimMarkup { internal static class NamespaceMarker { } }

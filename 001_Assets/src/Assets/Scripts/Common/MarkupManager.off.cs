@@ -17,6 +17,7 @@ using vim.Sketch;
 using vim.VimMarkup;
 using Object = UnityEngine.Object;
 using Vector2 = UnityEngine.Vector2;
+using Screen = UnityEngine.Screen;
 
 public class MarkupManager : MonoBehaviour, IGestureHandler, IVDPResizable {
     public event Action<bool> OnSetPositionModeToggled;
