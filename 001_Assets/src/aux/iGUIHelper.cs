@@ -11,7 +11,7 @@ public static class iGUIHelper
 	private static readonly Regex orderPrefix = new Regex(@"^\d{4} ");
 
 	/// <summary>Shown: the element and every container above it are enabled and active.</summary>
-	public static bool IsVisible(iGUIElement element)
+	public static bool IsVisible(this iGUIElement element)
 	{
 		for (var e = element; e != null; e = e.container)
 		{

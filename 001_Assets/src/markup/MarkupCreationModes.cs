@@ -282,6 +282,12 @@ public abstract class PolylineMarkupCreationMode : MarkupCreationMode<MPPolyline
 			return;
 		}
 		points.RemoveAt(points.Count - 1);
+		// A double click also clicked: drop the points it put over the last one.
+		float same = 1f / Mathf.Max(manager.imgWidth, 1f);
+		while (points.Count > 1 && (points[points.Count - 1] - points[points.Count - 2]).magnitude < same)
+		{
+			points.RemoveAt(points.Count - 1);
+		}
 		if (points.Count < 3)
 		{
 			Cancel();
