@@ -66,3 +66,9 @@ namespace vib.dependencyInterface { internal static class NamespaceMarker { } }
 namespace amazon.lib.dialogs { internal static class NamespaceMarker { } }
 namespace amazon.lib.pages { internal static class NamespaceMarker { } }
 namespace vim.vom { internal static class NamespaceMarker { } }
+namespace vim.Address { internal static class NamespaceMarker { } }
+namespace vim.Controller { internal static class NamespaceMarker { } }
+namespace vim.Exceptions { internal static class NamespaceMarker { } }
+namespace vim.OrderManager { internal static class NamespaceMarker { } }
+namespace vim.Sketch { internal static class NamespaceMarker { } }
+namespace vim.VimMarkup { internal static class NamespaceMarker { } }
