@@ -1,0 +1,8 @@
+namespace ui5
+{
+	/// <summary>A Unity UI element that shows a text (a button's title).</summary>
+	public interface ITextElement5
+	{
+		string GetText();
+	}
+}
