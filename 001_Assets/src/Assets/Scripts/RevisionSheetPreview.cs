@@ -3,8 +3,8 @@ using amazon.lib;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using ralveto.db;
-using ralveto.Project;
+using vib.db;
+using static vib.Project;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 
@@ -136,7 +136,7 @@ public class RevisionSheetPreview : MonoBehaviour
 
         Sheet loadcDoc = sheetDocument;
         isLoadingSheet = true;
-        RevisionControl.Prj4_RequestContent(sheetDocument.Body, ralveto.Project.ContentSubtype.VDF, (res, name) =>
+        RevisionControl.Prj4_RequestContent(sheetDocument.Body, vib.Project.ContentSubtype.VDF, (res, name) =>
         {
             if (res.res == Result.Success)
             {

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using aux;
-using ralveto.Project;
+using static vib.Project;
 
 
 public class UIDocumentPreview : MonoBehaviour
