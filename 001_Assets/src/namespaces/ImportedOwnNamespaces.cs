@@ -65,3 +65,4 @@ namespace Launcher.Common.Analytics { internal static class NamespaceMarker { } 
 namespace vib.dependencyInterface { internal static class NamespaceMarker { } }
 namespace amazon.lib.dialogs { internal static class NamespaceMarker { } }
 namespace amazon.lib.pages { internal static class NamespaceMarker { } }
+namespace vib.Engine { internal static class NamespaceMarker { } }
