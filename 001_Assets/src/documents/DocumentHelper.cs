@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>Helpers for the project's documents and attached files.</summary>
@@ -11,4 +12,13 @@ public static class DocumentHelper
 			return;
 		Application.OpenURL(new Uri(System.IO.Path.GetFullPath(filePath)).AbsoluteUri);
 	}
+
+	// Files that import aux reach this class by its plain name (the global namespace comes first): the same helpers.
+	public static string GetFullName(vib.Project.Document doc) { return aux.DocumentHelper.GetFullName(doc); }
+
+	public static string GetDescription(vib.Project.Document doc) { return aux.DocumentHelper.GetDescription(doc); }
+
+	public static void SetDescription(vib.Project.Document doc, string description) { aux.DocumentHelper.SetDescription(doc, description); }
+
+	public static string GenerateNewName(string name, List<string> names) { return aux.DocumentHelper.GenerateNewName(name, names); }
 }

@@ -2,7 +2,7 @@
 /// State the interface shares: whether user input is ignored for now (while screens animate, while a project loads),
 /// whether a text field has the keyboard.
 /// </summary>
-public static class UIHelper
+public static partial class UIHelper
 {
 	public static bool IgnoreInput { get; set; }
 
