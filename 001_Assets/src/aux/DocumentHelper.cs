@@ -8,7 +8,7 @@ namespace aux
 		/// <summary>The sheet's name, and its description after a dash when it has one.</summary>
 		public static string GetFullName(vib.Project.Document doc)
 		{
-			string name = ProjectHelper.Name(doc);
+			string name = doc.Name ?? string.Empty;
 			string description = GetDescription(doc);
 			return string.IsNullOrEmpty(description) ? name : name + " - " + description;
 		}
