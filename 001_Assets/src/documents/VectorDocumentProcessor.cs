@@ -7,7 +7,7 @@ using UnityEngine;
 /// vector document library, and keeps the markups drawn over them. That library is not part of this build:
 /// a document is never parsed here, so its views stay not ready and draw nothing; markups are kept all the same.
 /// </summary>
-public sealed class VectorDocumentProcessor
+public sealed partial class VectorDocumentProcessor
 {
 	public enum EMarkupType
 	{
