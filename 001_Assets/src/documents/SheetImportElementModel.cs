@@ -49,7 +49,7 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
 	}
 
 	public string sheetName { get; private set; }
-	public string description { get; private set; }
+	public string description { get; set; }
 	public bool isEditing { get; private set; }
 	public bool isExcluded { get; private set; }
 	/// <summary>The existing sheet this page replaces; null when it comes in as a new sheet.</summary>
