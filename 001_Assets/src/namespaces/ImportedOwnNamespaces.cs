@@ -72,3 +72,4 @@ namespace vim.Exceptions { internal static class NamespaceMarker { } }
 namespace vim.OrderManager { internal static class NamespaceMarker { } }
 namespace vim.Sketch { internal static class NamespaceMarker { } }
 namespace vim.VimMarkup { internal static class NamespaceMarker { } }
+namespace vib.Engine { internal static class NamespaceMarker { } }
