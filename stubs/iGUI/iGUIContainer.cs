@@ -137,6 +137,8 @@ namespace iGUI
 
 		protected virtual void Awake() { instance = this; }
 		protected virtual void OnDestroy() { if (instance == this) instance = null; }
+		/// <summary>Lays the whole GUI out again (after the screen's resolution changed).</summary>
+		public void refresh() { refreshRect(); }
 
 		void OnGUI()
 		{

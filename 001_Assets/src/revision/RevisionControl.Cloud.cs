@@ -88,4 +88,10 @@ partial class RevisionControl
 	{
 		return amazon.lib.RevisionControl.IsEditorAvalable();
 	}
+
+	/// <summary>Makes a project (local or on the cloud, under the chosen licence); answer(result, project).</summary>
+	public static void Prj4_RequestCreateProject(amazon.lib.RevisionControl.CreateProjectParams prms, System.Action<ResultInfo, Project> answer, bool answerInMainThread = true)
+	{
+		amazon.lib.RevisionControl.Prj4_RequestCreateProject(prms, answer, answerInMainThread);
+	}
 }

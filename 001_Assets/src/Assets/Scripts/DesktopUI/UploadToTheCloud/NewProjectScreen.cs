@@ -233,7 +233,7 @@ namespace ui5 {
                 isCompleted = true;
                 answer(info, project);
             };
-            DorviLin.ViewerMaster.instance.RequestUploadProject(projectParams, ProjectToUpload, finish, progressAsync, runWindowBusy: true);
+            DorviLin.ViewerMaster.instance.RequestUploadProject(projectParams, ProjectToUpload, finish, progressAsync);
             ProgressScreen.Information = UserText.OperationUploading;
 
             while(!isCompleted) {
@@ -458,7 +458,7 @@ namespace ui5 {
             if ((to == ScreensEnum.MEASSAGE_BOX) || (to == ScreensEnum.MODAL_BOX)) {
             } else if (to == ScreensEnum.NEW_PROJECT_SCREEN) {
                 AnimationType = (from == ScreensEnum.PROGRESS_SCREEN || from == ScreensEnum.MODAL_SCREEN) ?
-                    AnimationEnum.NONE : InitialAnimationType;
+                    AnimationEnum.None : InitialAnimationType;
 
                 if (Singleton<RevisionControl>.Instance.NeedAuthorization) {
                     Action onSuccess = () => {

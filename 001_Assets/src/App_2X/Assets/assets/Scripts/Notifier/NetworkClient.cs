@@ -403,7 +403,7 @@ public class NetworkClient : NetworkBaseClient
 	public override void OnUpdateSemanticsTable(byte[] bytes)
 	{
 		LayersTable.PacketStates packetStates = new LayersTable.PacketStates(bytes);
-		Singleton<LayersTable>.Instance.SetFromPackedStates(packetStates, callBackActions: true);
+		Singleton<LayersTable>.Instance.SetFromPackedStates(packetStates, bRaiseEvent: true);
 	}
 
 	public override void OnUpdateIsolate(bool isolate)
@@ -598,7 +598,7 @@ public class NetworkClient : NetworkBaseClient
 					{
 						byte[] asBytes11 = player6.CustomProperties[11].asBytes;
 						LayersTable.PacketStates states = new LayersTable.PacketStates(asBytes11);
-						Singleton<LayersTable>.Instance.SetFromPackedStates(states, callBackActions: true);
+						Singleton<LayersTable>.Instance.SetFromPackedStates(states, bRaiseEvent: true);
 					}
 				}
 			}
@@ -735,7 +735,7 @@ public class NetworkClient : NetworkBaseClient
 			}
 			if (Singleton<NetworkControl>.Instance != null)
 			{
-				Singleton<LayersTable>.Instance.SetFromPackedStates(freeLayersTablePacketStates, callBackActions: true);
+				Singleton<LayersTable>.Instance.SetFromPackedStates(freeLayersTablePacketStates, bRaiseEvent: true);
 			}
 			SceneBuilder2.doRender = true;
 			Singleton<SettingsService>.Instance.CurrentSettings.FOV = freeFOV;
