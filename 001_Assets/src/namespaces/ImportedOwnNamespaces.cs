@@ -66,3 +66,4 @@ namespace vib.dependencyInterface { internal static class NamespaceMarker { } }
 namespace amazon.lib.dialogs { internal static class NamespaceMarker { } }
 namespace amazon.lib.pages { internal static class NamespaceMarker { } }
 namespace vim.vom { internal static class NamespaceMarker { } }
+namespace vib.Engine { internal static class NamespaceMarker { } }
