@@ -7,11 +7,10 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using vib;
-using vib.aux;
+using aux;
 
 
 
-using aux = vib.aux;
 using Vector3 = UnityEngine.Vector3;
 
 public class TrackingModelImplementation : IDisposable, TrackingModel

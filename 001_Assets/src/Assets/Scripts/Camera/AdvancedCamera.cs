@@ -6,7 +6,7 @@ using aux;
 using UnityEngine;
 
 [RequireComponent(typeof (CharacterMotorAdvanced))]
-public class AdvancedCamera : MonoBehaviour
+public partial class AdvancedCamera : MonoBehaviour
 {
     private SceneNavigationSubModeEnum _navigateSubMode;
 

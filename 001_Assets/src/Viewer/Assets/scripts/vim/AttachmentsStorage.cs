@@ -7,7 +7,7 @@ using UnityEngine;
 using ui.common;
 using vim;
 
-public class AttachmentsStorage : MonoBehaviour {
+public partial class AttachmentsStorage : MonoBehaviour {
 	Dictionary<Marker.AttachmentComment, Marker> attach2marker = new Dictionary<Marker.AttachmentComment, Marker>();
 
 	public List<Marker.AttachmentComment> GetAttaches() {

@@ -1,5 +1,5 @@
 using System;
-using ui.screens.common;
+// using ui.screens.common; (a namespace this version does not have; the file uses nothing of it)
 
 namespace ui.screens.revisions
 {

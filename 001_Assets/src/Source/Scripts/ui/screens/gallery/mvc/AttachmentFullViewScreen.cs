@@ -14,7 +14,7 @@ using ui.common;
 using Screen = ui.common.Screen;
 
 namespace ui.screens.gallery.mvc{	
-    public sealed class AttachmentFullViewScreen : Screen {
+    public sealed partial class AttachmentFullViewScreen : Screen {
 		#pragma warning disable 0169, 0649
 		[SerializeField]	private		Area				backButton				= null;
 		[SerializeField]	private		Area				nextButton				= null;	

@@ -68,6 +68,12 @@ namespace ui.screens.gallery.mvc{
             AttachmentsStorage.Instance.ShowPDF(this.Attachment, operationComplete);			
         }		
         
+        // an attachment is a comment of its marker: the gallery does not delete it
+        public override bool Delete()
+        {
+            return false;
+        }
+
         public override void Export()
         {
             if(ProjectOpener.Instance.LoadedProject == null || this.Descriptor == null) {
