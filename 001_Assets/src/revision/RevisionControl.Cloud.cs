@@ -79,7 +79,7 @@ partial class RevisionControl
 		return amazon.lib.RevisionControl.GetProjectInfo(reference, out header);
 	}
 
-	public static void Prj4_RequestContent(Project.IContent content, Project.ContentSubtype subtype, System.Action<ResultInfo, string> answer, ProgressAsyncInterface progress, int numAttemps, int priority)
+	public static void Prj4_RequestContent(Project.IContent content, Project.ContentSubtype subtype, System.Action<ResultInfo, string> answer, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
 	{
 		amazon.lib.RevisionControl.Prj4_RequestContent(content, subtype, answer, progress, numAttemps, priority);
 	}

@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 using aux;
 using iGUI;
 

@@ -6,6 +6,7 @@ using UnityEngine.UI;
 using vib.Engine;
 using aux;
 using vib;
+using Vector2 = UnityEngine.Vector2;
 
 public class SheetImportElementView : MonoBehaviour, IView5
 {

@@ -221,7 +221,7 @@ public class ImportSheetPreview : MonoBehaviour
     }
 }
 
-public interface IBasicSheetView
+public interface IBasicSheetView : IGestureHandler
 {
     bool Visible { get; set; }
     void Clear();
