@@ -63,4 +63,12 @@ public class CharacterMotorAdvanced : MonoBehaviour
 		movement.velocity = Time.deltaTime > 0 ? (transform.position - before) / Time.deltaTime : Vector3.zero;
 		movement.frameVelocity = movement.velocity;
 	}
+
+	/// <summary>KinematicController hit the scene while moving the person: where, and a ceiling ends a jump.</summary>
+	public void OnKinematicColliderHit(KinematicController.ColliderHit hit)
+	{
+		movement.hitPoint = hit.point;
+		if (hit.normal.y < 0f && movement.velocity.y > 0f)
+			movement.velocity.y = 0f;
+	}
 }
