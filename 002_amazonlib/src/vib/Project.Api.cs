@@ -292,7 +292,7 @@ namespace vib
 		#region documents
 		Document loadDocument<T>(db.Document row) where T : Document, new()
 		{
-			var doc = new T { project = this, id = row.id, uuid = row.uuid, external_uuid = row.external_uuid, type = row.type, name = row.name, created_project_revision_id = row.created_project_revision_id };
+			var doc = new T { project = this, id = row.id, uuid = row.uuid, external_uuid = row.external_uuid, type = row.type, name = row.name, description = row.description, created_project_revision_id = row.created_project_revision_id };
 			doc.path = string.IsNullOrEmpty(row.name) ? new List<string>() : row.name.Split('/').ToList();
 			var rev = db4.Find<db.ProjectRev>(row.created_project_revision_id);
 			doc.created = rev == null ? DateTime.MinValue : rev.created;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace vib
 {
@@ -33,9 +34,18 @@ namespace vib
 
 			public string GetDescription() { return description; }
 
-			public List<string> GetDescriptions()
+			// the description's "key: value" lines (a line without a colon is a key with no value)
+			public Dictionary<string, string> GetDescriptions()
 			{
-				return string.IsNullOrEmpty(description) ? new List<string>() : new List<string>(description.Split('\n'));
+				var descriptions = new Dictionary<string, string>();
+				foreach (var line in (description ?? "").Split('\n'))
+				{
+					if (line.Trim().Length == 0)
+						continue;
+					int colon = line.IndexOf(':');
+					descriptions[(colon < 0 ? line : line.Substring(0, colon)).Trim()] = colon < 0 ? "" : line.Substring(colon + 1).Trim();
+				}
+				return descriptions;
 			}
 
 			public void SetDescription(string text) { description = text; }
@@ -71,13 +81,48 @@ namespace vib
 
 			public BodyTypeEnum BodyType;
 			public int PageNumber;
-			public float Rotation;
+			// quarter turns
+			public int Rotation;
 			// the sheet's description (ports, camera reference) when it has one
 			public vim.SSheet sheet;
 			// the tags the user gave the sheet
 			public List<string> tags = new List<string>();
 			public float ViewScale = 1f;
 			public bool Is3d;
+
+			// the project revisions in which the sheet's drawing changed, oldest first
+			public List<db.ProjectRev> Revisions()
+			{
+				lock (project.db4)
+				{
+					var ids = new HashSet<int>(project.db4.Table<db.DocumentContent>().Where(c => c.document_id == id && c.type == db.DocumentContentType.PATH)
+						.ToList().Select(c => c.project_revision_id));
+					return project.db4.Table<db.ProjectRev>().ToList().Where(r => ids.Contains(r.id)).OrderBy(r => r.number).ToList();
+				}
+			}
+
+			// the sheet as it was in that revision
+			public IDocument SelectRevision(db.ProjectRev rev)
+			{
+				return project.loadSheet(this, rev);
+			}
+
+			// makes the drawing of that revision the current one (the caller saves the sheet)
+			public void RestoreRevision(db.ProjectRev rev)
+			{
+				var old = project.queryDocumentContent(id, db.DocumentContentType.PATH, rev);
+				if (old != null)
+					project.setSheetContent(this, old.sub_type, old.location);
+			}
+
+			// the sheet's drawing becomes that page of a PDF (its file and its thumbnail copied into the project folder)
+			public void UpdatePDF(string thumbPath, string filePath, int pageIndex, string ocr, int rotation)
+			{
+				project.setSheetContent(this, db.DocumentContentSubType.NONE, project.copySheetFiles(uuid, thumbPath, filePath));
+				BodyType = BodyTypeEnum.Pages;
+				PageNumber = pageIndex;
+				Rotation = rotation;
+			}
 		}
 
 		// a recorded camera track (video tour): its info and its sound

@@ -310,8 +310,14 @@ namespace vib
 
 		Sheet loadSheet(db.Document row)
 		{
+			return loadSheet(row, null);
+		}
+
+		// the sheet with its drawing at that revision (null: the current one)
+		internal Sheet loadSheet(db.Document row, db.ProjectRev rev)
+		{
 			var s = (Sheet)loadDocument<Sheet>(row);
-			var tiles = queryDocumentContent(row.id, db.DocumentContentType.PATH, null);
+			var tiles = queryDocumentContent(row.id, db.DocumentContentType.PATH, rev);
 			s.Body = tiles == null ? null : createDocumentContent(tiles.id, row.type, tiles.type, tiles.sub_type, tiles.location, tiles);
 			s.BodyType = tiles != null && tiles.sub_type == db.DocumentContentSubType.SHEET ? Sheet.BodyTypeEnum.Tiles : Sheet.BodyTypeEnum.LEGACY;
 			return s;
@@ -325,18 +331,18 @@ namespace vib
 
 		public Sheet Prj4_GetSheet(string uuid) { return Prj4_GetListSheets().FirstOrDefault(s => s.uuid == uuid); }
 
-		// the sheets by the folder of the documents tree they are in
-		public Dictionary<string, List<Sheet>> Prj4_GetSheetGroups()
+		// the values each key of the sheets' descriptions takes
+		public Dictionary<string, HashSet<string>> Prj4_GetSheetGroups()
 		{
-			var groups = new Dictionary<string, List<Sheet>>();
+			var groups = new Dictionary<string, HashSet<string>>();
 			foreach (var s in Prj4_GetListSheets())
-			{
-				var folder = s.path.Count > 1 ? string.Join("/", s.path.Take(s.path.Count - 1).ToArray()) : "";
-				List<Sheet> list;
-				if (!groups.TryGetValue(folder, out list))
-					groups.Add(folder, list = new List<Sheet>());
-				list.Add(s);
-			}
+				foreach (var d in s.GetDescriptions())
+				{
+					HashSet<string> values;
+					if (!groups.TryGetValue(d.Key, out values))
+						groups.Add(d.Key, values = new HashSet<string>());
+					values.Add(d.Value);
+				}
 			return groups;
 		}
 
@@ -363,12 +369,27 @@ namespace vib
 		public Track Prj4_GetTrack(string uuid, db.ProjectRev rev = null) { return Prj4_GetTracks().FirstOrDefault(t => t.uuid == uuid); }
 
 		// a sheet made of a page of a PDF (its file and its thumbnail copied into the project folder)
-		public Sheet Prj4_AddSheetPDF(List<string> path, string thumbPath, string filePath, int pageIndex, string ocr, float rotation)
+		public Sheet Prj4_AddSheetPDF(List<string> path, string thumbPath, string filePath, int pageIndex, string ocr, int rotation)
 		{
 			var row = new db.Document { uuid = Guid.NewGuid().ToString("N"), type = db.DocumentType.VIEWPOINT_FROM_COMMENT, name = string.Join("/", path.ToArray()),
 				created_project_revision_id = currentProjectRev == null ? 0 : currentProjectRev.id };
 			lock (db4)
 				db4.Insert(row);
+			var location = copySheetFiles(row.uuid, thumbPath, filePath);
+			lock (db4)
+				db4.Insert(new db.DocumentContent { uuid = Guid.NewGuid().ToString("N"), document_id = row.id, project_revision_id = row.created_project_revision_id,
+					type = db.DocumentContentType.PATH, sub_type = db.DocumentContentSubType.NONE, location = location });
+			var sheet = loadSheet(row);
+			sheet.BodyType = Sheet.BodyTypeEnum.Pages;
+			sheet.PageNumber = pageIndex;
+			sheet.Rotation = rotation;
+			raise(OnDocumentListAdded, new List<IDocument> { sheet });
+			return sheet;
+		}
+
+		// copies a sheet's files into the project folder; their locations
+		internal byte[] copySheetFiles(string uuid, string thumbPath, string filePath)
+		{
 			var dir = Path.Combine(Prj4_currentBranchFolderPath(), "sheets");
 			Utils.EnsureDirectory(dir);
 			var files = new List<vim.ItemLocation>();
@@ -376,20 +397,32 @@ namespace vib
 			{
 				if (string.IsNullOrEmpty(f) || !File.Exists(f))
 					continue;
-				var rel = "sheets/" + row.uuid + "_" + Path.GetFileName(f);
+				var rel = "sheets/" + uuid + "_" + Path.GetFileName(f);
 				File.Copy(f, Path.Combine(Prj4_currentBranchFolderPath(), rel), true);
 				files.Add(Utils.LocalItemLocation(rel, Prj4_currentBranchFolderPath()));
 			}
-			var loc = new vim.ItemsLocation { items = files };
+			return vim.ItemsLocation.SerializeToBytes(new vim.ItemsLocation { items = files });
+		}
+
+		// the sheet's drawing in the current revision becomes that content
+		internal void setSheetContent(Sheet sheet, db.DocumentContentSubType subType, byte[] location)
+		{
+			int rev = currentProjectRev == null ? 0 : currentProjectRev.id;
 			lock (db4)
-				db4.Insert(new db.DocumentContent { uuid = Guid.NewGuid().ToString("N"), document_id = row.id, project_revision_id = row.created_project_revision_id,
-					type = db.DocumentContentType.PATH, sub_type = db.DocumentContentSubType.NONE, location = vim.ItemsLocation.SerializeToBytes(loc) });
-			var sheet = loadSheet(row);
-			sheet.BodyType = Sheet.BodyTypeEnum.Pages;
-			sheet.PageNumber = pageIndex;
-			sheet.Rotation = rotation;
-			raise(OnDocumentListAdded, new List<IDocument> { sheet });
-			return sheet;
+			{
+				var row = db4.Table<db.DocumentContent>().Where(r => r.document_id == sheet.id && r.type == db.DocumentContentType.PATH && r.project_revision_id == rev).FirstOrDefault();
+				if (row == null)
+					db4.Insert(new db.DocumentContent { uuid = Guid.NewGuid().ToString("N"), document_id = sheet.id, project_revision_id = rev,
+						type = db.DocumentContentType.PATH, sub_type = subType, location = location });
+				else
+				{
+					row.sub_type = subType;
+					row.location = location;
+					db4.Update(row);
+				}
+			}
+			var content = queryDocumentContent(sheet.id, db.DocumentContentType.PATH, null);
+			sheet.Body = createDocumentContent(content.id, sheet.type, content.type, content.sub_type, content.location, content);
 		}
 
 		// the home view point of the current revision
