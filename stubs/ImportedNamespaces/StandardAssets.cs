@@ -29,6 +29,6 @@ public class SunShafts : MonoBehaviour { }
 
 public class SSAOEffect : MonoBehaviour { }
 
-public class ToneMapping : MonoBehaviour { }
+public class ToneMapping : MonoBehaviour { public float exposure = 1f; }
 
 public class AntialiasingAsPostEffect : MonoBehaviour { }
