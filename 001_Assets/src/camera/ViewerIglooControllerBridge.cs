@@ -14,7 +14,7 @@ public enum ViewerIglooControllerEnumeration
 /// The bridge to an Igloo (immersive dome) display system: whether the viewer shows through it, and which
 /// controller drives the camera then. No Igloo system is attached here, so its mode stays off until switched.
 /// </summary>
-public class ViewerIglooControllerBridge : MonoBehaviour
+public partial class ViewerIglooControllerBridge : MonoBehaviour
 {
 	public bool iglooModeIsActive;
 

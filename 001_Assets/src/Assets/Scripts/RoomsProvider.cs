@@ -6,7 +6,7 @@ using layers;
 using UnityEngine;
 using vim;
 
-public class RoomsProvider : MonoBehaviour {
+public partial class RoomsProvider : MonoBehaviour {
     public event Action<List<SceneBuilder2.ObjectColliderMem>> roomsChanged = (a) => {};
 
     private int roomsLayerID = -1;

@@ -9,6 +9,7 @@ using vim;
 using Color = UnityEngine.Color;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Screen = UnityEngine.Screen;
 
 public class SectionCut : MonoBehaviour
 {

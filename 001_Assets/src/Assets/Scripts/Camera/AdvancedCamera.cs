@@ -1066,6 +1066,7 @@ public partial class AdvancedCamera : MonoBehaviour
         Pivot,
         NavisFly,
         NavisMove,
-        Game
+        Game,
+        NavisOrbit
     }
 }

@@ -7,6 +7,7 @@ using ui.text;
 using aux;
 using settings;
 using events;
+using Marker = overrides.Marker;
 
 // main class for setting up measurements tool
 public class Ruler : MonoBehaviour
@@ -434,7 +435,7 @@ public class Ruler : MonoBehaviour
         System.Action cancelAct = ()=> { restore(); destroyTextureAct(); };
 
         GUICreateIssueMarkup.OpenData oData = new GUICreateIssueMarkup.OpenData(GUICreateIssueMarkup.OpenData.Mode.eCREATION,
-            okAct, cancelAct);
+            okAct, cancelAct, false);
         oData.texture = texture2Markup;
 
         oData.backgroundHandlers = new List<IGestureHandler>() { new EmptyGestureHandler() };

@@ -18,7 +18,8 @@ namespace ui.screens
 		{
 			None = -1,
 			Opaque,
-			Transparent
+			Transparent,
+			Closed
 		}
 
 		const string SettingsWindowTransparencyKey = "SettingsWindowTransparencyKey";

@@ -14,11 +14,12 @@ using UnityEngine;
 
 using ui.text;
 using Debug = UnityEngine.Debug;
+using Screen = UnityEngine.Screen;
 
 using ui.common.progressBar;
 namespace aux
 {
-    public static class UnityHelpers
+    public static partial class UnityHelpers
     {
         const string sunName = "Sun";
 

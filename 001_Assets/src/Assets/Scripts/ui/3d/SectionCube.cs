@@ -8,6 +8,8 @@ using UnityEngine;
 using vib;
 using Color = UnityEngine.Color;
 using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
+using Screen = UnityEngine.Screen;
 
 public class SectionCube : MonoBehaviour
 {

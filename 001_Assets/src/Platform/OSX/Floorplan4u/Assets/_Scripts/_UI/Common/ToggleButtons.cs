@@ -36,7 +36,7 @@ namespace ui.common
 	}
 
 	[RequireComponent(typeof(iGUIElement))]
-	public class ToggleButton2 : MonoBehaviour
+	public partial class ToggleButton2 : MonoBehaviour
 	{
 
 		public event Action clickCallback;
