@@ -18,7 +18,7 @@ public class InteractiveProvider : MonoBehaviour
 
 	private bool pressed, held;
 	private float pressTime, lastTapTime = float.MinValue;
-	private Vector3 pressPosition;
+	private Vector3 pressPosition, tapPosition;
 	private bool tapPending;
 
 	private void Update()
@@ -68,7 +68,7 @@ public class InteractiveProvider : MonoBehaviour
 			{
 				tapPending = true;
 				lastTapTime = now;
-				pressPosition = position;
+				tapPosition = position;
 			}
 		}
 		if (up)
@@ -76,7 +76,7 @@ public class InteractiveProvider : MonoBehaviour
 		if (tapPending && now - lastTapTime > doubleTapTime)
 		{
 			tapPending = false;
-			if (SingleTap != null) SingleTap(pressPosition);
+			if (SingleTap != null) SingleTap(tapPosition);
 		}
 	}
 }
