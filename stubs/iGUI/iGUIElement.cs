@@ -82,6 +82,19 @@ namespace iGUI
 		public void setHeight(float height) { positionAndSize.height = height; refreshRect(); }
 		public void setMargin(RectOffset value) { margin = value; refreshRect(); }
 		public void setScale(float value) { scale = new Vector2(value, value); }
+		public void setScale(Vector2 value) { scale = value; }
+		/// <summary>Moves the scale to the value over the time (seconds), frame by frame.</summary>
+		public void scaleTo(Vector2 value, float time) { StartCoroutine(ScaleTo(value, time)); }
+		System.Collections.IEnumerator ScaleTo(Vector2 value, float time)
+		{
+			var from = scale;
+			for (float t = 0; t < time; t += Time.deltaTime)
+			{
+				scale = Vector2.Lerp(from, value, t / time);
+				yield return null;
+			}
+			scale = value;
+		}
 		public void setOpacity(float value) { opacity = value; }
 		public void setLayer(int value) { layer = value; }
 		public void setOrder(int value) { order = value; }

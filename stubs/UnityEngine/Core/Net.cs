@@ -58,6 +58,7 @@ namespace UnityEngine
 		public int bytesDownloaded { get { return (int)Interlocked.Read(ref m_received); } }
 		public string error { get { return m_done ? m_error : null; } }
 		public byte[] bytes { get { return m_done ? m_bytes ?? new byte[0] : new byte[0]; } }
+		public int size { get { return bytes.Length; } }
 		public string text { get { return m_done ? Encoding.UTF8.GetString(bytes) : ""; } }
 		public Dictionary<string, string> responseHeaders { get { return m_headers; } }
 		public Texture2D texture { get { var t = new Texture2D(2, 2); if (m_done) t.LoadImage(bytes); return t; } }
