@@ -21,6 +21,7 @@ using SSheet = vim.SSheet;
 using Vec3 = vim.Marker.Vector3;
 using Marker = overrides.Marker;
 using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
 
 public partial class Markers2 : MonoBehaviour
 {

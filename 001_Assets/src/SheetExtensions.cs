@@ -12,6 +12,7 @@ using aux;
 using ui.common;
 using iGUI;
 using Vector2 = UnityEngine.Vector2;
+using Screen = UnityEngine.Screen;
 
 public class SheetCreateMarker: MonoBehaviour
 {

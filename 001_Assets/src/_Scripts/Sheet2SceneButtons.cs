@@ -9,6 +9,7 @@ using ui;
 
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 using Json = JsonFx.Json.JsonReader;
 
 using static vib.Project;

@@ -6,7 +6,7 @@ using UnityEngine;
 /// Helpers over iGUI elements: whether one is shown, its path, its draw layer, the mouse over the interface,
 /// element names that keep their order, the touch that clicks, text measures.
 /// </summary>
-public static class iGUIHelper
+public static partial class iGUIHelper
 {
 	private static readonly Regex orderPrefix = new Regex(@"^\d{4} ");
 

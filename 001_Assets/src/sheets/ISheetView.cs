@@ -4,7 +4,7 @@ using UnityEngine;
 /// <summary>
 /// A view of a sheet (a PDF document or legacy tiles) that the sheet screen and the markup tools drive.
 /// </summary>
-public interface ISheetView
+public interface ISheetView : IGestureHandler
 {
 	event Action OnDoubleClick;
 

@@ -2,6 +2,7 @@ using UnityEngine;
 using vim;
 using Color = UnityEngine.Color;
 using Vector2 = UnityEngine.Vector2;
+using OP = vim.Marker.OP;
 using System.Linq;
 using System.Collections.Generic;
 using iGUI;

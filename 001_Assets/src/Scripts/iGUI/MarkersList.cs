@@ -8,6 +8,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using vim.Items;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class GUIMarkersList : MonoBehaviour {
 	[SerializeField]

@@ -2,7 +2,7 @@ using aux;
 using System;
 using UnityEngine;
 
-public class ScreenBaker : MonoBehaviour
+public partial class ScreenBaker : MonoBehaviour
 {
 	public void CreateGUIScreenShot(Action<Texture2D> onFinish)
 	{

@@ -10,6 +10,9 @@ public class MarkerInfoCommonField : MonoBehaviour
 		Normal,
 		Red,
 		Blue,
+		// the names the markers info panels of the later version use: an overdue deadline is red, a field being edited blue
+		Overdue = Red,
+		EditSelected = Blue,
 	}
 
 	public iGUIElement container;

@@ -12,7 +12,7 @@ using application.logic;
 
 namespace ui.screens
 {
-    public class SceneScreen : ui.common.Screen, ITHandler
+    public partial class SceneScreen : ui.common.Screen, ITHandler
     {
         IssueTrackerScreen _issueTracker;
         IssueTrackerScreen issueTracker

@@ -4,7 +4,7 @@ using ui.common;
 using System.Collections.Generic;
 using iGUI;
 
-public class ToggleIssueModes : MonoBehaviour
+public partial class ToggleIssueModes : MonoBehaviour
 {
     public enum Mode
     {

@@ -6,7 +6,7 @@ using System.IO;
 
 [RequireComponent(typeof(AudioSource))]
 [RequireComponent(typeof(Camera))]
-public class ScreenshotMaker : MonoBehaviour
+public partial class ScreenshotMaker : MonoBehaviour
 {
     #region fields
     private const int DEFAULT_SCREENSHOT_SIZE = 945;

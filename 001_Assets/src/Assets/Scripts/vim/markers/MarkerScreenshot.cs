@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using aux;
+using Marker = overrides.Marker;
 
 public class MarkerScreenshot : MonoBehaviour
 {

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using settings;
 using aux;
 
-public class VideoTrackExporter : MonoBehaviour 
+public partial class VideoTrackExporter : MonoBehaviour 
 {
     private const float aviAspect = 16.0f / 9.0f;
 

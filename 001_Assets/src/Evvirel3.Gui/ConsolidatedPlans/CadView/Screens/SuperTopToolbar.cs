@@ -24,7 +24,7 @@ using application.controllers;
 using DorviLin;
 
 [RequireComponent (typeof (iGUIElement))]
-public class SuperTopToolbar : MonoBehaviour
+public partial class SuperTopToolbar : MonoBehaviour
 {
     public const int height = 33;
     [SerializeField] private Area about;

@@ -11,7 +11,7 @@ using UnityEngine;
 using vib;
 using vim;
 
-public class IssueTrackerScreen : MonoBehaviour
+public partial class IssueTrackerScreen : MonoBehaviour
 {
 	private Markers2 _markers2;
 	private Markers2 markers2 {

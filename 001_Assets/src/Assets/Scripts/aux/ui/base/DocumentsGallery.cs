@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine.Events;
 
-public class DocumentsGallery : Screen5
+public partial class DocumentsGallery : Screen5
 {
 	private const int DEFAULT_TOOLBAR = 0;
 	private const int SELECT_MODE_TOOLBAR = 1;
@@ -364,7 +364,7 @@ public class DocumentsGallery : Screen5
 			return false;
 		};
 			
-		ui.screens.ProgressScreen.Run(process, errorHandler, runAfter, showBlockScreen: true);
+		ui.screens.ProgressScreen.Run(process, errorHandler, runAfter);
 	}
 
     private void OnLanguageWasChanged()
@@ -1297,7 +1297,7 @@ public class DocumentsGallery : Screen5
 			
 			IEnumerable<float> exporting = ExportGroupImpl(path, selectedFiles);
 
-			ui.screens.ProgressScreen.Run(exporting, ErrornHandler, ExportFinishedHandler, showBlockScreen: true);
+			ui.screens.ProgressScreen.Run(exporting, ErrornHandler, ExportFinishedHandler);
 		};
 		NativeDialogs.OpenSelectFolderDialog(string.Empty, openFolderPath);
 	}
@@ -1411,7 +1411,7 @@ public class DocumentsGallery : Screen5
 	public IEnumerable<float> ExportTiledSheet(string path, DocumentFile fileNode)
 	{
 			path += ".png";
-			IEnumerator<float> localEnumerator = Singleton<SheetExporter>.Instance.ExportTiledSheetAsEnumerator(path, fileNode.document, showProgressMessageBox: true);
+			IEnumerator<float> localEnumerator = Singleton<SheetExporter>.Instance.ExportTiledSheetAsEnumerator(path, fileNode.document, isPng: true);
 
 			while(localEnumerator.MoveNext())
 				yield return localEnumerator.Current;

@@ -12,7 +12,7 @@ using UnityEngine;
 using application.logic;
 using Vector2 = UnityEngine.Vector2;
 
-public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl
+public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl
 {
 	[SerializeField] private GestureSystem gestureSystem;
 	[SerializeField] private Area backToGallery;
@@ -922,7 +922,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl
 							OpenEditGui(texture as Texture2D);
 					};
 					
-					ProjectHelper.RequestToDownloadImage(path, serverSide: true, filterMod: FilterMode.Point, action:setTexture);
+					ProjectHelper.RequestToDownloadImage(path, false, FilterMode.Point, setTexture);
 				}
 			};
 			Marker.api.RequestSnapshot(marker, false, onSnapshotLoaded);

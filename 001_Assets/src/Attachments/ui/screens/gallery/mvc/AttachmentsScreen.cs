@@ -6,7 +6,7 @@ namespace ui.screens.gallery.mvc
 	using iGUI;
 	using aux;
 	
-	public sealed class AttachmentsScreen: ImageGalleryScreen
+	public sealed partial class AttachmentsScreen: ImageGalleryScreen
 	{	
 	public AttachmentsScreen ()
 	{

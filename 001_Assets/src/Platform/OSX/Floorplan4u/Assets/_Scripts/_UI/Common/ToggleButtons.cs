@@ -4,7 +4,7 @@ using iGUI;
 
 namespace ui.common
 {
-	public class ToggleButton : MultistateButton
+	public partial class ToggleButton : MultistateButton
 	{
 		public void On() {
 			CurrentState = 1;
