@@ -136,7 +136,7 @@ namespace vim
 		//----- comments ---------------------------------------
 		public abstract class Comment
 		{
-			public string GUID = System.Guid.NewGuid().ToString();
+			public Guid GUID = Guid.NewGuid();
 			public string Reporter;
 			public DateTime Created = DateTime.UtcNow;
 			public int Order;
@@ -325,7 +325,7 @@ namespace vim
 				Watchers.Add(data.reporter);
 		}
 
-		public string GUID { get { return data.guid; } }
+		public Guid GUID { get { Guid g; return Guid.TryParse(data.guid, out g) ? g : Guid.Empty; } }
 		/// <summary>The issue's number in the project (the server gives it; 0 until then).</summary>
 		public int Id { get { return data.id; } }
 		public string Reporter { get { return data.reporter; } set { data.reporter = value; } }
@@ -341,14 +341,14 @@ namespace vim
 			return clash != null;
 		}
 
-		/// <summary>The markups comment whose markups the issue shows (the latest one; null when none).</summary>
-		public string MarkupsCommentGUID
+		/// <summary>The markups comment whose markups the issue shows (the latest one; Guid.Empty when none).</summary>
+		public Guid MarkupsCommentGUID
 		{
 			get
 			{
 				for (int i = Comments.Count - 1; i >= 0; i--)
 					if (Comments[i] is MarkupsComment) return Comments[i].GUID;
-				return null;
+				return Guid.Empty;
 			}
 		}
 

@@ -113,7 +113,7 @@ namespace vim
 
 		static SMarker.Comment toSComment(Marker.Comment c)
 		{
-			var s = new SMarker.Comment { guid = c.GUID, author = c.Reporter, order = c.Order, created = c.Created };
+			var s = new SMarker.Comment { guid = c.GUID.ToString(), author = c.Reporter, order = c.Order, created = c.Created };
 			var text = c as Marker.TextComment;
 			var file = c as Marker.BaseAttachmentComment;
 			if (text != null)
@@ -187,7 +187,7 @@ namespace vim
 			{
 				if (res == Result.Ok && done.out_comments != null)
 				{
-					var added = done.out_comments.ConvertAll(c => (Marker.Comment)new Marker.TextComment(c.author, c.text) { GUID = c.guid, Created = c.created, Unread = true });
+					var added = done.out_comments.ConvertAll(c => (Marker.Comment)new Marker.TextComment(c.author, c.text) { GUID = new Guid(c.guid), Created = c.created, Unread = true });
 					cacheOnly(marker, added);
 					marker.UnreadComments += added.Count;
 					var ev = OnMarkerAddedComments;
@@ -267,7 +267,7 @@ namespace vim
 			var added = new List<Marker>();
 			foreach (var s in list)
 			{
-				if (loaded.Exists(m => m.GUID == s.guid)) continue;
+				if (loaded.Exists(m => m.GUID.ToString() == s.guid)) continue;
 				var m = new Marker(s);
 				loaded.Add(m);
 				added.Add(m);
@@ -305,7 +305,7 @@ namespace vim
 
 		static string save(Marker marker, string name, Stream stream, bool force)
 		{
-			string dir = Path.Combine(Cache.FolderStorage.folder_path, "attachments", marker.GUID);
+			string dir = Path.Combine(Cache.FolderStorage.folder_path, "attachments", marker.GUID.ToString());
 			string path = Path.Combine(dir, Path.GetFileName(name));
 			if (force || !File.Exists(path))
 			{
