@@ -6,7 +6,7 @@ using System.Linq;
 /// A filter made of the conditions connected to it: an item passes when it meets every condition that is set,
 /// asked in their order; a change of any condition is a change of the filter.
 /// </summary>
-public class FilterImpl<T> : Filter<T>
+public partial class FilterImpl<T> : Filter<T>
 {
 	public event Action OnFilterChanged;
 

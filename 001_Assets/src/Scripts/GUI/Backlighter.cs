@@ -3,7 +3,7 @@ using UnityEngine;
 using application.logic;
 using aux;
 
-public class Backlighter : MonoBehaviour
+public partial class Backlighter : MonoBehaviour
 {
     public float colorMultiplier = 1.8f;
     public Color colorOffset = new Color(1.8f, 1.8f, 1.8f);

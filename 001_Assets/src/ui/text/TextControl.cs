@@ -8,7 +8,7 @@ namespace ui.text
 	/// A text field: shows its value, takes the focus on a click (FocusManager), and while focused edits its
 	/// value with the keys typed. Subclasses (OnelineField, MultilineField) decide what Return does.
 	/// </summary>
-	public class TextControl : Element
+	public partial class TextControl : Element
 	{
 		/// <summary>Called with the control when its value changed.</summary>
 		public Action<TextControl> valueChangeCallback;
@@ -61,7 +61,7 @@ namespace ui.text
 		/// <summary>What the field shows: its value (a password field masks it).</summary>
 		public virtual GUIContent Content
 		{
-			get { return new GUIContent(Value); }
+			get { return new GUIContent(FormatProvider == null ? Value : string.Format(FormatProvider, "{0}", Value)); }
 		}
 
 		public bool Focused { get; private set; }

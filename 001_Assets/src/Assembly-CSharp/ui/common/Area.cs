@@ -294,7 +294,7 @@ namespace ui.common
         /// </summary>
         virtual public bool Passive
         {
-            private get
+            get
             {
                 return _passive;
             }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using UnityEngine;
 
-public class ObjectHighlighter : MonoBehaviour, ObjectHighlighterInterface
+public partial class ObjectHighlighter : MonoBehaviour, ObjectHighlighterInterface
 {
     public Action HighlightingChanged = () => { };
 

@@ -8,7 +8,7 @@ using Daltalia.Localization;
 
 namespace layers
 {
-	public class LayerItemsWindow : ui.screens.PanelChild
+	public partial class LayerItemsWindow : ui.screens.PanelChild
 	{
 		public enum Mode
 		{
@@ -191,7 +191,7 @@ namespace layers
 		{
 			float gap = minVerticalSpace;
 			float areaHeight = gap;
-			for(int i = 0; i < scrollView.items.Count; ++i)
+			for(int i = 0; i < scrollView.items.Length; ++i)
 			{
 				var item = scrollView.items[i];
 				item.setY(areaHeight);

@@ -2,7 +2,7 @@ using System;
 using aux;
 using UnityEngine;
 
-public class RoomsManager : MonoBehaviour {
+public partial class RoomsManager : MonoBehaviour {
     [NonSerialized] private SceneRoomsBase current;
 
     private void Awake() {

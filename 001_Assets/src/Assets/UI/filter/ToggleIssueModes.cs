@@ -11,6 +11,8 @@ public class ToggleIssueModes : MonoBehaviour
         Mode2D,
         Mode3D,
         ModeMarkup,
+        None,
+        ModeMarkers = Mode2D,
     }
     public event Action<Mode> OnModeClicked;
 

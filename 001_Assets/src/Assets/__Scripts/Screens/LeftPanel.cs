@@ -4,7 +4,7 @@ namespace ui.screens {
 	using ui.common;
 	using aux;
 
-	public sealed class LeftPanel : Panel {
+	public sealed partial class LeftPanel : Panel {
 		#region Inspector variables
 		[SerializeField] ToggleButton minimizeButton;
 		[SerializeField] Animatable projectTitle;

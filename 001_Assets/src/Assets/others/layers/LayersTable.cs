@@ -4,7 +4,7 @@ using UnityEngine;
 using vim;
 
 
-public class LayersTable : MonoBehaviour {
+public partial class LayersTable : MonoBehaviour {
 
     private VisGroup _visibilityGroup;
 

@@ -189,7 +189,7 @@ namespace ui.screens
 		private void ReceiveError(string message, string title)
 		{
 			ClearAllMessages();
-			if (animator.Current == ProfileAnimator.Page.Profile)
+			if (animator.Current == ProfileAnimator.Tabs.PROFILE)
 				SetProfileError(message);
 			else
 				SetSecurityError(message);

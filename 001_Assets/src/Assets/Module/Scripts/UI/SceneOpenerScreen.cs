@@ -26,14 +26,14 @@ public sealed class SceneOpenerScreen : MonoBehaviour
         Debug.Log("RECEIVED Open Url: " + url);
 
         aux.Singleton<ProjectOpener>.Instance.LoadedProject = null;
-        aux.Singleton<ProjectOpener>.Instance.Open(String.Empty, url);
+        aux.Singleton<ProjectOpener>.Instance.Open(String.Empty, new vib.ProjectReference(url));
     }
 
     public void StartAppWithUrl(string url)
     {
         Debug.Log("Start application with Url: " + url);
 
-        aux.Singleton<ProjectOpener>.Instance.Open(String.Empty, url);
+        aux.Singleton<ProjectOpener>.Instance.Open(String.Empty, new vib.ProjectReference(url));
     }
 
     void Update()

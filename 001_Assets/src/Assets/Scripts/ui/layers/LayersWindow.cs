@@ -10,6 +10,7 @@ using ui.common;
 using aux;
 using vim;
 using ui.screens;
+using Screen = UnityEngine.Screen;
 
 namespace layers
 {

@@ -9,7 +9,7 @@ using iGUI;
 
 namespace layers
 {
-    public class LayersWindow : ui.screens.PanelChild
+    public partial class LayersWindow : ui.screens.PanelChild
     {
         private const float checkDtime = 0.1f; // if we do many checks, we do it every X seconds
         private const float minVerticalSpace = 0.0f;
@@ -561,7 +561,7 @@ namespace layers
 
             if (!item.IsRoom)
             {
-                aux.Singleton<ToolTip>.Instance.BacklightObject(item.ObjectLink, toogle: false);  
+                aux.Singleton<ToolTip>.Instance.BacklightObject(item.ObjectLink, false);  
                 LayerItemsTransparator.MakeAllObjectsTransparent();
             }
         }

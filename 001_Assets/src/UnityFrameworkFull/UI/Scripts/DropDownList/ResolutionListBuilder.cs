@@ -8,7 +8,7 @@ using settings;
 
 namespace DropDownList
 {
-    public class ResolutionListBuilder : ListBuilder
+    public partial class ResolutionListBuilder : ListBuilder
     {
         public override IEnumerator BuildList<iGUIListItem>(Action<iGUIListItem> actionOnTheItem)
         {

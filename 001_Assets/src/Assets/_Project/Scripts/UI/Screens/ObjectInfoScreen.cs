@@ -11,7 +11,7 @@ using Color = UnityEngine.Color;
 using Obj = SceneBuilder2.Obj;
 using ObjectColliderMem = SceneBuilder2.ObjectColliderMem;
 
-public class ToolTip : MonoBehaviour
+public partial class ToolTip : MonoBehaviour
 {
     public class Entry
     {

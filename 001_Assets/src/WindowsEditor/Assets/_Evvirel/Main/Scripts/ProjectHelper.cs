@@ -41,7 +41,7 @@ namespace aux {
             };
 
             string suffix = " - " + UserText.copySuffix;
-            Singleton<ProjectSaveAsMessage>.Instance.Show(project.Title + suffix, onSave);
+            Singleton<ProjectSaveAsMessage>.Instance.Show(project.Title + suffix, onSave, null);
         }
 
         public static void ShowExportToDialog() {

@@ -49,7 +49,7 @@ public sealed class EditProjectMenuController
 			Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.PROJECT_SCENES_AND_SCHEDULER_SETTINGS_SCREEN;
 		};
 		
-		lightingAndMaterialsElement.clickCallback += ViewerMaster.instance.LauchEditor;
+		lightingAndMaterialsElement.clickCallback += () => ViewerMaster.instance.LauchEditor();
 		
 		visualsElement.clickCallback += () => {
 			Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.PROJECT_VISUAL_SETTINGS_SCREEN;
