@@ -10,7 +10,11 @@ namespace ui.common {
 		protected Vector2 expandedPosition;
 		protected Vector2 minimizedPosition;
 
-		public enum AnimationEnum {None, Up, Down, Left, Right, Slow, Medium}
+		public enum AnimationEnum {None, Up, Down, Left, Right, Slow, Medium,
+			// names of the later version: a screen that comes in from the top (hides up), or from the bottom (hides down)
+			FROM_TOP_TO_BOTTOM = Up, FROM_BOTTOM_TO_TOP = Down,
+			// and a screen shown or hidden through its animation (in place), or at once
+			Animated = Medium + 1, Immedeately = None}
 
 		[SerializeField]
 		private AnimationEnum _animationType;
