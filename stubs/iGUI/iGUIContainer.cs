@@ -112,6 +112,24 @@ namespace iGUI
 		public void setAreaHeight(float height) { areaHeight = height; setVerticalScrollPosition(scrollPosition.y); }
 		public void setVerticalScrollPosition(float y) { scrollPosition.y = Mathf.Clamp(y, 0f, maxY); }
 		public void scrollTo(Vector2 position) { scrollPosition = new Vector2(Mathf.Max(0f, position.x), Mathf.Clamp(position.y, 0f, maxY)); }
+		// Scrolls to the position over the given seconds (at once when 0).
+		public void scrollTo(Vector2 position, float time)
+		{
+			StopAllCoroutines();
+			if (time <= 0f || !isActiveAndEnabled) { scrollTo(position); return; }
+			StartCoroutine(ScrollOverTime(position, time));
+		}
+
+		System.Collections.IEnumerator ScrollOverTime(Vector2 to, float time)
+		{
+			var from = scrollPosition;
+			for (float t = 0f; t < time; t += Time.deltaTime)
+			{
+				scrollTo(Vector2.Lerp(from, to, t / time));
+				yield return null;
+			}
+			scrollTo(to);
+		}
 
 		public override void draw()
 		{

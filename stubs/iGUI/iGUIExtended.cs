@@ -39,23 +39,7 @@ namespace ui
 		public string NoElementsMessage = "";
 
 		// Scrolls to the position over the given seconds (at once when 0).
-		public void scrollTo(Vector2 position, float time = 0.3f)
-		{
-			StopAllCoroutines();
-			if (time <= 0f || !isActiveAndEnabled) { base.scrollTo(position); return; }
-			StartCoroutine(ScrollOverTime(position, time));
-		}
+		public new void scrollTo(Vector2 position, float time = 0.3f) { base.scrollTo(position, time); }
 		public void scrollToVertical(float y, float time) { scrollTo(new Vector2(scrollPosition.x, y), time); }
-
-		IEnumerator ScrollOverTime(Vector2 to, float time)
-		{
-			var from = scrollPosition;
-			for (float t = 0f; t < time; t += Time.deltaTime)
-			{
-				base.scrollTo(Vector2.Lerp(from, to, t / time));
-				yield return null;
-			}
-			base.scrollTo(to);
-		}
 	}
 }

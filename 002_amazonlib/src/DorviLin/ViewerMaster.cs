@@ -183,6 +183,27 @@ namespace DorviLin
             vim.Marker.api.FlushCache(project, commit);
         }
 
+        /// <summary>
+        /// Asks the CAD app (through the share service) to show the marker's view, the clash shown as asked (a double
+        /// click: the app also brings its window up); answer(the app's result code: 0 done, below 0 refused; -1 no app).
+        /// </summary>
+        public void OpMarkerView(vim.Marker marker, bool doubleClick, ClashView clash, Action<int> answer)
+        {
+            var share = appShare;
+            if (share == null)
+            {
+                answer(-1);
+                return;
+            }
+            var arg = new vim.SMarkerApi { result = (int)clash, small = doubleClick };
+            arg.markers.Add(marker.data);
+            rpc.request(share, "rpcRequestMarkerView", vim.SMarkerApi.SerializeToBytes(arg), (res, data) =>
+            {
+                int result = res != RPC.Result.Ok ? -1 : data == null ? 0 : vim.SMarkerApi.Deserialize(data).result;
+                vim.MainThreadActions.Add(() => answer(result));
+            });
+        }
+
         /// <summary>A marker a CAD app sent to be created (kept until the viewer asks for it).</summary>
         public void rpcActionSMarker(AppCommon from, byte[] data)
         {

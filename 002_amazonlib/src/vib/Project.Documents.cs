@@ -85,6 +85,8 @@ namespace vib
 			public int Rotation;
 			// the sheet's description (ports, camera reference) when it has one
 			public vim.SSheet sheet;
+			// the placement of the sheet's CAD document in the model
+			public vim.Transform_d transform = new vim.Transform_d();
 			// the tags the user gave the sheet
 			public List<string> tags = new List<string>();
 			public float ViewScale = 1f;

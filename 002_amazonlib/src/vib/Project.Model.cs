@@ -27,6 +27,7 @@ namespace vib
 			public int AccessLevel = -1;
 			public bool Invited;
 			public bool Frozen;
+			public string AvatarUrl;
 
 			public TeamUser() { }
 
@@ -43,6 +44,7 @@ namespace vib
 				AccessLevel = d.Keys.Contains("access_level") || d.Keys.Contains("access") ? getInt(d, "access_level", "access") : -1;
 				Invited = getBool(d, "invited", "pending");
 				Frozen = getBool(d, "frozen");
+				AvatarUrl = getString(d, "avatar", "avatar_url");
 			}
 
 			static LitJson.JsonData get(LitJson.JsonData d, string[] keys)

@@ -53,6 +53,7 @@ namespace vim
 			SET_SECONDARY = 9,
 			REMOVE_FROM_WATCHERS = 10,
 			DELETE = 11,
+			COMMENT_ADD = 12,
 		}
 
 		public struct Vector2
@@ -107,6 +108,7 @@ namespace vim
 		{
 			public string authoring_tool_id;
 			public Selection(string authoring_tool_id) { this.authoring_tool_id = authoring_tool_id; }
+			public string AuthoringToolId { get { return authoring_tool_id; } }
 		}
 
 		/// <summary>The sheet an issue was made on, and where on it (and in 3D when the sheet maps onto the model).</summary>

@@ -215,6 +215,9 @@ namespace vim
 		/// <summary>The object's name and its family's (e.g. "Rooms"); the viewer puts an empty string for none.</summary>
 		public string name;
 		public string family_name;
+		/// <summary>The object's id in the CAD app it came from, and in the project.</summary>
+		public string authoring_tool_id;
+		public long evvirel_id;
 		/// <summary>The discipline (architecture, structure, ...) the object belongs to, as the project numbers them.</summary>
 		public int discipline;
 		public int collider_index;

@@ -144,7 +144,7 @@ namespace vim
 		public string viewGuid;
 		public Vector3 boxMin;
 		public Vector3 boxMax;
-		public Vector3 cropBox;
+		public BoundingBox_d cropBox;
 		public float cropBoxScale = 1f;
 	}
 
@@ -159,7 +159,7 @@ namespace vim
 		public string name;
 		public string number;
 		public string owningSourceId;
-		public List<Vector3> outline = new List<Vector3>();
+		public BoundingBox_d outline;
 		public List<SViewPort> viewPorts = new List<SViewPort>();
 
 		public string GetName()
@@ -190,6 +190,14 @@ namespace vim
 	{
 		public string id;
 		public string name;
+		public Transform_d transform;
+	}
+
+	/// <summary>A box (double precision): its corners, in the frame its placement gives (null: the model's).</summary>
+	public class BoundingBox_d
+	{
+		public Vector3d minPt;
+		public Vector3d maxPt;
 		public Transform_d transform;
 	}
 

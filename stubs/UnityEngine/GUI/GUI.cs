@@ -49,6 +49,7 @@ namespace UnityEngine
 		public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) { GUI.matrix = Matrix4x4.TRS(pivot, Quaternion.identity, new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.TRS(-pivot, Quaternion.identity, Vector3.one) * GUI.matrix; }
 	}
 	public sealed class ExitGUIException : Exception { }
+	public class UnityException : Exception { public UnityException() { } public UnityException(string message) : base(message) { } }
 	public enum FocusType { Native, Keyboard, Passive }
 
 	public static class GUI

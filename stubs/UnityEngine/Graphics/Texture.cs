@@ -41,8 +41,10 @@ namespace UnityEngine
 		public Color GetPixelBilinear(float u, float v) { return GetPixel((int)(u * width), (int)(v * height)); }
 		public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) { m_pixels[y * width + x] = c; } }
 		public Color[] GetPixels() { return m_pixels.Select(p => (Color)p).ToArray(); }
+		public Color[] GetPixels(int miplevel) { return GetPixels(); }
 		public Color[] GetPixels(int x, int y, int w, int h) { var r = new Color[w * h]; for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) r[j * w + i] = GetPixel(x + i, y + j); return r; }
 		public void SetPixels(Color[] colors) { SetPixels32(colors.Select(c => (Color32)c).ToArray()); }
+		public void SetPixels(Color[] colors, int miplevel) { SetPixels(colors); }
 		public void SetPixels(int x, int y, int w, int h, Color[] colors) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]); }
 		public Color32[] GetPixels32() { return (Color32[])m_pixels.Clone(); }
 		public void SetPixels32(Color32[] colors) { if (colors.Length != width * height) throw new ArgumentException("Array size must be at least width*height"); m_pixels = (Color32[])colors.Clone(); }

@@ -78,6 +78,7 @@ namespace ui.text
 				return;
 			Focused = true;
 			aux.Singleton<FocusManager>.Instance.FocusedControl = this;
+			PlaceCompositionCursor();
 			if (focusCallback != null)
 				focusCallback(this);
 		}
