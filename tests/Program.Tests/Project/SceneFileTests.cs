@@ -6,6 +6,8 @@ using Xunit;
 
 namespace Program.Tests.Project
 {
+	using Scene = vib.scene.Scene;	// the viewer has a Scene of its own
+
 	// A scene saved into the project file is loaded back by the project (BelbevikProject.LoadScene, Scene2).
 	public class SceneFileTests : IDisposable
 	{

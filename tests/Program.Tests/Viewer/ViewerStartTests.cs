@@ -42,9 +42,7 @@ namespace Program.Tests.Viewer
 			PlayerLoopHost.Run(10);
 		}
 
-		// Skipped while the boot chain (Platform, ProjectOpener, Markers2, SceneBuilder2 pieces, ...) is still left out
-		// of 001's build: remove the Skip once `Viewer.exe` names no boot object as missing.
-		[Fact(Skip = "the boot chain is not in 001's build yet (see the left-out block of 001_Assets/Assembly-CSharp.csproj)")]
+		[Fact]
 		public void WithNoStoredSessionTheStartLeavesInitializationForTheLoginScreen()
 		{
 			Start(data => { });
