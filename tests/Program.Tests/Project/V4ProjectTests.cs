@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using vib.db;
 using Xunit;
 
@@ -34,6 +35,37 @@ namespace Program.Tests.Project
 				Assert.True(content.IsLocalExistByIndex(0));
 				Assert.Equal("{\"units\":\"m\"}", File.ReadAllText(content.FullLocalPathByIndex(0)));
 				Assert.True(p.Prj4_IsEmpty());
+			}
+		}
+		// The sheets gallery filters by the sheets' descriptions ("key: value" lines) and shows a sheet's PDF page,
+		// which a new import replaces.
+		[Fact]
+		public void SheetDescriptionsGroupByKeyAndAnUpdatedPdfReplacesTheDrawing()
+		{
+			Directory.CreateDirectory(dir);
+			var path = Path.Combine(dir, "tower.vimproj");
+			var first = Path.Combine(dir, "a.pdf");
+			var second = Path.Combine(dir, "b.pdf");
+			File.WriteAllText(first, "first");
+			File.WriteAllText(second, "second");
+			using (var p = vib.Project.OpenOrCreateFolderStorage(path))
+			{
+				p.initProjectV4("Tower", true);
+				var ground = p.Prj4_AddSheetPDF(new System.Collections.Generic.List<string> { "Plans", "Ground" }, null, first, 0, "", 0);
+				ground.SetDescription("Level: 0\nDiscipline: Architecture");
+				ground.SaveChanges();
+				var roof = p.Prj4_AddSheetPDF(new System.Collections.Generic.List<string> { "Plans", "Roof" }, null, first, 1, "", 0);
+				roof.SetDescription("Level: 5\nDiscipline: Architecture");
+				roof.SaveChanges();
+
+				var groups = p.Prj4_GetSheetGroups();
+				Assert.Equal(new[] { "0", "5" }, groups["Level"].OrderBy(v => v).ToArray());
+				Assert.Equal(new[] { "Architecture" }, groups["Discipline"].ToArray());
+
+				roof.UpdatePDF(null, second, 2, "", 1);
+				var stored = p.Prj4_GetListSheets().Single(s => s.uuid == roof.uuid);
+				Assert.Equal("second", File.ReadAllText(stored.Body.FullLocalPathByIndex(0)));
+				Assert.Equal(new[] { p.currentProjectRev.id }, stored.Revisions().Select(r => r.id).ToArray());
 			}
 		}
 	}
