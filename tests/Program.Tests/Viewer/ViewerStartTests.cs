@@ -53,5 +53,48 @@ namespace Program.Tests.Viewer
 			Assert.False((bool)Get(login, "Minimized"));
 			Assert.True((bool)Get(Instance("ui.screens.gallery.mvc.ProjectsScreen"), "Minimized"));
 		}
+		// A stored session (the last ticket and its region) is restored at start: the cloud (here a local server that
+		// answers every request with OK) takes it, and the start ends in the projects gallery, not the login.
+		[Fact]
+		public void WithAStoredSessionTheStartEndsInTheProjectsGallery()
+		{
+			int port;
+			var listener = Program.Tests.Amazonlib.LocalServer.Start(out port);
+			var server = System.Threading.Tasks.Task.Run(() =>
+			{
+				try
+				{
+					while (true)
+					{
+						var ctx = listener.GetContext();
+						var ok = System.Text.Encoding.UTF8.GetBytes("{\"result\":0}");
+						ctx.Response.OutputStream.Write(ok, 0, ok.Length);
+						ctx.Response.Close();
+					}
+				}
+				catch (System.Net.HttpListenerException) { }
+				catch (ObjectDisposedException) { }
+			});
+			try
+			{
+				Start(data =>
+				{
+					PlayerPrefs.SetString("cloud.last.login", "bo@example.org");
+					PlayerPrefs.SetString("cloud.last.ticket.v.4.0", "Bo&token&&42");
+					PlayerPrefs.SetString("cloud.last.region", "{\"id\":\"local\",\"url\":\"http://127.0.0.1:" + port + "\"}");
+				});
+
+				var features = Instance("application.logic.FeaturesController");
+				Assert.Equal("PROJECTS_GALLERY_SCREEN", Get(features, "CurrentState").ToString());
+				Assert.True((bool)Get(Instance("ui.screens.LoginScreen"), "Minimized"));
+				Assert.False((bool)Get(Instance("ui.screens.gallery.mvc.ProjectsScreen"), "Minimized"));
+			}
+			finally
+			{
+				listener.Stop();
+				amazon.lib.Web.ServerUrl = null;
+				vim.UserInfo.CurrentUser = null;
+			}
+		}
 	}
 }
