@@ -1,17 +1,24 @@
 using System;
 
 /// <summary>
-/// A condition given by the text typed in a search field: set while the field is not empty.
+/// A condition given by the text typed in a search field (iGUI's, or Unity UI's: SearchRequest5): set while the field is not empty.
 /// </summary>
 public abstract class SearchRequest<T> : FilterRequest<T>
 {
 	public event Action OnFilterValueChanged;
 
-	private readonly SimpleFilterViewImpl view;
+	private readonly FilterView view;
+	private readonly Func<string> text;
 
 	protected SearchRequest(SimpleFilterViewImpl view, int orderId = 0)
+		: this(view, () => view.TextField.Value, orderId)
+	{
+	}
+
+	protected SearchRequest(FilterView view, Func<string> text, int orderId)
 	{
 		this.view = view;
+		this.text = text;
 		OrderID = orderId;
 		if (view != null)
 			view.OnFilterValueChanged += () =>
@@ -26,7 +33,7 @@ public abstract class SearchRequest<T> : FilterRequest<T>
 	/// <summary>The text searched for.</summary>
 	public string StringRequest
 	{
-		get { return view == null || view.IsNullOrEmpty() ? string.Empty : view.TextField.Value; }
+		get { return view == null || view.IsNullOrEmpty() ? string.Empty : text(); }
 	}
 
 	public bool IsActive

@@ -4,7 +4,7 @@ using ui.text;
 
 /// <summary>Simple search field (iGUI text field): tells when its text changes.</summary>
 [RequireComponent(typeof(TextControl))]
-public class SimpleFilterViewImpl : MonoBehaviour
+public class SimpleFilterViewImpl : MonoBehaviour, FilterView
 {
 	/// <summary>Fired when the input value changed.</summary>
 	public event Action OnFilterValueChanged;
