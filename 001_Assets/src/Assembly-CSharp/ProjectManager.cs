@@ -62,7 +62,7 @@ public static class ProjectManager
             if (trumb != null) {
                 amazon.lib.RevisionControl.Prj4_RequestContent( trumb
                                                               , vib.Project.ContentSubtype.NGT_UserInitiated
-                                                              , ( aux.ResultInfo res, string sres ) => { return; }
+                                                              , ( amazon.lib.ResultInfo res, string sres ) => { return; }
                                                               );
             }
         }
@@ -89,7 +89,7 @@ public static class ProjectManager
             return defaultResult;
 
         amazon.lib.BelbevikProjectInfo info          = null;
-        amazon.lib.Result             info_result   = amazon.lib.RevisionControl.GetProjectInfo(_loadedPrject.GetProjectReference(), ref info);
+        amazon.lib.Result             info_result   = amazon.lib.RevisionControl.GetProjectInfo(_loadedPrject.GetProjectReference(), out info);
 
         if (info_result == amazon.lib.Result.Success)
             BelbevikProjectInfo = info;

@@ -10,7 +10,7 @@ namespace ui5
 		public event Action<RadioGroupItem5> OnItemClicked;
 
 		[SerializeField]
-		private RadioGroupItem5[] items;
+		protected RadioGroupItem5[] items;
 
 		private RadioGroupItem5 _selectedItem;
 

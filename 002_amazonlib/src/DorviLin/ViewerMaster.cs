@@ -172,6 +172,25 @@ namespace DorviLin
                 rpc.request(share, "rpcRequestLaunchEditor", MsgArg.SerializeToBytes(new MsgArg { asString = "-from_viewer" }), (res, data) => { });
         }
 
+        /// <summary>
+        /// Starts the project editor to apply the changed scene settings of the open project (no window): process(the
+        /// progress) while it runs, finish(the result) when the share service answers (on the main thread).
+        /// </summary>
+        public void LaunchEditorForApplyChanges(Action<amazon.lib.Result> finish, Action<float> process)
+        {
+            var share = appShare;
+            if (share == null)
+            {
+                finish(amazon.lib.Result.INTERNAL_ERROR_NOT_CONNECTED);
+                return;
+            }
+            process(0f);
+            rpc.request(share, "rpcRequestLaunchEditor", MsgArg.SerializeToBytes(new MsgArg { asString = "-from_viewer -apply_changes" }), (res, data) =>
+            {
+                vim.MainThreadActions.Add(() => finish(res == RPC.Result.Ok ? amazon.lib.Result.OK : amazon.lib.Result.ERROR_NOT_FOUND));
+            });
+        }
+
         /// <summary>Opens the issues of the viewer's project (with the service running: the same local issue tracker).</summary>
         public amazon.lib.Result DoMarkersApi_OpenProject(ProjectReference projectReference, Project project, bool keepProjectPtr, bool enableEvents, bool readOnly)
         {

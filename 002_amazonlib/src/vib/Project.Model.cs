@@ -23,7 +23,7 @@ namespace vib
 			public int MemberId;
 			public string EMail;
 			public string FullName;
-			public string Role;
+			public int Role;
 			public int AccessLevel = -1;
 			public bool Invited;
 			public bool Frozen;
@@ -40,7 +40,7 @@ namespace vib
 				FullName = getString(d, "fullname", "full_name");
 				if (string.IsNullOrEmpty(FullName))
 					FullName = (getString(d, "firstname") + " " + getString(d, "lastname")).Trim();
-				Role = getString(d, "role");
+				Role = getInt(d, "role");
 				AccessLevel = d.Keys.Contains("access_level") || d.Keys.Contains("access") ? getInt(d, "access_level", "access") : -1;
 				Invited = getBool(d, "invited", "pending");
 				Frozen = getBool(d, "frozen");

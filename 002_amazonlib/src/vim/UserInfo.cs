@@ -18,7 +18,7 @@ namespace vim
 		{
 			USER = 0,
 			PROJNMR = 1,
-			ADMIN = 2,
+			PROJNMR_ADMIN = 2,
 			OWNER = 3,
 		}
 

@@ -13,6 +13,7 @@ using application.logic;
 using UnityEngine;
 using UnityEngine.UI;
 using LitJson;
+using ui5;
 
 public class UISharing : MonoBehaviour
 {
@@ -445,7 +446,7 @@ public class UISharing : MonoBehaviour
         links.Clear();
     }
 
-    private static string GetLocalizedText(RevisionControl.LocalizedId id)
+    private static string GetLocalizedText(amazon.lib.RevisionControl.LocalizedId id)
     {
         var ds =Singleton<LocalizationImpl>.Instance;
         return ds.Localize(id.ToString());

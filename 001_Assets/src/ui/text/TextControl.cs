@@ -16,6 +16,8 @@ namespace ui.text
 		public Action<TextControl> enterKeyCallback;
 		public Action<TextControl> focusCallback;
 		public Action<TextControl> unFocusCallback;
+		/// <summary>Called with each key event the focused control gets (after it took the key).</summary>
+		public Action<EventWrapper> keyPressedCallback;
 		/// <summary>Asked (old value, new value) before a change; any answer false refuses it.</summary>
 		public Func<string, string, bool> ShouldChangeValue;
 
@@ -105,7 +107,11 @@ namespace ui.text
 		public override void ProcessEvent(EventWrapper current)
 		{
 			if (current.Type == EventType.KeyDown && Focused)
+			{
 				ProcessKeyDown(current);
+				if (keyPressedCallback != null)
+					keyPressedCallback(current);
+			}
 			else
 				base.ProcessEvent(current);
 		}

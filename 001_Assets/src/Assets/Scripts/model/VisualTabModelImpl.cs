@@ -12,6 +12,7 @@ using DorviLin;
 
 namespace project.settings
 {
+	using Hash = vim.Hash;
 	public sealed class VisualTabModelImpl : IVisualTabModel
 	{
 		private Project	proj;

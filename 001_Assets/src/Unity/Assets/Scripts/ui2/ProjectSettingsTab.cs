@@ -10,6 +10,7 @@ using UnityEngine.UI;
 using vib;
 using vim;
 using vitro;
+using UserRole = vim.UserInfo.UserRole;
 
 public class ProjectSettingsTab : MonoBehaviour
 {
@@ -309,7 +310,7 @@ public class ProjectSettingsTab : MonoBehaviour
                 {
                     projectLicense = licenses[index];
                     licensesList.Refresh(licenses);
-                    licensesList.Select(projectLicense, mute: true);
+                    licensesList.Select(projectLicense, silent: true);
                     HandleSelectedLicenceChanged(licensesList.selected);
                 }
                 else

@@ -4,6 +4,7 @@ using UnityEngine;
 
 using vib;
 using vi4unity;
+using Vector2 = UnityEngine.Vector2;
 
 namespace aux{}
 
