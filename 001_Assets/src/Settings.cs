@@ -795,6 +795,7 @@ namespace settings
 		{
 			if (!belbevikServerUrlReaded)
 			{
+				belbevikServerUrl = config.StartupSettings.ServerUrl;
 				vib.Utils.GetServerConfigData(ref belbevikServerUrl, ref belbevikServerSSOUrl);
 				belbevikServerUrlReaded = true;
 			}

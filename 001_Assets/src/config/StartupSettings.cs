@@ -35,6 +35,8 @@ namespace config
 		public static string CameraPosition { get; set; }
 		public static settings.NavigationModeEnum NavigationMode { get; set; }
 		public static AfterLoadingSceneModeEnum AfterLoadingSceneMode { get; set; }
+		/// <summary>The cloud's address the viewer starts with (settings.Paramerters.ServerUrl, until the user sets another).</summary>
+		public static string ServerUrl { get; set; }
 
 		public static bool IsExternalCameraPositionExist
 		{

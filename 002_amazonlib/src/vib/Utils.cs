@@ -131,7 +131,7 @@ namespace vib
 		// the cloud server's address and its single sign-on address, kept in the global configuration
 		public static void GetServerConfigData(ref string serverUrl, ref string ssoUrl)
 		{
-			serverUrl = GlobalConfig.Get("server_url", "http://127.0.0.1:8600/");
+			serverUrl = GlobalConfig.Get("server_url", serverUrl);
 			ssoUrl = GlobalConfig.Get("sso_url", serverUrl);
 		}
 

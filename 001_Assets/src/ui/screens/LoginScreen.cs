@@ -73,6 +73,7 @@ namespace ui.screens
 				errorMessage.Title = UserText.loginInformationHasExpired;
 				return false;
 			}
+			login.GetComponent<LastLoginSaver>().SaveLastUser(userName, userName);
 			Authorized();
 			return true;
 		}

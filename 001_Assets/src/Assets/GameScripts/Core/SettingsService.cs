@@ -54,6 +54,8 @@ public partial class SettingsService : MonoBehaviour
 		CurrentSettings.SoundDeviceChanged += value => SettingsSerializer.Save(CurrentSettings);
 
 		CurrentSettings.ServerUrlChanged += value => SettingsSerializer.Save(CurrentSettings);
+		amazon.lib.Web.ServerUrl = CurrentSettings.ServerUrl;
+		CurrentSettings.ServerUrlChanged += value => amazon.lib.Web.ServerUrl = value;
 
 		CurrentSettings.OnCurrentLanguageWasChanged += value => SettingsSerializer.Save(CurrentSettings);
 		CurrentSettings.OnDoesSelectNavigationModeWasChanged += value => SettingsSerializer.Save(CurrentSettings);
