@@ -150,7 +150,7 @@ namespace vim
 		public int minutes;
 		public int rotation;
 		/// <summary>The 6 sky box faces (indices in SceneDef.textures).</summary>
-		public List<int> skyBoxTextures_index;
+		public List<int> skyBoxTextures_index = new List<int>();
 		public int watermarkTexture_index = -1;
 		public bool sketchMode;
 		public bool sketchThickLine;

@@ -167,7 +167,7 @@ namespace vim
 		static void writeStored<T>(Stream s, uint field, List<T> list) where T : StoredDef
 		{
 			if (list == null) return;
-			foreach (var d in list) Pb.Bytes(s, field, Pb.ToBytes<StoredDef>(d, StoredDef.Write));
+			foreach (var d in list) Pb.Bytes(s, field, storedBytes(d));
 		}
 
 		public static void Serialize(Stream stream, SceneDef d)
@@ -184,11 +184,12 @@ namespace vim
 			writeStored(stream, 9, d.colliders);
 			writeStored(stream, 10, d.objectsDescrip);
 			foreach (var o in d.objectsCollider)
-				Pb.Bytes(stream, 11, Pb.ToBytes(o, (s, x) => { Pb.Long(s, 1, x.DB_SceneIndex); Pb.Long(s, 2, x.DB_PropsId); Pb.Long(s, 3, x.obj_descriptor_index + 1); Pb.Long(s, 4, x.descriptor_index + 1); }));
-			if (d.tree_objects != null) Pb.Bytes(stream, 12, Pb.ToBytes<StoredDef>(d.tree_objects, StoredDef.Write));
-			if (d.tree_colliders != null) Pb.Bytes(stream, 13, Pb.ToBytes<StoredDef>(d.tree_colliders, StoredDef.Write));
+				Pb.Bytes(stream, 11, Pb.ToBytes(o, writeObjectCollider));
+			if (d.tree_objects != null) Pb.Bytes(stream, 12, storedBytes(d.tree_objects));
+			if (d.tree_colliders != null) Pb.Bytes(stream, 13, storedBytes(d.tree_colliders));
 			var l = d.project_location ?? new SProjectLocation();
 			Pb.Bytes(stream, 14, Pb.ToBytes(l, (s, x) => { Pb.Double(s, 1, x.Angle); Pb.Double(s, 2, x.EastWest); Pb.Double(s, 3, x.NorthSouth); Pb.Double(s, 4, x.Elevation); }));
+			writeScene(stream, d);
 		}
 
 		public static SceneDef Deserialize(Stream stream)
@@ -203,36 +204,33 @@ namespace vim
 					case 1: d.major_version = Pb.ReadInt(s); return true;
 					case 2: d.minor_version = Pb.ReadInt(s); return true;
 					case 3: d.blobs.Add(BlobDef.Read(Pb.ReadBytes(s))); return true;
-					case 4: d.textures.Add(StoredDef.Read<TextureDef>(Pb.ReadBytes(s))); return true;
-					case 5: (d.textures_dxt ?? (d.textures_dxt = new List<TextureDef>())).Add(StoredDef.Read<TextureDef>(Pb.ReadBytes(s))); return true;
-					case 6: (d.textures_pvrtc ?? (d.textures_pvrtc = new List<TextureDef>())).Add(StoredDef.Read<TextureDef>(Pb.ReadBytes(s))); return true;
-					case 7: d.lightMaps.Add(StoredDef.Read<TextureDef>(Pb.ReadBytes(s))); return true;
+					case 4: d.textures.Add(readStored<TextureDef>(Pb.ReadBytes(s))); return true;
+					case 5: (d.textures_dxt ?? (d.textures_dxt = new List<TextureDef>())).Add(readStored<TextureDef>(Pb.ReadBytes(s))); return true;
+					case 6: (d.textures_pvrtc ?? (d.textures_pvrtc = new List<TextureDef>())).Add(readStored<TextureDef>(Pb.ReadBytes(s))); return true;
+					case 7: d.lightMaps.Add(readStored<TextureDef>(Pb.ReadBytes(s))); return true;
 					case 8:
 						var mesh = new MeshDef();
 						Pb.Read(Pb.ReadBytes(s), (f2, w2, s2) =>
 						{
 							if (f2 != 1) return false;
-							mesh.lods.Add(StoredDef.Read<LodDef>(Pb.ReadBytes(s2)));
+							mesh.lods.Add(readStored<LodDef>(Pb.ReadBytes(s2)));
 							return true;
 						});
 						d.meshes.Add(mesh);
 						return true;
-					case 9: d.colliders.Add(StoredDef.Read<ColliderDef>(Pb.ReadBytes(s))); return true;
+					case 9: d.colliders.Add(readStored<ColliderDef>(Pb.ReadBytes(s))); return true;
 					case 10: d.objectsDescrip.Add(StoredDef.Read<ObjectDescripDef>(Pb.ReadBytes(s))); return true;
 					case 11:
 						var oc = new ObjectColliderDef();
 						Pb.Read(Pb.ReadBytes(s), (f2, w2, s2) =>
 						{
-							if (f2 == 1) { oc.DB_SceneIndex = Pb.ReadInt(s2); return true; }
-							if (f2 == 2) { oc.DB_PropsId = Pb.ReadLong(s2); return true; }
-							if (f2 == 3) { oc.obj_descriptor_index = Pb.ReadInt(s2) - 1; return true; }
-							if (f2 == 4) { oc.descriptor_index = Pb.ReadInt(s2) - 1; return true; }
+							if (readObjectCollider(oc, f2, s2)) return true;
 							return false;
 						});
 						d.objectsCollider.Add(oc);
 						return true;
-					case 12: d.tree_objects = StoredDef.Read<TreeDef>(Pb.ReadBytes(s)); return true;
-					case 13: d.tree_colliders = StoredDef.Read<TreeDef>(Pb.ReadBytes(s)); return true;
+					case 12: d.tree_objects = readStored<TreeDef>(Pb.ReadBytes(s)); return true;
+					case 13: d.tree_colliders = readStored<TreeDef>(Pb.ReadBytes(s)); return true;
 					case 14:
 						var l = d.project_location;
 						Pb.Read(Pb.ReadBytes(s), (f2, w2, s2) =>
@@ -248,7 +246,7 @@ namespace vim
 						});
 						return true;
 				}
-				return false;
+				return readScene(d, f, s);
 			});
 			return d;
 		}
