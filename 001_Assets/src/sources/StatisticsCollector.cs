@@ -70,7 +70,7 @@ public class StatisticsCollector : MonoBehaviour
 
     void HandleOnRulerModeChanged(Ruler.Mode mode)
     {
-        if (mode != Ruler.Mode.None)
+        if (mode != Ruler.Mode.DISABLED)
         {
             rulerTimer.StartIfNotRunning();
         }

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using RULER_UNIT = settings.UnitsEnum;
 
 [Serializable]
 public class MeshTextOptions
