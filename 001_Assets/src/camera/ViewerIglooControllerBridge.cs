@@ -6,6 +6,8 @@ using UnityEngine;
 public enum ViewerIglooControllerEnumeration
 {
 	ViewerControler,
+	GyroController,
+	XBOXController,
 	TRUE_VR,
 	VRViewerCardboard
 }
@@ -18,7 +20,39 @@ public partial class ViewerIglooControllerBridge : MonoBehaviour
 {
 	public bool iglooModeIsActive;
 
-	public ViewerIglooControllerEnumeration IglooController = ViewerIglooControllerEnumeration.ViewerControler;
+	public event System.Action<ViewerIglooControllerEnumeration> OnIglooControllerChanged;
+	public event System.Action<bool> OnIglooFollowRotationChanged;
+
+	ViewerIglooControllerEnumeration iglooController = ViewerIglooControllerEnumeration.ViewerControler;
+	bool iglooFollowRotation;
+
+	/// <summary>The controller that drives the camera in the Igloo mode (the Igloo settings' radio group).</summary>
+	public ViewerIglooControllerEnumeration IglooController
+	{
+		get { return iglooController; }
+		set
+		{
+			if (iglooController == value)
+				return;
+			iglooController = value;
+			if (OnIglooControllerChanged != null)
+				OnIglooControllerChanged(value);
+		}
+	}
+
+	/// <summary>Whether the Igloo view turns with the controller's rotation.</summary>
+	public bool IglooFollowRotation
+	{
+		get { return iglooFollowRotation; }
+		set
+		{
+			if (iglooFollowRotation == value)
+				return;
+			iglooFollowRotation = value;
+			if (OnIglooFollowRotationChanged != null)
+				OnIglooFollowRotationChanged(value);
+		}
+	}
 
 	public bool CamerasEnabled { get; private set; }
 

@@ -108,9 +108,9 @@ namespace vim
 			Chrome = 2,
 			Water = 3,
 			Terrain = 5,
-			Grass_small_ = 6,
-			Grass_normal_ = 7,
-			Grass_big_ = 8,
+			Grass_small_0 = 6,
+			Grass_normal_0 = 7,
+			Grass_big_0 = 8,
 		}
 
 		public MaterialType materialType;
@@ -175,6 +175,8 @@ namespace vim
 		public string original;
 		public int width;
 		public int height;
+		/// <summary>The texture's average colour (a grass material's grass colour).</summary>
+		public Color color;
 	}
 
 	public partial class LodDef

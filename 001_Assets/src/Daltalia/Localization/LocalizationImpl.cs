@@ -26,6 +26,16 @@ namespace Daltalia.Localization
 
 		public CultureInfo currentCulture { get; private set; }
 
+		/// <summary>The language the name (a settings.SupportedLanguageEnum name) stands for, with the name it has
+		/// in itself; null for a name no language has.</summary>
+		public LanguageInfo Language(string id)
+		{
+			var culture = CultureInfo.GetCultures(CultureTypes.NeutralCultures).FirstOrDefault(c => c.EnglishName == id);
+			if (culture == null)
+				return null;
+			return new LanguageInfo { id = id, name = culture.NativeName };
+		}
+
 		public string Localize(string text, string context = null)
 		{
 			string translation;
@@ -66,5 +76,12 @@ namespace Daltalia.Localization
 					texts[line.Substring(0, tab)] = line.Substring(tab + 1);
 			}
 		}
+	}
+
+	/// <summary>A language of the interface: its settings name and the name it has in itself.</summary>
+	public sealed class LanguageInfo
+	{
+		public string id;
+		public string name;
 	}
 }

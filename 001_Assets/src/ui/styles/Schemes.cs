@@ -31,6 +31,15 @@ public class ColorSet
 	public Color hoverColor = Color.white;
 	public Color passiveColor = Color.gray;
 
+	public ColorSet()
+	{
+	}
+
+	public ColorSet(Color normal, Color hover, Color passive)
+	{
+		SetColors(normal, hover, passive);
+	}
+
 	public void SetColors(Color normal, Color hover, Color passive)
 	{
 		normalColor = normal;

@@ -8,5 +8,5 @@ namespace vib.description.Environment
 
 namespace vib.description.Material
 {
-	public enum MaterialType { Base = 0, Glass = 1, Chrome = 2, Water = 3, Emissive = 4 }
+	public enum MaterialType { Base = 0, Glass = 1, Chrome = 2, Water = 3, Emissive = 4, Grass_small_0 = 6, Grass_normal_0 = 7, Grass_big_0 = 8 }
 }

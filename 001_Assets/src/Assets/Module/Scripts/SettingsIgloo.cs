@@ -5,7 +5,7 @@ using iGUI;
 
 using settings;
 
-public class SettingsIgloo : MonoBehaviour
+public partial class SettingsIgloo : MonoBehaviour
 {
     [SerializeField]
     private iGUIToggleButtonController ViewerControlerMode;
@@ -48,7 +48,7 @@ public class SettingsIgloo : MonoBehaviour
             for (int i = 0; i < radioGroup.Count; i++)
             {
                 int local = i; // nie dostajesz iteratora w ClickHander w C#
-                radioGroup[i].clickCallback += delegate(iGUIElement elem) { this.settings.IglooController = (ViewerIglooControllerBridge.state)local; };
+                radioGroup[i].clickCallback += delegate(iGUIElement elem) { this.settings.IglooController = (ViewerIglooControllerEnumeration)local; };
             }
             followRotationBtn.clickCallback2 += followRotationBtnClick;
             toggleWideBtn.clickCallback2 += ToggleWideBtnClick;
@@ -67,7 +67,7 @@ public class SettingsIgloo : MonoBehaviour
     {
         wideSettings.IglooWide = true;
         settings.IglooFollowRotation = false;
-        settings.IglooController = ViewerIglooControllerBridge.state.ViewerControler;
+        settings.IglooController = ViewerIglooControllerEnumeration.ViewerControler;
     }
 
     void HandleIglooFollowRotationChanged(bool follow)
@@ -90,14 +90,14 @@ public class SettingsIgloo : MonoBehaviour
         wideSettings.IglooWide = !wideSettings.IglooWide;
     }
 
-    void OnControllerStateChanged(ViewerIglooControllerBridge.state obj)
+    void OnControllerStateChanged(ViewerIglooControllerEnumeration obj)
     {
         RefreshButtonsState();
     }
 
     void RefreshButtonsState()
     {
-        ViewerIglooControllerBridge.state c = settings.IglooController;
+        ViewerIglooControllerEnumeration c = settings.IglooController;
         int current = (int)c;
         
         for (int i = 0; i < radioGroup.Count; i++)

@@ -3,7 +3,7 @@ using UnityEngine;
 using ui.common;
 using iGUI;
 
-public class SettingsLayout : MonoBehaviour
+public partial class SettingsLayout : MonoBehaviour
 {
     const float space = 23f;
     

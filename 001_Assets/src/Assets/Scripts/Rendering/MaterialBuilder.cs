@@ -73,6 +73,8 @@ namespace vib
 			CacheShader(MaterialType.Water, "FX/Water");
 			CacheShader(MaterialType.Backlighter, "Daltalia/Backlighter");
 			CacheShader(MaterialType.SelfIluminated, "Daltalia/SelfIlluminatedSpecular");
+			CacheShader(MaterialType.Base, "Daltalia/Specular");
+			CacheShader(MaterialType.Chrome, "Daltalia/Transparency/SpecularRefl");
 		}
 
 		private bool CacheShader(MaterialType type, string id)

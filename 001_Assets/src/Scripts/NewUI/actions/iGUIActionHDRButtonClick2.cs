@@ -12,7 +12,7 @@ private iGUIToggleButtonController owner;
 		owner = GetComponent<iGUIToggleButtonController>();
 		if(owner == null)
 		{
-			DebugConsole.LogError("Invalid owner: {0}", caller);
+			DebugConsole.LogError("Invalid owner: {0}", this);
 		}
 	}
 	void Update()

@@ -11,7 +11,7 @@ private iGUIToggleButtonController owner;
 		owner = GetComponent<iGUIToggleButtonController>();
 		if(owner == null)
 		{
-			DebugConsole.LogError("Invalid owner: {0}", caller);
+			DebugConsole.LogError("Invalid owner: {0}", this);
 		}
 		
 		Singleton<SettingsService>.Instance.CurrentSettings.SSAOAvailabilityChanged += (bool enabled) => {

@@ -17,6 +17,8 @@ namespace vib
 		Water = 12,
 		Backlighter = 13,
 		Terrain = 15,
-		SelfIluminated = 14
+		SelfIluminated = 14,
+		Base = 16,
+		Chrome = 17
 	}
 }
