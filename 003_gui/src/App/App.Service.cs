@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Windows.Threading;
+using amazon.lib;
 using DorviLin;
 using static vib.Utils;
 
@@ -20,10 +22,13 @@ namespace BribeRo
 		const long maxLogBytes = 10 * 1024 * 1024;
 		const string keyLastLogCleanup = "gui.last.log.cleanup";
 
-		// amazon.lib's main thread is the dispatcher's; "-shedule_debug" runs the scheduled import once, at hand.
+		// amazon.lib's main thread is the dispatcher's: RevisionControl's WorkersQueue (its MainThreadActionsQueue is
+		// MainThreadActions.cur) is drained on it each frame, as the viewer's NetworkClient.Update drains it;
+		// "-shedule_debug" runs the scheduled import once, at hand.
 		partial void StartService(string[] args)
 		{
-			new DispatcherMainThreadActions(Dispatcher);
+			var queue = (RevisionControl.WorkersQueue)RevisionControl.workersQueue;
+			new DispatcherTimer(TimeSpan.FromMilliseconds(16), DispatcherPriority.Normal, (s, e) => queue.update(), Dispatcher).Start();
 			var master = new AppShareGUIMaster(new AppConfig { type = AppType.ShareGUI, major_version = 1, minor_version = 0, custom_id = "BribeRo" });
 			ServiceClient.Singleton.Init(master);
 			ServiceClient.Singleton.Begin(serviceConnectTimeoutSec, "", connected =>
