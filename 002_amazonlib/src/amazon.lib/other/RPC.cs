@@ -17,7 +17,7 @@ namespace DorviLin
             // the names and codes later callers (001, 003) use
             OK = Ok,
             RESULT_OK = Ok,
-            ErrorIgnored = 1,
+            ErrorIgnored = Ok,
             Timeout = -5,
             ServerTimedOut = -6,
             ConnectionError = -7,
