@@ -65,6 +65,7 @@ namespace DorviLin
                     case AppType.Sketchup:
                     case AppType.ImportFBX:
                     case AppType.ImportIFC:
+                    case AppType.ObjectDxf: case AppType.Stp: case AppType.Rhino: case AppType.Iges: case AppType.Civil3D: case AppType.Inventor: case AppType.cad2d: case AppType.cad3d: case AppType.cadViewer2d: case AppType.cadViewer3d:
                         return new AppCadMirrorClient(msgConnect.router_id, msgConnect.config);
 
                     default:
