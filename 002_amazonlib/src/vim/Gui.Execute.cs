@@ -28,8 +28,10 @@ namespace vim
 			public int my_script_server_id;
 			public string to_path;
 			public string opt_active_skp_path;
+			/// <summary>The other "key=value" lines read (the viewer's own arguments, e.g. afterLoadingSceneMode=Mode3d), written back as they came.</summary>
+			public List<string> viewer_args = new List<string>();
 
-			/// <summary>Reads "key=value" pairs separated by new lines (the form Write gives); unknown keys are ignored.</summary>
+			/// <summary>Reads "key=value" pairs separated by new lines (the form Write gives); other keys are kept in viewer_args.</summary>
 			public void Read(string text)
 			{
 				if (string.IsNullOrEmpty(text))
@@ -47,6 +49,7 @@ namespace vim
 						case "my_script_server_id": my_script_server_id = int.Parse(value, CultureInfo.InvariantCulture); break;
 						case "to_path": to_path = value; break;
 						case "opt_active_skp_path": opt_active_skp_path = value; break;
+						default: viewer_args.Add(key + "=" + value); break;
 					}
 				}
 			}
@@ -61,6 +64,7 @@ namespace vim
 				};
 				if (to_path != null) lines.Add("to_path=" + to_path);
 				if (opt_active_skp_path != null) lines.Add("opt_active_skp_path=" + opt_active_skp_path);
+				lines.AddRange(viewer_args);
 				return string.Join("\n", lines);
 			}
 		}

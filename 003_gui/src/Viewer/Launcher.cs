@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -75,8 +76,8 @@ namespace BribeRo
     {
         public static int ConnectTimeoutSec = 120;
 
-        /// <summary>Starts the viewer on the revision (the command written to a file in the working folder, passed as
-        /// --cmd) and waits, on a worker, for a viewer to connect to the service: answer_message gets its peer id and
+        /// <summary>Starts the viewer on the revision (its project file as fileToOpenUrl=, its bucket as bucketName=, as
+        /// 001's Platform reads them; each "key=value" line of the command as an argument: afterLoadingSceneMode=) and waits, on a worker, for a viewer to connect to the service: answer_message gets its peer id and
         /// "vt_AppViewer", or NoPeer and the number of the amazon.lib.Result that failed. The peer id comes in the
         /// RPC.Result's place: the caller hands it on as vim.SendCommand.LoadSession's peer_id.</summary>
         public static void LaunchBelbevikRevision(BelbevikRevision revision, string workingFolder, string cmd, Action<RPC.Result, string> answer_message)
@@ -88,9 +89,11 @@ namespace BribeRo
                 return;
             }
             var before = ServiceClient.Singleton.apps.OfType<AppViewerMirrorClient>().Select(a => a.PeerID).ToList();
-            string cmdPath = Path.Combine(workingFolder, "viewer_launch.cmd");
-            File.WriteAllText(cmdPath, cmd ?? "");
-            Process process = Process.Start(new ProcessStartInfo(exe, string.Format("\"{0}\" --cmd \"{1}\"", revision.reference.FilePath, cmdPath))
+            var args = new List<string> { "fileToOpenUrl=" + revision.reference.FilePath };
+            if (!string.IsNullOrEmpty(revision.reference.BucketName))
+                args.Add("bucketName=" + revision.reference.BucketName);
+            args.AddRange((cmd ?? "").Split('\n').Where(line => line.Contains("=")));
+            Process process = Process.Start(new ProcessStartInfo(exe, string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
                 WorkingDirectory = workingFolder,

@@ -1009,7 +1009,7 @@ namespace BribeRo
                                                         });
 
                                                        Thread.Sleep(1000);
-                                                       doAnswer.Invoke(ResultInfo.Ok, null);
+                                                       doAnswer.Invoke(ResultInfo.Ok, ServiceClient.Singleton.GetApp((int)res) as AppViewerMirrorClient);
                                                    }
                                                    else
                                                    {
