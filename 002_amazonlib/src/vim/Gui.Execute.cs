@@ -11,11 +11,13 @@ namespace vim
 	// What the export GUI (003 AppShareGUIMaster) uses to hand markers and commands to the CAD app and the viewer.
 	public static class Execute
 	{
-		/// <summary>The markers session the CAD app appends to its project: the schema version, whether the markers cache was open, and each logged operation (its notifier JSON).</summary>
+		/// <summary>The markers session the CAD app appends to its project: the schema version, whether the markers cache was open, and each
+		/// operation (its notifier JSON): those of the saved log, then those the open cache logged since (the clashes imported).</summary>
 		public static XDocument saveRawSession(string schemaVersion, MarkerAPI api, LinkedList<SMarkerOperation> log)
 		{
 			var session = new XElement("session", new XAttribute("schema", schemaVersion), new XAttribute("open", api != null && api.IsOpen()));
-			foreach (SMarkerOperation op in log)
+			var cache = api != null ? api.getCache() : null;
+			foreach (SMarkerOperation op in cache != null ? log.Concat(cache.getLogChanges()) : log)
 				session.Add(new XElement("op", new XAttribute("code", op.code), Encoding.UTF8.GetString(SMarkerOperation.SerializeToBytes(op))));
 			return new XDocument(session);
 		}

@@ -235,10 +235,11 @@ namespace vim
 				get { lock (markers) return logChanges.Count > 0; }
 			}
 
-			/// <summary>The operations done here since the cache was last written (oldest first).</summary>
+			/// <summary>The operations done here since the cache was last written (oldest first): the log itself, which
+			/// callers clear (the GUI before its clashes dialog) or extend (an older session's operations put first).</summary>
 			public LinkedList<SMarkerOperation> getLogChanges()
 			{
-				lock (markers) return new LinkedList<SMarkerOperation>(logChanges);
+				return logChanges;
 			}
 
 			internal static DateTime LastWrite(vib.ProjectReference reference)

@@ -17,7 +17,7 @@ namespace BribeRo
         /// <summary>The markers of the open project (api.api: the issue tracker's cache saveRawSession writes from).</summary>
         public class MarkersApi
         {
-            public MarkerAPI api = new MarkerAPI();
+            public MarkerAPI api = Marker.api;
         }
 
         public readonly MarkersApi api = new MarkersApi();

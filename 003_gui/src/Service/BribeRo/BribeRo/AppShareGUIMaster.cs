@@ -117,6 +117,7 @@ namespace BribeRo
 
             onLock = delegate ()
             {
+                Marker.api.OpenProject(project.GetProjectReference(), project, false, true, false);
                 requestFindViewer(project, getFromViewer);
             };
 
@@ -287,6 +288,8 @@ namespace BribeRo
             Action saveToViewer = null;
             Action requestTransfer = null;
             Action requestLock = null;
+            Action findViewer = () => requestFindViewer(project, v => MainThreadActions.Add(() => { viewer = v; if (v != null) saveToViewer(); else saveToProject(); }));
+            appMasterAppendMarkers.cadId = appCad.PeerID;
 
             saveToProject = delegate ()
             {
@@ -355,6 +358,7 @@ namespace BribeRo
                 apiCache.code = SMarkerApi.Code.cache_write;
                 apiCache.arg_string = SMarker.marker_session_schema_version;//только так эта версия идет в с библиотекой в процесс COMServer_cs
                 apiCache.arg_file_size = saved_log.Count;
+                Marker.api.FlushCache(project, true);
 
                 viewer.rpc.request("rpcRequestApplyMarkerOperations4", SMarkerApi.SerializeToBytes(apiCache), null, RPC.PriorityNormal,
                      delegate (RPC.Result rpcRes, byte[] data)
@@ -381,7 +385,7 @@ namespace BribeRo
             requestTransfer = delegate ()
             {
                 lockTrancferProgress = doLock(lockViewer: false, lockProject: false, project: project,
-                                    doLockForFirst: saveToViewer, doLockForSecond: null,
+                                    doLockForFirst: findViewer, doLockForSecond: null,
                                     doFailedLock: delegate (RPC.Result failedResult)
                                     {
                                         if (failedResult != RPC.Result.Ok &&
@@ -428,12 +432,12 @@ namespace BribeRo
                                                                 answer.Invoke(RPC.Result.Ok, new ResultInfo(amazon.lib.Result.ErrorLockProject), AppViewerMirrorClient.PeerId.NoPeer);
                                                                 return;
                                                             }
-                                                            vib.Utils.stopWatch(100, requestLock);
+                                                            vib.Utils.stopWatch(100, requestTransfer);
 
                                                         }
                                                         else
                                                         {
-                                                            saveToViewer.Invoke();
+                                                            findViewer.Invoke();
                                                         }
                                                     });
                                                 });
