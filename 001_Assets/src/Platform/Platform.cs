@@ -181,6 +181,8 @@
         private void Run() {
             if (config.StartupSettings.RunDorviLin) {
                 ViewerMaster.OnAwake ();
+                ViewerMaster.OnActivateMarkers += cadPeerId => aux.Singleton<ui.screens.SceneScreen>.Instance.OpenWithIssueTracker ();
+                ViewerMaster.OnExit += Application.Quit;
                 IsDorviLinRunning = true;
             }
             LoadPlatformSettings ();

@@ -31,8 +31,17 @@ namespace DorviLin
         const string LockHostDB = "LockHostDB";
         const string LockHostProject = "LockHostProject";
 
+        /// <summary>A CAD app asked the viewer to show its issues (its peer id), told once a project is open.</summary>
+        public static event Action<int> OnActivateMarkers;
+
+        /// <summary>The app that started the viewer asked it to quit.</summary>
+        public static event Action OnExit;
+
         ProgressAsyncInterface projectLock;
         string lockedFolder;
+        Project loadedProject;
+        int activateMarkersPeer = -1;
+        RPC.ProgressAsync importClashes;
         vim.SMarker cadMarker;
         bool connectEnabled = true;
 
@@ -95,6 +104,9 @@ namespace DorviLin
             if (project == null)
                 return false;
             lockedFolder = project.GetProjectReference().FolderName;
+            loadedProject = project;
+            if (activateMarkersPeer >= 0)
+                activateMarkers(activateMarkersPeer);
             var share = appShare;
             if (share == null || !ServiceClient.Singleton.IsConnected)
                 return true;
@@ -110,6 +122,7 @@ namespace DorviLin
             if (l != null)
                 l.CancelRequest();
             lockedFolder = null;
+            loadedProject = null;
         }
 
         /// <summary>Whether the caches of the working folder may be cleared (no service, or no other app on it).</summary>
@@ -209,6 +222,95 @@ namespace DorviLin
         {
             var api = vim.SMarkerApi.Deserialize(data);
             cadMarker = api.markers.Count > 0 ? api.markers[0] : null;
+        }
+
+        /// <summary>The GUI exported to the open project (or opened it for a CAD app): show its issues ([CAD app's peer id]).</summary>
+        public void rpcActivateMarkers(AppCommon from, byte[] data)
+        {
+            int peer = MsgArg.Deserialize(data).asInt.val;
+            vim.MainThreadActions.Add(() => activateMarkers(peer));
+        }
+
+        void activateMarkers(int peer)
+        {
+            activateMarkersPeer = loadedProject == null ? peer : -1;
+            var ev = OnActivateMarkers;
+            if (loadedProject != null && ev != null) ev(peer);
+        }
+
+        /// <summary>The app that started the viewer ends it.</summary>
+        public void rpcActionExit(AppCommon from, byte[] data)
+        {
+            vim.MainThreadActions.Add(() => { var ev = OnExit; if (ev != null) ev(); });
+        }
+
+        /// <summary>The GUI's import (revision id) becomes the open project's viewer scene: answers [result, info].</summary>
+        public void rpcRequestMoveImportToViewer(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            int id = MsgArgInt.Deserialize(data).val;
+            vim.MainThreadActions.Add(() => answer(resultBytes(loadedProject == null ? new amazon.lib.ResultInfo(amazon.lib.Result.NO_PROJECT_FILE, "no project open")
+                : loadedProject.Prj4_moveImportToViewer(loadedProject.Prj4_GetListRevisions().Find(r => r.id == id)))));
+        }
+
+        /// <summary>The GUI updated the project: the viewer's branch moves onto its last revision; answers [result, info].</summary>
+        public void rpcRequestUpdateViewerRevizionBranch(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            vim.MainThreadActions.Add(() => answer(resultBytes(loadedProject != null && loadedProject.Prj4_updateViewerRevizionBranch(true) ? amazon.lib.ResultInfo.Ok
+                : new amazon.lib.ResultInfo(amazon.lib.Result.BAD_PROJECT_FILE, "can't update viewer revision"))));
+        }
+
+        static byte[] resultBytes(amazon.lib.ResultInfo res)
+        {
+            return MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = (int)res.res }, asString = res.info });
+        }
+
+        /// <summary>The GUI wrote the project's markers cache (cache_write): the viewer's issues are read again with its own changes on top.</summary>
+        public void rpcRequestApplyMarkerOperations4(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            var api = vim.SMarkerApi.Deserialize(data);
+            vim.MainThreadActions.Add(() =>
+            {
+                vim.Marker.api.ReloadCache();
+                answer(vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = api.code, result = vim.Marker.api.IsOpen() ? 0 : (int)amazon.lib.Result.NO_PROJECT_FILE }));
+            });
+        }
+
+        /// <summary>The GUI's clashes transfer (a lock on this viewer): "start" when the viewer's issues are open to take them
+        /// (rpcImportClashes actions), "closed" when they are not (the GUI saves them to the project); "end" once all came.</summary>
+        public void rpcImportClashes(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
+        {
+            vim.MainThreadActions.Add(() =>
+            {
+                var prs = (RPC.ProgressAsync)progress;
+                if (!vim.Marker.api.IsOpen())
+                {
+                    prs.post("closed");
+                    answer(null);
+                    return;
+                }
+                importClashes = prs;
+                progress.AddCancelRequestListener(() => answer(null));
+                prs.post("start");
+            });
+        }
+
+        /// <summary>A batch of the transfer's clashes (SMarkerOperations), or null: all came.</summary>
+        public void rpcImportClashes(AppCommon from, byte[] data)
+        {
+            var ops = data != null ? vim.SMarkerOperations.Deserialize(data) : null;
+            vim.MainThreadActions.Add(() =>
+            {
+                if (ops != null)
+                {
+                    vim.Marker.api.ApplyOperations(ops.operations);
+                    return;
+                }
+                vim.Marker.api.FlushCache();
+                var prs = importClashes;
+                importClashes = null;
+                if (prs != null)
+                    prs.post("end");
+            });
         }
 
         public vim.SMarker RequestSMarkerFromCad()

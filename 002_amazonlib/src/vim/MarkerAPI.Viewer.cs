@@ -324,6 +324,27 @@ namespace vim
 			if (ev != null) ev();
 		}
 
+		/// <summary>Issue operations another app sent (the GUI's imported clashes): done here, kept in the cache's log of changes.</summary>
+		public void ApplyOperations(List<SMarkerOperation> ops)
+		{
+			if (cache == null)
+				return;
+			foreach (var op in ops)
+				cache.Apply(op, true);
+			markersChanged();
+		}
+
+		/// <summary>Another app (the GUI) wrote the open project's cache: read it again, this app's own logged operations on top.</summary>
+		public void ReloadCache()
+		{
+			if (cache == null)
+				return;
+			var own = new List<SMarkerOperation>(cache.getLogChanges());
+			cache.getLogChanges().Clear();
+			cache.OpenProject(projectReference);
+			ApplyOperations(own);
+		}
+
 		void markersChanged()
 		{
 			loaded.Clear();
