@@ -99,6 +99,66 @@ namespace BribeRo
 			}
 		}
 
+		// a scheduled export (the CAD's "export at night"): [cad peer id, window handle] as rpcRequestExportClashes
+		public void rpcRequestExportNight(AppCommon from, byte[] data, Action<byte[]> answer)
+		{
+			try
+			{
+				MsgArg pars = MsgArg.Deserialize(data);
+				AppCadMirrorClient appCad = ServiceClient.Singleton.GetApp(pars.asInt.val) as AppCadMirrorClient;
+				requestExport(appCad, (IntPtr)pars.asUInt64.val, ExportType.Night, null, answer);
+			}
+			catch (Exception ex)
+			{
+				SLog.Write(ex.ToString());
+				answer(null);
+				App.OpAppExit(-1);
+			}
+		}
+
+		// the tasks the service runs in this GUI (RPC finds them by name and task form): the viewer's edit (gui_edit),
+		// an import of a model file (ExportArgs), a viewer's update and a project's conversion to local; each answers
+		// [result, info] (resInfoToMsgArg)
+		public void rpcTaskEdit(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
+		{
+			RequestEdit(data, answer, progress);
+		}
+
+		public void rpcTaskExport(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
+		{
+			RequestExport(data, (rpcRes, resInfo, custom) => answer(resInfoToMsgArg(rpcRes != RPC.Result.Ok ? new ResultInfo(amazon.lib.Result.Error, "rpc error " + rpcRes) : resInfo)), (RPC.ProgressAsync)progress);
+		}
+
+		public void rpcTaskUpdateViewer(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
+		{
+			MainThreadActions.Add(() => updateViewer(projectReferenceOf(data), projectAnswer(answer)));
+		}
+
+		public void rpcTaskConvertToLocal(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
+		{
+			MainThreadActions.Add(() => convertProjectDB2Local(projectReferenceOf(data), null, projectAnswer(answer)));
+		}
+
+		// [bucket, project file path], as the viewer's project is told (MsgStrings)
+		static ProjectReference projectReferenceOf(byte[] data)
+		{
+			List<string> list = MsgStrings.Deserialize(data).list;
+			return new ProjectReference(list[0], list[1], null);
+		}
+
+		// the job's end: the project and its lock are let go, [result, info] answered
+		Action<RPC.Result, ResultInfo, ProgressAsyncInterface, Project> projectAnswer(Action<byte[]> answer)
+		{
+			return (rpcRes, resInfo, lockProgress, project) =>
+			{
+				if (project != null)
+					project.Dispose();
+				if (lockProgress != null)
+					lockProgress.CancelRequest();
+				answer(resInfoToMsgArg(rpcRes != RPC.Result.Ok ? new ResultInfo(amazon.lib.Result.Error, "rpc error " + rpcRes) : resInfo));
+			};
+		}
+
 		byte[] resInfoToMsgArg(ResultInfo resInfo)
 		{
 			MsgArg ma = new MsgArg();

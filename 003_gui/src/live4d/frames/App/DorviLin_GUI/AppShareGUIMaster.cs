@@ -365,6 +365,7 @@ namespace BribeRo {
 
 									});
 								} else {
+									project = Project.Open(projectReference, null, false, false);
 									requestFindViewer(project, (viewer) => {
 										if (viewer != null) {
 											MsgStrings strings = new MsgStrings() {
