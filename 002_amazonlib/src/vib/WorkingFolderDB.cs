@@ -86,6 +86,13 @@ namespace vib
 			}
 		}
 
+		// whether a CAD file is linked to the project (its folder)
+		public bool HasCadLink(string folderName)
+		{
+			lock (dbc)
+				return dbc.Table<ProjectLink>().Where(l => l.folderName == folderName).Count() > 0;
+		}
+
 		public void DeleteCadLink(ProjectLink link)
 		{
 			var old = link.id != 0 ? link : FindCadLink(link.cad_id, link.cad_file_path);

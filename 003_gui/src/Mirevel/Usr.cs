@@ -220,7 +220,7 @@ namespace BribeRo
         {
             try
             {
-                using (RegistryKey subkey = Registry.CurrentUser.OpenSubKey(subKey, true))
+                using (RegistryKey subkey = Registry.CurrentUser.CreateSubKey(subKey))
                     if (subkey != null)
                         subkey.SetValue(valueName, getUtf8Bytes(value), RegistryValueKind.Binary);
             }
@@ -234,7 +234,7 @@ namespace BribeRo
         {
             try
             {
-                using (RegistryKey subkey = Registry.CurrentUser.OpenSubKey(subKey, true))
+                using (RegistryKey subkey = Registry.CurrentUser.CreateSubKey(subKey))
                     if (subkey != null)
                         subkey.SetValue(valueName, value, RegistryValueKind.DWord);
             }

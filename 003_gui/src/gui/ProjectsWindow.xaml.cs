@@ -48,6 +48,17 @@ namespace BribeRo
                 return CloudModified;
             }
         }
+        // a project a CAD file is linked to (the working folder's links) comes first in the list
+        bool? isLinked;
+        public bool IsLinked {
+            get {
+                if (isLinked == null)
+                    using (var db = new WorkingFolderDB()) isLinked = db.HasCadLink(Reference.FolderName);
+                return isLinked.Value;
+            }
+        }
+        // the project's preview, asked of the window (which puts the item again once a preview comes)
+        public BitmapImage Preview => App.THIS != null && App.THIS.projectsWindow != null ? App.THIS.projectsWindow.projectPreviewRequest(this) : null;
         public UIProjectItem(ProjectItem other) : base(other) { }
     }
 

@@ -13,8 +13,7 @@ namespace Program.Tests.Gui
 		[Fact]
 		public void RememberedLoginIsRestoredAndForgottenOneIsNot()
 		{
-			bool existed = Registry.CurrentUser.OpenSubKey(Usr.subKey) != null;
-			Registry.CurrentUser.CreateSubKey(Usr.subKey).Dispose();
+			bool existed = Registry.CurrentUser.OpenSubKey(Usr.subKey) != null; // when it is not there, saving makes it
 			try
 			{
 				Usr.setRegistryValue(Usr.keyCloudLastLogin, "ann@example.com");

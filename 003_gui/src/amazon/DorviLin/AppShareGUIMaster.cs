@@ -502,7 +502,7 @@ namespace BribeRo {
                 if (outPeriod != null) {
                     TimeSpan diff = outPeriod.date - importEnd; // ВАЖНО! Учесть что время до задач ВКЛЮЧАЕТ задержки между экспортом проектов
                     if (diff.TotalMinutes < 15) {
-                        var milisec = diff.Seconds + 1;
+                        var milisec = diff.TotalSeconds + 1;
                         state = State.timeout;
                         SLog.Write("ImportSheduler.doSleep {0}sec {1}:{2}", milisec, outPeriod.folderName, outPeriod.cad_uuid);
                         MainThreadActions.Add(milisec, loop);
