@@ -11,11 +11,13 @@ namespace vim
 	// What the export GUI (003 AppShareGUIMaster) uses to hand markers and commands to the CAD app and the viewer.
 	public static class Execute
 	{
-		/// <summary>The markers session the CAD app appends to its project: the schema version, whether the markers cache was open, and each logged operation (its notifier JSON).</summary>
+		/// <summary>The markers session the CAD app appends to its project: the schema version, whether the markers cache was open, and each
+		/// operation (its notifier JSON): those of the saved log, then those the open cache logged since (the clashes imported).</summary>
 		public static XDocument saveRawSession(string schemaVersion, MarkerAPI api, LinkedList<SMarkerOperation> log)
 		{
 			var session = new XElement("session", new XAttribute("schema", schemaVersion), new XAttribute("open", api != null && api.IsOpen()));
-			foreach (SMarkerOperation op in log)
+			var cache = api != null ? api.getCache() : null;
+			foreach (SMarkerOperation op in cache != null ? log.Concat(cache.getLogChanges()) : log)
 				session.Add(new XElement("op", new XAttribute("code", op.code), Encoding.UTF8.GetString(SMarkerOperation.SerializeToBytes(op))));
 			return new XDocument(session);
 		}
@@ -28,8 +30,10 @@ namespace vim
 			public int my_script_server_id;
 			public string to_path;
 			public string opt_active_skp_path;
+			/// <summary>The other "key=value" lines read (the viewer's own arguments, e.g. afterLoadingSceneMode=Mode3d), written back as they came.</summary>
+			public List<string> viewer_args = new List<string>();
 
-			/// <summary>Reads "key=value" pairs separated by new lines (the form Write gives); unknown keys are ignored.</summary>
+			/// <summary>Reads "key=value" pairs separated by new lines (the form Write gives); other keys are kept in viewer_args.</summary>
 			public void Read(string text)
 			{
 				if (string.IsNullOrEmpty(text))
@@ -47,6 +51,7 @@ namespace vim
 						case "my_script_server_id": my_script_server_id = int.Parse(value, CultureInfo.InvariantCulture); break;
 						case "to_path": to_path = value; break;
 						case "opt_active_skp_path": opt_active_skp_path = value; break;
+						default: viewer_args.Add(key + "=" + value); break;
 					}
 				}
 			}
@@ -61,6 +66,7 @@ namespace vim
 				};
 				if (to_path != null) lines.Add("to_path=" + to_path);
 				if (opt_active_skp_path != null) lines.Add("opt_active_skp_path=" + opt_active_skp_path);
+				lines.AddRange(viewer_args);
 				return string.Join("\n", lines);
 			}
 		}
