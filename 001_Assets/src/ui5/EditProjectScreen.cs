@@ -25,7 +25,31 @@ namespace ui5
 		[SerializeField]
 		private CanvasGroup screenCanvasGroup;
 
+		[SerializeField]
+		private RectTransform _modalityPlaceHolder;
+
+		private Transform _modalityPanelOriginalParent;
+		private RectTransform _modalityPanel;
 		private bool _isBackgroundTaskInProgress;
+
+		/// <summary>A panel shown over the screen's content (moved under the place holder while it is the modal one).</summary>
+		public RectTransform ModalityPanel
+		{
+			get { return _modalityPanel; }
+			set
+			{
+				if (_modalityPanel == value)
+					return;
+				if (_modalityPanel != null)
+					_modalityPanel.SetParent(_modalityPanelOriginalParent, false);
+				_modalityPanel = value;
+				if (_modalityPanel != null)
+				{
+					_modalityPanelOriginalParent = _modalityPanel.parent;
+					_modalityPanel.SetParent(_modalityPlaceHolder, false);
+				}
+			}
+		}
 
 		protected ScreensEnum ScreenState { get; set; }
 

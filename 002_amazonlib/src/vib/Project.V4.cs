@@ -93,6 +93,13 @@ namespace vib
 			return new ProjectSettings { no_sync_vimed = Params.SyncVimed ? 0 : 1 };
 		}
 
+		// the settings this computer changes, written with the project's parameters (a local change, not to commit)
+		public void Prj4_UpdateProjectSettings(vim.ProjectSettingsLocation settings)
+		{
+			Params.noSyncVimed = settings.no_sync_vimed > 0 ? "1" : null;
+			writeRevisionParamsLocal(Params.localDate == DateTime.MinValue ? DateTime.Now : Params.localDate, false, true);
+		}
+
 		// the title, kept in the project's properties (needCommit: the cloud has to learn it with the next commit)
 		public amazon.lib.ResultInfo Prj4_UpdateTitle(string title, bool needCommit = true)
 		{

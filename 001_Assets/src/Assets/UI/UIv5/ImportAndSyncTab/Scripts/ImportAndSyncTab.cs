@@ -1,19 +1,9 @@
 using System;
 
-using aux              = global::auxilary;
-using vim              = global::vim.storage;
-using vib              = global::vimf.bin;
-using iGUI             = global::iGUI;
-using threading        = global::threading;
-using shared           = global::shared;
-using application      = global::application;
-using services         = global::services;
-using server           = global::server;
 
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using ImportAndSync    = global::ImportAndSync;
 
 namespace ui5
 {

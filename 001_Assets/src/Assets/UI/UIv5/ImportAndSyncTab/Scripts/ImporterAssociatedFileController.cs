@@ -1,13 +1,4 @@
-using aux              = global::auxilary;
-using vim              = global::vim.storage;
-using vib              = global::vimf.bin;
-using threading        = global::threading;
-using services         = global::services;
-using application      = global::application;
 
-using ui5              = global::ui5;
-using iGUI             = global::iGUI;
-using shared         = global::shared;
 
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,10 +1,5 @@
 using System;
 
-using aux              = global::auxilary;
-using vim              = global::vim.storage;
-using vib              = global::vimf.bin;
-using threading        = global::threading;
-using ImportAndSync    = global::ImportAndSync;
 
 namespace ImportAndSync
 {

@@ -2,15 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-using aux              = global::auxilary;
-using vim              = global::vim.storage;
-using vib              = global::vimf.bin;
-using threading        = global::threading;
-using services         = global::services;
-using application      = global::application;
 
-using iGUI             = global::iGUI;
-using shared           = global::shared;
 
 using UnityEngine;
 using UnityEngine.UI;

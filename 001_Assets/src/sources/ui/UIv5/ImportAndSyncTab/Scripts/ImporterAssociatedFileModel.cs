@@ -1,12 +1,6 @@
 using System;
 using System.IO;
 
-using aux              = global::auxilary;
-using vim              = global::vim.storage;
-using vib              = global::vimf.bin;
-using ui5              = global::ui5;
-using iGUI             = global::iGUI;
-using application      = global::application;
 
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,20 +1,11 @@
 using System;
 
-using aux           = global::auxilary;
-using vim           = global::vim.storage;
-using vib           = global::vimf.bin;
-using iGUI          = global::iGUI;
-using shared         = global::shared;
-using application   = global::application;
-using services      = global::services;
-using ui5           = global::ui5;
 using self          = global::ui5.ImporterAssociatedFileView;
 
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
 
-using ImportAndSync = global::ImportAndSync;
 
 namespace ui5
 {
