@@ -7,6 +7,8 @@ namespace Program.Tests.Amazonlib
 {
 	// The RPC link between the apps of the local service: requests framed as MsgRPC in Router messages,
 	// answered by the receiving app's rpc* method; and the lock hosts that give a project to one app at a time.
+	// (With the viewer tests: the service client is one a process, which the first test sets its master of.)
+	[Collection("PlayerLoop")]
 	public class RpcTests
 	{
 		class EchoApp : AppMasterClient
@@ -28,7 +30,8 @@ namespace Program.Tests.Amazonlib
 			var share = new AppShareMirrorClient(2, new AppConfig { type = AppType.Share });
 			var remote = new EchoApp { peer_id = 2, isConnected = true };
 			var masterSeenByRemote = new AppMirrorClient(1, new AppConfig { type = AppType.Viewer });
-			ServiceClient.Singleton.Init(master);
+			var savedMaster = ServiceClient.Singleton.appMaster;
+			ServiceClient.Singleton.appMaster = master;
 			var sent = new List<Router.Msg>();
 			var saved = AppCommon.Send;
 			AppCommon.Send = msg =>
@@ -54,6 +57,7 @@ namespace Program.Tests.Amazonlib
 			finally
 			{
 				AppCommon.Send = saved;
+				ServiceClient.Singleton.appMaster = savedMaster;
 			}
 		}
 
