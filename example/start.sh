@@ -8,6 +8,7 @@ data="$PWD/example/cloud-data"
 mkdir -p "$data/storage"
 dotnet build stubs/Cloud/Cloud.csproj -v q -nologo
 dotnet build example/Viewer/Viewer.csproj -v q -nologo
+dotnet build stubs/Service/Service.csproj -v q -nologo
 (cd stubs/Cloud && { [ -d node_modules/s3rver ] || npm ci --no-audit --no-fund; })
 
 pids=()
@@ -16,6 +17,7 @@ start() { "$@" & pids+=($!); }
 
 # the stand-ins, one a line
 start stubs/Cloud/node_modules/.bin/s3rver -d "$data/storage" -a 127.0.0.1 -p 8602 --silent --configure-bucket projects
+start mono stubs/Service/bin/Debug/Service.exe --viewer "$PWD/example/Viewer/bin/Debug/Viewer.exe"
 start mono stubs/Cloud/bin/Debug/Cloud.exe --port 8600 --notifier-port 8601 --storage-port 8602 --data "$data"
 sleep 2
 
