@@ -109,7 +109,7 @@ namespace Cloud
 					errors["email"] = "the e-mail address is taken";
 			}
 			if (call["newpassword"] != null && call["oldpassword"] != account.Password)
-				errors["oldpassword"] = "wrong password";
+				errors["password"] = "wrong password";
 			if (errors.Count > 0)
 			{
 				var fields = new JsonData();

@@ -10,15 +10,6 @@ namespace Program.Tests.Cloud
 	[Collection("PlayerLoop")]
 	public class SignInTests
 	{
-		static void LogIn(string email, string password)
-		{
-			var screen = CloudStart.Instance("ui.screens.LoginScreen");
-			((TextControl)CloudStart.Get(screen, "login")).Value = email;
-			((TextControl)CloudStart.Get(screen, "password")).Value = password;
-			((Element)CloudStart.Get(screen, "loginButton")).FireOnClick();
-			UnityEngine.PlayerLoopHost.Run(10);
-		}
-
 		[Fact]
 		public void AnAccountLogsInAtTheLoginScreenAndTheNextStartRestoresItsSession()
 		{
@@ -27,7 +18,7 @@ namespace Program.Tests.Cloud
 				start.StartViewer();
 				Assert.Equal("MODAL_SCREEN", CloudStart.State);
 
-				LogIn("bo@example.org", "secret");
+				CloudStart.LogIn("bo@example.org", "secret");
 
 				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
 				Assert.True((bool)CloudStart.Get(CloudStart.Instance("ui.screens.LoginScreen"), "Minimized"));
@@ -47,12 +38,32 @@ namespace Program.Tests.Cloud
 			{
 				start.StartViewer();
 
-				LogIn("bo@example.org", "wrong");
+				CloudStart.LogIn("bo@example.org", "wrong");
 
 				var screen = CloudStart.Instance("ui.screens.LoginScreen");
 				Assert.Equal("MODAL_SCREEN", CloudStart.State);
 				Assert.False((bool)CloudStart.Get(screen, "Minimized"));
 				Assert.Equal(aux.UserText.loginInformationHasExpired, ((Element)CloudStart.Get(screen, "errorMessage")).Title);
+				Assert.Empty(start.Cloud.Store.SessionEmails());
+			}
+		}
+	
+		// The account toolbar's menu: its logout item ends the session (the cloud closes it) and shows the login screen.
+		[Fact]
+		public void TheAccountMenuLogsOut()
+		{
+			using (var start = new CloudStart())
+			{
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
+
+				var items = UnityEngine.Object.FindObjectOfType<AccountToolbar>().GetComponent<ComboBox>().Items;
+				CloudStart.Click(items.Find((int)AccountToolbarItemsEnum.ItemLogout).holder);
+
+				Assert.Equal("MODAL_SCREEN", CloudStart.State);
+				Assert.False((bool)CloudStart.Get(CloudStart.Instance("ui.screens.LoginScreen"), "Minimized"));
+				Assert.Null(vim.UserInfo.CurrentUser);
 				Assert.Empty(start.Cloud.Store.SessionEmails());
 			}
 		}

@@ -24,6 +24,8 @@ public class AvatarDropDown : MonoBehaviour
 		     () => { dropDown.enabled = !dropDown.enabled; };
 		profile.clickCallback += Go2Profile ;
 		logout.clickCallback += ChangeUser;
+		onLogout += services.AccountController.ChangeUser;
+		onGo2Profile += () => { aux.Singleton<ui.screens.ProfileScreen>.Instance.Minimized = false; };
 	}
 	private void ChangeUser()
 	{

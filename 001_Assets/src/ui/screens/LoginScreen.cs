@@ -10,7 +10,8 @@ namespace ui.screens
 	/// <summary>
 	/// The login screen: shown over the current screen when the cloud wants an authorization (no stored session,
 	/// an expired ticket, a logout). Once the user is authorized (he logged in here, or a stored session came back)
-	/// it hides and calls again those who asked for it.
+	/// it hides and calls again those who asked for it. Its server button shows the server settings (the cloud's address,
+	/// the proxy).
 	/// </summary>
 	public sealed class LoginScreen : ui.common.Screen
 	{
@@ -22,6 +23,10 @@ namespace ui.screens
 		private Element loginButton;
 		[SerializeField]
 		private Element errorMessage;
+		[SerializeField]
+		private Element serverSettingsButton;
+		[SerializeField]
+		private global::ui.screens.login.ServerSettingsView serverSettings;
 
 		private Action onAuthorized;
 
@@ -98,6 +103,7 @@ namespace ui.screens
 			base.Awake();
 			loginButton.clickCallback += () => Login(login.Value, password.Value);
 			password.enterKeyCallback += field => Login(login.Value, password.Value);
+			serverSettingsButton.clickCallback += () => serverSettings.Visible = true;
 			Singleton<RevisionControl>.Instance.TicketChanged += ticket =>
 			{
 				if (!Singleton<RevisionControl>.Instance.NeedAuthorization)

@@ -110,12 +110,12 @@ namespace amazon.lib
 			proxySettings.IsOn = false;
 		}
 
-		/// <summary>Applies the proxy settings and checks the server through them.</summary>
+		/// <summary>Applies the proxy settings and checks the server through them: ACTION_COMPLETE if it answers.</summary>
 		public static void ApplyChangesAndCheck(Action<Result> answer)
 		{
 			ThreadPool.QueueUserWorkItem(_ =>
 			{
-				var res = IsConnected() ? Result.OK : Result.NoConnection;
+				var res = IsConnected() ? Result.ACTION_COMPLETE : Result.NoConnection;
 				if (answer != null) MainThreadActions.Add(() => answer(res));
 			});
 		}

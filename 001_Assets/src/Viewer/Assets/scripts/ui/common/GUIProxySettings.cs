@@ -11,10 +11,10 @@ using ui.text;
 public class GUIProxySettings : MonoBehaviour {
 	[SerializeField] iGUIContainer container;
 	[SerializeField] ToggleButton useProxySettingsButton;
-	[SerializeField] TextField proxyAddress;
-	[SerializeField] TextField port;
-	[SerializeField] TextField login;
-	[SerializeField] TextField password;
+	[SerializeField] ProfileTextField proxyAddress;
+	[SerializeField] ProfileTextField port;
+	[SerializeField] ProfileTextField login;
+	[SerializeField] ProfileTextField password;
 	[SerializeField] Element indicator;
 	[SerializeField] Element errorMessage;
 	[SerializeField] Element okButton;

@@ -26,6 +26,8 @@ namespace ui.screens.login {
 			closeButton.clickCallback += () => {Visible = false;};
 			applyButton.clickCallback += Check;
 			serverUrl.enterKeyCallback += element => {Check();};
+			proxyButton.clickCallback += Singleton<GUIProxySettings>.Instance.Show;
+			Singleton<GUIProxySettings>.Instance.finish += Singleton<GUIProxySettings>.Instance.Hide;
 		
 			holder.enableCallback += e => {
 				errorMessage.Title = string.Empty;

@@ -1,0 +1,62 @@
+using ui.common;
+using ui.screens;
+using Xunit;
+
+namespace Program.Tests.Cloud
+{
+	// Job 3 (the profile) through the viewer's start against the cloud stand-in: opened from the account menu, its
+	// fields show what the cloud holds, and a saved change is what the cloud then holds.
+	[Collection("PlayerLoop")]
+	public class ProfileTests
+	{
+		[Fact]
+		public void TheProfileShowsTheAccountsNamesAndSavesAChangedOne()
+		{
+			using (var start = new CloudStart())
+			{
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+				var items = UnityEngine.Object.FindObjectOfType<AccountToolbar>().GetComponent<ComboBox>().Items;
+				CloudStart.Click(items.Find((int)AccountToolbarItemsEnum.ItemProfile).holder);
+
+				var profile = UnityEngine.Object.FindObjectOfType<ProfileScreen>();
+				Assert.False(profile.Minimized);
+				var firstName = (ProfileTextField)CloudStart.Get(profile, "firstNameField");
+				Assert.Equal("Bo", firstName.Value);
+				Assert.Equal("Lind", ((ProfileTextField)CloudStart.Get(profile, "lastNameField")).Value);
+				Assert.Equal("bo@example.org", ((ProfileTextField)CloudStart.Get(profile, "emailField")).Value);
+
+				firstName.SetText("Robert");
+				CloudStart.Click(CloudStart.Get(profile, "saveProfile"));
+
+				Assert.Equal("Robert", start.Cloud.Store.AccountByEmail("bo@example.org").FirstName);
+				Assert.Equal("Robert", vim.UserInfo.CurrentUser.FirstName);
+			}
+		}
+
+		// A password change with a wrong old password: the cloud refuses it and the profile shows its error.
+		[Fact]
+		public void AWrongOldPasswordIsRefusedWithTheCloudsError()
+		{
+			using (var start = new CloudStart())
+			{
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+				var items = UnityEngine.Object.FindObjectOfType<AccountToolbar>().GetComponent<ComboBox>().Items;
+				CloudStart.Click(items.Find((int)AccountToolbarItemsEnum.ItemProfile).holder);
+				var profile = UnityEngine.Object.FindObjectOfType<ProfileScreen>();
+				var passwordTab = ((System.Collections.Generic.List<iGUIElementController>)CloudStart.Get(CloudStart.Get(profile, "animator"), "switchButtons"))[1];
+				passwordTab.clickCallback(passwordTab.container);
+				UnityEngine.PlayerLoopHost.Run(10);
+				((ProfileTextField)CloudStart.Get(profile, "oldPassField")).SetText("wrong!");
+				((ProfileTextField)CloudStart.Get(profile, "newPassField")).SetText("better1");
+				((ProfileTextField)CloudStart.Get(profile, "confirmPassField")).SetText("better1");
+
+				CloudStart.Click(CloudStart.Get(profile, "saveSecurity"));
+
+				Assert.Equal("secret", start.Cloud.Store.AccountByEmail("bo@example.org").Password);
+				Assert.Equal("Password: wrong password", ((Element)CloudStart.Get(profile, "errorPassword")).label.text);
+			}
+		}
+	}
+}
