@@ -1,0 +1,78 @@
+using System.Linq;
+using iGUI;
+using ui.common;
+using Xunit;
+
+namespace Program.Tests.Cloud
+{
+	// Job 2's proxy: the login screen's server settings open the proxy dialog; a proxy set there is applied to the
+	// web requests and checked against the cloud through it. The viewer names the cloud by a name only the proxy
+	// knows (Mono sends requests for 127.0.0.1 past any proxy), so without the proxy the cloud cannot be reached.
+	[Collection("PlayerLoop")]
+	public class ProxyTests
+	{
+		static GUIProxySettings OpenProxyDialog(string host, int port)
+		{
+			var login = CloudStart.Instance("ui.screens.LoginScreen");
+			CloudStart.Click(CloudStart.Get(login, "serverSettingsButton"));
+			var serverSettings = (ui.screens.login.ServerSettingsView)CloudStart.Get(login, "serverSettings");
+			Assert.True(serverSettings.Visible);
+			CloudStart.Click(serverSettings.proxyButton);
+			var dialog = UnityEngine.Object.FindObjectOfType<GUIProxySettings>();
+			Assert.True(((iGUIContainer)CloudStart.Get(dialog, "container")).enabled);
+			CloudStart.Click(CloudStart.Get(dialog, "useProxySettingsButton"));
+			((ProfileTextField)CloudStart.Get(dialog, "proxyAddress")).SetText(host);
+			((ProfileTextField)CloudStart.Get(dialog, "port")).SetText(port.ToString());
+			CloudStart.Click(CloudStart.Get(dialog, "okButton"));
+			return dialog;
+		}
+
+		static void RunUntil(System.Func<bool> done)
+		{
+			for (int i = 0; i < 100 && !done(); i++)
+			{
+				System.Threading.Thread.Sleep(20);
+				UnityEngine.PlayerLoopHost.Run(1);
+			}
+		}
+
+		[Fact]
+		public void AProxySetInItsDialogIsAppliedAndChecked()
+		{
+			using (var start = new CloudStart())
+			using (var proxy = new LocalProxy())
+			{
+				start.StartViewer(serverUrl: "http://cloud.test:" + start.Cloud.Settings.Port);
+				Assert.False(amazon.lib.Web.IsConnected());
+
+				var dialog = OpenProxyDialog("127.0.0.1", proxy.Port);
+				var container = (iGUIContainer)CloudStart.Get(dialog, "container");
+				RunUntil(() => !container.enabled);
+
+				Assert.False(container.enabled);
+				Assert.True(amazon.lib.Web.ProxySettings.IsOn);
+				Assert.Equal(proxy.Port, amazon.lib.Web.ProxySettings.port);
+				lock (proxy.Requests)
+					Assert.Contains("http://cloud.test:" + start.Cloud.Settings.Port + "/", proxy.Requests);
+				Assert.True(amazon.lib.Web.LastConnected);
+			}
+		}
+
+		// A proxy nobody answers at: the check fails and the dialog stays open with its error.
+		[Fact]
+		public void AProxyThatDoesNotAnswerKeepsTheDialogWithItsError()
+		{
+			using (var start = new CloudStart())
+			{
+				start.StartViewer(serverUrl: "http://cloud.test:" + start.Cloud.Settings.Port);
+
+				var dialog = OpenProxyDialog("127.0.0.1", CloudStart.FreePort());
+				var errorMessage = (Element)CloudStart.Get(dialog, "errorMessage");
+				RunUntil(() => errorMessage.enabled);
+
+				Assert.True(errorMessage.enabled);
+				Assert.True(((iGUIContainer)CloudStart.Get(dialog, "container")).enabled);
+			}
+		}
+	}
+}
