@@ -88,3 +88,15 @@ public static class InputSystem
 		return false;
 	}
 }
+
+/// <summary>A touch drag that moves the camera (two fingers): the change of the touch axes this frame.</summary>
+public class MovementAxesChange : EventBase<MovementAxesChange>
+{
+	public Vector2 stateAxes;
+}
+
+/// <summary>A touch drag that turns the camera (one finger): the change of the touch axes this frame.</summary>
+public class RotationAxesChange : EventBase<RotationAxesChange>
+{
+	public Vector2 stateAxes;
+}

@@ -199,6 +199,8 @@ namespace UnityEngine
 			{ "Fire1", new[] { KeyCode.LeftControl, KeyCode.Mouse0 } }, { "Fire2", new[] { KeyCode.LeftAlt, KeyCode.Mouse1 } }, { "Fire3", new[] { KeyCode.LeftShift, KeyCode.Mouse2 } },
 			{ "Jump", new[] { KeyCode.Space } }, { "Submit", new[] { KeyCode.Return, KeyCode.KeypadEnter } }, { "Cancel", new[] { KeyCode.Escape } },
 		};
+		static readonly Dictionary<string, KeyCode[][]> keyAxes = new Dictionary<string, KeyCode[][]>();
+		static Vector3 mouseDelta, lastMousePosition;
 		static string typed = "";
 		public static Vector3 mousePosition { get; set; }
 		public static Vector2 mouseScrollDelta { get; set; }
@@ -231,7 +233,17 @@ namespace UnityEngine
 		public static bool GetButton(string name) { return Keys(name).Any(GetKey); }
 		public static bool GetButtonDown(string name) { return Keys(name).Any(GetKeyDown); }
 		public static bool GetButtonUp(string name) { return Keys(name).Any(GetKeyUp); }
-		public static float GetAxis(string name) { float v; return axes.TryGetValue(name, out v) ? v : 0f; }
+		public static float GetAxis(string name)
+		{
+			float v; KeyCode[][] k;
+			if (axes.TryGetValue(name, out v)) return v;
+			// the input manager's axes: key axes from their keys, the mouse's from its motion this frame (sensitivity 0.1)
+			if (keyAxes.TryGetValue(name, out k)) return (k[0].Any(GetKey) ? 1f : 0f) - (k[1].Any(GetKey) ? 1f : 0f);
+			if (name == "Mouse X") return mouseDelta.x * 0.1f;
+			if (name == "Mouse Y") return mouseDelta.y * 0.1f;
+			if (name == "Mouse ScrollWheel") return mouseScrollDelta.y;
+			return 0f;
+		}
 		public static float GetAxisRaw(string name) { return GetAxis(name); }
 		public static void ResetInputAxes() { axes.Clear(); held.Clear(); cur.Clear(); }
 		static IEnumerable<KeyCode> Keys(string button) { KeyCode[] k; return buttons.TryGetValue(button, out k) ? k : new KeyCode[0]; }
@@ -247,6 +259,8 @@ namespace UnityEngine
 		public static void HostRelease(KeyCode key) { held.Remove(key); queuedUp.Add(key); }
 		public static void HostSetAxis(string name, float value) { axes[name] = value; }
 		public static void HostSetButton(string name, params KeyCode[] keys) { buttons[name] = keys; }
+		// an input manager axis of keys (also a button of them)
+		public static void HostSetAxisKeys(string name, KeyCode[] positive, KeyCode[] negative) { keyAxes[name] = new[] { positive, negative }; buttons[name] = positive.Concat(negative).ToArray(); }
 		public static void HostType(string text) { typed += text; }
 		internal static void NextFrame()
 		{
@@ -256,8 +270,9 @@ namespace UnityEngine
 			up.Clear(); up.UnionWith(prev.Where(k => !cur.Contains(k)));
 			queuedDown.Clear(); queuedUp.Clear();
 			inputString = typed; typed = "";
+			mouseDelta = mousePosition - lastMousePosition; lastMousePosition = mousePosition;
 		}
-		internal static void Reset() { held.Clear(); cur.Clear(); prev.Clear(); queuedDown.Clear(); queuedUp.Clear(); down.Clear(); up.Clear(); axes.Clear(); typed = inputString = ""; mousePosition = Vector3.zero; mouseScrollDelta = Vector2.zero; touches = new Touch[0]; }
+		internal static void Reset() { held.Clear(); cur.Clear(); prev.Clear(); queuedDown.Clear(); queuedUp.Clear(); down.Clear(); up.Clear(); axes.Clear(); typed = inputString = ""; mousePosition = mouseDelta = lastMousePosition = Vector3.zero; mouseScrollDelta = Vector2.zero; touches = new Touch[0]; }
 	}
 
 	// Kept in a text file (one "type<TAB>key<TAB>value" a line, escaped) under persistentDataPath; written by Save and at quit.

@@ -87,6 +87,7 @@ namespace UnityEngine
 				Application.FlushLogs();
 				Time.NextFrame(FixedDeltaTime);
 				Input.NextFrame();
+				lock (drawn) drawn.Clear();
 				foreach (var b in Behaviours()) if (b.m_on && !b.m_started) { b.m_started = true; CallMessage(b, "Start", null); }
 				for (fixedTime += Time.deltaTime; fixedTime >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f; fixedTime -= Time.fixedDeltaTime)
 				{
@@ -97,6 +98,7 @@ namespace UnityEngine
 				RunInvokes();
 				ResumeCoroutines(false);
 				foreach (var b in Behaviours()) if (b.m_on && b.m_started) CallMessage(b, "LateUpdate", null);
+				Render();
 				var frameEvents = new List<Event>(events); events.Clear();
 				frameEvents.Add(new Event { type = EventType.Repaint });
 				foreach (var e in frameEvents)
@@ -111,6 +113,32 @@ namespace UnityEngine
 			}
 			finally { InFrame = false; }
 			if (quitRequested) Quit();
+		}
+
+		/// <summary>What the cameras drew this frame (Graphics.DrawMesh): nothing renders, the calls are kept.</summary>
+		public struct DrawCall
+		{
+			public Mesh mesh;
+			public Matrix4x4 matrix;
+			public Material material;
+			public Camera camera;
+		}
+
+		static readonly List<DrawCall> drawn = new List<DrawCall>();
+
+		public static List<DrawCall> Drawn { get { lock (drawn) return new List<DrawCall>(drawn); } }
+
+		internal static void Draw(Mesh mesh, Matrix4x4 matrix, Material material, Camera camera)
+		{
+			lock (drawn) drawn.Add(new DrawCall { mesh = mesh, matrix = matrix, material = material, camera = camera });
+		}
+
+		// Each enabled camera renders: the behaviours on its object hear OnPreCull (where meshes are drawn for it).
+		static void Render()
+		{
+			foreach (var camera in LiveComponents().OfType<Camera>().Where(c => c.m_on).ToArray())
+				foreach (var b in camera.GetComponents<MonoBehaviour>())
+					if (b.m_on && b.m_started) CallMessage(b, "OnPreCull", null);
 		}
 
 		/// <summary>Tells every behaviour that the player lost or regained focus, or was paused (OnApplicationFocus/OnApplicationPause).</summary>

@@ -392,10 +392,11 @@ namespace UnityEngine
 		public static void Blit(Texture source, RenderTexture dest, Material mat) { }
 		public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
 		public static void Blit(Texture source, Material mat) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
-		public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
+		// nothing renders: the host keeps the calls of the frame (PlayerLoopHost.Drawn)
+		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { PlayerLoopHost.Draw(mesh, matrix, material, null); }
+		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { PlayerLoopHost.Draw(mesh, matrix, material, camera); }
+		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { PlayerLoopHost.Draw(mesh, matrix, material, camera); }
+		public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { PlayerLoopHost.Draw(mesh, Matrix4x4.TRS(position, rotation, Vector3.one), material, null); }
 		public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
 		public static void DrawTexture(Rect screenRect, Texture texture) { }
 		public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
