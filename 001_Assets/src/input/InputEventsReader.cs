@@ -6,7 +6,7 @@ using UnityEngine;
 /// <summary>
 /// The viewer's input system (a scene object): each frame it reads the devices through Unity's Input (the mouse, the
 /// keyboard and the input manager's axes, the gamepad) and sends what they did as input events (InputEvents.cs,
-/// MouseMove, MouseWheel), then raises the events queued this frame (Events.Update) for those that take them: the
+/// MouseMove, MouseWheel; a touch drag: one finger turns, two move), then raises the events queued this frame (Events.Update) for those that take them: the
 /// camera rig's input readers (KeyboardMouseInput) and the others.
 /// </summary>
 public class InputEventsReader : MonoBehaviour
@@ -26,6 +26,7 @@ public class InputEventsReader : MonoBehaviour
 		readMouse();
 		readKeyboard();
 		readGamepad();
+		readTouches();
 		Events.Update();
 	}
 
@@ -106,5 +107,28 @@ public class InputEventsReader : MonoBehaviour
 			Events.Call(held);
 		if (up.buttons.Count > 0)
 			Events.Call(up);
+	}
+
+	// A drag of one finger turns the view (degrees: a drag across the screen's width half a turn), of two fingers
+	// moves it (axes: a drag across the screen, 4 units each way), by the fingers' mean motion this frame.
+	void readTouches()
+	{
+		int count = Input.touchCount;
+		if (count == 0 || count > 2)
+			return;
+		var delta = Vector2.zero;
+		for (int i = 0; i < count; i++)
+		{
+			var touch = Input.GetTouch(i);
+			if (touch.phase == TouchPhase.Moved)
+				delta += touch.deltaPosition / count;
+		}
+		if (delta == Vector2.zero)
+			return;
+		float width = Mathf.Max(1, Screen.width), height = Mathf.Max(1, Screen.height);
+		if (count == 1)
+			Events.Call(new RotationAxesChange { stateAxes = new Vector2(delta.x / width * 180f, delta.y / width * 180f) });
+		else
+			Events.Call(new MovementAxesChange { stateAxes = new Vector2(delta.x / width * 4f, delta.y / height * 4f) });
 	}
 }
