@@ -58,7 +58,7 @@ namespace vib
 			var chain = revisionChain(revOrCurrent(rev));
 			var part = db4.Table<db.DocumentPart>().Where(p => p.type == db.DocumentPartType.ViewPoint && (p.uuid == uuid || p.external_uuid == uuid)).ToList()
 				.FirstOrDefault(p => p.created_project_revision_id == 0 || chain.Contains(p.created_project_revision_id));
-			return part == null ? null : new ViewPoint { UUID = part.uuid, title = part.name };
+			return part == null ? null : loadViewPoint(part, rev);
 		}
 
 		public int Prj4_QueryLastRevisionNumber(db.ProjectBranchType type)

@@ -118,11 +118,11 @@ namespace vib
 
 		// a view point saved in the project: its place in the documents tree and what it shows
 		[Serializable]
-		public class ViewPoint
+		public partial class ViewPoint
 		{
-			public string UUID;
+			public string UUID { get; set; }
 			public string title;
-			public List<string> path = new List<string>();
+			public List<string> path { get; set; } = new List<string>();
 			public vim.SViewPoint sViewPoint;
 		}
 

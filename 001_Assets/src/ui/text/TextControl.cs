@@ -118,6 +118,17 @@ namespace ui.text
 			if (!Focused || readOnly)
 				return false;
 
+			if (Editor.hasSelection && (currentEvent.KeyCode == KeyCode.Backspace || (currentEvent.Character != '\0' && !char.IsControl(currentEvent.Character))))
+			{
+				var rest = UnselectedValue();
+				if (currentEvent.KeyCode == KeyCode.Backspace)
+				{
+					Value = rest;
+					return true;
+				}
+				ValueSilent = rest;
+			}
+
 			if (currentEvent.KeyCode == KeyCode.Backspace)
 			{
 				if (_value.Length > 0)

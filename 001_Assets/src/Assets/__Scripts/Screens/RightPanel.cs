@@ -4,7 +4,7 @@ namespace ui.screens {
 	using ui.common;
 	using aux;
 
-	public sealed class RightPanel : ChildHolderPanel {
+	public sealed partial class RightPanel : ChildHolderPanel {
 		[SerializeField] ToggleButton minimizeButton;
 
 		#region MonoBehaviour

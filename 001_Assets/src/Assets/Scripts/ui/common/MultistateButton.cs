@@ -5,7 +5,7 @@ using iGUI;
 namespace ui.common
 {
     [ExecuteInEditMode]
-    public class MultistateButton : Element 
+    public partial class MultistateButton : Element 
     {
         public event Action<int> CurrentStateChanged;
         [SerializeField]

@@ -9,7 +9,7 @@ using Vector3 = UnityEngine.Vector3;
 
 namespace ui.panel
 {
-    public sealed class ViewPointModel
+    public sealed partial class ViewPointModel
     {
         [Flags]
         public enum VisualStateEnum{

@@ -8,10 +8,11 @@ using UnityEngine;
 using amazon;
 using amazon.lib;
 using vib;
+using Vector3 = UnityEngine.Vector3;
 
 namespace ui.panel
 {
-    public sealed class ViewPointsPanel : PanelChild
+    public sealed partial class ViewPointsPanel : PanelChild
     {
         #region private enums
 
@@ -573,8 +574,7 @@ namespace ui.panel
                     vim.SViewPort sheetViewPort = SheetsHelper.GetViewPort(sheet.sheet, model.SheetViewPortId);
                     if (sheetViewPort != null)
                     {
-                        Singleton<SceneSheet>.Instance.SetSheet(sheet, sheetViewPort, model.SheetPosision, fast: false,
-                            isClippable: true);
+                        Singleton<SceneSheet>.Instance.SetSheet(sheet, sheetViewPort, model.SheetPosision);
                         doesSheetFound = true;
                     }
                 }
@@ -595,7 +595,7 @@ namespace ui.panel
             Singleton<LayersTable>.Instance.SetSceneVisibility(model.VisibilityGroup);
 
             Singleton<FeaturesHlp>.Instance.FlyMode = model.FlyMode;
-            Singleton<aux.SettingsService>.Instance.CurrentSettings.CameraHeightSilence = !Singleton<FeaturesHlp>.Instance.FlyMode
+            Singleton<SettingsService>.Instance.CurrentSettings.CameraHeightSilence = !Singleton<FeaturesHlp>.Instance.FlyMode
                 ? model.CameraHeight
                 : CameraHeightSetByUser;
 
@@ -1419,7 +1419,7 @@ namespace ui.panel
             //set by user
             bool isFlyModeChanged = Singleton<FeaturesHlp>.Instance.FlyMode != FocusedViewPoint.FlyMode ||
             ((!Singleton<FeaturesHlp>.Instance.FlyMode &&
-              !Mathf.Approximately(FocusedViewPoint.CameraHeight, Singleton<aux.SettingsService>.Instance.CurrentSettings.CameraHeight)));
+              !Mathf.Approximately(FocusedViewPoint.CameraHeight, Singleton<SettingsService>.Instance.CurrentSettings.CameraHeight)));
             if (isFlyModeChanged)
             {
                 FocusedViewPoint.VisualState |= ViewPointModel.VisualStateEnum.SceneHasBeenChanged;
