@@ -107,11 +107,11 @@ namespace collaboration
       if (Dirty == false)
         yield break;
 
-      var room = (Singleton<NetworkControl>.Instance.Client != null && Singleton<NetworkControl>.Instance.Client.IsReady) ? Singleton<NetworkControl>.Instance.Client.CurrentReviztoRoom : null;
+      var room = (Singleton<NetworkControl>.Instance.Client != null && Singleton<NetworkControl>.Instance.Client.IsReady) ? Singleton<NetworkControl>.Instance.Client.CurrentEvvirelRoom : null;
       if (room == null)
         yield break;
 
-      aux.DebugConsole.Log("There are {0} users connected to project: {1}", room.UserCount, room.Name);
+      DebugConsole.Log("There are {0} users connected to project: {1}", room.UserCount, room.Name);
       
       ActivateProgressIndicator();
 

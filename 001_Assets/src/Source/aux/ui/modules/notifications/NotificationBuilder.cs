@@ -3,7 +3,7 @@ using amazon.lib.Notifier;
 using aux;
 using iGUI;
 
-public class NotificationBuilder : MonoBehaviour
+public partial class NotificationBuilder : MonoBehaviour
 {
     public GameObject cameraShareUserElement;
     [SerializeField]

@@ -8,7 +8,7 @@ using System;
 namespace notifications
 {
     [RequireComponent(typeof(iGUIContainer))]
-    public class NotificationViewer : MonoBehaviour
+    public partial class NotificationViewer : MonoBehaviour
     {
         public float fadeTimeout = 20.0f;
         public float maxHeight = 200.0f;

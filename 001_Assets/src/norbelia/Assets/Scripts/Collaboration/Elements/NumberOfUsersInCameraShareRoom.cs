@@ -17,7 +17,7 @@ public class NumberOfUsersInCameraShareRoom : MonoBehaviour
     {
       int counter = 0;
 
-      ReviztoRoom room = Singleton<NetworkControl>.Instance.Client.CurrentReviztoRoom;
+      EvvirelRoom room = Singleton<NetworkControl>.Instance.Client.CurrentEvvirelRoom;
       if (room == null)
         return counter;
 

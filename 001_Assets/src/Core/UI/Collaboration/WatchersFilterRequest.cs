@@ -1,0 +1,20 @@
+namespace collaboration
+{
+    /// <summary>The camera-share users list's search: a user passes when the first or last name holds the text typed (any case).</summary>
+    internal class WatchersFilterRequest : SearchRequest<CollaborationUserElement2>
+    {
+        public WatchersFilterRequest(SimpleFilterViewImpl view, int orderId = 0)
+            : base(view, orderId) {}
+
+        public override bool MatchFilter(CollaborationUserElement2 item)
+        {
+            if (!IsActive)
+                return true;
+            var user = item.person;
+            if (user == null)
+                return false;
+            var text = StringRequest.ToLower();
+            return (user.FirstName ?? string.Empty).ToLower().Contains(text) || (user.LastName ?? string.Empty).ToLower().Contains(text);
+        }
+    }
+}
