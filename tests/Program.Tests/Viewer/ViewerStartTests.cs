@@ -34,6 +34,7 @@ namespace Program.Tests.Viewer
 			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "viewer.config"),
 				Path.Combine(streamingAssets, "viewer.config"));
 			PlayerLoopHost.Reset();
+			FreshStart.ClearStaticEvents();
 			PlayerLoopHost.FixedDeltaTime = 0.05f;
 			PlayerLoopHost.SetDataFolder(data);
 			prepare(data);
