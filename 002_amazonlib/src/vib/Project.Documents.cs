@@ -15,7 +15,8 @@ namespace vib
 			DateTime created { get; }
 			// the document's main content (a sheet's drawing, a track's files, a CAD file's scene)
 			IContent Body { get; }
-			void Remove();
+			// true once removed
+			bool Remove();
 		}
 
 		// a document; as a row it is the db.Document it was made from
@@ -61,12 +62,13 @@ namespace vib
 			}
 
 			// the document is removed from the current revision on
-			public void Remove()
+			public bool Remove()
 			{
 				removed_project_revision_id = project.currentProjectRev == null ? -1 : project.currentProjectRev.id;
 				lock (project.db4)
 					project.db4.Execute("UPDATE document SET removed_project_revision_id = ? WHERE id = ?", removed_project_revision_id, id);
 				raise(OnDocumentListRemoved, new List<IDocument> { this });
+				return true;
 			}
 
 			public string Name { get { return path == null || path.Count == 0 ? null : path[path.Count - 1]; } }
@@ -133,7 +135,7 @@ namespace vib
 			// what the track's info tells: its duration and its first frame (JSON)
 			public class TrackInfo
 			{
-				public long DurationMS;
+				public int DurationMS;
 				public string FirstFrame;
 			}
 

@@ -358,7 +358,7 @@ namespace vib
 					{
 						string firstFrame;
 						var seconds = tryGetTrackDuration(s, out firstFrame);
-						t.body = new Track.TrackInfo { DurationMS = seconds < 0 ? 0 : (long)(seconds * 1000), FirstFrame = firstFrame };
+						t.body = new Track.TrackInfo { DurationMS = seconds < 0 ? 0 : (int)(seconds * 1000), FirstFrame = firstFrame };
 					}
 			}
 			return t;

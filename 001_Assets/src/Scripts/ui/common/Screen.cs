@@ -13,6 +13,8 @@ namespace ui.common {
 		public enum AnimationEnum {None, Up, Down, Left, Right, Slow, Medium,
 			// names of the later version: a screen that comes in from the top (hides up), or from the bottom (hides down)
 			FROM_TOP_TO_BOTTOM = Up, FROM_BOTTOM_TO_TOP = Down,
+			// the galleries' names: the tracks gallery hides down or stays in place (centre); the screenshots' scale or fade in place
+			DOWN = Down, CENTER = Medium + 1, SCALE = Medium + 1, FADE_IN_FADE_OUT = Medium + 1,
 			// and a screen shown or hidden through its animation (in place), or at once
 			Animated = Medium + 1, Immedeately = None}
 

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public class AudioPlayer : MonoBehaviour {
+public partial class AudioPlayer : MonoBehaviour {
 
     [SerializeField]
     private AudioClip audioTakeScreenshot;

@@ -63,7 +63,7 @@ namespace ui.screens.gallery.mvc
                 ProgressScreen.Information = string.Empty;
                 Action afterEnd = () =>
                 {
-                    aux.Singleton<ui.application.logic.FeaturesController>.Instance.RevertState();
+                    aux.Singleton<application.logic.FeaturesController>.Instance.RevertState();
                 };
                 Func<MessageBoxWindow.UserDecisionEnum, bool> beforeEnd = result =>
                 {

@@ -493,9 +493,9 @@ namespace ui.screens.gallery.mvc
 			
 		#endregion
 
-		public override bool MatchFilter(GalleryElementModel item)
+		public override bool MatchFilter(GalleryElementModel element)
 		{
-			var sm = item as SheetModel;
+			var sm = element as SheetModel;
 			if (sm == null)
 				return false;
 

@@ -48,7 +48,7 @@ namespace ui.screens.gallery.mvc
                 var progress = ExportSingleSheet(fullPath);
                 Action afterEnd = () =>
                 {
-                    aux.Singleton<ui.application.logic.FeaturesController>.Instance.RevertState();
+                    aux.Singleton<application.logic.FeaturesController>.Instance.RevertState();
                 };
                 ProgressScreen.Run(progress, AbortSheetExport, afterEnd);
             };

@@ -32,7 +32,8 @@ namespace ui.screens.gallery.mvc
         {
             None = -1,
             All = 0,
-            DisplayOnlySheetsThatHasParticularIssue
+            DisplayOnlySheetsThatHasParticularIssue,
+            FULLVIEW_SHEET
         }
 
         public event Action<VisualStateEnum> OnVisualStateWasChanged;
@@ -49,7 +50,7 @@ namespace ui.screens.gallery.mvc
 
             backButton.clickCallback += () =>
             {
-                aux.Singleton<ui.application.logic.FeaturesController>.Instance.RevertState();
+                aux.Singleton<application.logic.FeaturesController>.Instance.RevertState();
 
                 var rightPanel = aux.Singleton<RightPanel>.Instance;
                 if (rightPanel.Child != null)
@@ -146,7 +147,7 @@ namespace ui.screens.gallery.mvc
             return sheetByIdRequest != null && sheetByIdRequest.IdsThatShouldPassFilter != null;
         }
 
-        protected override void ProcessStateChanging(ui.application.logic.ScreensEnum from, ui.application.logic.ScreensEnum to)
+        protected override void ProcessStateChanging(application.logic.ScreensEnum from, application.logic.ScreensEnum to)
         {
         }
     }
