@@ -311,10 +311,11 @@ namespace UnityEngine
 	}
 	public static class QualitySettings
 	{
-		static int level = 3;
+		// The player keeps the chosen level for its next start, as the Unity player does (in its preferences).
+		const string levelKey = "UnityGraphicsQuality";
 		public static string[] names { get; set; } = { "Fastest", "Fast", "Simple", "Good", "Beautiful", "Fantastic" };
-		public static int GetQualityLevel() { return level; }
-		public static void SetQualityLevel(int index) { level = Mathf.Clamp(index, 0, names.Length - 1); }
+		public static int GetQualityLevel() { return PlayerPrefs.GetInt(levelKey, 3); }
+		public static void SetQualityLevel(int index) { PlayerPrefs.SetInt(levelKey, Mathf.Clamp(index, 0, names.Length - 1)); }
 		public static void SetQualityLevel(int index, bool applyExpensiveChanges) { SetQualityLevel(index); }
 		public static float shadowDistance { get; set; } = 150f;
 		public static int antiAliasing { get; set; }
