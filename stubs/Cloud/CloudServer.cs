@@ -1,7 +1,8 @@
 // Stand-in for the product's cloud web API (a server these machines lack): an HTTP server on 127.0.0.1 that answers
 // {ServerUrl}/{area}/{action} as amazon.lib.Web sends it (form fields or multipart, and the ticket) with JSON
 // {"result": code, "message": text, ...}. Each area's handlers live in their own file (UserApi.cs, RegionApi.cs, ...):
-// a static method marked [Api("area/action")] taking a Call and answering a JsonData (or null: OK with no fields).
+// a static method marked [Api("area/action")] taking a Call and answering a JsonData (or null: OK with no fields), or
+// a string (a document, sent as it is); "area/action/*" takes any last part, the call's "item".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -110,8 +111,11 @@ namespace Cloud
 			{
 				string path = ctx.Request.Url.AbsolutePath.Trim('/');
 				MethodInfo method;
+				int last = path.LastIndexOf('/');
 				if (routes.TryGetValue(path, out method))
 					answerApi(ctx, path, method);
+				else if (last > 0 && routes.TryGetValue(path.Substring(0, last) + "/*", out method))
+					answerApi(ctx, path, method);	// a handler of "area/action/*": the last part is the call's "item"
 				else if (ctx.Request.HttpMethod == "GET")
 					answerFile(ctx, path);
 				else
@@ -127,10 +131,17 @@ namespace Cloud
 		void answerApi(HttpListenerContext ctx, string path, MethodInfo method)
 		{
 			var call = new Call(this, ctx.Request);
+			call.Fields["item"] = path.Substring(path.LastIndexOf('/') + 1);
 			JsonData data;
 			try
 			{
-				data = (JsonData)method.Invoke(null, new object[] { call }) ?? new JsonData();
+				var answer = method.Invoke(null, new object[] { call });
+				if (answer is string)
+				{
+					answerText(ctx, (string)answer);	// a document (the update check's XML), not the API's JSON
+					return;
+				}
+				data = (JsonData)answer ?? new JsonData();
 				if (!data.IsObject && !data.IsArray)
 					data.SetJsonType(JsonType.Object);
 				if (data.IsObject)
@@ -154,6 +165,15 @@ namespace Cloud
 			data["result"] = (int)code;
 			data["message"] = message;
 			return data;
+		}
+
+		static void answerText(HttpListenerContext ctx, string text)
+		{
+			var body = Encoding.UTF8.GetBytes(text);
+			ctx.Response.ContentType = "text/xml; charset=utf-8";
+			ctx.Response.ContentLength64 = body.Length;
+			ctx.Response.OutputStream.Write(body, 0, body.Length);
+			ctx.Response.Close();
 		}
 
 		static void answerJson(HttpListenerContext ctx, int status, JsonData data)

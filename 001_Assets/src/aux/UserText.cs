@@ -199,7 +199,7 @@ namespace aux
 			{ "UploadOnTheCloudTitle", "Upload" },
 			{ "UploadProjectOnTheCloud", "Uploading '{0}' to the cloud" },
 			{ "UploadToCloudWindowTitle", "Upload the project to the cloud" },
-			{ "versionInfo", "Version {0} (build {1})" },
+			{ "versionInfo", "{0} (build {1})" },
 			{ "versionShort", "4.0" },
 			{ "ViewPointSaved", "Viewpoint '{0}' saved" },
 			{ "VR_DisabledOffline", "VR is not available offline" },

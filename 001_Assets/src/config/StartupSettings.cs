@@ -37,6 +37,8 @@ namespace config
 		public static AfterLoadingSceneModeEnum AfterLoadingSceneMode { get; set; }
 		/// <summary>The cloud's address the viewer starts with (settings.Paramerters.ServerUrl, until the user sets another).</summary>
 		public static string ServerUrl { get; set; }
+		/// <summary>The update server's address (Updater asks it for the latest version and its changelog).</summary>
+		public static string UpdateServerUrl { get; set; } = "https://update.example/v4";
 
 		public static bool IsExternalCameraPositionExist
 		{

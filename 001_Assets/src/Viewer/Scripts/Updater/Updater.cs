@@ -31,14 +31,14 @@ public partial class Updater : MonoBehaviour
         get { return HasEditor ? changelogUrlEditor : changelogUrlViewer; }
     }
 
-    private const string installUrlEditor = "https://update.example/v4/msi64";
-    private const string installUrlViewer = "https://update.example/v4/viewer/build";
+    private static string installUrlEditor { get { return config.StartupSettings.UpdateServerUrl + "/msi64"; } }
+    private static string installUrlViewer { get { return config.StartupSettings.UpdateServerUrl + "/viewer/build"; } }
 
-    private const string update_server_editor = "https://update.example/v4/editor";
-    private const string update_server_viewer = "https://update.example/v4/viewer";
+    private static string update_server_editor { get { return config.StartupSettings.UpdateServerUrl + "/editor"; } }
+    private static string update_server_viewer { get { return config.StartupSettings.UpdateServerUrl + "/viewer"; } }
     
-    private const string changelogUrlEditor = "https://update.example/v4/changelog/editor/";
-    private const string changelogUrlViewer = "https://update.example/v4/changelog/viewer/";
+    private static string changelogUrlEditor { get { return config.StartupSettings.UpdateServerUrl + "/changelog/editor/"; } }
+    private static string changelogUrlViewer { get { return config.StartupSettings.UpdateServerUrl + "/changelog/viewer/"; } }
 
     private const string keyLastSkipVersion = "keyLastSkipVersion";
 
