@@ -69,7 +69,7 @@ namespace vim
 	}
 
 	/// <summary>A CAD document linked to a project for scheduled ("night") imports: which document, how, and when
-	/// (days_of_week: bit 1 Monday ... bit 7 Sunday, bit 0 active; time_of_day: ticks since midnight).</summary>
+	/// (days_of_week: bit n the DayOfWeek n, bit 0 Sunday ... bit 6 Saturday, 0x80 active; time_of_day: ticks since midnight).</summary>
 	public class ImportLocalLocation
 	{
 		public int cad_host_app_id;

@@ -27,6 +27,7 @@ namespace BribeRo
 		// "-shedule_debug" runs the scheduled import once, at hand.
 		partial void StartService(string[] args)
 		{
+			RevisionControl.cloudProjectsPath = vib.Utils.GlobalConfig.WorkingFolder; // where the project list and the schedule look, as the viewer's Platform sets it
 			var queue = (RevisionControl.WorkersQueue)RevisionControl.workersQueue;
 			new DispatcherTimer(TimeSpan.FromMilliseconds(16), DispatcherPriority.Normal, (s, e) => queue.update(), Dispatcher).Start();
 			var master = new AppShareGUIMaster(new AppConfig { type = AppType.ShareGUI, major_version = 1, minor_version = 0, custom_id = "BribeRo" });
