@@ -28,6 +28,7 @@ namespace BribeRo
 		partial void StartService(string[] args)
 		{
 			RevisionControl.cloudProjectsPath = vib.Utils.GlobalConfig.WorkingFolder; // where the project list and the schedule look, as the viewer's Platform sets it
+			vim.MarkerAPI.Cache.FolderStorage.folder_path = System.IO.Path.Combine(vib.Utils.GlobalConfig.WorkingFolder, ".markers_cache"); // the viewer's issues cache, which the GUI writes for it
 			var queue = (RevisionControl.WorkersQueue)RevisionControl.workersQueue;
 			new DispatcherTimer(TimeSpan.FromMilliseconds(16), DispatcherPriority.Normal, (s, e) => queue.update(), Dispatcher).Start();
 			var master = new AppShareGUIMaster(new AppConfig { type = AppType.ShareGUI, major_version = 1, minor_version = 0, custom_id = "BribeRo" });
