@@ -1,10 +1,11 @@
 // Part of the cloud stand-in (see CloudServer.cs): a project's settings calls (project/edit, updateThumbnail), its
 // team and sharing (project/team, license/team, project/teamInvite(2), project/share, project/teamEditAccess(2),
-// project/teamPendingRemove) and a licence's team (license/getTeam), answered from the data folder:
-// projects.json (a project: "id" or "bucket" is its pid; edited fields are set on it), teams.json (a project's team:
-// {"pid", "members": [{"member_id", "user_id", "email", "fullname", "access_level", "invited"}]}, made with its owner:
-// the account the project's "owner" (an e-mail) names, else the account that first asks for it), licenses.json (a licence's "members": e-mails; "roles": e-mail -> role).
+// project/teamPendingRemove) and a licence's team (license/getTeam), answered from the data folder. A project's team
+// lives in its projects.json record (see ProjectListApi.cs): "owner" (an account id), "members" (account ids),
+// "access" (account id -> access level; a member without one collaborates) and "invitations" ([{"email", "access"}]:
+// e-mails with no account yet). licenses.json: a licence's "members" (e-mails) and "roles" (e-mail -> role).
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using LitJson;
 
@@ -13,6 +14,8 @@ namespace Cloud
 	static class ProjectSettingsApi
 	{
 		const int Owner = 4;          // ProjectAccess.OWNER
+		const int Admin = 3;          // ProjectAccess.ADMIN
+		const int Collaborator = 1;   // ProjectAccess.COLLABORATE
 		const int Viewer = 0;         // ProjectAccess.VIEW_ONLY
 		const int NoAccess = -1;      // ProjectAccess.NONE
 		const int CollaboratorRole = 2;
@@ -22,86 +25,113 @@ namespace Cloud
 			return call["pid"] ?? call.Require("project_id");
 		}
 
-		static bool isProject(JsonData record, string id)
+		static JsonData array(JsonData record, string key)
 		{
-			foreach (var key in new[] { "id", "bucket" })
-				if (record.Keys.Contains(key) && record[key] != null && record[key].ToString() == id)
-					return true;
-			return false;
+			if (!record.ContainsKey(key) || !record[key].IsArray)
+			{
+				record[key] = new JsonData();
+				record[key].SetJsonType(JsonType.Array);
+			}
+			return record[key];
 		}
 
-		/// <summary>The project the call names (refused when the cloud holds none of that id).</summary>
-		static JsonData requireProject(Call call, string id)
+		static JsonData map(JsonData record, string key)
 		{
-			var project = call.Store.ReadRecords("projects").Cast<JsonData>().FirstOrDefault(p => isProject(p, id));
-			if (project == null)
-				throw new ApiException(amazon.lib.Result.ERROR_SERVER_OBJECT_NOT_FOUND, "no project " + id);
-			return project;
+			if (!record.ContainsKey(key) || !record[key].IsObject)
+			{
+				record[key] = new JsonData();
+				record[key].SetJsonType(JsonType.Object);
+			}
+			return record[key];
 		}
 
-		static JsonData member(Account account, int access, bool invited)
+		static List<int> members(JsonData record)
+		{
+			return array(record, "members").Cast<JsonData>().Select(m => (int)m).ToList();
+		}
+
+		static void setMembers(JsonData record, IEnumerable<int> ids)
+		{
+			var list = new JsonData();
+			list.SetJsonType(JsonType.Array);
+			foreach (var id in ids)
+				list.Add(id);
+			record["members"] = list;
+		}
+
+		static int owner(JsonData record)
+		{
+			return record.ContainsKey("owner") ? (int)record["owner"] : 0;
+		}
+
+		static int access(JsonData record, int id)
+		{
+			if (id == owner(record))
+				return Owner;
+			var levels = map(record, "access");
+			return levels.ContainsKey(id.ToString()) ? (int)levels[id.ToString()] : Collaborator;
+		}
+
+		/// <summary>Reads and changes the project the call names under the store's lock (refused when the cloud holds none).</summary>
+		static T change<T>(Call call, string id, Func<JsonData, T> action)
+		{
+			return call.Store.UpdateRecords("projects", projects =>
+			{
+				var project = projects.Cast<JsonData>().FirstOrDefault(p => p.ContainsKey("id") && p["id"].ToString() == id);
+				if (project == null)
+					throw new ApiException(amazon.lib.Result.ERROR_SERVER_OBJECT_NOT_FOUND, "no project " + id);
+				return action(project);
+			});
+		}
+
+		/// <summary>Only the owner and admins manage the team.</summary>
+		static void checkManager(Call call, JsonData record)
+		{
+			var me = call.User.Id;
+			if (!(me == owner(record) || members(record).Contains(me) && access(record, me) >= Admin))
+				throw new ApiException(amazon.lib.Result.AccessDenied, "only the owner and admins manage the team");
+		}
+
+		static JsonData entry(int memberId, string email, string fullname, int level, bool invited)
 		{
 			var m = new JsonData();
-			m["member_id"] = account.Id;
-			m["user_id"] = account.Id;
-			m["email"] = account.Email;
-			m["fullname"] = account.FullName;
-			m["access_level"] = access;
+			m["member_id"] = memberId;
+			m["user_id"] = memberId;
+			m["email"] = email;
+			m["fullname"] = fullname ?? string.Empty;
+			m["access_level"] = level;
 			m["invited"] = invited;
 			return m;
 		}
 
-		/// <summary>Changes a project's team under the store's lock: change(members) answers the call's data.</summary>
-		static JsonData changeTeam(Call call, string id, Func<JsonData, JsonData> change)
+		static JsonData team(Call call, JsonData record)
 		{
-			var user = call.User;
-			JsonData ownerEmail;
-			if (requireProject(call, id).TryGetValue("owner", out ownerEmail) && call.Store.AccountByEmail((string)ownerEmail) != null)
-				user = call.Store.AccountByEmail((string)ownerEmail);
-			return call.Store.UpdateRecords("teams", teams =>
+			var list = new JsonData();
+			list.SetJsonType(JsonType.Array);
+			foreach (var id in new[] { owner(record) }.Concat(members(record)).Distinct())
 			{
-				var team = teams.Cast<JsonData>().FirstOrDefault(t => (string)t["pid"] == id);
-				if (team == null)
-				{
-					team = new JsonData();
-					team["pid"] = id;
-					team["members"] = new JsonData();
-					team["members"].SetJsonType(JsonType.Array);
-					team["members"].Add(member(user, Owner, false));
-					teams.Add(team);
-				}
-				return change(team["members"]);
-			});
-		}
-
-		static JsonData find(JsonData members, string memberId)
-		{
-			return members.Cast<JsonData>().FirstOrDefault(m => m["member_id"].ToString() == memberId || m["user_id"].ToString() == memberId);
-		}
-
-		static void checkManager(Call call, JsonData members)
-		{
-			var me = members.Cast<JsonData>().FirstOrDefault(m => string.Equals((string)m["email"], call.User.Email, StringComparison.OrdinalIgnoreCase));
-			if (me == null || (int)me["access_level"] < 3)
-				throw new ApiException(amazon.lib.Result.AccessDenied, "only the owner and admins manage the team");
-		}
-
-		static JsonData entities(JsonData list)
-		{
+				var account = call.Store.AccountById(id);
+				if (account != null)
+					list.Add(entry(id, account.Email, account.FullName, access(record, id), false));
+			}
+			var invitations = array(record, "invitations");
+			for (int i = 0; i < invitations.Count; i++)
+				list.Add(entry(-(i + 1), (string)invitations[i]["email"], string.Empty, (int)invitations[i]["access"], true));
 			var data = new JsonData();
 			data["entities"] = list;
 			return data;
 		}
 
-		/// <summary>The project's team (members with their access; invited ones not yet joined).</summary>
+		/// <summary>The project's team: its owner, its members with their access, the e-mails invited.</summary>
 		[Api("project/team")]
 		[Api("license/team")]
 		static JsonData Team(Call call)
 		{
-			return changeTeam(call, pid(call), members => entities(members));
+			var user = call.User;
+			return change(call, pid(call), record => team(call, record));
 		}
 
-		/// <summary>Sets a field of the project ("title", "team_member_id": the owner's member, ...).</summary>
+		/// <summary>Sets a field of the project ("title", "team_member_id": the member who becomes its owner, ...).</summary>
 		[Api("project/edit")]
 		static JsonData Edit(Call call)
 		{
@@ -110,25 +140,23 @@ namespace Cloud
 			var field = call.Fields.FirstOrDefault(f => f.Key != "ticket" && f.Key != "project_id" && f.Key != "pid");
 			if (field.Key == null)
 				throw new ApiException(amazon.lib.Result.InvalidParameters, "no field to edit");
-			if (field.Key == "team_member_id")
-				changeTeam(call, id, members =>
-				{
-					checkManager(call, members);
-					var next = find(members, field.Value);
-					if (next == null)
-						throw new ApiException(amazon.lib.Result.UserUnknown, "no member " + field.Value);
-					foreach (JsonData m in members)
-						if ((int)m["access_level"] == Owner)
-							m["access_level"] = 3;
-					next["access_level"] = Owner;
-					return null;
-				});
-			call.Store.UpdateRecords("projects", projects =>
+			change(call, id, record =>
 			{
-				var project = projects.Cast<JsonData>().FirstOrDefault(p => isProject(p, id));
-				if (project == null)
-					throw new ApiException(amazon.lib.Result.ERROR_SERVER_OBJECT_NOT_FOUND, "no project " + id);
-				project[field.Key] = field.Value;
+				if (field.Key == "team_member_id")
+				{
+					if (user.Id != owner(record))
+						throw new ApiException(amazon.lib.Result.AccessDenied, "only the owner hands the project on");
+					int next = int.Parse(field.Value);
+					if (!members(record).Contains(next))
+						throw new ApiException(amazon.lib.Result.UserUnknown, "no member " + next);
+					int before = owner(record);
+					setMembers(record, members(record).Where(m => m != next).Concat(new[] { before }));
+					map(record, "access")[before.ToString()] = Admin;
+					record["owner"] = next;
+				}
+				else
+					record[field.Key] = field.Value;
+				record["updated"] = DateTime.UtcNow.ToString("s");
 				return 0;
 			});
 			CloudServer.Log("project " + id + ": " + field.Key + " = " + field.Value + " (by " + user.Email + ")");
@@ -141,22 +169,24 @@ namespace Cloud
 		{
 			string id = pid(call);
 			var user = call.User;
-			requireProject(call, id);
 			var pic = call.Files.FirstOrDefault(f => f.Name == "pic");
 			if (pic == null)
 				throw new ApiException(amazon.lib.Result.InvalidParameters, "no picture");
 			string name = "files/thumbnails/" + id + (pic.ContentType == "image/png" ? ".png" : ".jpg");
-			System.IO.Directory.CreateDirectory(System.IO.Path.Combine(call.Store.Folder, "files", "thumbnails"));
-			System.IO.File.WriteAllBytes(System.IO.Path.Combine(call.Store.Folder, name), pic.Content);
-			call.Store.UpdateRecords("projects", projects =>
+			change(call, id, record =>
 			{
-				projects.Cast<JsonData>().First(p => isProject(p, id))["thumbnail"] = call.Server.Url + "/" + name;
+				System.IO.Directory.CreateDirectory(System.IO.Path.Combine(call.Store.Folder, "files", "thumbnails"));
+				System.IO.File.WriteAllBytes(System.IO.Path.Combine(call.Store.Folder, name), pic.Content);
+				record["thumbnail"] = call.Server.Url + "/" + name;
 				return 0;
 			});
 			return null;
 		}
 
-		/// <summary>Invites e-mails (a JSON list; v3: one "email") with an access: accounts join, others wait invited.</summary>
+		/// <summary>
+		/// Invites e-mails (a JSON list; v3: one "email") with an access: an account joins the team, another e-mail
+		/// waits invited. A list with no e-mail, or with something that is not one, is refused.
+		/// </summary>
 		[Api("project/teamInvite2")]
 		[Api("project/teamInvite")]
 		static JsonData Invite(Call call)
@@ -165,7 +195,7 @@ namespace Cloud
 			var emails = call["invitations"] != null
 				? JsonMapper.ToObject(call["invitations"]).Cast<JsonData>().Select(e => ((string)e).Trim()).ToArray()
 				: new[] { call.Require("email").Trim() };
-			int access = int.Parse(call["access"] ?? call.Require("accessLevel"));
+			int level = int.Parse(call["access"] ?? call.Require("accessLevel"));
 			if (emails.Length == 0 || emails.Any(e => e.IndexOf('@') <= 0 || e.IndexOf('@') == e.Length - 1))
 				throw new ApiException(amazon.lib.Result.ERR_INVALID_SHARE_EMAIL, "not an e-mail: " + string.Join(", ", emails));
 			var data = new JsonData();
@@ -174,75 +204,115 @@ namespace Cloud
 				data[key] = new JsonData();
 				data[key].SetJsonType(JsonType.Array);
 			}
-			changeTeam(call, id, members =>
+			change(call, id, record =>
 			{
-				checkManager(call, members);
+				checkManager(call, record);
+				var invitations = array(record, "invitations");
 				foreach (var email in emails)
 				{
-					if (members.Cast<JsonData>().Any(m => string.Equals((string)m["email"], email, StringComparison.OrdinalIgnoreCase)))
-						continue;
 					var account = call.Store.AccountByEmail(email);
-					var entry = account != null ? member(account, access, false)
-						: member(new Account { Id = -(members.Count + 1), Email = email }, access, true);
-					members.Add(entry);
+					bool known = account != null
+						? account.Id == owner(record) || members(record).Contains(account.Id)
+						: invitations.Cast<JsonData>().Any(i => string.Equals((string)i["email"], email, StringComparison.OrdinalIgnoreCase));
+					if (known)
+						continue;
+					if (account != null)
+					{
+						setMembers(record, members(record).Concat(new[] { account.Id }));
+						map(record, "access")[account.Id.ToString()] = level;
+					}
+					else
+					{
+						var invitation = new JsonData();
+						invitation["email"] = email;
+						invitation["access"] = level;
+						invitations.Add(invitation);
+					}
 					var user = new JsonData();
 					user["email"] = email;
-					user["fullname"] = (string)entry["fullname"];
+					user["fullname"] = account != null ? account.FullName : string.Empty;
 					var item = new JsonData();
 					item["user"] = user;
 					data[account != null ? "added" : "invited"].Add(item);
 				}
 				var slots = new JsonData();
-				slots["busy"] = members.Count;
-				slots["total"] = Math.Max(members.Count, 10);
+				slots["busy"] = 1 + members(record).Count + invitations.Count;
+				slots["total"] = Math.Max((int)slots["busy"], 10);
 				data["slots"] = slots;
-				return null;
+				return 0;
 			});
-			CloudServer.Log("project " + id + ": invited " + string.Join(", ", emails) + " with access " + access);
+			CloudServer.Log("project " + id + ": invited " + string.Join(", ", emails) + " with access " + level);
 			return data;
 		}
 
-		/// <summary>Gives a member without access (of the licence) the view access.</summary>
-		[Api("project/share")]
-		static JsonData Share(Call call)
-		{
-			string memberId = call.Require("member_id");
-			return changeTeam(call, call.Require("pid"), members =>
-			{
-				checkManager(call, members);
-				var m = find(members, memberId);
-				if (m == null)
-					throw new ApiException(amazon.lib.Result.UserUnknown, "no member " + memberId);
-				m["access_level"] = Viewer;
-				return null;
-			});
-		}
-
-		/// <summary>A member's new access (NONE: out of the team); the owner's access does not change here.</summary>
+		/// <summary>Gives a member or an invited e-mail a new access (NONE: out of the team); the owner's stays.</summary>
 		[Api("project/teamEditAccess2")]
 		[Api("project/teamEditAccess")]
 		static JsonData EditAccess(Call call)
 		{
 			var rights = call["rights"] != null ? JsonMapper.ToObject(call["rights"]).Cast<JsonData>()
-				.Select(r => new { id = r["id"].ToString(), access = (int)r["accesslevel"] }).ToArray()
-				: new[] { new { id = call.Require("member_id"), access = int.Parse(call.Require("access")) } };
-			return changeTeam(call, pid(call), members =>
+				.Select(r => new { id = int.Parse(r["id"].ToString()), level = (int)r["accesslevel"] }).ToArray()
+				: new[] { new { id = int.Parse(call.Require("member_id")), level = int.Parse(call.Require("access")) } };
+			string project = pid(call);
+			return change(call, project, record =>
 			{
-				checkManager(call, members);
+				checkManager(call, record);
 				foreach (var right in rights)
 				{
-					var m = find(members, right.id);
-					if (m == null)
-						throw new ApiException(amazon.lib.Result.UserUnknown, "no member " + right.id);
-					if ((int)m["access_level"] == Owner)
-						throw new ApiException(amazon.lib.Result.AccessDenied, "the owner's access is the owner's");
-					if (right.access == NoAccess)
-						remove(members, m);
-					else
-						m["access_level"] = right.access;
-					CloudServer.Log("project team: " + (string)m["email"] + " access " + right.access);
+					setAccess(record, right.id, right.level);
+					CloudServer.Log("project " + project + ": member " + right.id + " access " + right.level);
 				}
-				return null;
+				return (JsonData)null;
+			});
+		}
+
+		static void setAccess(JsonData record, int id, int level)
+		{
+			if (id == owner(record))
+				throw new ApiException(amazon.lib.Result.AccessDenied, "the owner's access is the owner's");
+			if (id < 0)
+			{
+				var invitations = array(record, "invitations");
+				int i = -id - 1;
+				if (i >= invitations.Count)
+					throw new ApiException(amazon.lib.Result.UserUnknown, "no invitation " + id);
+				if (level == NoAccess)
+				{
+					var kept = invitations.Cast<JsonData>().Where((x, k) => k != i).ToList();
+					invitations.Clear();
+					foreach (var x in kept)
+						invitations.Add(x);
+				}
+				else
+					invitations[i]["access"] = level;
+				return;
+			}
+			if (!members(record).Contains(id))
+				throw new ApiException(amazon.lib.Result.UserUnknown, "no member " + id);
+			if (level == NoAccess)
+			{
+				setMembers(record, members(record).Where(m => m != id));
+				var levels = map(record, "access");
+				var rest = new JsonData();
+				rest.SetJsonType(JsonType.Object);
+				foreach (var key in levels.Keys.Where(k => k != id.ToString()))
+					rest[key] = levels[key];
+				record["access"] = rest;
+			}
+			else
+				map(record, "access")[id.ToString()] = level;
+		}
+
+		/// <summary>A member with no access to the project gets the view access.</summary>
+		[Api("project/share")]
+		static JsonData Share(Call call)
+		{
+			int memberId = int.Parse(call.Require("member_id"));
+			return change(call, call.Require("pid"), record =>
+			{
+				checkManager(call, record);
+				setAccess(record, memberId, Viewer);
+				return (JsonData)null;
 			});
 		}
 
@@ -250,24 +320,15 @@ namespace Cloud
 		[Api("project/teamPendingRemove")]
 		static JsonData PendingRemove(Call call)
 		{
-			string userId = call.Require("user_id");
-			return changeTeam(call, pid(call), members =>
+			int id = int.Parse(call.Require("user_id"));
+			return change(call, pid(call), record =>
 			{
-				checkManager(call, members);
-				var m = find(members, userId);
-				if (m == null || !(bool)m["invited"])
-					throw new ApiException(amazon.lib.Result.UserUnknown, "no invitation " + userId);
-				remove(members, m);
-				return null;
+				checkManager(call, record);
+				if (id >= 0)
+					throw new ApiException(amazon.lib.Result.UserUnknown, "no invitation " + id);
+				setAccess(record, id, NoAccess);
+				return (JsonData)null;
 			});
-		}
-
-		static void remove(JsonData members, JsonData m)
-		{
-			var kept = members.Cast<JsonData>().Where(x => x != m).ToList();
-			members.Clear();
-			foreach (var x in kept)
-				members.Add(x);
 		}
 
 		/// <summary>The members of a licence (the accounts its "members" name), each with its role in it.</summary>
@@ -288,11 +349,13 @@ namespace Cloud
 				var account = call.Store.AccountByEmail((string)email);
 				if (account == null)
 					continue;
-				var m = member(account, NoAccess, false);
-				m["role"] = roles != null && roles.Keys.Contains((string)email) ? (int)roles[(string)email] : CollaboratorRole;
+				var m = entry(account.Id, account.Email, account.FullName, NoAccess, false);
+				m["role"] = roles != null && roles.ContainsKey((string)email) ? (int)roles[(string)email] : CollaboratorRole;
 				list.Add(m);
 			}
-			return entities(list);
+			var data = new JsonData();
+			data["entities"] = list;
+			return data;
 		}
 	}
 }
