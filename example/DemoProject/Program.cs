@@ -7,7 +7,7 @@ using Bvh = SceneBuilder2.QuantizedBvh;
 // Makes the demo project the viewer ships (example/Viewer/StreamingAssets/demo_project): a small building of two
 // levels (slabs, walls, a room on each level) as a v4 project folder, written by the project's own code: 002 makes the
 // project and its contents (the scene definition, its blob, props.db with the objects' properties); 001's QuantizedBvh
-// builds the trees of objects and colliders. Usage: DemoProject.exe <folder> (made anew, it gets the project file
+// builds the trees of objects and colliders; a home view point. Usage: DemoProject.exe <folder> (made anew, it gets the project file
 // demo.vimproj and the project's folder demo beside it).
 static class DemoProject
 {
@@ -70,6 +70,9 @@ static class DemoProject
 				p.Prj4_UpdateContent(BlobName, Path.Combine(tmp, "scene.bin"), vib.db.ContentType.VIEWER_SCENE);
 				p.Prj4_UpdateContent(SceneDefName, Path.Combine(tmp, "scene"), vib.db.ContentType.VIEWER_SCENE_DEF);
 				p.Prj4_UpdateContent(PropsName, Path.Combine(tmp, "props.db"), vib.db.ContentType.VIEWER_PROPERTIES);
+				// the home view point: in front of the building's west side, at eye height, looking east at it
+				var camera = new CameraTransform { position = new vim.Vector3(-12, 1.7f, 0), forward = new vim.Vector3(1, 0, 0), up = new vim.Vector3(0, 1, 0) };
+				p.Prj4_HomeViewPoint = p.Prj4_AddUserViewPoint(new List<string> { "Home" }, new SViewPoint { guid = "demo-home", name = "Home", camera = camera });
 			}
 			Console.WriteLine("demo project written: " + folder);
 			return 0;

@@ -87,7 +87,7 @@ namespace UnityEngine
 			for (int i = 0; i < 4; i++) outCorners[i] = worldToCameraMatrix.MultiplyPoint3x4(ViewportToWorldPoint(new Vector3(pts[i].x, pts[i].y, z)));
 		}
 		public enum MonoOrStereoscopicEye { Left, Right, Mono }
-		public void Render() { current = this; SendMessage("OnPreRender", SendMessageOptions.DontRequireReceiver); SendMessage("OnPostRender", SendMessageOptions.DontRequireReceiver); current = null; }
+		public void Render() { current = this; SendMessage("OnPreCull", SendMessageOptions.DontRequireReceiver); SendMessage("OnPreRender", SendMessageOptions.DontRequireReceiver); SendMessage("OnPostRender", SendMessageOptions.DontRequireReceiver); current = null; }
 		public void RenderWithShader(Shader shader, string replacementTag) { Render(); }
 		public void SetReplacementShader(Shader shader, string replacementTag) { }
 		public void ResetReplacementShader() { }

@@ -39,7 +39,7 @@ namespace ui.screens
 				OriginalState = value;
 				if (!OriginalState)
 					Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.PROGRESS_SCREEN;
-				else
+				else if (Singleton<FeaturesController>.Instance.CurrentState == ScreensEnum.PROGRESS_SCREEN)	// an operation's end may have moved on
 					Singleton<FeaturesController>.Instance.RevertState();
 			}
 		}

@@ -1,0 +1,144 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Scene
+{
+	// Jobs 9 (the 3D scene) and 10 (navigation) through the viewer's start: the shipped demo project (two levels of
+	// slabs, walls and rooms) opened as fileToOpenUrl= opens it, its scene built by SceneBuilder2 on the StreamVIM
+	// stand-in, then the navigation mode picked and the camera moved with the host's keys and mouse.
+	[Collection("PlayerLoop")]
+	public class SceneTests
+	{
+		// The 3D button of the top toolbar, as a user presses it in the sheets gallery a fresh project opens in.
+		static void Press3d()
+		{
+			var toolbar = UnityEngine.Object.FindObjectOfType<SuperTopToolbar>();
+			((ui.common.Area)SceneStart.Get(toolbar, "mode3d")).FireOnClick();
+		}
+
+		static void OpenInto3d(SceneStart start, string project)
+		{
+			start.StartViewer(project);
+			Assert.True(SceneStart.RunUntil(() => Singleton.Opener.LoadedProject != null && SceneStart.State == "SHEETS_GALLERY_SCREEN"), SceneStart.State);
+			Press3d();
+		}
+
+		static class Singleton
+		{
+			public static ProjectOpener Opener { get { return aux.Singleton<ProjectOpener>.Instance; } }
+		}
+
+		[Fact]
+		public void OpeningTheDemoProjectBuildsItsSceneAtTheHomeViewPoint()
+		{
+			using (var start = new SceneStart())
+			{
+				OpenInto3d(start, start.DemoProject);
+				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SELECT_NAVIGATION_MODE_SCREEN"), SceneStart.State);
+
+				Assert.Equal("Demo building", Singleton.Opener.LoadedProject.Title);
+				Assert.True(SceneBuilder2.Instance.IsSceneLoaded);
+				Assert.Equal(new[] { "Slab L1", "Wall North L1", "Wall South L1", "Office 101", "Slab L2", "Wall North L2", "Meeting 201" },
+					SceneBuilder2.Instance.GetAllObjects().Select(o => o.def.name).ToArray());
+				var screen = UnityEngine.Object.FindObjectOfType<ui.screens.SelectNavigationModeScreen>();
+				((ui.common.Area)SceneStart.Get(screen, "nextButton")).FireOnClick();
+				PlayerLoopHost.Run(2);
+				Assert.Equal("SCENE_SCREEN", SceneStart.State);
+				// the camera stands at the project's home view point
+				Assert.True((aux.UnityHelpers.Camera3d.transform.position - new Vector3(-12, 1.7f, 0)).magnitude < 1e-3f, aux.UnityHelpers.Camera3d.transform.position.ToString());
+				Assert.True(Vector3.Angle(aux.UnityHelpers.Camera3d.transform.forward, Vector3.right) < 0.1f, aux.UnityHelpers.Camera3d.transform.forward.ToString());
+
+				// the colliders answer from their geometry: straight down from above, the upper room's top, which
+				// carries its properties from props.db
+				SceneBuilder2.RaycastHitObj hit;
+				Assert.True(SceneBuilder2.Instance.Raycast(new Ray(new Vector3(0, 10, 0), Vector3.down), out hit, 100f));
+				var obj = (SceneBuilder2.Obj)hit.obj;
+				Assert.Equal("Meeting 201", obj.GetColliderDef().name);
+				Assert.Equal(4.2f, hit.distance, 3);
+				string level;
+				Assert.True(obj.GetProperty("Level", out level));
+				Assert.Equal("Level 2", level);
+			}
+		}
+
+		[Fact]
+		public void AProjectWhoseSceneFileIsMissingTellsWhichFile()
+		{
+			using (var start = new SceneStart())
+			{
+				var scene = Path.Combine(Path.GetDirectoryName(start.DemoProject), "demo", ".scene", "viewer", "scene");
+				File.Delete(scene);
+				OpenInto3d(start, start.DemoProject);
+				var progress = UnityEngine.Object.FindObjectOfType<ui.screens.ProgressScreenController>();
+				var information = (ui.common.Element)SceneStart.Get(progress, "information");
+				Assert.True(SceneStart.RunUntil(() => information.Title != null && information.Title.Contains("Could not find file")), information.Title);
+				Assert.Contains(scene, information.Title);
+				Assert.Null(SceneBuilder2.Instance == null ? null : (object)SceneBuilder2.Instance.GetSceneDef());
+			}
+		}
+
+		[Fact]
+		public void TheNavigationModePickedMovesAndTurnsTheCameraWithKeysAndMouse()
+		{
+			using (var start = new SceneStart())
+			{
+				OpenInto3d(start, start.DemoProject);
+				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SELECT_NAVIGATION_MODE_SCREEN"), SceneStart.State);
+
+				// pick Revit, then Game, and go on to the scene
+				var screen = UnityEngine.Object.FindObjectOfType<ui.screens.SelectNavigationModeScreen>();
+				var items = (ui.common.RadioGroupItem[])SceneStart.Get(SceneStart.Get(screen, "navigationModeRadioGroup"), "items");
+				items[(int)settings.NavigationModeEnum.Revit].holder.FireOnClick();
+				PlayerLoopHost.Run(1);
+				Assert.Equal(settings.NavigationModeEnum.Revit, SettingsService.Instance.CurrentSettings.NavigationMode);
+				items[(int)settings.NavigationModeEnum.Game].holder.FireOnClick();
+				((ui.common.Area)SceneStart.Get(screen, "nextButton")).FireOnClick();
+				PlayerLoopHost.Run(2);
+				Assert.Equal(settings.NavigationModeEnum.Game, SettingsService.Instance.CurrentSettings.NavigationMode);
+				Assert.Equal("SCENE_SCREEN", SceneStart.State);
+				Assert.False(SettingsService.Instance.CurrentSettings.ShowNavigationModeOn3D);
+
+				// W held: each frame the camera flies forward by its speed times the frame's time
+				var camera = aux.Singleton<AdvancedCamera>.Instance;
+				var rig = SceneStart.Rig;
+				Input.HostPress(KeyCode.W);
+				PlayerLoopHost.Run(2);
+				float step = camera.ClampSpeed(camera.flySpeedNormal.maxForwardSpeed * camera.ConstantSpeedFactor) * Time.deltaTime;
+				for (int i = 0; i < 3; i++)
+				{
+					var before = rig.position;
+					PlayerLoopHost.Run(1);
+					var moved = rig.position - before;
+					Assert.True((moved - Vector3.right * step).magnitude < 1e-3f, moved + " for " + step);
+				}
+				// while the camera moves the 3D camera draws the seven objects with their meshes (a box of 24 vertices)
+				var drawn = PlayerLoopHost.Drawn.Where(d => d.camera != null && d.camera.name == "MainCamera").ToList();
+				Assert.Equal(7, drawn.Count);
+				Assert.All(drawn, d => Assert.Equal(24, d.mesh.vertices.Length));
+				Assert.Contains(drawn, d => (d.matrix.MultiplyPoint3x4(Vector3.zero) - new Vector3(0, 4.4f, 3.9f)).magnitude < 1e-4f);
+				Input.HostRelease(KeyCode.W);
+				PlayerLoopHost.Run(2);
+				var stopped = rig.position;
+				PlayerLoopHost.Run(2);
+				Assert.Equal(stopped, rig.position);
+
+				// the right mouse button held and the mouse moved 20 pixels right: the body turns right towards
+				// 20 x 0.1 (the mouse axis) x the camera's sensitivity x the user's mouse sensitivity degrees, smoothly
+				// (it stops smoothing within 5.1 degrees: a quaternion dot of 0.999)
+				float target = 20 * 0.1f * camera.inputSettings.sensitivityX * SettingsService.Instance.CurrentSettings.MouseSensitivity;
+				float yaw = rig.eulerAngles.y;
+				Input.HostPress(KeyCode.Mouse1);
+				PlayerLoopHost.Run(2);
+				Input.mousePosition += new Vector3(20, 0, 0);
+				PlayerLoopHost.Run(60);
+				Input.HostRelease(KeyCode.Mouse1);
+				PlayerLoopHost.Run(1);
+				float turned = Mathf.DeltaAngle(yaw, rig.eulerAngles.y);
+				Assert.True(turned > target - 5.2f && turned <= target + 0.01f, turned + " towards " + target);
+			}
+		}
+	}
+}
