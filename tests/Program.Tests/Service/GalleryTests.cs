@@ -54,7 +54,7 @@ namespace Program.Tests.Service
 				LogIn("bo@example.org", "secret");
 				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
 				ServiceLinkTests.RunUntil(() => Elements().Count > 0, 5000);
-				Assert.Equal(new string[0], Elements().Select(e => e.Title).ToArray());
+				Assert.Equal(new[] { "Harbour office" }, Elements().Select(e => e.Title).ToArray());
 			}
 		}
 	}
