@@ -44,17 +44,69 @@ namespace Program.Tests.Service
 			return path;
 		}
 
+		/// <summary>A cloud project the stand-in holds (owner and members by account id), with one revision.</summary>
+		internal static void AddCloudProject(CloudStart start, string id, string title, int owner, params int[] members)
+		{
+			start.Cloud.Store.UpdateRecords("projects", records =>
+			{
+				var r = new LitJson.JsonData();
+				r["id"] = id;
+				r["title"] = title;
+				r["owner"] = owner;
+				var m = new LitJson.JsonData();
+				m.SetJsonType(LitJson.JsonType.Array);
+				foreach (var member in members)
+					m.Add(member);
+				r["members"] = m;
+				r["created"] = "2026-01-05T10:00:00";
+				var rev = new LitJson.JsonData();
+				rev["number"] = 1;
+				rev["size"] = 2048;
+				rev["author"] = owner;
+				rev["created"] = "2026-01-05T10:00:00";
+				var revs = new LitJson.JsonData();
+				revs.Add(rev);
+				r["revisions"] = revs;
+				return records.Add(r);
+			});
+		}
+
+		/// <summary>Picks an item of one of the gallery's combo boxes (its id) as a user clicks it.</summary>
+		internal static void Pick(string comboPath, int id)
+		{
+			var combo = UnityEngine.GameObject.Find(comboPath).GetComponent<ExpandableComboBox>();
+			combo.Items.Find(id).holder.FireOnClick();
+			UnityEngine.PlayerLoopHost.Run(2);
+		}
+
+		internal static string[] Shown()
+		{
+			var controller = ProjectsScreen.Instance.Controller;
+			return Elements().Where(controller.HasBeenPassedFilter).Select(e => e.Title).OrderBy(t => t).ToArray();
+		}
+
+		// The gallery lists the local projects of the working folder and the cloud projects the account sees; the storage
+		// filter narrows the list to the local or the cloud ones.
 		[Fact]
-		public void TheGalleryListsTheLocalProjectsOfTheWorkingFolder()
+		public void TheGalleryListsLocalAndCloudProjectsAndItsFilterNarrowsThem()
 		{
 			using (var start = new CloudStart())
 			{
 				MakeLocalProject(start, "Harbour office");
+				AddCloudProject(start, "p-school", "Riverside school", 1);
+				AddCloudProject(start, "p-bridge", "Old bridge", 2, 1);
+				AddCloudProject(start, "p-other", "Not shared", 2);
 				start.StartViewer();
 				LogIn("bo@example.org", "secret");
 				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
-				ServiceLinkTests.RunUntil(() => Elements().Count > 0, 5000);
-				Assert.Equal(new string[0], Elements().Select(e => e.Title).ToArray());
+
+				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 3), string.Join(", ", Elements().Select(e => e.Title)));
+				Assert.Equal(new[] { "Harbour office", "Old bridge", "Riverside school" }, Shown());
+
+				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 2);	// local
+				Assert.Equal(new[] { "Harbour office" }, Shown());
+				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 1);	// cloud
+				Assert.Equal(new[] { "Old bridge", "Riverside school" }, Shown());
 			}
 		}
 	}

@@ -1,0 +1,179 @@
+// Part of the cloud stand-in (see CloudServer.cs): the projects an account sees in its gallery and what it does to
+// them there (list, archive, remove, unsubscribe), kept in projects.json, one record a project:
+// {"id", "title", "owner": account id, "members": [account ids], "archived", "frozen", "created", "updated" (UTC),
+//  "revisions": [{"number", "size", "description", "comment", "author": account id, "created"}]}.
+using System;
+using System.Linq;
+using LitJson;
+
+namespace Cloud
+{
+	static class ProjectListApi
+	{
+		static bool has(JsonData record, string key)
+		{
+			return record.IsObject && record.ContainsKey(key);
+		}
+
+		static bool flag(JsonData record, string key)
+		{
+			return has(record, key) && record[key].IsBoolean && (bool)record[key];
+		}
+
+		static int owner(JsonData record)
+		{
+			return has(record, "owner") ? (int)record["owner"] : 0;
+		}
+
+		/// <summary>Whether the account sees the project: its owner or a member.</summary>
+		static bool sees(JsonData record, Account account)
+		{
+			if (owner(record) == account.Id)
+				return true;
+			if (!has(record, "members") || !record["members"].IsArray)
+				return false;
+			foreach (JsonData m in record["members"])
+				if ((int)m == account.Id)
+					return true;
+			return false;
+		}
+
+		static JsonData find(JsonData records, string id)
+		{
+			foreach (JsonData r in records)
+				if ((string)r["id"] == id)
+					return r;
+			return null;
+		}
+
+		static JsonData latestRevision(JsonData record)
+		{
+			JsonData latest = null;
+			if (has(record, "revisions") && record["revisions"].IsArray)
+				foreach (JsonData rev in record["revisions"])
+					if (latest == null || (int)rev["number"] > (int)latest["number"])
+						latest = rev;
+			return latest;
+		}
+
+		/// <summary>A project as the list gives it (what ListProjects reads).</summary>
+		static JsonData describe(Call call, JsonData record, Account account)
+		{
+			var data = new JsonData();
+			data["id"] = (string)record["id"];
+			data["title"] = (string)record["title"];
+			data["archived"] = flag(record, "archived");
+			data["frozen"] = flag(record, "frozen");
+			data["accessLevel"] = owner(record) == account.Id ? (int)amazon.lib.ProjectAccess.ADMIN : (int)amazon.lib.ProjectAccess.COLLABORATE;
+			var ownerAccount = call.Store.AccountById(owner(record));
+			var ownerData = new JsonData();
+			ownerData["id"] = owner(record);
+			ownerData["fullname"] = ownerAccount != null ? ownerAccount.FullName : string.Empty;
+			data["owner"] = ownerData;
+			data["created"] = has(record, "created") ? (string)record["created"] : string.Empty;
+			data["updated"] = has(record, "updated") ? (string)record["updated"] : data["created"];
+			var rev = latestRevision(record);
+			if (rev != null)
+			{
+				var revision = new JsonData();
+				revision["number"] = (int)rev["number"];
+				revision["size"] = has(rev, "size") ? (long)(int)rev["size"] : 0L;
+				revision["description"] = has(rev, "description") ? (string)rev["description"] : string.Empty;
+				data["revision"] = revision;
+			}
+			return data;
+		}
+
+		/// <summary>The account's projects, a page of them (page from 0; limit 0: all): {"count", "data": [...]}.</summary>
+		[Api("project/getList")]
+		static JsonData GetList(Call call)
+		{
+			var account = call.User;
+			int page, limit;
+			int.TryParse(call["page"], out page);
+			int.TryParse(call["limit"], out limit);
+			var records = call.Store.ReadRecords("projects");
+			var seen = records.Cast<JsonData>().Where(r => sees(r, account)).ToList();
+			var list = new JsonData();
+			list.SetJsonType(JsonType.Array);
+			foreach (var r in limit > 0 ? seen.Skip(page * limit).Take(limit) : seen)
+				list.Add(describe(call, r, account));
+			var data = new JsonData();
+			data["count"] = seen.Count;
+			data["data"] = list;
+			return data;
+		}
+
+		/// <summary>The owner archives a project (it stays listed, archived).</summary>
+		[Api("project/archive")]
+		static JsonData Archive(Call call)
+		{
+			var account = call.User;
+			string id = call.Require("project_id");
+			call.Store.UpdateRecords("projects", records =>
+			{
+				var r = find(records, id);
+				if (r == null || !sees(r, account))
+					throw new ApiException(amazon.lib.Result.KEY_NOT_FOUND, "no project " + id);
+				if (owner(r) != account.Id)
+					throw new ApiException(amazon.lib.Result.AccessDenied, "only the owner archives a project");
+				r["archived"] = true;
+				return r;
+			});
+			CloudServer.Log("project archived: " + id);
+			return null;
+		}
+
+		/// <summary>The owner removes a project for good.</summary>
+		[Api("project/remove")]
+		static JsonData Remove(Call call)
+		{
+			var account = call.User;
+			string id = call.Require("project_id");
+			call.Store.UpdateRecords("projects", records =>
+			{
+				var r = find(records, id);
+				if (r == null || !sees(r, account))
+					throw new ApiException(amazon.lib.Result.KEY_NOT_FOUND, "no project " + id);
+				if (owner(r) != account.Id)
+					throw new ApiException(amazon.lib.Result.AccessDenied, "only the owner removes a project");
+				var kept = new JsonData();
+				kept.SetJsonType(JsonType.Array);
+				foreach (JsonData other in records)
+					if (other != r)
+						kept.Add(other);
+				records.Clear();
+				foreach (JsonData other in kept)
+					records.Add(other);
+				return r;
+			});
+			CloudServer.Log("project removed: " + id);
+			return null;
+		}
+
+		/// <summary>A member leaves a project (the owner cannot).</summary>
+		[Api("project/unsubscribe")]
+		static JsonData Unsubscribe(Call call)
+		{
+			var account = call.User;
+			string id = call.Require("project_id");
+			call.Store.UpdateRecords("projects", records =>
+			{
+				var r = find(records, id);
+				if (r == null || !sees(r, account))
+					throw new ApiException(amazon.lib.Result.KEY_NOT_FOUND, "no project " + id);
+				if (owner(r) == account.Id)
+					throw new ApiException(amazon.lib.Result.AccessDenied, "the owner cannot leave the project");
+				var members = new JsonData();
+				members.SetJsonType(JsonType.Array);
+				foreach (JsonData m in r["members"])
+					if ((int)m != account.Id)
+						members.Add((int)m);
+				r["members"] = members;
+				return r;
+			});
+			CloudServer.Log("project left: " + id + " by " + account.Email);
+			return null;
+		}
+	}
+}
