@@ -1,0 +1,59 @@
+using System;
+using Program.Tests.Cloud;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Tools
+{
+	// The tools on the model (jobs 11-16) as far as they go without a scene: the README's start (the cloud stand-in,
+	// the viewer, signed in with the sample account), then the toolbar's and the menu's buttons as a user presses them.
+	[Collection("PlayerLoop")]
+	public class ToolbarTests
+	{
+		static object Button(string screen, string field)
+		{
+			return CloudStart.Get(CloudStart.Instance(screen), field);
+		}
+
+		static object RightPanelChild()
+		{
+			return CloudStart.Get(CloudStart.Instance("ui.screens.RightPanel"), "Child");
+		}
+
+		// Job 11: the minimap opens from the scene only; from the projects gallery (no scene open) the map button
+		// leaves the state as it is.
+		[Fact]
+		public void TheMapButtonWithNoSceneLeavesTheGallery()
+		{
+			using (var start = new CloudStart())
+			{
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
+
+				CloudStart.Click(Button("ui.screens.MainToolbar", "mapMode"));
+
+				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
+				Assert.True((bool)CloudStart.Get(CloudStart.Instance("iGUIMinimap"), "Minimized"));
+			}
+		}
+
+		// Job 16: the view points button puts the view points panel in the right panel; job 14: the objects button
+		// puts the layers window there.
+		[Fact]
+		public void TheViewPointsAndObjectsButtonsFillTheRightPanel()
+		{
+			using (var start = new CloudStart())
+			{
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+
+				CloudStart.Click(Button("ui.screens.MainToolbar", "viewPoints"));
+				Assert.Same(CloudStart.Instance("ui.panel.ViewPointsPanel"), RightPanelChild());
+
+				CloudStart.Click(Button("ui.screens.MainMenu", "objects"));
+				Assert.Same(CloudStart.Instance("layers.LayersWindow"), RightPanelChild());
+			}
+		}
+	}
+}
