@@ -282,8 +282,11 @@ namespace UnityEngine.UI
 		public enum MovementType { Unrestricted, Elastic, Clamped }
 		public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
 		[Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
-		public RectTransform content { get; set; }
-		public RectTransform viewport { get; set; }
+		// serialized as the scene holds them (the host's Boot gives each its object)
+		[SerializeField] RectTransform m_Content, m_Viewport;
+		[SerializeField] Scrollbar m_HorizontalScrollbar, m_VerticalScrollbar;
+		public RectTransform content { get { return m_Content; } set { m_Content = value; } }
+		public RectTransform viewport { get { return m_Viewport; } set { m_Viewport = value; } }
 		public bool horizontal { get; set; } = true;
 		public bool vertical { get; set; } = true;
 		public MovementType movementType { get; set; } = MovementType.Elastic;
@@ -291,8 +294,8 @@ namespace UnityEngine.UI
 		public bool inertia { get; set; } = true;
 		public float decelerationRate { get; set; } = 0.135f;
 		public float scrollSensitivity { get; set; } = 1f;
-		public Scrollbar horizontalScrollbar { get; set; }
-		public Scrollbar verticalScrollbar { get; set; }
+		public Scrollbar horizontalScrollbar { get { return m_HorizontalScrollbar; } set { m_HorizontalScrollbar = value; } }
+		public Scrollbar verticalScrollbar { get { return m_VerticalScrollbar; } set { m_VerticalScrollbar = value; } }
 		public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
 		public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
 		public Vector2 velocity { get; set; }

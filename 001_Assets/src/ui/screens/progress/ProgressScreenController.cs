@@ -39,8 +39,8 @@ namespace ui.screens
 				OriginalState = value;
 				if (!OriginalState)
 					Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.PROGRESS_SCREEN;
-				else
-					Singleton<FeaturesController>.Instance.RevertState();
+				else if (Singleton<FeaturesController>.Instance.CurrentState == ScreensEnum.PROGRESS_SCREEN)
+					Singleton<FeaturesController>.Instance.RevertState();	// unless the finished process went on to its screen
 			}
 		}
 
