@@ -1,0 +1,71 @@
+using System.Linq;
+using ui.common;
+using ui.text;
+using Xunit;
+
+namespace Program.Tests.Cloud
+{
+	// Job 2 (sign in, sign out) through the viewer's start against the cloud stand-in: the login screen's fields and
+	// button as a user uses them.
+	[Collection("PlayerLoop")]
+	public class SignInTests
+	{
+		[Fact]
+		public void AnAccountLogsInAtTheLoginScreenAndTheNextStartRestoresItsSession()
+		{
+			using (var start = new CloudStart())
+			{
+				start.StartViewer();
+				Assert.Equal("MODAL_SCREEN", CloudStart.State);
+
+				CloudStart.LogIn("bo@example.org", "secret");
+
+				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
+				Assert.True((bool)CloudStart.Get(CloudStart.Instance("ui.screens.LoginScreen"), "Minimized"));
+				Assert.Equal(new[] { "bo@example.org" }, start.Cloud.Store.SessionEmails());
+
+				start.StartViewer();
+
+				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
+				Assert.Equal("bo@example.org", vim.UserInfo.CurrentUser.EMail);
+			}
+		}
+
+		[Fact]
+		public void AWrongPasswordLeavesTheLoginScreenWithItsError()
+		{
+			using (var start = new CloudStart())
+			{
+				start.StartViewer();
+
+				CloudStart.LogIn("bo@example.org", "wrong");
+
+				var screen = CloudStart.Instance("ui.screens.LoginScreen");
+				Assert.Equal("MODAL_SCREEN", CloudStart.State);
+				Assert.False((bool)CloudStart.Get(screen, "Minimized"));
+				Assert.Equal(aux.UserText.loginInformationHasExpired, ((Element)CloudStart.Get(screen, "errorMessage")).Title);
+				Assert.Empty(start.Cloud.Store.SessionEmails());
+			}
+		}
+	
+		// The account toolbar's menu: its logout item ends the session (the cloud closes it) and shows the login screen.
+		[Fact]
+		public void TheAccountMenuLogsOut()
+		{
+			using (var start = new CloudStart())
+			{
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
+
+				var items = UnityEngine.Object.FindObjectOfType<AccountToolbar>().GetComponent<ComboBox>().Items;
+				CloudStart.Click(items.Find((int)AccountToolbarItemsEnum.ItemLogout).holder);
+
+				Assert.Equal("MODAL_SCREEN", CloudStart.State);
+				Assert.False((bool)CloudStart.Get(CloudStart.Instance("ui.screens.LoginScreen"), "Minimized"));
+				Assert.Null(vim.UserInfo.CurrentUser);
+				Assert.Empty(start.Cloud.Store.SessionEmails());
+			}
+		}
+	}
+}
