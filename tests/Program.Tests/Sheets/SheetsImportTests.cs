@@ -9,6 +9,7 @@ using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 using UnityEngine;
 using Xunit;
+using Program.Tests.Cloud;
 
 namespace Program.Tests.Sheets
 {
@@ -56,63 +57,32 @@ namespace Program.Tests.Sheets
 			return path;
 		}
 
-		// Starts the viewer signed in (a stored session that a local server takes), answers the next file dialog with
-		// the file, presses the gallery's import button and runs the frames the import takes.
+		// Starts the viewer (the README's start: the cloud stand-in, then the viewer), logs in, answers the next file
+		// dialog with the file, presses the gallery's import button and runs the frames the import takes.
 		static void ImportFromTheStart(Func<string, string> makeFile, Action<string> check)
 		{
-			int port;
-			var listener = Program.Tests.Amazonlib.LocalServer.Start(out port);
-			var server = System.Threading.Tasks.Task.Run(() =>
+			using (var start = new CloudStart())
 			{
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+
+				var answers = Path.Combine(start.ViewerFolder, "dialog-answers.txt");
+				File.WriteAllText(answers, makeFile(start.ViewerFolder) + "\n");
+				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
 				try
 				{
-					while (true)
-					{
-						var ctx = listener.GetContext();
-						var ok = System.Text.Encoding.UTF8.GetBytes("{\"result\":0}");
-						ctx.Response.OutputStream.Write(ok, 0, ok.Length);
-						ctx.Response.Close();
-					}
-				}
-				catch (System.Net.HttpListenerException) { }
-				catch (ObjectDisposedException) { }
-			});
-			var data = Path.Combine(Path.GetTempPath(), "viewer-sheets-" + Guid.NewGuid().ToString("N"));
-			try
-			{
-				var streamingAssets = Path.Combine(data, "Data", "StreamingAssets");
-				Directory.CreateDirectory(streamingAssets);
-				File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "viewer.config"),
-					Path.Combine(streamingAssets, "viewer.config"));
-				PlayerLoopHost.Reset();
-				PlayerLoopHost.FixedDeltaTime = 0.05f;
-				PlayerLoopHost.SetDataFolder(data);
-				PlayerPrefs.SetString("cloud.last.login", "bo@example.org");
-				PlayerPrefs.SetString("cloud.last.ticket.v.4.0", "Bo&token&&42");
-				PlayerPrefs.SetString("cloud.last.region", "{\"id\":\"local\",\"url\":\"http://127.0.0.1:" + port + "\"}");
-				Application.platform = RuntimePlatform.OSXPlayer;
-				global::Viewer.Boot.CreateScene();
-				PlayerLoopHost.Run(10);
-
-				var answers = Path.Combine(data, "dialog-answers.txt");
-				File.WriteAllText(answers, makeFile(data) + "\n");
-				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
-				var gallery = Instance("DocumentsGallery");
-				((UnityEngine.UI.Button)Member(gallery, "importSheets")).onClick.Invoke();
-				// the frames until the progress screen leaves (no project is open yet: the toolbar then goes back to
-				// the projects gallery a frame later)
-				var features = Instance("application.logic.FeaturesController");
-				PlayerLoopHost.Step();
-				for (int frame = 0; frame < 30 && Member(features, "CurrentState").ToString() == "PROGRESS_SCREEN"; frame++)
+					((UnityEngine.UI.Button)Member(Instance("DocumentsGallery"), "importSheets")).onClick.Invoke();
+					// the frames until the progress screen leaves (no project is open yet: the toolbar then goes back
+					// to the projects gallery a frame later)
 					PlayerLoopHost.Step();
-				check(data);
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
-				listener.Stop();
-				amazon.lib.Web.ServerUrl = null;
-				vim.UserInfo.CurrentUser = null;
+					for (int frame = 0; frame < 30 && CloudStart.State == "PROGRESS_SCREEN"; frame++)
+						PlayerLoopHost.Step();
+					check(start.ViewerFolder);
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
+				}
 			}
 		}
 
@@ -121,7 +91,7 @@ namespace Program.Tests.Sheets
 		{
 			ImportFromTheStart(MakePdf, data =>
 			{
-				Assert.Equal("SHEETS_IMPORT_SCREEN", Member(Instance("application.logic.FeaturesController"), "CurrentState").ToString());
+				Assert.Equal("SHEETS_IMPORT_SCREEN", CloudStart.State);
 				var items = ((IEnumerable)Member(Instance("SheetsImport"), "items")).Cast<object>().ToList();
 				Assert.Equal(2, items.Count);
 				Assert.Equal(new[] { "Sheet A-101", "Sheet A-102" }, items.Select(i => (string)Member(i, "sheetName")).ToArray());
@@ -153,7 +123,7 @@ namespace Program.Tests.Sheets
 					return path;
 				}, data =>
 				{
-					Assert.Equal("SHEETS_GALLERY_SCREEN", Member(Instance("application.logic.FeaturesController"), "CurrentState").ToString());
+					Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
 					Assert.Empty((IEnumerable)Member(Instance("SheetsImport"), "items"));
 					Assert.Contains("not in PDF format", error);
 				});
