@@ -47,7 +47,7 @@ namespace vib
 				return true;
 			}
 
-			// removed from the current revision on (true), or nothing to remove
+			// removed from the current revision on
 			public bool Remove()
 			{
 				if (project == null || project.storage == null || project.currentProjectRev == null)
@@ -160,27 +160,6 @@ namespace vib
 			}
 			raise(OnDocumentListAdded, new List<IDocument> { vp });
 			return vp;
-		}
-
-		// removes the documents (view points, sheets, ...) one by one; told the result and those removed
-		public void RemoveBatch(List<IDocument> documents, Action<ResultInfo, List<IDocument>> completed)
-		{
-			var removed = new List<IDocument>();
-			var result = new ResultInfo(Result.Ok, null);
-			foreach (var document in documents)
-			{
-				try
-				{
-					document.Remove();
-					removed.Add(document);
-				}
-				catch (Exception e)
-				{
-					result = new ResultInfo(Result.Error_Ungrouped, e.Message);
-				}
-			}
-			if (completed != null)
-				completed(result, removed);
 		}
 	}
 }
