@@ -58,5 +58,44 @@ namespace Program.Tests.Cloud
 				Assert.Equal("Password: wrong password", ((Element)CloudStart.Get(profile, "errorPassword")).label.text);
 			}
 		}
+	
+		// The avatar: a picture picked through the profile's avatar button (the system's open file dialog) is uploaded
+		// when the profile is saved, and the account's avatar is then the cloud's copy of it.
+		[Fact]
+		public void APictureChosenAsAvatarIsUploadedWhenTheProfileIsSaved()
+		{
+			using (var start = new CloudStart())
+			{
+				System.IO.Directory.CreateDirectory(start.ViewerFolder);
+				var picture = System.IO.Path.Combine(start.ViewerFolder, "me.png");
+				System.IO.File.WriteAllBytes(picture, OnePixelPng);
+				var answers = System.IO.Path.Combine(start.ViewerFolder, "dialogs.txt");
+				System.IO.File.WriteAllText(answers, picture + "\n");
+				System.Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
+				try
+				{
+					start.StartViewer();
+					CloudStart.LogIn("bo@example.org", "secret");
+					var items = UnityEngine.Object.FindObjectOfType<AccountToolbar>().GetComponent<ComboBox>().Items;
+					CloudStart.Click(items.Find((int)AccountToolbarItemsEnum.ItemProfile).holder);
+					var profile = UnityEngine.Object.FindObjectOfType<ProfileScreen>();
+
+					CloudStart.Click(CloudStart.Get(profile, "changeAvatarBtn"));
+					CloudStart.Click(CloudStart.Get(profile, "saveProfile"));
+
+					var account = start.Cloud.Store.AccountByEmail("bo@example.org");
+					Assert.NotNull(account.Avatar);
+					Assert.Equal(OnePixelPng, System.IO.File.ReadAllBytes(start.Cloud.Store.PublicFile(account.Avatar)));
+					Assert.Equal(start.Cloud.Url + "/" + account.Avatar, vim.UserInfo.CurrentUser.AvatarUrl);
+				}
+				finally
+				{
+					System.Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
+				}
+			}
+		}
+
+		static readonly byte[] OnePixelPng = System.Convert.FromBase64String(
+			"iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
 	}
 }
