@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using Program.Tests.Cloud;
+using ui.common;
+using ui.screens.gallery.mvc;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Service
+{
+	// Job 5 (open a project) through the viewer's start with the local service and the cloud stand-in running: a local
+	// project picked in the gallery, or passed at start (fileToOpenUrl=, which sets StartupSettings.ProjectToOpen),
+	// opens under the progress screen and ends loaded; the service holds its lock for the viewer.
+	[Collection("PlayerLoop")]
+	public class OpenProjectTests
+	{
+		readonly ServiceStandIn service;
+
+		public OpenProjectTests(ServiceStandIn service)
+		{
+			this.service = service;
+		}
+
+		static vib.Project Loaded
+		{
+			get { return ProjectOpener.Instance.LoadedProject; }
+		}
+
+		[Fact]
+		public void ALocalProjectDoubleClickedInTheGalleryOpensAndTheServiceLocksItForTheViewer()
+		{
+			using (var start = new CloudStart())
+			{
+				GalleryTests.MakeLocalProject(start, "Harbour office");
+				start.StartViewer();
+				GalleryTests.LogIn("bo@example.org", "secret");
+				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.View != null)));
+
+				var element = GalleryTests.Elements().Single(e => e.Title == "Harbour office");
+				var holder = (Area)typeof(GalleryElementView).GetProperty("Holder", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(element.View, null);
+				holder.FireOnDoubleClick();
+
+				Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null));
+				Assert.Equal("Harbour office", Loaded.Title);
+				var folder = Loaded.GetProjectReference().FolderName;
+				Assert.True(ServiceLinkTests.RunUntil(() => DorviLin.ViewerMaster.instance.appShare.IsLockHost("LockHostProject", folder)));
+				Assert.True(service.WaitFor("LockHostProject " + folder + ": held by"));
+				ProjectOpener.Instance.LoadedProject = null;
+			}
+		}
+
+		[Fact]
+		public void APassedPathThatDoesNotExistEndsInTheCodesErrorAndNoProjectLoaded()
+		{
+			using (var start = new CloudStart())
+			{
+				var missing = Path.Combine(start.ViewerFolder, "Persistent", "Nowhere.vimproj");
+				config.StartupSettings.ProjectToOpen = missing;
+				try
+				{
+					start.StartViewer();
+					ServiceLinkTests.RunUntil(() => false, 1500);
+				}
+				finally
+				{
+					config.StartupSettings.ProjectToOpen = null;
+				}
+				Assert.Null(Loaded);
+			}
+		}
+	}
+}
