@@ -44,9 +44,9 @@ namespace Program.Tests.Service
 				Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null));
 				Assert.Equal("Harbour office", Loaded.Title);
 				var folder = Loaded.GetProjectReference().FolderName;
+				Assert.True(service.WaitFor("LockHostProject " + folder + ": held by"), string.Join("\n", service.Output));
 				Assert.True(ServiceLinkTests.RunUntil(() => DorviLin.ViewerMaster.instance.appShare.IsLockHost("LockHostProject", folder)));
-				Assert.True(service.WaitFor("LockHostProject " + folder + ": held by"));
-				ProjectOpener.Instance.LoadedProject = null;
+				DorviLin.ViewerMaster.instance.LoadedProjectUnLock();
 			}
 		}
 
