@@ -104,6 +104,31 @@ namespace Cloud
 			return data;
 		}
 
+		/// <summary>One project, as the list gives it, its latest revision with its author (what GetHeader reads).</summary>
+		[Api("project/get")]
+		static JsonData Get(Call call)
+		{
+			var account = call.User;
+			string id = call.Require("project_id");
+			var r = find(call.Store.ReadRecords("projects"), id);
+			if (r == null || !sees(r, account))
+				throw new ApiException(amazon.lib.Result.KEY_NOT_FOUND, "no project " + id);
+			var data = describe(call, r, account);
+			var rev = latestRevision(r);
+			if (rev != null)
+			{
+				var author = call.Store.AccountById(has(rev, "author") ? (int)rev["author"] : owner(r));
+				var a = new JsonData();
+				a["id"] = author != null ? author.Id : 0;
+				a["firstname"] = author != null ? author.FirstName : string.Empty;
+				a["lastname"] = author != null ? author.LastName : string.Empty;
+				a["fullname"] = author != null ? author.FullName : string.Empty;
+				data["revision"]["author"] = a;
+				data["revision"]["project_version"] = "v4.00";
+			}
+			return data;
+		}
+
 		/// <summary>The owner archives a project (it stays listed, archived).</summary>
 		[Api("project/archive")]
 		static JsonData Archive(Call call)

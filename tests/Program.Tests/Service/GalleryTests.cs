@@ -109,5 +109,51 @@ namespace Program.Tests.Service
 				Assert.Equal(new[] { "Old bridge", "Riverside school" }, Shown());
 			}
 		}
+
+		static T Field<T>(object target, string name)
+		{
+			return (T)CloudStart.Get(target, name);
+		}
+
+		/// <summary>Clicks a button of an element's view (its edit menu), then OK in the confirmation that asks.</summary>
+		static void ClickAndConfirm(GalleryElementModel element, string button)
+		{
+			Field<Area>(element.View, button).FireOnClick();
+			UnityEngine.PlayerLoopHost.Run(2);
+			Field<Element>(CloudStart.Instance("MessageBoxWindow"), "okButton").FireOnClick();
+			UnityEngine.PlayerLoopHost.Run(5);
+		}
+
+		// The owner deletes a cloud project from its element: the stand-in archives it and the gallery shows it archived
+		// (among the inactive projects, no longer among the cloud ones). Clearing a local project's cache removes its folder and its element.
+		[Fact]
+		public void ArchivingACloudProjectAndClearingALocalOneChangeTheCloudAndTheFolder()
+		{
+			using (var start = new CloudStart())
+			{
+				var local = MakeLocalProject(start, "Harbour office");
+				AddCloudProject(start, "p-school", "Riverside school", 1);
+				start.StartViewer();
+				LogIn("bo@example.org", "secret");
+				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 2 && Elements().All(e => e.View != null)));
+
+				ClickAndConfirm(Elements().Single(e => e.Title == "Riverside school"), "deleteElement");
+				var record = start.Cloud.Store.ReadRecords("projects")[0];
+				Assert.True((bool)record["archived"]);
+				var school = (ProjectElementModel)Elements().Single(e => e.Title == "Riverside school");
+				Assert.Equal(aux.UserText.Archived, school.DetailInformation);
+				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 1);	// cloud: the active cloud projects
+				Assert.Empty(Shown());
+				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 4);	// inactive: archived or suspended
+				Assert.Equal(new[] { "Riverside school" }, Shown());
+
+				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 2);	// local
+				var harbour = Elements().Single(e => e.Title == "Harbour office");
+				Assert.True(ServiceLinkTests.RunUntil(() => harbour.View != null));
+				ClickAndConfirm(harbour, "clearCacheElement");
+				Assert.False(Directory.Exists(Path.ChangeExtension(local, null)));
+				Assert.DoesNotContain("Harbour office", Elements().Select(e => e.Title));
+			}
+		}
 	}
 }
