@@ -129,6 +129,47 @@ namespace Cloud
 			return data;
 		}
 
+		/// <summary>A project's revisions, newest first, all on one page: {"pages": 1, "data": [...]} (ProjectRevJson).</summary>
+		[Api("project/getRevisions")]
+		static JsonData GetRevisions(Call call)
+		{
+			var account = call.User;
+			string id = call.Require("project_id");
+			var r = find(call.Store.ReadRecords("projects"), id);
+			if (r == null || !sees(r, account))
+				throw new ApiException(amazon.lib.Result.KEY_NOT_FOUND, "no project " + id);
+			int page;
+			int.TryParse(call["page"], out page);
+			var list = new JsonData();
+			list.SetJsonType(JsonType.Array);
+			if (page == 0 && has(r, "revisions") && r["revisions"].IsArray)
+				foreach (var rev in r["revisions"].Cast<JsonData>().OrderByDescending(x => (int)x["number"]))
+				{
+					var author = call.Store.AccountById(has(rev, "author") ? (int)rev["author"] : owner(r));
+					var a = new JsonData();
+					a["id"] = author != null ? author.Id : 0;
+					a["email"] = author != null ? author.Email : string.Empty;
+					a["firstname"] = author != null ? author.FirstName : string.Empty;
+					a["lastname"] = author != null ? author.LastName : string.Empty;
+					a["fullname"] = author != null ? author.FullName : string.Empty;
+					var item = new JsonData();
+					item["id"] = (int)rev["number"];
+					item["number"] = (int)rev["number"];
+					item["author"] = a;
+					DateTime created;
+					item["created"] = has(rev, "created") && DateTime.TryParse((string)rev["created"], out created) ? created.ToString("yyyy-MM-dd HH:mm:ss") : string.Empty;
+					item["notes"] = has(rev, "comment") ? (string)rev["comment"] : string.Empty;
+					item["description"] = has(rev, "description") ? (string)rev["description"] : string.Empty;
+					item["project_version"] = "v4.00";
+					item["size"] = has(rev, "size") ? (int)rev["size"] : 0;
+					list.Add(item);
+				}
+			var data = new JsonData();
+			data["pages"] = 1;
+			data["data"] = list;
+			return data;
+		}
+
 		/// <summary>The owner archives a project (it stays listed, archived).</summary>
 		[Api("project/archive")]
 		static JsonData Archive(Call call)

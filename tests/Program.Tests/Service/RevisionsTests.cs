@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Linq;
+using Program.Tests.Cloud;
+using ui.common;
+using ui.screens;
+using ui.screens.gallery.mvc;
+using ui.screens.revisions;
+using Xunit;
+
+namespace Program.Tests.Service
+{
+	// Job 6 (a cloud project's revision history) through the viewer's start with the cloud stand-in: the gallery's
+	// "show log" button on the focused cloud project opens the revisions screen, which lists the stand-in's revisions.
+	[Collection("PlayerLoop")]
+	public class RevisionsTests
+	{
+		[Fact]
+		public void TheHistoryOfACloudProjectListsTheStandInsRevisions()
+		{
+			using (var start = new CloudStart())
+			{
+				GalleryTests.AddCloudProject(start, "p-school", "Riverside school", 1);
+				start.Cloud.Store.UpdateRecords("projects", records =>
+				{
+					var rev = new LitJson.JsonData();
+					rev["number"] = 2;
+					rev["size"] = 4096;
+					rev["author"] = 2;
+					rev["created"] = "2026-02-01T09:30:00";
+					rev["comment"] = "roof";
+					return records[0]["revisions"].Add(rev);
+				});
+				start.StartViewer();
+				GalleryTests.LogIn("bo@example.org", "secret");
+				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Count == 1));
+
+				ProjectsScreen.Instance.Controller.FocusedItem = GalleryTests.Elements()[0];	// a click on the element
+				((Area)CloudStart.Get(ProjectsScreen.Instance, "showLog")).FireOnClick();
+				UnityEngine.PlayerLoopHost.Run(5);
+
+				Assert.Equal("PROJECT_REVISINS_SCREEN", CloudStart.State);
+				var panel = (RevisionsHistoryPanel)CloudStart.Get(ProjectRevisionsScreen.Instance, "panel");
+				Assert.True(ServiceLinkTests.RunUntil(() => panel.LatestRevision != null));
+				var revisions = ((IDictionary<long, RevisionModel>)CloudStart.Get(panel, "revisions")).Values;
+				Assert.Equal(new[] { "1 Bo Lind", "2 Ann Berg" }, revisions.Select(r => r.Revision + " " + r.Author).OrderBy(s => s).ToArray());
+				Assert.Equal(2, panel.LatestRevision.Revision);
+			}
+		}
+	}
+}
