@@ -1,0 +1,137 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+using UnityEngine;
+using Xunit;
+using Program.Tests.Cloud;
+
+namespace Program.Tests.Sheets
+{
+	// The sheets gallery's import from the viewer's start: the gallery's import button, the open file dialog (its
+	// stand-in answers with the file queued here), the PDF described in the progress screen, the import screen.
+	[Collection("PlayerLoop")]
+	public class SheetsImportTests
+	{
+		static readonly Assembly Viewer001 = typeof(aux.Singleton<>).Assembly;
+
+		static object Instance(string typeName)
+		{
+			return UnityEngine.Object.FindObjectOfType(Viewer001.GetType(typeName));
+		}
+
+		static object Member(object target, string name)
+		{
+			var type = target.GetType();
+			var property = type.GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+			if (property != null)
+				return property.GetValue(target, null);
+			for (; type != null; type = type.BaseType)
+			{
+				var field = type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				if (field != null)
+					return field.GetValue(target);
+			}
+			throw new MissingMemberException(target.GetType().Name, name);
+		}
+
+		// A PDF of two sheets, each titled in large letters over smaller notes and a frame.
+		static string MakePdf(string folder)
+		{
+			var builder = new PdfDocumentBuilder();
+			var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+			foreach (var number in new[] { "A-101", "A-102" })
+			{
+				var page = builder.AddPage(PageSize.A4, false);
+				page.DrawRectangle(new PdfPoint(20, 20), 800, 550, 4);
+				page.AddText("Sheet " + number, 28, new PdfPoint(60, 500), font);
+				page.AddText("notes", 10, new PdfPoint(60, 60), font);
+			}
+			var path = Path.Combine(folder, "plans.pdf");
+			File.WriteAllBytes(path, builder.Build());
+			return path;
+		}
+
+		// Starts the viewer (the README's start: the cloud stand-in, then the viewer), logs in, answers the next file
+		// dialog with the file, presses the gallery's import button and runs the frames the import takes.
+		static void ImportFromTheStart(Func<string, string> makeFile, Action<string> check)
+		{
+			using (var start = new CloudStart())
+			{
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+
+				var answers = Path.Combine(start.ViewerFolder, "dialog-answers.txt");
+				File.WriteAllText(answers, makeFile(start.ViewerFolder) + "\n");
+				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
+				try
+				{
+					((UnityEngine.UI.Button)Member(Instance("DocumentsGallery"), "importSheets")).onClick.Invoke();
+					// the frames until the progress screen leaves (no project is open yet: the toolbar then goes back
+					// to the projects gallery a frame later)
+					PlayerLoopHost.Step();
+					for (int frame = 0; frame < 30 && CloudStart.State == "PROGRESS_SCREEN"; frame++)
+						PlayerLoopHost.Step();
+					check(start.ViewerFolder);
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
+				}
+			}
+		}
+
+		[Fact]
+		public void APdfOfTwoPagesGivesTwoSheetsToImportWithPreviewsRenderedFromIt()
+		{
+			ImportFromTheStart(MakePdf, data =>
+			{
+				Assert.Equal("SHEETS_IMPORT_SCREEN", CloudStart.State);
+				var items = ((IEnumerable)Member(Instance("SheetsImport"), "items")).Cast<object>().ToList();
+				Assert.Equal(2, items.Count);
+				Assert.Equal(new[] { "Sheet A-101", "Sheet A-102" }, items.Select(i => (string)Member(i, "sheetName")).ToArray());
+				foreach (var item in items)
+				{
+					// the preview: the landscape page drawn (its frame and title dark on white)
+					var preview = new Texture2D(2, 2);
+					Assert.True(preview.LoadImage(File.ReadAllBytes((string)Member(item, "thumbPath"))));
+					Assert.True(preview.width > preview.height);
+					var pixels = preview.GetPixels32();
+					Assert.Contains(pixels, p => p.r < 100 && p.g < 100 && p.b < 100);
+					Assert.Contains(pixels, p => p.r == 255 && p.g == 255 && p.b == 255);
+				}
+			});
+		}
+
+		[Fact]
+		public void AFileThatIsNoPdfIsToldAndLeavesTheImportInTheGallery()
+		{
+			string error = null;
+			Application.LogCallback onLog = (message, stack, type) => { if (type == LogType.Error && message.Contains("notes.pdf")) error = message; };
+			Application.logMessageReceived += onLog;
+			try
+			{
+				ImportFromTheStart(data =>
+				{
+					var path = Path.Combine(data, "notes.pdf");
+					File.WriteAllText(path, "not a PDF");
+					return path;
+				}, data =>
+				{
+					Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
+					Assert.Empty((IEnumerable)Member(Instance("SheetsImport"), "items"));
+					Assert.Contains("not in PDF format", error);
+				});
+			}
+			finally
+			{
+				Application.logMessageReceived -= onLog;
+			}
+		}
+	}
+}
