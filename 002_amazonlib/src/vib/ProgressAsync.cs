@@ -97,10 +97,14 @@ namespace vib
 			}
 		}
 
+		// reported when the operation or its counts change (the RPC link sets them before each message, which set reports:
+		// an unchanged operation must not report the last message again)
 		public void setOperation(int operation, long state, long total)
 		{
 			lock (sync)
 			{
+				if (this.operation == operation && this.state == state && this.total == total)
+					return;
 				this.operation = operation;
 				this.state = state;
 				this.total = total;
@@ -174,7 +178,7 @@ namespace vib
 		public bool TaskEnded
 		{
 			get { return taskEnded; }
-			set { taskEnded = value; if (value) doUpdate(); }
+			set { taskEnded = value; }
 		}
 	}
 
