@@ -311,10 +311,11 @@ namespace UnityEngine
 	}
 	public static class QualitySettings
 	{
-		static int level = 3;
+		// The player keeps the chosen level for its next start, as the Unity player does (in its preferences).
+		const string levelKey = "UnityGraphicsQuality";
 		public static string[] names { get; set; } = { "Fastest", "Fast", "Simple", "Good", "Beautiful", "Fantastic" };
-		public static int GetQualityLevel() { return level; }
-		public static void SetQualityLevel(int index) { level = Mathf.Clamp(index, 0, names.Length - 1); }
+		public static int GetQualityLevel() { return PlayerPrefs.GetInt(levelKey, 3); }
+		public static void SetQualityLevel(int index) { PlayerPrefs.SetInt(levelKey, Mathf.Clamp(index, 0, names.Length - 1)); }
 		public static void SetQualityLevel(int index, bool applyExpensiveChanges) { SetQualityLevel(index); }
 		public static float shadowDistance { get; set; } = 150f;
 		public static int antiAliasing { get; set; }
@@ -392,10 +393,11 @@ namespace UnityEngine
 		public static void Blit(Texture source, RenderTexture dest, Material mat) { }
 		public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
 		public static void Blit(Texture source, Material mat) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
-		public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
+		// nothing renders: the host keeps the calls of the frame (PlayerLoopHost.Drawn)
+		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { PlayerLoopHost.Draw(mesh, matrix, material, null); }
+		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { PlayerLoopHost.Draw(mesh, matrix, material, camera); }
+		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { PlayerLoopHost.Draw(mesh, matrix, material, camera); }
+		public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { PlayerLoopHost.Draw(mesh, Matrix4x4.TRS(position, rotation, Vector3.one), material, null); }
 		public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
 		public static void DrawTexture(Rect screenRect, Texture texture) { }
 		public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
