@@ -48,19 +48,20 @@ namespace vib
 			}
 
 			// removed from the current revision on
-			public void Remove()
+			public bool Remove()
 			{
 				if (project == null || project.storage == null || project.currentProjectRev == null)
-					return;
+					return false;
 				lock (project.db4)
 				{
 					var part = project.db4.Table<db.DocumentPart>().Where(p => p.uuid == UUID).FirstOrDefault();
 					if (part == null)
-						return;
+						return false;
 					part.removed_project_revision_id = project.currentProjectRev.id;
 					project.db4.Update(part);
 				}
 				raise(OnDocumentListRemoved, new List<IDocument> { this });
+				return true;
 			}
 		}
 
@@ -159,27 +160,6 @@ namespace vib
 			}
 			raise(OnDocumentListAdded, new List<IDocument> { vp });
 			return vp;
-		}
-
-		// removes the documents (view points, sheets, ...) one by one; told the result and those removed
-		public void RemoveBatch(List<IDocument> documents, Action<ResultInfo, List<IDocument>> completed)
-		{
-			var removed = new List<IDocument>();
-			var result = new ResultInfo(Result.Ok, null);
-			foreach (var document in documents)
-			{
-				try
-				{
-					document.Remove();
-					removed.Add(document);
-				}
-				catch (Exception e)
-				{
-					result = new ResultInfo(Result.Error_Ungrouped, e.Message);
-				}
-			}
-			if (completed != null)
-				completed(result, removed);
 		}
 	}
 }
