@@ -196,6 +196,16 @@ namespace vib
 			}
 		}
 
+		// a PDF sheet's files: the PDF (its drawing, drawn by the vector document processor) and its thumbnail
+		public class SheetPagesContent : CadContent
+		{
+			public SheetPagesContent(Project project, int id, db.DocumentContentType type, db.DocumentContentSubType subType, byte[] location, db.Responce responce = null)
+				: base(project, id, type, subType, location, responce)
+			{
+				subtypes = new[] { ContentSubtype.RASTER, ContentSubtype.imgThumb };
+			}
+		}
+
 		// a file to fetch for a content: where it goes locally, where it is in the cloud, its location
 		public class RequestContentItem
 		{

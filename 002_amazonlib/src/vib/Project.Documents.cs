@@ -115,14 +115,17 @@ namespace vib
 			public void RestoreRevision(db.ProjectRev rev)
 			{
 				var old = project.queryDocumentContent(id, db.DocumentContentType.PATH, rev);
+				db.DocumentContent pages;
+				lock (project.db4)
+					pages = old == null ? null : project.db4.Find<db.DocumentContent>(old.content_id);
 				if (old != null)
-					project.setSheetContent(this, old.sub_type, old.location);
+					project.setSheetContent(this, old.sub_type, old.location, pages.page, pages.rotation);
 			}
 
 			// the sheet's drawing becomes that page of a PDF (its file and its thumbnail copied into the project folder)
 			public void UpdatePDF(string thumbPath, string filePath, int pageIndex, string ocr, int rotation)
 			{
-				project.setSheetContent(this, db.DocumentContentSubType.NONE, project.copySheetFiles(uuid, thumbPath, filePath));
+				project.setSheetContent(this, db.DocumentContentSubType.PAGES, project.copySheetFiles(uuid, thumbPath, filePath), pageIndex, rotation);
 				BodyType = BodyTypeEnum.Pages;
 				PageNumber = pageIndex;
 				Rotation = rotation;

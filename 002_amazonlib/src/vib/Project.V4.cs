@@ -295,6 +295,8 @@ namespace vib
 		{
 			if (subType == db.DocumentContentSubType.SHEET)
 				return new SheetTilesContent(this, id, type, subType, location, responce);
+			if (subType == db.DocumentContentSubType.PAGES)
+				return new SheetPagesContent(this, id, type, subType, location, responce);
 			return new CadContent(this, id, type, subType, location, responce);
 		}
 

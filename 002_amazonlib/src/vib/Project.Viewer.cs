@@ -320,6 +320,15 @@ namespace vib
 			var tiles = queryDocumentContent(row.id, db.DocumentContentType.PATH, rev);
 			s.Body = tiles == null ? null : createDocumentContent(tiles.id, row.type, tiles.type, tiles.sub_type, tiles.location, tiles);
 			s.BodyType = tiles != null && tiles.sub_type == db.DocumentContentSubType.SHEET ? Sheet.BodyTypeEnum.Tiles : Sheet.BodyTypeEnum.LEGACY;
+			if (tiles != null && tiles.sub_type == db.DocumentContentSubType.PAGES)
+			{
+				db.DocumentContent pages;
+				lock (db4)
+					pages = db4.Find<db.DocumentContent>(tiles.content_id);
+				s.BodyType = Sheet.BodyTypeEnum.Pages;
+				s.PageNumber = pages.page;
+				s.Rotation = pages.rotation;
+			}
 			return s;
 		}
 
@@ -378,7 +387,7 @@ namespace vib
 			var location = copySheetFiles(row.uuid, thumbPath, filePath);
 			lock (db4)
 				db4.Insert(new db.DocumentContent { uuid = Guid.NewGuid().ToString("N"), document_id = row.id, project_revision_id = row.created_project_revision_id,
-					type = db.DocumentContentType.PATH, sub_type = db.DocumentContentSubType.NONE, location = location });
+					type = db.DocumentContentType.PATH, sub_type = db.DocumentContentSubType.PAGES, location = location, page = pageIndex, rotation = rotation });
 			var sheet = loadSheet(row);
 			sheet.BodyType = Sheet.BodyTypeEnum.Pages;
 			sheet.PageNumber = pageIndex;
@@ -405,7 +414,7 @@ namespace vib
 		}
 
 		// the sheet's drawing in the current revision becomes that content
-		internal void setSheetContent(Sheet sheet, db.DocumentContentSubType subType, byte[] location)
+		internal void setSheetContent(Sheet sheet, db.DocumentContentSubType subType, byte[] location, int page = 0, int rotation = 0)
 		{
 			int rev = currentProjectRev == null ? 0 : currentProjectRev.id;
 			lock (db4)
@@ -413,11 +422,13 @@ namespace vib
 				var row = db4.Table<db.DocumentContent>().Where(r => r.document_id == sheet.id && r.type == db.DocumentContentType.PATH && r.project_revision_id == rev).FirstOrDefault();
 				if (row == null)
 					db4.Insert(new db.DocumentContent { uuid = Guid.NewGuid().ToString("N"), document_id = sheet.id, project_revision_id = rev,
-						type = db.DocumentContentType.PATH, sub_type = subType, location = location });
+						type = db.DocumentContentType.PATH, sub_type = subType, location = location, page = page, rotation = rotation });
 				else
 				{
 					row.sub_type = subType;
 					row.location = location;
+					row.page = page;
+					row.rotation = rotation;
 					db4.Update(row);
 				}
 			}

@@ -57,14 +57,27 @@ namespace Program.Tests.Sheets
 			return path;
 		}
 
-		// Starts the viewer (the README's start: the cloud stand-in, then the viewer), logs in, answers the next file
-		// dialog with the file, presses the gallery's import button and runs the frames the import takes.
+		// The README's start (the cloud and service stand-ins, then the viewer): logs in, opens a local project from the
+		// projects gallery, goes to the sheets (the toolbar's 2D button), answers the next file dialog with the file,
+		// presses the gallery's import button and runs the frames the import takes.
 		static void ImportFromTheStart(Func<string, string> makeFile, Action<string> check)
 		{
 			using (var start = new CloudStart())
 			{
+				// a name of its own: the gallery may still list the projects of an earlier start's working folder
+				string name = "Harbour office " + Guid.NewGuid().ToString("N").Substring(0, 6);
+				Program.Tests.Service.GalleryTests.MakeLocalProject(start, name);
 				start.StartViewer();
 				CloudStart.LogIn("bo@example.org", "secret");
+				Program.Tests.Service.ServiceLinkTests.RunUntil(() => Program.Tests.Service.GalleryTests.Elements().Any(e => e.Title == name), 5000);
+				Program.Tests.Service.GalleryTests.Elements().First(e => e.Title == name).Action();
+				for (int frame = 0; frame < 300 && CloudStart.State != "SCENE_SCREEN"; frame++)
+				{
+					PlayerLoopHost.Step();
+					System.Threading.Thread.Sleep(10);
+				}
+				CloudStart.Click(CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "mode2d"));
+				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
 
 				var answers = Path.Combine(start.ViewerFolder, "dialog-answers.txt");
 				File.WriteAllText(answers, makeFile(start.ViewerFolder) + "\n");
@@ -72,11 +85,7 @@ namespace Program.Tests.Sheets
 				try
 				{
 					((UnityEngine.UI.Button)Member(Instance("DocumentsGallery"), "importSheets")).onClick.Invoke();
-					// the frames until the progress screen leaves (no project is open yet: the toolbar then goes back
-					// to the projects gallery a frame later)
-					PlayerLoopHost.Step();
-					for (int frame = 0; frame < 30 && CloudStart.State == "PROGRESS_SCREEN"; frame++)
-						PlayerLoopHost.Step();
+					PlayerLoopHost.Run(10);
 					check(start.ViewerFolder);
 				}
 				finally
@@ -105,6 +114,18 @@ namespace Program.Tests.Sheets
 					Assert.Contains(pixels, p => p.r < 100 && p.g < 100 && p.b < 100);
 					Assert.Contains(pixels, p => p.r == 255 && p.g == 255 && p.b == 255);
 				}
+
+				// Done: the project holds two sheets, each a page of the PDF, and the gallery lists them
+				((UnityEngine.UI.Button)Member(Instance("SheetsImport"), "Done")).onClick.Invoke();
+				PlayerLoopHost.Run(10);
+				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
+				var sheets = ProjectOpener.Instance.LoadedProject.Prj4_GetListSheets().OrderBy(sheet => sheet.PageNumber).ToList();
+				Assert.Equal(new[] { "Sheet A-101", "Sheet A-102" }, sheets.Select(sheet => sheet.Name).ToArray());
+				Assert.Equal(new[] { 0, 1 }, sheets.Select(sheet => sheet.PageNumber).ToArray());
+				Assert.True(File.Exists(sheets[1].Body.FullLocalPath(vib.Project.ContentSubtype.RASTER)));
+				var listed = new System.Collections.Generic.List<string>();
+				((DocumentNode)Member(Instance("DocumentsGallery"), "tree")).RunAction(node => { if (node.isFile) listed.Add(node.name); });
+				Assert.Equal(new[] { "Sheet A-101", "Sheet A-102" }, listed.OrderBy(n => n).ToArray());
 			});
 		}
 

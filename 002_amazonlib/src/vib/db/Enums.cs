@@ -48,6 +48,7 @@ namespace vib.db
 	{
 		NONE,
 		SHEET,
+		PAGES,	// a page of a PDF (DocumentContent.page, .rotation)
 	}
 
 	public enum DocumentType

@@ -101,6 +101,9 @@ namespace vib.db
 		public DocumentContentSubType sub_type { get; set; }
 		public byte[] location { get; set; }
 		public int link_responce { get; set; }
+		// a PDF sheet's page and its quarter turns (sub_type PAGES)
+		public int page { get; set; }
+		public int rotation { get; set; }
 	}
 
 	[Table("documentpart")]
