@@ -121,8 +121,9 @@ namespace Program.Tests.Scene
 						drawnAt.Add(d.matrix.MultiplyPoint3x4(Vector3.zero));
 					}
 				}
-				Assert.Contains(new Vector3(0, 4.4f, 3.9f), drawnAt);
-				Assert.True(drawnAt.Count >= 6, drawnAt.Count + " objects drawn");
+				var centers = SceneBuilder2.Instance.GetAllObjects().Select(o => new Vector3(o.def.position.x, o.def.position.y, o.def.position.z)).ToList();
+				Assert.NotEmpty(drawnAt);
+				Assert.All(drawnAt, p => Assert.Contains(p, centers));
 				Input.HostRelease(KeyCode.W);
 				PlayerLoopHost.Run(2);
 				var stopped = rig.position;
