@@ -100,7 +100,7 @@ namespace UnityEngine
 				foreach (var b in Behaviours()) if (b.m_on && b.m_started) CallMessage(b, "LateUpdate", null);
 				Render();
 				var frameEvents = new List<Event>(events); events.Clear();
-				frameEvents.Add(new Event { type = EventType.Repaint });
+				frameEvents.Add(new Event { type = EventType.Repaint, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) });	// where the mouse is, in GUI space
 				foreach (var e in frameEvents)
 				{
 					OnGUI(new Event { type = EventType.Layout, mousePosition = e.mousePosition });
