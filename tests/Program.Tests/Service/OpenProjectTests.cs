@@ -51,6 +51,48 @@ namespace Program.Tests.Service
 		}
 
 		[Fact]
+		public void ALocalProjectPassedAtStartOpensToTheLoadedState()
+		{
+			using (var start = new CloudStart())
+			{
+				config.StartupSettings.ProjectToOpen = GalleryTests.MakeLocalProject(start, "Depot");
+				try
+				{
+					start.StartViewer();
+					Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null));
+				}
+				finally
+				{
+					config.StartupSettings.ProjectToOpen = null;
+				}
+				Assert.Equal("Depot", Loaded.Title);
+			}
+		}
+
+		// A cloud project picked in the gallery syncs through the service: the viewer takes the project's database
+		// lock (LockHostDB) and asks the service for the uploader, which is the WPF GUI and does not run here; the
+		// service answers none, so the sync ends without a project loaded.
+		[Fact]
+		public void ACloudProjectSyncRunsToTheServiceWhichHasNoUploader()
+		{
+			using (var start = new CloudStart())
+			{
+				GalleryTests.AddCloudProject(start, "p-school", "Riverside school", 1);
+				start.StartViewer();
+				GalleryTests.LogIn("bo@example.org", "secret");
+				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.View != null)));
+				var element = GalleryTests.Elements().Single();
+				var holder = (Area)typeof(GalleryElementView).GetProperty("Holder", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(element.View, null);
+				holder.FireOnDoubleClick();
+
+				Assert.True(ServiceLinkTests.RunUntil(() => service.WaitFor("no uploader", 0), 15000));
+				Assert.True(service.WaitFor("LockHostDB "));
+				ServiceLinkTests.RunUntil(() => false, 1000);
+				Assert.Null(Loaded);
+			}
+		}
+
+		[Fact]
 		public void APassedPathThatDoesNotExistEndsInTheCodesErrorAndNoProjectLoaded()
 		{
 			using (var start = new CloudStart())

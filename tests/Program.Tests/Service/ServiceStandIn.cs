@@ -54,13 +54,14 @@ namespace Program.Tests.Service
 		public bool WaitFor(string text, int timeoutMs = 10000)
 		{
 			var clock = Stopwatch.StartNew();
-			while (clock.ElapsedMilliseconds < timeoutMs)
+			do
 			{
 				lock (Output)
 					if (Output.Exists(l => l.Contains(text)))
 						return true;
 				Thread.Sleep(20);
 			}
+			while (clock.ElapsedMilliseconds < timeoutMs);
 			return false;
 		}
 
