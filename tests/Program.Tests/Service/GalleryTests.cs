@@ -23,6 +23,13 @@ namespace Program.Tests.Service
 			UnityEngine.PlayerLoopHost.Run(10);
 		}
 
+		/// <summary>A new start knows no project yet: the library's project list (static, one a process) is emptied.</summary>
+		internal static void ForgetProjects()
+		{
+			var list = (System.Collections.IList)typeof(amazon.lib.RevisionControl).GetField("projectsList", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+			list.Clear();
+		}
+
 		internal static List<GalleryElementModel> Elements()
 		{
 			var list = new List<GalleryElementModel>();
@@ -92,6 +99,7 @@ namespace Program.Tests.Service
 		{
 			using (var start = new CloudStart())
 			{
+				ForgetProjects();
 				MakeLocalProject(start, "Harbour office");
 				AddCloudProject(start, "p-school", "Riverside school", 1);
 				AddCloudProject(start, "p-bridge", "Old bridge", 2, 1);
@@ -131,6 +139,7 @@ namespace Program.Tests.Service
 		{
 			using (var start = new CloudStart())
 			{
+				ForgetProjects();
 				var local = MakeLocalProject(start, "Harbour office");
 				AddCloudProject(start, "p-school", "Riverside school", 1);
 				start.StartViewer();

@@ -15,6 +15,7 @@ namespace Program.Tests.Service
 		{
 			using (var start = new CloudStart())
 			{
+				GalleryTests.ForgetProjects();
 				start.StartViewer();
 				GalleryTests.LogIn("bo@example.org", "secret");
 				var toolbar = CloudStart.Instance("SuperTopToolbar");

@@ -32,6 +32,7 @@ namespace Program.Tests.Service
 		{
 			using (var start = new CloudStart())
 			{
+				GalleryTests.ForgetProjects();
 				GalleryTests.MakeLocalProject(start, "Harbour office");
 				start.StartViewer();
 				GalleryTests.LogIn("bo@example.org", "secret");
@@ -55,6 +56,7 @@ namespace Program.Tests.Service
 		{
 			using (var start = new CloudStart())
 			{
+				GalleryTests.ForgetProjects();
 				config.StartupSettings.ProjectToOpen = GalleryTests.MakeLocalProject(start, "Depot");
 				try
 				{
@@ -77,6 +79,7 @@ namespace Program.Tests.Service
 		{
 			using (var start = new CloudStart())
 			{
+				GalleryTests.ForgetProjects();
 				GalleryTests.AddCloudProject(start, "p-school", "Riverside school", 1);
 				start.StartViewer();
 				GalleryTests.LogIn("bo@example.org", "secret");
@@ -97,6 +100,7 @@ namespace Program.Tests.Service
 		{
 			using (var start = new CloudStart())
 			{
+				GalleryTests.ForgetProjects();
 				var missing = Path.Combine(start.ViewerFolder, "Persistent", "Nowhere.vimproj");
 				config.StartupSettings.ProjectToOpen = missing;
 				try

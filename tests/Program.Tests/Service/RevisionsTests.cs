@@ -19,6 +19,7 @@ namespace Program.Tests.Service
 		{
 			using (var start = new CloudStart())
 			{
+				GalleryTests.ForgetProjects();
 				GalleryTests.AddCloudProject(start, "p-school", "Riverside school", 1);
 				start.Cloud.Store.UpdateRecords("projects", records =>
 				{
