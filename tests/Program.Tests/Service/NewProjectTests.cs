@@ -32,7 +32,7 @@ namespace Program.Tests.Service
 				Assert.True(ServiceLinkTests.RunUntil(() => ProjectOpener.Instance.LoadedProject != null));
 				Assert.Equal("Depot", ProjectOpener.Instance.LoadedProject.Title);
 				Assert.True(Directory.Exists(Path.Combine(start.ViewerFolder, "Persistent", "P_Depot")));
-				DorviLin.ViewerMaster.instance.LoadedProjectUnLock();
+				OpenProjectTests.CloseLoaded();
 			}
 		}
 	}

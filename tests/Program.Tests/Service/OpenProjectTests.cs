@@ -22,6 +22,13 @@ namespace Program.Tests.Service
 			this.service = service;
 		}
 
+		/// <summary>What the viewer's quit would free: the project's lock at the service and its issues (static).</summary>
+		internal static void CloseLoaded()
+		{
+			DorviLin.ViewerMaster.instance.LoadedProjectUnLock();
+			vim.Marker.api.CloseProject();
+		}
+
 		static vib.Project Loaded
 		{
 			get { return ProjectOpener.Instance.LoadedProject; }
@@ -47,7 +54,7 @@ namespace Program.Tests.Service
 				var folder = Loaded.GetProjectReference().FolderName;
 				Assert.True(service.WaitFor("LockHostProject " + folder + ": held by"), string.Join("\n", service.Output));
 				Assert.True(ServiceLinkTests.RunUntil(() => DorviLin.ViewerMaster.instance.appShare.IsLockHost("LockHostProject", folder)));
-				DorviLin.ViewerMaster.instance.LoadedProjectUnLock();
+				CloseLoaded();
 			}
 		}
 
@@ -68,6 +75,7 @@ namespace Program.Tests.Service
 					config.StartupSettings.ProjectToOpen = null;
 				}
 				Assert.Equal("Depot", Loaded.Title);
+				CloseLoaded();
 			}
 		}
 
