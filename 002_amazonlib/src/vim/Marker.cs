@@ -286,7 +286,13 @@ namespace vim
 
 		//----- the issue ---------------------------------------
 		/// <summary>The issue as the cache and the web API keep it.</summary>
-		internal readonly SMarker data;
+		readonly SMarker _data;
+
+		/// <summary>The issue as the cache and the web API keep it, with the fields kept outside it written in.</summary>
+		internal SMarker data
+		{
+			get { store(); return _data; }
+		}
 
 		public CameraTransform Camera;
 		public Snapshot snapshot;
@@ -306,7 +312,7 @@ namespace vim
 		public Marker(string guid, string reporter, CameraTransform camera, Snapshot snapshot, List<Selection> selections, List<Plane> sectioncuts,
 			Sheet sheet, ClashTest clash, List<Markup> markups)
 		{
-			data = new SMarker { guid = guid ?? System.Guid.NewGuid().ToString(), reporter = reporter, created = DateTime.UtcNow };
+			_data = new SMarker { guid = guid ?? System.Guid.NewGuid().ToString(), reporter = reporter, created = DateTime.UtcNow };
 			Camera = camera; this.snapshot = snapshot; Selections = selections; Sectioncuts = sectioncuts ?? new List<Plane>();
 			this.sheet = sheet; this.clash = clash; Markups = markups ?? new List<Markup>();
 		}
@@ -318,25 +324,26 @@ namespace vim
 		/// <summary>An issue read from the cache or the server.</summary>
 		public Marker(SMarker data)
 		{
-			this.data = data;
+			_data = data;
 			Sectioncuts = new List<Plane>();
 			Markups = new List<Markup>();
 			if (!string.IsNullOrEmpty(data.assigned) && data.assigned != data.reporter)
 				Watchers.Add(data.assigned);
 			if (data.reporter != null)
 				Watchers.Add(data.reporter);
+			load();
 		}
 
-		public Guid GUID { get { Guid g; return Guid.TryParse(data.guid, out g) ? g : Guid.Empty; } }
+		public Guid GUID { get { Guid g; return Guid.TryParse(_data.guid, out g) ? g : Guid.Empty; } }
 		/// <summary>The issue's number in the project (the server gives it; 0 until then).</summary>
-		public int Id { get { return data.id; } }
-		public string Reporter { get { return data.reporter; } set { data.reporter = value; } }
-		public string Assigned { get { return data.assigned; } set { data.assigned = value; } }
-		public string Title { get { return data.title; } set { data.title = value; } }
-		public StatusEnum Status { get { return (StatusEnum)data.status; } set { data.status = (int)value; } }
-		public List<string> Tags { get { return data.tags; } set { data.tags = value ?? new List<string>(); } }
-		public DateTime Created { get { return data.created; } }
-		public int Version { get { return data.version; } }
+		public int Id { get { return _data.id; } }
+		public string Reporter { get { return _data.reporter; } set { _data.reporter = value; } }
+		public string Assigned { get { return _data.assigned; } set { _data.assigned = value; } }
+		public string Title { get { return _data.title; } set { _data.title = value; } }
+		public StatusEnum Status { get { return (StatusEnum)_data.status; } set { _data.status = (int)value; } }
+		public List<string> Tags { get { return _data.tags; } set { _data.tags = value ?? new List<string>(); } }
+		public DateTime Created { get { return _data.created; } }
+		public int Version { get { return _data.version; } }
 
 		public bool IsExistClash()
 		{

@@ -73,7 +73,7 @@ namespace vim
 		public void Add(SMarker cad, Marker.MarkupsComment comment)
 		{
 			var marker = new Marker(cad.guid, cad.reporter, cad.camera == null ? null : new Marker.CameraTransform(cad.version, cad.camera), null,
-				cad.getSelections(), cad.getSectioncuts(cad.version), cad.sheet == null ? null : new Marker.Sheet(cad.version, cad.sheet), null, null)
+				cad.getSelections(), cad.getSectioncuts(cad.version), cad.sheet == null ? null : new Marker.Sheet(cad.version, cad.sheet), cad.clash, null)
 			{ Title = cad.title };
 			Add(marker, comment);
 			var ev = OnMarkersAdded;
@@ -124,6 +124,7 @@ namespace vim
 					: file.MimeType != null && file.MimeType.StartsWith("image/") ? SMarker.Comment.CommentType.Image : SMarker.Comment.CommentType.File;
 				s.filename = file.Filename;
 				s.mime_type = file.MimeType;
+				s.data_original = Marker.bytes(file.Data_original);
 			}
 			return s;
 		}
@@ -176,13 +177,13 @@ namespace vim
 			foreach (var c in marker.Comments)
 				c.Unread = false;
 			marker.UnreadComments = 0;
-			Exec(new SMarkerOperation { code = SMarkerOperation.Code.MarkerRead, in_marker = marker.data, comments_readed = marker.Comments.Count }, null);
+			Exec(new SMarkerOperation { code = SMarkerOperation.Code.CommentGets, in_marker = marker.data, comments_readed = marker.Comments.Count }, null);
 		}
 
 		/// <summary>Reads the comments that are not here yet; progress(result, percent, marker).</summary>
 		public void SyncComments(Marker marker, Action<amazon.lib.Result, int, Marker> progress)
 		{
-			var op = new SMarkerOperation { code = SMarkerOperation.Code.CommentGets, in_marker = marker.data, from_last_order_comments = marker.Comments.Count };
+			var op = new SMarkerOperation { code = SMarkerOperation.Code.CommentFastGet, in_marker = marker.data, from_last_order_comments = marker.Comments.Count };
 			Exec(op, (res, done) =>
 			{
 				if (res == Result.Ok && done.out_comments != null)

@@ -317,6 +317,8 @@ namespace vim
 				var m = op.out_marker ?? op.in_marker;
 				if (m == null)
 					return;
+				if (m != op.in_marker && op.in_marker != null && m.snapshot != null && m.snapshot.data_original == null && op.in_marker.snapshot != null)
+					m.snapshot.data_original = op.in_marker.snapshot.data_original;	// the server answers the picture's address, not its bytes
 				lock (markers)
 				{
 					if (local)
@@ -343,7 +345,7 @@ namespace vim
 					var sb = new StringBuilder("[");
 					lock (markers)
 						for (int i = 0; i < markers.Count; i++)
-							sb.Append(i == 0 ? "" : ",").Append(SMarker.ToJson(markers[i], true, cloud));
+							sb.Append(i == 0 ? "" : ",").Append(SMarker.ToJson(markers[i], true, cloud, true));
 					sb.Append(']');
 					File.WriteAllText(Path.Combine(folder, markersFile), sb.ToString(), Encoding.UTF8);
 					lock (markers)

@@ -37,6 +37,12 @@ namespace vim
 		public SheetLink sheet;
 		public List<string> selections;
 		public SSections sections;
+		/// <summary>The viewer's fields of the issue (Marker: camera, selections, section cuts, sheet, markups, comments,
+		/// watchers, deadline, visibility), written and read under these keys.</summary>
+		public JsonData model;
+		/// <summary>The clash test the issue comes from (null: a plain issue).</summary>
+		public ClashTest clash;
+		static readonly string[] modelKeys = { "camera", "selections", "sectioncuts", "sheet", "markups", "comments", "watchers", "deadline", "visibility" };
 
 		/// <summary>The sheet a CAD application names with an issue.</summary>
 		public class SheetLink
@@ -147,6 +153,21 @@ namespace vim
 				foreach (JsonData t in v) m.tags.Add((string)t);
 			if (o.TryGetValue("preview", out v) && v != null)
 				m.snapshot = new Snapshot { url = v.IsString ? (string)v : str(v, "original") };
+			if (o.TryGetValue("snapshot", out v) && v != null && v.IsObject)
+			{
+				if (m.snapshot == null) m.snapshot = new Snapshot { url = str(v, "url") };
+				m.snapshot.filename = str(v, "filename");
+				string data = str(v, "data");
+				if (data != null) m.snapshot.data_original = Convert.FromBase64String(data);
+			}
+			if (o.TryGetValue("clash", out v) && v != null && v.IsObject)
+				m.clash = new ClashTest { name = str(v, "name") };
+			foreach (var key in modelKeys)
+				if (o.TryGetValue(key, out v) && v != null)
+				{
+					if (m.model == null) { m.model = new JsonData(); m.model.SetJsonType(JsonType.Object); }
+					m.model[key] = v;
+				}
 			return m;
 		}
 
@@ -160,6 +181,12 @@ namespace vim
 
 		/// <summary>The marker's fields as JSON for the web API; full: also the fields the server keeps itself.</summary>
 		public static string ToJson(SMarker m, bool full, bool isOnline)
+		{
+			return ToJson(m, full, isOnline, false);
+		}
+
+		/// <summary>withData: the snapshot's bytes too (the cache keeps them; a request sends them as a file).</summary>
+		public static string ToJson(SMarker m, bool full, bool isOnline, bool withData)
 		{
 			var o = new JsonData();
 			o.SetJsonType(JsonType.Object);
@@ -179,6 +206,23 @@ namespace vim
 			o["tags"] = tags;
 			if (full) o["created"] = dateToString(m.created);
 			if (!isOnline) o["offline"] = true;
+			if (m.model != null && m.model.IsObject)
+				foreach (var p in m.model.Properties())
+					o[p.Key] = p.Value;
+			if (m.clash != null)
+			{
+				var c = new JsonData();
+				c["name"] = m.clash.name;
+				o["clash"] = c;
+			}
+			if (m.snapshot != null)
+			{
+				var s = new JsonData();
+				s["filename"] = m.snapshot.filename;
+				s["url"] = m.snapshot.url;
+				if (withData && m.snapshot.data_original != null) s["data"] = Convert.ToBase64String(m.snapshot.data_original);
+				o["snapshot"] = s;
+			}
 			return o.ToJson();
 		}
 
