@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using ui.common;
+using UnityEngine;
+using Xunit;
+using Program.Tests.Service;
+using static Program.Tests.Settings.ViewerHost;
+
+namespace Program.Tests.Settings
+{
+	// The working folder (job 31): the settings' browse button opens the system's folder dialog (its stand-in answers
+	// with the path this test gives it); the chosen folder goes to ProjectOpener.ChangeWorkingFolder, which asks the
+	// local service (connected, ValidateUNC), copies the working folder there, keeps it for the next start and quits.
+	[Collection("PlayerLoop")]
+	public class WorkingFolderTests
+	{
+		static void Browse(string answer)
+		{
+			var answers = Path.Combine(Path.GetTempPath(), "folder-answers-" + Guid.NewGuid().ToString("N") + ".txt");
+			File.WriteAllText(answers, answer + "\n");
+			Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
+			try
+			{
+				Get<ToggleButton>(Find<SuperTopToolbar>(), "preferences").FireOnClick();
+				PlayerLoopHost.Run(2);
+				var general = Find<ui.screens.SettingsWindow>().GetComponentInChildren<ui.screens.GeneralSettingsControler>();
+				Get<Element>(Get<BrowseFolderController>(general, "workinFolderController"), "browseElement").FireOnClick();
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
+			}
+		}
+
+		// The working folder is the Windows player's (the macOS player's is its data folder, and it hides the row).
+		static string StartConnected()
+		{
+			var data = NewDataFolder();
+			Start(data, 10, RuntimePlatform.WindowsPlayer);
+			Assert.True(ServiceLinkTests.RunUntil(() => DorviLin.ServiceClient.Singleton != null && DorviLin.ServiceClient.Singleton.IsConnected));
+			return data;
+		}
+
+		// The dialog's folder must exist (BrowseFolderController.IsPathValid): one that does not changes nothing. An
+		// existing one is copied to and kept; the service is told to restart (it stops, as the code asks).
+		[Fact]
+		public void AFolderChosenInTheDialogBecomesTheWorkingFolderOfTheNextStart()
+		{
+			var data = StartConnected();
+			var before = vib.Utils.GlobalConfig.WorkingFolder;
+			try
+			{
+				Directory.CreateDirectory(before);
+				File.WriteAllText(Path.Combine(before, "kept.txt"), "a project's file");
+
+				Browse(Path.Combine(Path.GetTempPath(), "no-such-folder-" + Guid.NewGuid().ToString("N")));
+				PlayerLoopHost.Run(10);
+				Assert.False(PlayerLoopHost.HasQuit);
+				Assert.Equal(before, vib.Utils.GlobalConfig.WorkingFolder);
+
+				var target = Path.Combine(Path.GetTempPath(), "working-" + Guid.NewGuid().ToString("N"));
+				Directory.CreateDirectory(target);
+				Browse(target);
+
+				Assert.True(ServiceLinkTests.RunUntil(() => PlayerLoopHost.HasQuit, 20000));
+				Assert.Equal(target, vib.Utils.GlobalConfig.WorkingFolder);
+				Assert.Equal("a project's file", File.ReadAllText(Path.Combine(target, "kept.txt")));
+
+				vib.Utils.GlobalConfig.WorkingFolder = null;	// the next start (a new process) reads it from the config
+				Start(data, 10, RuntimePlatform.WindowsPlayer);
+				Assert.Equal(target, vib.Utils.GlobalConfig.WorkingFolder);
+			}
+			finally
+			{
+				vib.Utils.GlobalConfig.SetWindowsWorkingFolder(before);	// the machine's config, as it was
+			}
+		}
+	}
+}
