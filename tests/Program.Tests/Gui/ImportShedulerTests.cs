@@ -73,6 +73,7 @@ namespace Program.Tests.Gui
 
 		static void SignIn(Cloud.CloudStart start)
 		{
+			Viewer.FreshStart.ClearStaticEvents(); // a GUI process has none of the viewer's handlers
 			amazon.lib.Web.ServerUrl = start.Cloud.Url;
 			vim.ServerNode region = null;
 			amazon.lib.ResultInfo res;

@@ -33,15 +33,11 @@ namespace Program.Tests.Gui
 
 		public void Dispose()
 		{
+			typeof(ViewerMaster).GetField("OnExit", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
 			ViewerMaster.OnActivateMarkers -= activate;
 			if (ViewerMaster.instance != null)
 				ViewerMaster.instance.LoadedProjectUnLock();
 			vim.Marker.api.CloseProject();
-			if (!ServiceClient.Singleton.IsConnected) // the viewer quit: a next start connects again
-			{
-				ServiceClient.Singleton.Begin(10, "", null);
-				ServiceClient.Singleton.WaitConnect();
-			}
 			Environment.SetEnvironmentVariable("JALRINEX_CONFIG_DIR", saved);
 			vib.Utils.GlobalConfig.WorkingFolder = null;
 			PlayerPrefs.DeleteAll();
@@ -80,7 +76,7 @@ namespace Program.Tests.Gui
 				process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
 				process.BeginOutputReadLine();
 				process.BeginErrorReadLine();
-				bool exited = ServiceLinkTests.RunUntil(() => process.HasExited || PlayerLoopHost.HasQuit, 30000) && process.WaitForExit(10000);
+				bool exited = ServiceLinkTests.RunUntil(() => process.HasExited, 30000);
 				Assert.True(exited, string.Join("\n", lines));
 				process.WaitForExit();
 			}
@@ -138,8 +134,13 @@ namespace Program.Tests.Gui
 				Assert.Contains("Clash 1", File.ReadAllText(cacheFile));
 				Assert.True(activated > 0); // Platform opens the scene's issue tracker on it (SceneScreen.OpenWithIssueTracker)
 
+				// exit: told to the viewer's subscriber in place of Platform's Application.Quit, which would end this test
+				// process's service link (the viewer program quits on it: README)
+				int exits = 0;
+				typeof(ViewerMaster).GetField("OnExit", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+				ViewerMaster.OnExit += () => exits++;
 				GuiCalls("exit");
-				Assert.True(PlayerLoopHost.HasQuit);
+				Assert.True(ServiceLinkTests.RunUntil(() => exits == 1));
 			}
 		}
 	}
