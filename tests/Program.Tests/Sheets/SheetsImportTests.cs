@@ -58,9 +58,9 @@ namespace Program.Tests.Sheets
 		}
 
 		// The README's start (the cloud and service stand-ins, then the viewer): logs in, opens a local project from the
-		// projects gallery, goes to the sheets (the toolbar's 2D button), answers the next file dialog with the file,
-		// presses the gallery's import button and runs the frames the import takes.
-		static void ImportFromTheStart(Func<string, string> makeFile, Action<string> check)
+		// projects gallery (when asked), goes to the sheets (the toolbar's 2D button), answers the next file dialog with
+		// the file, presses the gallery's import button and runs the frames the import takes.
+		static void ImportFromTheStart(bool openProject, Func<string, string> makeFile, Action<string> check)
 		{
 			using (var start = new CloudStart())
 			{
@@ -69,15 +69,18 @@ namespace Program.Tests.Sheets
 				Program.Tests.Service.GalleryTests.MakeLocalProject(start, name);
 				start.StartViewer();
 				CloudStart.LogIn("bo@example.org", "secret");
-				Program.Tests.Service.ServiceLinkTests.RunUntil(() => Program.Tests.Service.GalleryTests.Elements().Any(e => e.Title == name), 5000);
-				Program.Tests.Service.GalleryTests.Elements().First(e => e.Title == name).Action();
-				for (int frame = 0; frame < 300 && CloudStart.State != "SCENE_SCREEN"; frame++)
+				if (openProject)
 				{
-					PlayerLoopHost.Step();
-					System.Threading.Thread.Sleep(10);
+					Program.Tests.Service.ServiceLinkTests.RunUntil(() => Program.Tests.Service.GalleryTests.Elements().Any(e => e.Title == name), 5000);
+					Program.Tests.Service.GalleryTests.Elements().First(e => e.Title == name).Action();
+					for (int frame = 0; frame < 300 && CloudStart.State != "SCENE_SCREEN"; frame++)
+					{
+						PlayerLoopHost.Step();
+						System.Threading.Thread.Sleep(10);
+					}
+					CloudStart.Click(CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "mode2d"));
+					Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
 				}
-				CloudStart.Click(CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "mode2d"));
-				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
 
 				var answers = Path.Combine(start.ViewerFolder, "dialog-answers.txt");
 				File.WriteAllText(answers, makeFile(start.ViewerFolder) + "\n");
@@ -85,7 +88,11 @@ namespace Program.Tests.Sheets
 				try
 				{
 					((UnityEngine.UI.Button)Member(Instance("DocumentsGallery"), "importSheets")).onClick.Invoke();
-					PlayerLoopHost.Run(10);
+					// the frames until the progress screen leaves (with no project open the toolbar goes back to the
+					// projects gallery a frame later)
+					PlayerLoopHost.Step();
+					for (int frame = 0; frame < 30 && CloudStart.State == "PROGRESS_SCREEN"; frame++)
+						PlayerLoopHost.Step();
 					check(start.ViewerFolder);
 				}
 				finally
@@ -98,7 +105,7 @@ namespace Program.Tests.Sheets
 		[Fact]
 		public void APdfOfTwoPagesGivesTwoSheetsToImportWithPreviewsRenderedFromIt()
 		{
-			ImportFromTheStart(MakePdf, data =>
+			ImportFromTheStart(true, MakePdf, data =>
 			{
 				Assert.Equal("SHEETS_IMPORT_SCREEN", CloudStart.State);
 				var items = ((IEnumerable)Member(Instance("SheetsImport"), "items")).Cast<object>().ToList();
@@ -137,7 +144,7 @@ namespace Program.Tests.Sheets
 			Application.logMessageReceived += onLog;
 			try
 			{
-				ImportFromTheStart(data =>
+				ImportFromTheStart(false, data =>
 				{
 					var path = Path.Combine(data, "notes.pdf");
 					File.WriteAllText(path, "not a PDF");
