@@ -23,6 +23,13 @@ namespace Program.Tests.Service
 			UnityEngine.PlayerLoopHost.Run(10);
 		}
 
+		/// <summary>A new start knows no project yet: the library's project list (static, one a process) is emptied.</summary>
+		internal static void ForgetProjects()
+		{
+			var list = (System.Collections.IList)typeof(amazon.lib.RevisionControl).GetField("projectsList", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+			list.Clear();
+		}
+
 		internal static List<GalleryElementModel> Elements()
 		{
 			var list = new List<GalleryElementModel>();
@@ -44,17 +51,117 @@ namespace Program.Tests.Service
 			return path;
 		}
 
+		/// <summary>A cloud project the stand-in holds (owner and members by account id), with one revision.</summary>
+		internal static void AddCloudProject(CloudStart start, string id, string title, int owner, params int[] members)
+		{
+			start.Cloud.Store.UpdateRecords("projects", records =>
+			{
+				var r = new LitJson.JsonData();
+				r["id"] = id;
+				r["title"] = title;
+				r["owner"] = owner;
+				var m = new LitJson.JsonData();
+				m.SetJsonType(LitJson.JsonType.Array);
+				foreach (var member in members)
+					m.Add(member);
+				r["members"] = m;
+				r["created"] = "2026-01-05T10:00:00";
+				var rev = new LitJson.JsonData();
+				rev["number"] = 1;
+				rev["size"] = 2048;
+				rev["author"] = owner;
+				rev["created"] = "2026-01-05T10:00:00";
+				var revs = new LitJson.JsonData();
+				revs.Add(rev);
+				r["revisions"] = revs;
+				return records.Add(r);
+			});
+		}
+
+		/// <summary>Picks an item of one of the gallery's combo boxes (its id) as a user clicks it.</summary>
+		internal static void Pick(string comboPath, int id)
+		{
+			var combo = UnityEngine.GameObject.Find(comboPath).GetComponent<ExpandableComboBox>();
+			combo.Items.Find(id).holder.FireOnClick();
+			UnityEngine.PlayerLoopHost.Run(2);
+		}
+
+		internal static string[] Shown()
+		{
+			var controller = ProjectsScreen.Instance.Controller;
+			return Elements().Where(controller.HasBeenPassedFilter).Select(e => e.Title).OrderBy(t => t).ToArray();
+		}
+
+		// The gallery lists the local projects of the working folder and the cloud projects the account sees; the storage
+		// filter narrows the list to the local or the cloud ones.
 		[Fact]
-		public void TheGalleryListsTheLocalProjectsOfTheWorkingFolder()
+		public void TheGalleryListsLocalAndCloudProjectsAndItsFilterNarrowsThem()
 		{
 			using (var start = new CloudStart())
 			{
+				ForgetProjects();
 				MakeLocalProject(start, "Harbour office");
+				AddCloudProject(start, "p-school", "Riverside school", 1);
+				AddCloudProject(start, "p-bridge", "Old bridge", 2, 1);
+				AddCloudProject(start, "p-other", "Not shared", 2);
 				start.StartViewer();
 				LogIn("bo@example.org", "secret");
 				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
-				ServiceLinkTests.RunUntil(() => Elements().Count > 0, 5000);
-				Assert.Equal(new string[0], Elements().Select(e => e.Title).ToArray());
+
+				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 3), string.Join(", ", Elements().Select(e => e.Title)));
+				Assert.Equal(new[] { "Harbour office", "Old bridge", "Riverside school" }, Shown());
+
+				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 2);	// local
+				Assert.Equal(new[] { "Harbour office" }, Shown());
+				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 1);	// cloud
+				Assert.Equal(new[] { "Old bridge", "Riverside school" }, Shown());
+			}
+		}
+
+		static T Field<T>(object target, string name)
+		{
+			return (T)CloudStart.Get(target, name);
+		}
+
+		/// <summary>Clicks a button of an element's view (its edit menu), then OK in the confirmation that asks.</summary>
+		static void ClickAndConfirm(GalleryElementModel element, string button)
+		{
+			Field<Area>(element.View, button).FireOnClick();
+			UnityEngine.PlayerLoopHost.Run(2);
+			Field<Element>(CloudStart.Instance("MessageBoxWindow"), "okButton").FireOnClick();
+			UnityEngine.PlayerLoopHost.Run(5);
+		}
+
+		// The owner deletes a cloud project from its element: the stand-in archives it and the gallery shows it archived
+		// (among the inactive projects, no longer among the cloud ones). Clearing a local project's cache removes its folder and its element.
+		[Fact]
+		public void ArchivingACloudProjectAndClearingALocalOneChangeTheCloudAndTheFolder()
+		{
+			using (var start = new CloudStart())
+			{
+				ForgetProjects();
+				var local = MakeLocalProject(start, "Harbour office");
+				AddCloudProject(start, "p-school", "Riverside school", 1);
+				start.StartViewer();
+				LogIn("bo@example.org", "secret");
+				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 2 && Elements().All(e => e.View != null)));
+
+				ClickAndConfirm(Elements().Single(e => e.Title == "Riverside school"), "deleteElement");
+				var record = start.Cloud.Store.ReadRecords("projects")[0];
+				Assert.True((bool)record["archived"]);
+				var school = (ProjectElementModel)Elements().Single(e => e.Title == "Riverside school");
+				Assert.Equal(aux.UserText.Archived, school.DetailInformation);
+				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 1);	// cloud: the active cloud projects
+				Assert.Empty(Shown());
+				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 4);	// inactive: archived or suspended
+				Assert.Equal(new[] { "Riverside school" }, Shown());
+
+				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 2);	// local
+				var harbour = Elements().Single(e => e.Title == "Harbour office");
+				Assert.True(ServiceLinkTests.RunUntil(() => harbour.View != null));
+				ClickAndConfirm(harbour, "clearCacheElement");
+				Assert.False(Directory.Exists(Path.ChangeExtension(local, null)));
+				Assert.DoesNotContain("Harbour office", Elements().Select(e => e.Title));
 			}
 		}
 	}
