@@ -286,7 +286,7 @@ namespace vim
 
 		//----- the issue ---------------------------------------
 		/// <summary>The issue as the cache and the web API keep it.</summary>
-		readonly SMarker _data;
+		SMarker _data;
 
 		/// <summary>The issue as the cache and the web API keep it, with the fields kept outside it written in.</summary>
 		internal SMarker data
@@ -331,6 +331,15 @@ namespace vim
 				Watchers.Add(data.assigned);
 			if (data.reporter != null)
 				Watchers.Add(data.reporter);
+			load();
+		}
+
+		/// <summary>The issue as the cache now holds it (changed by a synchronisation or another user): read in again.</summary>
+		internal void Refresh(SMarker data)
+		{
+			_data = data;
+			Sectioncuts = new List<Plane>();
+			Markups = new List<Markup>();
 			load();
 		}
 
