@@ -22,6 +22,13 @@ namespace Program.Tests.Service
 			this.service = service;
 		}
 
+		/// <summary>What the viewer's quit would free: the project's lock at the service and its issues (static).</summary>
+		internal static void CloseLoaded()
+		{
+			DorviLin.ViewerMaster.instance.LoadedProjectUnLock();
+			vim.Marker.api.CloseProject();
+		}
+
 		static vib.Project Loaded
 		{
 			get { return ProjectOpener.Instance.LoadedProject; }
@@ -32,6 +39,7 @@ namespace Program.Tests.Service
 		{
 			using (var start = new CloudStart())
 			{
+				GalleryTests.ForgetProjects();
 				GalleryTests.MakeLocalProject(start, "Harbour office");
 				start.StartViewer();
 				GalleryTests.LogIn("bo@example.org", "secret");
@@ -46,7 +54,52 @@ namespace Program.Tests.Service
 				var folder = Loaded.GetProjectReference().FolderName;
 				Assert.True(service.WaitFor("LockHostProject " + folder + ": held by"), string.Join("\n", service.Output));
 				Assert.True(ServiceLinkTests.RunUntil(() => DorviLin.ViewerMaster.instance.appShare.IsLockHost("LockHostProject", folder)));
-				DorviLin.ViewerMaster.instance.LoadedProjectUnLock();
+				CloseLoaded();
+			}
+		}
+
+		[Fact]
+		public void ALocalProjectPassedAtStartOpensToTheLoadedState()
+		{
+			using (var start = new CloudStart())
+			{
+				GalleryTests.ForgetProjects();
+				config.StartupSettings.ProjectToOpen = GalleryTests.MakeLocalProject(start, "Depot");
+				try
+				{
+					start.StartViewer();
+					Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null));
+				}
+				finally
+				{
+					config.StartupSettings.ProjectToOpen = null;
+				}
+				Assert.Equal("Depot", Loaded.Title);
+				CloseLoaded();
+			}
+		}
+
+		// A cloud project picked in the gallery syncs through the service: the viewer takes the project's database
+		// lock (LockHostDB) and asks the service for the uploader, which is the WPF GUI and does not run here; the
+		// service answers none, so the sync ends without a project loaded.
+		[Fact]
+		public void ACloudProjectSyncRunsToTheServiceWhichHasNoUploader()
+		{
+			using (var start = new CloudStart())
+			{
+				GalleryTests.ForgetProjects();
+				GalleryTests.AddCloudProject(start, "p-school", "Riverside school", 1);
+				start.StartViewer();
+				GalleryTests.LogIn("bo@example.org", "secret");
+				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.View != null)));
+				var element = GalleryTests.Elements().Single();
+				var holder = (Area)typeof(GalleryElementView).GetProperty("Holder", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(element.View, null);
+				holder.FireOnDoubleClick();
+
+				Assert.True(ServiceLinkTests.RunUntil(() => service.WaitFor("no uploader", 0), 15000));
+				Assert.True(service.WaitFor("LockHostDB "));
+				ServiceLinkTests.RunUntil(() => false, 1000);
+				Assert.Null(Loaded);
 			}
 		}
 
@@ -55,6 +108,7 @@ namespace Program.Tests.Service
 		{
 			using (var start = new CloudStart())
 			{
+				GalleryTests.ForgetProjects();
 				var missing = Path.Combine(start.ViewerFolder, "Persistent", "Nowhere.vimproj");
 				config.StartupSettings.ProjectToOpen = missing;
 				try
