@@ -71,6 +71,10 @@ namespace Program.Tests.Sheets
 				CloudStart.LogIn("bo@example.org", "secret");
 				if (openProject)
 				{
+					// opening waits on the local service's link: fail here, not hang, if an earlier start in this
+					// process ended it (ServiceClient.End at quit: a new process would start a new one)
+					Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => DorviLin.ServiceClient.Singleton.IsConnected, 5000),
+						"the viewer is not linked to the local service");
 					Program.Tests.Service.ServiceLinkTests.RunUntil(() => Program.Tests.Service.GalleryTests.Elements().Any(e => e.Title == name), 5000);
 					Program.Tests.Service.GalleryTests.Elements().First(e => e.Title == name).Action();
 					for (int frame = 0; frame < 300 && CloudStart.State != "SCENE_SCREEN"; frame++)
