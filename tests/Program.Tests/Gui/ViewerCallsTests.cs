@@ -25,7 +25,7 @@ namespace Program.Tests.Gui
 		public ViewerCallsTests(ServiceStandIn service)
 		{
 			Environment.SetEnvironmentVariable("JALRINEX_CONFIG_DIR", config);
-			vib.Utils.GlobalConfig.WorkingFolder = null;
+			vib.Utils.GlobalConfig.SetWindowsWorkingFolder(Path.Combine(config, "Projects")); // the viewer's and the GUI's (global.config)
 		}
 
 		int activated;
@@ -38,6 +38,7 @@ namespace Program.Tests.Gui
 			if (ViewerMaster.instance != null)
 				ViewerMaster.instance.LoadedProjectUnLock();
 			vim.Marker.api.CloseProject();
+			vib.Utils.GlobalConfig.Set("working_folder", null);
 			Environment.SetEnvironmentVariable("JALRINEX_CONFIG_DIR", saved);
 			vib.Utils.GlobalConfig.WorkingFolder = null;
 			PlayerPrefs.DeleteAll();
