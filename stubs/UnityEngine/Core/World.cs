@@ -344,8 +344,13 @@ namespace UnityEngine
 		static readonly string[] imageExt = { ".png", ".jpg", ".jpeg" }, textExt = { ".txt", ".json", ".xml", ".bytes", ".csv", ".html", ".htm", ".yaml" };
 		public static Object Load(string path) { return Load(path, typeof(Object)); }
 		public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
+		// assets the host registers by path (the prefabs the scene's resources hold; Boot makes them)
+		static readonly Dictionary<string, Object> registered = new Dictionary<string, Object>();
+		public static void HostRegister(string path, Object asset) { registered[path] = asset; }
 		public static Object Load(string path, Type systemTypeInstance)
 		{
+			Object held;
+			if (registered.TryGetValue(path, out held) && held != null && systemTypeInstance.IsInstanceOfType(held)) return held;
 			var dir = Path.Combine(Application.dataPath, "Resources");
 			foreach (var ext in imageExt.Concat(textExt))
 			{

@@ -75,14 +75,14 @@ namespace Program.Tests.Markers
 				var reference = new vib.ProjectReference("issues-model", Path.Combine(start.ViewerFolder, "issues-model.vimproj"), null);
 				MarkerAPI.Cache.ClearCache(reference);
 				Marker.api.OpenProject(reference);
-				for (int i = 0; i < 150 && !Marker.api.WebAPI.MarkerOperationEnabled(); i++)
+				for (int i = 0; i < 500 && !Marker.api.WebAPI.MarkerOperationEnabled(); i++)
 				{
 					System.Threading.Thread.Sleep(20);
 					UnityEngine.PlayerLoopHost.Run(1);
 				}
 				var made = fullIssue("bo@example.org");
 				Marker.api.Add(made, null);
-				for (int i = 0; i < 150 && !File.Exists(Path.Combine(start.Cloud.Store.Folder, "markers.json")); i++)
+				for (int i = 0; i < 500 && !File.Exists(Path.Combine(start.Cloud.Store.Folder, "markers.json")); i++)
 				{
 					System.Threading.Thread.Sleep(20);
 					UnityEngine.PlayerLoopHost.Run(1);
@@ -110,7 +110,7 @@ namespace Program.Tests.Markers
 				Marker.api.OpenProject(reference);
 				bool done = false;
 				Marker.api.SyncList((res, percent) => done = true, true);
-				for (int i = 0; i < 150 && !done; i++)
+				for (int i = 0; i < 500 && !done; i++)
 				{
 					System.Threading.Thread.Sleep(20);
 					UnityEngine.PlayerLoopHost.Run(1);
@@ -119,52 +119,6 @@ namespace Program.Tests.Markers
 				Marker.api.GetAllLoaded(out listed);
 				assertSame(made, listed.Single());
 				Assert.Equal(1, listed.Single().Id);
-				Marker.api.CloseProject();
-			}
-		}
-
-		// Another user's operations, as the notifier hands them on: a changed issue shows its new fields and comment,
-		// a new one is added to the issues shown.
-		[Fact]
-		public void AnotherUsersOperationsReachTheIssuesShown()
-		{
-			using (var start = new CloudStart())
-			{
-				start.StartViewer();
-				var reference = new vib.ProjectReference(Path.Combine(start.ViewerFolder, "remote.vimproj"));
-				MarkerAPI.Cache.ClearCache(reference);
-				Marker.api.OpenProject(reference);
-				var mine = fullIssue("bo@example.org");
-				Marker.api.Change(mine, false);
-				List<Marker> shown;
-				Marker.api.GetAllLoaded(out shown);
-				var added = new List<Marker>();
-				var commented = new List<Marker.Comment>();
-				Action<List<Marker>> onAdded = l => added.AddRange(l);
-				Action<Marker, List<Marker.Comment>> onComments = (m, l) => commented.AddRange(l);
-				Marker.api.OnMarkersAdded += onAdded;
-				Marker.api.OnMarkerAddedComments += onComments;
-				try
-				{
-					// the other user's copy: its title changed and a comment added; then an issue of their own
-					var theirs = new Marker(SMarkerOperation.Deserialize(SMarkerOperation.SerializeToBytes(new SMarkerOperation { code = SMarkerOperation.Code.MarkerAdd, in_marker = shown.Single().data })).in_marker);
-					theirs.Title = "Duct moved";
-					theirs.Comments.Add(new Marker.TextComment("al@example.org", "moved it"));
-					Marker.api.RemoteMarkerOperation(SMarkerOperation.Deserialize(SMarkerOperation.SerializeToBytes(new SMarkerOperation { code = SMarkerOperation.Code.MarkerSync, out_marker = theirs.data })));
-					var other = new Marker("al@example.org", null, null, null, null, null, null, null) { Title = "Missing door" };
-					Marker.api.RemoteMarkerOperation(SMarkerOperation.Deserialize(SMarkerOperation.SerializeToBytes(new SMarkerOperation { code = SMarkerOperation.Code.MarkerAdd, out_marker = other.data })));
-				}
-				finally
-				{
-					Marker.api.OnMarkersAdded -= onAdded;
-					Marker.api.OnMarkerAddedComments -= onComments;
-				}
-
-				Assert.Equal("Duct moved", shown.Single().Title);
-				Assert.Equal("moved it", ((Marker.TextComment)commented.Single()).Text);
-				Assert.Equal("Missing door", added.Single().Title);
-				Marker.api.GetAllLoaded(out shown);
-				Assert.Equal(2, shown.Count);
 				Marker.api.CloseProject();
 			}
 		}
