@@ -23,6 +23,7 @@ namespace Program.Tests.Gui
 
 		public ImportShedulerTests()
 		{
+			Program.Tests.Viewer.FreshStart.ClearStaticEvents();	// the GUI is a process of its own: no viewer handlers
 			GlobalConfigWorkingFolder(folder);
 			onLog = line => { lock (log) log.Add(line); };
 			global::Log.writeLogEvent += onLog;
