@@ -2,12 +2,31 @@ using System.IO;
 
 namespace vib
 {
-	// Opening and creating projects: a project is an amazon.lib.BelbevikProject (the project with its cloud side).
+	// Opening and creating projects: a cloud project is an amazon.lib.BelbevikProject (the project with its cloud
+	// side); one with no bucket is a local project (RevisionControl.OpenProjectByPath: "returns vib.Project if the
+	// project has no bucket, otherwise a BelbevikProject", whose IsLocal is false).
 	public abstract partial class Project
 	{
+		sealed class LocalProject : Project
+		{
+			public LocalProject(string path) : base(path) { }
+		}
+
 		public static Project Open(string pathOrName, string bucketName = null, bool readOnly = false, bool throwEx = false)
 		{
-			return amazon.lib.BelbevikProject.Open(pathOrName, bucketName, readOnly, throwEx);
+			var p = amazon.lib.BelbevikProject.Open(pathOrName, bucketName, readOnly, throwEx);
+			if (p == null || !string.IsNullOrEmpty(p.Params.bucketName))
+				return p;
+			p.Dispose();
+			var local = new LocalProject(pathOrName);
+			local.OpenStorage(local.ProjectPath, readOnly ? FileAccess.Read : FileAccess.ReadWrite, throwEx);
+			if (!local.IsOpened)
+			{
+				local.Dispose();
+				return null;
+			}
+			local.Prj4_getRevisionParamsLocal(bucketName);
+			return local;
 		}
 
 		// doLoad: for work (written to), else for a look (read only); autoClose: its files are closed once its

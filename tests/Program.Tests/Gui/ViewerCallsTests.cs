@@ -55,8 +55,7 @@ namespace Program.Tests.Gui
 			Application.platform = RuntimePlatform.WindowsPlayer;
 			global::Viewer.Boot.CreateScene();
 			PlayerLoopHost.Run(5);
-			if (!ServiceClient.Singleton.IsConnected)
-				ServiceClient.Singleton.WaitConnect();
+			ServiceLinkTests.RunUntil(() => ServiceClient.Singleton.IsConnected);	// bounded: WaitConnect waits for ever on a link that never answers
 			Assert.True(ServiceLinkTests.RunUntil(() => ViewerMaster.instance != null && ViewerMaster.instance.appShare != null));
 		}
 
