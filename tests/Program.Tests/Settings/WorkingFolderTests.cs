@@ -41,6 +41,15 @@ namespace Program.Tests.Settings
 			return data;
 		}
 
+		// A new process after the quit (which ended the service link): no ViewerMaster or link yet, so the next start's
+		// ViewerMaster.OnAwake connects again (the next tests' viewers find the link up).
+		static void NewProcess()
+		{
+			var flags = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
+			typeof(DorviLin.ServiceClient).GetField("singleton", flags).SetValue(null, new DorviLin.ServiceClient());
+			typeof(DorviLin.ViewerMaster).GetProperty("instance").SetValue(null, null);
+		}
+
 		// The dialog's folder must exist (BrowseFolderController.IsPathValid): one that does not changes nothing. An
 		// existing one is copied to and kept; the service is told to restart (it stops, as the code asks).
 		[Fact]
@@ -67,6 +76,7 @@ namespace Program.Tests.Settings
 				Assert.Equal("a project's file", File.ReadAllText(Path.Combine(target, "kept.txt")));
 
 				vib.Utils.GlobalConfig.WorkingFolder = null;	// the next start (a new process) reads it from the config
+				NewProcess();
 				Start(data, 10, RuntimePlatform.WindowsPlayer);
 				Assert.Equal(target, vib.Utils.GlobalConfig.WorkingFolder);
 			}
