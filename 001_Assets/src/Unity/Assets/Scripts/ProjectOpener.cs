@@ -437,6 +437,12 @@ public sealed partial class ProjectOpener : MonoBehaviour
         return Open(title, reference, -1, null);
     }
 
+    // a cloud project by its id (its bucket name), as a notification or the command line (-projectID=) gives it
+    public bool Open(string title, string projectID)
+    {
+        return Open(title, new ProjectReference(projectID, null));
+    }
+
     private bool Open(string title, ProjectReference reference, int revision, string version = null, bool loadCacheOnly = false)
     {
         ProjectTitle = revision == -1 ? title : string.Format(UserText.ProjectTitleAndRevision, title, revision + 1);
