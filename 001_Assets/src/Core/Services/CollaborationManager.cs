@@ -174,6 +174,7 @@ namespace collaboration
 
 		private void UpdateMainToolbarAccessibility(bool accessible)
 		{
+			Singleton<MainToolbar>.Instance.GetComponent<iGUI.iGUIElement>().setEnabled(accessible);
 		}
 
 		private bool ResetUI()
