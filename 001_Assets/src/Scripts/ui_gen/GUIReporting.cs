@@ -231,7 +231,7 @@ public class GUIReporting : Screen
             return;
         }
         vib.ProjectReference proj = project;
-        RevisionControl.Request_ProjectReportMembersEdit(proj, newUserEmail.Value, currentPeriod, true, (amazon.lib.Result res) =>
+        amazon.lib.RevisionControl.Request_ProjectReportMembersEdit(proj, newUserEmail.Value, currentPeriod, true, (amazon.lib.Result res) =>
         {
             if (proj == project && res == Result.OK)
             {
@@ -246,7 +246,7 @@ public class GUIReporting : Screen
     void SendMemberChanges(ReportingUserElement um)
     {
         ClearError();
-        RevisionControl.Request_ProjectReportMembersEdit(project, um.email, um.period, um.IsUserActive, (amazon.lib.Result res) =>
+        amazon.lib.RevisionControl.Request_ProjectReportMembersEdit(project, um.email, um.period, um.IsUserActive, (amazon.lib.Result res) =>
         {
             if (res == Result.OK)
             {
@@ -258,7 +258,7 @@ public class GUIReporting : Screen
     void RemoveMember(ReportingUserElement userElem)
     {
         vib.ProjectReference proj = project;
-        RevisionControl.Request_ProjectReportMembersDelete(proj, userElem.email, (amazon.lib.Result res) =>
+        amazon.lib.RevisionControl.Request_ProjectReportMembersDelete(proj, userElem.email, (amazon.lib.Result res) =>
         {
             if (proj == project && res == Result.OK)
             {
@@ -298,7 +298,7 @@ public class GUIReporting : Screen
         ClearError();
         vib.ProjectReference proj = project;
 
-        RevisionControl.Request_ProjectReportMembersGet(proj, (amazon.lib.Result res, List<RevisionControl.ProjectReportMember> list) =>
+        amazon.lib.RevisionControl.Request_ProjectReportMembersGet(proj, (amazon.lib.Result res, List<amazon.lib.RevisionControl.ProjectReportMember> list) =>
         {
             if (res == Result.OK)
             {
@@ -306,7 +306,7 @@ public class GUIReporting : Screen
             }
             else
             {
-                Refresh(new List<RevisionControl.ProjectReportMember>());
+                Refresh(new List<amazon.lib.RevisionControl.ProjectReportMember>());
             }
         });
     }
@@ -314,7 +314,7 @@ public class GUIReporting : Screen
     void SendReportToUserEmail()
     {
         ClearError();
-        RevisionControl.Request_ProjectReportSend(project, (Result res) =>
+        amazon.lib.RevisionControl.Request_ProjectReportSend(project, (Result res) =>
         {
         });
 
@@ -368,7 +368,7 @@ public class GUIReporting : Screen
                 break;
         }
 
-        RevisionControl.Request_ProjectReportHistorySend(project, strFrom, strTo, srorting, (Result res) =>
+        amazon.lib.RevisionControl.Request_ProjectReportHistorySend(project, strFrom, strTo, srorting, (Result res) =>
         {
         });
 
@@ -386,7 +386,7 @@ public class GUIReporting : Screen
             um.exist = false;
         }
 
-        foreach (RevisionControl.ProjectReportMember newUm in list)
+        foreach (amazon.lib.RevisionControl.ProjectReportMember newUm in list)
         {
             int j = -1;
             for (int i = 0; i < members.Count; ++i)

@@ -102,6 +102,17 @@ public class EditDateGUI : MonoBehaviour
 		};
 	}
 
+    // the date typed into the day, month and year (two digits after 2000) fields; false when it is no date
+    public bool CurrentEnteredDate(out DateTime date)
+    {
+        date = DateTime.MinValue;
+        int day = TryParse(dayField.Value, 0), month = TryParse(monthField.Value, 0), year = TryParse(yearField.Value, -1);
+        if (day < 1 || month < 1 || month > 12 || year < 0 || day > DateTime.DaysInMonth(2000 + year, month))
+            return false;
+        date = new DateTime(2000 + year, month, day);
+        return true;
+    }
+
     int TryParse(string str, int deflt)
     {
         int res = 0;
