@@ -101,6 +101,13 @@ namespace Program.Tests.Collaboration
 					ann.Send(new Msg { eventCode = new ObjInt((int)EventEnum.CameraRequest_Join), actorId = new ObjInt(bo.Id) });
 					RunUntil(() => CloudStart.State == "MEASSAGE_BOX");
 					Assert.Equal("MEASSAGE_BOX", CloudStart.State);
+
+					// ann takes bo's camera (op 4, Join): the notifier makes bo the leader, the viewer counts ann as its follower
+					ann.Op(OperationEnum.CameraShare, new Dictionary<int, Obj> { { (int)ArgId.CameraShareCommand, new Obj((int)CameraShareCommandEnum.Join) },
+						{ (int)ArgId.CameraShareMaster, new Obj(bo.Id) }, { (int)ArgId.CameraShareSlave, new Obj(start.Cloud.Notifier.Actors().Single(a => a.Account.Email == "ann@example.org").Id) } });
+					RunUntil(() => client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Master);
+					Assert.Equal(amazon.lib.Notifier.NetworkUser.CameraShareState.Master, client.LocalUser.CameraShare_State);
+					Assert.Equal(1, client.LocalUser.CameraShare_Slaves);
 				}
 			}
 		}
