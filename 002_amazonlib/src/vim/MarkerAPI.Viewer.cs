@@ -73,7 +73,7 @@ namespace vim
 		public void Add(SMarker cad, Marker.MarkupsComment comment)
 		{
 			var marker = new Marker(cad.guid, cad.reporter, cad.camera == null ? null : new Marker.CameraTransform(cad.version, cad.camera), null,
-				cad.getSelections(), cad.getSectioncuts(cad.version), cad.sheet == null ? null : new Marker.Sheet(cad.version, cad.sheet), null, null)
+				cad.getSelections(), cad.getSectioncuts(cad.version), cad.sheet == null ? null : new Marker.Sheet(cad.version, cad.sheet), cad.clash, null)
 			{ Title = cad.title };
 			Add(marker, comment);
 			var ev = OnMarkersAdded;
@@ -124,6 +124,7 @@ namespace vim
 					: file.MimeType != null && file.MimeType.StartsWith("image/") ? SMarker.Comment.CommentType.Image : SMarker.Comment.CommentType.File;
 				s.filename = file.Filename;
 				s.mime_type = file.MimeType;
+				s.data_original = Marker.bytes(file.Data_original);
 			}
 			return s;
 		}
@@ -176,13 +177,13 @@ namespace vim
 			foreach (var c in marker.Comments)
 				c.Unread = false;
 			marker.UnreadComments = 0;
-			Exec(new SMarkerOperation { code = SMarkerOperation.Code.MarkerRead, in_marker = marker.data, comments_readed = marker.Comments.Count }, null);
+			Exec(new SMarkerOperation { code = SMarkerOperation.Code.CommentGets, in_marker = marker.data, comments_readed = marker.Comments.Count }, null);
 		}
 
 		/// <summary>Reads the issue's comments that are not here yet; progress(result, percent, marker).</summary>
 		public void SyncComments(Marker marker, Action<amazon.lib.Result, int, Marker> progress)
 		{
-			var op = new SMarkerOperation { code = SMarkerOperation.Code.CommentGets, in_marker = marker.data, from_last_order_comments = marker.Comments.Count };
+			var op = new SMarkerOperation { code = SMarkerOperation.Code.CommentFastGet, in_marker = marker.data, from_last_order_comments = marker.Comments.Count };
 			Exec(op, (res, done) =>
 			{
 				if (res == Result.Ok && done.out_comments != null)
@@ -345,10 +346,39 @@ namespace vim
 			ApplyOperations(own);
 		}
 
+		/// <summary>The cache changed (a synchronisation, another user's operation): the issues shown are read in again,
+		/// new ones added, new comments handed on.</summary>
 		void markersChanged()
 		{
-			loaded.Clear();
+			if (loaded.Count == 0 || cache == null)
+			{
+				fire(OnMarkersChanged);
+				return;
+			}
+			var added = new List<Marker>();
+			var comments = new List<KeyValuePair<Marker, List<Marker.Comment>>>();
+			foreach (var s in cache.Markers)
+			{
+				var m = loaded.Find(x => x.GUID.ToString() == s.guid);
+				if (m == null)
+				{
+					m = new Marker(s);
+					loaded.Add(m);
+					added.Add(m);
+					continue;
+				}
+				var known = new HashSet<Guid>(m.Comments.ConvertAll(c => c.GUID));
+				m.Refresh(s);
+				var fresh = m.Comments.FindAll(c => !known.Contains(c.GUID));
+				if (fresh.Count > 0)
+					comments.Add(new KeyValuePair<Marker, List<Marker.Comment>>(m, fresh));
+			}
 			fire(OnMarkersChanged);
+			var ev = OnMarkersAdded;
+			if (ev != null && added.Count > 0) ev(added);
+			var evc = OnMarkerAddedComments;
+			if (evc != null)
+				foreach (var p in comments) evc(p.Key, p.Value);
 		}
 
 		/// <summary>Writes issues to a file (.vimmrk: JSON; BCF: a zip with a markup.bcf per topic), or, made without a path,
