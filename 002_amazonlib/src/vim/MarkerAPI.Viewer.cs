@@ -346,39 +346,10 @@ namespace vim
 			ApplyOperations(own);
 		}
 
-		/// <summary>The cache changed (a synchronisation, another user's operation): the issues shown are read in again,
-		/// new ones added, new comments handed on.</summary>
 		void markersChanged()
 		{
-			if (loaded.Count == 0 || cache == null)
-			{
-				fire(OnMarkersChanged);
-				return;
-			}
-			var added = new List<Marker>();
-			var comments = new List<KeyValuePair<Marker, List<Marker.Comment>>>();
-			foreach (var s in cache.Markers)
-			{
-				var m = loaded.Find(x => x.GUID.ToString() == s.guid);
-				if (m == null)
-				{
-					m = new Marker(s);
-					loaded.Add(m);
-					added.Add(m);
-					continue;
-				}
-				var known = new HashSet<Guid>(m.Comments.ConvertAll(c => c.GUID));
-				m.Refresh(s);
-				var fresh = m.Comments.FindAll(c => !known.Contains(c.GUID));
-				if (fresh.Count > 0)
-					comments.Add(new KeyValuePair<Marker, List<Marker.Comment>>(m, fresh));
-			}
+			loaded.Clear();
 			fire(OnMarkersChanged);
-			var ev = OnMarkersAdded;
-			if (ev != null && added.Count > 0) ev(added);
-			var evc = OnMarkerAddedComments;
-			if (evc != null)
-				foreach (var p in comments) evc(p.Key, p.Value);
 		}
 
 		/// <summary>Writes issues to a file (.vimmrk: JSON; BCF: a zip with a markup.bcf per topic), or, made without a path,
