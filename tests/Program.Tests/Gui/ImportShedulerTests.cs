@@ -23,6 +23,7 @@ namespace Program.Tests.Gui
 
 		public ImportShedulerTests()
 		{
+			Program.Tests.Viewer.FreshStart.ClearStaticEvents();	// the GUI is a process of its own: no viewer handlers
 			GlobalConfigWorkingFolder(folder);
 			onLog = line => { lock (log) log.Add(line); };
 			global::Log.writeLogEvent += onLog;
@@ -73,6 +74,7 @@ namespace Program.Tests.Gui
 
 		static void SignIn(Cloud.CloudStart start)
 		{
+			Viewer.FreshStart.ClearStaticEvents(); // a GUI process has none of the viewer's handlers
 			amazon.lib.Web.ServerUrl = start.Cloud.Url;
 			vim.ServerNode region = null;
 			amazon.lib.ResultInfo res;
