@@ -1,0 +1,115 @@
+using System.Collections.Generic;
+using System.Linq;
+using Program.Tests.Cloud;
+using Program.Tests.Tools;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Markers
+{
+	// Jobs 21 and 22 through the start with the demo project open in 3D: the toolbar's new issue button takes a
+	// snapshot of the 3D camera's view (ScreenshotMaker) and opens the new issue's markup screen on it; a shape drawn
+	// with the markup toolbar is rendered over the picture (VectorDocumentProcessor.AsyncRenderMarkups); the title's
+	// done button makes the issue, with the snapshot's bytes and the markups.
+	[Collection("PlayerLoop")]
+	public class NewIssueTests
+	{
+		static object markupScreen
+		{
+			get { return CloudStart.Instance("GUICreateIssueMarkup"); }
+		}
+
+		static void openNewIssue()
+		{
+			CloudStart.Click(CloudStart.Get(CloudStart.Get(CloudStart.Instance("ui.screens.MainToolbar"), "addMarker"), "addMarker"));
+			PlayerLoopHost.Run(5);
+			Assert.True((bool)CloudStart.Get(markupScreen, "Visible"));
+		}
+
+		static void enterTitleAndPressDone(string title)
+		{
+			var titleView = CloudStart.Get(markupScreen, "enterTitleContainer");
+			((ui.text.TextControl)CloudStart.Get(titleView, "titleInput")).Value = title;
+			CloudStart.Click(CloudStart.Get(titleView, "doneButton"));
+			PlayerLoopHost.Run(10);
+		}
+
+		static List<vim.Marker> issues()
+		{
+			List<vim.Marker> loaded;
+			vim.Marker.api.GetAllLoaded(out loaded);
+			return loaded;
+		}
+
+		// a drag of the left mouse button over the view, from and to screen points (pixels, y up)
+		static void drag(Vector2 from, Vector2 to)
+		{
+			Input.mousePosition = from;
+			PlayerLoopHost.Run(1);
+			Input.HostPress(KeyCode.Mouse0);
+			PlayerLoopHost.Run(1);
+			for (int i = 1; i <= 10; i++)
+			{
+				Input.mousePosition = Vector2.Lerp(from, to, i / 10f);
+				PlayerLoopHost.Run(1);
+			}
+			Input.HostRelease(KeyCode.Mouse0);
+			PlayerLoopHost.Run(2);
+		}
+
+		[Fact]
+		public void ANewIssueHoldsTheSnapshotOfThe3DView()
+		{
+			using (DemoStart.Open())
+			{
+				openNewIssue();
+				// the markup screen shows the 3D camera's shot, of the screen's size
+				var shot = (Texture2D)((iGUI.iGUIImage)CloudStart.Get(markupScreen, "guiImg")).image;
+				Assert.Equal(new Vector2(Screen.width, Screen.height), new Vector2(shot.width, shot.height));
+
+				// an empty title is refused: the title's outline flashes red, no issue is made
+				enterTitleAndPressDone("");
+				Assert.True((bool)CloudStart.Get(markupScreen, "Visible"));
+				Assert.Empty(issues());
+
+				enterTitleAndPressDone("Crack over the door");
+				var issue = issues().Single();
+				Assert.Equal("Crack over the door", issue.Title);
+				var snapshot = new Texture2D(2, 2);
+				Assert.True(snapshot.LoadImage(issue.data.snapshot.data_original));
+				Assert.Equal(new Vector2(shot.width, shot.height), new Vector2(snapshot.width, snapshot.height));
+				Assert.NotNull(issue.Camera);
+			}
+		}
+
+		[Fact]
+		public void ARectangleDrawnWithTheMarkupToolbarIsRenderedAndKeptWithTheIssue()
+		{
+			using (DemoStart.Open())
+			{
+				openNewIssue();
+				var markups = (MarkupManager)CloudStart.Get(markupScreen, "markups");
+				var rectangle = CloudStart.Get(CloudStart.Get(markups, "toolbar"), "rectangle");
+				CloudStart.Click(CloudStart.Get(rectangle, "clickerOn"));
+				drag(new Vector2(300, 300), new Vector2(500, 150));
+				Assert.Single(markups.markups);
+
+				// the rectangle's outline is drawn into the markups' image, within the dragged box
+				var image = (Texture2D)((ui.common.Element)CloudStart.Get(markups, "img")).Image;
+				var pixels = image.GetPixels32();
+				var drawn = Enumerable.Range(0, pixels.Length).Where(i => pixels[i].a > 0).Select(i => new Vector2(i % image.width, i / image.width)).ToList();
+				Assert.NotEmpty(drawn);
+				Assert.All(drawn, p => Assert.True(p.x >= 295 && p.x <= 505 && p.y >= 145 && p.y <= 305, p.ToString()));
+				Assert.Contains(drawn, p => p.x < 305);
+				Assert.Contains(drawn, p => p.x > 495);
+
+				enterTitleAndPressDone("Move the duct");
+				var markup = issues().Single().Markups.Single();
+				Assert.Equal(vim.Marker.MarkupType.Rect, markup.type);
+				// the shape's size in picture widths: 200 by 150 pixels of a picture 1280 wide
+				Assert.Equal(200f / Screen.width, markup.rect.size.x, 2);
+				Assert.Equal(150f / Screen.width, markup.rect.size.y, 2);
+			}
+		}
+	}
+}
