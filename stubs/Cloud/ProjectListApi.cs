@@ -46,6 +46,28 @@ namespace Cloud
 			return null;
 		}
 
+		/// <summary>The project the account sees, or the cloud's "not found".</summary>
+		static JsonData visible(JsonData records, string id, Account account)
+		{
+			var r = find(records, id);
+			if (r == null || !sees(r, account))
+				throw new ApiException(amazon.lib.Result.KEY_NOT_FOUND, "no project " + id);
+			return r;
+		}
+
+		/// <summary>A revision's author as the revision answers give it.</summary>
+		static JsonData author(Call call, JsonData record, JsonData rev)
+		{
+			var author = call.Store.AccountById(has(rev, "author") ? (int)rev["author"] : owner(record));
+			var a = new JsonData();
+			a["id"] = author != null ? author.Id : 0;
+			a["email"] = author != null ? author.Email : string.Empty;
+			a["firstname"] = author != null ? author.FirstName : string.Empty;
+			a["lastname"] = author != null ? author.LastName : string.Empty;
+			a["fullname"] = author != null ? author.FullName : string.Empty;
+			return a;
+		}
+
 		static JsonData latestRevision(JsonData record)
 		{
 			JsonData latest = null;
@@ -110,20 +132,12 @@ namespace Cloud
 		{
 			var account = call.User;
 			string id = call.Require("project_id");
-			var r = find(call.Store.ReadRecords("projects"), id);
-			if (r == null || !sees(r, account))
-				throw new ApiException(amazon.lib.Result.KEY_NOT_FOUND, "no project " + id);
+			var r = visible(call.Store.ReadRecords("projects"), id, account);
 			var data = describe(call, r, account);
 			var rev = latestRevision(r);
 			if (rev != null)
 			{
-				var author = call.Store.AccountById(has(rev, "author") ? (int)rev["author"] : owner(r));
-				var a = new JsonData();
-				a["id"] = author != null ? author.Id : 0;
-				a["firstname"] = author != null ? author.FirstName : string.Empty;
-				a["lastname"] = author != null ? author.LastName : string.Empty;
-				a["fullname"] = author != null ? author.FullName : string.Empty;
-				data["revision"]["author"] = a;
+				data["revision"]["author"] = author(call, r, rev);
 				data["revision"]["project_version"] = "v4.00";
 			}
 			return data;
@@ -135,9 +149,7 @@ namespace Cloud
 		{
 			var account = call.User;
 			string id = call.Require("project_id");
-			var r = find(call.Store.ReadRecords("projects"), id);
-			if (r == null || !sees(r, account))
-				throw new ApiException(amazon.lib.Result.KEY_NOT_FOUND, "no project " + id);
+			var r = visible(call.Store.ReadRecords("projects"), id, account);
 			int page;
 			int.TryParse(call["page"], out page);
 			var list = new JsonData();
@@ -145,17 +157,10 @@ namespace Cloud
 			if (page == 0 && has(r, "revisions") && r["revisions"].IsArray)
 				foreach (var rev in r["revisions"].Cast<JsonData>().OrderByDescending(x => (int)x["number"]))
 				{
-					var author = call.Store.AccountById(has(rev, "author") ? (int)rev["author"] : owner(r));
-					var a = new JsonData();
-					a["id"] = author != null ? author.Id : 0;
-					a["email"] = author != null ? author.Email : string.Empty;
-					a["firstname"] = author != null ? author.FirstName : string.Empty;
-					a["lastname"] = author != null ? author.LastName : string.Empty;
-					a["fullname"] = author != null ? author.FullName : string.Empty;
 					var item = new JsonData();
 					item["id"] = (int)rev["number"];
 					item["number"] = (int)rev["number"];
-					item["author"] = a;
+					item["author"] = author(call, r, rev);
 					DateTime created;
 					item["created"] = has(rev, "created") && DateTime.TryParse((string)rev["created"], out created) ? created.ToString("yyyy-MM-dd HH:mm:ss") : string.Empty;
 					item["notes"] = has(rev, "comment") ? (string)rev["comment"] : string.Empty;
@@ -178,9 +183,7 @@ namespace Cloud
 			string id = call.Require("project_id");
 			call.Store.UpdateRecords("projects", records =>
 			{
-				var r = find(records, id);
-				if (r == null || !sees(r, account))
-					throw new ApiException(amazon.lib.Result.KEY_NOT_FOUND, "no project " + id);
+				var r = visible(records, id, account);
 				if (owner(r) != account.Id)
 					throw new ApiException(amazon.lib.Result.AccessDenied, "only the owner archives a project");
 				r["archived"] = true;
@@ -198,9 +201,7 @@ namespace Cloud
 			string id = call.Require("project_id");
 			call.Store.UpdateRecords("projects", records =>
 			{
-				var r = find(records, id);
-				if (r == null || !sees(r, account))
-					throw new ApiException(amazon.lib.Result.KEY_NOT_FOUND, "no project " + id);
+				var r = visible(records, id, account);
 				if (owner(r) != account.Id)
 					throw new ApiException(amazon.lib.Result.AccessDenied, "only the owner removes a project");
 				var kept = new JsonData();
@@ -225,9 +226,7 @@ namespace Cloud
 			string id = call.Require("project_id");
 			call.Store.UpdateRecords("projects", records =>
 			{
-				var r = find(records, id);
-				if (r == null || !sees(r, account))
-					throw new ApiException(amazon.lib.Result.KEY_NOT_FOUND, "no project " + id);
+				var r = visible(records, id, account);
 				if (owner(r) == account.Id)
 					throw new ApiException(amazon.lib.Result.AccessDenied, "the owner cannot leave the project");
 				var members = new JsonData();
