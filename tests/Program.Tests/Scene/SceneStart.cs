@@ -20,6 +20,8 @@ namespace Program.Tests.Scene
 		/// <summary>The shipped demo project's file in this start's StreamingAssets.</summary>
 		public string DemoProject { get { return Path.Combine(StreamingAssets, "demo_project", "demo.vimproj"); } }
 
+		RuntimePlatform hostPlatform = Application.platform;
+
 		public SceneStart()
 		{
 			var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets");
@@ -32,7 +34,7 @@ namespace Program.Tests.Scene
 		}
 
 		/// <summary>Starts the viewer, opening projectFile (null: none) as fileToOpenUrl= does.</summary>
-		public void StartViewer(string projectFile, string afterLoadingSceneMode = null)
+		public void StartViewer(string projectFile, string afterLoadingSceneMode = null, RuntimePlatform platform = RuntimePlatform.OSXPlayer)
 		{
 			var configPath = Path.Combine(StreamingAssets, "viewer.config");
 			var config = File.ReadAllText(configPath);
@@ -56,7 +58,8 @@ namespace Program.Tests.Scene
 					field.SetValue(null, null);
 			PlayerLoopHost.FixedDeltaTime = 0.05f;
 			PlayerLoopHost.SetDataFolder(Folder);
-			Application.platform = RuntimePlatform.OSXPlayer;
+			hostPlatform = Application.platform;
+			Application.platform = platform;
 			global::Viewer.Boot.CreateScene();
 			PlayerLoopHost.Run(5);
 		}
@@ -90,6 +93,7 @@ namespace Program.Tests.Scene
 			config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.None;
 			PlayerPrefs.DeleteAll();
 			PlayerLoopHost.Reset();
+			Application.platform = hostPlatform;
 			try
 			{
 				Directory.Delete(Folder, true);

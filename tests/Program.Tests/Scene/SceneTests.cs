@@ -64,6 +64,54 @@ namespace Program.Tests.Scene
 			}
 		}
 
+		// A drag across the touch screen (the host's touches) in one frame: fingers each moved by delta pixels.
+		static void Drag(Vector2 delta, int fingers)
+		{
+			var touches = new Touch[fingers];
+			for (int i = 0; i < fingers; i++)
+				touches[i] = new Touch { fingerId = i, phase = TouchPhase.Moved, position = new Vector2(200 + 100 * i, 300) + delta, deltaPosition = delta };
+			Input.touches = touches;
+			PlayerLoopHost.Run(1);
+			Input.touches = new Touch[0];
+		}
+
+		[Fact]
+		public void OnATouchDeviceADragMovesAndTurnsTheCamera()
+		{
+			using (var start = new SceneStart())
+			{
+				start.StartViewer(start.DemoProject, null, RuntimePlatform.Android);
+				Assert.True(SceneStart.RunUntil(() => Singleton.Opener.LoadedProject != null && SceneStart.State == "SHEETS_GALLERY_SCREEN"), SceneStart.State);
+				Press3d();
+				// a touch device has no navigation mode screen: the scene opens with the touch camera input on
+				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SCENE_SCREEN"), SceneStart.State);
+				PlayerLoopHost.Run(2);
+				Assert.True(UnityEngine.Object.FindObjectOfType<TouchCameraInput>().enabled);
+
+				// two fingers dragged up an eighth of the screen's height: the camera flies forward by half its speed
+				// (the touch axis: 4 per screen) for the frame's time, once
+				var camera = aux.Singleton<AdvancedCamera>.Instance;
+				var rig = SceneStart.Rig;
+				var before = rig.position;
+				Drag(new Vector2(0, Screen.height / 8f), 2);
+				PlayerLoopHost.Run(2);
+				float step = 0.5f * camera.ClampSpeed(camera.flySpeedNormal.maxForwardSpeed * camera.ConstantSpeedFactor) * Time.deltaTime;
+				var forward = aux.UnityHelpers.Camera3d.transform.forward;
+				var moved = rig.position - before;
+				Assert.True((moved - forward * step).magnitude < 1e-3f, moved + " for " + forward * step);
+
+				// one finger dragged right a tenth of the screen's width: the body's look turns towards 18 degrees (180 per
+				// screen width) x the user's mouse sensitivity, by the frame's share of the inertia (0.2 x the user's
+				// inertia) in the frame, and no more (closer than 5.1 degrees it stops smoothing)
+				float yaw = rig.eulerAngles.y;
+				Drag(new Vector2(Screen.width / 10f, 0), 1);
+				PlayerLoopHost.Run(60);
+				var user = SettingsService.Instance.CurrentSettings;
+				float target = 18 * user.MouseSensitivity;
+				Assert.Equal(target * Time.deltaTime / (0.2f * user.MouseInertia), Mathf.DeltaAngle(yaw, rig.eulerAngles.y), 2);
+			}
+		}
+
 		[Fact]
 		public void AProjectWhoseSceneFileIsMissingTellsWhichFile()
 		{
