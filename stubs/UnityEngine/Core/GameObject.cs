@@ -11,6 +11,7 @@ namespace UnityEngine
 		internal readonly List<Component> m_components = new List<Component>();
 		internal bool m_activeSelf = true;
 		internal bool m_constructing;
+		internal bool m_asset;	// a prefab asset: active, outside the scene (never awake); its copies are in the scene
 		Transform m_transform;
 
 		public GameObject() : this("New Game Object") { }
@@ -34,7 +35,7 @@ namespace UnityEngine
 		public bool isStatic { get; set; }
 		public bool CompareTag(string t) { return tag == t; }
 		public bool activeSelf { get { return m_activeSelf; } }
-		public bool activeInHierarchy { get { return !m_destroyed && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy); } }
+		public bool activeInHierarchy { get { return !m_destroyed && !m_asset && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy); } }
 		[Obsolete] public bool active { get { return activeInHierarchy; } set { SetActive(value); } }
 
 		public void SetActive(bool value)

@@ -347,6 +347,8 @@ namespace UnityEngine
 		// assets the host registers by path (the prefabs the scene's resources hold; Boot makes them)
 		static readonly Dictionary<string, Object> registered = new Dictionary<string, Object>();
 		public static void HostRegister(string path, Object asset) { registered[path] = asset; }
+		// a prefab the scene's fields hold: an asset outside the scene, active (Instantiate's copies are active) but never awake
+		public static void HostMakeAsset(GameObject prefab) { prefab.m_asset = true; prefab.RefreshActive(); }
 		public static Object Load(string path, Type systemTypeInstance)
 		{
 			Object held;

@@ -88,7 +88,7 @@ public class iGUIMinimap : ui.common.Screen
             levels.Add(item);
             levels.Sort(LevelElementBase.Comparer);
             for (int i = 0; i < levels.Count; i++)
-                levels[i].GetComponent<iGUIElement>().setOrder(i);
+                levels[i].container.setOrder(i);
             levelsList.refreshRect();
         }));
     }
