@@ -57,12 +57,15 @@ namespace DorviLin
                 return;
             instance = new ViewerMaster(System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
             ServiceClient.Singleton.Init(instance, newAppMirror);
-            ServiceClient.Singleton.Begin(10, string.Empty, connected =>
+            // the answer comes under the router's lock: the share is looked up (under the service client's lock, which
+            // the router's reader holds while it writes) on the main thread, else the two threads wait on each other
+            var master = instance;
+            ServiceClient.Singleton.Begin(10, string.Empty, connected => vim.MainThreadActions.Add(() =>
             {
-                var share = instance.appShare;
+                var share = master.appShare;
                 if (connected && share != null)
-                    share.eventOnLockHost += instance.onLockHost;
-            });
+                    share.eventOnLockHost += master.onLockHost;
+            }));
         }
 
         public static void OnAppQuit()
