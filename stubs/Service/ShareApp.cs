@@ -1,7 +1,7 @@
 // Stand-in for the DorviLin service (see README): the share app, the service's own app on its router (AppType.Share).
 // It connects like any app (002 ServiceClient) and answers the rpc calls the viewer and the GUI make of it: the lock
 // hosts (a lock table: one queue a lock id and folder, RPC.LockHost), the launches of the viewer, the editor and the
-// uploader (the GUI), ValidateUNC, and the viewer's connect switch.
+// uploader (the GUI), ValidateUNC, the viewer's connect switch, and the viewer's issue views for the CAD app.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -203,6 +203,20 @@ namespace DorviLin.Service
 					SLog.Write("Service: no uploader ({0})", string.IsNullOrEmpty(UploaderPath) ? "none set" : UploaderPath);
 				answer(MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = peer } }));
 			});
+		}
+
+		/// <summary>The viewer asks the CAD app to show an issue's view (vim.SMarkerApi: the issue, the clash view's flags):
+		/// passed on to the CAD app connected, whose answer goes back; with none, the answer's result is -1 (no app).</summary>
+		public void rpcRequestMarkerView(AppCommon from, byte[] data, Action<byte[]> answer)
+		{
+			foreach (var cad in mirrors<AppCadMirrorClient>())
+			{
+				cad.rpc.request("rpcRequestMarkerView", data, null, RPC.PriorityNormal, (res, reply) =>
+					answer(res == RPC.Result.Ok ? reply : vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { result = -1 })));
+				return;
+			}
+			SLog.Write("Service: marker view: no CAD app connected");
+			answer(vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { result = -1 }));
 		}
 
 		/// <summary>The working folder moved: the service stops and the viewer is started again.</summary>

@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Program.Tests.Cloud;
+using Program.Tests.Service;
+using Program.Tests.Tools;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Markers
+{
+	// Job 23 through the start with the demo project open in 3D: a clash issue (a file of issues exported with its
+	// clash test) imported with the issue tracker's import button is selected in the tracker, which shows the clash
+	// toolbar; its isolate button isolates the clash and asks the CAD app, through the service, to show the issue's
+	// view: no CAD app is connected here, the service answers so.
+	[Collection("PlayerLoop")]
+	public class ClashTests
+	{
+		readonly ServiceStandIn service;
+
+		public ClashTests(ServiceStandIn service)
+		{
+			this.service = service;
+		}
+
+		[Fact]
+		public void AnImportedClashShowsTheClashToolbarWhoseButtonsAskTheCadApp()
+		{
+			using (var start = DemoStart.Open())
+			{
+				var clash = new vim.Marker("ann@example.org", null, null, null, null, null, new vim.ClashTest { name = "walls x ducts" }, null) { Title = "Duct through the wall" };
+				var file = Path.Combine(start.ViewerFolder, "clashes.vimmrk");
+				new vim.MarkerAPI.ExportFile(new List<vim.Marker> { clash }, false, file, p => true, r => { });
+				var answers = Path.Combine(start.ViewerFolder, "dialog-answers.txt");
+				File.WriteAllText(answers, file + "\n");
+				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
+				try
+				{
+					CloudStart.Click(CloudStart.Get(CloudStart.Get(aux.Singleton<IssueTrackerScreen>.Instance, "toolbar"), "importButton"));
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
+				}
+				Assert.Equal("walls x ducts", aux.Singleton<GUIMarkers>.Instance.selectedVimMarker.clash.name);
+				var toolbar = aux.Singleton<ClashToolbar>.Instance;
+				Assert.True(toolbar.Visible);
+
+				CloudStart.Click(CloudStart.Get(toolbar, "isolateToggle"));
+				Assert.False(SceneBuilder2.doRender);
+				Assert.True(service.WaitFor("marker view: no CAD app connected"), string.Join("\n", service.Output));
+				CloudStart.Click(CloudStart.Get(toolbar, "isolateToggle"));	// the whole model again
+				Assert.True(SceneBuilder2.doRender);
+			}
+		}
+	}
+}
