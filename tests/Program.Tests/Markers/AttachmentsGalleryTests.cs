@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Program.Tests.Cloud;
+using Program.Tests.Tools;
+using ui.screens.gallery.mvc;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Markers
+{
+	// Job 28 through the start with the demo project open in 3D: an issue with a picture attached to its comments
+	// (imported with the issue tracker's import button from a file of issues) is listed by the attachments gallery,
+	// which the tracker toolbar's attachments button opens; the picture's element opens it in the full view.
+	[Collection("PlayerLoop")]
+	public class AttachmentsGalleryTests
+	{
+		[Fact]
+		public void TheGalleryListsAnIssuesAttachedPictureAndOpensIt()
+		{
+			using (var start = DemoStart.Open())
+			{
+				var picture = new Texture2D(40, 30);
+				picture.SetPixels32(new Color32[40 * 30]);
+				var png = picture.EncodeToPNG();
+				var issue = new vim.Marker("ann@example.org", null, null, null, null, null, null, null) { Title = "Cracked tile" };
+				issue.Comments.Add(new vim.Marker.AttachmentComment("ann@example.org", "image/png", png.Length, "tile.png", new MemoryStream(png), null));
+				var file = Path.Combine(start.ViewerFolder, "issues.vimmrk");
+				new vim.MarkerAPI.ExportFile(new List<vim.Marker> { issue }, false, file, p => true, r => { });
+				var answers = Path.Combine(start.ViewerFolder, "dialog-answers.txt");
+				File.WriteAllText(answers, file + "\n");
+				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
+				var toolbar = CloudStart.Get(aux.Singleton<IssueTrackerScreen>.Instance, "toolbar");
+				try
+				{
+					CloudStart.Click(CloudStart.Get(toolbar, "importButton"));
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
+				}
+
+				CloudStart.Click(CloudStart.Get(toolbar, "attachesButton"));
+				Assert.Equal("ATTACHMENTS_GALLERY_SCREEN", CloudStart.State);
+				var elements = new List<GalleryElementModel>();
+				AttachmentsScreen.Instance.Controller.ForEach(elements.Add);
+				Assert.Equal("tile.png", Assert.Single(elements).Title);
+
+				elements[0].Action();
+				// the picture is read on a thread of its own, shown on the main thread
+				var image = (iGUI.iGUIImage)CloudStart.Get(AttachmentFullViewScreen.Instance, "fullViewImage");
+				Program.Tests.Service.ServiceLinkTests.RunUntil(() => image.image != null, 5000);
+				Assert.Equal("ATTACHMENT_FULL_VIEW", CloudStart.State);
+				var shown = (Texture2D)image.image;
+				Assert.Equal(new Vector2(40, 30), new Vector2(shown.width, shown.height));
+			}
+		}
+	}
+}
