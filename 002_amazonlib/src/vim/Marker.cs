@@ -334,6 +334,15 @@ namespace vim
 			load();
 		}
 
+		/// <summary>The issue as the cache now holds it (changed by a synchronisation or another user): read in again.</summary>
+		internal void Refresh(SMarker data)
+		{
+			_data = data;
+			Sectioncuts = new List<Plane>();
+			Markups = new List<Markup>();
+			load();
+		}
+
 		public Guid GUID { get { Guid g; return Guid.TryParse(_data.guid, out g) ? g : Guid.Empty; } }
 		/// <summary>The issue's number in the project (the server gives it; 0 until then).</summary>
 		public int Id { get { return _data.id; } }

@@ -346,10 +346,40 @@ namespace vim
 			ApplyOperations(own);
 		}
 
+		/// <summary>The cache changed (a synchronisation, another user's operation): the issues shown are read in again,
+		/// new ones added, new comments handed on.</summary>
 		void markersChanged()
 		{
-			loaded.Clear();
+			if (cache == null)
+			{
+				fire(OnMarkersChanged);
+				return;
+			}
+			var added = new List<Marker>();
+			var comments = new List<KeyValuePair<Marker, List<Marker.Comment>>>();
+			foreach (var s in cache.Markers)
+			{
+				var m = loaded.Find(x => x.GUID.ToString() == s.guid);
+				if (m == null)
+				{
+					m = new Marker(s);
+					loaded.Add(m);
+					added.Add(m);
+					continue;
+				}
+				var known = new HashSet<Guid>(m.Comments.ConvertAll(c => c.GUID));
+				m.Refresh(s);
+				var fresh = m.Comments.FindAll(c => !known.Contains(c.GUID));
+				m.UnreadComments += fresh.FindAll(c => c.Reporter != UserInfo.CurrentUserEMail).Count;	// other users' comments are unread here
+				if (fresh.Count > 0)
+					comments.Add(new KeyValuePair<Marker, List<Marker.Comment>>(m, fresh));
+			}
 			fire(OnMarkersChanged);
+			var ev = OnMarkersAdded;
+			if (ev != null && added.Count > 0) ev(added);
+			var evc = OnMarkerAddedComments;
+			if (evc != null)
+				foreach (var p in comments) evc(p.Key, p.Value);
 		}
 
 		/// <summary>Writes issues to a file (.vimmrk: JSON; BCF: a zip with a markup.bcf per topic), or, made without a path,

@@ -207,7 +207,14 @@ namespace vim
 			if (cache != null)
 			{
 				cache.Apply(op, false);
-				markersChanged();	// the issues shown are read again from the cache (with the other user's change)
+				markersChanged();	// the issues shown get the other user's change
+				var gone = op.code == SMarkerOperation.Code.MarkerDelete ? loaded.Find(m => m.GUID.ToString() == (op.out_marker ?? op.in_marker).guid) : null;
+				if (gone != null)
+				{
+					loaded.Remove(gone);
+					var deleted = OnMarkerDeleted;
+					if (deleted != null) deleted(gone);
+				}
 			}
 			var ev = OnRemoteMarkerOperation;
 			if (ev != null) ev(op);

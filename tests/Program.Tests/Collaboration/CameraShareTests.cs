@@ -16,7 +16,7 @@ namespace Program.Tests.Collaboration
 	[Collection("PlayerLoop")]
 	public class CameraShareTests
 	{
-		sealed class Party : IDisposable
+		internal sealed class Party : IDisposable
 		{
 			readonly WebSocket socket;
 			public readonly ConcurrentQueue<Msg> Got = new ConcurrentQueue<Msg>();

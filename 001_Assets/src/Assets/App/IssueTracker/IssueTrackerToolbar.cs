@@ -44,6 +44,9 @@ public class IssueTrackerToolbar : MonoBehaviour
 			OnMultiSelectClicked();
 		};
         attachesButton.clickCallback += ShowDocumentsGallery;
+        markAllRead.clickCallback += () => {
+            OnMarkAllReadClicked();
+        };
         
         showAllIssues.setEnabled(false);
         showAllIssues.clickCallback += HandleResetAllIssuesCallback;

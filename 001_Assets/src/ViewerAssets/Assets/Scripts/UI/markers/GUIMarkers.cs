@@ -198,6 +198,12 @@ public class GUIMarkers : MonoBehaviour
 
 	private void MarkAllRead()
 	{
+		foreach (MarkerComponent comp in Markers2.Instance.markers)
+		{
+			Markers2.Instance.ReadMarker(comp);
+			if (comp.data.UnreadComments > 0)
+				Markers2.Instance.ReadComments(comp);
+		}
 	}
 
 	public void AddFilter(FilterRequest<MarkerElement2> filter)
