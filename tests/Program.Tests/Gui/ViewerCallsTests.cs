@@ -51,6 +51,7 @@ namespace Program.Tests.Gui
 			Directory.CreateDirectory(streamingAssets);
 			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "viewer.config"), Path.Combine(streamingAssets, "viewer.config"), true);
 			PlayerLoopHost.Reset();
+			Program.Tests.Viewer.FreshStart.ClearStaticEvents();
 			PlayerLoopHost.FixedDeltaTime = 0.05f;
 			PlayerLoopHost.SetDataFolder(data);
 			Application.platform = RuntimePlatform.WindowsPlayer;
