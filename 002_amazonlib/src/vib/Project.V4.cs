@@ -297,6 +297,8 @@ namespace vib
 				return new SheetTilesContent(this, id, type, subType, location, responce);
 			if (subType == db.DocumentContentSubType.PAGES)
 				return new SheetPagesContent(this, id, type, subType, location, responce);
+			if (subType == db.DocumentContentSubType.IMAGE)
+				return new ImageContent(this, id, type, subType, location, responce);
 			return new CadContent(this, id, type, subType, location, responce);
 		}
 

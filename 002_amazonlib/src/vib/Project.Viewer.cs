@@ -294,6 +294,7 @@ namespace vib
 			{
 				case db.DocumentType.CAD_SCENE: return loadDocument<Cad>(row);
 				case db.DocumentType.TRACK: return loadDocument<Track>(row);
+				case db.DocumentType.SCREENSHOT: return loadScreenshot(row);
 				default: return loadDocument<Sheet>(row);
 			}
 		}
@@ -332,10 +333,10 @@ namespace vib
 			return s;
 		}
 
-		// the sheets are the documents that are neither CAD files nor tracks
+		// the sheets are the documents that are neither CAD files nor tracks nor screenshots
 		public List<Sheet> Prj4_GetListSheets()
 		{
-			return liveDocuments(null).Where(d => d.type != db.DocumentType.CAD_SCENE && d.type != db.DocumentType.TRACK).Select(loadSheet).ToList();
+			return liveDocuments(null).Where(d => d.type != db.DocumentType.CAD_SCENE && d.type != db.DocumentType.TRACK && d.type != db.DocumentType.SCREENSHOT).Select(loadSheet).ToList();
 		}
 
 		public Sheet Prj4_GetSheet(string uuid) { return Prj4_GetListSheets().FirstOrDefault(s => s.uuid == uuid); }

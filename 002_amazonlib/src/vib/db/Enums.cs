@@ -49,6 +49,7 @@ namespace vib.db
 		NONE,
 		SHEET,
 		PAGES,	// a page of a PDF (DocumentContent.page, .rotation)
+		IMAGE,	// a picture and its preview (a screenshot)
 	}
 
 	public enum DocumentType
@@ -57,6 +58,7 @@ namespace vib.db
 		TRACK,
 		VIEWPOINT_FROM_COMMENT,
 		vimed,
+		SCREENSHOT,
 	}
 
 	public enum DocumentPartType

@@ -161,6 +161,9 @@ public partial class ScreenshotMaker : MonoBehaviour
         aux.Singleton<AudioPlayer>.Instance.PlayScreenShot();
 
         Texture2D preview = aux.TextureHelper.Resize(screenshot, previewWidth, previewWidth * screenshot.height / screenshot.width);
+        var project = aux.Singleton<ProjectOpener>.Instance.LoadedProject;
+        if (project != null)
+            project.Prj4_AddScreenshot(name, screenshot.EncodeToJPG((int)quality), preview.EncodeToJPG((int)previewQuality));
         yield return new WaitForEndOfFrame();
         GameObject.Destroy(preview);
         yield return new WaitForEndOfFrame();

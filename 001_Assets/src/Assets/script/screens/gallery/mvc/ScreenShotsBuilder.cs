@@ -33,6 +33,9 @@ namespace ui.screens.gallery.mvc
 						vib.Project proj = aux.Singleton<ProjectOpener>.Instance.LoadedProject;
 						if (proj == null)
 								return;
+						foreach (var screenshot in proj.Prj4_GetScreenshots ())
+								if (Controller.Find (screenshot.UUID) == null)
+										Controller.AddItem2Gallery (new ScreenShotElementModel (new DocumentGalleryWrapper (screenshot), Controller, elementViewPrefab));
 				}
 		}
 }

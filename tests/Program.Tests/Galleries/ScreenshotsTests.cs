@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+using System.Linq;
+using Program.Tests.Cloud;
+using Program.Tests.Tools;
+using ui.screens.gallery.mvc;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Galleries
+{
+	// Job 26 through the start with the demo project open in 3D: the main menu's screen shot button keeps a screenshot
+	// in the project, the screenshots gallery lists it, it opens in full view (its picture read from the project) and
+	// the full view's delete (confirmed) takes it out of the gallery and the project.
+	[Collection("PlayerLoop")]
+	public class ScreenshotsTests
+	{
+		static List<GalleryElementModel> Elements()
+		{
+			var list = new List<GalleryElementModel>();
+			((ScreenShotsScreen)CloudStart.Instance("ui.screens.gallery.mvc.ScreenShotsScreen")).Controller.ForEach(list.Add);
+			return list;
+		}
+
+		[Fact]
+		public void AScreenshotTakenIsListedOpensInFullViewAndIsDeleted()
+		{
+			using (DemoStart.Open())
+			{
+				Assert.Equal("SCENE_SCREEN", CloudStart.State);
+				var project = ProjectOpener.Instance.LoadedProject;
+				int before = project.Prj4_GetScreenshots().Count;
+
+				DemoStart.Click("ui.screens.MainMenu", "screenShot");
+				Program.Tests.Service.ServiceLinkTests.RunUntil(() => project.Prj4_GetScreenshots().Count > before, 3000);
+				var taken = project.Prj4_GetScreenshots().Last();
+				Assert.StartsWith("Screen Shot ", taken.Name);
+				Assert.True(taken.Body.IsLocalExist(vib.Project.ContentSubtype.imgStilStream));
+				Assert.True(taken.Body.IsLocalExist(vib.Project.ContentSubtype.imgThumb));
+
+				DemoStart.Click("ui.screens.MainMenu", "screenshots");
+				Assert.Equal("SCREENSHOTS_GALLERY_SCREEN", CloudStart.State);
+				var element = Elements().Single(e => e.Id == taken.UUID);
+				Assert.Equal(taken.Name, element.Title);
+
+				element.Action();
+				PlayerLoopHost.Run(30);
+				Assert.Equal("SCREENSHOT_FULLVIEW_SCREEN", CloudStart.State);
+				var fullView = CloudStart.Instance("ui.screens.gallery.mvc.ScreenShotFullViewScreen");
+				Program.Tests.Service.ServiceLinkTests.RunUntil(() => ((iGUI.iGUIImage)CloudStart.Get(fullView, "fullViewImage")).image != null, 3000);
+				var picture = (Texture2D)((iGUI.iGUIImage)CloudStart.Get(fullView, "fullViewImage")).image;
+				Assert.Equal(Screen.width, picture.width);
+				Assert.Equal(taken.Name, ((ui.common.Element)CloudStart.Get(fullView, "titleElement")).Title);
+
+				DemoStart.Click("ui.screens.gallery.mvc.ScreenShotFullViewScreen", "delete");
+				DemoStart.Click("MessageBoxWindow", "okButton");
+				Assert.DoesNotContain(Elements(), e => e.Id == taken.UUID);
+				Assert.DoesNotContain(project.Prj4_GetScreenshots(), s => s.UUID == taken.UUID);
+			}
+		}
+	}
+}
