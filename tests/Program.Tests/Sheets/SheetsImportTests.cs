@@ -20,12 +20,12 @@ namespace Program.Tests.Sheets
 	{
 		static readonly Assembly Viewer001 = typeof(aux.Singleton<>).Assembly;
 
-		static object Instance(string typeName)
+		internal static object Instance(string typeName)
 		{
 			return UnityEngine.Object.FindObjectOfType(Viewer001.GetType(typeName));
 		}
 
-		static object Member(object target, string name)
+		internal static object Member(object target, string name)
 		{
 			var type = target.GetType();
 			var property = type.GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -41,7 +41,7 @@ namespace Program.Tests.Sheets
 		}
 
 		// A PDF of two sheets, each titled in large letters over smaller notes and a frame.
-		static string MakePdf(string folder)
+		internal static string MakePdf(string folder)
 		{
 			var builder = new PdfDocumentBuilder();
 			var font = builder.AddStandard14Font(Standard14Font.Helvetica);
@@ -60,7 +60,7 @@ namespace Program.Tests.Sheets
 		// The README's start (the cloud and service stand-ins, then the viewer): logs in, opens a local project from the
 		// projects gallery (when asked), goes to the sheets (the toolbar's 2D button), answers the next file dialog with
 		// the file, presses the gallery's import button and runs the frames the import takes.
-		static void ImportFromTheStart(bool openProject, Func<string, string> makeFile, Action<string> check)
+		internal static void ImportFromTheStart(bool openProject, Func<string, string> makeFile, Action<string> check)
 		{
 			using (var start = new CloudStart())
 			{
