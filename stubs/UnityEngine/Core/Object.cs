@@ -128,6 +128,8 @@ namespace UnityEngine
 			if (v == null || v is string || v.GetType().IsPrimitive || v.GetType().IsEnum || v is Delegate) return v;
 			var o = v as Object;
 			if (o != null) { Object m; return map.TryGetValue(o, out m) ? m : o; }
+			// an event's listeners added at run time are not serialized: a copy starts with none of its own
+			if (v is UnityEngine.Events.UnityEventBase) return Activator.CreateInstance(v.GetType(), true);
 			if (engine || depth > 6) return v;
 			var type = v.GetType();
 			if (type.IsArray)

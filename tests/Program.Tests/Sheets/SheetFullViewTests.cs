@@ -33,5 +33,35 @@ namespace Program.Tests.Sheets
 				Assert.Contains(pixels, p => p.r == 255 && p.g == 255 && p.b == 255);
 			});
 		}
+
+		// Job 25's export: in the gallery's select mode a sheet's row is picked, the export button asks for a folder (the
+		// dialog's stand-in answers) and the sheet's page is written there as a PNG named after the sheet.
+		[Fact]
+		public void ASelectedSheetIsExportedToAPictureInTheFolderChosen()
+		{
+			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			{
+				var gallery = SheetsImportTests.Instance("DocumentsGallery");
+				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				PlayerLoopHost.Run(10);
+				((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "selectModeBtn")).onClick.Invoke();
+				PlayerLoopHost.Run(2);
+				UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
+				PlayerLoopHost.Run(2);
+
+				var folder = System.IO.Path.Combine(data, "exported");
+				System.IO.Directory.CreateDirectory(folder);
+				System.IO.File.AppendAllText(Environment.GetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS"), folder + "\n");
+				((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "exportBtn")).onClick.Invoke();
+				var file = System.IO.Path.Combine(folder, "Sheet A-101.png");
+				Program.Tests.Service.ServiceLinkTests.RunUntil(() => System.IO.File.Exists(file) && CloudStart.State == "SHEETS_GALLERY_SCREEN", 10000);
+
+				Assert.Equal(new[] { file }, System.IO.Directory.GetFiles(folder));
+				var picture = new Texture2D(2, 2);
+				Assert.True(picture.LoadImage(System.IO.File.ReadAllBytes(file)));
+				Assert.True(picture.width > picture.height);
+				Assert.Contains(picture.GetPixels32(), p => p.r < 100 && p.g < 100 && p.b < 100);
+			});
+		}
 	}
 }
