@@ -63,5 +63,31 @@ namespace Program.Tests.Sheets
 				Assert.Contains(picture.GetPixels32(), p => p.r < 100 && p.g < 100 && p.b < 100);
 			});
 		}
+
+		// Job 25's revisions: a sheet picked in the gallery, its preview's revisions button lists the project revisions
+		// that brought its drawing (the import's).
+		[Fact]
+		public void APickedSheetsRevisionsAreListed()
+		{
+			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			{
+				var gallery = SheetsImportTests.Instance("DocumentsGallery");
+				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				PlayerLoopHost.Run(10);
+				UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
+				PlayerLoopHost.Run(5);
+				var preview = SheetsImportTests.Member(SheetsImportTests.Member(gallery, "rightPanel"), "documentPanel");
+				((UnityEngine.UI.Button)SheetsImportTests.Member(preview, "revisionsButton")).onClick.Invoke();
+				PlayerLoopHost.Run(5);
+
+				Assert.Equal("DOCUMENT_REVISIONS_SCREEN", CloudStart.State);
+				var revisions = SheetsImportTests.Instance("DocumentRevisions");
+				var sheet = ProjectOpener.Instance.LoadedProject.Prj4_GetListSheets().Single(s => s.Name == "Sheet A-101");
+				var items = ((System.Collections.IEnumerable)SheetsImportTests.Member(revisions, "items")).Cast<DocumentRevisionModel>().ToList();
+				Assert.Equal(sheet.Revisions().Select(r => r.id), items.Select(i => i.revision.id));
+				Assert.NotEmpty(items);
+				Assert.Contains("Sheet A-101", ((UnityEngine.UI.Text)SheetsImportTests.Member(revisions, "docRevisionText")).text);
+			});
+		}
 	}
 }
