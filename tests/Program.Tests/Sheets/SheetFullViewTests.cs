@@ -51,7 +51,13 @@ namespace Program.Tests.Sheets
 
 				var folder = System.IO.Path.Combine(data, "exported");
 				System.IO.Directory.CreateDirectory(folder);
-				System.IO.File.AppendAllText(Environment.GetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS"), folder + "\n");
+				// the folder dialog cancelled first (an empty answer): nothing is exported
+				System.IO.File.AppendAllText(Environment.GetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS"), "\n" + folder + "\n");
+				((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "exportBtn")).onClick.Invoke();
+				PlayerLoopHost.Run(10);
+				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
+				Assert.Empty(System.IO.Directory.GetFiles(folder));
+
 				((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "exportBtn")).onClick.Invoke();
 				var file = System.IO.Path.Combine(folder, "Sheet A-101.png");
 				Program.Tests.Service.ServiceLinkTests.RunUntil(() => System.IO.File.Exists(file) && CloudStart.State == "SHEETS_GALLERY_SCREEN", 10000);
