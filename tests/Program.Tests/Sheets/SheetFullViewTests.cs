@@ -1,0 +1,99 @@
+using System;
+using System.Linq;
+using Program.Tests.Cloud;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Sheets
+{
+	// Job 25 past the import: a sheet of the imported PDF opens in full view from its row in the sheets gallery.
+	[Collection("PlayerLoop")]
+	public class SheetFullViewTests
+	{
+		[Fact]
+		public void AnImportedSheetOpensInFullViewFromItsRow()
+		{
+			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			{
+				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				PlayerLoopHost.Run(10);
+				var rows = UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>();
+				var row = rows.First(r => r.textName.text == "Sheet A-102");
+				row.doubleClickBtn.onDoubleClick.Invoke();
+				Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "isLoadingSheet"), 5000);
+				Assert.Equal("SHEET_FULLVIEW_SCREEN", CloudStart.State);
+				var fullView = CloudStart.Instance("SheetFullViewScreen");
+				Assert.Equal("Sheet A-102", ((vib.Project.Sheet)CloudStart.Get(fullView, "sheetDocument")).Name);
+				// the page drawn into the view's picture (its frame and title dark on white)
+				PlayerLoopHost.Run(5);
+				var view = CloudStart.Get(fullView, "pdvfView");
+				var picture = (Texture2D)((ui.common.Element)CloudStart.Get(view, "img")).Image;
+				var pixels = picture.GetPixels32();
+				Assert.Contains(pixels, p => p.r < 100 && p.g < 100 && p.b < 100);
+				Assert.Contains(pixels, p => p.r == 255 && p.g == 255 && p.b == 255);
+			});
+		}
+
+		// Job 25's export: in the gallery's select mode a sheet's row is picked, the export button asks for a folder (the
+		// dialog's stand-in answers) and the sheet's page is written there as a PNG named after the sheet.
+		[Fact]
+		public void ASelectedSheetIsExportedToAPictureInTheFolderChosen()
+		{
+			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			{
+				var gallery = SheetsImportTests.Instance("DocumentsGallery");
+				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				PlayerLoopHost.Run(10);
+				((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "selectModeBtn")).onClick.Invoke();
+				PlayerLoopHost.Run(2);
+				UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
+				PlayerLoopHost.Run(2);
+
+				var folder = System.IO.Path.Combine(data, "exported");
+				System.IO.Directory.CreateDirectory(folder);
+				// the folder dialog cancelled first (an empty answer): nothing is exported
+				System.IO.File.AppendAllText(Environment.GetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS"), "\n" + folder + "\n");
+				((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "exportBtn")).onClick.Invoke();
+				PlayerLoopHost.Run(10);
+				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
+				Assert.Empty(System.IO.Directory.GetFiles(folder));
+
+				((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "exportBtn")).onClick.Invoke();
+				var file = System.IO.Path.Combine(folder, "Sheet A-101.png");
+				Program.Tests.Service.ServiceLinkTests.RunUntil(() => System.IO.File.Exists(file) && CloudStart.State == "SHEETS_GALLERY_SCREEN", 10000);
+
+				Assert.Equal(new[] { file }, System.IO.Directory.GetFiles(folder));
+				var picture = new Texture2D(2, 2);
+				Assert.True(picture.LoadImage(System.IO.File.ReadAllBytes(file)));
+				Assert.True(picture.width > picture.height);
+				Assert.Contains(picture.GetPixels32(), p => p.r < 100 && p.g < 100 && p.b < 100);
+			});
+		}
+
+		// Job 25's revisions: a sheet picked in the gallery, its preview's revisions button lists the project revisions
+		// that brought its drawing (the import's).
+		[Fact]
+		public void APickedSheetsRevisionsAreListed()
+		{
+			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			{
+				var gallery = SheetsImportTests.Instance("DocumentsGallery");
+				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				PlayerLoopHost.Run(10);
+				UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
+				PlayerLoopHost.Run(5);
+				var preview = SheetsImportTests.Member(SheetsImportTests.Member(gallery, "rightPanel"), "documentPanel");
+				((UnityEngine.UI.Button)SheetsImportTests.Member(preview, "revisionsButton")).onClick.Invoke();
+				PlayerLoopHost.Run(5);
+
+				Assert.Equal("DOCUMENT_REVISIONS_SCREEN", CloudStart.State);
+				var revisions = SheetsImportTests.Instance("DocumentRevisions");
+				var sheet = ProjectOpener.Instance.LoadedProject.Prj4_GetListSheets().Single(s => s.Name == "Sheet A-101");
+				var items = ((System.Collections.IEnumerable)SheetsImportTests.Member(revisions, "items")).Cast<DocumentRevisionModel>().ToList();
+				Assert.Equal(sheet.Revisions().Select(r => r.id), items.Select(i => i.revision.id));
+				Assert.NotEmpty(items);
+				Assert.Contains("Sheet A-101", ((UnityEngine.UI.Text)SheetsImportTests.Member(revisions, "docRevisionText")).text);
+			});
+		}
+	}
+}
