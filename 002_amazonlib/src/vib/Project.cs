@@ -135,7 +135,10 @@ namespace vib
 			if (!File.Exists(ProjectPath) && access != FileAccess.Read)
 				CreateZIPStorage(ProjectPath);
 			else
+			{
 				OpenStorage(ProjectPath, access, true);
+				Prj4_getRevisionParamsLocal();	// a project that is there: its parameters (its bucket, title, revision) as its file holds them
+			}
 			if (bucketName != null)
 				Params.bucketName = bucketName;
 		}
