@@ -57,12 +57,15 @@ namespace DorviLin
                 return;
             instance = new ViewerMaster(System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
             ServiceClient.Singleton.Init(instance, newAppMirror);
-            ServiceClient.Singleton.Begin(10, string.Empty, connected =>
+            // the answer comes on the router's connecting thread, inside the router's lock: the service client's lock
+            // (appShare) is taken off it, as the router's reading thread takes them the other way round
+            var master = instance;
+            ServiceClient.Singleton.Begin(10, string.Empty, connected => System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
-                var share = instance.appShare;
+                var share = master.appShare;
                 if (connected && share != null)
-                    share.eventOnLockHost += instance.onLockHost;
-            });
+                    share.eventOnLockHost += master.onLockHost;
+            }));
         }
 
         public static void OnAppQuit()

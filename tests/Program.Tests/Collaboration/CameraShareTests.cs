@@ -10,9 +10,9 @@ using Xunit;
 
 namespace Program.Tests.Collaboration
 {
-	// Camera share: the viewer, logged in as bo, and a second party, ann (a plain notifier client speaking
-	// Notifier.protocol: a whole second viewer does not fit in one process, its singletons being the process's), are in
-	// one cloud project's room; each sees the other, and a join request reaches the other.
+	// Camera share: the viewer, logged in as bo with cloud project "bucket-share" open in 3D (ShareStart), and a second
+	// party, ann (a notifier client sending what ann's viewer sends: a whole second viewer does not fit in one process,
+	// its singletons being the process's), are in the project's room.
 	[Collection("PlayerLoop")]
 	public class CameraShareTests
 	{
@@ -72,43 +72,93 @@ namespace Program.Tests.Collaboration
 			}
 		}
 
-		[Fact]
-		public void TwoAccountsInOneRoomSeeEachOtherAndAJoinRequestReachesTheOther()
+		static NetworkClient Client
 		{
-			using (var start = new CloudStart())
+			get { return aux.Singleton<NetworkControl>.Instance.Client; }
+		}
+
+		static int ActorId(CloudStart start, string email)
+		{
+			return start.Cloud.Notifier.Actors().Single(a => a.Account.Email == email).Id;
+		}
+
+		static Party Ann(CloudStart start)
+		{
+			var ann = new Party(start, "ann@example.org", ShareStart.Bucket);
+			RunUntil(() => Client.CurrentEvvirelRoom.Users.Values.Any(u => u.FirstName == "Ann") && ann.Event(EventEnum.Join) != null);
+			return ann;
+		}
+
+		// ann's viewer as the leader: its camera's position and rotation (event 4, as NetworkClient.OnPostCameraPosition sends it)
+		static void PostCamera(Party leader, Vector3 position, Quaternion rotation)
+		{
+			var floats = new ObjFloats { val = new List<float> { position.x, position.y, position.z, rotation.x, rotation.y, rotation.z, rotation.w } };
+			leader.Send(new Msg { eventCode = new ObjInt((int)EventEnum.CameraPosition), args = ObjFloats.SerializeToBytes(floats) });
+		}
+
+		static Vector3 CameraPosition
+		{
+			get { return ((Component)CloudStart.Instance("CameraCursorController")).transform.Find("Head/MainCamera").position; }
+		}
+
+		[Fact]
+		public void TwoAccountsInOneProjectRoomListEachOther()
+		{
+			using (var start = ShareStart.Open())
 			{
-				start.StartViewer();
-				CloudStart.LogIn("bo@example.org", "secret");
-				var client = aux.Singleton<NetworkControl>.Instance.Client;
-				RunUntil(() => client.IsReady);
-				// what the program does when a cloud project opens (MarkerAPI): the notifier client joins its room
-				vim.UserInfo.ProjectRefOpen(new vib.ProjectReference("bucket-share", null));
-				RunUntil(() => start.Cloud.Notifier.Actors().Any(a => a.Room == "bucket-share"));
-
-				using (var ann = new Party(start, "ann@example.org", "bucket-share"))
+				Assert.Equal(ShareStart.Bucket, Client.RoomName);
+				using (var ann = Ann(start))
 				{
-					RunUntil(() => client.CurrentEvvirelRoom != null && client.CurrentEvvirelRoom.Users.Values.Any(u => u.FirstName == "Ann") && ann.Event(EventEnum.Join) != null);
-					var annUser = client.CurrentEvvirelRoom.Users.Values.Single(u => u.FirstName == "Ann");
-					var bo = start.Cloud.Notifier.Actors().Single(a => a.Account.Email == "bo@example.org");
-					Assert.Equal(bo.Id, ann.Event(EventEnum.Join).actorId.val);	// ann sees bo in the room
+					Assert.Equal(ActorId(start, "bo@example.org"), ann.Event(EventEnum.Join).actorId.val);	// ann's viewer hears of bo
 
-					// bo asks ann to join his camera: ann gets the request from bo
-					client.OpCameraShare_Request_Join(annUser);
-					RunUntil(() => ann.Event(EventEnum.CameraRequest_Join) != null);
-					Assert.Equal(bo.Id, ann.Event(EventEnum.CameraRequest_Join).actorId.val);
-
-					// ann asks bo: the viewer asks its user to confirm (CollaborationManager → the message box)
-					ann.Send(new Msg { eventCode = new ObjInt((int)EventEnum.CameraRequest_Join), actorId = new ObjInt(bo.Id) });
-					RunUntil(() => CloudStart.State == "MEASSAGE_BOX");
-					Assert.Equal("MEASSAGE_BOX", CloudStart.State);
-
-					// ann takes bo's camera (op 4, Join): the notifier makes bo the leader, the viewer counts ann as its follower
-					ann.Op(OperationEnum.CameraShare, new Dictionary<int, Obj> { { (int)ArgId.CameraShareCommand, new Obj((int)CameraShareCommandEnum.Join) },
-						{ (int)ArgId.CameraShareMaster, new Obj(bo.Id) }, { (int)ArgId.CameraShareSlave, new Obj(start.Cloud.Notifier.Actors().Single(a => a.Account.Email == "ann@example.org").Id) } });
-					RunUntil(() => client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Master);
-					Assert.Equal(amazon.lib.Notifier.NetworkUser.CameraShareState.Master, client.LocalUser.CameraShare_State);
-					Assert.Equal(1, client.LocalUser.CameraShare_Slaves);
+					// bo's main menu: its camera share button counts one user online and opens the users list, with ann's row
+					var menu = CloudStart.Instance("ui.screens.MainMenu");
+					Assert.Equal(1, ((ui.common.ToggleButton)CloudStart.Get(menu, "cameraShare")).CurrentState);
+					CloudStart.Click(CloudStart.Get(menu, "cameraShare"));
+					var rows = (System.Collections.Generic.List<collaboration.CollaborationUserElement2>)CloudStart.Get(CloudStart.Instance("collaboration.CollaborationListOfUsers"), "userElements");
+					var row = Assert.Single(rows);
+					Assert.Equal("Ann", row.textLabel.Value);
+					Assert.Equal(collaboration.CollaborationUserElement2.StateEnum.Free, row.State);
 				}
+			}
+		}
+
+		[Fact]
+		public void AcceptedJoinRequestMakesTheViewerFollowTheLeadersCameraUntilItEndsTheSession()
+		{
+			using (var start = ShareStart.Open())
+			using (var ann = Ann(start))
+			{
+				int bo = ActorId(start, "bo@example.org"), annId = ActorId(start, "ann@example.org");
+				// ann asks bo to join her camera (event 5 to bo, as OpCameraShare_Request_Join sends it): bo is asked to confirm
+				ann.Send(new Msg { eventCode = new ObjInt((int)EventEnum.CameraRequest_Join), actorId = new ObjInt(bo) });
+				RunUntil(() => CloudStart.State == "MEASSAGE_BOX");
+				Assert.Equal("MEASSAGE_BOX", CloudStart.State);
+				CloudStart.Click(CloudStart.Get(CloudStart.Instance("MessageBoxWindow"), "okButton"));
+
+				// bo's op 4 Join made ann the leader: bo follows her (the observer screen, the follower's panel)
+				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Slave);
+				Assert.Equal("Ann", Client.LocalUser.CameraShare_Master.FirstName);
+				Assert.Equal(annId, start.Cloud.Notifier.Actors().Single(a => a.Id == bo).Props[3].asInt.val);	// MasterCameraActorID
+				RunUntil(() => CloudStart.State == "OBSERVER_SCREEN");
+				Assert.Equal("OBSERVER_SCREEN", CloudStart.State);
+
+				// ann's camera: bo's camera takes its position, and follows it as it moves
+				PostCamera(ann, new Vector3(4, 1.7f, 3), Quaternion.Euler(0, 90, 0));
+				RunUntil(() => Vector3.Distance(CameraPosition, new Vector3(4, 1.7f, 3)) < 0.01f);
+				Assert.True(Vector3.Distance(CameraPosition, new Vector3(4, 1.7f, 3)) < 0.01f, CameraPosition.ToString());
+				PostCamera(ann, new Vector3(8, 1.7f, 3), Quaternion.Euler(0, 90, 0));
+				RunUntil(() => Vector3.Distance(CameraPosition, new Vector3(8, 1.7f, 3)) < 0.05f);
+				Assert.True(Vector3.Distance(CameraPosition, new Vector3(8, 1.7f, 3)) < 0.05f, CameraPosition.ToString());
+
+				// bo ends the session (the follower's panel): he is free again, ann no longer leads
+				CloudStart.Click(CloudStart.Get(CloudStart.Instance("collaboration.iGUICollaborationUserPanelWindow"), "endSessionButton"));
+				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Free);
+				Assert.Equal(amazon.lib.Notifier.NetworkUser.CameraShareState.Free, Client.LocalUser.CameraShare_State);
+				Assert.Equal(0, start.Cloud.Notifier.Actors().Single(a => a.Id == annId).Props[2].asInt.val & 8);	// ann's Master flag
+				PostCamera(ann, new Vector3(20, 1.7f, 3), Quaternion.Euler(0, 90, 0));
+				PlayerLoopHost.Run(20);
+				Assert.True(Vector3.Distance(CameraPosition, new Vector3(8, 1.7f, 3)) < 0.05f, CameraPosition.ToString());
 			}
 		}
 	}

@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using Program.Tests.Cloud;
+using UnityEngine;
+
+namespace Program.Tests.Collaboration
+{
+	// The README's start with a cloud project open in 3D: the cloud stand-in and the viewer signed in as bo, the working
+	// folder holding the copy of cloud project "bucket-share" that a sync leaves there (the shipped demo project, its
+	// bucket in its properties), opened by its path (fileToOpenUrl=, as viewer.config's ProjectToOpen gives it); its
+	// notifier client joins the project's room.
+	static class ShareStart
+	{
+		public const string Bucket = "bucket-share";
+
+		public static CloudStart Open()
+		{
+			NewProcess();
+			var start = new CloudStart();
+			var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "demo_project");
+			var copy = Path.Combine(start.ViewerFolder, "Persistent", Bucket);
+			foreach (var f in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+			{
+				var dst = Path.Combine(copy, f.Substring(shipped.Length + 1));
+				Directory.CreateDirectory(Path.GetDirectoryName(dst));
+				File.Copy(f, dst);
+			}
+			var project = Path.Combine(copy, "demo.vimproj");
+			using (var p = vib.Project.Open(project))
+				p.Prj4_PropSet(vib.db.ProjectPropType.Project_Bucket, Bucket);
+			start.StartViewer();
+			CloudStart.LogIn("bo@example.org", "secret");
+			// the viewer quits (its notifier client leaves) and starts again
+			aux.Singleton<NetworkControl>.Instance.OnAppQuit();
+			NewProcess();
+			start.StartViewer(10, null, "<setting name=\"ProjectToOpen\">" + project + "</setting>"
+				+ "<setting name=\"AfterLoadingSceneMode\">Mode3d</setting>");
+			Program.Tests.Service.ServiceLinkTests.RunUntil(() => CloudStart.State == "SELECT_NAVIGATION_MODE_SCREEN", 20000);
+			CloudStart.Click(CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "nextButton"));
+			var client = aux.Singleton<NetworkControl>.Instance.Client;
+			Program.Tests.Service.ServiceLinkTests.RunUntil(() => client.IsReady && client.RoomName == Bucket, 10000);
+			return start;
+		}
+
+		// a new viewer process has no notifier client yet (the last start's stays the static one)
+		static void NewProcess()
+		{
+			typeof(amazon.lib.Notifier.NetworkBaseClient).GetProperty("Instance").SetValue(null, null);
+		}
+	}
+}
