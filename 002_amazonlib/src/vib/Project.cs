@@ -134,8 +134,8 @@ namespace vib
 		{
 			if (!File.Exists(ProjectPath) && access != FileAccess.Read)
 				CreateZIPStorage(ProjectPath);
-			else
-				OpenStorage(ProjectPath, access, true);
+			else if (OpenStorage(ProjectPath, access, true))
+				Prj4_getRevisionParamsLocal(bucketName);	// an existing project: its title, bucket, revision (as Open reads them)
 			if (bucketName != null)
 				Params.bucketName = bucketName;
 		}

@@ -12,8 +12,14 @@ namespace Program.Tests.ProjectSettings
 	// Job 8 (the project settings) through the viewer's start, with the local service and the cloud stand-in running:
 	// a project opened from the gallery, its settings screens reached through the toolbar's edit-project menu.
 	[Collection("PlayerLoop")]
-	public class ProjectSettingsTests
+	public class ProjectSettingsTests : IDisposable
 	{
+		// What the viewer's quit frees (the project's lock at the service, its issues), so that the next test's viewer opens its own.
+		public void Dispose()
+		{
+			OpenProjectTests.CloseLoaded();
+		}
+
 		static vib.Project Loaded { get { return ProjectOpener.Instance.LoadedProject; } }
 
 		static void Run(int frames = 10)
@@ -58,6 +64,42 @@ namespace Program.Tests.ProjectSettings
 			return path;
 		}
 
+		// A cloud project of the stand-in (its owner and members by account id) with its local copy in the working
+		// folder, as the uploader's sync leaves it (the project's files, its bucket the cloud's id; the uploader is the
+		// WPF GUI and does not run here); signed in, the viewer is started again with that copy passed to it
+		// (fileToOpenUrl=, which sets StartupSettings.ProjectToOpen) and opens it.
+		static void OpenCloudProject(CloudStart start, string id, string title, int owner, params int[] members)
+		{
+			GalleryTests.ForgetProjects();
+			GalleryTests.AddCloudProject(start, id, title, owner, members);
+			string path = GalleryTests.MakeLocalProject(start, title);
+			using (var copy = vib.Project.Open(path, null, false, true))
+			{
+				copy.Prj4_PropSet(vib.db.ProjectPropType.Project_Bucket, id);
+				copy.Prj4_PropSet(vib.db.ProjectPropType.title_need_commit, false);
+			}
+			start.StartViewer();
+			GalleryTests.LogIn("bo@example.org", "secret");
+			config.StartupSettings.ProjectToOpen = path;
+			try
+			{
+				start.StartViewer();
+				Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null, 10000), "not loaded; state " + CloudStart.State);
+			}
+			finally
+			{
+				config.StartupSettings.ProjectToOpen = null;
+			}
+			Assert.False(Loaded.IsLocal);
+			Run();
+		}
+
+		// The stand-in's record of a project.
+		static LitJson.JsonData Record(CloudStart start, string id)
+		{
+			return start.Cloud.Store.ReadRecords("projects").Cast<LitJson.JsonData>().Single(p => p["id"].ToString() == id);
+		}
+
 		// The toolbar's edit-project menu: "properties", "scenes and scheduler" or "visuals".
 		static void EditMenu(string element)
 		{
@@ -90,6 +132,61 @@ namespace Program.Tests.ProjectSettings
 				using (var held = vib.Project.Open(path, null, true, false))
 					Assert.Equal("Harbour office, east wing", held.Title);
 			}
+		}
+			// Signed in, on a cloud project the account owns, the share screen (the toolbar's share button): an e-mail
+		// invited with the view access waits invited in the stand-in's team, its row's access button gives it the
+		// edit access, its remove button takes the invitation back; each time the list shows what the team holds.
+		// An empty e-mail sends nothing (the code returns); a name that is not an e-mail is refused by the cloud, and the
+		// panel shows the code's message for it: the team stays as it was.
+		[Fact]
+		public void AnInvitedEmailsAccessChangedThenRemovedIsWhatTheStandInsTeamHolds()
+		{
+			using (var start = new CloudStart())
+			{
+				OpenCloudProject(start, "p-school", "Riverside school", 1);
+				var toolbar = CloudStart.Instance("SuperTopToolbar");
+				Do(() => Field<ui.common.Element>(toolbar, "shareProjectElement").FireOnClick());
+				Run(30);
+				Assert.Equal("PROJECT_SHARE_SETTINGS_SCREEN", CloudStart.State);
+				var screen = CloudStart.Instance("ui5.ShareProjectScreen");
+				var panel = CloudStart.Get(screen, "sharePanel");
+				Func<LitJson.JsonData> invitations = () => { var r = Record(start, "p-school"); return r.ContainsKey("invitations") ? r["invitations"] : new LitJson.JsonData(); };
+
+				Field<InputField>(panel, "inviteInput").text = "";
+				Click(Field<Button>(panel, "inviteBtn"));
+				Assert.Equal(0, invitations().Count);
+				Assert.Equal("", Field<Text>(panel, "resultText").text);
+				Field<InputField>(panel, "inviteInput").text = "carl";	// not an e-mail: the cloud refuses it, the panel says so
+				Click(Field<Button>(panel, "inviteBtn"));
+				Assert.True(ServiceLinkTests.RunUntil(() => Field<Text>(panel, "resultText").text == aux.UserText.InvalidShareEmails, 5000), Field<Text>(panel, "resultText").text);
+				Assert.Equal(0, invitations().Count);
+
+				Field<InputField>(panel, "inviteInput").text = "carl@example.org";
+				Click(Field<Button>(panel, "inviteBtn"));
+				Assert.True(ServiceLinkTests.RunUntil(() => invitations().Count == 1 && Rows(panel).Count == 2, 5000), "not invited");
+				Assert.Equal("carl@example.org", (string)invitations()[0]["email"]);
+				Assert.Equal((int)amazon.lib.ProjectAccess.View, (int)invitations()[0]["access"]);
+
+				Click(Row(panel, "carl@example.org").changeRightsBtn.button);
+				Assert.True(ServiceLinkTests.RunUntil(() => (int)invitations()[0]["access"] == (int)amazon.lib.ProjectAccess.Edit, 5000), "access not changed");
+				Assert.True(ServiceLinkTests.RunUntil(() => Row(panel, "carl@example.org").user.AccessLevel == (int)amazon.lib.ProjectAccess.Edit, 5000));
+
+				Click(Row(panel, "carl@example.org").removeBtn);
+				Assert.True(ServiceLinkTests.RunUntil(() => invitations().Count == 0 && Rows(panel).Count == 1, 5000), "not removed");
+			}
+		}
+
+		// The share panel's team list: its members (the list builder shows each in a row).
+		static System.Collections.Generic.List<ShareUserModel> Rows(object panel)
+		{
+			var items = (System.Collections.IEnumerable)CloudStart.Get(CloudStart.Get(panel, "teamList"), "items");
+			return items.Cast<ShareUserModel>().ToList();
+		}
+
+		// A member's row as shown.
+		static ShareUserView Row(object panel, string email)
+		{
+			return Rows(panel).Single(m => m.user.EMail == email).View;
 		}
 	}
 }
