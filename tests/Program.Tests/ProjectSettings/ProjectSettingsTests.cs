@@ -133,7 +133,36 @@ namespace Program.Tests.ProjectSettings
 					Assert.Equal("Harbour office, east wing", held.Title);
 			}
 		}
-			// Signed in, on a cloud project the account owns, the share screen (the toolbar's share button): an e-mail
+			// Signed in, on a cloud project the account owns, the properties screen: the title applied is the project's at
+		// once, kept in its local copy marked for the cloud (title_need_commit: the next sync's commit sends it as
+		// project/edit; the sync runs in the uploader, the WPF GUI, which does not run here); the stand-in still holds
+		// the old title until then. The owner's licence list stays empty: nothing fills the project's licence
+		// (BelbevikProjectInfo.memberLicenseId), so the owner cannot be handed on from here.
+		[Fact]
+		public void ACloudProjectsTitleAppliedIsTheProjectsAndMarkedForTheCloud()
+		{
+			using (var start = new CloudStart())
+			{
+				OpenCloudProject(start, "p-school", "Riverside school", 1, 2);
+				EditMenu("projectPropertiesElement");
+				Assert.Equal("PROJECT_PROPERTIES_SETTINGS_SCREEN", CloudStart.State);
+				var tab = CloudStart.Get(CloudStart.Instance("ui5.ProjectPropertiesSettingsScreen"), "contentPanelController");
+				Assert.True(ServiceLinkTests.RunUntil(() => CloudStart.Get(tab, "projectOwner") != null, 5000), "no owner from the team");
+				var name = Field<InputField>(tab, "projectNameFiled");
+				Assert.Equal("Riverside school", name.text);
+
+				name.text = "Riverside school, gym";
+				Click(Field<Button>(tab, "applyBtn"));
+
+				Assert.Equal("Riverside school, gym", Loaded.Title);
+				Assert.Equal("Riverside school, gym", Loaded.Prj4_PropAsString(vib.db.ProjectPropType.title));
+				Assert.True(Loaded.Prj4_PropAsBool(vib.db.ProjectPropType.title_need_commit));
+				Assert.Equal("Riverside school", (string)Record(start, "p-school")["title"]);
+				Assert.Equal(aux.UserText.Title + aux.UserText.ChangesApplied + "\n", Field<Text>(tab, "messageText").text);
+			}
+		}
+
+		// Signed in, on a cloud project the account owns, the share screen (the toolbar's share button): an e-mail
 		// invited with the view access waits invited in the stand-in's team, its row's access button gives it the
 		// edit access, its remove button takes the invitation back; each time the list shows what the team holds.
 		// An empty e-mail sends nothing (the code returns); a name that is not an e-mail is refused by the cloud, and the
