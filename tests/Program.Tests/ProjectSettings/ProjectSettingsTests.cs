@@ -18,6 +18,16 @@ namespace Program.Tests.ProjectSettings
 		public void Dispose()
 		{
 			OpenProjectTests.CloseLoaded();
+			InstallEditor(null);
+		}
+
+		// The editor (the product's CAD-side app) as its installer records it: its location under HKLM (the registry
+		// stand-in's folder); the viewer reads it once a process (RevisionControl.IsEditorAvalable), so the check is
+		// made again. null: none installed.
+		static void InstallEditor(string location)
+		{
+			DorviLin.Utils.RegSetString(DorviLin.Utils.HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Evvirel4\Editor", "Location", location ?? "");
+			typeof(amazon.lib.RevisionControl).GetField("isEditorAvalableChecked", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
 		}
 
 		static vib.Project Loaded { get { return ProjectOpener.Instance.LoadedProject; } }
@@ -133,7 +143,26 @@ namespace Program.Tests.ProjectSettings
 					Assert.Equal("Harbour office, east wing", held.Title);
 			}
 		}
-			// Signed in, on a cloud project the account owns, the properties screen: the title applied is the project's at
+			// On the demo project's scene, the edit-project menu offers what the viewer can edit itself: the properties; the
+		// scenes and scheduler, lighting and materials and visuals items need the editor (RevisionControl.IsEditorAvalable),
+		// which the library looks for only in the RUNTIME_VIMAR(P) runtimes (the editor's location in the registry):
+		// the viewer's player runtime (here OSX) has none, even with the editor's location recorded, so they are greyed.
+		[Fact]
+		public void WithoutTheEditorTheMenusEditorItemsAreGreyedAndThePropertiesOffered()
+		{
+			InstallEditor("/opt/Evvirel4/Editor.exe");
+			using (var start = Program.Tests.Tools.DemoStart.Open())
+			{
+				Assert.True(Loaded != null, "the demo project is not open; state " + CloudStart.State);
+				var menu = CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "editProjectMenuController");
+				Assert.False(amazon.lib.RevisionControl.IsEditorAvalable());
+				Assert.True(Field<ui.common.Element>(menu, "projectPropertiesElement").enabled);
+				foreach (var item in new[] { "sceneAndShedulerElement", "lightingAndMaterialsElement", "visualsElement" })
+					Assert.False(Field<ui.common.Element>(menu, item).enabled, item);
+			}
+		}
+
+		// Signed in, on a cloud project the account owns, the properties screen: the title applied is the project's at
 		// once, kept in its local copy marked for the cloud (title_need_commit: the next sync's commit sends it as
 		// project/edit; the sync runs in the uploader, the WPF GUI, which does not run here); the stand-in still holds
 		// the old title until then. The owner's licence list stays empty: nothing fills the project's licence
