@@ -57,12 +57,14 @@ namespace DorviLin
                 return;
             instance = new ViewerMaster(System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
             ServiceClient.Singleton.Init(instance, newAppMirror);
-            ServiceClient.Singleton.Begin(10, string.Empty, connected =>
+            // the answer comes under the router's lock: the share app is looked up (under the service client's lock,
+            // which the router's reader holds while it writes) on a thread of its own, else the two wait for each other
+            ServiceClient.Singleton.Begin(10, string.Empty, connected => System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
                 var share = instance.appShare;
                 if (connected && share != null)
                     share.eventOnLockHost += instance.onLockHost;
-            });
+            }));
         }
 
         public static void OnAppQuit()

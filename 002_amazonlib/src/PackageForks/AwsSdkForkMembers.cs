@@ -20,7 +20,10 @@ namespace Amazon.Util
     /// </summary>
     public static class Runtime
     {
-        public const vim.HostApp.Runtime Windows = vim.HostApp.Runtime.Windows;
+        /// <summary>The Windows player: the library's RUNTIME_VIMAR (its DorviLin service, the editor beside it: the
+        /// library answers "Convert only for windows" outside RUNTIME_VIMAR(P), and BelbevikProject asks
+        /// IsEditorAvalable, which looks only there, when the runtime is Windows).</summary>
+        public const vim.HostApp.Runtime Windows = vim.HostApp.Runtime.RUNTIME_VIMAR;
         public const vim.HostApp.Runtime OSX = vim.HostApp.Runtime.OSX;
         public const vim.HostApp.Runtime MacOS = vim.HostApp.Runtime.OSX;
         public const vim.HostApp.Runtime Android = vim.HostApp.Runtime.Android;

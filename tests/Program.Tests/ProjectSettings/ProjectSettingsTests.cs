@@ -162,6 +162,34 @@ namespace Program.Tests.ProjectSettings
 			}
 		}
 
+		// The demo project's scene open in the Windows player, with the editor installed: the visuals menu item is enabled
+		// and opens the visual settings screen; real-time shadows switched on and applied are the scene's settings the
+		// project then holds (its editor scene settings), and the editor is asked to apply them (through the service).
+		[Fact]
+		public void TheVisualSettingsAppliedAreTheScenesSettingsTheProjectHolds()
+		{
+			InstallEditor("/opt/Evvirel4/Editor.exe");
+			using (var start = Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
+			{
+				Assert.True(Loaded != null, "the demo project is not open; state " + CloudStart.State);
+				var menu = CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "editProjectMenuController");
+				Assert.True(Field<ui.common.Element>(menu, "visualsElement").enabled);
+				EditMenu("visualsElement");
+				Assert.Equal("PROJECT_VISUAL_SETTINGS_SCREEN", CloudStart.State);
+				var tab = CloudStart.Get(CloudStart.Instance("ui5.VisualSettingsScreen"), "contentPanelController");
+				var shadows = Field<ui5.RadioGroup5>(tab, "areShadowsActiveElement");
+				Assert.Equal(1, shadows.SelectedItemId);	// off, as the demo scene has them
+
+				var on = ((ui5.RadioGroupItem5[])CloudStart.Get(shadows, "items")).Single(i => i.Id == 0);
+				Click(on.GetComponentInChildren<Button>());
+				Assert.True(Field<Button>(tab, "applyChangesBtton").interactable);
+				Click(Field<Button>(tab, "applyChangesBtton"));
+
+				var settings = Loaded.Prj4_EditorSceneSettingsJson();
+				Assert.True((bool)settings["lm_settings"]["isRealtimeShadows"]);
+			}
+		}
+
 		// Signed in, on a cloud project the account owns, the properties screen: the title applied is the project's at
 		// once, kept in its local copy marked for the cloud (title_need_commit: the next sync's commit sends it as
 		// project/edit; the sync runs in the uploader, the WPF GUI, which does not run here); the stand-in still holds

@@ -8,10 +8,10 @@ namespace Program.Tests.Tools
 	// The README's start with the demo project open: the cloud stand-in and the viewer, signed in with the sample
 	// account; the viewer started again (the session kept) with the shipped demo project to open in 3D (viewer.config:
 	// ProjectToOpen and AfterLoadingSceneMode, as fileToOpenUrl= and afterLoadingSceneMode= give them), the navigation
-	// mode screen's next button pressed: the scene screen with the demo scene loaded.
+	// mode screen's next button pressed: the scene screen with the demo scene loaded (in the given player).
 	static class DemoStart
 	{
-		public static CloudStart Open()
+		public static CloudStart Open(RuntimePlatform platform = RuntimePlatform.OSXPlayer)
 		{
 			var start = new CloudStart();
 			var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "demo_project");
@@ -26,7 +26,7 @@ namespace Program.Tests.Tools
 			CloudStart.LogIn("bo@example.org", "secret");
 			var project = Path.Combine(start.ViewerFolder, "Persistent", "demo_project", "demo.vimproj");
 			start.StartViewer(10, null, "<setting name=\"ProjectToOpen\">" + project + "</setting>"
-				+ "<setting name=\"AfterLoadingSceneMode\">Mode3d</setting>");
+				+ "<setting name=\"AfterLoadingSceneMode\">Mode3d</setting>", platform);
 			Program.Tests.Service.ServiceLinkTests.RunUntil(() => CloudStart.State == "SELECT_NAVIGATION_MODE_SCREEN", 20000);
 			CloudStart.Click(CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "nextButton"));
 			return start;
