@@ -190,6 +190,49 @@ namespace Program.Tests.ProjectSettings
 			}
 		}
 
+		// The demo project's scene in the Windows player with the editor installed: the scenes and scheduler item is enabled
+		// and opens its screen, which shows what the project holds (a local project: the local panel, its sync type; no
+		// schedule); the schedule switched on for Monday and Wednesday at 9:30 and applied is the project's schedule (its
+		// editor scene settings), and the editor is asked to apply it.
+		[Fact]
+		public void TheScheduleSetInTheScenesAndSchedulerTabIsWhatTheProjectHolds()
+		{
+			InstallEditor("/opt/Evvirel4/Editor.exe");
+			using (var start = Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
+			{
+				Assert.True(Loaded != null, "the demo project is not open; state " + CloudStart.State);
+				var menu = CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "editProjectMenuController");
+				Assert.True(Field<ui.common.Element>(menu, "sceneAndShedulerElement").enabled);
+				EditMenu("sceneAndShedulerElement");
+				Assert.Equal("PROJECT_SCENES_AND_SCHEDULER_SETTINGS_SCREEN", CloudStart.State);
+				var tab = CloudStart.Get(CloudStart.Instance("ui5.ScenesAndScheluderProjectScreen"), "contentPanelController");
+				var sync = CloudStart.Get(tab, "syncSettingsController");
+				Assert.True(Field<GameObject>(sync, "localProjectPanel").activeSelf);
+				Assert.False(Field<GameObject>(sync, "cloudProjectPanel").activeSelf);
+				Assert.Equal(0, Loaded.Prj4_ProjectSettings().no_sync_vimed);	// the demo project syncs its scene: a partial sync
+				Assert.Equal((int)ImportAndSync.SyncTypeEnum.Partial, Field<ui5.RadioGroup5>(sync, "syncTypeView").SelectedItemId);
+				var panel = CloudStart.Get(tab, "syncSchedulerViewController");
+				var scheduler = CloudStart.Get(panel, "schedulerViewController");
+				var activity = Field<ui5.RadioGroup5>(scheduler, "activityScheduleControllerElement");
+				Assert.Equal(1, activity.SelectedItemId);	// off
+
+				Click(activity.Find(0).GetComponentInChildren<Button>());
+				var days = (ui5.RadioGroupItem5[])CloudStart.Get(scheduler, "weekOfDays");
+				Click(days.Single(d => d.Id == (int)ImportAndSync.ScheduleDayEnum.Monday).GetComponentInChildren<Button>());
+				Click(days.Single(d => d.Id == (int)ImportAndSync.ScheduleDayEnum.Wednesday).GetComponentInChildren<Button>());
+				Field<InputField>(scheduler, "hoursElement").text = "9";
+				Field<InputField>(scheduler, "minutesElement").text = "30";
+				Run();
+				Assert.True(Field<Button>(panel, "applyButton").interactable);
+				Click(Field<Button>(panel, "applyButton"));
+
+				var schedule = Loaded.Prj4_EditorSceneSettingsJson()["schedule"];
+				Assert.True((bool)schedule["active"]);
+				Assert.Equal((int)(ImportAndSync.ScheduleDayEnum.Monday | ImportAndSync.ScheduleDayEnum.Wednesday), (int)schedule["days"]);
+				Assert.Equal(9 * 60 + 30, (int)schedule["minutes"]);
+			}
+		}
+
 		// Signed in, on a cloud project the account owns, the properties screen: the title applied is the project's at
 		// once, kept in its local copy marked for the cloud (title_need_commit: the next sync's commit sends it as
 		// project/edit; the sync runs in the uploader, the WPF GUI, which does not run here); the stand-in still holds
