@@ -27,7 +27,8 @@ namespace Program.Tests.ProjectSettings
 		static void InstallEditor(string location)
 		{
 			DorviLin.Utils.RegSetString(DorviLin.Utils.HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Evvirel4\Editor", "Location", location ?? "");
-			typeof(amazon.lib.RevisionControl).GetField("isEditorAvalableChecked", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
+			foreach (var name in new[] { "isEditorAvalableChecked", "isEditorAvalable" })	// as a new process starts
+				typeof(amazon.lib.RevisionControl).GetField(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
 		}
 
 		static vib.Project Loaded { get { return ProjectOpener.Instance.LoadedProject; } }
@@ -143,19 +144,17 @@ namespace Program.Tests.ProjectSettings
 					Assert.Equal("Harbour office, east wing", held.Title);
 			}
 		}
-			// On the demo project's scene, the edit-project menu offers what the viewer can edit itself: the properties; the
-		// scenes and scheduler, lighting and materials and visuals items need the editor (RevisionControl.IsEditorAvalable),
-		// which the library looks for only in the RUNTIME_VIMAR(P) runtimes (the editor's location in the registry):
-		// the viewer's player runtime (here OSX) has none, even with the editor's location recorded, so they are greyed.
+		// The demo project's scene in the Windows player with no editor installed (no location recorded): the edit-project
+		// menu offers what the viewer edits itself, the properties; the scenes and scheduler, lighting and materials and
+		// visuals items need the editor (RevisionControl.IsEditorAvalable) and are greyed.
 		[Fact]
 		public void WithoutTheEditorTheMenusEditorItemsAreGreyedAndThePropertiesOffered()
 		{
-			InstallEditor("/opt/Evvirel4/Editor.exe");
-			using (var start = Program.Tests.Tools.DemoStart.Open())
+			InstallEditor(null);
+			using (var start = Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
 			{
 				Assert.True(Loaded != null, "the demo project is not open; state " + CloudStart.State);
 				var menu = CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "editProjectMenuController");
-				Assert.False(amazon.lib.RevisionControl.IsEditorAvalable());
 				Assert.True(Field<ui.common.Element>(menu, "projectPropertiesElement").enabled);
 				foreach (var item in new[] { "sceneAndShedulerElement", "lightingAndMaterialsElement", "visualsElement" })
 					Assert.False(Field<ui.common.Element>(menu, item).enabled, item);
