@@ -81,6 +81,11 @@ namespace Program.Tests.ProjectSettings
 		// (fileToOpenUrl=, which sets StartupSettings.ProjectToOpen) and opens it.
 		static void OpenCloudProject(CloudStart start, string id, string title, int owner, params int[] members)
 		{
+			OpenCloudProject(start, RuntimePlatform.OSXPlayer, id, title, owner, members);
+		}
+
+		static void OpenCloudProject(CloudStart start, RuntimePlatform platform, string id, string title, int owner, params int[] members)
+		{
 			GalleryTests.ForgetProjects();
 			GalleryTests.AddCloudProject(start, id, title, owner, members);
 			string path = GalleryTests.MakeLocalProject(start, title);
@@ -94,7 +99,7 @@ namespace Program.Tests.ProjectSettings
 			config.StartupSettings.ProjectToOpen = path;
 			try
 			{
-				start.StartViewer();
+				start.StartViewer(10, null, null, platform);
 				Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null, 10000), "not loaded; state " + CloudStart.State);
 			}
 			finally
@@ -229,6 +234,31 @@ namespace Program.Tests.ProjectSettings
 				Assert.True((bool)schedule["active"]);
 				Assert.Equal((int)(ImportAndSync.ScheduleDayEnum.Monday | ImportAndSync.ScheduleDayEnum.Wednesday), (int)schedule["days"]);
 				Assert.Equal(9 * 60 + 30, (int)schedule["minutes"]);
+			}
+		}
+
+		// A cloud project in the Windows player with the editor installed: the import and sync tab (scenes and scheduler)
+		// shows the cloud panel and the project's sync type (partial: it syncs the scene's file); the full sync chosen is
+		// what the project then holds (its local parameters: no_sync_vimed).
+		[Fact]
+		public void TheSyncTypeChosenInTheImportAndSyncTabIsWhatTheCloudProjectHolds()
+		{
+			InstallEditor("/opt/Evvirel4/Editor.exe");
+			using (var start = new CloudStart())
+			{
+				OpenCloudProject(start, RuntimePlatform.WindowsPlayer, "p-school", "Riverside school", 1);
+				EditMenu("sceneAndShedulerElement");
+				Assert.Equal("PROJECT_SCENES_AND_SCHEDULER_SETTINGS_SCREEN", CloudStart.State);
+				var sync = CloudStart.Get(CloudStart.Get(CloudStart.Instance("ui5.ScenesAndScheluderProjectScreen"), "contentPanelController"), "syncSettingsController");
+				Assert.True(Field<GameObject>(sync, "cloudProjectPanel").activeSelf);
+				Assert.False(Field<GameObject>(sync, "localProjectPanel").activeSelf);
+				var type = Field<ui5.RadioGroup5>(sync, "syncTypeView");
+				Assert.Equal(0, Loaded.Prj4_ProjectSettings().no_sync_vimed);
+				Assert.Equal((int)ImportAndSync.SyncTypeEnum.Partial, type.SelectedItemId);
+
+				Click(type.Find((int)ImportAndSync.SyncTypeEnum.Full).GetComponentInChildren<Button>());
+				Assert.Equal(1, Loaded.Prj4_ProjectSettings().no_sync_vimed);
+				Assert.Equal((int)ImportAndSync.SyncTypeEnum.Full, type.SelectedItemId);
 			}
 		}
 
