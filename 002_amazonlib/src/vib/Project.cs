@@ -134,8 +134,11 @@ namespace vib
 		{
 			if (!File.Exists(ProjectPath) && access != FileAccess.Read)
 				CreateZIPStorage(ProjectPath);
-			else if (OpenStorage(ProjectPath, access, true))
-				Prj4_getRevisionParamsLocal(bucketName);	// an existing project: its title, bucket, revision (as Open reads them)
+			else
+			{
+				OpenStorage(ProjectPath, access, true);
+				Prj4_getRevisionParamsLocal();	// a project that is there: its parameters (its bucket, title, revision) as its file holds them
+			}
 			if (bucketName != null)
 				Params.bucketName = bucketName;
 		}
