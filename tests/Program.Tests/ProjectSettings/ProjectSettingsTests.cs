@@ -14,11 +14,15 @@ namespace Program.Tests.ProjectSettings
 	[Collection("PlayerLoop")]
 	public class ProjectSettingsTests : IDisposable
 	{
-		// What the viewer's quit frees (the project's lock at the service, its issues), so that the next test's viewer opens its own.
+		readonly RuntimePlatform hostPlatform = Application.platform;
+
+		// What the viewer's quit frees (the project's lock at the service, its issues), so that the next test's viewer
+		// opens its own; no editor and the host's platform again, for the next test.
 		public void Dispose()
 		{
 			OpenProjectTests.CloseLoaded();
 			InstallEditor(null);
+			Application.platform = hostPlatform;
 		}
 
 		// The editor (the product's CAD-side app) as its installer records it: its location under HKLM (the registry
