@@ -34,12 +34,18 @@ namespace Program.Tests.Markers
 				using (var project = vib.Project.OpenOrCreateFolderStorage(path, bucket))
 				{
 					aux.Singleton<Markers2>.Instance.OpenProject(project);
-					Assert.True(RunUntil(() => client.IsReady));	// in the project's room
-					var list = aux.Singleton<GUIMarkers>.Instance.markersList;
-					Assert.Empty(list.GetList());
-					using (var ann = new Program.Tests.Collaboration.CameraShareTests.Party(start, "ann@example.org", bucket))
-						test(start, ann, list);
-					vim.Marker.api.CloseProject();
+					try
+					{
+						Assert.True(RunUntil(() => client.IsReady));	// in the project's room
+						var list = aux.Singleton<GUIMarkers>.Instance.markersList;
+						Assert.Empty(list.GetList());
+						using (var ann = new Program.Tests.Collaboration.CameraShareTests.Party(start, "ann@example.org", bucket))
+							test(start, ann, list);
+					}
+					finally
+					{
+						vim.Marker.api.CloseProject();
+					}
 				}
 			}
 		}

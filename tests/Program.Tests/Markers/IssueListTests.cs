@@ -1,0 +1,92 @@
+using System;
+using System.Linq;
+using Program.Tests.Cloud;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Markers
+{
+	// The issue tracker on a cloud project's issues held by the stand-in (opened as opening a cloud project does:
+	// Markers2.OpenProject; a cloud project's own sync stops at the service here, README): the list lists them, the
+	// filter's text narrows it, and a status picked in the issue's info is what the stand-in then holds.
+	[Collection("PlayerLoop")]
+	public class IssueListTests
+	{
+		static bool RunUntil(Func<bool> done)
+		{
+			return Program.Tests.Service.ServiceLinkTests.RunUntil(done, 15000);
+		}
+
+		// an issue the stand-in holds, as marker/add keeps it
+		static void Hold(CloudStart start, string bucket, int id, string title, string reporter)
+		{
+			var issue = new vim.Marker(reporter, new vim.Marker.CameraTransform(new vim.Marker.Vector3(id, 0, 0), new vim.Marker.Vector3(0, 0, 1), new vim.Marker.Vector3(0, 1, 0), 60),
+				null, null, null, null, null, null) { Title = title };
+			start.Cloud.Store.UpdateRecords("markers", records =>
+			{
+				var r = LitJson.JsonMapper.ToObject(vim.SMarker.ToJson(issue.data, true, true));
+				r["project_id"] = bucket;
+				r["uuid"] = issue.GUID.ToString();
+				r["id"] = id;
+				r["updated"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+				r["deleted"] = false;
+				return records.Add(r);
+			});
+		}
+
+		[Fact]
+		public void TheTrackerListsTheCloudsIssuesFiltersThemAndAStatusChangeReachesTheCloud()
+		{
+			using (var start = new CloudStart())
+			{
+				string bucket = "p-school-" + Guid.NewGuid().ToString("N");
+				Hold(start, bucket, 1, "Leak in the roof", "ann@example.org");
+				Hold(start, bucket, 2, "Crack in the wall", "bo@example.org");
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+				Assert.True(RunUntil(() => start.Cloud.Notifier.Actors().Any()));
+				Assert.True(RunUntil(() => DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null));
+				string path = vib.ProjectReference.MakeFilePath(bucket);
+				using (var project = vib.Project.OpenOrCreateFolderStorage(path, bucket))
+				{
+					aux.Singleton<Markers2>.Instance.OpenProject(project);
+					try
+					{
+						var guiMarkers = aux.Singleton<GUIMarkers>.Instance;
+						var list = guiMarkers.markersList;
+						Assert.True(RunUntil(() => list.GetList().Count == 2));
+						Assert.Equal(new[] { "Crack in the wall", "Leak in the roof" }, list.GetList().Select(m => m.markerComponent.data.Title).OrderBy(t => t));
+
+						// the filter's text field: the list keeps the issues whose title (or number) has it
+						var filterInput = (SimpleFilterViewImpl)CloudStart.Get(guiMarkers, "filterInput");
+						filterInput.TextField.Value = "roof";
+						PlayerLoopHost.Run(2);
+						Assert.Equal(new[] { "Leak in the roof" }, list.GetList().Where(m => !m.isFiltered).Select(m => m.markerComponent.data.Title));
+						filterInput.TextField.Value = "";
+						PlayerLoopHost.Run(2);
+						Assert.Equal(2, list.GetList().Count(m => !m.isFiltered));
+
+						// the roof's row clicked, its info shown, its status field's edit, the "in progress" status picked
+						var roof = list.GetList().Single(m => m.markerComponent.data.Title == "Leak in the roof").markerComponent;
+						aux.Singleton<Markers2>.Instance.MarkerClickedInGUI(roof);
+						CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "infoButton"), "clickerOn"));	// the info panel shown
+						var ge = (MarkerInfoGuiElements)CloudStart.Get(guiMarkers.markerInfo, "ge");
+						CloudStart.Click(CloudStart.Get(ge.status, "editButton"));
+						var statuses = (System.Collections.IList)CloudStart.Get(ge.guiEditStatus, "statuses");
+						var wip = statuses.Cast<SelectableStatus>().Single(s => s.eType == vim.Marker.StatusEnum.wip);
+						var area = (iGUIAreaButton)CloudStart.Get(wip, "area");
+						area.clickCallback(area);	// the status's row clicked
+						PlayerLoopHost.Run(2);
+						Assert.Equal(vim.Marker.StatusEnum.wip, roof.data.Status);
+						Assert.True(RunUntil(() => start.Cloud.Store.ReadRecords("markers").Cast<LitJson.JsonData>()
+							.Any(r => (string)r["uuid"] == roof.data.GUID.ToString() && (int)r["status"] == roof.data.data.status)));
+					}
+					finally
+					{
+						vim.Marker.api.CloseProject();
+					}
+				}
+			}
+		}
+	}
+}
