@@ -13,13 +13,13 @@ namespace Program.Tests.Viewer
 			foreach (var field in typeof(amazon.lib.Web).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
 				if (typeof(Delegate).IsAssignableFrom(field.FieldType))
 					field.SetValue(null, null);
-			// nor the handlers the last start's objects left on the issue tracker's events (Markers2 and its GUI)
+			// nor the handlers the last start's viewer objects left on the issue tracker's events (Markers2 and its GUI)
 			foreach (var field in typeof(vim.MarkerAPI).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
 			{
 				var handlers = field.GetValue(vim.Marker.api) as Delegate;
 				if (handlers != null)
 					foreach (var h in handlers.GetInvocationList())
-						if (h.Target is UnityEngine.Object)
+						if (h.Method.DeclaringType.Assembly == typeof(aux.Singleton<>).Assembly)	// the viewer's (001) objects and closures
 							handlers = Delegate.Remove(handlers, h);
 				if (typeof(Delegate).IsAssignableFrom(field.FieldType))
 					field.SetValue(vim.Marker.api, handlers);
