@@ -12,8 +12,29 @@ namespace Program.Tests.ProjectSettings
 	// Job 8 (the project settings) through the viewer's start, with the local service and the cloud stand-in running:
 	// a project opened from the gallery, its settings screens reached through the toolbar's edit-project menu.
 	[Collection("PlayerLoop")]
-	public class ProjectSettingsTests
+	public class ProjectSettingsTests : IDisposable
 	{
+		readonly RuntimePlatform hostPlatform = Application.platform;
+
+		// What the viewer's quit frees (the project's lock at the service, its issues), so that the next test's viewer
+		// opens its own; no editor and the host's platform again, for the next test.
+		public void Dispose()
+		{
+			OpenProjectTests.CloseLoaded();
+			InstallEditor(null);
+			Application.platform = hostPlatform;
+		}
+
+		// The editor (the product's CAD-side app) as its installer records it: its location under HKLM (the registry
+		// stand-in's folder); the viewer reads it once a process (RevisionControl.IsEditorAvalable), so the check is
+		// made again. null: none installed.
+		static void InstallEditor(string location)
+		{
+			DorviLin.Utils.RegSetString(DorviLin.Utils.HKEY_LOCAL_MACHINE, @"Software\Daltalia LLC\Evvirel4\Editor", "Location", location ?? "");
+			foreach (var name in new[] { "isEditorAvalableChecked", "isEditorAvalable" })	// as a new process starts
+				typeof(amazon.lib.RevisionControl).GetField(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
+		}
+
 		static vib.Project Loaded { get { return ProjectOpener.Instance.LoadedProject; } }
 
 		static void Run(int frames = 10)
@@ -58,6 +79,47 @@ namespace Program.Tests.ProjectSettings
 			return path;
 		}
 
+		// A cloud project of the stand-in (its owner and members by account id) with its local copy in the working
+		// folder, as the uploader's sync leaves it (the project's files, its bucket the cloud's id; the uploader is the
+		// WPF GUI and does not run here); signed in, the viewer is started again with that copy passed to it
+		// (fileToOpenUrl=, which sets StartupSettings.ProjectToOpen) and opens it.
+		static void OpenCloudProject(CloudStart start, string id, string title, int owner, params int[] members)
+		{
+			OpenCloudProject(start, RuntimePlatform.OSXPlayer, id, title, owner, members);
+		}
+
+		static void OpenCloudProject(CloudStart start, RuntimePlatform platform, string id, string title, int owner, params int[] members)
+		{
+			GalleryTests.ForgetProjects();
+			GalleryTests.AddCloudProject(start, id, title, owner, members);
+			string path = GalleryTests.MakeLocalProject(start, title);
+			using (var copy = vib.Project.Open(path, null, false, true))
+			{
+				copy.Prj4_PropSet(vib.db.ProjectPropType.Project_Bucket, id);
+				copy.Prj4_PropSet(vib.db.ProjectPropType.title_need_commit, false);
+			}
+			start.StartViewer();
+			GalleryTests.LogIn("bo@example.org", "secret");
+			config.StartupSettings.ProjectToOpen = path;
+			try
+			{
+				start.StartViewer(10, null, null, platform);
+				Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null, 10000), "not loaded; state " + CloudStart.State);
+			}
+			finally
+			{
+				config.StartupSettings.ProjectToOpen = null;
+			}
+			Assert.False(Loaded.IsLocal);
+			Run();
+		}
+
+		// The stand-in's record of a project.
+		static LitJson.JsonData Record(CloudStart start, string id)
+		{
+			return start.Cloud.Store.ReadRecords("projects").Cast<LitJson.JsonData>().Single(p => p["id"].ToString() == id);
+		}
+
 		// The toolbar's edit-project menu: "properties", "scenes and scheduler" or "visuals".
 		static void EditMenu(string element)
 		{
@@ -90,6 +152,203 @@ namespace Program.Tests.ProjectSettings
 				using (var held = vib.Project.Open(path, null, true, false))
 					Assert.Equal("Harbour office, east wing", held.Title);
 			}
+		}
+		// The demo project's scene in the Windows player with no editor installed (no location recorded): the edit-project
+		// menu offers what the viewer edits itself, the properties; the scenes and scheduler, lighting and materials and
+		// visuals items need the editor (RevisionControl.IsEditorAvalable) and are greyed.
+		[Fact]
+		public void WithoutTheEditorTheMenusEditorItemsAreGreyedAndThePropertiesOffered()
+		{
+			InstallEditor(null);
+			using (var start = Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
+			{
+				Assert.True(Loaded != null, "the demo project is not open; state " + CloudStart.State);
+				var menu = CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "editProjectMenuController");
+				Assert.True(Field<ui.common.Element>(menu, "projectPropertiesElement").enabled);
+				foreach (var item in new[] { "sceneAndShedulerElement", "lightingAndMaterialsElement", "visualsElement" })
+					Assert.False(Field<ui.common.Element>(menu, item).enabled, item);
+			}
+		}
+
+		// The demo project's scene open in the Windows player, with the editor installed: the visuals menu item is enabled
+		// and opens the visual settings screen; real-time shadows switched on and applied are the scene's settings the
+		// project then holds (its editor scene settings), and the editor is asked to apply them (through the service).
+		[Fact]
+		public void TheVisualSettingsAppliedAreTheScenesSettingsTheProjectHolds()
+		{
+			InstallEditor("/opt/Evvirel4/Editor.exe");
+			using (var start = Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
+			{
+				Assert.True(Loaded != null, "the demo project is not open; state " + CloudStart.State);
+				var menu = CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "editProjectMenuController");
+				Assert.True(Field<ui.common.Element>(menu, "visualsElement").enabled);
+				EditMenu("visualsElement");
+				Assert.Equal("PROJECT_VISUAL_SETTINGS_SCREEN", CloudStart.State);
+				var tab = CloudStart.Get(CloudStart.Instance("ui5.VisualSettingsScreen"), "contentPanelController");
+				var shadows = Field<ui5.RadioGroup5>(tab, "areShadowsActiveElement");
+				Assert.Equal(1, shadows.SelectedItemId);	// off, as the demo scene has them
+
+				var on = ((ui5.RadioGroupItem5[])CloudStart.Get(shadows, "items")).Single(i => i.Id == 0);
+				Click(on.GetComponentInChildren<Button>());
+				Assert.True(Field<Button>(tab, "applyChangesBtton").interactable);
+				Click(Field<Button>(tab, "applyChangesBtton"));
+
+				var settings = Loaded.Prj4_EditorSceneSettingsJson();
+				Assert.True((bool)settings["lm_settings"]["isRealtimeShadows"]);
+			}
+		}
+
+		// The demo project's scene in the Windows player with the editor installed: the scenes and scheduler item is enabled
+		// and opens its screen, which shows what the project holds (a local project: the local panel, its sync type; no
+		// schedule); the schedule switched on for Monday and Wednesday at 9:30 and applied is the project's schedule (its
+		// editor scene settings), and the editor is asked to apply it.
+		[Fact]
+		public void TheScheduleSetInTheScenesAndSchedulerTabIsWhatTheProjectHolds()
+		{
+			InstallEditor("/opt/Evvirel4/Editor.exe");
+			using (var start = Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
+			{
+				Assert.True(Loaded != null, "the demo project is not open; state " + CloudStart.State);
+				var menu = CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "editProjectMenuController");
+				Assert.True(Field<ui.common.Element>(menu, "sceneAndShedulerElement").enabled);
+				EditMenu("sceneAndShedulerElement");
+				Assert.Equal("PROJECT_SCENES_AND_SCHEDULER_SETTINGS_SCREEN", CloudStart.State);
+				var tab = CloudStart.Get(CloudStart.Instance("ui5.ScenesAndScheluderProjectScreen"), "contentPanelController");
+				var sync = CloudStart.Get(tab, "syncSettingsController");
+				Assert.True(Field<GameObject>(sync, "localProjectPanel").activeSelf);
+				Assert.False(Field<GameObject>(sync, "cloudProjectPanel").activeSelf);
+				Assert.Equal(0, Loaded.Prj4_ProjectSettings().no_sync_vimed);	// the demo project syncs its scene: a partial sync
+				Assert.Equal((int)ImportAndSync.SyncTypeEnum.Partial, Field<ui5.RadioGroup5>(sync, "syncTypeView").SelectedItemId);
+				var panel = CloudStart.Get(tab, "syncSchedulerViewController");
+				var scheduler = CloudStart.Get(panel, "schedulerViewController");
+				var activity = Field<ui5.RadioGroup5>(scheduler, "activityScheduleControllerElement");
+				Assert.Equal(1, activity.SelectedItemId);	// off
+
+				Click(activity.Find(0).GetComponentInChildren<Button>());
+				var days = (ui5.RadioGroupItem5[])CloudStart.Get(scheduler, "weekOfDays");
+				Click(days.Single(d => d.Id == (int)ImportAndSync.ScheduleDayEnum.Monday).GetComponentInChildren<Button>());
+				Click(days.Single(d => d.Id == (int)ImportAndSync.ScheduleDayEnum.Wednesday).GetComponentInChildren<Button>());
+				Field<InputField>(scheduler, "hoursElement").text = "9";
+				Field<InputField>(scheduler, "minutesElement").text = "30";
+				Run();
+				Assert.True(Field<Button>(panel, "applyButton").interactable);
+				Click(Field<Button>(panel, "applyButton"));
+
+				var schedule = Loaded.Prj4_EditorSceneSettingsJson()["schedule"];
+				Assert.True((bool)schedule["active"]);
+				Assert.Equal((int)(ImportAndSync.ScheduleDayEnum.Monday | ImportAndSync.ScheduleDayEnum.Wednesday), (int)schedule["days"]);
+				Assert.Equal(9 * 60 + 30, (int)schedule["minutes"]);
+			}
+		}
+
+		// A cloud project in the Windows player with the editor installed: the import and sync tab (scenes and scheduler)
+		// shows the cloud panel and the project's sync type (partial: it syncs the scene's file); the full sync chosen is
+		// what the project then holds (its local parameters: no_sync_vimed).
+		[Fact]
+		public void TheSyncTypeChosenInTheImportAndSyncTabIsWhatTheCloudProjectHolds()
+		{
+			InstallEditor("/opt/Evvirel4/Editor.exe");
+			using (var start = new CloudStart())
+			{
+				OpenCloudProject(start, RuntimePlatform.WindowsPlayer, "p-school", "Riverside school", 1);
+				EditMenu("sceneAndShedulerElement");
+				Assert.Equal("PROJECT_SCENES_AND_SCHEDULER_SETTINGS_SCREEN", CloudStart.State);
+				var sync = CloudStart.Get(CloudStart.Get(CloudStart.Instance("ui5.ScenesAndScheluderProjectScreen"), "contentPanelController"), "syncSettingsController");
+				Assert.True(Field<GameObject>(sync, "cloudProjectPanel").activeSelf);
+				Assert.False(Field<GameObject>(sync, "localProjectPanel").activeSelf);
+				var type = Field<ui5.RadioGroup5>(sync, "syncTypeView");
+				Assert.Equal(0, Loaded.Prj4_ProjectSettings().no_sync_vimed);
+				Assert.Equal((int)ImportAndSync.SyncTypeEnum.Partial, type.SelectedItemId);
+
+				Click(type.Find((int)ImportAndSync.SyncTypeEnum.Full).GetComponentInChildren<Button>());
+				Assert.Equal(1, Loaded.Prj4_ProjectSettings().no_sync_vimed);
+				Assert.Equal((int)ImportAndSync.SyncTypeEnum.Full, type.SelectedItemId);
+			}
+		}
+
+		// Signed in, on a cloud project the account owns, the properties screen: the title applied is the project's at
+		// once, kept in its local copy marked for the cloud (title_need_commit: the next sync's commit sends it as
+		// project/edit; the sync runs in the uploader, the WPF GUI, which does not run here); the stand-in still holds
+		// the old title until then. The owner's licence list stays empty: nothing fills the project's licence
+		// (BelbevikProjectInfo.memberLicenseId), so the owner cannot be handed on from here.
+		[Fact]
+		public void ACloudProjectsTitleAppliedIsTheProjectsAndMarkedForTheCloud()
+		{
+			using (var start = new CloudStart())
+			{
+				OpenCloudProject(start, "p-school", "Riverside school", 1, 2);
+				EditMenu("projectPropertiesElement");
+				Assert.Equal("PROJECT_PROPERTIES_SETTINGS_SCREEN", CloudStart.State);
+				var tab = CloudStart.Get(CloudStart.Instance("ui5.ProjectPropertiesSettingsScreen"), "contentPanelController");
+				Assert.True(ServiceLinkTests.RunUntil(() => CloudStart.Get(tab, "projectOwner") != null, 5000), "no owner from the team");
+				var name = Field<InputField>(tab, "projectNameFiled");
+				Assert.Equal("Riverside school", name.text);
+
+				name.text = "Riverside school, gym";
+				Click(Field<Button>(tab, "applyBtn"));
+
+				Assert.Equal("Riverside school, gym", Loaded.Title);
+				Assert.Equal("Riverside school, gym", Loaded.Prj4_PropAsString(vib.db.ProjectPropType.title));
+				Assert.True(Loaded.Prj4_PropAsBool(vib.db.ProjectPropType.title_need_commit));
+				Assert.Equal("Riverside school", (string)Record(start, "p-school")["title"]);
+				Assert.Equal(aux.UserText.Title + aux.UserText.ChangesApplied + "\n", Field<Text>(tab, "messageText").text);
+			}
+		}
+
+		// Signed in, on a cloud project the account owns, the share screen (the toolbar's share button): an e-mail
+		// invited with the view access waits invited in the stand-in's team, its row's access button gives it the
+		// edit access, its remove button takes the invitation back; each time the list shows what the team holds.
+		// An empty e-mail sends nothing (the code returns); a name that is not an e-mail is refused by the cloud, and the
+		// panel shows the code's message for it: the team stays as it was.
+		[Fact]
+		public void AnInvitedEmailsAccessChangedThenRemovedIsWhatTheStandInsTeamHolds()
+		{
+			using (var start = new CloudStart())
+			{
+				OpenCloudProject(start, "p-school", "Riverside school", 1);
+				var toolbar = CloudStart.Instance("SuperTopToolbar");
+				Do(() => Field<ui.common.Element>(toolbar, "shareProjectElement").FireOnClick());
+				Run(30);
+				Assert.Equal("PROJECT_SHARE_SETTINGS_SCREEN", CloudStart.State);
+				var screen = CloudStart.Instance("ui5.ShareProjectScreen");
+				var panel = CloudStart.Get(screen, "sharePanel");
+				Func<LitJson.JsonData> invitations = () => { var r = Record(start, "p-school"); return r.ContainsKey("invitations") ? r["invitations"] : new LitJson.JsonData(); };
+
+				Field<InputField>(panel, "inviteInput").text = "";
+				Click(Field<Button>(panel, "inviteBtn"));
+				Assert.Equal(0, invitations().Count);
+				Assert.Equal("", Field<Text>(panel, "resultText").text);
+				Field<InputField>(panel, "inviteInput").text = "carl";	// not an e-mail: the cloud refuses it, the panel says so
+				Click(Field<Button>(panel, "inviteBtn"));
+				Assert.True(ServiceLinkTests.RunUntil(() => Field<Text>(panel, "resultText").text == aux.UserText.InvalidShareEmails, 5000), Field<Text>(panel, "resultText").text);
+				Assert.Equal(0, invitations().Count);
+
+				Field<InputField>(panel, "inviteInput").text = "carl@example.org";
+				Click(Field<Button>(panel, "inviteBtn"));
+				Assert.True(ServiceLinkTests.RunUntil(() => invitations().Count == 1 && Rows(panel).Count == 2, 5000), "not invited");
+				Assert.Equal("carl@example.org", (string)invitations()[0]["email"]);
+				Assert.Equal((int)amazon.lib.ProjectAccess.View, (int)invitations()[0]["access"]);
+
+				Click(Row(panel, "carl@example.org").changeRightsBtn.button);
+				Assert.True(ServiceLinkTests.RunUntil(() => (int)invitations()[0]["access"] == (int)amazon.lib.ProjectAccess.Edit, 5000), "access not changed");
+				Assert.True(ServiceLinkTests.RunUntil(() => Row(panel, "carl@example.org").user.AccessLevel == (int)amazon.lib.ProjectAccess.Edit, 5000));
+
+				Click(Row(panel, "carl@example.org").removeBtn);
+				Assert.True(ServiceLinkTests.RunUntil(() => invitations().Count == 0 && Rows(panel).Count == 1, 5000), "not removed");
+			}
+		}
+
+		// The share panel's team list: its members (the list builder shows each in a row).
+		static System.Collections.Generic.List<ShareUserModel> Rows(object panel)
+		{
+			var items = (System.Collections.IEnumerable)CloudStart.Get(CloudStart.Get(panel, "teamList"), "items");
+			return items.Cast<ShareUserModel>().ToList();
+		}
+
+		// A member's row as shown.
+		static ShareUserView Row(object panel, string email)
+		{
+			return Rows(panel).Single(m => m.user.EMail == email).View;
 		}
 	}
 }
