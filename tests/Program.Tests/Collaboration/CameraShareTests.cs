@@ -161,5 +161,87 @@ namespace Program.Tests.Collaboration
 				Assert.True(Vector3.Distance(CameraPosition, new Vector3(8, 1.7f, 3)) < 0.05f, CameraPosition.ToString());
 			}
 		}
+
+		static collaboration.CollaborationUserElement2 AnnsRow()
+		{
+			CloudStart.Click(CloudStart.Get(CloudStart.Instance("ui.screens.MainMenu"), "cameraShare"));
+			var rows = (List<collaboration.CollaborationUserElement2>)CloudStart.Get(CloudStart.Instance("collaboration.CollaborationListOfUsers"), "userElements");
+			return rows.SingleOrDefault(r => r.textLabel.Value == "Ann");
+		}
+
+		// the row's action for its state (what the user clicks)
+		static void ClickRow(collaboration.CollaborationUserElement2 row)
+		{
+			CloudStart.Click(row.actionElements[(int)row.State]);
+		}
+
+		[Fact]
+		public void TheViewerLeadsThenHandsTheLeadOverOnASwapRequestAndTheLeaderEndsTheSession()
+		{
+			using (var start = ShareStart.Open())
+			using (var ann = Ann(start))
+			{
+				int bo = ActorId(start, "bo@example.org"), annId = ActorId(start, "ann@example.org");
+				// bo asks ann to join his camera from her row: ann's viewer gets the request
+				var row = AnnsRow();
+				ClickRow(row);
+				RunUntil(() => ann.Event(EventEnum.CameraRequest_Join) != null);
+				Assert.Equal(bo, ann.Event(EventEnum.CameraRequest_Join).actorId.val);
+				Assert.Equal(collaboration.CollaborationUserElement2.StateEnum.IsRequestingToJoin, row.State);
+
+				// ann accepts: her viewer joins bo (op 4 Join); bo leads, and his camera's position reaches her as he moves
+				ann.Op(OperationEnum.CameraShare, new Dictionary<int, Obj> { { (int)ArgId.CameraShareCommand, new Obj((int)CameraShareCommandEnum.Join) },
+					{ (int)ArgId.CameraShareMaster, new Obj(bo) }, { (int)ArgId.CameraShareSlave, new Obj(annId) } });
+				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Master);
+				Assert.Equal(1, Client.LocalUser.CameraShare_Slaves);
+				Assert.Equal(collaboration.CollaborationUserElement2.StateEnum.TheSameSessionUser, row.State);
+				aux.UnityHelpers.SetCameraTransformation(new Vector3(2, 1.7f, 5), Vector3.forward, Vector3.up);
+				Func<Msg, bool> atBosPosition = m => m.eventCode != null && m.eventCode.val == (int)EventEnum.CameraPosition && m.args != null
+					&& Vector3.Distance(new Vector3(ObjFloats.Deserialize(m.args).val[0], ObjFloats.Deserialize(m.args).val[1], ObjFloats.Deserialize(m.args).val[2]), CameraPosition) < 0.01f;
+				RunUntil(() => ann.Got.Any(atBosPosition));
+				Assert.Contains(ann.Got, m => atBosPosition(m));
+
+				// ann asks for control (event 7): bo is told (a notification, her row's swap action); he hands it over
+				ann.Send(new Msg { eventCode = new ObjInt((int)EventEnum.CameraRequest_Swap), actorId = new ObjInt(bo) });
+				RunUntil(() => row.State == collaboration.CollaborationUserElement2.StateEnum.HaveSentRequestToSwap);
+				var shown = (List<NotificationModel>)CloudStart.Get(CloudStart.Instance("notifications.NotificationViewer"), "notifications");
+				Assert.Contains(shown, n => n.Source.Value == "Ann_Berg_" + aux.UserText.RequestingControl);
+				ClickRow(row);
+				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Slave);
+				Assert.Equal("Ann", Client.LocalUser.CameraShare_Master.FirstName);
+				Assert.Equal(annId, start.Cloud.Notifier.Actors().Single(a => a.Id == bo).Props[3].asInt.val);
+
+				// ann, now the leader, ends the session (op 4 MasterBreak): bo is free
+				ann.Op(OperationEnum.CameraShare, new Dictionary<int, Obj> { { (int)ArgId.CameraShareCommand, new Obj((int)CameraShareCommandEnum.MasterBreak) },
+					{ (int)ArgId.CameraShareMaster, new Obj(annId) }, { (int)ArgId.CameraShareSlave, new Obj(annId) } });
+				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Free);
+				Assert.Equal(amazon.lib.Notifier.NetworkUser.CameraShareState.Free, Client.LocalUser.CameraShare_State);
+			}
+		}
+
+		[Fact]
+		public void AUserWhoLeftDropsOutOfTheListAndARequestToHerIsCancelled()
+		{
+			using (var start = ShareStart.Open())
+			{
+				amazon.lib.Notifier.NetworkUser annUser;
+				using (var ann = Ann(start))
+				{
+					annUser = Client.CurrentEvvirelRoom.Users.Values.Single(u => u.FirstName == "Ann");
+					Assert.NotNull(AnnsRow());
+				}
+				// ann's viewer quits: bo's room, list and camera share button drop her
+				RunUntil(() => !Client.CurrentEvvirelRoom.Users.Values.Any(u => u.FirstName == "Ann"));
+				Assert.Null(AnnsRow());
+				Assert.Equal(0, ((ui.common.ToggleButton)CloudStart.Get(CloudStart.Instance("ui.screens.MainMenu"), "cameraShare")).CurrentState);
+
+				// a request to her (as her notification's join action sends it): answered at once as cancelled, nothing sent
+				amazon.lib.Notifier.NetworkUser cancelled = null;
+				Client.CameraShare_AnswerJoin_Cancel += u => cancelled = u;
+				Client.OpCameraShare_Request_Join(annUser);
+				Assert.Same(annUser, cancelled);
+				Assert.Equal(0, annUser.CameraShare_JoinRequests);
+			}
+		}
 	}
 }
