@@ -243,5 +243,28 @@ namespace Program.Tests.Collaboration
 				Assert.Equal(0, annUser.CameraShare_JoinRequests);
 			}
 		}
+
+		[Fact]
+		public void ViewPointNotificationsReachTheOtherAndShowTheSavedOne()
+		{
+			using (var start = ShareStart.Open())
+			using (var ann = Ann(start))
+			{
+				// ann's viewer saved a view point: its operation (event 11, as MiscFilesAPI posts it) reaches bo's views
+				using (var ms = new System.IO.MemoryStream())
+				{
+					vim.SMiscFileOperation.SerializeLengthDelimited(ms, new vim.SMiscFileOperation { code = vim.SMiscFileOperation.Code.ADD_VIEWPOINT,
+						fileType = vib.Project.FileType.VIEWPOINT, in_marker = new vim.SMiscFileItem { Id = "vp-ann-1", Title = "Ann's corner" } });
+					ann.Send(new Msg { eventCode = new ObjInt((int)EventEnum.Viewpoint_Operation), args = ms.ToArray() });
+				}
+				RunUntil(() => vim.MiscFilesAPI.Instance.GetLoaded("vp-ann-1") != null);
+				Assert.Equal("Ann's corner", vim.MiscFilesAPI.Instance.GetLoaded("vp-ann-1").title);
+
+				// bo saves a view point from the section cut screen: his notifications show it
+				CloudStart.Click(CloudStart.Get(CloudStart.Instance("SectionCutScreen"), "newViewpoint"));
+				var shown = (List<NotificationModel>)CloudStart.Get(CloudStart.Instance("notifications.NotificationViewer"), "notifications");
+				Assert.Contains(shown, n => n.Source is NewViewPointNotification);
+			}
+		}
 	}
 }
