@@ -76,7 +76,16 @@ public class RemoteNotificationsManager : MonoBehaviour
         }
         else
         {
-            
+            // not signed in (yet): the project and issue open once the user has signed in (a ticket is set)
+            Action<amazon.lib.ITicket> afterSignIn = null;
+            afterSignIn = ticket =>
+            {
+                if (Singleton<RevisionControl>.Instance.NeedAuthorization)
+                    return;
+                Singleton<RevisionControl>.Instance.TicketChanged -= afterSignIn;
+                StartCoroutine(OpenMarkerRoutine(projectID, markerID));
+            };
+            Singleton<RevisionControl>.Instance.TicketChanged += afterSignIn;
         }
     }
 
