@@ -57,10 +57,10 @@ namespace DorviLin
                 return;
             instance = new ViewerMaster(System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
             ServiceClient.Singleton.Init(instance, newAppMirror);
-            // the answer comes on the router's connecting thread, inside the router's lock: the service client's lock
-            // (appShare) is taken off it, as the router's reading thread takes them the other way round
+            // the answer comes under the router's lock: the share is looked up (under the service client's lock, which
+            // the router's reader holds while it writes) on the main thread, else the two threads wait on each other
             var master = instance;
-            ServiceClient.Singleton.Begin(10, string.Empty, connected => System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            ServiceClient.Singleton.Begin(10, string.Empty, connected => vim.MainThreadActions.Add(() =>
             {
                 var share = master.appShare;
                 if (connected && share != null)
