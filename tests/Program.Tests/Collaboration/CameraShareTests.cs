@@ -169,11 +169,6 @@ namespace Program.Tests.Collaboration
 			return rows.SingleOrDefault(r => r.textLabel.Value == "Ann");
 		}
 
-		// the row's action for its state (what the user clicks)
-		static void ClickRow(collaboration.CollaborationUserElement2 row)
-		{
-			CloudStart.Click(row.actionElements[(int)row.State]);
-		}
 
 		[Fact]
 		public void TheViewerLeadsThenHandsTheLeadOverOnASwapRequestAndTheLeaderEndsTheSession()
@@ -182,9 +177,9 @@ namespace Program.Tests.Collaboration
 			using (var ann = Ann(start))
 			{
 				int bo = ActorId(start, "bo@example.org"), annId = ActorId(start, "ann@example.org");
-				// bo asks ann to join his camera from her row: ann's viewer gets the request
+				// bo asks the users online to join his camera (the users list's add-all): ann's viewer gets the request
 				var row = AnnsRow();
-				ClickRow(row);
+				CloudStart.Click(CloudStart.Get(CloudStart.Instance("collaboration.CollaborationListOfUsers"), "AddAll"));
 				RunUntil(() => ann.Event(EventEnum.CameraRequest_Join) != null);
 				Assert.Equal(bo, ann.Event(EventEnum.CameraRequest_Join).actorId.val);
 				Assert.Equal(collaboration.CollaborationUserElement2.StateEnum.IsRequestingToJoin, row.State);
@@ -201,12 +196,12 @@ namespace Program.Tests.Collaboration
 				RunUntil(() => ann.Got.Any(atBosPosition));
 				Assert.Contains(ann.Got, m => atBosPosition(m));
 
-				// ann asks for control (event 7): bo is told (a notification, her row's swap action); he hands it over
+				// ann asks for control (event 7): bo is told (her row, a notification); he hands it over from the notification
 				ann.Send(new Msg { eventCode = new ObjInt((int)EventEnum.CameraRequest_Swap), actorId = new ObjInt(bo) });
 				RunUntil(() => row.State == collaboration.CollaborationUserElement2.StateEnum.HaveSentRequestToSwap);
 				var shown = (List<NotificationModel>)CloudStart.Get(CloudStart.Instance("notifications.NotificationViewer"), "notifications");
-				Assert.Contains(shown, n => n.Source.Value == "Ann_Berg_" + aux.UserText.RequestingControl);
-				ClickRow(row);
+				var request = (CameraShareNotification)shown.Single(n => n.Source.Value == "Ann_Berg_" + aux.UserText.RequestingControl).Source;
+				CloudStart.Click(request.actionElements[(int)CameraShareNotification.StateEnum.HaveSentRequestToSwap]);
 				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Slave);
 				Assert.Equal("Ann", Client.LocalUser.CameraShare_Master.FirstName);
 				Assert.Equal(annId, start.Cloud.Notifier.Actors().Single(a => a.Id == bo).Props[3].asInt.val);
