@@ -72,19 +72,27 @@ namespace Program.Tests.Collaboration
 			}
 		}
 
+		// ShareStart's viewer and stand-in; disposed, the viewer quits and the stand-in stops
+		sealed class Share : IDisposable
+		{
+			public readonly CloudStart Start = ShareStart.Open();
+			public global::Cloud.CloudServer Cloud { get { return Start.Cloud; } }
+			public void Dispose() { ShareStart.Quit(Start); }
+		}
+
 		static NetworkClient Client
 		{
 			get { return aux.Singleton<NetworkControl>.Instance.Client; }
 		}
 
-		static int ActorId(CloudStart start, string email)
+		static int ActorId(Share start, string email)
 		{
 			return start.Cloud.Notifier.Actors().Single(a => a.Account.Email == email).Id;
 		}
 
-		static Party Ann(CloudStart start)
+		static Party Ann(Share start)
 		{
-			var ann = new Party(start, "ann@example.org", ShareStart.Bucket);
+			var ann = new Party(start.Start, "ann@example.org", ShareStart.Bucket);
 			RunUntil(() => Client.CurrentEvvirelRoom.Users.Values.Any(u => u.FirstName == "Ann") && ann.Event(EventEnum.Join) != null);
 			return ann;
 		}
@@ -104,7 +112,7 @@ namespace Program.Tests.Collaboration
 		[Fact]
 		public void TwoAccountsInOneProjectRoomListEachOther()
 		{
-			using (var start = ShareStart.Open())
+			using (var start = new Share())
 			{
 				Assert.Equal(ShareStart.Bucket, Client.RoomName);
 				using (var ann = Ann(start))
@@ -126,7 +134,7 @@ namespace Program.Tests.Collaboration
 		[Fact]
 		public void AcceptedJoinRequestMakesTheViewerFollowTheLeadersCameraUntilItEndsTheSession()
 		{
-			using (var start = ShareStart.Open())
+			using (var start = new Share())
 			using (var ann = Ann(start))
 			{
 				int bo = ActorId(start, "bo@example.org"), annId = ActorId(start, "ann@example.org");
@@ -173,7 +181,7 @@ namespace Program.Tests.Collaboration
 		[Fact]
 		public void TheViewerLeadsThenHandsTheLeadOverOnASwapRequestAndTheLeaderEndsTheSession()
 		{
-			using (var start = ShareStart.Open())
+			using (var start = new Share())
 			using (var ann = Ann(start))
 			{
 				int bo = ActorId(start, "bo@example.org"), annId = ActorId(start, "ann@example.org");
@@ -217,7 +225,7 @@ namespace Program.Tests.Collaboration
 		[Fact]
 		public void AUserWhoLeftDropsOutOfTheListAndARequestToHerIsCancelled()
 		{
-			using (var start = ShareStart.Open())
+			using (var start = new Share())
 			{
 				amazon.lib.Notifier.NetworkUser annUser;
 				using (var ann = Ann(start))
@@ -242,7 +250,7 @@ namespace Program.Tests.Collaboration
 		[Fact]
 		public void ViewPointNotificationsReachTheOtherAndShowTheSavedOne()
 		{
-			using (var start = ShareStart.Open())
+			using (var start = new Share())
 			using (var ann = Ann(start))
 			{
 				// ann's viewer saved a view point: its operation (event 11, as MiscFilesAPI posts it) reaches bo's views

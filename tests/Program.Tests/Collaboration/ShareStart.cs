@@ -47,5 +47,16 @@ namespace Program.Tests.Collaboration
 		{
 			typeof(amazon.lib.Notifier.NetworkBaseClient).GetProperty("Instance").SetValue(null, null);
 		}
+
+		/// <summary>The viewer quits (its notifier client leaves, its project lock and service link end), then the
+		/// stand-in stops: the next start is a new process.</summary>
+		public static void Quit(CloudStart start)
+		{
+			aux.Singleton<NetworkControl>.Instance.OnAppQuit();
+			NewProcess();
+			DorviLin.ViewerMaster.OnAppQuit();
+			typeof(DorviLin.ViewerMaster).GetProperty("instance").SetValue(null, null);
+			start.Dispose();
+		}
 	}
 }
