@@ -55,6 +55,7 @@ namespace Program.Tests.Collaboration
 			aux.Singleton<NetworkControl>.Instance.OnAppQuit();
 			NewProcess();
 			DorviLin.ViewerMaster.OnAppQuit();
+			typeof(DorviLin.ServiceClient).GetField("singleton", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, new DorviLin.ServiceClient());
 			typeof(DorviLin.ViewerMaster).GetProperty("instance").SetValue(null, null);
 			start.Dispose();
 		}
