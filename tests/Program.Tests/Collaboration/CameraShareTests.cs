@@ -72,19 +72,27 @@ namespace Program.Tests.Collaboration
 			}
 		}
 
+		// ShareStart's viewer and stand-in; disposed, the viewer quits and the stand-in stops
+		sealed class Share : IDisposable
+		{
+			public readonly CloudStart Start = ShareStart.Open();
+			public global::Cloud.CloudServer Cloud { get { return Start.Cloud; } }
+			public void Dispose() { ShareStart.Quit(Start); }
+		}
+
 		static NetworkClient Client
 		{
 			get { return aux.Singleton<NetworkControl>.Instance.Client; }
 		}
 
-		static int ActorId(CloudStart start, string email)
+		static int ActorId(Share start, string email)
 		{
 			return start.Cloud.Notifier.Actors().Single(a => a.Account.Email == email).Id;
 		}
 
-		static Party Ann(CloudStart start)
+		static Party Ann(Share start)
 		{
-			var ann = new Party(start, "ann@example.org", ShareStart.Bucket);
+			var ann = new Party(start.Start, "ann@example.org", ShareStart.Bucket);
 			RunUntil(() => Client.CurrentEvvirelRoom.Users.Values.Any(u => u.FirstName == "Ann") && ann.Event(EventEnum.Join) != null);
 			return ann;
 		}
@@ -104,7 +112,7 @@ namespace Program.Tests.Collaboration
 		[Fact]
 		public void TwoAccountsInOneProjectRoomListEachOther()
 		{
-			using (var start = ShareStart.Open())
+			using (var start = new Share())
 			{
 				Assert.Equal(ShareStart.Bucket, Client.RoomName);
 				using (var ann = Ann(start))
@@ -126,7 +134,7 @@ namespace Program.Tests.Collaboration
 		[Fact]
 		public void AcceptedJoinRequestMakesTheViewerFollowTheLeadersCameraUntilItEndsTheSession()
 		{
-			using (var start = ShareStart.Open())
+			using (var start = new Share())
 			using (var ann = Ann(start))
 			{
 				int bo = ActorId(start, "bo@example.org"), annId = ActorId(start, "ann@example.org");
@@ -159,6 +167,106 @@ namespace Program.Tests.Collaboration
 				PostCamera(ann, new Vector3(20, 1.7f, 3), Quaternion.Euler(0, 90, 0));
 				PlayerLoopHost.Run(20);
 				Assert.True(Vector3.Distance(CameraPosition, new Vector3(8, 1.7f, 3)) < 0.05f, CameraPosition.ToString());
+			}
+		}
+
+		static collaboration.CollaborationUserElement2 AnnsRow()
+		{
+			CloudStart.Click(CloudStart.Get(CloudStart.Instance("ui.screens.MainMenu"), "cameraShare"));
+			var rows = (List<collaboration.CollaborationUserElement2>)CloudStart.Get(CloudStart.Instance("collaboration.CollaborationListOfUsers"), "userElements");
+			return rows.SingleOrDefault(r => r.textLabel.Value == "Ann");
+		}
+
+
+		[Fact]
+		public void TheViewerLeadsThenHandsTheLeadOverOnASwapRequestAndTheLeaderEndsTheSession()
+		{
+			using (var start = new Share())
+			using (var ann = Ann(start))
+			{
+				int bo = ActorId(start, "bo@example.org"), annId = ActorId(start, "ann@example.org");
+				// bo asks the users online to join his camera (the users list's add-all): ann's viewer gets the request
+				var row = AnnsRow();
+				CloudStart.Click(CloudStart.Get(CloudStart.Instance("collaboration.CollaborationListOfUsers"), "AddAll"));
+				RunUntil(() => ann.Event(EventEnum.CameraRequest_Join) != null);
+				Assert.Equal(bo, ann.Event(EventEnum.CameraRequest_Join).actorId.val);
+				Assert.Equal(collaboration.CollaborationUserElement2.StateEnum.IsRequestingToJoin, row.State);
+
+				// ann accepts: her viewer joins bo (op 4 Join); bo leads, and his camera's position reaches her as he moves
+				ann.Op(OperationEnum.CameraShare, new Dictionary<int, Obj> { { (int)ArgId.CameraShareCommand, new Obj((int)CameraShareCommandEnum.Join) },
+					{ (int)ArgId.CameraShareMaster, new Obj(bo) }, { (int)ArgId.CameraShareSlave, new Obj(annId) } });
+				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Master);
+				Assert.Equal(1, Client.LocalUser.CameraShare_Slaves);
+				Assert.Equal(collaboration.CollaborationUserElement2.StateEnum.TheSameSessionUser, row.State);
+				aux.UnityHelpers.SetCameraTransformation(new Vector3(2, 1.7f, 5), Vector3.forward, Vector3.up);
+				Func<Msg, bool> atBosPosition = m => m.eventCode != null && m.eventCode.val == (int)EventEnum.CameraPosition && m.args != null
+					&& Vector3.Distance(new Vector3(ObjFloats.Deserialize(m.args).val[0], ObjFloats.Deserialize(m.args).val[1], ObjFloats.Deserialize(m.args).val[2]), CameraPosition) < 0.01f;
+				RunUntil(() => ann.Got.Any(atBosPosition));
+				Assert.Contains(ann.Got, m => atBosPosition(m));
+
+				// ann asks for control (event 7): bo is told (her row, a notification); he hands it over from the notification
+				ann.Send(new Msg { eventCode = new ObjInt((int)EventEnum.CameraRequest_Swap), actorId = new ObjInt(bo) });
+				RunUntil(() => row.State == collaboration.CollaborationUserElement2.StateEnum.HaveSentRequestToSwap);
+				var shown = (List<NotificationModel>)CloudStart.Get(CloudStart.Instance("notifications.NotificationViewer"), "notifications");
+				var request = (CameraShareNotification)shown.Single(n => n.Source.Value == "Ann_Berg_" + aux.UserText.RequestingControl).Source;
+				CloudStart.Click(request.actionElements[(int)CameraShareNotification.StateEnum.HaveSentRequestToSwap]);
+				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Slave);
+				Assert.Equal("Ann", Client.LocalUser.CameraShare_Master.FirstName);
+				Assert.Equal(annId, start.Cloud.Notifier.Actors().Single(a => a.Id == bo).Props[3].asInt.val);
+
+				// ann, now the leader, ends the session (op 4 MasterBreak): bo is free
+				ann.Op(OperationEnum.CameraShare, new Dictionary<int, Obj> { { (int)ArgId.CameraShareCommand, new Obj((int)CameraShareCommandEnum.MasterBreak) },
+					{ (int)ArgId.CameraShareMaster, new Obj(annId) }, { (int)ArgId.CameraShareSlave, new Obj(annId) } });
+				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Free);
+				Assert.Equal(amazon.lib.Notifier.NetworkUser.CameraShareState.Free, Client.LocalUser.CameraShare_State);
+			}
+		}
+
+		[Fact]
+		public void AUserWhoLeftDropsOutOfTheListAndARequestToHerIsCancelled()
+		{
+			using (var start = new Share())
+			{
+				amazon.lib.Notifier.NetworkUser annUser;
+				using (var ann = Ann(start))
+				{
+					annUser = Client.CurrentEvvirelRoom.Users.Values.Single(u => u.FirstName == "Ann");
+					Assert.NotNull(AnnsRow());
+				}
+				// ann's viewer quits: bo's room, list and camera share button drop her
+				RunUntil(() => !Client.CurrentEvvirelRoom.Users.Values.Any(u => u.FirstName == "Ann"));
+				Assert.Null(AnnsRow());
+				Assert.Equal(0, ((ui.common.ToggleButton)CloudStart.Get(CloudStart.Instance("ui.screens.MainMenu"), "cameraShare")).CurrentState);
+
+				// a request to her (as her notification's join action sends it): answered at once as cancelled, nothing sent
+				amazon.lib.Notifier.NetworkUser cancelled = null;
+				Client.CameraShare_AnswerJoin_Cancel += u => cancelled = u;
+				Client.OpCameraShare_Request_Join(annUser);
+				Assert.Same(annUser, cancelled);
+				Assert.Equal(0, annUser.CameraShare_JoinRequests);
+			}
+		}
+
+		[Fact]
+		public void ViewPointNotificationsReachTheOtherAndShowTheSavedOne()
+		{
+			using (var start = new Share())
+			using (var ann = Ann(start))
+			{
+				// ann's viewer saved a view point: its operation (event 11, as MiscFilesAPI posts it) reaches bo's views
+				using (var ms = new System.IO.MemoryStream())
+				{
+					vim.SMiscFileOperation.SerializeLengthDelimited(ms, new vim.SMiscFileOperation { code = vim.SMiscFileOperation.Code.ADD_VIEWPOINT,
+						fileType = vib.Project.FileType.VIEWPOINT, in_marker = new vim.SMiscFileItem { Id = "vp-ann-1", Title = "Ann's corner" } });
+					ann.Send(new Msg { eventCode = new ObjInt((int)EventEnum.Viewpoint_Operation), args = ms.ToArray() });
+				}
+				RunUntil(() => vim.MiscFilesAPI.Instance.GetLoaded("vp-ann-1") != null);
+				Assert.Equal("Ann's corner", vim.MiscFilesAPI.Instance.GetLoaded("vp-ann-1").title);
+
+				// bo saves a view point from the section cut screen: his notifications show it
+				CloudStart.Click(CloudStart.Get(CloudStart.Instance("SectionCutScreen"), "newViewpoint"));
+				var shown = (List<NotificationModel>)CloudStart.Get(CloudStart.Instance("notifications.NotificationViewer"), "notifications");
+				Assert.Contains(shown, n => n.Source is NewViewPointNotification);
 			}
 		}
 	}
