@@ -17,13 +17,14 @@ namespace UnityEngine
 		public static implicit operator int(LayerMask m) { return m.m_Mask; }
 		public static implicit operator LayerMask(int v) { return new LayerMask { m_Mask = v }; }
 		public static string LayerToName(int layer) { return layer >= 0 && layer < 32 ? names[layer] ?? "" : ""; }
-		// The project's own layers come from its settings, which the host lacks: a name gets the next free user layer (8..31) when first asked for.
+		// The project's own layers come from its settings, which the host lacks: a name gets the next free user layer when
+		// first asked for, from the last (31) down, so that it meets none of the model's object kinds (vim.ObjectDef.type2ObjectLayer: 8 up).
 		public static int NameToLayer(string layerName)
 		{
 			lock (names)
 			{
 				int i = Array.IndexOf(names, layerName); if (i >= 0) return i;
-				for (i = 8; i < 32; i++) if (names[i] == null) { names[i] = layerName; return i; }
+				for (i = 31; i >= 8; i--) if (names[i] == null) { names[i] = layerName; return i; }
 				return -1;
 			}
 		}

@@ -109,7 +109,8 @@ namespace UnityEngine
 		public string sortingLayerName { get; set; } = "Default";
 		public int lightmapIndex { get; set; } = -1;
 		public Material sharedMaterial { get { return m_materials.Length > 0 ? m_materials[0] : null; } set { if (m_materials.Length == 0) m_materials = new Material[1]; m_materials[0] = value; } }
-		public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
+		// a renderer with no material gets the engine's default one when its material is asked for (as Unity gives "Default-Material (Instance)")
+		public Material material { get { if (sharedMaterial == null) sharedMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material (Instance)" }; return sharedMaterial; } set { sharedMaterial = value; } }
 		public Material[] sharedMaterials { get { return (Material[])m_materials.Clone(); } set { m_materials = value != null ? (Material[])value.Clone() : new Material[0]; } }
 		public Material[] materials { get { return sharedMaterials; } set { sharedMaterials = value; } }
 		public void SetPropertyBlock(MaterialPropertyBlock block) { propertyBlock = block; }

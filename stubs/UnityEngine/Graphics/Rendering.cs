@@ -85,11 +85,12 @@ namespace UnityEngine
 		public virtual Bounds bounds { get { var r = GetComponent<Renderer>(); return r != null ? r.bounds : new Bounds(transform.position, transform.lossyScale); } }
 		public Vector3 ClosestPointOnBounds(Vector3 p) { return bounds.ClosestPoint(p); }
 		public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) { hit = new RaycastHit(); return enabled && RaycastShape(ray, out hit, maxDistance); }
-		// The world box's near face is hit (a mesh collider tests its triangles instead).
+		// The world box's near face is hit (a mesh collider tests its triangles instead); as in Unity, a ray that starts
+		// inside the collider does not hit it.
 		internal virtual bool RaycastShape(Ray ray, out RaycastHit hit, float maxDistance)
 		{
 			hit = new RaycastHit(); float d;
-			if (!bounds.IntersectRay(ray, out d) || d > maxDistance) return false;
+			if (!bounds.IntersectRay(ray, out d) || d < 0f || d > maxDistance) return false;
 			d = Mathf.Max(0f, d); hit.distance = d; hit.point = ray.GetPoint(d); hit.collider = this; hit.normal = -ray.direction;
 			return true;
 		}

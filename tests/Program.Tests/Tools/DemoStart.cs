@@ -11,7 +11,7 @@ namespace Program.Tests.Tools
 	// mode screen's next button pressed: the scene screen with the demo scene loaded.
 	static class DemoStart
 	{
-		public static CloudStart Open()
+		public static CloudStart Open(settings.NavigationModeEnum? navigationMode = null)
 		{
 			var start = new CloudStart();
 			var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "demo_project");
@@ -28,6 +28,11 @@ namespace Program.Tests.Tools
 			start.StartViewer(10, null, "<setting name=\"ProjectToOpen\">" + project + "</setting>"
 				+ "<setting name=\"AfterLoadingSceneMode\">Mode3d</setting>");
 			Program.Tests.Service.ServiceLinkTests.RunUntil(() => CloudStart.State == "SELECT_NAVIGATION_MODE_SCREEN", 20000);
+			if (navigationMode != null)	// the mode picked on the navigation mode screen
+			{
+				var group = CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "navigationModeRadioGroup");
+				CloudStart.Click(((ui.common.RadioGroupItem[])CloudStart.Get(group, "items"))[(int)navigationMode.Value].holder);
+			}
 			CloudStart.Click(CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "nextButton"));
 			return start;
 		}
