@@ -71,6 +71,5 @@ namespace Program.Tests.Tools
 				Assert.Equal(10f, distance, 3);
 			}
 		}
-
 	}
 }
