@@ -27,7 +27,7 @@ namespace Program.Tests.Tools
 		[Fact]
 		public void TheSectionPlaneDraggedDownCutsTheScene()
 		{
-			using (DemoStart.Open(settings.NavigationModeEnum.Revit))
+			using (DemoStart.Open(navigationMode: settings.NavigationModeEnum.Revit))
 			{
 				var builder = SceneBuilder2.Instance;
 				var camera = aux.UnityHelpers.Camera3d;
