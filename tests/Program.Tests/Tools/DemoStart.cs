@@ -8,10 +8,10 @@ namespace Program.Tests.Tools
 	// The README's start with the demo project open: the cloud stand-in and the viewer, signed in with the sample
 	// account; the viewer started again (the session kept) with the shipped demo project to open in 3D (viewer.config:
 	// ProjectToOpen and AfterLoadingSceneMode, as fileToOpenUrl= and afterLoadingSceneMode= give them), the navigation
-	// mode screen's next button pressed: the scene screen with the demo scene loaded (in the given player).
+	// mode screen's next button pressed: the scene screen with the demo scene loaded (in the given player; the navigation mode picked there, if given).
 	static class DemoStart
 	{
-		public static CloudStart Open(RuntimePlatform platform = RuntimePlatform.OSXPlayer)
+		public static CloudStart Open(RuntimePlatform platform = RuntimePlatform.OSXPlayer, settings.NavigationModeEnum? navigationMode = null)
 		{
 			// a new process holds no scene: the one an earlier start opened is closed (else the project opens on it, its
 			// scene not loaded again)
@@ -32,6 +32,11 @@ namespace Program.Tests.Tools
 			start.StartViewer(10, null, "<setting name=\"ProjectToOpen\">" + project + "</setting>"
 				+ "<setting name=\"AfterLoadingSceneMode\">Mode3d</setting>", platform);
 			Program.Tests.Service.ServiceLinkTests.RunUntil(() => CloudStart.State == "SELECT_NAVIGATION_MODE_SCREEN", 20000);
+			if (navigationMode != null)	// the mode picked on the navigation mode screen
+			{
+				var group = CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "navigationModeRadioGroup");
+				CloudStart.Click(((ui.common.RadioGroupItem[])CloudStart.Get(group, "items"))[(int)navigationMode.Value].holder);
+			}
 			CloudStart.Click(CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "nextButton"));
 			return start;
 		}
