@@ -10,6 +10,11 @@ namespace Program.Tests.Viewer
 	{
 		public static void ClearStaticEvents()
 		{
+			// nor the scene an earlier start built, nor the project it had the service hold for it
+			if (SceneBuilder2.Instance != null)
+				SceneBuilder2.Instance.Close();
+			if (DorviLin.ViewerMaster.instance != null)
+				DorviLin.ViewerMaster.instance.LoadedProjectUnLock();
 			foreach (var field in typeof(amazon.lib.Web).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
 				if (typeof(Delegate).IsAssignableFrom(field.FieldType))
 					field.SetValue(null, null);
