@@ -13,10 +13,6 @@ namespace Program.Tests.Tools
 	{
 		public static CloudStart Open(RuntimePlatform platform = RuntimePlatform.OSXPlayer, settings.NavigationModeEnum? navigationMode = null)
 		{
-			// a new process holds no scene: the one an earlier start opened is closed (else the project opens on it, its
-			// scene not loaded again)
-			if (SceneBuilder2.Instance != null)
-				SceneBuilder2.Instance.Close();
 			var start = new CloudStart();
 			var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "demo_project");
 			var copy = Path.Combine(start.ViewerFolder, "Data", "StreamingAssets", "demo_project");
