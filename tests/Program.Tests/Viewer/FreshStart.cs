@@ -5,7 +5,7 @@ namespace Program.Tests.Viewer
 {
 	// What a new viewer process starts without: the handlers that the last start's objects (destroyed with its scene)
 	// left on amazon.lib.Web's static events (ProfileScreen and AccountToolbar follow the connection) and on the issue
-	// tracker's (Marker.api: Markers2 follows it).
+	// tracker's (Marker.api: Markers2 follows it) and on the project's (vib.Project: RevisionControl follows it).
 	static class FreshStart
 	{
 		public static void ClearStaticEvents()
@@ -19,16 +19,22 @@ namespace Program.Tests.Viewer
 				if (typeof(Delegate).IsAssignableFrom(field.FieldType))
 					field.SetValue(null, null);
 			// nor the handlers the last start's viewer objects left on the issue tracker's events (Markers2 and its GUI)
+			// and on the project's static events (RevisionControl's, which call its toolbars)
 			foreach (var field in typeof(vim.MarkerAPI).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
-			{
-				var handlers = field.GetValue(vim.Marker.api) as Delegate;
-				if (handlers != null)
-					foreach (var h in handlers.GetInvocationList())
-						if (h.Method.DeclaringType.Assembly == typeof(aux.Singleton<>).Assembly)	// the viewer's (001) objects and closures
-							handlers = Delegate.Remove(handlers, h);
-				if (typeof(Delegate).IsAssignableFrom(field.FieldType))
-					field.SetValue(vim.Marker.api, handlers);
-			}
+				RemoveViewerHandlers(field, vim.Marker.api);
+			foreach (var field in typeof(vib.Project).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+				RemoveViewerHandlers(field, null);
+		}
+
+		static void RemoveViewerHandlers(FieldInfo field, object target)
+		{
+			var handlers = field.GetValue(target) as Delegate;
+			if (handlers == null)
+				return;
+			foreach (var h in handlers.GetInvocationList())
+				if (h.Method.DeclaringType.Assembly == typeof(aux.Singleton<>).Assembly)	// the viewer's (001) objects and closures
+					handlers = Delegate.Remove(handlers, h);
+			field.SetValue(target, handlers);
 		}
 	}
 }
