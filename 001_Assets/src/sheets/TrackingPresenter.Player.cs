@@ -127,7 +127,7 @@ public partial class TrackingPresenter
 		if (recording && Model != null)
 		{
 			time += framerate;
-			Model.AddFrame(framerate);
+			Model.AddFrame(time);
 		}
 		if (!playing || Model == null)
 			return;

@@ -142,7 +142,7 @@ namespace vib
 			return false;
 		}
 
-		// a track's duration (seconds) from its info (a JSON with "duration" and "preview"), -1 when unknown
+		// a track's duration (seconds) from its info (a JSON with "duration" and "preview", or a recorded track's frames), -1 when unknown
 		public static float tryGetTrackDuration(Stream stream, out string firstFramePreview)
 		{
 			firstFramePreview = null;
@@ -153,6 +153,12 @@ namespace vib
 				stream.Position = 0;
 				if (data.Keys.Contains("preview"))
 					firstFramePreview = (string)data["preview"];
+				var frames = data.Keys.Contains("cameraStream") ? data["cameraStream"] : null;
+				if (frames != null && frames.Count > 0)	// a recorded track's frames (Prj4_AddTrack): the first, and the last one's time
+				{
+					firstFramePreview = frames[0].ToJson();
+					return (float)(double)frames[frames.Count - 1]["timer"];
+				}
 				return data.Keys.Contains("duration") ? (float)(double)data["duration"] : -1f;
 			}
 			catch (Exception)

@@ -299,6 +299,8 @@ namespace vib
 				return new SheetPagesContent(this, id, type, subType, location, responce);
 			if (subType == db.DocumentContentSubType.IMAGE)
 				return new ImageContent(this, id, type, subType, location, responce);
+			if (subType == db.DocumentContentSubType.TRACK)
+				return new TrackContent(this, id, type, subType, location, responce);
 			return new CadContent(this, id, type, subType, location, responce);
 		}
 

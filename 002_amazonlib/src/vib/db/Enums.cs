@@ -50,6 +50,7 @@ namespace vib.db
 		SHEET,
 		PAGES,	// a page of a PDF (DocumentContent.page, .rotation)
 		IMAGE,	// a picture and its preview (a screenshot)
+		TRACK,	// a recorded track's frames, its sound and its first frame's picture
 	}
 
 	public enum DocumentType

@@ -239,10 +239,10 @@ public partial class VideoTrackExporter : MonoBehaviour
     private bool AddAviFrame()
     {
         RenderTexture render = RenderTexture.GetTemporary(aviWidth, aviHeight);
-        RenderTexture.active = render;
         if (UnityHelpers.Camera3d == null) return false;
         if (aviMaker == null) return false;
         RenderTexture previousActive = RenderTexture.active;
+        RenderTexture.active = render;
         RenderTexture previousTarget = UnityHelpers.Camera3d.targetTexture;
         UnityHelpers.Camera3d.targetTexture = render;
         UnityHelpers.Camera3d.Render();

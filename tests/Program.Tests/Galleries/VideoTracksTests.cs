@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Linq;
+using Program.Tests.Cloud;
+using Program.Tests.Service;
+using Program.Tests.Tools;
+using ui.screens.gallery.mvc;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Galleries
+{
+	// Job 27 through the start with the demo project open in 3D: the main menu's video button shows the track recorder,
+	// whose record button records the camera while W flies it forward and, pressed again, keeps the track in the
+	// project; the tracks gallery lists it, its full view plays it (the camera back along the recorded move) and exports
+	// it to the file the save video dialog answers: an AVI of the quality picked there, with a frame each 1/25 s of the
+	// track. The name was typed without an extension: the export adds ".avi".
+	[Collection("PlayerLoop")]
+	public class VideoTracksTests
+	{
+		static Vector3 CameraAt { get { return aux.UnityHelpers.Camera3d.transform.position; } }
+
+		[Fact]
+		public void ATrackRecordedOverACameraMoveIsListedPlayedAndExportedWithItsFrames()
+		{
+			using (var start = DemoStart.Open())
+			{
+				DemoStart.Click("ui.screens.MainMenu", "video");
+				Assert.Equal("TRACK_RECORDER_SCREEN", CloudStart.State);
+				DemoStart.Click("ui.screens.TrackRecorderScreen", "record");
+				var from = CameraAt;
+				Input.HostPress(KeyCode.W);
+				PlayerLoopHost.Run(20);
+				Input.HostRelease(KeyCode.W);
+				PlayerLoopHost.Run(1);
+				var to = CameraAt;
+				Assert.True((to - from).magnitude > 1f);
+				DemoStart.Click("ui.screens.TrackRecorderScreen", "record");
+				Assert.True(ServiceLinkTests.RunUntil(() => CloudStart.State == "TRACKS_GALLERY_SCREEN", 3000));
+				var track = ProjectOpener.Instance.LoadedProject.Prj4_GetTracks().Single();
+				Assert.StartsWith("Video ", track.Name);
+				Assert.InRange(track.body.DurationMS, 1000, 2000);
+				var gallery = (VideoTracksScreen)CloudStart.Instance("ui.screens.gallery.mvc.VideoTracksScreen");
+				var element = (VideoTrackElementModel)gallery.Controller.Find(track.UUID);
+				Assert.Equal(track.Name, element.Title);
+
+				// played: the camera from the move's start to its end
+				element.Action();
+				PlayerLoopHost.Run(30);
+				Assert.Equal("TRACK_FULLVIEW_SCREEN", CloudStart.State);
+				Assert.True((CameraAt - from).magnitude < 0.2f, CameraAt + " for " + from);
+				var fullView = CloudStart.Instance("ui.screens.gallery.mvc.VideoTrackFullViewScreen");
+				DemoStart.Click("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "bigPlayButton");
+				Assert.True((bool)CloudStart.Get(fullView, "isPlaying"));
+				Assert.True(ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(fullView, "isPlaying"), 5000));
+				Assert.True((CameraAt - to).magnitude < 0.2f, CameraAt + " for " + to);
+
+				// exported: the save video dialog answered with a name without an extension, and the quality
+				var answers = Path.Combine(start.ViewerFolder, "dialog-answers.txt");
+				File.WriteAllText(answers, Path.Combine(start.ViewerFolder, "tour") + "\t640x360 (360p)\n");
+				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
+				try
+				{
+					DemoStart.Click("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "exportButton");
+					Assert.True(ServiceLinkTests.RunUntil(() => CloudStart.State == "TRACK_FULLVIEW_SCREEN"
+						&& VideoTrackExporter.Instance.state == VideoTrackExporter.State.IDLE, 20000));
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
+				}
+				var avi = File.ReadAllBytes(Path.Combine(start.ViewerFolder, "tour.avi"));
+				Func<int, int> at = i => BitConverter.ToInt32(avi, i);
+				Assert.Equal("avih", System.Text.Encoding.ASCII.GetString(avi, 24, 4));
+				Assert.Equal(Math.Round(track.body.DurationMS / 40.0), at(48));	// frames
+				Assert.Equal(new[] { 640, 360 }, new[] { at(64), at(68) });
+			}
+		}
+	}
+}
