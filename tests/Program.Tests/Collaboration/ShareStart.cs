@@ -58,6 +58,7 @@ namespace Program.Tests.Collaboration
 			typeof(DorviLin.ServiceClient).GetField("singleton", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, new DorviLin.ServiceClient());
 			typeof(DorviLin.ViewerMaster).GetProperty("instance").SetValue(null, null);
 			start.Dispose();
+			Program.Tests.Viewer.FreshStart.ClearStaticEvents();	// what the ended process's objects left on static events goes with it
 		}
 	}
 }
