@@ -55,6 +55,7 @@ public class CalendarDigit : MonoBehaviour
 }
 
 /// <summary>A week row of the DayPicker: its seven day cells.</summary>
+[RequireComponent(typeof(iGUIElement))]
 public class CalendarLine : MonoBehaviour
 {
 	public List<CalendarDigit> nums = new List<CalendarDigit>();

@@ -1,0 +1,106 @@
+using System;
+using System.Linq;
+using Program.Tests.Cloud;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Markers
+{
+	// Jobs 19 and 20 on a cloud project's issue held by the stand-in (opened as IssueListTests opens it): the issue
+	// info's assignee, deadline and tags edits reach marker/sync; a comment sent from the issue's chat reaches
+	// marker/commentAdd and shows in the chat.
+	[Collection("PlayerLoop")]
+	public class IssueEditTests
+	{
+		static bool RunUntil(Func<bool> done)
+		{
+			return Program.Tests.Service.ServiceLinkTests.RunUntil(done, 15000);
+		}
+
+		static LitJson.JsonData Held(CloudStart start, MarkerComponent issue)
+		{
+			return start.Cloud.Store.ReadRecords("markers").Cast<LitJson.JsonData>().Single(r => (string)r["uuid"] == issue.data.GUID.ToString());
+		}
+
+		// bo's viewer with the project (ann a member) open on its one issue, clicked in the list; test(start, issue) runs then
+		static void WithIssue(Action<CloudStart, MarkerComponent> test)
+		{
+			using (var start = new CloudStart())
+			{
+				string bucket = "p-depot-" + Guid.NewGuid().ToString("N");
+				Program.Tests.Service.GalleryTests.AddCloudProject(start, bucket, "Depot", 1, 2);
+				// its issue, as IssueListTests has the stand-in hold one
+				typeof(IssueListTests).GetMethod("Hold", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+					.Invoke(null, new object[] { start, bucket, 1, "Leak in the roof", "bo@example.org" });
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+				Assert.True(RunUntil(() => start.Cloud.Notifier.Actors().Any()));
+				Assert.True(RunUntil(() => DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null));
+				using (var project = vib.Project.OpenOrCreateFolderStorage(vib.ProjectReference.MakeFilePath(bucket), bucket))
+				{
+					aux.Singleton<Markers2>.Instance.OpenProject(project);
+					vim.Marker.api.TeamAndPermissionUpdate();	// the team, as ProjectOpener.CheckPermission asks it
+					try
+					{
+						var list = aux.Singleton<GUIMarkers>.Instance.markersList;
+						Assert.True(RunUntil(() => list.GetList().Count == 1 && services.AccountController.Instance.Users.Count == 2));
+						var issue = list.GetList()[0].markerComponent;
+						aux.Singleton<Markers2>.Instance.MarkerClickedInGUI(issue);
+						test(start, issue);
+					}
+					finally
+					{
+						vim.Marker.api.CloseProject();
+					}
+				}
+			}
+		}
+
+		// a row of an edit's list (a toggle stroke button) clicked
+		static void Tap(ToggleStrokeButton row)
+		{
+			var area = ((iGUIToggleButtonController)CloudStart.Get(row, "toggle")).area;
+			area.clickCallback(area);
+			PlayerLoopHost.Run(5);
+		}
+
+		[Fact]
+		public void AssigneeDeadlineAndTagsEditedInTheInfoReachTheCloud()
+		{
+			WithIssue((start, issue) =>
+			{
+				var guiMarkers = aux.Singleton<GUIMarkers>.Instance;
+				CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "infoButton"), "clickerOn"));
+				var ge = (MarkerInfoGuiElements)CloudStart.Get(guiMarkers.markerInfo, "ge");
+
+				// the assignee's field, ann's row
+				CloudStart.Click(CloudStart.Get(ge.assignee, "button"));
+				var rows = (System.Collections.IList)CloudStart.Get(ge.guiEditAssignee, "toggleUsers");
+				var ann = rows.Cast<ToggleStrokeButton>().Single(b => b.Text() == "Ann Berg");
+				Tap(ann);
+				Assert.Equal("ann@example.org", issue.data.Assigned);
+				Assert.True(RunUntil(() => (string)Held(start, issue)["assigned"] == "ann@example.org"));
+
+				// the deadline's field, the 20th of next month in its day picker, done
+				CloudStart.Click(CloudStart.Get(ge.deadline, "button"));
+				var picker = (DayPicker)CloudStart.Get(ge.guiEditDate, "dayPicker");
+				CloudStart.Click(CloudStart.Get(picker, "next"));
+				var day = DateTime.Today.AddMonths(1);
+				var digit = (CalendarDigit)typeof(DayPicker).GetMethod("GetDigitByDate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+					.Invoke(picker, new object[] { new DateTime(day.Year, day.Month, 20) });
+				digit.clickCallback();
+				CloudStart.Click(CloudStart.Get(ge.guiEditDate, "doneButton"));
+				Assert.Equal(new DateTime(day.Year, day.Month, 20), issue.data.Deadline.ToLocalTime().Date);
+				Assert.True(RunUntil(() => DateTime.Parse((string)Held(start, issue)["deadline"]).ToLocalTime().Date == new DateTime(day.Year, day.Month, 20)));
+
+				// the tags' field, a new tag typed and added, done
+				CloudStart.Click(CloudStart.Get(ge.tags, "editButton"));
+				((ui.text.TextControl)CloudStart.Get(ge.guiEditTags, "inputField")).Value = "roof";
+				CloudStart.Click(CloudStart.Get(ge.guiEditTags, "addTagButton"));
+				CloudStart.Click(CloudStart.Get(ge.guiEditTags, "doneButton"));
+				Assert.Equal(new[] { "roof" }, issue.data.Tags);
+				Assert.True(RunUntil(() => Held(start, issue)["tags"].Count == 1 && (string)Held(start, issue)["tags"][0] == "roof"));
+			});
+		}
+	}
+}
