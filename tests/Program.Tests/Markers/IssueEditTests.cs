@@ -102,5 +102,27 @@ namespace Program.Tests.Markers
 				Assert.True(RunUntil(() => Held(start, issue)["tags"].Count == 1 && (string)Held(start, issue)["tags"][0] == "roof"));
 			});
 		}
+
+		// the issue's chat: an empty message is not sent; a typed one reaches marker/commentAdd and is listed in the chat
+		[Fact]
+		public void ACommentSentFromTheChatReachesTheCloudAndIsListed()
+		{
+			WithIssue((start, issue) =>
+			{
+				var chat = aux.Singleton<GUIMarkers>.Instance.markerChat;
+				CloudStart.Click(CloudStart.Get(CloudStart.Get(aux.Singleton<GUIMarkers>.Instance, "chatButton"), "clickerOn"));	// the chat shown
+				var message = chat.messageController;
+				var send = CloudStart.Get(message, "sendButton");
+				CloudStart.Click(send);
+				Assert.Empty(start.Cloud.Store.ReadRecords("marker_comments"));
+
+				message.SetText("The gutter is blocked");
+				CloudStart.Click(send);
+				Assert.True(RunUntil(() => start.Cloud.Store.ReadRecords("marker_comments").Cast<LitJson.JsonData>()
+					.Any(r => (string)r["issue_uuid"] == issue.data.GUID.ToString() && (string)r["text"] == "The gutter is blocked")));
+				var shown = (System.Collections.IList)CloudStart.Get(chat, "visibleChatElements");
+				Assert.Contains(shown.OfType<MarkerChatTextElement>(), e => e.GetComments().OfType<vim.Marker.TextComment>().Any(c => c.Text == "The gutter is blocked"));
+			});
+		}
 	}
 }
