@@ -134,6 +134,7 @@ namespace vim
 				j["mime_type"] = file.MimeType;
 				j["size"] = file.Size;
 				j["filename"] = file.Filename;
+				if (file.Url != null) j["url"] = file.Url;
 				var data = bytes(file.Data_original);
 				if (data != null) j["data"] = Convert.ToBase64String(data);
 				var small = bytes(file.Data_small);
@@ -172,6 +173,7 @@ namespace vim
 				}
 				else
 					c = new AttachmentComment(str(j, "author"), str(j, "mime_type"), size, str(j, "filename"), data, small);
+				((BaseAttachmentComment)c).Url = str(j, "url");
 			}
 			c.GUID = new Guid(str(j, "uuid"));
 			DateTime d;

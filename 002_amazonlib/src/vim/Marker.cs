@@ -166,6 +166,8 @@ namespace vim
 			public string MimeType, Filename;
 			public long Size;
 			public Stream Data_original, Data_small;
+			/// <summary>The file on the server (another user's comment: its content is not here until asked for).</summary>
+			public string Url;
 
 			protected BaseAttachmentComment(string author, string mime, long size, string fileName, Stream data, Stream small) : base(author)
 			{

@@ -188,7 +188,16 @@ namespace vim
 			{
 				if (res == Result.Ok && done.out_comments != null)
 				{
-					var added = done.out_comments.ConvertAll(c => (Marker.Comment)new Marker.TextComment(c.author, c.text) { GUID = new Guid(c.guid), Created = c.created, Unread = true });
+					var added = new List<Marker.Comment>();
+					foreach (var c in done.out_comments)
+					{
+						// a file's comment keeps its address: its content is downloaded when it is asked for (RequestAttachment)
+						var a = c.type == SMarker.Comment.CommentType.File || c.type == SMarker.Comment.CommentType.Image
+							? new Marker.AttachmentComment(c.author, c.mime_type, 0, c.filename, null, null) { Url = c.url }
+							: (Marker.Comment)new Marker.TextComment(c.author, c.text);
+						a.GUID = new Guid(c.guid); a.Created = c.created; a.Unread = true;
+						added.Add(a);
+					}
 					cacheOnly(marker, added);
 					marker.UnreadComments += added.Count;
 					var ev = OnMarkerAddedComments;
@@ -283,6 +292,18 @@ namespace vim
 		{
 			var file = comment as Marker.BaseAttachmentComment;
 			var stream = file == null ? null : small && file.Data_small != null ? file.Data_small : file.Data_original;
+			if (stream == null && file != null && !string.IsNullOrEmpty(file.Url) && web != null)
+			{
+				// another user's file: downloaded from its address once (the same file for the small copy)
+				string dir = Path.Combine(Cache.FolderStorage.folder_path, "attachments", marker.GUID.ToString());
+				string path = Path.Combine(dir, Path.GetFileName(comment.GUID + "_" + file.Filename));
+				Directory.CreateDirectory(dir);
+				if (File.Exists(path) && !force)
+					answer(amazon.lib.Result.ACTION_COMPLETE, path);
+				else
+					web.Request_DownloadFile(file.Url, path, res => answer(res == Result.Ok ? amazon.lib.Result.ACTION_COMPLETE : amazon.lib.Result.NotFound, res == Result.Ok ? path : null));
+				return;
+			}
 			if (file == null || stream == null)
 			{
 				answer(amazon.lib.Result.NotFound, null);

@@ -8,7 +8,7 @@ namespace Program.Tests.Markers
 {
 	// Jobs 19 and 20 on a cloud project's issue held by the stand-in (opened as IssueListTests opens it): the issue
 	// info's assignee, deadline and tags edits reach marker/sync; a comment sent from the issue's chat reaches
-	// marker/commentAdd and shows in the chat.
+	// marker/commentAdd and shows in the chat; another user's picture in the chat is downloaded by its url.
 	[Collection("PlayerLoop")]
 	public class IssueEditTests
 	{
@@ -122,6 +122,37 @@ namespace Program.Tests.Markers
 					.Any(r => (string)r["issue_uuid"] == issue.data.GUID.ToString() && (string)r["text"] == "The gutter is blocked")));
 				var shown = (System.Collections.IList)CloudStart.Get(chat, "visibleChatElements");
 				Assert.Contains(shown.OfType<MarkerChatTextElement>(), e => e.GetComments().OfType<vim.Marker.TextComment>().Any(c => c.Text == "The gutter is blocked"));
+			});
+		}
+
+		// ann's picture on the issue, held by the stand-in: the chat opened lists it and shows it, downloaded by its url
+		[Fact]
+		public void AnotherUsersPictureInTheChatIsDownloadedByItsUrl()
+		{
+			WithIssue((start, issue) =>
+			{
+				var picture = new Texture2D(4, 3).EncodeToPNG();
+				start.Cloud.Store.UpdateRecords("marker_comments", records =>
+				{
+					var r = new LitJson.JsonData();
+					r["project_id"] = vim.Marker.api.CurrentProjectReference().BucketName;
+					r["issue_uuid"] = issue.data.GUID.ToString();
+					r["uuid"] = Guid.NewGuid().ToString();
+					r["order"] = 0;
+					r["author"] = "ann@example.org";
+					r["type"] = (int)vim.SMarker.Comment.CommentType.Image;
+					r["filename"] = "leak.png";
+					r["mime_type"] = "image/png";
+					r["created"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+					r["file"] = start.Cloud.Store.SaveFile("markers/leak.png", picture);
+					return records.Add(r);
+				});
+				var guiMarkers = aux.Singleton<GUIMarkers>.Instance;
+				CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "chatButton"), "clickerOn"));	// the chat shown
+				var image = guiMarkers.markerChat.GetComponentsInChildren<MarkerAttachImage>(true).Where(m => m.commentData != null);
+				Assert.True(RunUntil(() => image.Any(m => ((iGUI.iGUIImage)CloudStart.Get(m, "image")).image != null)));
+				var shown = (Texture)((iGUI.iGUIImage)CloudStart.Get(image.Single(), "image")).image;
+				Assert.Equal(new Vector2(4, 3), new Vector2(shown.width, shown.height));
 			});
 		}
 	}
