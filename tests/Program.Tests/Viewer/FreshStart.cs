@@ -15,6 +15,8 @@ namespace Program.Tests.Viewer
 				SceneBuilder2.Instance.Close();
 			if (DorviLin.ViewerMaster.instance != null)
 				DorviLin.ViewerMaster.instance.LoadedProjectUnLock();
+			// nor the last start's camera rigs that UnityHelpers keeps found (it turned those to the home view point, not the new one)
+			typeof(aux.UnityHelpers).GetField("_mouseLookAdvancedArray", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			foreach (var field in typeof(amazon.lib.Web).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
 				if (typeof(Delegate).IsAssignableFrom(field.FieldType))
 					field.SetValue(null, null);
