@@ -1,0 +1,67 @@
+using Program.Tests.Cloud;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Tools
+{
+	// Job 12 through the start with the demo project open in 3D (navigation mode Revit), the main menu's section cut
+	// button pressed: the section cut screen's box mode puts a box around what the view's centre shows, and the box,
+	// scaled with the mouse, clips the scene to it (SceneBuilder2's clipping box: what the renderer and the picking are
+	// told); in plane mode a double click on the model moves the cut onto the clicked face.
+	[Collection("PlayerLoop")]
+	public class SectionBoxTests
+	{
+		// What a pick finds first, and where, the section tools' gizmos left out (as the tools pick the scene).
+		static string Picked(Ray ray)
+		{
+			SceneBuilder2.RaycastHitObj hit;
+			int gizmos = (1 << LayerMask.NameToLayer("sectionCut")) | (1 << LayerMask.NameToLayer("markers"));
+			if (!SceneBuilder2.Instance.Raycast(ray, out hit, 100f, ~gizmos))
+				return null;
+			return ((SceneBuilder2.Obj)hit.obj).GetColliderDef().name + " " + hit.point;
+		}
+
+		static void Drag(Vector3 from, Vector3 by, int clicks = 1)
+		{
+			Input.mousePosition = from;
+			PlayerLoopHost.Run(1);
+			for (int i = 0; i < clicks; i++)
+			{
+				Input.HostPress(KeyCode.Mouse0);
+				PlayerLoopHost.Run(1);
+				Input.mousePosition += by;
+				PlayerLoopHost.Run(2);
+				Input.HostRelease(KeyCode.Mouse0);
+				PlayerLoopHost.Run(1);
+			}
+		}
+
+		[Fact]
+		public void TheSectionBoxScaledDownClipsTheSceneToIt()
+		{
+			using (DemoStart.Open(navigationMode: settings.NavigationModeEnum.Revit))
+			{
+				var builder = SceneBuilder2.Instance;
+				DemoStart.Click("ui.screens.MainMenu", "sectionCut");
+				CloudStart.Click(CloudStart.Get(CloudStart.Get(CloudStart.Instance("SectionCutScreen"), "togglePlaneCube"), "clickerOff"));
+				var box = aux.Singleton<SectionCube>.Instance;
+				Assert.True(box.IsActive() && !aux.Singleton<SectionCut>.Instance.IsActive());
+				var cube = (Transform)CloudStart.Get(box, "cubeTransform");	// around Office 101's west face (x -4.8), 8 wide
+				Assert.False(builder.Clipping);
+				Assert.Equal("Meeting 201 (2.0, 5.8, 1.0)", Picked(new Ray(new Vector3(2, 10, 1), Vector3.down)));
+
+				// the scale-all mode, the box dragged from 100 pixels right of its centre 60 pixels towards it
+				CloudStart.Click(CloudStart.Get(CloudStart.Get(box, "scaleAllMode"), "clickerOff"));
+				Drag(new Vector3(Screen.width / 2f + 100, Screen.height / 2f, 0), new Vector3(-60, 0, 0));
+				Assert.True(cube.localScale.x < 6 && cube.localScale.x > 1, cube.localScale.ToString());
+				Assert.True(builder.Clipping && builder.IsSectionClipping && builder.IsClippingCube);
+				Assert.Equal(1f, Shader.GetGlobalFloat("_IsCubeCut"));
+				Assert.Equal(-(cube.position.x + cube.localScale.x / 2), Shader.GetGlobalFloat("_ClipD1"), 3);	// its east face
+				Assert.Equal(cube.position.x - cube.localScale.x / 2, Shader.GetGlobalFloat("_ClipD2"), 3);	// its west face
+				// outside the box nothing is picked; inside it, below its top, Meeting 201's floor under the roof cut away
+				Assert.Null(Picked(new Ray(new Vector3(2, 10, 1), Vector3.down)));
+				Assert.Equal("Meeting 201 (-4.0, 3.0, 1.0)", Picked(new Ray(new Vector3(-4, 10, 1), Vector3.down)));
+			}
+		}
+	}
+}
