@@ -21,6 +21,7 @@ namespace Program.Tests.Tools
 			return ((SceneBuilder2.Obj)hit.obj).GetColliderDef().name + " " + hit.point;
 		}
 
+		// The left button pressed at a screen point, the mouse moved by an offset and the button released, clicks times.
 		static void Drag(Vector3 from, Vector3 by, int clicks = 1)
 		{
 			Input.mousePosition = from;
@@ -61,6 +62,31 @@ namespace Program.Tests.Tools
 				// outside the box nothing is picked; inside it, below its top, Meeting 201's floor under the roof cut away
 				Assert.Null(Picked(new Ray(new Vector3(2, 10, 1), Vector3.down)));
 				Assert.Equal("Meeting 201 (-4.0, 3.0, 1.0)", Picked(new Ray(new Vector3(-4, 10, 1), Vector3.down)));
+			}
+		}
+
+		[Fact]
+		public void ADoubleClickOnTheModelMovesTheCutThere()
+		{
+			using (DemoStart.Open(navigationMode: settings.NavigationModeEnum.Revit))
+			{
+				var builder = SceneBuilder2.Instance;
+				DemoStart.Click("ui.screens.MainMenu", "sectionCut");
+				var cutTransform = (Transform)CloudStart.Get(aux.Singleton<SectionCut>.Instance, "cutTransform");
+				var mouse = new Vector3(Screen.width / 2f, Screen.height / 2f - 20, 0);
+				var ray = aux.UnityHelpers.Camera3d.ScreenPointToRay(mouse);
+				Assert.Equal("Office 101 (-4.8, 1.5, 0.0)", Picked(ray));
+
+				Drag(mouse, Vector3.zero, 2);
+				// the cut on the clicked face, 0.01 in front of it, facing the view; the scene cut 0.01 behind that
+				Assert.Equal(-4.81f, cutTransform.position.x, 3);
+				Assert.True(Vector3.Cross(ray.direction, cutTransform.position - ray.origin).magnitude < 0.01f, cutTransform.position.ToString());
+				Assert.True(Vector3.Angle(Vector3.left, cutTransform.forward) < 0.01f, cutTransform.forward.ToString());
+				Assert.True(builder.Clipping && builder.IsSectionClipping && !builder.IsClippingCube);
+				Assert.Equal(-1f, Shader.GetGlobalFloat("_ClipA1"), 3);
+				Assert.Equal(-4.79f, Shader.GetGlobalFloat("_ClipD1"), 3);
+				// the same pick now passes the cut-away face and finds the office's east wall
+				Assert.Equal("Office 101 (4.8, 1.2, 0.0)", Picked(ray));
 			}
 		}
 	}
