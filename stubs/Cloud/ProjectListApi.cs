@@ -140,6 +140,16 @@ namespace Cloud
 				data["revision"]["author"] = author(call, r, rev);
 				data["revision"]["project_version"] = "v4.00";
 			}
+			// the owner's membership in the licence the project is under (licenses.json: the first that names the owner)
+			var ownerAccount = call.Store.AccountById(owner(r));
+			var license = ownerAccount == null ? null : call.Store.ReadRecords("licenses").Cast<JsonData>().FirstOrDefault(l =>
+				l.ContainsKey("members") && l["members"].Cast<JsonData>().Any(m => string.Equals((string)m, ownerAccount.Email, StringComparison.OrdinalIgnoreCase)));
+			if (license != null)
+			{
+				data["member"] = new JsonData();
+				data["member"]["license"] = new JsonData();
+				data["member"]["license"]["id"] = (int)license["id"];
+			}
 			return data;
 		}
 

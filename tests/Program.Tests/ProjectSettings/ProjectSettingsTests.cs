@@ -269,8 +269,7 @@ namespace Program.Tests.ProjectSettings
 		// Signed in, on a cloud project the account owns, the properties screen: the title applied is the project's at
 		// once, kept in its local copy marked for the cloud (title_need_commit: the next sync's commit sends it as
 		// project/edit; the sync runs in the uploader, the WPF GUI, which does not run here); the stand-in still holds
-		// the old title until then. The owner's licence list stays empty: nothing fills the project's licence
-		// (BelbevikProjectInfo.memberLicenseId), so the owner cannot be handed on from here.
+		// the old title until then.
 		[Fact]
 		public void ACloudProjectsTitleAppliedIsTheProjectsAndMarkedForTheCloud()
 		{
@@ -292,6 +291,33 @@ namespace Program.Tests.ProjectSettings
 				Assert.True(Loaded.Prj4_PropAsBool(vib.db.ProjectPropType.title_need_commit));
 				Assert.Equal("Riverside school", (string)Record(start, "p-school")["title"]);
 				Assert.Equal(aux.UserText.Title + aux.UserText.ChangesApplied + "\n", Field<Text>(tab, "messageText").text);
+			}
+		}
+
+		// Signed in, on a cloud project the account owns under its licence (the stand-in's licenses.json), the properties
+		// screen picks the licence and its members, the owner selected; another member picked in the owner's list and
+		// applied is the project's owner that the stand-in then holds (project/edit team_member_id).
+		[Fact]
+		public void AMemberPickedAsOwnerAndAppliedIsTheOwnerTheStandInHolds()
+		{
+			using (var start = new CloudStart())
+			{
+				start.Cloud.Store.WriteRecords("licenses", LitJson.JsonMapper.ToObject(
+					"[{\"id\": 7, \"name\": \"Studio\", \"role\": 2, \"frozen\": false, \"members\": [\"bo@example.org\", \"ann@example.org\"]}]"));
+				OpenCloudProject(start, "p-school", "Riverside school", 1, 2);
+				EditMenu("projectPropertiesElement");
+				var tab = CloudStart.Get(CloudStart.Instance("ui5.ProjectPropertiesSettingsScreen"), "contentPanelController");
+				var owners = Field<FilteredScrollPickUser>(tab, "usersList");
+				Assert.True(ServiceLinkTests.RunUntil(() => owners.selected != null, 5000), "no owner list");
+				Assert.Equal("bo@example.org", owners.selected.user.EMail);
+
+				Click(Field<ui5.TextButton5>(owners, "toggleBtn").button);
+				var ann = ((System.Collections.IEnumerable)CloudStart.Get(owners, "items")).Cast<PickUserModel>().Single(m => m.user.EMail == "ann@example.org");
+				Click(ann.View.btn.button);
+				Click(Field<Button>(tab, "applyBtn"));
+
+				Assert.True(ServiceLinkTests.RunUntil(() => (int)Record(start, "p-school")["owner"] == 2, 5000), "the owner is not handed on");
+				Assert.True(ServiceLinkTests.RunUntil(() => Field<Text>(tab, "messageText").text.Contains(aux.UserText.Owner + aux.UserText.ChangesApplied), 5000), Field<Text>(tab, "messageText").text);
 			}
 		}
 
