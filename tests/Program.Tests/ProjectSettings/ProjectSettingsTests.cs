@@ -90,7 +90,6 @@ namespace Program.Tests.ProjectSettings
 
 		static void OpenCloudProject(CloudStart start, RuntimePlatform platform, string id, string title, int owner, params int[] members)
 		{
-			Program.Tests.Viewer.FreshStart.ClearStaticEvents();	// the copy is made before the start: no handler of a quit viewer's (ShareStart.Quit) on vib.Project
 			GalleryTests.ForgetProjects();
 			GalleryTests.AddCloudProject(start, id, title, owner, members);
 			string path = GalleryTests.MakeLocalProject(start, title);
