@@ -30,5 +30,42 @@ namespace Program.Tests.Tools
 				Assert.True((p1 - p2).magnitude > 0.01f);
 			}
 		}
+
+		static void DoubleClick(Vector3 at)
+		{
+			Input.mousePosition = at;
+			PlayerLoopHost.Run(1);
+			for (int i = 0; i < 2; i++)
+			{
+				Input.HostPress(KeyCode.Mouse0);
+				PlayerLoopHost.Run(1);
+				Input.HostRelease(KeyCode.Mouse0);
+				PlayerLoopHost.Run(1);
+			}
+			PlayerLoopHost.Run(1);
+		}
+
+		// A double click on the model puts an end point there and the other where the face's normal meets the model:
+		// the north wall's inner face (z 3.8; the sliver west of Office 101 that the view shows) across to the south
+		// wall's (z -3.8), 7.6 long in the view's label. A double click on empty space moves neither.
+		[Fact]
+		public void ADoubleClickOnAWallMeasuresAcrossToTheOppositeWall()
+		{
+			using (DemoStart.Open(navigationMode: settings.NavigationModeEnum.Revit))	// the mouse turns the view only with a button held
+			{
+				DemoStart.Click("ui.screens.MainToolbar", "rullerMode");
+				var ruler = aux.Singleton<Ruler>.Instance;
+				var data = CloudStart.Get(ruler, "data");
+				DoubleClick(aux.UnityHelpers.Camera3d.WorldToScreenPoint(new Vector3(-4.9f, 1.7f, 3.8f)));
+				var p1 = ((RulerEndpoint)CloudStart.Get(data, "point1")).transform.position;
+				var p2 = ((RulerEndpoint)CloudStart.Get(data, "point2")).transform.position;
+				Assert.True((p1 - new Vector3(-4.9f, 1.7f, 3.8f)).magnitude < 1e-3f && (p2 - new Vector3(-4.9f, 1.7f, -3.8f)).magnitude < 1e-3f, p1 + " " + p2);
+				Assert.Equal(Ruler.GetDistanceText(7.6f, Ruler.LabelMode.RULER), ((iGUI.iGUILabel)CloudStart.Get(ruler, "sceneLabel")).label.text);
+
+				DoubleClick(new Vector3(50, 360, 0));	// the sky left of the building
+				Assert.Equal(p1, ((RulerEndpoint)CloudStart.Get(data, "point1")).transform.position);
+				Assert.Equal(p2, ((RulerEndpoint)CloudStart.Get(data, "point2")).transform.position);
+			}
+		}
 	}
 }
