@@ -82,7 +82,7 @@ namespace Program.Tests.Scene
 
 		public static Transform Rig
 		{
-			get { return GameObject.Find("CameraCursorController").transform; }
+			get { return GameObject.Find("InteractiveCamera").transform; }
 		}
 
 		public void Dispose()

@@ -45,9 +45,15 @@ namespace Program.Tests.Tools
 			PlayerLoopHost.Run(1);
 		}
 
+		static Vector3 End(object data, string point)
+		{
+			return ((RulerEndpoint)CloudStart.Get(data, point)).transform.position;
+		}
+
 		// A double click on the model puts an end point there and the other where the face's normal meets the model:
 		// the north wall's inner face (z 3.8; the sliver west of Office 101 that the view shows) across to the south
-		// wall's (z -3.8), 7.6 long in the view's label. A double click on empty space moves neither.
+		// wall's (z -3.8), 7.6 long in the view's label. From Office 101's west face (the view's centre) the normal's
+		// ray passes the viewer's own rig and meets nothing: no length. A double click on empty space moves neither.
 		[Fact]
 		public void ADoubleClickOnAWallMeasuresAcrossToTheOppositeWall()
 		{
@@ -56,15 +62,19 @@ namespace Program.Tests.Tools
 				DemoStart.Click("ui.screens.MainToolbar", "rullerMode");
 				var ruler = aux.Singleton<Ruler>.Instance;
 				var data = CloudStart.Get(ruler, "data");
+				var label = ((iGUI.iGUILabel)CloudStart.Get(ruler, "sceneLabel")).label;
 				DoubleClick(aux.UnityHelpers.Camera3d.WorldToScreenPoint(new Vector3(-4.9f, 1.7f, 3.8f)));
-				var p1 = ((RulerEndpoint)CloudStart.Get(data, "point1")).transform.position;
-				var p2 = ((RulerEndpoint)CloudStart.Get(data, "point2")).transform.position;
-				Assert.True((p1 - new Vector3(-4.9f, 1.7f, 3.8f)).magnitude < 1e-3f && (p2 - new Vector3(-4.9f, 1.7f, -3.8f)).magnitude < 1e-3f, p1 + " " + p2);
-				Assert.Equal(Ruler.GetDistanceText(7.6f, Ruler.LabelMode.RULER), ((iGUI.iGUILabel)CloudStart.Get(ruler, "sceneLabel")).label.text);
+				Assert.True((End(data, "point1") - new Vector3(-4.9f, 1.7f, 3.8f)).magnitude < 1e-3f, End(data, "point1").ToString());
+				Assert.True((End(data, "point2") - new Vector3(-4.9f, 1.7f, -3.8f)).magnitude < 1e-3f, End(data, "point2").ToString());
+				Assert.Equal(Ruler.GetDistanceText(7.6f, Ruler.LabelMode.RULER), label.text);
 
+				DoubleClick(new Vector3(640, 360, 0));
+				Assert.Equal(string.Empty, label.text);
+				var p1 = End(data, "point1");
+				var p2 = End(data, "point2");
 				DoubleClick(new Vector3(50, 360, 0));	// the sky left of the building
-				Assert.Equal(p1, ((RulerEndpoint)CloudStart.Get(data, "point1")).transform.position);
-				Assert.Equal(p2, ((RulerEndpoint)CloudStart.Get(data, "point2")).transform.position);
+				Assert.Equal(p1, End(data, "point1"));
+				Assert.Equal(p2, End(data, "point2"));
 			}
 		}
 	}

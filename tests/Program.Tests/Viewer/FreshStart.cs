@@ -15,6 +15,9 @@ namespace Program.Tests.Viewer
 				SceneBuilder2.Instance.Close();
 			if (DorviLin.ViewerMaster.instance != null)
 				DorviLin.ViewerMaster.instance.LoadedProjectUnLock();
+			// nor the last start's camera rig look scripts, which the viewer finds once a process (UnityHelpers.SetCameraRotation
+			// skipped them, destroyed: the new rig kept no home view point's turn)
+			typeof(aux.UnityHelpers).GetField("_mouseLookAdvancedArray", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			foreach (var field in typeof(amazon.lib.Web).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
 				if (typeof(Delegate).IsAssignableFrom(field.FieldType))
 					field.SetValue(null, null);
