@@ -158,10 +158,10 @@ namespace vim
 		/// <summary>A comment carrying a file: its MIME type, size, name, content and (for pictures) a small copy.</summary>
 		public abstract class BaseAttachmentComment : Comment
 		{
-			public enum MimeObj { JPG = 0, PNG = 1, PDF = 2, OTHER = 3 }
+			public enum MimeObj { PNG = 0, JPG = 1, OTHER = 2, PDF = 3 }
 			public enum MimeEnum { JPG = MimeObj.JPG, PNG = MimeObj.PNG, PDF = MimeObj.PDF, OTHER = MimeObj.OTHER }
 			/// <summary>The MIME type of each MimeObj.</summary>
-			public static readonly string[] Mime = { "image/jpeg", "image/png", "application/pdf", "application/octet-stream" };
+			public static readonly string[] Mime = { "image/png", "image/jpeg", "application/octet-stream", "application/pdf" };
 
 			public string MimeType, Filename;
 			public long Size;

@@ -125,6 +125,35 @@ namespace Program.Tests.Markers
 			});
 		}
 
+		// a small PNG picked with the chat's attach button (the file dialog's stand-in answers with it) and sent: the
+		// stand-in holds the comment and the picture's bytes (as the chat sends them: a JPEG of it), the chat lists it
+		[Fact]
+		public void APictureAttachedInTheChatReachesTheCloudWithItsBytes()
+		{
+			WithIssue((start, issue) =>
+			{
+				var chat = aux.Singleton<GUIMarkers>.Instance.markerChat;
+				CloudStart.Click(CloudStart.Get(CloudStart.Get(aux.Singleton<GUIMarkers>.Instance, "chatButton"), "clickerOn"));
+				var png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gutter-" + Guid.NewGuid().ToString("N") + ".png");
+				System.IO.File.WriteAllBytes(png, new Texture2D(4, 3).EncodeToPNG());
+				var answers = png + ".answers";
+				System.IO.File.WriteAllText(answers, png + "\n");
+				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
+				try { CloudStart.Click(CloudStart.Get(chat.messageController, "attachButton")); }
+				finally { Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null); }
+				CloudStart.Click(CloudStart.Get(chat.messageController, "sendButton"));
+
+				Func<LitJson.JsonData> held = () => start.Cloud.Store.ReadRecords("marker_comments").Cast<LitJson.JsonData>().SingleOrDefault(r => (string)r["issue_uuid"] == issue.data.GUID.ToString());
+				Assert.True(RunUntil(() => held() != null));
+				Assert.Equal(System.IO.Path.GetFileName(png), (string)held()["filename"]);
+				Assert.Equal("image/jpeg", (string)held()["mime_type"]);
+				var bytes = System.IO.File.ReadAllBytes(System.IO.Path.Combine(start.Cloud.Store.Folder, (string)held()["file"]));
+				Assert.Equal(ChatMessageController.LoadTexture(png).EncodeToJPG(), bytes);
+				var shown = (System.Collections.IList)CloudStart.Get(chat, "visibleChatElements");
+				Assert.Contains(shown.OfType<MarkerAttachmentsElement>(), e => e.GetComments().OfType<vim.Marker.AttachmentComment>().Any(c => c.Filename == System.IO.Path.GetFileName(png)));
+			});
+		}
+
 		// ann's picture on the issue, held by the stand-in: the chat opened lists it and shows it, downloaded by its url
 		[Fact]
 		public void AnotherUsersPictureInTheChatIsDownloadedByItsUrl()
