@@ -56,6 +56,10 @@ namespace Program.Tests.Markers
 						var list = guiMarkers.markersList;
 						Assert.True(RunUntil(() => list.GetList().Count == 2));
 						Assert.Equal(new[] { "Crack in the wall", "Leak in the roof" }, list.GetList().Select(m => m.markerComponent.data.Title).OrderBy(t => t));
+						// the rows shown top down: the code's one order (MarkersHelper.MarkerCompare: newest first; no sort control is wired)
+						PlayerLoopHost.Run(15);
+						Assert.Equal(new[] { "Crack in the wall", "Leak in the roof" }, list.GetList().Where(m => m.view != null)
+							.OrderBy(m => ((iGUI.iGUIElement)CloudStart.Get(m.view, "area")).positionAndSize.y).Select(m => m.markerComponent.data.Title));
 
 						// the filter's text field: the list keeps the issues whose title (or number) has it
 						var filterInput = (SimpleFilterViewImpl)CloudStart.Get(guiMarkers, "filterInput");
