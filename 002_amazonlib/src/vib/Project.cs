@@ -160,8 +160,7 @@ namespace vib
 			if (zip == null && File.Exists(ProjectPath))
 				OpenStorage(ProjectPath, FileAccess.ReadWrite, true);
 			storage = FolderStorage.Open(FolderPath);
-			if (bucketName != null)
-				Params.bucketName = bucketName;
+			Prj4_getRevisionParamsLocal(bucketName);	// its parameters (its bucket, revision) as the project holds them
 		}
 
 		static string entryName(string name) { return name.Replace('\\', '/').TrimStart('/'); }

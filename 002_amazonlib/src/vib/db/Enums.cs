@@ -105,8 +105,8 @@ namespace vib.db
 		Name,
 		Project_Name,
 		Project_Bucket,
-		SERVER,
-		Server_Access,
+		SERVER = server_region,	// the project's server region id: the sync writes it as server_region, the projects list reads it as SERVER
+		Server_Access = Project_Bucket + 2,	// the values after it stay as they were (the projects already kept hold them)
 		Server_Region,
 		server_region,
 		server_org,
