@@ -18,14 +18,14 @@ namespace Program.Tests.Collaboration
 			NewProcess();
 			var start = new CloudStart();
 			var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "demo_project");
-			var copy = Path.Combine(start.ViewerFolder, "Persistent", Bucket);
+			var copy = Path.Combine(start.ViewerFolder, "Persistent");	// <bucket>.vimproj and its folder, as the sync writes them
 			foreach (var f in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
 			{
-				var dst = Path.Combine(copy, f.Substring(shipped.Length + 1));
+				var dst = Path.Combine(copy, Bucket + f.Substring(shipped.Length + 5));	// demo.vimproj, demo/...
 				Directory.CreateDirectory(Path.GetDirectoryName(dst));
 				File.Copy(f, dst);
 			}
-			var project = Path.Combine(copy, "demo.vimproj");
+			var project = Path.Combine(copy, Bucket + ".vimproj");
 			using (var p = vib.Project.Open(project))
 				p.Prj4_PropSet(vib.db.ProjectPropType.Project_Bucket, Bucket);
 			start.StartViewer();
