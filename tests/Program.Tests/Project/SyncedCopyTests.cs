@@ -23,6 +23,7 @@ namespace Program.Tests.Project
 			try
 			{
 				GalleryTests.ForgetProjects();
+				config.StartupSettings.ProjectToOpen = null;	// no project passed to the first start (an earlier start's stays in the settings)
 				GalleryTests.AddCloudProject(start, "p-school", "Riverside school", 1);
 				var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "demo_project");
 				var copy = Path.Combine(start.ViewerFolder, "Persistent", "p-school.vimproj");
@@ -36,7 +37,7 @@ namespace Program.Tests.Project
 				}
 				start.StartViewer();
 				GalleryTests.LogIn("bo@example.org", "secret");
-				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.Title == "Riverside school"), 5000));
+				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.Title == "Riverside school"), 5000), CloudStart.State + ": " + string.Join(", ", GalleryTests.Elements().Select(e => e.Title)));
 				UnityEngine.PlayerLoopHost.Run(20);
 				var elements = GalleryTests.Elements().Cast<ProjectElementModel>().Select(e => e.Project.Reference.ToString());
 				Assert.Equal(new[] { "p-school:" + copy }, elements);	// one element: the cloud project with its copy
@@ -51,6 +52,7 @@ namespace Program.Tests.Project
 			}
 			finally
 			{
+				config.StartupSettings.ProjectToOpen = null;
 				ShareStart.Quit(start);
 			}
 		}
