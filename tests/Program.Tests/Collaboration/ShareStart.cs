@@ -54,7 +54,6 @@ namespace Program.Tests.Collaboration
 		{
 			aux.Singleton<NetworkControl>.Instance.OnAppQuit();
 			NewProcess();
-			Program.Tests.Viewer.FreshStart.ClearStaticEvents();	// its objects' handlers on the project's static events go with it
 			DorviLin.ViewerMaster.OnAppQuit();
 			typeof(DorviLin.ServiceClient).GetField("singleton", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, new DorviLin.ServiceClient());
 			typeof(DorviLin.ViewerMaster).GetProperty("instance").SetValue(null, null);
