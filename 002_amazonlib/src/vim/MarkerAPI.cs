@@ -102,6 +102,8 @@ namespace vim
 		{
 			OpenProject(reference);
 			this.readOnly = readOnly;
+			if (enableEvents && reference.IsCloudProject())
+				TeamAndPermissionUpdate();	// the open cloud project's team and permissions (the tracker, the chat and the menus follow them)
 			return amazon.lib.Result.OK;
 		}
 

@@ -49,6 +49,9 @@ namespace Program.Tests.Project
 				Assert.True(ServiceLinkTests.RunUntil(() => ProjectOpener.Instance.LoadedProject != null, 10000), CloudStart.State);
 				var item = amazon.lib.RevisionControl.GetProjectsListItem(ProjectOpener.Instance.LoadedProject.GetProjectReference());
 				Assert.True(item != null && item.IsCloud && item.BucketName == "p-school");
+				// the open cloud project's team came (bo manages it): the issue tracker's reporting button is enabled
+				var reporting = (ui.common.Area)CloudStart.Get(CloudStart.Get(aux.Singleton<IssueTrackerScreen>.Instance, "toolbar"), "reportingButton");
+				Assert.True(ServiceLinkTests.RunUntil(() => !reporting.Passive, 5000));
 			}
 			finally
 			{
