@@ -39,7 +39,6 @@ namespace Program.Tests.Markers
 				using (var project = vib.Project.OpenOrCreateFolderStorage(vib.ProjectReference.MakeFilePath(bucket), bucket))
 				{
 					aux.Singleton<Markers2>.Instance.OpenProject(project);
-					vim.Marker.api.TeamAndPermissionUpdate();	// the team, as ProjectOpener.CheckPermission asks it
 					try
 					{
 						var list = aux.Singleton<GUIMarkers>.Instance.markersList;
