@@ -30,8 +30,7 @@ namespace Program.Tests.Markers
 				string bucket = "p-depot-" + Guid.NewGuid().ToString("N");
 				Program.Tests.Service.GalleryTests.AddCloudProject(start, bucket, "Depot", 1, 2);
 				// its issue, as IssueListTests has the stand-in hold one
-				typeof(IssueListTests).GetMethod("Hold", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
-					.Invoke(null, new object[] { start, bucket, 1, "Leak in the roof", "bo@example.org" });
+				IssueListTests.Hold(start, bucket, 1, "Leak in the roof", "bo@example.org");
 				start.StartViewer();
 				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.True(RunUntil(() => start.Cloud.Notifier.Actors().Any()));

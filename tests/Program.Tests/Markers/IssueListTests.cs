@@ -18,7 +18,7 @@ namespace Program.Tests.Markers
 		}
 
 		// an issue the stand-in holds, as marker/add keeps it
-		static void Hold(CloudStart start, string bucket, int id, string title, string reporter)
+		internal static void Hold(CloudStart start, string bucket, int id, string title, string reporter)
 		{
 			var issue = new vim.Marker(reporter, new vim.Marker.CameraTransform(new vim.Marker.Vector3(id, 0, 0), new vim.Marker.Vector3(0, 0, 1), new vim.Marker.Vector3(0, 1, 0), 60),
 				null, null, null, null, null, null) { Title = title };
