@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Program.Tests.Cloud;
 using UnityEngine;
 
@@ -30,6 +31,8 @@ namespace Program.Tests.Collaboration
 				p.Prj4_PropSet(vib.db.ProjectPropType.Project_Bucket, Bucket);
 			start.StartViewer();
 			CloudStart.LogIn("bo@example.org", "secret");
+			// signed in, its notifier client is connected (quit while connecting, its connection would stay open)
+			Program.Tests.Service.ServiceLinkTests.RunUntil(() => start.Cloud.Notifier.Actors().Any(), 10000);
 			// the viewer quits (its notifier client leaves) and starts again
 			aux.Singleton<NetworkControl>.Instance.OnAppQuit();
 			NewProcess();
