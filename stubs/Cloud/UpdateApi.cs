@@ -22,7 +22,7 @@ namespace Cloud
 		{
 			var release = releases(call, product).FirstOrDefault();
 			if (release == null)
-				throw new ApiException(amazon.lib.Result.Http_NotFound, "no " + product + " release");
+				return "";	// no release yet: an empty document (the Updater finds no version)
 			return new XElement("installerInformation", new XElement("versionId", (int)release["versionId"])).ToString();
 		}
 
