@@ -336,8 +336,7 @@ namespace vib
 		// a CAD file added to the current revision (path: its place in the documents tree)
 		public Cad Prj4_AddCad(List<string> path)
 		{
-			var row = new db.Document { uuid = Guid.NewGuid().ToString("N"), type = db.DocumentType.CAD_SCENE, name = string.Join("/", path.ToArray()),
-				created_project_revision_id = currentProjectRev == null ? 0 : currentProjectRev.id };
+			var row = newDocument(db.DocumentType.CAD_SCENE, string.Join("/", path.ToArray()));
 			lock (db4)
 				db4.Insert(row);
 			var cad = (Cad)loadDocument<Cad>(row);

@@ -200,5 +200,23 @@ namespace vib
 
 			public string UUID { get { return doc == null ? null : doc.UUID; } }
 		}
+
+		// a new document of that type and title, at the current revision (stored by insertDocument)
+		db.Document newDocument(db.DocumentType type, string title)
+		{
+			return new db.Document { uuid = Guid.NewGuid().ToString("N"), type = type, name = title,
+				created_project_revision_id = currentProjectRev == null ? 0 : currentProjectRev.id };
+		}
+
+		// stores a new document and its content: the files it keeps (PATH of that sub type)
+		void insertDocument(db.Document row, db.DocumentContentSubType subType, List<vim.ItemLocation> files)
+		{
+			lock (db4)
+			{
+				db4.Insert(row);
+				db4.Insert(new db.DocumentContent { uuid = Guid.NewGuid().ToString("N"), document_id = row.id, project_revision_id = row.created_project_revision_id,
+					type = db.DocumentContentType.PATH, sub_type = subType, location = vim.ItemsLocation.SerializeToBytes(new vim.ItemsLocation { items = files }) });
+			}
+		}
 	}
 }

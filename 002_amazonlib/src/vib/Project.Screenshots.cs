@@ -37,8 +37,7 @@ namespace vib
 		// a screenshot of that title (its picture and preview: JPEG) added to the project
 		public Screenshot Prj4_AddScreenshot(string title, byte[] picture, byte[] preview)
 		{
-			var row = new db.Document { uuid = Guid.NewGuid().ToString("N"), type = db.DocumentType.SCREENSHOT, name = title,
-				created_project_revision_id = currentProjectRev == null ? 0 : currentProjectRev.id };
+			var row = newDocument(db.DocumentType.SCREENSHOT, title);
 			var dir = Path.Combine(Prj4_currentBranchFolderPath(), "screenshots");
 			Utils.EnsureDirectory(dir);
 			var files = new List<vim.ItemLocation>();
@@ -47,12 +46,7 @@ namespace vib
 				File.WriteAllBytes(Path.Combine(dir, file.name), file.data);
 				files.Add(Utils.LocalItemLocation("screenshots/" + file.name, Prj4_currentBranchFolderPath()));
 			}
-			lock (db4)
-			{
-				db4.Insert(row);
-				db4.Insert(new db.DocumentContent { uuid = Guid.NewGuid().ToString("N"), document_id = row.id, project_revision_id = row.created_project_revision_id,
-					type = db.DocumentContentType.PATH, sub_type = db.DocumentContentSubType.IMAGE, location = vim.ItemsLocation.SerializeToBytes(new vim.ItemsLocation { items = files }) });
-			}
+			insertDocument(row, db.DocumentContentSubType.IMAGE, files);
 			var screenshot = loadScreenshot(row);
 			raise(OnDocumentListAdded, new List<IDocument> { screenshot });
 			return screenshot;

@@ -23,8 +23,7 @@ namespace vib
 		// first frame's picture (JPEG)
 		public Track Prj4_AddTrack(string title, string info, string soundPath, byte[] preview)
 		{
-			var row = new db.Document { uuid = Guid.NewGuid().ToString("N"), type = db.DocumentType.TRACK, name = title,
-				created_project_revision_id = currentProjectRev == null ? 0 : currentProjectRev.id };
+			var row = newDocument(db.DocumentType.TRACK, title);
 			var dir = Path.Combine(Prj4_currentBranchFolderPath(), "tracks");
 			Utils.EnsureDirectory(dir);
 			var sound = string.IsNullOrEmpty(soundPath) || !File.Exists(soundPath) ? null : row.uuid + Path.GetExtension(soundPath);
@@ -35,12 +34,7 @@ namespace vib
 			var files = new List<vim.ItemLocation>();
 			foreach (var name in new[] { row.uuid + ".json", sound, row.uuid + ".jpg" })
 				files.Add(name == null ? new vim.ItemLocation() : Utils.LocalItemLocation("tracks/" + name, Prj4_currentBranchFolderPath()));
-			lock (db4)
-			{
-				db4.Insert(row);
-				db4.Insert(new db.DocumentContent { uuid = Guid.NewGuid().ToString("N"), document_id = row.id, project_revision_id = row.created_project_revision_id,
-					type = db.DocumentContentType.PATH, sub_type = db.DocumentContentSubType.TRACK, location = vim.ItemsLocation.SerializeToBytes(new vim.ItemsLocation { items = files }) });
-			}
+			insertDocument(row, db.DocumentContentSubType.TRACK, files);
 			var track = loadTrack(row);
 			raise(OnDocumentListAdded, new List<IDocument> { track });
 			return track;

@@ -381,8 +381,7 @@ namespace vib
 		// a sheet made of a page of a PDF (its file and its thumbnail copied into the project folder)
 		public Sheet Prj4_AddSheetPDF(List<string> path, string thumbPath, string filePath, int pageIndex, string ocr, int rotation)
 		{
-			var row = new db.Document { uuid = Guid.NewGuid().ToString("N"), type = db.DocumentType.VIEWPOINT_FROM_COMMENT, name = string.Join("/", path.ToArray()),
-				created_project_revision_id = currentProjectRev == null ? 0 : currentProjectRev.id };
+			var row = newDocument(db.DocumentType.VIEWPOINT_FROM_COMMENT, string.Join("/", path.ToArray()));
 			lock (db4)
 				db4.Insert(row);
 			var location = copySheetFiles(row.uuid, thumbPath, filePath);
