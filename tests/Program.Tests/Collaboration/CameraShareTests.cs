@@ -87,8 +87,6 @@ namespace Program.Tests.Collaboration
 
 		static int ActorId(Share start, string email)
 		{
-			// the quit viewer's connection (ShareStart's first start) may still be closing on the stand-in
-			RunUntil(() => start.Cloud.Notifier.Actors().Count(a => a.Account.Email == email) == 1);
 			return start.Cloud.Notifier.Actors().Single(a => a.Account.Email == email).Id;
 		}
 

@@ -33,8 +33,9 @@ namespace Program.Tests.Collaboration
 			CloudStart.LogIn("bo@example.org", "secret");
 			// signed in, its notifier client is connected (quit while connecting, its connection would stay open)
 			Program.Tests.Service.ServiceLinkTests.RunUntil(() => start.Cloud.Notifier.Actors().Any(), 10000);
-			// the viewer quits (its notifier client leaves) and starts again
+			// the viewer quits (its notifier client leaves: the stand-in closes its connection) and starts again
 			aux.Singleton<NetworkControl>.Instance.OnAppQuit();
+			Program.Tests.Service.ServiceLinkTests.RunUntil(() => !start.Cloud.Notifier.Actors().Any(), 10000);
 			NewProcess();
 			start.StartViewer(10, null, "<setting name=\"ProjectToOpen\">" + project + "</setting>"
 				+ "<setting name=\"AfterLoadingSceneMode\">Mode3d</setting>");
