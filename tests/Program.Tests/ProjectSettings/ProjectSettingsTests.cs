@@ -129,6 +129,17 @@ namespace Program.Tests.ProjectSettings
 			Run(30);
 		}
 
+		// With the demo project open, the edit-project menu's item (enabled: the editor is installed) opens its screen in
+		// its state: answers the screen's tab (its content panel).
+		static object EditorTab(string item, string state, string screen)
+		{
+			Assert.True(Loaded != null, "the demo project is not open; state " + CloudStart.State);
+			Assert.True(Field<ui.common.Element>(CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "editProjectMenuController"), item).enabled);
+			EditMenu(item);
+			Assert.Equal(state, CloudStart.State);
+			return CloudStart.Get(CloudStart.Instance(screen), "contentPanelController");
+		}
+
 		[Fact]
 		public void ALocalProjectsTitleEditedInItsPropertiesIsWhatTheProjectHolds()
 		{
@@ -177,14 +188,9 @@ namespace Program.Tests.ProjectSettings
 		public void TheVisualSettingsAppliedAreTheScenesSettingsTheProjectHolds()
 		{
 			InstallEditor("/opt/Evvirel4/Editor.exe");
-			using (var start = Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
+			using (Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
 			{
-				Assert.True(Loaded != null, "the demo project is not open; state " + CloudStart.State);
-				var menu = CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "editProjectMenuController");
-				Assert.True(Field<ui.common.Element>(menu, "visualsElement").enabled);
-				EditMenu("visualsElement");
-				Assert.Equal("PROJECT_VISUAL_SETTINGS_SCREEN", CloudStart.State);
-				var tab = CloudStart.Get(CloudStart.Instance("ui5.VisualSettingsScreen"), "contentPanelController");
+				var tab = EditorTab("visualsElement", "PROJECT_VISUAL_SETTINGS_SCREEN", "ui5.VisualSettingsScreen");
 				var shadows = Field<ui5.RadioGroup5>(tab, "areShadowsActiveElement");
 				Assert.Equal(1, shadows.SelectedItemId);	// off, as the demo scene has them
 
@@ -206,14 +212,9 @@ namespace Program.Tests.ProjectSettings
 		public void TheScheduleSetInTheScenesAndSchedulerTabIsWhatTheProjectHolds()
 		{
 			InstallEditor("/opt/Evvirel4/Editor.exe");
-			using (var start = Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
+			using (Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
 			{
-				Assert.True(Loaded != null, "the demo project is not open; state " + CloudStart.State);
-				var menu = CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "editProjectMenuController");
-				Assert.True(Field<ui.common.Element>(menu, "sceneAndShedulerElement").enabled);
-				EditMenu("sceneAndShedulerElement");
-				Assert.Equal("PROJECT_SCENES_AND_SCHEDULER_SETTINGS_SCREEN", CloudStart.State);
-				var tab = CloudStart.Get(CloudStart.Instance("ui5.ScenesAndScheluderProjectScreen"), "contentPanelController");
+				var tab = EditorTab("sceneAndShedulerElement", "PROJECT_SCENES_AND_SCHEDULER_SETTINGS_SCREEN", "ui5.ScenesAndScheluderProjectScreen");
 				var sync = CloudStart.Get(tab, "syncSettingsController");
 				Assert.True(Field<GameObject>(sync, "localProjectPanel").activeSelf);
 				Assert.False(Field<GameObject>(sync, "cloudProjectPanel").activeSelf);
