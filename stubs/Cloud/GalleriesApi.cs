@@ -50,13 +50,8 @@ namespace Cloud
 		[Api("screenShot/list")]
 		static JsonData ScreenShotList(Call call)
 		{
-			var account = call.User;
-			string project = call.Require(amazon.lib.Web.PROJECT_ID_TAG);
-			var list = array();
-			foreach (JsonData r in call.Store.ReadRecords("screenshots"))
+			return ofProject(call, "screenshots", r =>
 			{
-				if ((string)r["project_id"] != project)
-					continue;
 				var item = new JsonData();
 				item["id"] = (int)r["id"];
 				item["title"] = (string)r["title"];
@@ -65,9 +60,8 @@ namespace Cloud
 				url["small"] = call.Server.Url + "/" + (string)r["file"];
 				url["original"] = call.Server.Url + "/" + (string)r["file"];
 				item["url"] = url;
-				list.Add(item);
-			}
-			return list;
+				return item;
+			});
 		}
 
 		[Api("screenShot/delete")]
@@ -77,8 +71,7 @@ namespace Cloud
 			int id;
 			if (!int.TryParse(call.Require(amazon.lib.Web.SCREENSHOT_ID_TAG), out id))
 				throw new ApiException(amazon.lib.Result.InvalidParameters, "no such screenshot");
-			bool removed = call.Store.UpdateRecords("screenshots", records => remove(records, r => (int)r["id"] == id));
-			if (!removed)
+			if (!call.Store.UpdateRecords("screenshots", records => remove(records, r => (int)r["id"] == id)))
 				throw new ApiException(amazon.lib.Result.NoSuchRemoteFile, "no such screenshot: " + id);
 			CloudServer.Log("screenshot " + id + " deleted");
 			return null;
@@ -111,20 +104,15 @@ namespace Cloud
 		[Api("track/list")]
 		static JsonData TrackList(Call call)
 		{
-			var account = call.User;
-			string project = call.Require(amazon.lib.Web.PROJECT_ID_TAG);
-			var entities = array();
-			foreach (JsonData r in call.Store.ReadRecords("tracks"))
-				if ((string)r["project_id"] == project)
-				{
-					var item = new JsonData();
-					item["name"] = (string)r["name"];
-					item["duration"] = (int)r["duration"];
-					item["preview"] = (string)r["preview"];
-					entities.Add(item);
-				}
 			var data = new JsonData();
-			data["entities"] = entities;
+			data["entities"] = ofProject(call, "tracks", r =>
+			{
+				var item = new JsonData();
+				item["name"] = (string)r["name"];
+				item["duration"] = (int)r["duration"];
+				item["preview"] = (string)r["preview"];
+				return item;
+			});
 			return data;
 		}
 
@@ -137,6 +125,18 @@ namespace Cloud
 				throw new ApiException(amazon.lib.Result.NoSuchRemoteFile, "no such track: " + name);
 			CloudServer.Log("track " + name + " removed from " + project);
 			return null;
+		}
+
+		/// <summary>The records of area.json of the project the signed-in caller names, each as item makes it.</summary>
+		static JsonData ofProject(Call call, string area, Func<JsonData, JsonData> item)
+		{
+			var account = call.User;
+			string project = call.Require(amazon.lib.Web.PROJECT_ID_TAG);
+			var list = array();
+			foreach (JsonData r in call.Store.ReadRecords(area))
+				if ((string)r["project_id"] == project)
+					list.Add(item(r));
+			return list;
 		}
 
 		static bool remove(JsonData records, Func<JsonData, bool> which)

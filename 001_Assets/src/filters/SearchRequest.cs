@@ -42,4 +42,13 @@ public abstract class SearchRequest<T> : FilterRequest<T>
 	}
 
 	public abstract bool MatchFilter(T item);
+
+	/// <summary>Whether one of the texts holds the text searched for (any case).</summary>
+	protected bool Holds(params string[] texts)
+	{
+		foreach (var t in texts)
+			if (t != null && t.ToLower().Contains(StringRequest.ToLower()))
+				return true;
+		return false;
+	}
 }

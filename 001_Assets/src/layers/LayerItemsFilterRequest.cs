@@ -8,11 +8,7 @@ namespace layers
 
 		public override bool MatchFilter(CategoryItemWrapper item)
 		{
-			if (!IsActive)
-				return true;
-			string request = StringRequest.ToLower();
-			return (item.Title != null && item.Title.ToLower().Contains(request))
-				|| (item.Number != null && item.Number.ToLower().Contains(request));
+			return !IsActive || Holds(item.Title, item.Number);
 		}
 	}
 }

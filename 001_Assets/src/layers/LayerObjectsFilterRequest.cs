@@ -8,9 +8,7 @@ namespace layers
 
 		public override bool MatchFilter(CategoryItem item)
 		{
-			if (!IsActive)
-				return true;
-			return item.Title != null && item.Title.ToLower().Contains(StringRequest.ToLower());
+			return !IsActive || Holds(item.Title);
 		}
 	}
 }

@@ -86,6 +86,13 @@ namespace vim
 			}
 		}
 
+		/// <summary>Reads the fields of a message into x, read(x, field, stream) as above; answers x.</summary>
+		public static T Read<T>(byte[] buffer, T x, Func<T, uint, Stream, bool> read)
+		{
+			Read(buffer, (f, w, s) => read(x, f, s));
+			return x;
+		}
+
 		public static long ReadLong(Stream s) { return (long)ProtocolParser.ReadUInt64(s); }
 		public static int ReadInt(Stream s) { return (int)(long)ProtocolParser.ReadUInt64(s); }
 		public static bool ReadBool(Stream s) { return ProtocolParser.ReadUInt64(s) != 0; }

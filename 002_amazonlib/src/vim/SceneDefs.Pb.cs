@@ -48,8 +48,7 @@ namespace vim
 
 		static SurfaceDef readSurface(Stream s)
 		{
-			var x = new SurfaceDef { lightmap_index = -1, material_index = -1 };
-			Pb.Read(Pb.ReadBytes(s), (f, w, s2) =>
+			return Pb.Read(Pb.ReadBytes(s), new SurfaceDef { lightmap_index = -1, material_index = -1 }, (x, f, s2) =>
 			{
 				switch (f)
 				{
@@ -59,7 +58,6 @@ namespace vim
 				}
 				return false;
 			});
-			return x;
 		}
 
 		/// <summary>A stored element: its storage (field 1) and its own fields from 2 on.</summary>
@@ -98,8 +96,7 @@ namespace vim
 
 		static T readStored<T>(byte[] buf) where T : StoredDef, new()
 		{
-			var d = new T();
-			Pb.Read(buf, (f, w, s) =>
+			return Pb.Read(buf, new T(), (d, f, s) =>
 			{
 				if (f == 1) { d.storage = StorageDef.Read(Pb.ReadBytes(s)); return true; }
 				var t = d as TextureDef;
@@ -131,7 +128,6 @@ namespace vim
 				if (tree != null && f == 2) { tree.format = (TreeDef.Format)Pb.ReadInt(s); return true; }
 				return false;
 			});
-			return d;
 		}
 
 		static void writeObjectCollider(Stream s, ObjectColliderDef x)
@@ -195,8 +191,7 @@ namespace vim
 
 		static ObjectDef readObject(byte[] buf)
 		{
-			var x = new ObjectDef();
-			Pb.Read(buf, (f, w, s) =>
+			return Pb.Read(buf, new ObjectDef(), (x, f, s) =>
 			{
 				switch (f)
 				{
@@ -207,8 +202,7 @@ namespace vim
 					case 5: x.objectType = Pb.ReadInt(s); return true;
 					case 6: x.semanticType = Pb.ReadInt(s) - 1; return true;
 					case 7:
-						var l = new LightMapDef();
-						Pb.Read(Pb.ReadBytes(s), (f2, w2, s2) =>
+						(x.lightMaps ?? (x.lightMaps = new List<LightMapDef>())).Add(Pb.Read(Pb.ReadBytes(s), new LightMapDef(), (l, f2, s2) =>
 						{
 							switch (f2)
 							{
@@ -217,14 +211,12 @@ namespace vim
 								case 3: l.scale = readVec2(s2); return true;
 							}
 							return false;
-						});
-						(x.lightMaps ?? (x.lightMaps = new List<LightMapDef>())).Add(l);
+						}));
 						return true;
 					case 8: (x.ambientCube ?? (x.ambientCube = new List<Color>())).Add(readCol(s)); return true;
 				}
 				return false;
 			});
-			return x;
 		}
 
 		static void writeMaterial(Stream s, MaterialDef x)
@@ -247,8 +239,7 @@ namespace vim
 
 		static MaterialDef readMaterial(byte[] buf)
 		{
-			var x = new MaterialDef { diffuseMap_index = -1, normalMap_index = -1 };
-			Pb.Read(buf, (f, w, s) =>
+			return Pb.Read(buf, new MaterialDef { diffuseMap_index = -1, normalMap_index = -1 }, (x, f, s) =>
 			{
 				switch (f)
 				{
@@ -269,7 +260,6 @@ namespace vim
 				}
 				return false;
 			});
-			return x;
 		}
 
 		static void writeEnvironment(Stream s, EnvironmentDef x)
@@ -290,8 +280,7 @@ namespace vim
 
 		static EnvironmentDef readEnvironment(byte[] buf)
 		{
-			var x = new EnvironmentDef { watermarkTexture_index = -1 };
-			Pb.Read(buf, (f, w, s) =>
+			return Pb.Read(buf, new EnvironmentDef { watermarkTexture_index = -1 }, (x, f, s) =>
 			{
 				switch (f)
 				{
@@ -309,7 +298,6 @@ namespace vim
 				}
 				return false;
 			});
-			return x;
 		}
 
 		static void writeLevel(Stream s, LevelDef x)
@@ -321,8 +309,7 @@ namespace vim
 
 		static LevelDef readLevel(byte[] buf)
 		{
-			var x = new LevelDef();
-			Pb.Read(buf, (f, w, s) =>
+			return Pb.Read(buf, new LevelDef(), (x, f, s) =>
 			{
 				switch (f)
 				{
@@ -332,7 +319,6 @@ namespace vim
 				}
 				return false;
 			});
-			return x;
 		}
 
 		/// <summary>The fields from 15 on: objects, materials, environment, semantic types, levels.</summary>

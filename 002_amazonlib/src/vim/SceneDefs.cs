@@ -187,8 +187,7 @@ namespace vim
 				Pb.Bytes(stream, 11, Pb.ToBytes(o, writeObjectCollider));
 			if (d.tree_objects != null) Pb.Bytes(stream, 12, storedBytes(d.tree_objects));
 			if (d.tree_colliders != null) Pb.Bytes(stream, 13, storedBytes(d.tree_colliders));
-			var l = d.project_location ?? new SProjectLocation();
-			Pb.Bytes(stream, 14, Pb.ToBytes(l, (s, x) => { Pb.Double(s, 1, x.Angle); Pb.Double(s, 2, x.EastWest); Pb.Double(s, 3, x.NorthSouth); Pb.Double(s, 4, x.Elevation); }));
+			Pb.Bytes(stream, 14, Pb.ToBytes(d.project_location ?? new SProjectLocation(), SceneDescContent.WriteLocation));
 			writeScene(stream, d);
 		}
 
@@ -209,42 +208,19 @@ namespace vim
 					case 6: (d.textures_pvrtc ?? (d.textures_pvrtc = new List<TextureDef>())).Add(readStored<TextureDef>(Pb.ReadBytes(s))); return true;
 					case 7: d.lightMaps.Add(readStored<TextureDef>(Pb.ReadBytes(s))); return true;
 					case 8:
-						var mesh = new MeshDef();
-						Pb.Read(Pb.ReadBytes(s), (f2, w2, s2) =>
+						d.meshes.Add(Pb.Read(Pb.ReadBytes(s), new MeshDef(), (mesh, f2, s2) =>
 						{
 							if (f2 != 1) return false;
 							mesh.lods.Add(readStored<LodDef>(Pb.ReadBytes(s2)));
 							return true;
-						});
-						d.meshes.Add(mesh);
+						}));
 						return true;
 					case 9: d.colliders.Add(readStored<ColliderDef>(Pb.ReadBytes(s))); return true;
 					case 10: d.objectsDescrip.Add(StoredDef.Read<ObjectDescripDef>(Pb.ReadBytes(s))); return true;
-					case 11:
-						var oc = new ObjectColliderDef();
-						Pb.Read(Pb.ReadBytes(s), (f2, w2, s2) =>
-						{
-							if (readObjectCollider(oc, f2, s2)) return true;
-							return false;
-						});
-						d.objectsCollider.Add(oc);
-						return true;
+					case 11: d.objectsCollider.Add(Pb.Read(Pb.ReadBytes(s), new ObjectColliderDef(), readObjectCollider)); return true;
 					case 12: d.tree_objects = readStored<TreeDef>(Pb.ReadBytes(s)); return true;
 					case 13: d.tree_colliders = readStored<TreeDef>(Pb.ReadBytes(s)); return true;
-					case 14:
-						var l = d.project_location;
-						Pb.Read(Pb.ReadBytes(s), (f2, w2, s2) =>
-						{
-							switch (f2)
-							{
-								case 1: l.Angle = Pb.ReadDouble(s2); return true;
-								case 2: l.EastWest = Pb.ReadDouble(s2); return true;
-								case 3: l.NorthSouth = Pb.ReadDouble(s2); return true;
-								case 4: l.Elevation = Pb.ReadDouble(s2); return true;
-							}
-							return false;
-						});
-						return true;
+					case 14: Pb.Read(Pb.ReadBytes(s), d.project_location, SceneDescContent.ReadLocation); return true;
 				}
 				return readScene(d, f, s);
 			});
@@ -299,14 +275,12 @@ namespace vim
 			Pb.Read(buf, (f, w, s) =>
 			{
 				if (f != 1) return false;
-				var e = new EntryStringString();
-				Pb.Read(Pb.ReadBytes(s), (f2, w2, s2) =>
+				data.descriptions.Add(Pb.Read(Pb.ReadBytes(s), new EntryStringString(), (e, f2, s2) =>
 				{
 					if (f2 == 1) { e.key = Pb.ReadString(s2); return true; }
 					if (f2 == 2) { e.value = Pb.ReadString(s2); return true; }
 					return false;
-				});
-				data.descriptions.Add(e);
+				}));
 				return true;
 			});
 			return data;
@@ -320,32 +294,35 @@ namespace vim
 
 		public static byte[] SerializeToBytes(SceneDescContent c)
 		{
-			return Pb.ToBytes(c, (s, x) =>
-			{
-				var l = x.project_location ?? new SProjectLocation();
-				Pb.Double(s, 1, l.Angle);
-				Pb.Double(s, 2, l.EastWest);
-				Pb.Double(s, 3, l.NorthSouth);
-				Pb.Double(s, 4, l.Elevation);
-			});
+			return Pb.ToBytes(c.project_location ?? new SProjectLocation(), WriteLocation);
 		}
 
 		public static SceneDescContent Deserialize(byte[] buf)
 		{
 			var c = new SceneDescContent();
-			var l = c.project_location;
-			Pb.Read(buf, (f, w, s) =>
-			{
-				switch (f)
-				{
-					case 1: l.Angle = Pb.ReadDouble(s); return true;
-					case 2: l.EastWest = Pb.ReadDouble(s); return true;
-					case 3: l.NorthSouth = Pb.ReadDouble(s); return true;
-					case 4: l.Elevation = Pb.ReadDouble(s); return true;
-				}
-				return false;
-			});
+			Pb.Read(buf, c.project_location, ReadLocation);
 			return c;
+		}
+
+		/// <summary>A location's fields (also the scene file's field 14).</summary>
+		internal static void WriteLocation(Stream s, SProjectLocation l)
+		{
+			Pb.Double(s, 1, l.Angle);
+			Pb.Double(s, 2, l.EastWest);
+			Pb.Double(s, 3, l.NorthSouth);
+			Pb.Double(s, 4, l.Elevation);
+		}
+
+		internal static bool ReadLocation(SProjectLocation l, uint f, Stream s)
+		{
+			switch (f)
+			{
+				case 1: l.Angle = Pb.ReadDouble(s); return true;
+				case 2: l.EastWest = Pb.ReadDouble(s); return true;
+				case 3: l.NorthSouth = Pb.ReadDouble(s); return true;
+				case 4: l.Elevation = Pb.ReadDouble(s); return true;
+			}
+			return false;
 		}
 	}
 

@@ -8,13 +8,7 @@ namespace collaboration
 
         public override bool MatchFilter(CollaborationUserElement2 item)
         {
-            if (!IsActive)
-                return true;
-            var user = item.person;
-            if (user == null)
-                return false;
-            var text = StringRequest.ToLower();
-            return (user.FirstName ?? string.Empty).ToLower().Contains(text) || (user.LastName ?? string.Empty).ToLower().Contains(text);
+            return !IsActive || item.person != null && Holds(item.person.FirstName, item.person.LastName);
         }
     }
 }
