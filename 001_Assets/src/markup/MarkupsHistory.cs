@@ -95,15 +95,23 @@ public class MarkupsHistory
 	public abstract class MarkupHistoryElem
 	{
 		public int markupIndex;
+		/// <summary>The manager's undo and redo of this kind of change, given by each kind.</summary>
+		protected Action<MarkupManager> undo, redo;
 
 		protected MarkupHistoryElem(int markupIndex)
 		{
 			this.markupIndex = markupIndex;
 		}
 
-		public abstract void Undo(MarkupManager manager);
+		public void Undo(MarkupManager manager)
+		{
+			undo(manager);
+		}
 
-		public abstract void Redo(MarkupManager manager);
+		public void Redo(MarkupManager manager)
+		{
+			redo(manager);
+		}
 	}
 
 	public class MarkupCreated : MarkupHistoryElem
@@ -113,16 +121,8 @@ public class MarkupsHistory
 		public MarkupCreated(int markupIndex, vim.Marker.Markup newMarkup) : base(markupIndex)
 		{
 			this.newMarkup = newMarkup;
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupCreated(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupCreated(this);
+			undo = m => m.Undo_MarkupCreated(this);
+			redo = m => m.Redo_MarkupCreated(this);
 		}
 	}
 
@@ -133,16 +133,8 @@ public class MarkupsHistory
 		public MarkupDeleted(int markupIndex, vim.Marker.Markup wasMarkup) : base(markupIndex)
 		{
 			this.wasMarkup = wasMarkup;
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupDeleted(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupDeleted(this);
+			undo = m => m.Undo_MarkupDeleted(this);
+			redo = m => m.Redo_MarkupDeleted(this);
 		}
 	}
 
@@ -153,16 +145,8 @@ public class MarkupsHistory
 		public MarkupMoved(int markupIndex, MarkupShape.ChangePositionData moveChangeData) : base(markupIndex)
 		{
 			this.moveChangeData = moveChangeData;
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupMoved(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupMoved(this);
+			undo = m => m.Undo_MarkupMoved(this);
+			redo = m => m.Redo_MarkupMoved(this);
 		}
 	}
 
@@ -176,16 +160,8 @@ public class MarkupsHistory
 		{
 			this.textFrom = textFrom;
 			this.textTo = textTo;
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupTextChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupTextChanged(this);
+			undo = m => m.Undo_MarkupTextChanged(this);
+			redo = m => m.Redo_MarkupTextChanged(this);
 		}
 	}
 
@@ -198,16 +174,8 @@ public class MarkupsHistory
 		{
 			this.sizeFrom = sizeFrom;
 			this.sizeTo = sizeTo;
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupTextSizeChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupTextSizeChanged(this);
+			undo = m => m.Undo_MarkupTextSizeChanged(this);
+			redo = m => m.Redo_MarkupTextSizeChanged(this);
 		}
 	}
 
@@ -220,16 +188,8 @@ public class MarkupsHistory
 		{
 			this.strokeThicknessFrom = strokeThicknessFrom;
 			this.strokeThicknessTo = strokeThicknessTo;
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupStrokeThicknessChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupStrokeThicknessChanged(this);
+			undo = m => m.Undo_MarkupStrokeThicknessChanged(this);
+			redo = m => m.Redo_MarkupStrokeThicknessChanged(this);
 		}
 	}
 
@@ -250,16 +210,8 @@ public class MarkupsHistory
 	{
 		public ArrowSizePropChanged(int markupIndex, float oldValue, float newValue) : base(markupIndex, oldValue, newValue)
 		{
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupArrowSizePropChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupArrowSizePropChanged(this);
+			undo = m => m.Undo_MarkupArrowSizePropChanged(this);
+			redo = m => m.Redo_MarkupArrowSizePropChanged(this);
 		}
 	}
 
@@ -267,16 +219,8 @@ public class MarkupsHistory
 	{
 		public StrokeTypePropChanged(int markupIndex, LineTypeEnum oldValue, LineTypeEnum newValue) : base(markupIndex, oldValue, newValue)
 		{
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupStrokeTypePropChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupStrokeTypePropChanged(this);
+			undo = m => m.Undo_MarkupStrokeTypePropChanged(this);
+			redo = m => m.Redo_MarkupStrokeTypePropChanged(this);
 		}
 	}
 
@@ -284,16 +228,8 @@ public class MarkupsHistory
 	{
 		public TextColorPropChanged(int markupIndex, ColorTypeEnum oldValue, ColorTypeEnum newValue) : base(markupIndex, oldValue, newValue)
 		{
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupTextColorPropChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupTextColorPropChanged(this);
+			undo = m => m.Undo_MarkupTextColorPropChanged(this);
+			redo = m => m.Redo_MarkupTextColorPropChanged(this);
 		}
 	}
 
@@ -301,16 +237,8 @@ public class MarkupsHistory
 	{
 		public StrokeColorPropChanged(int markupIndex, ColorTypeEnum oldValue, ColorTypeEnum newValue) : base(markupIndex, oldValue, newValue)
 		{
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupStrokeColorPropChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupStrokeColorPropChanged(this);
+			undo = m => m.Undo_MarkupStrokeColorPropChanged(this);
+			redo = m => m.Redo_MarkupStrokeColorPropChanged(this);
 		}
 	}
 
@@ -318,16 +246,8 @@ public class MarkupsHistory
 	{
 		public FillColorPropChanged(int markupIndex, ColorTypeEnum oldValue, ColorTypeEnum newValue) : base(markupIndex, oldValue, newValue)
 		{
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupFillColorPropChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupFillColorPropChanged(this);
+			undo = m => m.Undo_MarkupFillColorPropChanged(this);
+			redo = m => m.Redo_MarkupFillColorPropChanged(this);
 		}
 	}
 
@@ -335,16 +255,8 @@ public class MarkupsHistory
 	{
 		public TextAlignmentPropChanged(int markupIndex, TextAlignmentEnum oldValue, TextAlignmentEnum newValue) : base(markupIndex, oldValue, newValue)
 		{
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupTextAlignmentPropChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupTextAlignmentPropChanged(this);
+			undo = m => m.Undo_MarkupTextAlignmentPropChanged(this);
+			redo = m => m.Redo_MarkupTextAlignmentPropChanged(this);
 		}
 	}
 
@@ -352,16 +264,8 @@ public class MarkupsHistory
 	{
 		public OpacityPropChanged(int markupIndex, OpacityTypeEnum oldValue, OpacityTypeEnum newValue) : base(markupIndex, oldValue, newValue)
 		{
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupOpacityPropChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupOpacityPropChanged(this);
+			undo = m => m.Undo_MarkupOpacityPropChanged(this);
+			redo = m => m.Redo_MarkupOpacityPropChanged(this);
 		}
 	}
 
@@ -369,16 +273,8 @@ public class MarkupsHistory
 	{
 		public ArrowStartPropChanged(int markupIndex, ArrowheadTypeEnum oldValue, ArrowheadTypeEnum newValue) : base(markupIndex, oldValue, newValue)
 		{
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupArrowStartPropChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupArrowStartPropChanged(this);
+			undo = m => m.Undo_MarkupArrowStartPropChanged(this);
+			redo = m => m.Redo_MarkupArrowStartPropChanged(this);
 		}
 	}
 
@@ -386,16 +282,8 @@ public class MarkupsHistory
 	{
 		public ArrowEndPropChanged(int markupIndex, ArrowheadTypeEnum oldValue, ArrowheadTypeEnum newValue) : base(markupIndex, oldValue, newValue)
 		{
-		}
-
-		public override void Undo(MarkupManager manager)
-		{
-			manager.Undo_MarkupArrowEndPropChanged(this);
-		}
-
-		public override void Redo(MarkupManager manager)
-		{
-			manager.Redo_MarkupArrowEndPropChanged(this);
+			undo = m => m.Undo_MarkupArrowEndPropChanged(this);
+			redo = m => m.Redo_MarkupArrowEndPropChanged(this);
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using markup;
 
@@ -38,6 +39,25 @@ public class ShapeInspectorModel
 		}
 	}
 
+	/// <summary>Sets a style value that differs from old, keeps the change in the history (save) and tells.</summary>
+	void Change<T>(T old, T value, Action<T> set, Action<MarkupShape, T, T> save)
+	{
+		if (EqualityComparer<T>.Default.Equals(old, value)) return;
+		set(value);
+		save(shape, old, value);
+		Changed();
+	}
+
+	/// <summary>As Change, for a size, which may move the shape: its place is kept with the change.</summary>
+	void ChangeSize(float old, float size, Action<float> set, Action<MarkupShape, MarkupShape.ChangePositionData, float, float> save)
+	{
+		if (Mathf.Approximately(old, size)) return;
+		shape.SavePositionData();
+		set(size);
+		save(shape, shape.GetChangePositionData(), old, size);
+		Changed();
+	}
+
 	int ToPoints(float size)
 	{
 		return Mathf.RoundToInt(size * shape.WidthPoints);
@@ -52,27 +72,13 @@ public class ShapeInspectorModel
 	public ColorTypeEnum BorderColor
 	{
 		get { return shape.eStrokeColor; }
-		set
-		{
-			var old = shape.eStrokeColor;
-			if (old == value) return;
-			shape.eStrokeColor = value;
-			manager.SaveMarkupStrokeColorPropChanged(shape, old, value);
-			Changed();
-		}
+		set { Change(shape.eStrokeColor, value, v => shape.eStrokeColor = v, manager.SaveMarkupStrokeColorPropChanged); }
 	}
 
 	public LineTypeEnum BorderLineType
 	{
 		get { return shape.eStrokeType; }
-		set
-		{
-			var old = shape.eStrokeType;
-			if (old == value) return;
-			shape.eStrokeType = value;
-			manager.SaveMarkupStrokeTypePropChanged(shape, old, value);
-			Changed();
-		}
+		set { Change(shape.eStrokeType, value, v => shape.eStrokeType = v, manager.SaveMarkupStrokeTypePropChanged); }
 	}
 
 	public int BorderWeight
@@ -89,12 +95,7 @@ public class ShapeInspectorModel
 
 	void SetStrokeThickness(float thickness)
 	{
-		var old = shape.strokeThickness;
-		if (Mathf.Approximately(old, thickness)) return;
-		shape.SavePositionData();
-		shape.strokeThickness = thickness;
-		manager.SaveMarkupStrokeSizeHistory(shape, shape.GetChangePositionData(), old, thickness);
-		Changed();
+		ChangeSize(shape.strokeThickness, thickness, v => shape.strokeThickness = v, manager.SaveMarkupStrokeSizeHistory);
 	}
 	#endregion
 
@@ -102,27 +103,13 @@ public class ShapeInspectorModel
 	public ArrowheadTypeEnum StartArrowheadType
 	{
 		get { return shape.eArrowStart; }
-		set
-		{
-			var old = shape.eArrowStart;
-			if (old == value) return;
-			shape.eArrowStart = value;
-			manager.SaveMarkupArrowStartPropChanged(shape, old, value);
-			Changed();
-		}
+		set { Change(shape.eArrowStart, value, v => shape.eArrowStart = v, manager.SaveMarkupArrowStartPropChanged); }
 	}
 
 	public ArrowheadTypeEnum EndArrowheadType
 	{
 		get { return shape.eArrowEnd; }
-		set
-		{
-			var old = shape.eArrowEnd;
-			if (old == value) return;
-			shape.eArrowEnd = value;
-			manager.SaveMarkupArrowEndPropChanged(shape, old, value);
-			Changed();
-		}
+		set { Change(shape.eArrowEnd, value, v => shape.eArrowEnd = v, manager.SaveMarkupArrowEndPropChanged); }
 	}
 
 	public int ArrowheadSize
@@ -150,14 +137,7 @@ public class ShapeInspectorModel
 	public ColorTypeEnum TextColor
 	{
 		get { return shape.eTextColor; }
-		set
-		{
-			var old = shape.eTextColor;
-			if (old == value) return;
-			shape.eTextColor = value;
-			manager.SaveMarkupTextColorPropChanged(shape, old, value);
-			Changed();
-		}
+		set { Change(shape.eTextColor, value, v => shape.eTextColor = v, manager.SaveMarkupTextColorPropChanged); }
 	}
 
 	public int TextSize
@@ -173,25 +153,13 @@ public class ShapeInspectorModel
 
 	void SetTextSize(float size)
 	{
-		var old = shape.textSize;
-		if (Mathf.Approximately(old, size)) return;
-		shape.SavePositionData();
-		shape.textSize = size;
-		manager.SaveMarkupTextSizeHistory(shape, shape.GetChangePositionData(), old, size);
-		Changed();
+		ChangeSize(shape.textSize, size, v => shape.textSize = v, manager.SaveMarkupTextSizeHistory);
 	}
 
 	public TextAlignmentEnum TextAlignment
 	{
 		get { return shape.textAlignment; }
-		set
-		{
-			var old = shape.textAlignment;
-			if (old == value) return;
-			shape.textAlignment = value;
-			manager.SaveMarkupTextAlignmentPropChanged(shape, old, value);
-			Changed();
-		}
+		set { Change(shape.textAlignment, value, v => shape.textAlignment = v, manager.SaveMarkupTextAlignmentPropChanged); }
 	}
 	#endregion
 
@@ -199,27 +167,13 @@ public class ShapeInspectorModel
 	public ColorTypeEnum BackgroundColor
 	{
 		get { return shape.eFillColor; }
-		set
-		{
-			var old = shape.eFillColor;
-			if (old == value) return;
-			shape.eFillColor = value;
-			manager.SaveMarkupFillColorPropChanged(shape, old, value);
-			Changed();
-		}
+		set { Change(shape.eFillColor, value, v => shape.eFillColor = v, manager.SaveMarkupFillColorPropChanged); }
 	}
 
 	public OpacityTypeEnum BackgroundOpacity
 	{
 		get { return shape.eOpacity; }
-		set
-		{
-			var old = shape.eOpacity;
-			if (old == value) return;
-			shape.eOpacity = value;
-			manager.SaveMarkupOpacityPropChanged(shape, old, value);
-			Changed();
-		}
+		set { Change(shape.eOpacity, value, v => shape.eOpacity = v, manager.SaveMarkupOpacityPropChanged); }
 	}
 	#endregion
 }
