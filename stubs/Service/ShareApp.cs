@@ -1,7 +1,8 @@
 // Stand-in for the DorviLin service (see README): the share app, the service's own app on its router (AppType.Share).
 // It connects like any app (002 ServiceClient) and answers the rpc calls the viewer and the GUI make of it: the lock
-// hosts (a lock table: one queue a lock id and folder, RPC.LockHost), the launches of the viewer, the editor and the
-// uploader (the GUI), ValidateUNC, the viewer's connect switch, and the viewer's issue views for the CAD app.
+// hosts (a lock table: one queue a lock id and folder, RPC.LockHost; its holder asking again is granted), the launches
+// of the viewer, the editor, the uploader (the GUI) and a CAD app (none is installed here), ValidateUNC, the viewer's
+// connect switch, and the viewer's issue views for the CAD app.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -95,6 +96,13 @@ namespace DorviLin.Service
 			{
 				if (!locks.TryGetValue(key, out l))
 					locks.Add(key, l = new Lock(this, lockId, folder));
+			}
+			if (LockHolder(lockId, folder) == from.PeerID)
+			{
+				// its holder asks again (a job that locks the folder inside its own lock): granted while it asks
+				progress.AddCancelRequestListener(() => answer(null));
+				((RPC.ProgressAsync)progress).post("lock");
+				return;
 			}
 			l.requestLock(from, () => answer(null), progress);
 		}
@@ -203,6 +211,14 @@ namespace DorviLin.Service
 					SLog.Write("Service: no uploader ({0})", string.IsNullOrEmpty(UploaderPath) ? "none set" : UploaderPath);
 				answer(MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = peer } }));
 			});
+		}
+
+		/// <summary>Starts a CAD app ([its program, the file to open], asBool: with its window) and answers its peer id
+		/// (asInt, 0: none started). No CAD app is installed here: none is started.</summary>
+		public void rpcRequestLaunchCad(AppCommon from, byte[] data, Action<byte[]> answer)
+		{
+			SLog.Write("Service: cannot start CAD '{0}': not installed", MsgArg.Deserialize(data).asStrings.list[0]);
+			answer(MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = 0 } }));
 		}
 
 		/// <summary>The viewer asks the CAD app to show an issue's view (vim.SMarkerApi: the issue, the clash view's flags):

@@ -6,6 +6,10 @@
 //   activate | move:<revision id> | branch | exit
 //   apply:<project file>:<guid>:<title>    (an issue added to the GUI's cache of the project, written, then applied)
 //   clashes:<project file>:<guid>:<title>  (the clashes transfer: a lock on the viewer, the batch, the end)
+//   markers:<project file>:<guid>:<title>  (the clash chain's locks as loadMarkers/saveMarkers take them (doLock), the
+//                                           issue added between, then applied: rpcRequestApplyMarkerOperations4)
+//   update:<project file>                  (updateViewer's chain (exportMarkers): the DB's lock, again inside it, the
+//                                           viewer found and launched for the project, its branch updated)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -66,10 +70,64 @@ namespace GuiCalls
 			return 0;
 		}
 
+		static readonly List<vib.ProgressAsyncInterface> held = new List<vib.ProgressAsyncInterface>();
+
+		// a lock taken as the GUI's doLock takes it: go once it is held, or once a viewer is found holding it (the
+		// job then goes on through that viewer)
+		static void guiLock(AppMasterClient master, string name, string folder, Action go)
+		{
+			held.Add(master.appShare.rpc.requestLock(name, MsgArg.SerializeToBytes(new MsgArg { asString = folder }),
+				(prs, peer) => { if (ServiceClient.Singleton.GetApp(peer) is AppViewerMirrorClient) { prs.CancelRequest(); MainThreadActions.Add(go); } },
+				prs => MainThreadActions.Add(go), (prs, peer) => { }, res => { }, null));
+		}
+
+		// the viewer that holds the project's lock (requestFindViewer), null when none does
+		static void findViewer(AppMasterClient master, string folder, Action<AppViewerMirrorClient> answer)
+		{
+			master.appShare.rpc.requestLock("rpcLockHostProject", MsgArg.SerializeToBytes(new MsgArg { asString = folder }),
+				(prs, peer) => { prs.CancelRequest(); MainThreadActions.Add(() => answer(ServiceClient.Singleton.GetApp(peer) as AppViewerMirrorClient)); },
+				prs => { prs.CancelRequest(); MainThreadActions.Add(() => answer(null)); }, (prs, peer) => { }, res => { }, null);
+		}
+
+		static void freeLocks()
+		{
+			foreach (var l in held)
+				l.CancelRequest();
+			held.Clear();
+		}
+
 		static void run(AppMasterClient master, AppViewerMirrorClient viewer, string call, string arg)
 		{
+			string folder = arg != null && call != "move" ? new vib.ProjectReference(arg.Split(':')[0]).FolderName : null;
 			switch (call)
 			{
+				case "markers":
+				{
+					var a = arg.Split(':');
+					guiLock(master, "rpcLockHostProject", folder, () =>
+					{
+						Marker.api.OpenProject(new vib.ProjectReference(a[0]), null, false, true, false);
+						Marker.api.getCache().Apply(new SMarkerOperation { code = SMarkerOperation.Code.MarkerAdd, in_marker = new SMarker { guid = a[1], title = a[2] } }, true);
+						guiLock(master, "rpcLockHostViewer", folder, () => guiLock(master, "rpcLockHostTransfer", folder, () => findViewer(master, folder, found =>
+						{
+							Marker.api.FlushCache(null, true);
+							var apiCache = new SMarkerApi { code = SMarkerApi.Code.cache_write, arg_string = SMarker.marker_session_schema_version, arg_file_size = 1 };
+							found.rpc.request("rpcRequestApplyMarkerOperations4", SMarkerApi.SerializeToBytes(apiCache), null, RPC.PriorityNormal,
+								(res, data) => MainThreadActions.Add(() => { freeLocks(); print("markers " + (int)res + " " + SMarkerApi.Deserialize(data).result); }));
+						})));
+					});
+					break;
+				}
+				case "update":
+				{
+					var folderArg = MsgArg.SerializeToBytes(new MsgArg { asString = folder });
+					held.Add(master.appShare.rpc.requestLock("rpcLockHostDB", folderArg, res => ThreadPool.QueueUserWorkItem(_ =>
+						held.Add(master.appShare.rpc.requestLock("rpcLockHostDB", folderArg, resDB => MainThreadActions.Add(() => findViewer(master, folder, found =>
+							master.rpc.request(master.appShare, "rpcRequestLaunchViewer", MsgStrings.SerializeToBytes(new MsgStrings { list = new List<string> { "", arg } }),
+								(resLaunch, dataLaunch) => found.rpc.request("rpcRequestUpdateViewerRevizionBranch", null,
+									(resBranch, data) => MainThreadActions.Add(() => { freeLocks(); print("update " + (int)res + " " + (int)resDB + " " + MsgArgInt.Deserialize(dataLaunch).val + " " + resultInfo(resBranch, data)); }))))))))));
+					break;
+				}
 				case "activate":
 					viewer.rpc.action("rpcActivateMarkers", MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = master.PeerID } }), viewer, false);
 					print("activate sent");
@@ -91,6 +149,7 @@ namespace GuiCalls
 					Marker.api.OpenProject(new vib.ProjectReference(a[0]), null, false, true, false);
 					Marker.api.getCache().Apply(new SMarkerOperation { code = SMarkerOperation.Code.MarkerAdd, in_marker = new SMarker { guid = a[1], title = a[2] } }, true);
 					Marker.api.FlushCache(null, true);
+					Marker.api.CloseProject();	// the job's GUI process ends with it
 					var apiCache = new SMarkerApi { code = SMarkerApi.Code.cache_write, arg_string = SMarker.marker_session_schema_version, arg_file_size = 1 };
 					viewer.rpc.request("rpcRequestApplyMarkerOperations4", SMarkerApi.SerializeToBytes(apiCache), null, RPC.PriorityNormal,
 						(res, data) => print("apply " + (int)res + (data != null ? " " + SMarkerApi.Deserialize(data).result : "")));

@@ -271,7 +271,7 @@ namespace DorviLin
         {
             int id = MsgArgInt.Deserialize(data).val;
             vim.MainThreadActions.Add(() => answer(resultBytes(loadedProject == null ? new amazon.lib.ResultInfo(amazon.lib.Result.NO_PROJECT_FILE, "no project open")
-                : loadedProject.Prj4_moveImportToViewer(loadedProject.Prj4_GetListRevisions().Find(r => r.id == id)))));
+                : loadedProject.Prj4_moveImportToViewer(loadedProject.Prj4_GetRevision(id)))));
         }
 
         /// <summary>The GUI updated the project: the viewer's branch moves onto its last revision; answers [result, info].</summary>

@@ -124,6 +124,12 @@ namespace vib
 			return db4.Table<db.ProjectRev>().ToList().Where(r => isMain(r.branch_type)).OrderBy(r => r.number).ToList();
 		}
 
+		// a revision of any branch (an import's, the viewer's) by its id, null when there is none
+		public db.ProjectRev Prj4_GetRevision(int id)
+		{
+			return storage == null ? null : db4.Find<db.ProjectRev>(id);
+		}
+
 		// the misc file lists are the cloud's: a detached project keeps only its own (not yet uploaded) items
 		public void DetachMiscFiles()
 		{

@@ -351,7 +351,7 @@ namespace BribeRo
                 if (serviceIsArchived || serviceIsSuspended)
                 {
                     string message = "Project is archived";
-                    if (serviceIsArchived)
+                    if (serviceIsSuspended)
                     {
                         message = "Project is suspended";
                     }

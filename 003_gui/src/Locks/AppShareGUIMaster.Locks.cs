@@ -12,9 +12,9 @@ namespace BribeRo
     {
         readonly Dictionary<ProgressAsyncInterface, int> lockPeers = new Dictionary<ProgressAsyncInterface, int>();
 
-        /// <summary>Asks the service for the lock: doLockForFirst runs when this GUI holds it, doLockForSecond when
-        /// another peer asks for it while this GUI holds it, doFailedLock when the request ends before it was held.
-        /// The caller holds the lock until it cancels the returned progress.</summary>
+        /// <summary>Asks the service for the lock: doLockForFirst runs when this GUI holds it (or finds a viewer holding
+        /// it), doLockForSecond when another peer asks for it while this GUI holds it, doFailedLock when the request ends
+        /// before it was held. The caller holds the lock until it cancels the returned progress.</summary>
         ProgressAsyncInterface doLock(bool lockViewer, bool lockProject, Project project,
                                       Action doLockForFirst, Action doLockForSecond, Action<RPC.Result> doFailedLock)
         {
@@ -26,6 +26,13 @@ namespace BribeRo
                 {
                     lock (lockPeers)
                         lockPeers[prs] = peerId;
+                    if (!(ServiceClient.Singleton.GetApp(peerId) is AppViewerMirrorClient))
+                        return;
+                    // a viewer holds it (it has the project open): the job goes on through that viewer, asking no more
+                    held = true;
+                    prs.CancelRequest();
+                    if (doLockForFirst != null)
+                        MainThreadActions.Add(doLockForFirst);
                 },
                 beginParallelRequestLock: delegate (ProgressAsyncInterface prs)
                 {

@@ -110,13 +110,17 @@ namespace Program.Tests.Gui
 				project.Prj4_selectViewerRevision();
 				ViewerMaster.instance.LoadedProjectLock(project);
 				vim.Marker.api.OpenProject(project.GetProjectReference(), project, true, true, false);
-				int import = project.Prj4_GetListRevisions().First(r => r.id != project.currentProjectRev.id).id;
+				// the GUI's export finds the viewer's branch (RequestExport) and makes its import branch (doCreateBranch)
+				Assert.Equal(project.currentProjectRev.id, project.Prj4_QueryLastRevision(vib.db.ProjectBranchType.Viewer));
+				project.Prj4_createRevisionBranch(vib.db.ProjectBranchType.vt_sync_folder, true, false);
+				int import = project.Prj4_QueryLastRevision(vib.db.ProjectBranchType.vt_sync_folder);
 				int sceneChanged = 0;
 				Action changed = () => sceneChanged++;
 				vib.Project.OnViewerSceneChanged += changed;
 				try
 				{
-					answers = GuiCalls("activate", "move:" + import, "branch", "apply:" + path + ":g-gui:From the GUI", "clashes:" + path + ":g-clash:Clash 1");
+					answers = GuiCalls("activate", "move:" + import, "branch", "apply:" + path + ":g-gui:From the GUI", "clashes:" + path + ":g-clash:Clash 1",
+						"markers:" + path + ":g-load:Clash 2", "update:" + path);
 				}
 				finally
 				{
@@ -127,10 +131,13 @@ namespace Program.Tests.Gui
 				Assert.Contains("branch 0 0 ", answers);
 				Assert.Contains("apply 0 0", answers);
 				Assert.Equal(new[] { "clashes start", "clashes end", "clashes done" }, answers.Where(a => a.StartsWith("clashes")));
+				Assert.Contains("markers 0 0", answers);
+				Assert.Contains(answers, a => a.StartsWith("update 0 0 " + ServiceClient.Singleton.appMaster.PeerID + " 0 0 "));
 				Assert.True(sceneChanged >= 1);
 				var titles = vim.Marker.api.getCache().Markers.Select(m => m.title).ToList();
 				Assert.Contains("From the GUI", titles);
 				Assert.Contains("Clash 1", titles);
+				Assert.Contains("Clash 2", titles);
 				var cacheFile = Path.Combine(vib.Utils.GlobalConfig.WorkingFolder, ".markers_cache", "tower", "markers.json");
 				Assert.Contains("Clash 1", File.ReadAllText(cacheFile));
 				Assert.True(activated > 0); // Platform opens the scene's issue tracker on it (SceneScreen.OpenWithIssueTracker)

@@ -96,8 +96,8 @@ namespace vib.db
 		SESSION,
 		SHARED,
 		ViewPoint,
-		Viewer,
-		vt_sync_folder,
+		Viewer = ViewPoint,	// the viewer's branch: 003 names it Viewer, 002 ViewPoint
+		vt_sync_folder = ViewPoint + 2,	// the value it had (the projects already kept hold it)
 	}
 
 	public enum ProjectPropType
