@@ -10,6 +10,7 @@
 //                                           issue added between, then applied: rpcRequestApplyMarkerOperations4)
 //   update:<project file>                  (updateViewer's chain (exportMarkers): the DB's lock, again inside it, the
 //                                           viewer found and launched for the project, its branch updated)
+//   launchcad:<CAD program>:<file>         (the scheduled import's CAD start, as ImportTask.doLaunchCad asks: the peer id)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -98,7 +99,7 @@ namespace GuiCalls
 
 		static void run(AppMasterClient master, AppViewerMirrorClient viewer, string call, string arg)
 		{
-			string folder = arg != null && call != "move" ? new vib.ProjectReference(arg.Split(':')[0]).FolderName : null;
+			string folder = arg != null && call != "move" && call != "launchcad" ? new vib.ProjectReference(arg.Split(':')[0]).FolderName : null;
 			switch (call)
 			{
 				case "markers":
@@ -116,6 +117,14 @@ namespace GuiCalls
 								(res, data) => MainThreadActions.Add(() => { freeLocks(); print("markers " + (int)res + " " + SMarkerApi.Deserialize(data).result); }));
 						})));
 					});
+					break;
+				}
+				case "launchcad":
+				{
+					var a = arg.Split(':');
+					var ma = new MsgArg { asStrings = new MsgStrings { list = new List<string> { a[0], a[1] } }, asBool = new MsgArgBool(false) };
+					master.rpc.request(master.appShare, "rpcRequestLaunchCad", MsgArg.SerializeToBytes(ma),
+						(res, data) => print("launchcad " + (int)res + " " + (data != null ? MsgArg.Deserialize(data).asInt.val.ToString() : "")));
 					break;
 				}
 				case "update":

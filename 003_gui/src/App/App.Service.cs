@@ -29,6 +29,8 @@ namespace BribeRo
 		{
 			RevisionControl.cloudProjectsPath = vib.Utils.GlobalConfig.WorkingFolder; // where the project list and the schedule look, as the viewer's Platform sets it
 			vim.MarkerAPI.Cache.FolderStorage.folder_path = System.IO.Path.Combine(vib.Utils.GlobalConfig.WorkingFolder, ".markers_cache"); // the viewer's issues cache, which the GUI writes for it
+			if (Web.ServerUrl == null)
+				Web.ServerUrl = vib.Utils.GlobalConfig.Get("server_url"); // the cloud the viewer's server settings keep (EVVIREL_SERVER_URL first)
 			var queue = (RevisionControl.WorkersQueue)RevisionControl.workersQueue;
 			new DispatcherTimer(TimeSpan.FromMilliseconds(16), DispatcherPriority.Normal, (s, e) => queue.update(), Dispatcher).Start();
 			var master = new AppShareGUIMaster(new AppConfig { type = AppType.ShareGUI, major_version = 1, minor_version = 0, custom_id = "BribeRo" });

@@ -119,20 +119,22 @@ namespace Program.Tests.Gui
 				vib.Project.OnViewerSceneChanged += changed;
 				try
 				{
-					answers = GuiCalls("activate", "move:" + import, "branch", "apply:" + path + ":g-gui:From the GUI", "clashes:" + path + ":g-clash:Clash 1",
-						"markers:" + path + ":g-load:Clash 2", "update:" + path);
+					answers = GuiCalls("activate", "move:0", "move:" + import, "branch", "apply:" + path + ":g-gui:From the GUI", "clashes:" + path + ":g-clash:Clash 1",
+						"markers:" + path + ":g-load:Clash 2", "update:" + path, "launchcad:" + Path.Combine(config, "Revit.exe") + ":" + Path.Combine(config, "Tower.rvt"));
 				}
 				finally
 				{
 					vib.Project.OnViewerSceneChanged -= changed;
 				}
 
+				Assert.Contains("move 0 " + (int)amazon.lib.Result.InvalidState + " no import", answers);
 				Assert.Contains("move 0 0 ", answers);
 				Assert.Contains("branch 0 0 ", answers);
 				Assert.Contains("apply 0 0", answers);
 				Assert.Equal(new[] { "clashes start", "clashes end", "clashes done" }, answers.Where(a => a.StartsWith("clashes")));
 				Assert.Contains("markers 0 0", answers);
 				Assert.Contains(answers, a => a.StartsWith("update 0 0 " + ServiceClient.Singleton.appMaster.PeerID + " 0 0 "));
+				Assert.Contains("launchcad 0 0", answers);	// no CAD app started: ImportTask.doLaunchCad ends the import
 				Assert.True(sceneChanged >= 1);
 				var titles = vim.Marker.api.getCache().Markers.Select(m => m.title).ToList();
 				Assert.Contains("From the GUI", titles);
