@@ -130,11 +130,24 @@ namespace GuiCalls
 				case "update":
 				{
 					var folderArg = MsgArg.SerializeToBytes(new MsgArg { asString = folder });
-					held.Add(master.appShare.rpc.requestLock("rpcLockHostDB", folderArg, res => ThreadPool.QueueUserWorkItem(_ =>
-						held.Add(master.appShare.rpc.requestLock("rpcLockHostDB", folderArg, resDB => MainThreadActions.Add(() => findViewer(master, folder, found =>
-							master.rpc.request(master.appShare, "rpcRequestLaunchViewer", MsgStrings.SerializeToBytes(new MsgStrings { list = new List<string> { "", arg } }),
-								(resLaunch, dataLaunch) => found.rpc.request("rpcRequestUpdateViewerRevizionBranch", null,
-									(resBranch, data) => MainThreadActions.Add(() => { freeLocks(); print("update " + (int)res + " " + (int)resDB + " " + MsgArgInt.Deserialize(dataLaunch).val + " " + resultInfo(resBranch, data)); }))))))))));
+					var locks = new List<RPC.Result>();
+					Action<AppViewerMirrorClient> update = found => master.rpc.request(master.appShare, "rpcRequestLaunchViewer",
+						MsgStrings.SerializeToBytes(new MsgStrings { list = new List<string> { "", arg } }), (resLaunch, dataLaunch) =>
+						found.rpc.request("rpcRequestUpdateViewerRevizionBranch", null, (res, data) => MainThreadActions.Add(() =>
+						{
+							freeLocks();
+							print("update " + string.Join(" ", locks.Select(l => (int)l)) + " " + MsgArgInt.Deserialize(dataLaunch).val + " " + resultInfo(res, data));
+						})));
+					// the DB's lock, then (on a worker) the same lock again inside it; the viewer found, launched, updated
+					held.Add(master.appShare.rpc.requestLock("rpcLockHostDB", folderArg, res =>
+					{
+						locks.Add(res);
+						ThreadPool.QueueUserWorkItem(_ => held.Add(master.appShare.rpc.requestLock("rpcLockHostDB", folderArg, resDB =>
+						{
+							locks.Add(resDB);
+							MainThreadActions.Add(() => findViewer(master, folder, update));
+						})));
+					}));
 					break;
 				}
 				case "activate":
