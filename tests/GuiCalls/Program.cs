@@ -133,7 +133,7 @@ namespace GuiCalls
 					var locks = new List<RPC.Result>();
 					Action<AppViewerMirrorClient> update = found => master.rpc.request(master.appShare, "rpcRequestLaunchViewer",
 						MsgStrings.SerializeToBytes(new MsgStrings { list = new List<string> { "", arg } }), (resLaunch, dataLaunch) =>
-						found.rpc.request("rpcRequestUpdateViewerRevizionBranch", null, (res, data) => MainThreadActions.Add(() =>
+						(found ?? viewer).rpc.request("rpcRequestUpdateViewerRevizionBranch", null, (res, data) => MainThreadActions.Add(() =>
 						{
 							freeLocks();
 							print("update " + string.Join(" ", locks.Select(l => (int)l)) + " " + MsgArgInt.Deserialize(dataLaunch).val + " " + resultInfo(res, data));
