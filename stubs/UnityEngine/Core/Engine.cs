@@ -254,8 +254,9 @@ namespace UnityEngine
 			KeyCode k; return Enum.TryParse(n == "enter" ? "Return" : n.Replace("left", "Left").Replace("right", "Right"), true, out k) ? k : KeyCode.None;
 		}
 
-		// The host's side: what the user presses; a press and a release before the next frame still count.
-		public static void HostPress(KeyCode key) { held.Add(key); queuedDown.Add(key); }
+		// The host's side: what the user presses; a press and a release before the next frame still count. A key (not a
+		// mouse button) pressed is also the GUI's key-down event, as the player sends it to OnGUI.
+		public static void HostPress(KeyCode key) { held.Add(key); queuedDown.Add(key); if (key < KeyCode.Mouse0) PlayerLoopHost.QueueEvent(new Event { type = EventType.KeyDown, keyCode = key }); }
 		public static void HostRelease(KeyCode key) { held.Remove(key); queuedUp.Add(key); }
 		public static void HostSetAxis(string name, float value) { axes[name] = value; }
 		public static void HostSetButton(string name, params KeyCode[] keys) { buttons[name] = keys; }

@@ -6,22 +6,21 @@ using static Program.Tests.Settings.ViewerHost;
 namespace Program.Tests.Settings
 {
 	// Hot keys (job 33): a key pressed through the host's input reaches the scene's areas through the GUI root; the
-	// area whose hot key it is queues its action with the HotkeysController, which runs it: Escape closes the
-	// settings window.
+	// area whose hot key it is queues its action with the HotkeysController, which runs it: Return confirms a message
+	// box, Escape closes the settings window.
 	[Collection("PlayerLoop")]
 	public class HotkeyTests
 	{
 		static void Press(KeyCode key)
 		{
 			Input.HostPress(key);
-			PlayerLoopHost.QueueEvent(new Event { type = EventType.KeyDown, keyCode = key });
 			PlayerLoopHost.Run(1);
 			Input.HostRelease(key);
 			PlayerLoopHost.Run(1);
 		}
 
 		[Fact]
-		public void EscapeClosesTheSettingsWindow()
+		public void ReturnConfirmsAMessageBoxAndEscapeClosesTheSettingsWindow()
 		{
 			using (var start = new Program.Tests.Cloud.CloudStart())
 			{
@@ -38,6 +37,18 @@ namespace Program.Tests.Settings
 				Assert.Equal(ScreensEnum.SETTINGS_SCREEN, FeaturesController.Instance.CurrentState);
 
 				Press(KeyCode.F1);
+				Assert.Equal(ScreensEnum.SETTINGS_SCREEN, FeaturesController.Instance.CurrentState);
+
+				var current = SettingsService.Instance.CurrentSettings;
+				current.MouseSensitivity = 0.9f;
+				var navigation = Get<System.Collections.Generic.List<iGUIElementController>>(Find<SettingsScreenAnimation>(), "switchButtons")[1];
+				navigation.clickCallback(navigation.container);
+				PlayerLoopHost.Run(10);
+				Get<ui.common.Area>(Find<SettingsScreenAnimation>(), "resetButton").FireOnClick();	// the navigation's reset asks for a confirmation
+				Assert.Equal(ScreensEnum.MEASSAGE_BOX, FeaturesController.Instance.CurrentState);
+				Press(KeyCode.Return);
+				Assert.False(Find<MessageBoxWindow>().Visible);
+				Assert.Equal(SettingsService.Instance.DefaultSettings.MouseSensitivity, current.MouseSensitivity);
 				Assert.Equal(ScreensEnum.SETTINGS_SCREEN, FeaturesController.Instance.CurrentState);
 
 				Press(KeyCode.Escape);
