@@ -28,7 +28,7 @@ namespace Cloud
 		{
 			var account = call.Store.AccountByEmail(call.Require("email"));
 			if (account == null || account.Password != (call["password"] ?? string.Empty))
-				throw new ApiException(amazon.lib.Result.ERROR_LOGIN_FAIL, "wrong e-mail or password");
+				throw new ApiException(amazon.lib.Result.ERROR_AUTHORISATION, "wrong e-mail or password");
 			var data = new JsonData();
 			data["token"] = call.Store.OpenSession(account);
 			data["id"] = account.Id.ToString();

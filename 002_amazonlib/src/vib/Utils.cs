@@ -121,6 +121,15 @@ namespace vib
 				};
 			}
 
+			public static void SetProxySettings(amazon.lib.ProxySetting proxy)
+			{
+				Set("proxy_on", proxy.IsOn ? "1" : "0");
+				Set("proxy_host", proxy.host);
+				Set("proxy_port", proxy.port.ToString(CultureInfo.InvariantCulture));
+				Set("proxy_user", proxy.UserName);
+				Set("proxy_password", proxy.Password);
+			}
+
 			public static bool HasLogFlags(LogFlag flags) { return ((LogFlag)getInt("log_flags", 0) & flags) == flags; }
 			public static int GetSettingsMode() { return getInt("settings_mode", (int)SettingsMode.Release); }
 			public static int GetConnectionLimit() { return getInt("connection_limit", 16); }

@@ -10,7 +10,7 @@ namespace Program.Tests.Cloud
 {
 	// An HTTP proxy for the tests on a free port of 127.0.0.1: each request it is sent ("GET http://host:port/path")
 	// goes on to the server at that port of 127.0.0.1 (the proxy knows the host by a name only it resolves), one
-	// request a connection, and its address is kept in Requests.
+	// request a connection (no server there: 502 Bad Gateway), and its address is kept in Requests.
 	sealed class LocalProxy : IDisposable
 	{
 		readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -58,14 +58,27 @@ namespace Program.Tests.Cloud
 				int length = 0;
 				for (int i = 1; i < lines.Length; i++)
 				{
-					if (lines[i].StartsWith("Proxy-Connection:", StringComparison.OrdinalIgnoreCase) || lines[i].StartsWith("Connection:", StringComparison.OrdinalIgnoreCase))
+					if (lines[i].StartsWith("Proxy-Connection:", StringComparison.OrdinalIgnoreCase) || lines[i].StartsWith("Connection:", StringComparison.OrdinalIgnoreCase)
+						|| lines[i].StartsWith("Host:", StringComparison.OrdinalIgnoreCase))
 						continue;
 					if (lines[i].StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
 						length = int.Parse(lines[i].Substring(15).Trim());
 					request.Append(lines[i]).Append("\r\n");
 				}
+				request.Append("Host: 127.0.0.1:" + url.Port + "\r\n");	// the name it resolves (the stand-in answers its own address)
 				request.Append("Connection: close\r\n\r\n");
-				using (var server = new TcpClient("127.0.0.1", url.Port))
+				TcpClient server;
+				try
+				{
+					server = new TcpClient("127.0.0.1", url.Port);
+				}
+				catch (SocketException)
+				{
+					var bad = Encoding.ASCII.GetBytes("HTTP/1.0 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n");	// as a proxy answers
+					stream.Write(bad, 0, bad.Length);
+					return;
+				}
+				using (server)
 				{
 					var upstream = server.GetStream();
 					var bytes = Encoding.ASCII.GetBytes(request.ToString());

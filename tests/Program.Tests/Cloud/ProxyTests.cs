@@ -36,26 +36,63 @@ namespace Program.Tests.Cloud
 			}
 		}
 
+		// The proxy checked is kept (in the global config: here a folder of the test's own): the next start applies it
+		// and logs in through it.
 		[Fact]
-		public void AProxySetInItsDialogIsAppliedAndChecked()
+		public void AProxySetInItsDialogIsAppliedCheckedAndKeptForTheNextStart()
 		{
-			using (var start = new CloudStart())
-			using (var proxy = new LocalProxy())
+			ServerSettingsTests.WithOwnConfigFolder(() =>
 			{
-				start.StartViewer(serverUrl: "http://cloud.test:" + start.Cloud.Settings.Port);
-				Assert.False(amazon.lib.Web.IsConnected());
+				using (var start = new CloudStart())
+				using (var proxy = new LocalProxy())
+				{
+					start.StartViewer(serverUrl: "http://cloud.test:" + start.Cloud.Settings.Port);
+					Assert.False(amazon.lib.Web.IsConnected());
 
-				var dialog = OpenProxyDialog("127.0.0.1", proxy.Port);
-				var container = (iGUIContainer)CloudStart.Get(dialog, "container");
-				RunUntil(() => !container.enabled);
+					var dialog = OpenProxyDialog("127.0.0.1", proxy.Port);
+					var container = (iGUIContainer)CloudStart.Get(dialog, "container");
+					RunUntil(() => !container.enabled);
 
-				Assert.False(container.enabled);
-				Assert.True(amazon.lib.Web.ProxySettings.IsOn);
-				Assert.Equal(proxy.Port, amazon.lib.Web.ProxySettings.port);
-				lock (proxy.Requests)
-					Assert.Contains("http://cloud.test:" + start.Cloud.Settings.Port + "/", proxy.Requests);
-				Assert.True(amazon.lib.Web.LastConnected);
-			}
+					Assert.False(container.enabled);
+					Assert.True(amazon.lib.Web.ProxySettings.IsOn);
+					Assert.Equal(proxy.Port, amazon.lib.Web.ProxySettings.port);
+					lock (proxy.Requests)
+						Assert.Contains("http://cloud.test:" + start.Cloud.Settings.Port + "/", proxy.Requests);
+					Assert.True(amazon.lib.Web.LastConnected);
+
+					start.StartViewer(serverUrl: "http://cloud.test:" + start.Cloud.Settings.Port);
+					Assert.True(amazon.lib.Web.ProxySettings.IsOn);
+					CloudStart.LogIn("bo@example.org", "secret");
+					Assert.Equal(new[] { "bo@example.org" }, start.Cloud.Store.SessionEmails());
+				}
+			});
+		}
+
+		// With the proxy on, an address whose server the proxy cannot reach is answered by the proxy (502 Bad Gateway),
+		// not by a cloud: the server settings refuse it.
+		[Fact]
+		public void AnAddressOnlyTheProxyAnswersForIsRefused()
+		{
+			ServerSettingsTests.WithOwnConfigFolder(() =>
+			{
+				using (var start = new CloudStart())
+				using (var proxy = new LocalProxy())
+				{
+					var cloud = "http://cloud.test:" + start.Cloud.Settings.Port;
+					start.StartViewer(serverUrl: cloud);
+					var container = (iGUIContainer)CloudStart.Get(OpenProxyDialog("127.0.0.1", proxy.Port), "container");
+					RunUntil(() => !container.enabled);
+					var wrong = "http://other.test:1";
+
+					var view = ServerSettingsTests.Apply(wrong);
+
+					lock (proxy.Requests)
+						Assert.Contains(wrong + "/", proxy.Requests);
+					Assert.True(view.Visible);
+					Assert.Equal(string.Format(aux.UserText.WrongCloudServer, wrong), ((Element)CloudStart.Get(view, "errorMessage")).Title);
+					Assert.Equal(cloud, amazon.lib.Web.ServerUrl);
+				}
+			});
 		}
 
 		// A proxy nobody answers at: the check fails and the dialog stays open with its error.

@@ -12,7 +12,7 @@ namespace Program.Tests.Cloud
 	[Collection("PlayerLoop")]
 	public class ServerSettingsTests
 	{
-		static ServerSettingsView Apply(string url)
+		internal static ServerSettingsView Apply(string url)
 		{
 			var login = CloudStart.Instance("ui.screens.LoginScreen");
 			CloudStart.Click(CloudStart.Get(login, "serverSettingsButton"));
@@ -27,7 +27,7 @@ namespace Program.Tests.Cloud
 			return view;
 		}
 
-		static void WithOwnConfigFolder(Action test)
+		internal static void WithOwnConfigFolder(Action test)
 		{
 			var folder = Path.Combine(Path.GetTempPath(), "config-" + Guid.NewGuid().ToString("N"));
 			Environment.SetEnvironmentVariable("JALRINEX_CONFIG_DIR", folder);
@@ -39,6 +39,8 @@ namespace Program.Tests.Cloud
 			{
 				vib.Utils.GlobalConfig.Set("server_url", null);
 				vib.Utils.GlobalConfig.Set("sso_url", null);
+				vib.Utils.GlobalConfig.SetProxySettings(new amazon.lib.ProxySetting());
+				amazon.lib.Web.ProxySettings = null;
 				Environment.SetEnvironmentVariable("JALRINEX_CONFIG_DIR", null);
 			}
 		}

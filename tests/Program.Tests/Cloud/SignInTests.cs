@@ -43,8 +43,23 @@ namespace Program.Tests.Cloud
 				var screen = CloudStart.Instance("ui.screens.LoginScreen");
 				Assert.Equal("MODAL_SCREEN", CloudStart.State);
 				Assert.False((bool)CloudStart.Get(screen, "Minimized"));
-				Assert.Equal(aux.UserText.loginInformationHasExpired, ((Element)CloudStart.Get(screen, "errorMessage")).Title);
+				Assert.Contains("Login or password incorrect", ((Element)CloudStart.Get(screen, "errorMessage")).Title);
 				Assert.Empty(start.Cloud.Store.SessionEmails());
+			}
+		}
+
+		// No cloud at the server address: the login says the connection failed.
+		[Fact]
+		public void WithNoCloudTheLoginScreenSaysTheConnectionFailed()
+		{
+			using (var start = new CloudStart())
+			{
+				start.StartViewer(serverUrl: "http://127.0.0.1:" + CloudStart.FreePort());
+
+				CloudStart.LogIn("bo@example.org", "secret");
+
+				Assert.Equal("MODAL_SCREEN", CloudStart.State);
+				Assert.Contains("Internet connection failure", ((Element)CloudStart.Get(CloudStart.Instance("ui.screens.LoginScreen"), "errorMessage")).Title);
 			}
 		}
 	

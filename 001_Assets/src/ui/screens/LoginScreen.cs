@@ -75,7 +75,7 @@ namespace ui.screens
 			var revisionControl = Singleton<RevisionControl>.Instance;
 			if (!revisionControl.Login(userName, userPassword, revisionControl.Region))
 			{
-				errorMessage.Title = UserText.loginInformationHasExpired;
+				errorMessage.Title = revisionControl.Result.res.ToMessage();	// the login's own result, as the code words it
 				return false;
 			}
 			login.GetComponent<LastLoginSaver>().SaveLastUser(userName, userName);

@@ -97,25 +97,31 @@ namespace amazon.lib
 		}
 
 		//----- proxy ---------------------------------------
-		static ProxySetting proxySettings = new ProxySetting();
+		// the proxy kept in the global config (set there when a check through it succeeds), from the start
+		static ProxySetting proxySettings = vib.Utils.GlobalConfig.GetProxySettings();
 
+		/// <summary>The proxy the requests go through; null: the one kept in the global config.</summary>
 		public static ProxySetting ProxySettings
 		{
 			get { return proxySettings; }
-			set { proxySettings = value ?? new ProxySetting(); }
+			set { proxySettings = value ?? vib.Utils.GlobalConfig.GetProxySettings(); }
 		}
 
 		public static void TurnProxyOff()
 		{
 			proxySettings.IsOn = false;
+			vib.Utils.GlobalConfig.SetProxySettings(proxySettings);
 		}
 
-		/// <summary>Applies the proxy settings and checks the server through them: ACTION_COMPLETE if it answers.</summary>
+		/// <summary>Applies the proxy settings and checks the server through them: ACTION_COMPLETE if it answers (the
+		/// proxy is then kept).</summary>
 		public static void ApplyChangesAndCheck(Action<Result> answer)
 		{
 			ThreadPool.QueueUserWorkItem(_ =>
 			{
 				var res = IsConnected() ? Result.ACTION_COMPLETE : Result.NoConnection;
+				if (res == Result.ACTION_COMPLETE)
+					vib.Utils.GlobalConfig.SetProxySettings(proxySettings);
 				if (answer != null) MainThreadActions.Add(() => answer(res));
 			});
 		}
@@ -269,7 +275,7 @@ namespace amazon.lib
 			if (response == null)
 			{
 				LastConnected = false;
-				return new ResultInfo(we.Status == WebExceptionStatus.Timeout ? Result.TIMEOUT : Result.NoConnection, we.Message, we);
+				return new ResultInfo(we.Status == WebExceptionStatus.Timeout ? Result.TIMEOUT : Result.ERROR_CONNECTION, we.Message, we);
 			}
 			LastConnected = true;
 			switch (response.StatusCode)
@@ -398,7 +404,7 @@ namespace amazon.lib
 
 		static bool isConnectionError(Result res)
 		{
-			return res == Result.NoConnection || res == Result.TIMEOUT || res == Result.ERROR_SERVER;
+			return res == Result.ERROR_CONNECTION || res == Result.TIMEOUT || res == Result.ERROR_SERVER;
 		}
 
 		/// <summary>Runs a request function again while the server answers with an internal error (HTTP 500).</summary>
@@ -640,7 +646,7 @@ namespace amazon.lib
 		}
 
 		//----- connection ---------------------------------------
-		/// <summary>Checks that the server answers (any HTTP answer counts).</summary>
+		/// <summary>Checks that the server answers (its own answer: a success; an error status, e.g. a proxy's, does not count).</summary>
 		public static bool IsConnected()
 		{
 			string server = ServerUrl;
@@ -660,10 +666,6 @@ namespace amazon.lib
 				var request = createRequest(url, "GET", timeoutMs);
 				using (request.GetResponse())
 					return true;
-			}
-			catch (WebException e)
-			{
-				return e.Response != null;
 			}
 			catch (Exception)
 			{
