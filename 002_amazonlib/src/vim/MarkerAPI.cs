@@ -377,6 +377,8 @@ namespace vim
 
 			public static void ClearCache(vib.ProjectReference reference)
 			{
+				if (reference.FolderName == null)
+					return;	// a cloud project with no local copy has no cache
 				string path = folderOf(reference);
 				if (Directory.Exists(path))
 					Directory.Delete(path, true);

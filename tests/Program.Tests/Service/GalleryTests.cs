@@ -164,5 +164,35 @@ namespace Program.Tests.Service
 				Assert.DoesNotContain("Harbour office", Elements().Select(e => e.Title));
 			}
 		}
+
+		// A member leaves a cloud project (no local copy here) from its element: the stand-in takes her out of its
+		// members, the element goes, and clearing the project's (absent) cache logs no error.
+		[Fact]
+		public void AMemberUnsubscribesFromACloudProjectWithNoLocalCopy()
+		{
+			using (var start = new CloudStart())
+			{
+				ForgetProjects();
+				AddCloudProject(start, "p-bridge", "Old bridge", 2, 1);
+				start.StartViewer();
+				LogIn("bo@example.org", "secret");
+				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 1 && Elements()[0].View != null));
+				var errors = new List<string>();
+				UnityEngine.Application.LogCallback onLog = (message, stack, type) => { if (type != UnityEngine.LogType.Log && type != UnityEngine.LogType.Warning) errors.Add(message); };
+				UnityEngine.Application.logMessageReceived += onLog;
+				try
+				{
+					ClickAndConfirm(Elements()[0], "unsubscribeElement");
+				}
+				finally
+				{
+					UnityEngine.Application.logMessageReceived -= onLog;
+				}
+
+				Assert.Empty(errors);
+				Assert.Equal(0, start.Cloud.Store.ReadRecords("projects")[0]["members"].Count);
+				Assert.Empty(Elements());
+			}
+		}
 	}
 }
