@@ -365,6 +365,31 @@ namespace Program.Tests.ProjectSettings
 			}
 		}
 
+		// On a cloud project the account owns, the share screen's access picked as edit (its second toggle) and an
+		// account's e-mail invited: the account joins the stand-in's team with the edit access, and the message says
+		// so with the team's size.
+		[Fact]
+		public void AnAccountInvitedWithTheEditAccessJoinsTheTeamWithItAndTheMessageSaysTheTeamSize()
+		{
+			using (var start = new CloudStart())
+			{
+				OpenCloudProject(start, "p-school", "Riverside school", 1);
+				Do(() => Field<ui.common.Element>(CloudStart.Instance("SuperTopToolbar"), "shareProjectElement").FireOnClick());
+				Run(30);
+				var panel = CloudStart.Get(CloudStart.Instance("ui5.ShareProjectScreen"), "sharePanel");
+				var group = Field<ui5.MyRadioGroup>(panel, "canViewEditGroup");
+				Assert.Equal(0, group.GetSelected());
+
+				Click(Field<System.Collections.Generic.List<ui5.Toggle5>>(group, "toggles")[1].GetComponent<Button>());
+				Field<InputField>(panel, "inviteInput").text = "ann@example.org";
+				Click(Field<Button>(panel, "inviteBtn"));
+
+				Assert.True(ServiceLinkTests.RunUntil(() => Field<Text>(panel, "resultText").text != "", 5000), "no message");
+				Assert.Equal("'Ann Berg' joined the team. Team size: 2 of 10.", Field<Text>(panel, "resultText").text);
+				Assert.Equal((int)amazon.lib.ProjectAccess.Edit, (int)Record(start, "p-school")["access"]["2"]);
+			}
+		}
+
 		// The share panel's team list: its members (the list builder shows each in a row).
 		static System.Collections.Generic.List<ShareUserModel> Rows(object panel)
 		{
