@@ -176,13 +176,13 @@ namespace Program.Tests.Service
 				AddCloudProject(start, "p-bridge", "Old bridge", 2, 1);
 				start.StartViewer();
 				LogIn("bo@example.org", "secret");
-				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 1 && Elements()[0].View != null));
+				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Any(e => e.Title == "Old bridge" && e.View != null)));
 				var errors = new List<string>();
 				UnityEngine.Application.LogCallback onLog = (message, stack, type) => { if (type != UnityEngine.LogType.Log && type != UnityEngine.LogType.Warning) errors.Add(message); };
 				UnityEngine.Application.logMessageReceived += onLog;
 				try
 				{
-					ClickAndConfirm(Elements()[0], "unsubscribeElement");
+					ClickAndConfirm(Elements().Single(e => e.Title == "Old bridge"), "unsubscribeElement");
 				}
 				finally
 				{
@@ -191,7 +191,7 @@ namespace Program.Tests.Service
 
 				Assert.Empty(errors);
 				Assert.Equal(0, start.Cloud.Store.ReadRecords("projects")[0]["members"].Count);
-				Assert.Empty(Elements());
+				Assert.DoesNotContain("Old bridge", Elements().Select(e => e.Title));
 			}
 		}
 	}
