@@ -1,7 +1,9 @@
 // Part of the cloud stand-in (see CloudServer.cs): the projects an account sees in its gallery and what it does to
 // them there (list, archive, remove, unsubscribe), kept in projects.json, one record a project:
 // {"id", "title", "owner": account id, "members": [account ids], "archived", "frozen", "created", "updated" (UTC),
-//  "revisions": [{"number", "size", "description", "comment", "author": account id, "created"}]}.
+//  "revisions": [{"number", "size", "description", "comment", "author": account id, "created"}]}. A revision's "number"
+// here counts from 1, as a user names it; the web API's count from 0, as the library numbers its commits (the first
+// is 0) and the viewer reads them (it shows number + 1): the answers send number - 1 (and the record's number as the id).
 using System;
 using System.Linq;
 using LitJson;
@@ -98,7 +100,7 @@ namespace Cloud
 			if (rev != null)
 			{
 				var revision = new JsonData();
-				revision["number"] = (int)rev["number"];
+				revision["number"] = (int)rev["number"] - 1;
 				revision["size"] = has(rev, "size") ? (long)(int)rev["size"] : 0L;
 				revision["description"] = has(rev, "description") ? (string)rev["description"] : string.Empty;
 				data["revision"] = revision;
@@ -169,7 +171,7 @@ namespace Cloud
 				{
 					var item = new JsonData();
 					item["id"] = (int)rev["number"];
-					item["number"] = (int)rev["number"];
+					item["number"] = (int)rev["number"] - 1;
 					item["author"] = author(call, r, rev);
 					DateTime created;
 					item["created"] = has(rev, "created") && DateTime.TryParse((string)rev["created"], out created) ? created.ToString("yyyy-MM-dd HH:mm:ss") : string.Empty;

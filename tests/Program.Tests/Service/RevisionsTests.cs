@@ -43,9 +43,21 @@ namespace Program.Tests.Service
 				var panel = (RevisionsHistoryPanel)CloudStart.Get(ProjectRevisionsScreen.Instance, "panel");
 				Assert.True(ServiceLinkTests.RunUntil(() => panel.LatestRevision != null));
 				var revisions = ((IDictionary<long, RevisionModel>)CloudStart.Get(panel, "revisions")).Values;
-				Assert.Equal(new[] { "1 Bo Lind", "2 Ann Berg" }, revisions.Select(r => r.Revision + " " + r.Author).OrderBy(s => s).ToArray());
-				Assert.Equal(2, panel.LatestRevision.Revision);
+				Assert.Equal(new[] { "1 Bo Lind", "2 Ann Berg" }, revisions.Select(r => Shown(r) + " " + r.Author).OrderBy(s => s).ToArray());
+				Assert.Equal("2", Shown(panel.LatestRevision));
+
+				// the older revision's row clicked, then open: the progress names the revision opened
+				((Area)CloudStart.Get(revisions.Single(r => Shown(r) == "1").View, "Holder")).FireOnClick();
+				((Area)CloudStart.Get(panel, "openRevisionElement")).FireOnClick();
+				var operation = (Element)CloudStart.Get(ProgressScreenController.Instance, "operation");
+				Assert.True(ServiceLinkTests.RunUntil(() => operation.Title.EndsWith("Riverside school (revision 1)")), operation.Title);
 			}
+		}
+
+		// the revision's number as its row shows it
+		static string Shown(RevisionModel revision)
+		{
+			return ((Element)CloudStart.Get(revision.View, "revisionElement")).Title;
 		}
 	}
 }
