@@ -64,6 +64,9 @@ namespace iGUI
 			foreach (var el in fetchItems(true))
 			{
 				el.refreshRect();
+				foreach (var other in el.GetComponents<iGUIElement>())
+					if (other != el)
+						other.refreshRect();	// another element on the item's object (a gallery screen's scroll view) is laid out with it
 				if (layout == iGUILayout.Free) continue;
 				var r = el.rect;
 				if (layout == iGUILayout.Vertical) { at += itemsMargin.top; r.y = contentRect.y + at + el.margin.top; at += r.height + el.margin.vertical + itemsMargin.bottom; }

@@ -21,6 +21,14 @@ namespace Program.Tests.Galleries
 			return list;
 		}
 
+		// A double click on an item's row (its element view) in a gallery.
+		internal static void DoubleClick(GalleryElementModel element)
+		{
+			Assert.True(element.View != null, element.Title + " has no row on screen");
+			var row = (ui.common.Area)typeof(GalleryElementView).GetProperty("Holder", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(element.View, null);
+			row.FireOnDoubleClick();
+		}
+
 		[Fact]
 		public void AScreenshotTakenIsListedOpensInFullViewAndIsDeleted()
 		{
@@ -37,12 +45,15 @@ namespace Program.Tests.Galleries
 				Assert.True(taken.Body.IsLocalExist(vib.Project.ContentSubtype.imgStilStream));
 				Assert.True(taken.Body.IsLocalExist(vib.Project.ContentSubtype.imgThumb));
 
+				DemoStart.Click("ui.screens.LeftPanel", "minimizeButton");	// the left panel opened, its gallery button
+				Assert.False(ui.screens.LeftPanel.Instance.Minimized);
 				DemoStart.Click("ui.screens.MainMenu", "screenshots");
 				Assert.Equal("SCREENSHOTS_GALLERY_SCREEN", CloudStart.State);
+				Assert.False(((ui.common.Screen)CloudStart.Instance("ui.screens.gallery.mvc.ScreenShotsScreen")).Minimized);
 				var element = Elements().Single(e => e.Id == taken.UUID);
 				Assert.Equal(taken.Name, element.Title);
 
-				element.Action();
+				DoubleClick(element);
 				PlayerLoopHost.Run(30);
 				Assert.Equal("SCREENSHOT_FULLVIEW_SCREEN", CloudStart.State);
 				var fullView = CloudStart.Instance("ui.screens.gallery.mvc.ScreenShotFullViewScreen");

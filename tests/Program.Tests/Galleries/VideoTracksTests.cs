@@ -40,12 +40,20 @@ namespace Program.Tests.Galleries
 				var track = ProjectOpener.Instance.LoadedProject.Prj4_GetTracks().Single();
 				Assert.StartsWith("Video ", track.Name);
 				Assert.InRange(track.body.DurationMS, 1000, 2000);
+				// back in the scene, the left panel's tracks button lists it
+				DemoStart.Click("ui.screens.gallery.mvc.VideoTracksScreen", "closeButton");
+				DemoStart.Click("ui.screens.TrackRecorderScreen", "closeButton");
+				Assert.Equal("SCENE_SCREEN", CloudStart.State);
+				DemoStart.Click("ui.screens.LeftPanel", "minimizeButton");
+				DemoStart.Click("ui.screens.MainMenu", "videotracks");
+				Assert.Equal("TRACKS_GALLERY_SCREEN", CloudStart.State);
 				var gallery = (VideoTracksScreen)CloudStart.Instance("ui.screens.gallery.mvc.VideoTracksScreen");
+				Assert.False(gallery.Minimized);
 				var element = (VideoTrackElementModel)gallery.Controller.Find(track.UUID);
 				Assert.Equal(track.Name, element.Title);
 
-				// played: the camera from the move's start to its end
-				element.Action();
+				// played (its row double-clicked): the camera from the move's start to its end
+				ScreenshotsTests.DoubleClick(element);
 				PlayerLoopHost.Run(30);
 				Assert.Equal("TRACK_FULLVIEW_SCREEN", CloudStart.State);
 				Assert.True((CameraAt - from).magnitude < 0.2f, CameraAt + " for " + from);

@@ -11,7 +11,7 @@ namespace Program.Tests.Markers
 {
 	// Job 28 through the start with the demo project open in 3D: an issue with a picture attached to its comments
 	// (imported with the issue tracker's import button from a file of issues) is listed by the attachments gallery,
-	// which the tracker toolbar's attachments button opens; the picture's element opens it in the full view.
+	// which the left panel's attachments button opens; the picture's row, double-clicked, opens it in the full view.
 	[Collection("PlayerLoop")]
 	public class AttachmentsGalleryTests
 	{
@@ -40,13 +40,15 @@ namespace Program.Tests.Markers
 					Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
 				}
 
-				CloudStart.Click(CloudStart.Get(toolbar, "attachesButton"));
+				DemoStart.Click("ui.screens.LeftPanel", "minimizeButton");	// the left panel's attachments button
+				DemoStart.Click("ui.screens.MainMenu", "documents");
 				Assert.Equal("ATTACHMENTS_GALLERY_SCREEN", CloudStart.State);
+				Assert.False(AttachmentsScreen.Instance.Minimized);
 				var elements = new List<GalleryElementModel>();
 				AttachmentsScreen.Instance.Controller.ForEach(elements.Add);
 				Assert.Equal("tile.png", Assert.Single(elements).Title);
 
-				elements[0].Action();
+				Program.Tests.Galleries.ScreenshotsTests.DoubleClick(elements[0]);	// its row
 				// the picture is read on a thread of its own, shown on the main thread
 				var image = (iGUI.iGUIImage)CloudStart.Get(AttachmentFullViewScreen.Instance, "fullViewImage");
 				Program.Tests.Service.ServiceLinkTests.RunUntil(() => image.image != null, 5000);

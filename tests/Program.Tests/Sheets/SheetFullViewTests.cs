@@ -44,7 +44,16 @@ namespace Program.Tests.Sheets
 				var gallery = SheetsImportTests.Instance("DocumentsGallery");
 				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
 				PlayerLoopHost.Run(10);
-				((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "selectModeBtn")).onClick.Invoke();
+				var import = (UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "importSheets");
+				var selectMode = (UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "selectModeBtn");
+				// the select mode greys the import; its cancel leaves it
+				SheetsImportTests.Click(selectMode);
+				Assert.False(import.interactable);
+				SheetsImportTests.Click((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "cancelSelectModeBtn"));
+				Assert.False(((DocumentNode)SheetsImportTests.Member(gallery, "tree")).isMultiSelectMode);
+				Assert.True(import.interactable);
+
+				SheetsImportTests.Click(selectMode);
 				PlayerLoopHost.Run(2);
 				UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
 				PlayerLoopHost.Run(2);

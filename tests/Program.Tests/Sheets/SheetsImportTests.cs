@@ -40,6 +40,12 @@ namespace Program.Tests.Sheets
 			throw new MissingMemberException(target.GetType().Name, name);
 		}
 
+		// A click on a Unity UI button (a greyed one does nothing).
+		internal static void Click(UnityEngine.UI.Button button)
+		{
+			button.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+		}
+
 		// A PDF of two sheets, each titled in large letters over smaller notes and a frame.
 		internal static string MakePdf(string folder)
 		{
@@ -91,7 +97,7 @@ namespace Program.Tests.Sheets
 				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
 				try
 				{
-					((UnityEngine.UI.Button)Member(Instance("DocumentsGallery"), "importSheets")).onClick.Invoke();
+					Click((UnityEngine.UI.Button)Member(Instance("DocumentsGallery"), "importSheets"));
 					// the frames until the progress screen leaves (with no project open the toolbar goes back to the
 					// projects gallery a frame later)
 					PlayerLoopHost.Step();
