@@ -4,12 +4,13 @@ using UnityEngine;
 
 /// <summary>
 /// The row that shows one issue in the issue tracker's list (pooled: ListViewBuilder hands it from issue to issue
-/// while the list scrolls): its number, title, status color, due date (red when overdue) and highlight.
+/// while the list scrolls): its number, title, status color, due date (red when overdue) and highlight. A click on
+/// it, or a double click, is the shown issue's.
 /// </summary>
 public class MarkerElementView : MonoBehaviour, IView
 {
 	[SerializeField]
-	private iGUIElement area;
+	private iGUIAreaButton area;
 	[SerializeField]
 	private iGUILabel idLabel;
 	[SerializeField]
@@ -27,6 +28,12 @@ public class MarkerElementView : MonoBehaviour, IView
 	public GameObject gObject
 	{
 		get { return gameObject; }
+	}
+
+	void Awake()
+	{
+		area.clickCallback += c => { if (element != null && element.onAreaClicked != null) element.onAreaClicked(element); };
+		area.doubleClickCallback += c => { if (element != null && element.onAreaDoubleClicked != null) element.onAreaDoubleClicked(element); };
 	}
 
 	public void ResetEvents()

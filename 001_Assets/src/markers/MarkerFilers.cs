@@ -8,7 +8,8 @@ using vib;
 /// <summary>
 /// The issue tracker's filter panel as one condition of the issue list's filter: a predefined filter (radio: all,
 /// assigned to me, reported by me, watched by me, overdue), the sheets the issues were made on and the tags they
-/// carry. Blocked (not to be changed) while the list picks issues for export or deletion.
+/// carry. Blocked (not to be changed) while the list picks issues for export or deletion. Its panel's rows: the
+/// predefined filters (a radio list) and the project's tags (toggles).
 /// </summary>
 [RequireComponent(typeof(iGUI.iGUIElement))]
 public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2>
@@ -57,10 +58,30 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2>
 		new Name2Func("Overdue", PredefinedFilter.Overdue, MarkerElementView.IsDeadline),
 	};
 
+	[SerializeField]
+	private ComplexToggleFilters filters;
+	[SerializeField]
+	private ToggleFiltersController tagsFilter;
+
 	private Name2Func selected;
 	private readonly List<Project.Sheet> selectedSheets = new List<Project.Sheet>();
 	private readonly List<string> selectedTags = new List<string>();
 	private bool blocked;
+
+	void Start()
+	{
+		filters.InitRadioFilters(predefined, 0);
+		filters.radioFilters.OnUserChangedFilter += SelectPredefined;
+		filters.AddFilter(tagsFilter);
+		tagsFilter.SetCaptionKey("Tags");
+		tagsFilter.onSelectedChanged += () =>
+		{
+			var on = tagsFilter.SelectedItems().ConvertAll(t => t.nameStr);
+			foreach (var t in tagsFilter.GetItems())
+				ToggleTag(t.nameStr, on.Contains(t.nameStr));
+		};
+		HandleTagsChanged();
+	}
 
 	public List<Project.Sheet> SelectedSheets
 	{
@@ -146,13 +167,14 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2>
 			OnFilterValueChanged();
 	}
 
-	/// <summary>The project's tags changed: tags that are gone leave the filter.</summary>
+	/// <summary>The project's tags changed: tags that are gone leave the filter, the panel lists those there are.</summary>
 	public void HandleTagsChanged()
 	{
 		List<string> tags = null;
 		vim.Marker.api.GetTags(ref tags);
 		if (selectedTags.RemoveAll(t => !tags.Contains(t)) > 0)
 			OnFilterValueChanged();
+		tagsFilter.Refresh(tags.ConvertAll<IGotName>(t => new StringWrapper(t)));
 	}
 
 	/// <summary>The filter's conditions in words (for reports).</summary>

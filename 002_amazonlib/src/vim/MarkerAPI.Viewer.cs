@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using LitJson;
@@ -368,7 +369,7 @@ namespace vim
 		}
 
 		/// <summary>The cache changed (a synchronisation, another user's operation): the issues shown are read in again,
-		/// new ones added, new comments handed on.</summary>
+		/// new ones added, new comments and tags handed on.</summary>
 		void markersChanged()
 		{
 			if (cache == null)
@@ -378,6 +379,8 @@ namespace vim
 			}
 			var added = new List<Marker>();
 			var comments = new List<KeyValuePair<Marker, List<Marker.Comment>>>();
+			List<string> tagsBefore = null, tagsAfter = null;
+			GetTags(ref tagsBefore);
 			foreach (var s in cache.Markers)
 			{
 				var m = loaded.Find(x => x.GUID.ToString() == s.guid);
@@ -401,6 +404,9 @@ namespace vim
 			var evc = OnMarkerAddedComments;
 			if (evc != null)
 				foreach (var p in comments) evc(p.Key, p.Value);
+			GetTags(ref tagsAfter);
+			if (!tagsBefore.SequenceEqual(tagsAfter))
+				fire(OnTagsChanged);	// the issues brought other tags
 		}
 
 		/// <summary>Writes issues to a file (.vimmrk: JSON; BCF: a zip with a markup.bcf per topic), or, made without a path,

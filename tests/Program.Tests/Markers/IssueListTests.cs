@@ -8,7 +8,8 @@ namespace Program.Tests.Markers
 {
 	// The issue tracker on a cloud project's issues held by the stand-in (opened as opening a cloud project does:
 	// Markers2.OpenProject; a cloud project's own sync stops at the service here, README): the list lists them, the
-	// filter's text narrows it, and a status picked in the issue's info is what the stand-in then holds.
+	// filter's text and the filters panel's rows narrow it, and a status picked in the info of the issue whose row is
+	// clicked is what the stand-in then holds.
 	[Collection("PlayerLoop")]
 	public class IssueListTests
 	{
@@ -18,10 +19,10 @@ namespace Program.Tests.Markers
 		}
 
 		// an issue the stand-in holds, as marker/add keeps it
-		internal static void Hold(CloudStart start, string bucket, int id, string title, string reporter)
+		internal static void Hold(CloudStart start, string bucket, int id, string title, string reporter, params string[] tags)
 		{
 			var issue = new vim.Marker(reporter, new vim.Marker.CameraTransform(new vim.Marker.Vector3(id, 0, 0), new vim.Marker.Vector3(0, 0, 1), new vim.Marker.Vector3(0, 1, 0), 60),
-				null, null, null, null, null, null) { Title = title };
+				null, null, null, null, null, null) { Title = title, Tags = new System.Collections.Generic.List<string>(tags) };
 			start.Cloud.Store.UpdateRecords("markers", records =>
 			{
 				var r = LitJson.JsonMapper.ToObject(vim.SMarker.ToJson(issue.data, true, true));
@@ -34,13 +35,21 @@ namespace Program.Tests.Markers
 			});
 		}
 
+		// a row of a list of toggles (a filter, a tag) clicked
+		static void Tap(object row, string toggle)
+		{
+			var area = ((iGUIToggleButtonController)CloudStart.Get(row, toggle)).area;
+			area.clickCallback(area);
+			PlayerLoopHost.Run(2);
+		}
+
 		[Fact]
 		public void TheTrackerListsTheCloudsIssuesFiltersThemAndAStatusChangeReachesTheCloud()
 		{
 			using (var start = new CloudStart())
 			{
 				string bucket = "p-school-" + Guid.NewGuid().ToString("N");
-				Hold(start, bucket, 1, "Leak in the roof", "ann@example.org");
+				Hold(start, bucket, 1, "Leak in the roof", "ann@example.org", "roof");
 				Hold(start, bucket, 2, "Crack in the wall", "bo@example.org");
 				start.StartViewer();
 				CloudStart.LogIn("bo@example.org", "secret");
@@ -70,9 +79,26 @@ namespace Program.Tests.Markers
 						PlayerLoopHost.Run(2);
 						Assert.Equal(2, list.GetList().Count(m => !m.isFiltered));
 
+						// the filters panel: a predefined filter (reported by me) and a tag picked narrow the list, unpicked widen it
+						CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "filtersButton"), "clickerOn"));
+						var complex = CloudStart.Get(guiMarkers.markerFilters, "filters");
+						var radios = (System.Collections.IList)CloudStart.Get(CloudStart.Get(complex, "radioFilters"), "radioFilters");
+						Func<string[]> listed = () => list.GetList().Where(m => !m.isFiltered).Select(m => m.markerComponent.data.Title).ToArray();
+						Tap(radios[(int)MarkerFilers.PredefinedFilter.ReportedByMe], "toggle");
+						Assert.Equal(new[] { "Crack in the wall" }, listed());
+						Tap(radios[(int)MarkerFilers.PredefinedFilter.All], "toggle");
+						Assert.Equal(2, listed().Length);
+						var tags = (System.Collections.IList)CloudStart.Get(CloudStart.Get(guiMarkers.markerFilters, "tagsFilter"), "toggleFilters");
+						var roofTag = tags.Cast<ToggleStrokeButton>().Single(t => t.Text() == "roof");
+						Tap(roofTag, "toggle");
+						Assert.Equal(new[] { "Leak in the roof" }, listed());
+						Tap(roofTag, "toggle");
+						Assert.Equal(2, listed().Length);
+
 						// the roof's row clicked, its info shown, its status field's edit, the "in progress" status picked
 						var roof = list.GetList().Single(m => m.markerComponent.data.Title == "Leak in the roof").markerComponent;
-						aux.Singleton<Markers2>.Instance.MarkerClickedInGUI(roof);
+						var row = (iGUIAreaButton)CloudStart.Get(list.GetList().Single(m => m.markerComponent == roof).view, "area");
+						row.clickCallback(row);
 						CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "infoButton"), "clickerOn"));	// the info panel shown
 						var ge = (MarkerInfoGuiElements)CloudStart.Get(guiMarkers.markerInfo, "ge");
 						CloudStart.Click(CloudStart.Get(ge.status, "editButton"));

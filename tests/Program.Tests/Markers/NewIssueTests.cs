@@ -82,6 +82,41 @@ namespace Program.Tests.Markers
 			}
 		}
 
+		// two new issues made in turn are both in the list and in 3D; a click on the second row selects it and the info
+		// shows its title; the up and down arrows move the selection along the list
+		[Fact]
+		public void TwoNewIssuesAreListedARowClickedIsShownAndTheArrowsMoveAlong()
+		{
+			using (DemoStart.Open())
+			{
+				openNewIssue();
+				enterTitleAndPressDone("Crack over the door");
+				openNewIssue();
+				enterTitleAndPressDone("Stain on the ceiling");
+				var list = aux.Singleton<GUIMarkers>.Instance.markersList;
+				Assert.Equal(new[] { "Crack over the door", "Stain on the ceiling" }, list.GetList().Select(m => m.markerComponent.data.Title).OrderBy(t => t));
+				Assert.All(aux.Singleton<Markers2>.Instance.markers, m => Assert.True(m.gameObj.gameObject.activeInHierarchy));
+
+				PlayerLoopHost.Run(15);
+				var rows = list.GetList().Where(m => m.view != null).OrderBy(m => ((iGUI.iGUIElement)CloudStart.Get(m.view, "area")).positionAndSize.y).ToList();
+				var area = (iGUIAreaButton)CloudStart.Get(rows[1].view, "area");
+				area.clickCallback(area);
+				PlayerLoopHost.Run(2);
+				Assert.Same(rows[1], list.selectedMarker);
+				var title = (MarkerInfoTitle)CloudStart.Get(CloudStart.Get(aux.Singleton<GUIMarkers>.Instance.markerInfo, "ge"), "title");
+				Assert.Equal(rows[1].markerComponent.data.Title, ((iGUI.iGUILabel)CloudStart.Get(title, "text")).label.text);
+
+				foreach (var key in new[] { KeyCode.UpArrow, KeyCode.DownArrow })
+				{
+					Input.HostPress(key);
+					PlayerLoopHost.Run(1);
+					Input.HostRelease(key);
+					PlayerLoopHost.Run(1);
+					Assert.Same(rows[key == KeyCode.UpArrow ? 0 : 1], list.selectedMarker);
+				}
+			}
+		}
+
 		[Fact]
 		public void ARectangleDrawnWithTheMarkupToolbarIsRenderedAndKeptWithTheIssue()
 		{
