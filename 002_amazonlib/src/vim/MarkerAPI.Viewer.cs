@@ -65,7 +65,14 @@ namespace vim
 			loaded.Add(marker);
 			if (comment != null)
 				marker.Comments.Add(comment);
-			Exec(new SMarkerOperation { code = SMarkerOperation.Code.MarkerAdd, in_marker = marker.data }, null);
+			Exec(new SMarkerOperation { code = SMarkerOperation.Code.MarkerAdd, in_marker = marker.data }, (res, done) =>
+			{
+				// the number is the server's
+				if (res != Result.Ok || done.out_marker == null) return;
+				marker.data.id = done.out_marker.id;
+				var ev = OnMarkerChanged;
+				if (ev != null) ev(marker, Marker.Field.NONE);
+			});
 			if (comment != null)
 				cacheOnly(marker, new List<Marker.Comment> { comment });
 		}
@@ -192,6 +199,7 @@ namespace vim
 					var added = new List<Marker.Comment>();
 					foreach (var c in done.out_comments)
 					{
+						if (marker.Comments.Exists(k => k.GUID == new Guid(c.guid))) continue;	// an overlapping sync's
 						// a file's comment keeps its address: its content is downloaded when it is asked for (RequestAttachment)
 						var a = c.type == SMarker.Comment.CommentType.File || c.type == SMarker.Comment.CommentType.Image
 							? new Marker.AttachmentComment(c.author, c.mime_type, 0, c.filename, null, null) { Url = c.url }

@@ -9,10 +9,10 @@ using Xunit;
 
 namespace Program.Tests.Markers
 {
-	// Job 23 through the start with the demo project open in 3D: a clash issue (a file of issues exported with its
-	// clash test) imported with the issue tracker's import button is selected in the tracker, which shows the clash
-	// toolbar; its isolate button isolates the clash and asks the CAD app, through the service, to show the issue's
-	// view: no CAD app is connected here, the service answers so.
+	// Job 23 through the start with the demo project open in 3D: a file of issues that cannot be read is told; a clash
+	// issue (a file of issues exported with its clash test) imported with the issue tracker's import button is selected
+	// in the tracker, which shows the clash toolbar; its isolate button isolates the clash and asks the CAD app, through
+	// the service, to show the issue's view: no CAD app is connected here, the service answers so.
 	[Collection("PlayerLoop")]
 	public class ClashTests
 	{
@@ -23,25 +23,42 @@ namespace Program.Tests.Markers
 			this.service = service;
 		}
 
+		// the tracker toolbar's import button, the file dialog answering with the file
+		static void Import(CloudStart start, string file)
+		{
+			var answers = Path.Combine(start.ViewerFolder, "dialog-answers.txt");
+			File.WriteAllText(answers, file + "\n");
+			Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
+			try
+			{
+				CloudStart.Click(CloudStart.Get(CloudStart.Get(aux.Singleton<IssueTrackerScreen>.Instance, "toolbar"), "importButton"));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
+			}
+		}
+
 		[Fact]
 		public void AnImportedClashShowsTheClashToolbarWhoseButtonsAskTheCadApp()
 		{
 			using (var start = DemoStart.Open())
 			{
+				// a file that is not one of issues is told (its name, the reason) and adds nothing
+				var broken = Path.Combine(start.ViewerFolder, "broken.vimmrk");
+				File.WriteAllText(broken, "[{ \"title\": ");
+				string error = null;
+				Application.LogCallback onLog = (message, stack, type) => { if (type == LogType.Error && message.StartsWith("broken.vimmrk: ")) error = message; };
+				Application.logMessageReceived += onLog;
+				try { Import(start, broken); }
+				finally { Application.logMessageReceived -= onLog; }
+				Assert.NotNull(error);
+				Assert.Empty(aux.Singleton<Markers2>.Instance.markers);
+
 				var clash = new vim.Marker("ann@example.org", null, null, null, null, null, new vim.ClashTest { name = "walls x ducts" }, null) { Title = "Duct through the wall" };
 				var file = Path.Combine(start.ViewerFolder, "clashes.vimmrk");
 				new vim.MarkerAPI.ExportFile(new List<vim.Marker> { clash }, false, file, p => true, r => { });
-				var answers = Path.Combine(start.ViewerFolder, "dialog-answers.txt");
-				File.WriteAllText(answers, file + "\n");
-				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
-				try
-				{
-					CloudStart.Click(CloudStart.Get(CloudStart.Get(aux.Singleton<IssueTrackerScreen>.Instance, "toolbar"), "importButton"));
-				}
-				finally
-				{
-					Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
-				}
+				Import(start, file);
 				Assert.Equal("walls x ducts", aux.Singleton<GUIMarkers>.Instance.selectedVimMarker.clash.name);
 				var toolbar = aux.Singleton<ClashToolbar>.Instance;
 				Assert.True(toolbar.Visible);

@@ -8,8 +8,8 @@ namespace Program.Tests.Markers
 {
 	// The issue tracker on a cloud project's issues held by the stand-in (opened as opening a cloud project does:
 	// Markers2.OpenProject; a cloud project's own sync stops at the service here, README): the list lists them, the
-	// filter's text and the filters panel's rows narrow it, and a status picked in the info of the issue whose row is
-	// clicked is what the stand-in then holds.
+	// filter's text and the filters panel's rows narrow it, a status picked in the info of the issue whose row is
+	// clicked is what the stand-in then holds, and its chat shows another user's comment once.
 	[Collection("PlayerLoop")]
 	public class IssueListTests
 	{
@@ -97,8 +97,22 @@ namespace Program.Tests.Markers
 
 						// the roof's row clicked, its info shown, its status field's edit, the "in progress" status picked
 						var roof = list.GetList().Single(m => m.markerComponent.data.Title == "Leak in the roof").markerComponent;
+						start.Cloud.Store.UpdateRecords("marker_comments", records =>	// ann's comment on it
+						{
+							var r = new LitJson.JsonData();
+							r["project_id"] = bucket;
+							r["issue_uuid"] = roof.data.GUID.ToString();
+							r["uuid"] = Guid.NewGuid().ToString();
+							r["order"] = 0;
+							r["author"] = "ann@example.org";
+							r["type"] = (int)vim.SMarker.Comment.CommentType.Text;
+							r["text"] = "Water on level 2";
+							r["created"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+							return records.Add(r);
+						});
 						var row = (iGUIAreaButton)CloudStart.Get(list.GetList().Single(m => m.markerComponent == roof).view, "area");
 						row.clickCallback(row);
+						row.clickCallback(row);	// again before the first click's comments came
 						CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "infoButton"), "clickerOn"));	// the info panel shown
 						var ge = (MarkerInfoGuiElements)CloudStart.Get(guiMarkers.markerInfo, "ge");
 						CloudStart.Click(CloudStart.Get(ge.status, "editButton"));
@@ -110,6 +124,11 @@ namespace Program.Tests.Markers
 						Assert.Equal(vim.Marker.StatusEnum.wip, roof.data.Status);
 						Assert.True(RunUntil(() => start.Cloud.Store.ReadRecords("markers").Cast<LitJson.JsonData>()
 							.Any(r => (string)r["uuid"] == roof.data.GUID.ToString() && (int)r["status"] == roof.data.data.status)));
+
+						// the chat shown: ann's comment, once
+						CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "chatButton"), "clickerOn"));
+						var shown = ((System.Collections.IList)CloudStart.Get(guiMarkers.markerChat, "visibleChatElements")).Cast<iChatElement>();
+						Assert.Equal(new[] { "Water on level 2" }, shown.SelectMany(e => e.GetComments()).OfType<vim.Marker.TextComment>().Select(c => c.Text));
 					}
 					finally
 					{

@@ -117,6 +117,27 @@ namespace Program.Tests.Markers
 			}
 		}
 
+		// on a cloud project (its synced copy open in 3D) a new issue's row shows the number the cloud gave it
+		[Fact]
+		public void ANewCloudIssuesRowShowsTheNumberTheCloudGave()
+		{
+			var start = Program.Tests.Collaboration.ShareStart.Open();
+			try
+			{
+				openNewIssue();
+				enterTitleAndPressDone("Crack over the door");
+				var issue = aux.Singleton<GUIMarkers>.Instance.markersList.GetList().Single();
+				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => issue.markerComponent.data.Id > 0, 15000));
+				var held = start.Cloud.Store.ReadRecords("markers").Cast<LitJson.JsonData>().Single(r => (string)r["uuid"] == issue.markerComponent.data.GUID.ToString());
+				PlayerLoopHost.Run(15);
+				Assert.Equal("#" + (int)held["id"], ((iGUI.iGUILabel)CloudStart.Get(issue.view, "idLabel")).label.text);
+			}
+			finally
+			{
+				Program.Tests.Collaboration.ShareStart.Quit(start);
+			}
+		}
+
 		[Fact]
 		public void ARectangleDrawnWithTheMarkupToolbarIsRenderedAndKeptWithTheIssue()
 		{

@@ -429,7 +429,7 @@ public class GUIMarkers : MonoBehaviour
 					}
 					else
 					{
-						Marker.api.Import(s);
+						ImportFile(s);
 					}
 
 					Statistics.AddStat(StatActionType.Tool_MarkerImported, "type", isBCF ? "BCF" : "Vimmrk");
@@ -445,6 +445,19 @@ public class GUIMarkers : MonoBehaviour
 		};
 
 		NativeDialogs.OpenSelectFileDialog(callback, availableType, true);
+	}
+
+	// A file of issues that cannot be read is told to the user (its name and the reason), as a failed sheet import is.
+	private static void ImportFile(string path)
+	{
+		try
+		{
+			Marker.api.Import(path);
+		}
+		catch (Exception e)
+		{
+			Trace.Error(string.Format("{0}: {1}", System.IO.Path.GetFileName(path), e.Message));
+		}
 	}
 
 	private void RefreshAllButtons()
