@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using LitJson;
@@ -64,7 +65,14 @@ namespace vim
 			loaded.Add(marker);
 			if (comment != null)
 				marker.Comments.Add(comment);
-			Exec(new SMarkerOperation { code = SMarkerOperation.Code.MarkerAdd, in_marker = marker.data }, null);
+			Exec(new SMarkerOperation { code = SMarkerOperation.Code.MarkerAdd, in_marker = marker.data }, (res, done) =>
+			{
+				// the issue's number is the server's
+				if (res != Result.Ok || done.out_marker == null) return;
+				marker.data.id = done.out_marker.id;
+				var ev = OnMarkerChanged;
+				if (ev != null) ev(marker, Marker.Field.NONE);
+			});
 			if (comment != null)
 				cacheOnly(marker, new List<Marker.Comment> { comment });
 		}
@@ -191,6 +199,7 @@ namespace vim
 					var added = new List<Marker.Comment>();
 					foreach (var c in done.out_comments)
 					{
+						if (marker.Comments.Exists(k => k.GUID == new Guid(c.guid))) continue;	// an overlapping sync's
 						// a file's comment keeps its address: its content is downloaded when it is asked for (RequestAttachment)
 						var a = c.type == SMarker.Comment.CommentType.File || c.type == SMarker.Comment.CommentType.Image
 							? new Marker.AttachmentComment(c.author, c.mime_type, 0, c.filename, null, null) { Url = c.url }
@@ -368,7 +377,7 @@ namespace vim
 		}
 
 		/// <summary>The cache changed (a synchronisation, another user's operation): the issues shown are read in again,
-		/// new ones added, new comments handed on.</summary>
+		/// new ones added, new comments and tags handed on.</summary>
 		void markersChanged()
 		{
 			if (cache == null)
@@ -378,6 +387,8 @@ namespace vim
 			}
 			var added = new List<Marker>();
 			var comments = new List<KeyValuePair<Marker, List<Marker.Comment>>>();
+			List<string> tagsBefore = null, tagsAfter = null;
+			GetTags(ref tagsBefore);
 			foreach (var s in cache.Markers)
 			{
 				var m = loaded.Find(x => x.GUID.ToString() == s.guid);
@@ -401,6 +412,9 @@ namespace vim
 			var evc = OnMarkerAddedComments;
 			if (evc != null)
 				foreach (var p in comments) evc(p.Key, p.Value);
+			GetTags(ref tagsAfter);
+			if (!tagsBefore.SequenceEqual(tagsAfter))
+				fire(OnTagsChanged);	// the issues brought other tags
 		}
 
 		/// <summary>Writes issues to a file (.vimmrk: JSON; BCF: a zip with a markup.bcf per topic), or, made without a path,
