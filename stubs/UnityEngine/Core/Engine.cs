@@ -200,9 +200,11 @@ namespace UnityEngine
 			{ "Jump", new[] { KeyCode.Space } }, { "Submit", new[] { KeyCode.Return, KeyCode.KeypadEnter } }, { "Cancel", new[] { KeyCode.Escape } },
 		};
 		static readonly Dictionary<string, KeyCode[][]> keyAxes = new Dictionary<string, KeyCode[][]>();
-		static Vector3 mouseDelta, lastMousePosition;
+		static Vector3 mouseDelta, lastMousePosition, pointer;
+		static bool pointerPlaced;
 		static string typed = "";
-		public static Vector3 mousePosition { get; set; }
+		// the pointer's position; the first the host gives is where the pointer is, no move
+		public static Vector3 mousePosition { get { return pointer; } set { if (!pointerPlaced) lastMousePosition = value; pointerPlaced = true; pointer = value; } }
 		public static Vector2 mouseScrollDelta { get; set; }
 		public static Touch[] touches { get; set; } = new Touch[0];
 		public static int touchCount { get { return touches.Length; } }
@@ -272,7 +274,7 @@ namespace UnityEngine
 			inputString = typed; typed = "";
 			mouseDelta = mousePosition - lastMousePosition; lastMousePosition = mousePosition;
 		}
-		internal static void Reset() { held.Clear(); cur.Clear(); prev.Clear(); queuedDown.Clear(); queuedUp.Clear(); down.Clear(); up.Clear(); axes.Clear(); typed = inputString = ""; mousePosition = mouseDelta = lastMousePosition = Vector3.zero; mouseScrollDelta = Vector2.zero; touches = new Touch[0]; }
+		internal static void Reset() { held.Clear(); cur.Clear(); prev.Clear(); queuedDown.Clear(); queuedUp.Clear(); down.Clear(); up.Clear(); axes.Clear(); typed = inputString = ""; mousePosition = mouseDelta = lastMousePosition = Vector3.zero; pointerPlaced = false; mouseScrollDelta = Vector2.zero; touches = new Touch[0]; }
 	}
 
 	// Kept in a text file (one "type<TAB>key<TAB>value" a line, escaped) under persistentDataPath; written by Save and at quit.

@@ -112,19 +112,37 @@ namespace Program.Tests.Scene
 			}
 		}
 
+		// The failed open asks on the progress screen (its user interaction: the failure, naming the file); the user's
+		// answer ends the load with no scene (the code's view of a project without one), and the 3D button tries again.
 		[Fact]
-		public void AProjectWhoseSceneFileIsMissingTellsWhichFile()
+		public void AProjectWhoseSceneFileIsMissingTellsWhichFileAndTheAnswerEndsTheLoad()
 		{
 			using (var start = new SceneStart())
 			{
 				var scene = Path.Combine(Path.GetDirectoryName(start.DemoProject), "demo", ".scene", "viewer", "scene");
-				File.Delete(scene);
+				File.Move(scene, scene + ".away");
 				OpenInto3d(start, start.DemoProject);
 				var progress = UnityEngine.Object.FindObjectOfType<ui.screens.ProgressScreenController>();
-				var information = (ui.common.Element)SceneStart.Get(progress, "information");
-				Assert.True(SceneStart.RunUntil(() => information.Title != null && information.Title.Contains("Could not find file")), information.Title);
-				Assert.Contains(scene, information.Title);
-				Assert.Null(SceneBuilder2.Instance == null ? null : (object)SceneBuilder2.Instance.GetSceneDef());
+				var ask = (ui.common.UserInteractionController)SceneStart.Get(progress, "userInteraction");
+				var message = (ui.common.Element)SceneStart.Get(ask, "messageElement");
+				Assert.True(SceneStart.RunUntil(() => ask.DoesSomethingHappen), SceneStart.State);
+				Assert.Contains("Could not find file", message.Title);
+				Assert.Contains(scene, message.Title);
+				Assert.Equal("PROGRESS_SCREEN", SceneStart.State);
+				PlayerLoopHost.Run(20);
+				Assert.Equal("PROGRESS_SCREEN", SceneStart.State);
+
+				((ui.common.Element)SceneStart.Get(ask, "cancelElement")).FireOnClick();
+				// the code's way for a project with no scene: the scene screen with the issue tracker open
+				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SCENE_SCREEN"), SceneStart.State);
+				Assert.False(ask.DoesSomethingHappen);
+				Assert.Null(SceneBuilder2.Instance);
+				Assert.True(aux.Singleton<IssueTrackerScreen>.Instance.Visible);
+
+				File.Move(scene + ".away", scene);
+				Press3d();
+				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SELECT_NAVIGATION_MODE_SCREEN"), SceneStart.State);
+				Assert.True(SceneBuilder2.Instance.IsSceneLoaded);
 			}
 		}
 
@@ -182,9 +200,12 @@ namespace Program.Tests.Scene
 				// 20 x 0.1 (the mouse axis) x the camera's sensitivity x the user's mouse sensitivity degrees, smoothly
 				// (it stops smoothing within 5.1 degrees: a quaternion dot of 0.999)
 				float target = 20 * 0.1f * camera.inputSettings.sensitivityX * SettingsService.Instance.CurrentSettings.MouseSensitivity;
+				// (the pointer first seen at the screen's centre is no move)
 				float yaw = rig.eulerAngles.y;
+				Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2, 0);
 				Input.HostPress(KeyCode.Mouse1);
 				PlayerLoopHost.Run(2);
+				Assert.Equal(yaw, rig.eulerAngles.y);
 				Input.mousePosition += new Vector3(20, 0, 0);
 				PlayerLoopHost.Run(60);
 				Input.HostRelease(KeyCode.Mouse1);

@@ -9,7 +9,8 @@ namespace ui.screens
 	/// <summary>
 	/// The progress screen: runs the queued long operations (ProgressScreen.Run) one after the other, a step a
 	/// frame, showing their name, information and progress; shown while one runs. A failed step asks the user
-	/// whether to go on.
+	/// whether to go on: its question, and the errors and questions of aux.Trace while it shows, in its user
+	/// interaction, whose answer goes to the running operation.
 	/// </summary>
 	public sealed class ProgressScreenController : ui.common.Screen
 	{
@@ -19,6 +20,8 @@ namespace ui.screens
 		private Element information;
 		[SerializeField]
 		private Element progress;
+		[SerializeField]
+		private UserInteractionController userInteraction;
 
 		private readonly Queue<@async.EnumerableProcess> queue = new Queue<@async.EnumerableProcess>();
 		private @async.EnumerableProcess current;
@@ -29,6 +32,18 @@ namespace ui.screens
 			get { return Singleton<ProgressScreenController>.Instance; }
 		}
 
+		protected override void Awake()
+		{
+			base.Awake();
+			userInteraction.Initialize();
+			userInteraction.OnUserMadeDicision += (decision, action) =>
+			{
+				if (current != null)
+					current.ProvideUserDecision(decision, action);
+				asked = false;
+			};
+		}
+
 		public override bool Minimized
 		{
 			get { return OriginalState; }
@@ -37,6 +52,10 @@ namespace ui.screens
 				if (OriginalState == value)
 					return;
 				OriginalState = value;
+				if (OriginalState)
+					userInteraction.Reset();
+				else
+					userInteraction.Subscribe();
 				if (!OriginalState)
 					Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.PROGRESS_SCREEN;
 				else if (Singleton<FeaturesController>.Instance.CurrentState == ScreensEnum.PROGRESS_SCREEN)
@@ -72,13 +91,7 @@ namespace ui.screens
 			if (current.IsWaitingForDecision && !asked)
 			{
 				asked = true;
-				var process = current;
-				Trace.Confirmation(process.Information, UserText.Continue, UserText.Cancel, ok =>
-				{
-					process.ProvideUserDecision(ok ? MessageBoxWindow.UserDecisionEnum.Ok : MessageBoxWindow.UserDecisionEnum.Cancel, null);
-					asked = false;
-					return true;
-				});
+				Trace.Confirmation(current.Information, UserText.Continue, UserText.Cancel);
 			}
 
 			if (!current.IsFinished)
