@@ -70,9 +70,9 @@ static class DemoProject
 				p.Prj4_UpdateContent(BlobName, Path.Combine(tmp, "scene.bin"), vib.db.ContentType.VIEWER_SCENE);
 				p.Prj4_UpdateContent(SceneDefName, Path.Combine(tmp, "scene"), vib.db.ContentType.VIEWER_SCENE_DEF);
 				p.Prj4_UpdateContent(PropsName, Path.Combine(tmp, "props.db"), vib.db.ContentType.VIEWER_PROPERTIES);
-				// the home view point: in front of the building's west side, at eye height, looking east at it
+				// the home view point (a saved view, as the view points panel lists them): in front of the building's west side, at eye height, looking east at it
 				var camera = new CameraTransform { position = new vim.Vector3(-12, 1.7f, 0), forward = new vim.Vector3(1, 0, 0), up = new vim.Vector3(0, 1, 0) };
-				p.Prj4_HomeViewPoint = p.Prj4_AddUserViewPoint(new List<string> { "Home" }, new SViewPoint { guid = "demo-home", name = "Home", camera = camera });
+				p.Prj4_HomeViewPoint = p.Prj4_AddUserViewPoint(new List<string> { "Home" }, new SViewPoint { guid = "demo-home", name = "Home", camera = camera, viewType = SViewPoint.ViewType.snapshot });
 			}
 			Console.WriteLine("demo project written: " + folder);
 			return 0;

@@ -154,6 +154,8 @@ namespace iGUI
 		[NonSerialized] public iGUIEventCallback afterDrawCallback;
 
 		protected virtual void Awake() { instance = this; }
+		// The scene's elements are initialized (their actions too) before the first frame, shown or not.
+		protected virtual void Start() { foreach (var el in GetComponentsInChildren<iGUIElement>(true)) el.init(); }
 		protected virtual void OnDestroy() { if (instance == this) instance = null; }
 		/// <summary>Lays the whole GUI out again (after the screen's resolution changed).</summary>
 		public void refresh() { refreshRect(); }

@@ -175,7 +175,7 @@ namespace iGUI
 		}
 		public void triggerEvent(string name) { executeEvent(name); }
 
-		protected void init()
+		protected internal void init()
 		{
 			if (initialized) return;
 			initialized = true;

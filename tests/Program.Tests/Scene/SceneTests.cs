@@ -146,6 +146,49 @@ namespace Program.Tests.Scene
 			}
 		}
 
+		// The Revit mode (job 10): the navigation manager takes the mouse buttons held as the camera's way of moving: a
+		// middle drag pans the view (the rig moves against the drag, it does not turn), Shift and a right drag turns it.
+		[Fact]
+		public void InTheRevitModeAMiddleDragPansAndAShiftRightDragTurns()
+		{
+			using (var start = new SceneStart())
+			{
+				OpenInto3d(start, start.DemoProject);
+				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SELECT_NAVIGATION_MODE_SCREEN"), SceneStart.State);
+				var screen = UnityEngine.Object.FindObjectOfType<ui.screens.SelectNavigationModeScreen>();
+				var items = (ui.common.RadioGroupItem[])SceneStart.Get(SceneStart.Get(screen, "navigationModeRadioGroup"), "items");
+				items[(int)settings.NavigationModeEnum.Revit].holder.FireOnClick();
+				((ui.common.Area)SceneStart.Get(screen, "nextButton")).FireOnClick();
+				Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2, 0);
+				PlayerLoopHost.Run(2);
+				Assert.Equal("SCENE_SCREEN", SceneStart.State);
+
+				var rig = SceneStart.Rig;
+				var right = aux.UnityHelpers.Camera3d.transform.right;
+				var before = rig.position;
+				float yaw = rig.eulerAngles.y;
+				Drag(KeyCode.Mouse2, new Vector3(40, 0, 0));
+				var moved = rig.position - before;
+				Assert.True(Vector3.Dot(moved, right) < -0.1f, moved.ToString());
+				Assert.Equal(yaw, rig.eulerAngles.y, 3);
+
+				Input.HostPress(KeyCode.LeftShift);
+				Drag(KeyCode.Mouse1, new Vector3(40, 0, 0));
+				Input.HostRelease(KeyCode.LeftShift);
+				Assert.True(Mathf.DeltaAngle(yaw, rig.eulerAngles.y) > 1f, rig.eulerAngles.ToString());
+			}
+		}
+
+		static void Drag(KeyCode button, Vector3 by)
+		{
+			Input.HostPress(button);
+			PlayerLoopHost.Run(2);
+			Input.mousePosition += by;
+			PlayerLoopHost.Run(30);
+			Input.HostRelease(button);
+			PlayerLoopHost.Run(2);
+		}
+
 		[Fact]
 		public void TheNavigationModePickedMovesAndTurnsTheCameraWithKeysAndMouse()
 		{

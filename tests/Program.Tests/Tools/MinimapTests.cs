@@ -10,8 +10,30 @@ namespace Program.Tests.Tools
 	[Collection("PlayerLoop")]
 	public class MinimapTests
 	{
+		static void Press(KeyCode key)
+		{
+			Input.HostPress(key);
+			PlayerLoopHost.QueueEvent(new Event { type = EventType.KeyDown, keyCode = key });
+			PlayerLoopHost.Run(1);
+			Input.HostRelease(key);
+			PlayerLoopHost.Run(1);
+		}
+
+		// A click of the left button at a point of the screen (pixels, y up), as the GUI event and the mouse give it.
+		static void ClickAt(Vector2 at)
+		{
+			Input.mousePosition = at;
+			PlayerLoopHost.QueueEvent(new Event { type = EventType.MouseDown, button = 0, mousePosition = new Vector2(at.x, Screen.height - at.y) });
+			Input.HostPress(KeyCode.Mouse0);
+			PlayerLoopHost.Run(1);
+			Input.HostRelease(KeyCode.Mouse0);
+			PlayerLoopHost.Run(1);
+		}
+
+		// The map is left by its own button, by Escape, and by a double click on the map, which moves the camera to the
+		// place clicked (at the camera's height).
 		[Fact]
-		public void TheMapButtonOpensTheMinimapOverTheDemoScene()
+		public void TheMapButtonOpensTheMinimapWhichItsButtonEscapeOrADoubleClickLeave()
 		{
 			using (DemoStart.Open())
 			{
@@ -20,14 +42,29 @@ namespace Program.Tests.Tools
 				var minimap = CloudStart.Instance("iGUIMinimap");
 
 				DemoStart.Click("ui.screens.MainToolbar", "mapMode");
-
 				Assert.Equal("MAP_SCREEN", CloudStart.State);
 				Assert.False((bool)CloudStart.Get(minimap, "Minimized"));
-
-				aux.Singleton<application.logic.FeaturesController>.Instance.RevertState();
-				UnityEngine.PlayerLoopHost.Run(5);
+				DemoStart.Click("iGUIMinimap", "minimizeButton");
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
 				Assert.True((bool)CloudStart.Get(minimap, "Minimized"));
+
+				DemoStart.Click("ui.screens.MainToolbar", "mapMode");
+				Assert.Equal("MAP_SCREEN", CloudStart.State);
+				Press(KeyCode.Escape);
+				PlayerLoopHost.Run(5);
+				Assert.Equal("SCENE_SCREEN", CloudStart.State);
+
+				var rig = GameObject.Find("InteractiveCamera").transform;
+				var before = rig.position;
+				DemoStart.Click("ui.screens.MainToolbar", "mapMode");
+				Assert.Equal("MAP_SCREEN", CloudStart.State);
+				var at = new Vector2(Screen.width / 2 - 150, Screen.height / 2);
+				ClickAt(at);
+				ClickAt(at);
+				PlayerLoopHost.Run(5);
+				Assert.Equal("SCENE_SCREEN", CloudStart.State);
+				Assert.True(Vector3.Distance(rig.position, before) > 1f, rig.position + " from " + before);
+				Assert.Equal(before.y, rig.position.y, 2);
 			}
 		}
 
@@ -58,6 +95,13 @@ namespace Program.Tests.Tools
 				Assert.True(camera.orthographicSize < size, camera.orthographicSize + " after " + size);
 				((iGUI.iGUIButton)CloudStart.Get(minimap, "zoomOutButton")).click();
 				Assert.Equal(size, camera.orthographicSize);
+
+				// the panel's toggle closes and opens it
+				var toggle = (iGUI.iGUIButton)CloudStart.Get(minimap, "panelToggle");
+				toggle.click();
+				Assert.False(((iGUIMinimap)minimap).IsRightPanelOpen());
+				toggle.click();
+				Assert.True(((iGUIMinimap)minimap).IsRightPanelOpen());
 			}
 		}
 	}

@@ -12,6 +12,29 @@ namespace Program.Tests.Tools
 	[Collection("PlayerLoop")]
 	public class ViewPointsTests
 	{
+		// The toolbar's home button flies the camera to the project's home view point (the demo's: at eye height before
+		// the building's west side, looking east).
+		[Fact]
+		public void TheHomeButtonFliesToTheProjectsHomeViewPoint()
+		{
+			using (DemoStart.Open())
+			{
+				var camera = aux.UnityHelpers.Camera3d.transform;
+				var home = camera.position;
+				Input.HostPress(KeyCode.W);
+				PlayerLoopHost.Run(10);
+				Input.HostRelease(KeyCode.W);
+				PlayerLoopHost.Run(2);
+				Assert.True((camera.position - home).magnitude > 0.5f);
+				Assert.Equal("demo-home", ((ui.panel.ViewPointsPanel)CloudStart.Instance("ui.panel.ViewPointsPanel")).HomeViewPoint.GUID);
+
+				DemoStart.Click("ui.screens.MainToolbar", "home");
+				PlayerLoopHost.Run(120);
+				Assert.True((camera.position - new Vector3(-12, 1.7f, 0)).magnitude < 0.01f, camera.position.ToString());
+				Assert.True(Vector3.Angle(camera.forward, Vector3.right) < 0.1f, camera.forward.ToString());
+			}
+		}
+
 		[Fact]
 		public void AViewPointSavedIsListedRenamedFoundAndFliesTheCameraBack()
 		{
@@ -29,7 +52,7 @@ namespace Program.Tests.Tools
 				var saved = camera.position;
 				CloudStart.Click(CloudStart.Get(panel, "addViewPoint"));
 
-				var models = ((System.Collections.Generic.IDictionary<string, ui.panel.ViewPointModel>)CloudStart.Get(panel, "viewPoints")).Values.ToArray();
+				var models = ((System.Collections.Generic.IDictionary<string, ui.panel.ViewPointModel>)CloudStart.Get(panel, "viewPoints")).Values.Where(m => !m.IsHome).ToArray();
 				Assert.Single(models);
 				var model = models[0];
 				Assert.NotNull(model.PViewPoint);
@@ -42,8 +65,7 @@ namespace Program.Tests.Tools
 				title.unFocus();
 				PlayerLoopHost.Run(2);
 				Assert.Equal("Entrance", model.Name);
-				// the project holds it under its new name, at the camera's place (beside the demo's home view, a view
-				// of another type that the panel leaves out)
+				// the project holds it under its new name, at the camera's place
 				var stored = ProjectOpener.Instance.LoadedProject.Prj4_GetViewPoints().Single(v => v.UUID == model.GUID);
 				Assert.Equal("Entrance", stored.sViewPoint.name);
 				Assert.True((new Vector3((float)stored.sViewPoint.camera.position.x, (float)stored.sViewPoint.camera.position.y, (float)stored.sViewPoint.camera.position.z) - saved).magnitude < 0.01f);

@@ -7,7 +7,7 @@ using Vector2 = UnityEngine.Vector2;
 using aux;
 
 // The minimap's screen (MAP_SCREEN): zoom buttons, the grid, rooms and eye level toggles, and the right panel with
-// the project's levels ("Current" = the camera's height). MinimapController opens and closes it and listens to it;
+// the project's levels ("Current" = the camera's height) with its toggle, and the button that leaves the map. MinimapController opens and closes it and listens to it;
 // MapGrid and MapRooms put their labels into its label containers.
 public class iGUIMinimap : ui.common.Screen
 {
@@ -28,6 +28,7 @@ public class iGUIMinimap : ui.common.Screen
     [SerializeField] iGUIToggleButtonExtented roomsToggle;
     [SerializeField] iGUIToggleButtonExtented eyeLevelToggle;
     [SerializeField] iGUIToggleButton panelToggle;
+    [SerializeField] ui.common.Area minimizeButton;	// leaves the map (the scene gives it a hot key)
 
     [SerializeField] iGUIContainer rightPanel;
     [SerializeField] iGUIContainer levelsList;
@@ -51,6 +52,10 @@ public class iGUIMinimap : ui.common.Screen
         eyeLevelToggle.clickCallback += (caller) => {
             if (eyeLevelOffsetChanged != null)
                 eyeLevelOffsetChanged();
+        };
+        minimizeButton.clickCallback += () => {
+            if (Singleton<application.logic.FeaturesController>.Instance.CurrentState == application.logic.ScreensEnum.MAP_SCREEN)
+                Singleton<application.logic.FeaturesController>.Instance.RevertState();
         };
         currentLevel.VisibilityButtonClicked += (element) => {
             if (SelectCurrentLevelButtonClicked != null)
