@@ -26,6 +26,13 @@ namespace Program.Tests.Viewer
 				RemoveViewerHandlers(field, vim.Marker.api);
 			foreach (var field in typeof(vib.Project).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
 				RemoveViewerHandlers(field, null);
+			// nor the project the last start was given to open (the startup settings are static: a failed open of its
+			// project, gone with its folder, would now ask on the progress screen)
+			config.StartupSettings.ProjectToOpen = null;
+			config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.None;
+			// nor the navigation sub-mode (and its handlers) that NavigationManager keeps static
+			foreach (var field in typeof(NavigationManager).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+				field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
 		}
 
 		static void RemoveViewerHandlers(FieldInfo field, object target)

@@ -6,9 +6,9 @@ using vim;
 using Vector2 = UnityEngine.Vector2;
 using aux;
 
-// The minimap's screen (MAP_SCREEN): zoom buttons, the grid, rooms and eye level toggles, and the right panel with
-// the project's levels ("Current" = the camera's height) with its toggle, and the button that leaves the map. MinimapController opens and closes it and listens to it;
-// MapGrid and MapRooms put their labels into its label containers.
+// The minimap's screen (MAP_SCREEN): zoom buttons, the grid, rooms and eye level toggles, the right panel with
+// the project's levels ("Current" = the camera's height) and its toggle, and the button that leaves the map.
+// MinimapController opens and closes it and listens to it; MapGrid and MapRooms put their labels into its label containers.
 public class iGUIMinimap : ui.common.Screen
 {
     public event Action ZoomIn;
