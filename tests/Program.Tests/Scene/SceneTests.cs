@@ -158,10 +158,12 @@ namespace Program.Tests.Scene
 				var screen = UnityEngine.Object.FindObjectOfType<ui.screens.SelectNavigationModeScreen>();
 				var items = (ui.common.RadioGroupItem[])SceneStart.Get(SceneStart.Get(screen, "navigationModeRadioGroup"), "items");
 				items[(int)settings.NavigationModeEnum.Revit].holder.FireOnClick();
+				PlayerLoopHost.Run(1);
 				((ui.common.Area)SceneStart.Get(screen, "nextButton")).FireOnClick();
 				Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2, 0);
 				PlayerLoopHost.Run(2);
 				Assert.Equal("SCENE_SCREEN", SceneStart.State);
+				Assert.Equal(settings.NavigationModeEnum.Revit, SettingsService.Instance.CurrentSettings.NavigationMode);
 
 				var rig = SceneStart.Rig;
 				var right = aux.UnityHelpers.Camera3d.transform.right;

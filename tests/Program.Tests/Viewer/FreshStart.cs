@@ -26,10 +26,8 @@ namespace Program.Tests.Viewer
 				RemoveViewerHandlers(field, vim.Marker.api);
 			foreach (var field in typeof(vib.Project).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
 				RemoveViewerHandlers(field, null);
-			// nor the project the last start was given to open (the startup settings are static: a failed open of its
-			// project, gone with its folder, would now ask on the progress screen)
-			config.StartupSettings.ProjectToOpen = null;
-			config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.None;
+			// nor the frame a text field last had the keyboard at (UIHelper keeps it static; the frames count from 0 again)
+			typeof(UIHelper).GetField("lastInputFieldFocusFrame", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, int.MinValue);
 			// nor the navigation sub-mode (and its handlers) that NavigationManager keeps static
 			foreach (var field in typeof(NavigationManager).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
 				field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
