@@ -187,21 +187,28 @@ namespace Cloud
 			return data;
 		}
 
-		/// <summary>The owner archives a project (it stays listed, archived).</summary>
-		[Api("project/archive")]
-		static JsonData Archive(Call call)
+		/// <summary>Changes (apply: the records, the project) a project the account sees in projects.json where the account
+		/// is its owner (byOwner) or is not (!byOwner), else the cloud's "access denied" (denied); the project's id.</summary>
+		static string change(Call call, bool byOwner, string denied, Action<JsonData, JsonData> apply)
 		{
 			var account = call.User;
 			string id = call.Require("project_id");
 			call.Store.UpdateRecords("projects", records =>
 			{
 				var r = visible(records, id, account);
-				if (owner(r) != account.Id)
-					throw new ApiException(amazon.lib.Result.AccessDenied, "only the owner archives a project");
-				r["archived"] = true;
+				if ((owner(r) == account.Id) != byOwner)
+					throw new ApiException(amazon.lib.Result.AccessDenied, denied);
+				apply(records, r);
 				return r;
 			});
-			CloudServer.Log("project archived: " + id);
+			return id;
+		}
+
+		/// <summary>The owner archives a project (it stays listed, archived).</summary>
+		[Api("project/archive")]
+		static JsonData Archive(Call call)
+		{
+			CloudServer.Log("project archived: " + change(call, true, "only the owner archives a project", (records, r) => r["archived"] = true));
 			return null;
 		}
 
@@ -209,13 +216,8 @@ namespace Cloud
 		[Api("project/remove")]
 		static JsonData Remove(Call call)
 		{
-			var account = call.User;
-			string id = call.Require("project_id");
-			call.Store.UpdateRecords("projects", records =>
+			CloudServer.Log("project removed: " + change(call, true, "only the owner removes a project", (records, r) =>
 			{
-				var r = visible(records, id, account);
-				if (owner(r) != account.Id)
-					throw new ApiException(amazon.lib.Result.AccessDenied, "only the owner removes a project");
 				var kept = new JsonData();
 				kept.SetJsonType(JsonType.Array);
 				foreach (JsonData other in records)
@@ -224,9 +226,7 @@ namespace Cloud
 				records.Clear();
 				foreach (JsonData other in kept)
 					records.Add(other);
-				return r;
-			});
-			CloudServer.Log("project removed: " + id);
+			}));
 			return null;
 		}
 
@@ -235,21 +235,15 @@ namespace Cloud
 		static JsonData Unsubscribe(Call call)
 		{
 			var account = call.User;
-			string id = call.Require("project_id");
-			call.Store.UpdateRecords("projects", records =>
+			CloudServer.Log("project left: " + change(call, false, "the owner cannot leave the project", (records, r) =>
 			{
-				var r = visible(records, id, account);
-				if (owner(r) == account.Id)
-					throw new ApiException(amazon.lib.Result.AccessDenied, "the owner cannot leave the project");
 				var members = new JsonData();
 				members.SetJsonType(JsonType.Array);
 				foreach (JsonData m in r["members"])
 					if ((int)m != account.Id)
 						members.Add((int)m);
 				r["members"] = members;
-				return r;
-			});
-			CloudServer.Log("project left: " + id + " by " + account.Email);
+			}) + " by " + account.Email);
 			return null;
 		}
 	}
