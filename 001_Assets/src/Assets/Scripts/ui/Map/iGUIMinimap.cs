@@ -53,10 +53,7 @@ public class iGUIMinimap : ui.common.Screen
             if (eyeLevelOffsetChanged != null)
                 eyeLevelOffsetChanged();
         };
-        minimizeButton.clickCallback += () => {
-            if (Singleton<application.logic.FeaturesController>.Instance.CurrentState == application.logic.ScreensEnum.MAP_SCREEN)
-                Singleton<application.logic.FeaturesController>.Instance.RevertState();
-        };
+        minimizeButton.clickCallback += () => minimizeButton.GetComponent<iGUIActionMinimizeMinimap>().act(null);	// its action leaves the map
         currentLevel.VisibilityButtonClicked += (element) => {
             if (SelectCurrentLevelButtonClicked != null)
                 SelectCurrentLevelButtonClicked();
