@@ -255,7 +255,10 @@ namespace vib
 				home_viewpoint_uuid = parent == null ? null : parent.home_viewpoint_uuid,
 			};
 			lock (db4)
+			{
 				db4.Insert(branch);
+				db4.Insert(new db.ViewRow { project_rev_id = branch.id });	// its main view (view_id 0), which a commit looks for
+			}
 			if (copyRevisionFiles)
 			{
 				branch.branch_folder = "branch_" + branch.id;

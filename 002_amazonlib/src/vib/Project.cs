@@ -103,10 +103,10 @@ namespace vib
 			}
 		}
 
-		// the project file: one holder may write it (the others may only read it while it is held)
+		// the project file: open by any number of holders, readers and writers (the library opens a project again while it is open)
 		static FileStream openFile(string path, FileMode mode, FileAccess access)
 		{
-			return new FileStream(path, mode, access, access == FileAccess.Read ? FileShare.ReadWrite : FileShare.Read);
+			return new FileStream(path, mode, access, FileShare.ReadWrite);
 		}
 
 		// creates an empty project file at path (replacing one that is there)

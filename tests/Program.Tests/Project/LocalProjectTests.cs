@@ -32,16 +32,15 @@ namespace Program.Tests.Project
 		}
 
 		[Fact]
-		public void ASecondWriterIsRefusedAReaderIsNot()
+		public void AnOpenProjectIsOpenedAgainByAWriterAndAReader()
 		{
 			using (vib.Project.Create(path))
 			{
-				Assert.Null(vib.Project.Open(path, null, false, false));
+				using (var writer = vib.Project.Open(path, null, false, false))
+					Assert.NotNull(writer);
 				using (var reader = vib.Project.Open(path, null, true, false))
 					Assert.NotNull(reader);
 			}
-			using (var again = vib.Project.Open(path, null, false, false))
-				Assert.NotNull(again);
 		}
 	}
 }

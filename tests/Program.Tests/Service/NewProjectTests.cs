@@ -1,6 +1,9 @@
 using System.IO;
 using System.Linq;
 using Program.Tests.Cloud;
+using ui.screens;
+using ui.screens.gallery.mvc;
+using ui.screens.revisions;
 using Xunit;
 
 namespace Program.Tests.Service
@@ -33,6 +36,52 @@ namespace Program.Tests.Service
 				Assert.Equal("Depot", ProjectOpener.Instance.LoadedProject.Title);
 				Assert.True(Directory.Exists(Path.Combine(start.ViewerFolder, "Persistent", "P_Depot")));
 				OpenProjectTests.CloseLoaded();
+			}
+		}
+
+		// Signed in with a licence, the screen's cloud choice: an empty title leaves "create" greyed; a title and
+		// "create" commit the new project: the stand-in holds it with its revision 1 and its files in the storage;
+		// at the next start the gallery lists it among the cloud projects and its show-log lists revision 1.
+		[Fact]
+		public void ANewCloudProjectIsOnTheCloudWithItsRevision()
+		{
+			using (var start = new CloudStart())
+			using (CloudStart.StartStorage(start))
+			{
+				start.Cloud.Store.WriteRecords("licenses", LitJson.JsonMapper.ToObject("[{\"id\": 7, \"name\": \"Studio\", \"members\": [\"bo@example.org\"]}]"));
+				GalleryTests.ForgetProjects();
+				start.StartViewer();
+				GalleryTests.LogIn("bo@example.org", "secret");
+				CloudStart.Click(CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "projectMenuNewProject"));
+				var screen = CloudStart.Instance("ui5.NewProjectScreen");
+				var publishTo = CloudStart.Get(screen, "publishToGroup");
+				publishTo.GetType().GetProperty("SelectedItemId").SetValue(publishTo, 0, null);	// cloud
+				var create = (UnityEngine.UI.Button)CloudStart.Get(screen, "createProjectButton");
+				var name = (UnityEngine.UI.InputField)CloudStart.Get(screen, "projectNameElement");
+				Assert.True(ServiceLinkTests.RunUntil(() => (bool)CloudStart.Get(CloudStart.Get(CloudStart.Get(screen, "licensesController"), "Model"), "IsValid")));
+				Assert.Equal("", name.text);
+				Assert.False(create.interactable);
+				name.text = "Depot";
+				Assert.True(ServiceLinkTests.RunUntil(() => create.interactable));
+				create.onClick.Invoke();
+
+				Assert.True(ServiceLinkTests.RunUntil(() => ProjectOpener.Instance.LoadedProject != null, 30000));
+				var record = start.Cloud.Store.ReadRecords("projects")[0];
+				string id = (string)record["id"];
+				Assert.Equal(new[] { "Depot 1" }, new[] { (string)record["title"] + " " + (int)record["revisions"][0]["number"] });
+				Assert.NotEmpty(Directory.GetFiles(Path.Combine(start.Cloud.Settings.DataFolder, "storage", "projects", id), "*", SearchOption.AllDirectories));
+				OpenProjectTests.CloseLoaded();
+
+				GalleryTests.ForgetProjects();
+				start.StartViewer();
+				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Count > 0));
+				GalleryTests.Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 1);	// cloud
+				Assert.Equal(new[] { "Depot" }, GalleryTests.Shown());
+				ProjectsScreen.Instance.Controller.FocusedItem = GalleryTests.Elements().Single(e => ProjectsScreen.Instance.Controller.HasBeenPassedFilter(e));
+				((ui.common.Area)CloudStart.Get(ProjectsScreen.Instance, "showLog")).FireOnClick();
+				var panel = (RevisionsHistoryPanel)CloudStart.Get(ProjectRevisionsScreen.Instance, "panel");
+				Assert.True(ServiceLinkTests.RunUntil(() => panel.LatestRevision != null));
+				Assert.Equal(1, panel.LatestRevision.Revision);
 			}
 		}
 	}

@@ -108,15 +108,18 @@ namespace amazon.lib
 			return res;
 		}
 
-		/// <summary>The storage user of the current account for a new project (on a licence, or the user's own).</summary>
+		/// <summary>The storage user of the current account for a new project: the cloud makes the project (its title,
+		/// on the licence), whose id the project takes, and answers the storage credentials for it.</summary>
 		internal static ResultInfo CreateUserForNewProject(out User user, vib.Project project, string licenseId)
 		{
-			var res = User.GetUser(out user, false, project.Params.bucketName);
-			if (!res.IsOk || string.IsNullOrEmpty(licenseId))
+			var res = User.GetUser(out user, false, null);
+			if (!res.IsOk)
 				return res;
-			ResultInfo lic;
-			Request(Methods.licenseTeam, out lic, "lid", licenseId, PROJECT_ID_TAG, project.Params.bucketName ?? string.Empty);
-			return lic.IsSucceeded ? res : lic;
+			var data = Request(Methods.projectCreate, out res, "title", project.Title, "lid", licenseId ?? string.Empty);
+			if (!res.IsOk)
+				return res;
+			project.Params.bucketName = data["id"].ToString();
+			return user.UpdateCredentials(user.Token, project.Params.bucketName, data);
 		}
 	}
 }

@@ -23,7 +23,7 @@ namespace amazon.lib
 			PROJECT_SET_PREVIEW, avatarUpload, errorReport, licenseGetTeam, licenseTeam,
 			markerAdd, markerCommentAdd, markerCommentList, markerDelete, markerGet, markerList, markerRead, markerReadComments, markerSync,
 			projectAddContents, projectAddDocumentContents, projectAddDocumentPartContents, projectAddDocumentParts, projectAddDocuments,
-			projectAddMarkerTags, projectAddRevision, projectArchive, projectChangeHomeViewpoint, projectCommit, projectCommitRevision,
+			projectAddMarkerTags, projectAddRevision, projectArchive, projectChangeHomeViewpoint, projectCommit, projectCommitRevision, projectCreate,
 			projectEdit, projectGet, projectGetAccess, projectGetContents, projectGetDocumentContents, projectGetDocumentPartContents,
 			projectGetDocumentParts, projectGetDocuments, projectGetList, projectGetRevisions, projectLock, projectPermissions, projectRemove,
 			projectReportHistorySend, projectReportMembersDelete, projectReportMembersEdit, projectReportMembersGet, projectReportSend,
