@@ -177,6 +177,7 @@ namespace Cloud
 					item["description"] = has(rev, "description") ? (string)rev["description"] : string.Empty;
 					item["project_version"] = "v4.00";
 					item["size"] = has(rev, "size") ? (int)rev["size"] : 0;
+					item["uuid"] = has(rev, "uuid") ? (string)rev["uuid"] : string.Empty;	// a committed revision's (ProjectCommitApi.cs), by which a sync links its rows
 					list.Add(item);
 				}
 			var data = new JsonData();

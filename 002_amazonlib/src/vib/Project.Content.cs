@@ -78,6 +78,9 @@ namespace vib
 				return index >= 0 && index < locations.items.Count ? locations.items[index] : null;
 			}
 
+			// the table of its row, which a new location is written to (a content made with no row: none)
+			internal string table = "content";
+
 			public bool UpdateLocation(int index, vim.ItemLocation location)
 			{
 				if (index < 0)
@@ -86,6 +89,9 @@ namespace vib
 					locations.items.Add(new vim.ItemLocation());
 				locations.items[index] = location;
 				this.location = vim.ItemsLocation.SerializeToBytes(locations);
+				if (project != null && id != 0)
+					lock (project.db4)
+						project.db4.Execute("UPDATE " + table + " SET location = ? WHERE id = ?", this.location, id);
 				return true;
 			}
 
@@ -174,6 +180,7 @@ namespace vib
 			public CadContent(Project project, int id, db.DocumentContentType type, db.DocumentContentSubType subType, byte[] location, db.Responce responce = null)
 				: base(project, id, db.ContentType.Undefined, location, responce)
 			{
+				table = "documentcontent";
 				this.type = type;
 				sub_type = subType;
 			}

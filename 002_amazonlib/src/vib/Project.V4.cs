@@ -16,7 +16,7 @@ namespace vib
 		public bool cureMode;
 
 		[Flags]
-		public enum ContentLocationFlags { none = 0, cloud = 1, local = 2 }
+		public enum ContentLocationFlags { none = 0, local = 1, cloud = 2 }	// cloud: the file is in the storage (RequestContent, eventsync test bit 2)
 
 		public static class ContentLocation
 		{
@@ -309,12 +309,12 @@ namespace vib
 
 		public IContent createDocumentPartContent(int id, db.DocumentPartType partType, db.DocumentContentType type, db.DocumentContentSubType subType, byte[] location, db.Responce responce = null)
 		{
-			return new CadContent(this, id, type, subType, location, responce);
+			return new CadContent(this, id, type, subType, location, responce) { table = "documentpartcontent" };
 		}
 
 		public IContent createDocumentPartContent(int id, db.DocumentType documentType, db.DocumentContentType type, db.DocumentContentSubType subType, byte[] location, db.Responce responce = null)
 		{
-			return new CadContent(this, id, type, subType, location, responce);
+			return new CadContent(this, id, type, subType, location, responce) { table = "documentpartcontent" };
 		}
 
 		db.ProjectRev revOrCurrent(db.ProjectRev rev) { return rev ?? currentProjectRev; }
@@ -393,7 +393,7 @@ namespace vib
 			return null;
 		}
 
-		// the contents of the current revision
+		// the contents of the current revision, and the files of its documents (screenshots, tracks, sheets, CAD files)
 		public List<IContent> Prj4_AllContent()
 		{
 			var list = new List<IContent>();
@@ -405,6 +405,9 @@ namespace vib
 				if (c != null)
 					list.Add(c);
 			}
+			int rev = currentProjectRev == null ? 0 : currentProjectRev.id;
+			foreach (var r in db4.Table<db.DocumentContent>().Where(r => r.project_revision_id == rev).ToList())
+				list.Add(createDocumentContent(r.id, default(db.DocumentType), r.type, r.sub_type, r.location));
 			return list;
 		}
 		#endregion

@@ -16,7 +16,8 @@ namespace Program.Tests.Project
 	{
 		static string[] Documents(vib.Project project)
 		{
-			return project.Prj4_GetScreenshots().Select(d => d.uuid).Concat(project.Prj4_GetTracks().Select(d => d.uuid)).ToArray();
+			// each with its files' content in the project's revision
+			return project.Prj4_GetScreenshots().Select(d => d.uuid + (d.Body != null)).Concat(project.Prj4_GetTracks().Select(d => d.uuid + (d.Body != null))).ToArray();
 		}
 
 		[Fact]
@@ -48,6 +49,8 @@ namespace Program.Tests.Project
 				string bucket = result.Params.bucketName;
 				var documents = Documents(result);	// the cloud project's own uuids (an upload renames them)
 				result.Dispose();
+				var stored = Directory.GetFiles(Path.Combine(start.Cloud.Settings.DataFolder, "storage", "projects", bucket), "*._S3rver_object", SearchOption.AllDirectories);
+				Assert.Equal(new[] { "screenshots", "tracks" }, new[] { "screenshots", "tracks" }.Where(f => stored.Any(x => x.Contains("/" + f + "/"))).ToArray());	// their files in the storage
 
 				// rpcTaskUploaderSync: the cloud project into another working folder (none there yet), its latest revision
 				vib.Utils.GlobalConfig.WorkingFolder = Path.Combine(start.Cloud.Settings.DataFolder, "other");

@@ -66,7 +66,7 @@ namespace amazon.lib
 						resInfo = new ResultInfo(Result.Canceled);
 						break;
 					}
-					resInfo = downloadFile(url, outputFileName, timeoutMs, out headers);
+					resInfo = downloadFile(url, outputFileName, timeoutMs > 0 ? timeoutMs : TimeoutMs, out headers);	// 0: the default, as Request takes it
 					if (!isConnectionError(resInfo.res))
 						break;
 				}
