@@ -80,7 +80,8 @@ namespace vib
 				? FolderPath : Path.Combine(FolderPath, currentProjectRev.branch_folder);
 		}
 
-		// makes the project a v4 project: its folder storage, its title, its first revision (the viewer's branch, which a commit takes)
+		// makes the project a v4 project: its folder storage, its title, its first revision: a local branch, or, for a project
+		// made for the cloud (its caller names the shared location, empty for the cloud's storage), the viewer's branch, which its commit takes
 		public db.ProjectRev initProjectV4(string name, bool isFullScene, string sharedLocationPath = null)
 		{
 			if (storage == null)
@@ -94,7 +95,7 @@ namespace vib
 				Prj4_PropSet(db.ProjectPropType.storage_type, "local");
 			}
 			projectReference = null;
-			var rev = currentProjectRev ?? createRevisionBranch(db.ProjectBranchType.ViewPoint, false, true);
+			var rev = currentProjectRev ?? createRevisionBranch(sharedLocationPath != null ? db.ProjectBranchType.ViewPoint : db.ProjectBranchType.LOCAL, false, true);
 			if (GetContent(db.ContentType.editorSceneSettings) == null)
 				Prj4_UpdateEditorSceneSettingsJson(LitJson.JsonMapper.ToObject("{}"));	// the editor's scene settings, its defaults: a new project's first content, which its commit uploads
 			writeRevisionParamsLocal(DateTime.Now, true, true);

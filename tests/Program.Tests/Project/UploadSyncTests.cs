@@ -33,6 +33,7 @@ namespace Program.Tests.Project
 				var path = GalleryTests.MakeLocalProject(start, "Depot");
 				using (var local = vib.Project.Open(path))
 				{
+					local.Prj4_CreateViewerRevision();	// as the viewer's open does (ProjectOpener.selectRevison)
 					local.Prj4_AddScreenshot("North", new byte[] { 1, 2, 3 }, new byte[] { 4 });
 					local.Prj4_AddTrack("Walk", "{\"frames\": []}", null, new byte[] { 5, 6 });
 				}
