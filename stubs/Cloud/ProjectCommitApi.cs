@@ -3,7 +3,7 @@
 // sends them (project/addRevision, the rows of project/addContents, addDocuments, addDocumentContents,
 // addDocumentParts, addDocumentPartContents, then project/commitRevision, which numbers it and adds it to the
 // project's "revisions" in projects.json) and a sync reads them (project/getContents, ...: the rows of the committed
-// revisions from..to, each with its revision_uuid). revisions.json: {"project_id", "uuid", "notes", "description",
+// revisions from..to, each with its revision_uuid). Numbers on the wire count from 0, as in ProjectListApi.cs. revisions.json: {"project_id", "uuid", "notes", "description",
 // "project_version", "home_viewpoint_uuid", "number" (0 until committed), "rows": {"content": [...], ...}}.
 using System;
 using System.Linq;
@@ -171,7 +171,7 @@ namespace Cloud
 			});
 			CloudServer.Log("revision " + number + " committed: " + uuid + " by " + account.Email);
 			var data = new JsonData();
-			data["number"] = number;
+			data["number"] = number - 1;
 			data["author"] = new JsonData();
 			data["author"]["email"] = account.Email;
 			data["created"] = now;
@@ -191,7 +191,7 @@ namespace Cloud
 			var list = new JsonData();
 			list.SetJsonType(JsonType.Array);
 			if (call["page"] == null || call["page"] == "0")
-				foreach (var r in call.Store.ReadRecords("revisions").Cast<JsonData>().Where(x => (string)x["project_id"] == id && (int)x["number"] > 0 && (int)x["number"] >= from && (int)x["number"] <= to))
+				foreach (var r in call.Store.ReadRecords("revisions").Cast<JsonData>().Where(x => (string)x["project_id"] == id && (int)x["number"] > 0 && (int)x["number"] - 1 >= from && (int)x["number"] - 1 <= to))
 					foreach (JsonData row in r["rows"][table])
 					{
 						row["revision_uuid"] = (string)r["uuid"];

@@ -64,6 +64,9 @@ namespace iGUI
 			foreach (var el in fetchItems(true))
 			{
 				el.refreshRect();
+				foreach (var other in el.GetComponents<iGUIElement>())
+					if (other != el)
+						other.refreshRect();	// another element on the item's object (a gallery screen's scroll view) is laid out with it
 				if (layout == iGUILayout.Free) continue;
 				var r = el.rect;
 				if (layout == iGUILayout.Vertical) { at += itemsMargin.top; r.y = contentRect.y + at + el.margin.top; at += r.height + el.margin.vertical + itemsMargin.bottom; }
@@ -154,6 +157,8 @@ namespace iGUI
 		[NonSerialized] public iGUIEventCallback afterDrawCallback;
 
 		protected virtual void Awake() { instance = this; }
+		// The scene's elements are initialized (their actions too) before the first frame, shown or not.
+		protected virtual void Start() { foreach (var el in GetComponentsInChildren<iGUIElement>(true)) el.init(); }
 		protected virtual void OnDestroy() { if (instance == this) instance = null; }
 		/// <summary>Lays the whole GUI out again (after the screen's resolution changed).</summary>
 		public void refresh() { refreshRect(); }

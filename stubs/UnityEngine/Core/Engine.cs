@@ -200,9 +200,11 @@ namespace UnityEngine
 			{ "Jump", new[] { KeyCode.Space } }, { "Submit", new[] { KeyCode.Return, KeyCode.KeypadEnter } }, { "Cancel", new[] { KeyCode.Escape } },
 		};
 		static readonly Dictionary<string, KeyCode[][]> keyAxes = new Dictionary<string, KeyCode[][]>();
-		static Vector3 mouseDelta, lastMousePosition;
+		static Vector3 mouseDelta, lastMousePosition, pointer;
+		static bool pointerPlaced;
 		static string typed = "";
-		public static Vector3 mousePosition { get; set; }
+		// the pointer's position; the first the host gives is where the pointer is, no move
+		public static Vector3 mousePosition { get { return pointer; } set { if (!pointerPlaced) lastMousePosition = value; pointerPlaced = true; pointer = value; } }
 		public static Vector2 mouseScrollDelta { get; set; }
 		public static Touch[] touches { get; set; } = new Touch[0];
 		public static int touchCount { get { return touches.Length; } }
@@ -254,8 +256,9 @@ namespace UnityEngine
 			KeyCode k; return Enum.TryParse(n == "enter" ? "Return" : n.Replace("left", "Left").Replace("right", "Right"), true, out k) ? k : KeyCode.None;
 		}
 
-		// The host's side: what the user presses; a press and a release before the next frame still count.
-		public static void HostPress(KeyCode key) { held.Add(key); queuedDown.Add(key); }
+		// The host's side: what the user presses; a press and a release before the next frame still count. A key (not a
+		// mouse button) pressed is also the GUI's key-down event, as the player sends it to OnGUI.
+		public static void HostPress(KeyCode key) { held.Add(key); queuedDown.Add(key); if (key < KeyCode.Mouse0) PlayerLoopHost.QueueEvent(new Event { type = EventType.KeyDown, keyCode = key }); }
 		public static void HostRelease(KeyCode key) { held.Remove(key); queuedUp.Add(key); }
 		public static void HostSetAxis(string name, float value) { axes[name] = value; }
 		public static void HostSetButton(string name, params KeyCode[] keys) { buttons[name] = keys; }
@@ -272,7 +275,7 @@ namespace UnityEngine
 			inputString = typed; typed = "";
 			mouseDelta = mousePosition - lastMousePosition; lastMousePosition = mousePosition;
 		}
-		internal static void Reset() { held.Clear(); cur.Clear(); prev.Clear(); queuedDown.Clear(); queuedUp.Clear(); down.Clear(); up.Clear(); axes.Clear(); typed = inputString = ""; mousePosition = mouseDelta = lastMousePosition = Vector3.zero; mouseScrollDelta = Vector2.zero; touches = new Touch[0]; }
+		internal static void Reset() { held.Clear(); cur.Clear(); prev.Clear(); queuedDown.Clear(); queuedUp.Clear(); down.Clear(); up.Clear(); axes.Clear(); typed = inputString = ""; mousePosition = mouseDelta = lastMousePosition = Vector3.zero; pointerPlaced = false; mouseScrollDelta = Vector2.zero; touches = new Touch[0]; }
 	}
 
 	// Kept in a text file (one "type<TAB>key<TAB>value" a line, escaped) under persistentDataPath; written by Save and at quit.

@@ -81,7 +81,7 @@ namespace Program.Tests.Service
 				((ui.common.Area)CloudStart.Get(ProjectsScreen.Instance, "showLog")).FireOnClick();
 				var panel = (RevisionsHistoryPanel)CloudStart.Get(ProjectRevisionsScreen.Instance, "panel");
 				Assert.True(ServiceLinkTests.RunUntil(() => panel.LatestRevision != null));
-				Assert.Equal(1, panel.LatestRevision.Revision);
+				Assert.Equal("1", ((ui.common.Element)CloudStart.Get(panel.LatestRevision.View, "revisionElement")).Title);	// its row shows revision 1
 			}
 		}
 	}

@@ -26,6 +26,11 @@ namespace Program.Tests.Viewer
 				RemoveViewerHandlers(field, vim.Marker.api);
 			foreach (var field in typeof(vib.Project).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
 				RemoveViewerHandlers(field, null);
+			// nor the frame a text field last had the keyboard at (UIHelper keeps it static; the frames count from 0 again)
+			typeof(UIHelper).GetField("lastInputFieldFocusFrame", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, int.MinValue);
+			// nor the navigation sub-mode (and its handlers) that NavigationManager keeps static
+			foreach (var field in typeof(NavigationManager).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+				field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
 		}
 
 		static void RemoveViewerHandlers(FieldInfo field, object target)
