@@ -26,10 +26,7 @@ namespace Program.Tests.Project
 			using (var start = new CloudStart())
 			using (CloudStart.StartStorage(start))
 			{
-				start.Cloud.Store.WriteRecords("licenses", LitJson.JsonMapper.ToObject("[{\"id\": 7, \"name\": \"Studio\", \"members\": [\"bo@example.org\"]}]"));
-				GalleryTests.ForgetProjects();
-				start.StartViewer();
-				GalleryTests.LogIn("bo@example.org", "secret");
+				NewProjectTests.StartWithLicence(start);
 				var path = GalleryTests.MakeLocalProject(start, "Depot");
 				using (var local = vib.Project.Open(path))
 				{

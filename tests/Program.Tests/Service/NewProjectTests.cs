@@ -39,6 +39,15 @@ namespace Program.Tests.Service
 			}
 		}
 
+		// The viewer started with no projects remembered, bo signed in, a member of the licence "Studio" (7).
+		internal static void StartWithLicence(CloudStart start)
+		{
+			start.Cloud.Store.WriteRecords("licenses", LitJson.JsonMapper.ToObject("[{\"id\": 7, \"name\": \"Studio\", \"members\": [\"bo@example.org\"]}]"));
+			GalleryTests.ForgetProjects();
+			start.StartViewer();
+			GalleryTests.LogIn("bo@example.org", "secret");
+		}
+
 		// Signed in with a licence, the screen's cloud choice: an empty title leaves "create" greyed; a title and
 		// "create" commit the new project: the stand-in holds it with its revision 1 and its files in the storage;
 		// at the next start the gallery lists it among the cloud projects and its show-log lists revision 1.
@@ -48,10 +57,7 @@ namespace Program.Tests.Service
 			using (var start = new CloudStart())
 			using (CloudStart.StartStorage(start))
 			{
-				start.Cloud.Store.WriteRecords("licenses", LitJson.JsonMapper.ToObject("[{\"id\": 7, \"name\": \"Studio\", \"members\": [\"bo@example.org\"]}]"));
-				GalleryTests.ForgetProjects();
-				start.StartViewer();
-				GalleryTests.LogIn("bo@example.org", "secret");
+				StartWithLicence(start);
 				CloudStart.Click(CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "projectMenuNewProject"));
 				var screen = CloudStart.Instance("ui5.NewProjectScreen");
 				var publishTo = CloudStart.Get(screen, "publishToGroup");
