@@ -22,7 +22,7 @@ namespace Cloud
 		{
 			var account = call.User;
 			var settings = call.Server.Settings;
-			var storage = endpoint("http", "http://127.0.0.1", settings.StoragePort);	// the host with its scheme, as ApplyEndpoint_v4 reads it
+			var storage = endpoint("https", "https://127.0.0.1", settings.StoragePort);	// the host with its scheme, as ApplyEndpoint_v4 reads it; https: storage.js
 			var buckets = new JsonData();
 			buckets["projects"] = "projects";
 			storage["buckets"] = buckets;

@@ -12,13 +12,13 @@ namespace Cloud
 		public int Port = 8600;
 		/// <summary>The notifier's WebSocket port (region/services names it).</summary>
 		public int NotifierPort = 8601;
-		/// <summary>The storage's (npm s3rver's) port (region/services names it).</summary>
+		/// <summary>The storage's (storage.js: npm s3rver over https) port (region/services names it).</summary>
 		public int StoragePort = 8602;
 		public string DataFolder = "cloud-data";
 
 		public string StorageUrl
 		{
-			get { return "http://127.0.0.1:" + StoragePort; }
+			get { return "https://127.0.0.1:" + StoragePort; }
 		}
 
 		public static Settings Parse(string[] args)

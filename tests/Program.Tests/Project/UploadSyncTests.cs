@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using amazon.lib;
@@ -63,6 +64,12 @@ namespace Program.Tests.Project
 				{
 					Assert.Equal(2, documents.Length);
 					Assert.Equal(documents, Documents(copy));
+					// their files, asked of the storage as the galleries ask (ProjectHelper, TrackingModel): by https presigned addresses
+					var files = new List<string>();
+					amazon.lib.RevisionControl.Prj4_RequestContent(copy.Prj4_GetScreenshots()[0].Body, vib.Project.ContentSubtype.imgStilStream, (res, file) => files.Add(res.IsOk ? string.Join(",", File.ReadAllBytes(file)) : res.ToString()));
+					amazon.lib.RevisionControl.Prj4_RequestContent(copy.Prj4_GetTracks()[0].Body, vib.Project.ContentSubtype.TrackingInfo, (res, file) => files.Add(res.IsOk ? File.ReadAllText(file) : res.ToString()));
+					Assert.True(ServiceLinkTests.RunUntil(() => files.Count == 2, 30000));
+					Assert.Equal(new[] { "1,2,3", "{\"frames\": []}" }.OrderBy(f => f), files.OrderBy(f => f));
 				}
 			}
 		}

@@ -573,6 +573,7 @@ namespace amazon.lib
 			string tmp = outputFileName + ".part";
 			try
 			{
+				Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputFileName)));	// a synced copy's documents folder comes with its first file
 				var request = createRequest(url, "GET", timeoutMs);
 				using (var response = request.GetResponse())
 				{
