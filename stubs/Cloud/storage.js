@@ -1,12 +1,13 @@
 // The cloud stand-in's storage: npm s3rver (the S3 work), started as node storage.js DATA_FOLDER PORT, on 127.0.0.1 with
 // its bucket "projects". Two things S3 does that s3rver 3.7.1 does not, which 002 needs:
 // - https: 002 BelbevikProject.getS3PresignedUrl always asks for https addresses. A certificate for 127.0.0.1 is made
-//   once in tls/ (openssl) and trusted by Mono for this user (cert-sync --user), as a development certificate is.
+//   once in tls/ (openssl) and trusted by Mono for this user, as a development certificate is.
 // - aws-chunked bodies: over https the AWS SDK signs an upload's body in chunks (STREAMING-AWS4-HMAC-SHA256-PAYLOAD);
 //   S3 keeps the data without their frames and trailer, and so does this.
 'use strict';
 const { execSync } = require('child_process');
 const fs = require('fs');
+const os = require('os');
 const path = require('path');
 const { Transform } = require('stream');
 const S3rver = require('s3rver');
@@ -17,7 +18,20 @@ if (!fs.existsSync(path.join(tls, 'cert.pem'))) {
   execSync('openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1' +
     ' -keyout key.pem -out cert.pem', { cwd: tls, stdio: 'ignore' });
 }
-execSync('cert-sync --quiet --user cert.pem', { cwd: tls });
+// Mono's trust store for this user (its TLS, BTLS, reads it) is an OpenSSL hashed folder: "<subject hash>.<n>" PEM
+// files. The certificate is added there once, beside what is already trusted (cert-sync would drop the others).
+const pem = fs.readFileSync(path.join(tls, 'cert.pem'), 'utf8').trim();
+const trust = path.join(process.env.XDG_CONFIG_HOME || path.join(os.homedir(), '.config'), '.mono', 'new-certs', 'Trust');
+const hash = execSync('openssl x509 -hash -noout -in cert.pem', { cwd: tls }).toString().trim();
+fs.mkdirSync(trust, { recursive: true });
+for (let n = 0; ; n++) {
+  const file = path.join(trust, hash + '.' + n);
+  if (!fs.existsSync(file)) {
+    fs.writeFileSync(file, pem + '\n');
+    break;
+  }
+  if (fs.readFileSync(file, 'utf8').includes(pem)) break;
+}
 
 /** The data of an aws-chunked body: each chunk is "size-in-hex;chunk-signature=...\r\n" data "\r\n"; the last one is
  * empty, and the trailer (the checksum's lines) after it is dropped. */
