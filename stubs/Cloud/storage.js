@@ -61,7 +61,7 @@ function unchunk() {
 const [directory, port] = process.argv.slice(2);
 const server = new S3rver({
   directory, port: Number(port), address: '127.0.0.1', silent: true,
-  key: fs.readFileSync(path.join(tls, 'key.pem')), cert: fs.readFileSync(path.join(tls, 'cert.pem')),
+  key: fs.readFileSync(path.join(tls, 'key.pem')), cert: pem,
   configureBuckets: [{ name: 'projects', configs: [] }],
 });
 server.middleware.unshift((ctx, next) => {
