@@ -187,7 +187,7 @@ namespace vim
 			op.projectReference = op.projectReference ?? projectReference;
 			web.MarkerOperationExec(op, (res, done) =>
 			{
-				if (res == Result.Ok)
+				if (res == Result.Ok && op.code != SMarkerOperation.Code.MarkerRead && op.code != SMarkerOperation.Code.CommentGets && op.code != SMarkerOperation.Code.CommentFastGet)	// a read changes no issue
 				{
 					if (cache != null) cache.Apply(done, true);
 					var ev = OnMarkerOperation;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Program.Tests.Cloud;
@@ -117,13 +118,18 @@ namespace Program.Tests.Markers
 			}
 		}
 
-		// on a cloud project (its synced copy open in 3D) a new issue's row shows the number the cloud gave it
+		// on a cloud project (its synced copy open in 3D) a new issue's row shows the number the cloud gave it, also after
+		// a comment of ann's (a member in the project's room) and a re-sync (as the project's opening runs it); ann's viewer
+		// is sent the issue as the cloud numbered it, and nothing else: the viewer's reads of its comments (each carrying
+		// the viewer's copy, which her viewer would take) go to no one
 		[Fact]
 		public void ANewCloudIssuesRowShowsTheNumberTheCloudGave()
 		{
 			var start = Program.Tests.Collaboration.ShareStart.Open();
+			var ann = new Program.Tests.Collaboration.CameraShareTests.Party(start, "ann@example.org", Program.Tests.Collaboration.ShareStart.Bucket);
 			try
 			{
+				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => aux.Singleton<NetworkControl>.Instance.Client.CurrentEvvirelRoom.Users.Values.Any(u => u.FirstName == "Ann"), 15000));
 				openNewIssue();
 				enterTitleAndPressDone("Crack over the door");
 				var issue = aux.Singleton<GUIMarkers>.Instance.markersList.GetList().Single();
@@ -131,9 +137,24 @@ namespace Program.Tests.Markers
 				var held = start.Cloud.Store.ReadRecords("markers").Cast<LitJson.JsonData>().Single(r => (string)r["uuid"] == issue.markerComponent.data.GUID.ToString());
 				PlayerLoopHost.Run(15);
 				Assert.Equal("#" + (int)held["id"], ((iGUI.iGUILabel)CloudStart.Get(issue.view, "idLabel")).label.text);
+
+				Func<IEnumerable<vim.SMarkerOperation>> annGot = () => ann.Got.Where(m => m.eventCode != null && m.eventCode.val == (int)Notifier.protocol.EventEnum.Marker_Operation).Select(m => vim.SMarkerOperation.Deserialize(m.args));
+				var annsCopy = new vim.Marker(annGot().First(op => op.code == vim.SMarkerOperation.Code.MarkerAdd).out_marker);
+				annsCopy.Comments.Add(new vim.Marker.TextComment("ann@example.org", "Water on level 2"));
+				ann.Send(new Notifier.protocol.Msg { eventCode = new Notifier.protocol.ObjInt((int)Notifier.protocol.EventEnum.Marker_Operation),
+					args = vim.SMarkerOperation.SerializeToBytes(new vim.SMarkerOperation { code = vim.SMarkerOperation.Code.CommentAdds, out_marker = annsCopy.data }) });
+				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => issue.markerComponent.data.UnreadComments == 1, 15000));
+				vim.Marker.api.SyncList(null, true);
+				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => !vim.Marker.api.IsSyncingList(), 15000));
+				PlayerLoopHost.Run(15);
+				Assert.Equal("#" + (int)held["id"], ((iGUI.iGUILabel)CloudStart.Get(issue.view, "idLabel")).label.text);
+				var got = annGot().Single();	// the new issue, as the cloud numbered it: the viewer's reads went to no one
+				Assert.Equal(vim.SMarkerOperation.Code.MarkerAdd, got.code);
+				Assert.Equal((int)held["id"], got.out_marker.id);
 			}
 			finally
 			{
+				ann.Dispose();
 				Program.Tests.Collaboration.ShareStart.Quit(start);
 			}
 		}
