@@ -9,7 +9,8 @@ using Xunit;
 
 namespace Program.Tests.Markers
 {
-	// Job 23 through the start with the demo project open in 3D: a file of issues that cannot be read is told; a clash
+	// Job 23 through the start with the demo project open in 3D: a file of issues that cannot be read (a .vimmrk, a BCF
+	// zip) is told, and the good ones picked with it are imported; a clash
 	// issue (a file of issues exported with its clash test) imported with the issue tracker's import button is selected
 	// in the tracker, which shows the clash toolbar; its isolate button isolates the clash and asks the CAD app, through
 	// the service, to show the issue's view: no CAD app is connected here, the service answers so.
@@ -48,11 +49,11 @@ namespace Program.Tests.Markers
 				var broken = Path.Combine(start.ViewerFolder, "broken.vimmrk");
 				File.WriteAllText(broken, "[{ \"title\": ");
 				string error = null;
-				Application.LogCallback onLog = (message, stack, type) => { if (type == LogType.Error && message.StartsWith("broken.vimmrk: ")) error = message; };
+				Application.LogCallback onLog = (message, stack, type) => { if (type == LogType.Error && message.StartsWith("broken.")) error = message; };
 				Application.logMessageReceived += onLog;
 				try { Import(start, broken); }
 				finally { Application.logMessageReceived -= onLog; }
-				Assert.NotNull(error);
+				Assert.StartsWith("broken.vimmrk: ", error);
 				Assert.Empty(aux.Singleton<Markers2>.Instance.markers);
 
 				var clash = new vim.Marker("ann@example.org", null, null, null, null, null, new vim.ClashTest { name = "walls x ducts" }, null) { Title = "Duct through the wall" };
@@ -68,6 +69,17 @@ namespace Program.Tests.Markers
 				Assert.True(service.WaitFor("marker view: no CAD app connected"), string.Join("\n", service.Output));
 				CloudStart.Click(CloudStart.Get(toolbar, "isolateToggle"));	// the whole model again
 				Assert.True(SceneBuilder2.doRender);
+
+				// a BCF file that cannot be read is told as well, and a good one picked after it is imported
+				var brokenBcf = Path.Combine(start.ViewerFolder, "broken.bcfzip");
+				File.WriteAllText(brokenBcf, "PK");
+				var bcf = Path.Combine(start.ViewerFolder, "slab.bcfzip");
+				new vim.MarkerAPI.ExportFile(new List<vim.Marker> { new vim.Marker("ann@example.org", null, null, null, null, null, null, null) { Title = "Crack in the slab" } }, true, bcf, p => true, r => { });
+				Application.logMessageReceived += onLog;
+				try { Import(start, brokenBcf + "|" + bcf); }
+				finally { Application.logMessageReceived -= onLog; }
+				Assert.StartsWith("broken.bcfzip: ", error);
+				Assert.Contains(aux.Singleton<Markers2>.Instance.markers, m => m.data.Title == "Crack in the slab");
 			}
 		}
 	}

@@ -425,7 +425,7 @@ public class GUIMarkers : MonoBehaviour
 					bool isBCF = System.IO.Path.GetExtension(s) == ".bcfzip";
 					if (isBCF)
 					{
-						Marker.api.ImportFromBCF(s, false);
+						ImportFile(s, true);
 					}
 					else
 					{
@@ -448,11 +448,14 @@ public class GUIMarkers : MonoBehaviour
 	}
 
 	// A file of issues that cannot be read is told to the user (its name and the reason), as a failed sheet import is.
-	private static void ImportFile(string path)
+	private static void ImportFile(string path, bool isBCF = false)
 	{
 		try
 		{
-			Marker.api.Import(path);
+			if (isBCF)
+				Marker.api.ImportFromBCF(path, false);
+			else
+				Marker.api.Import(path);
 		}
 		catch (Exception e)
 		{
