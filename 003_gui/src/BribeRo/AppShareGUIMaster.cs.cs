@@ -351,7 +351,7 @@ namespace BribeRo
                 if (serviceIsArchived || serviceIsSuspended)
                 {
                     string message = "Project is archived";
-                    if (serviceIsSuspended)
+                    if (serviceIsArchived)
                     {
                         message = "Project is suspended";
                     }
