@@ -12,7 +12,7 @@ namespace Program.Tests.Service
 	{
 		public readonly string Folder;
 		public readonly string WorkingFolder;
-		readonly Process process;
+		Process process;
 		readonly ManualResetEvent ready = new ManualResetEvent(false);
 		public readonly System.Collections.Generic.List<string> Output = new System.Collections.Generic.List<string>();
 
@@ -24,7 +24,15 @@ namespace Program.Tests.Service
 			Environment.SetEnvironmentVariable("DORVILIN_REGISTRY", Path.Combine(Folder, "registry"));
 			Environment.SetEnvironmentVariable("DORVILIN_PIPE_DIR", Path.Combine(Folder, "pipes"));
 			DorviLin.Utils.SetWindowsWorkingFolder(WorkingFolder);
+			Start();
+		}
 
+		/// <summary>Starts the service; again once a job stopped it (the tests after that job find it running).</summary>
+		public void Start()
+		{
+			if (process != null && !process.WaitForExit(5000))
+				return;
+			ready.Reset();
 			var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Service.exe") + "\"")
 			{
 				UseShellExecute = false,

@@ -14,6 +14,13 @@ namespace Program.Tests.Settings
 	[Collection("PlayerLoop")]
 	public class WorkingFolderTests
 	{
+		readonly ServiceStandIn service;
+
+		public WorkingFolderTests(ServiceStandIn service)
+		{
+			this.service = service;
+		}
+
 		static void Browse(string answer)
 		{
 			var answers = Path.Combine(Path.GetTempPath(), "folder-answers-" + Guid.NewGuid().ToString("N") + ".txt");
@@ -51,7 +58,8 @@ namespace Program.Tests.Settings
 		}
 
 		// The dialog's folder must exist (BrowseFolderController.IsPathValid): one that does not changes nothing. An
-		// existing one is copied to and kept; the service is told to restart (it stops, as the code asks).
+		// existing one is copied to and kept; the service is told to restart (it stops, as the code asks), and the next
+		// start's viewer, finding none, starts the one the registry names.
 		[Fact]
 		public void AFolderChosenInTheDialogBecomesTheWorkingFolderOfTheNextStart()
 		{
@@ -79,10 +87,18 @@ namespace Program.Tests.Settings
 				NewProcess();
 				Start(data, 10, RuntimePlatform.WindowsPlayer);
 				Assert.Equal(target, vib.Utils.GlobalConfig.WorkingFolder);
+				// linked to the service the registry names, which the viewer started, its share app answering
+				Assert.True(ServiceLinkTests.RunUntil(() => DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null));
 			}
 			finally
 			{
 				vib.Utils.GlobalConfig.SetWindowsWorkingFolder(before);	// the machine's config, as it was
+				// the service the viewer is linked to stops as the job stops one, and the stand-in's runs again
+				if (DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null)
+					DorviLin.ViewerMaster.instance.onExitServiceAndStartViewer();
+				ServiceLinkTests.RunUntil(() => !DorviLin.ServiceClient.Singleton.IsConnected);
+				NewProcess();
+				service.Start();
 			}
 		}
 	}
