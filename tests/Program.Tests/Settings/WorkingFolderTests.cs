@@ -57,6 +57,12 @@ namespace Program.Tests.Settings
 			typeof(DorviLin.ViewerMaster).GetProperty("instance").SetValue(null, null);
 		}
 
+		// the viewer's link to the service, its share app answering
+		static bool Linked()
+		{
+			return DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null;
+		}
+
 		// The dialog's folder must exist (BrowseFolderController.IsPathValid): one that does not changes nothing. An
 		// existing one is copied to and kept; the service is told to restart (it stops, as the code asks), and the next
 		// start's viewer, finding none, starts the one the registry names.
@@ -87,14 +93,19 @@ namespace Program.Tests.Settings
 				NewProcess();
 				Start(data, 10, RuntimePlatform.WindowsPlayer);
 				Assert.Equal(target, vib.Utils.GlobalConfig.WorkingFolder);
-				// linked to the service the registry names, which the viewer started, its share app answering
-				Assert.True(ServiceLinkTests.RunUntil(() => DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null));
+				Assert.True(ServiceLinkTests.RunUntil(Linked, 30000));	// to the service the registry names, which the viewer started
 			}
 			finally
 			{
 				vib.Utils.GlobalConfig.SetWindowsWorkingFolder(before);	// the machine's config, as it was
-				// the service the viewer is linked to stops as the job stops one, and the stand-in's runs again
-				if (DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null)
+				// the service the viewer started stops as the job stops one (linked again if its start outlasted the viewer's
+				// wait), and the stand-in's runs again for the tests after this one
+				if (!ServiceLinkTests.RunUntil(Linked, 30000))
+				{
+					NewProcess();
+					DorviLin.ViewerMaster.OnAwake();
+				}
+				if (ServiceLinkTests.RunUntil(Linked, 30000))
 					DorviLin.ViewerMaster.instance.onExitServiceAndStartViewer();
 				ServiceLinkTests.RunUntil(() => !DorviLin.ServiceClient.Singleton.IsConnected);
 				NewProcess();
