@@ -14,6 +14,13 @@ namespace Program.Tests.Settings
 	[Collection("PlayerLoop")]
 	public class WorkingFolderTests
 	{
+		readonly ServiceStandIn service;
+
+		public WorkingFolderTests(ServiceStandIn service)
+		{
+			this.service = service;
+		}
+
 		static void Browse(string answer)
 		{
 			var answers = Path.Combine(Path.GetTempPath(), "folder-answers-" + Guid.NewGuid().ToString("N") + ".txt");
@@ -50,8 +57,15 @@ namespace Program.Tests.Settings
 			typeof(DorviLin.ViewerMaster).GetProperty("instance").SetValue(null, null);
 		}
 
+		// the viewer's link to the service, its share app answering
+		static bool Linked()
+		{
+			return DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null;
+		}
+
 		// The dialog's folder must exist (BrowseFolderController.IsPathValid): one that does not changes nothing. An
-		// existing one is copied to and kept; the service is told to restart (it stops, as the code asks).
+		// existing one is copied to and kept; the service is told to restart (it stops, as the code asks), and the next
+		// start's viewer, finding none, starts the one the registry names.
 		[Fact]
 		public void AFolderChosenInTheDialogBecomesTheWorkingFolderOfTheNextStart()
 		{
@@ -79,10 +93,23 @@ namespace Program.Tests.Settings
 				NewProcess();
 				Start(data, 10, RuntimePlatform.WindowsPlayer);
 				Assert.Equal(target, vib.Utils.GlobalConfig.WorkingFolder);
+				Assert.True(ServiceLinkTests.RunUntil(Linked, 30000));	// to the service the registry names, which the viewer started
 			}
 			finally
 			{
 				vib.Utils.GlobalConfig.SetWindowsWorkingFolder(before);	// the machine's config, as it was
+				// the service the viewer started stops as the job stops one (linked again if its start outlasted the viewer's
+				// wait), and the stand-in's runs again for the tests after this one
+				if (!ServiceLinkTests.RunUntil(Linked, 30000))
+				{
+					NewProcess();
+					DorviLin.ViewerMaster.OnAwake();
+				}
+				if (ServiceLinkTests.RunUntil(Linked, 30000))
+					DorviLin.ViewerMaster.instance.onExitServiceAndStartViewer();
+				ServiceLinkTests.RunUntil(() => !DorviLin.ServiceClient.Singleton.IsConnected);
+				NewProcess();
+				service.Start();
 			}
 		}
 	}
