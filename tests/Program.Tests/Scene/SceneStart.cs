@@ -48,10 +48,6 @@ namespace Program.Tests.Scene
 			vim.UserInfo.CurrentUser = null;
 			PlayerLoopHost.Reset();
 			Program.Tests.Viewer.FreshStart.ClearStaticEvents();
-			// a new process has no receivers of the user's messages yet (a shown profile screen of an earlier start stays one)
-			aux.Trace.ErrorReceiver = null;
-			aux.Trace.WarningReceiver = null;
-			aux.Trace.ConfermationReceiver = null;
 			// a new process finds the camera rig anew: UnityHelpers keeps the last start's objects it found
 			foreach (var field in typeof(aux.UnityHelpers).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic))
 				if (typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType) || field.FieldType.IsArray && typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType.GetElementType()))

@@ -28,6 +28,11 @@ namespace Program.Tests.Viewer
 				RemoveViewerHandlers(field, null);
 			// nor the frame a text field last had the keyboard at (UIHelper keeps it static; the frames count from 0 again)
 			typeof(UIHelper).GetField("lastInputFieldFocusFrame", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, int.MinValue);
+			// nor the receivers of the user's messages that the last start's screens left on aux.Trace (a progress or profile
+			// screen still shown: a destroyed one's receiver throws, and the ones after it are not told)
+			aux.Trace.ErrorReceiver = null;
+			aux.Trace.WarningReceiver = null;
+			aux.Trace.ConfermationReceiver = null;
 			// nor the navigation sub-mode (and its handlers) that NavigationManager keeps static
 			foreach (var field in typeof(NavigationManager).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
 				field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
