@@ -28,8 +28,8 @@ namespace Program.Tests.Project
 			Assert.Equal(2, told);
 		}
 
-		// The failed step asks whether to go on, with its reason: Continue goes on (the opener tries the open again,
-		// which fails and asks again), Cancel ends it (no project, the progress screen gone).
+		// The failed step asks whether to go on, with its reason: Continue runs the open again (which fails and asks
+		// again), Cancel ends it (no project, the progress screen gone).
 		[Fact]
 		public void AFailedOpenAsksAndGoesOnOnlyOnContinue()
 		{

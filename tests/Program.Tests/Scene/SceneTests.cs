@@ -112,10 +112,11 @@ namespace Program.Tests.Scene
 			}
 		}
 
-		// The failed open asks on the progress screen (its user interaction: the failure, naming the file); the user's
-		// answer ends the load with no scene (the code's view of a project without one), and the 3D button tries again.
+		// The failed load asks on the progress screen (its user interaction: the failure, naming the file): Cancel ends
+		// the load with no scene (the code's view of a project without one), the 3D button tries again; Continue tries
+		// again too: asked again while the file is missing, the scene is loaded once it is back.
 		[Fact]
-		public void AProjectWhoseSceneFileIsMissingTellsWhichFileAndTheAnswerEndsTheLoad()
+		public void AProjectWhoseSceneFileIsMissingTellsWhichFileAndContinueTriesAgain()
 		{
 			using (var start = new SceneStart())
 			{
@@ -134,13 +135,21 @@ namespace Program.Tests.Scene
 
 				((ui.common.Element)SceneStart.Get(ask, "cancelElement")).FireOnClick();
 				// the code's way for a project with no scene: the scene screen with the issue tracker open
-				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SCENE_SCREEN"), SceneStart.State);
+				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SCENE_SCREEN" && progress.Minimized), SceneStart.State);
 				Assert.False(ask.DoesSomethingHappen);
 				Assert.Null(SceneBuilder2.Instance);
 				Assert.True(aux.Singleton<IssueTrackerScreen>.Instance.Visible);
 
-				File.Move(scene + ".away", scene);
 				Press3d();
+				Assert.True(SceneStart.RunUntil(() => ask.DoesSomethingHappen), SceneStart.State);
+				((ui.common.Element)SceneStart.Get(ask, "okElement")).FireOnClick();
+				Assert.False(ask.DoesSomethingHappen);
+				Assert.True(SceneStart.RunUntil(() => ask.DoesSomethingHappen), SceneStart.State);
+				Assert.Contains(scene, message.Title);
+				Assert.Equal("PROGRESS_SCREEN", SceneStart.State);
+
+				File.Move(scene + ".away", scene);
+				((ui.common.Element)SceneStart.Get(ask, "okElement")).FireOnClick();
 				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SELECT_NAVIGATION_MODE_SCREEN"), SceneStart.State);
 				Assert.True(SceneBuilder2.Instance.IsSceneLoaded);
 			}

@@ -58,48 +58,92 @@ namespace Program.Tests.Service
 			}
 		}
 
+		// With no stored session, a copy of the demo project passed at start opens under the login screen, whose
+		// expiry message the progress screen's box shows; signed in, the 3D button loads the scene: that box's OK,
+		// pressed while the scene loads, only closes it (the answer goes to no load but the one that asked).
 		[Fact]
-		public void ALocalProjectPassedAtStartOpensToTheLoadedState()
+		public void ALocalProjectPassedAtStartOpensAndItsSceneLoadsAfterTheSignIn()
 		{
 			using (var start = new CloudStart())
 			{
 				GalleryTests.ForgetProjects();
-				config.StartupSettings.ProjectToOpen = GalleryTests.MakeLocalProject(start, "Depot");
+				var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "demo_project");
+				foreach (var file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+				{
+					var copy = Path.Combine(start.ViewerFolder, "demo copy", file.Substring(shipped.Length + 1));
+					Directory.CreateDirectory(Path.GetDirectoryName(copy));
+					File.Copy(file, copy);
+				}
+				config.StartupSettings.ProjectToOpen = Path.Combine(start.ViewerFolder, "demo copy", "demo.vimproj");
+				UserInteractionController ask;
+				Element message;
 				try
 				{
 					start.StartViewer();
-					Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null));
+					ask = (UserInteractionController)CloudStart.Get(UnityEngine.Object.FindObjectOfType<ui.screens.ProgressScreenController>(), "userInteraction");
+					message = (Element)CloudStart.Get(ask, "messageElement");
+					Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null && message.Title == aux.UserText.loginInformationHasExpired), message.Title + " / " + (Loaded != null) + " / " + CloudStart.State);
 				}
 				finally
 				{
 					config.StartupSettings.ProjectToOpen = null;
 				}
-				Assert.Equal("Depot", Loaded.Title);
+				Assert.Equal("Demo building", Loaded.Title);
+
+				GalleryTests.LogIn("bo@example.org", "secret");
+				((Area)CloudStart.Get(UnityEngine.Object.FindObjectOfType<SuperTopToolbar>(), "mode3d")).FireOnClick();
+				PlayerLoopHost.Run(1);
+				Assert.Equal("PROGRESS_SCREEN", CloudStart.State);
+				Assert.False(((Animatable)CloudStart.Get(ask, "containerAnimation")).OriginalState);	// the box shows
+				((Element)CloudStart.Get(ask, "cancelElement")).FireOnClick();	// its one button, OK
+				Assert.True(ServiceLinkTests.RunUntil(() => CloudStart.State == "SELECT_NAVIGATION_MODE_SCREEN"), CloudStart.State);
+				Assert.True(SceneBuilder2.Instance.IsSceneLoaded);
+				SceneBuilder2.Instance.Close();
 				CloseLoaded();
 			}
 		}
 
 		// A cloud project picked in the gallery syncs through the service: the viewer takes the project's database
 		// lock (LockHostDB) and asks the service for the uploader, which is the WPF GUI and does not run here; the
-		// service answers none, so the sync ends without a project loaded.
+		// service answers none, so the sync ends without a project loaded. On a busy machine the lock's answer can
+		// come before the viewer's request for it has returned: here the viewer's thread is held up after sending it.
 		[Fact]
 		public void ACloudProjectSyncRunsToTheServiceWhichHasNoUploader()
 		{
-			using (var start = new CloudStart())
+			var send = DorviLin.AppCommon.Send;
+			DorviLin.AppCommon.Send = msg =>
 			{
-				GalleryTests.ForgetProjects();
-				GalleryTests.AddCloudProject(start, "p-school", "Riverside school", 1);
-				start.StartViewer();
-				GalleryTests.LogIn("bo@example.org", "secret");
-				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.View != null)));
-				var element = GalleryTests.Elements().Single();
-				var holder = (Area)typeof(GalleryElementView).GetProperty("Holder", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(element.View, null);
-				holder.FireOnDoubleClick();
+				bool sent = send(msg);
+				if (msg.type == 190 && DorviLin.MsgRPC.Deserialize(msg.buf).method == "rpcLockHostDB")
+					System.Threading.Thread.Sleep(500);
+				return sent;
+			};
+			try
+			{
+				using (var start = new CloudStart())
+				{
+					GalleryTests.ForgetProjects();
+					GalleryTests.AddCloudProject(start, "p-school", "Riverside school", 1);
+					start.StartViewer();
+					GalleryTests.LogIn("bo@example.org", "secret");
+					Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.View != null)));
+					var element = GalleryTests.Elements().Single();
+					var holder = (Area)typeof(GalleryElementView).GetProperty("Holder", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(element.View, null);
+					int seen;
+					lock (service.Output)
+						seen = service.Output.Count;	// the service's lines of this open only
+					holder.FireOnDoubleClick();
 
-				Assert.True(ServiceLinkTests.RunUntil(() => service.WaitFor("no uploader", 0), 15000));
-				Assert.True(service.WaitFor("LockHostDB "));
-				ServiceLinkTests.RunUntil(() => false, 1000);
-				Assert.Null(Loaded);
+					Func<string, bool> logged = text => { lock (service.Output) return service.Output.Skip(seen).Any(l => l.Contains(text)); };
+					Assert.True(ServiceLinkTests.RunUntil(() => logged("no uploader"), 15000), string.Join("\n", service.Output));
+					Assert.True(logged("LockHostDB "));
+					ServiceLinkTests.RunUntil(() => false, 1000);
+					Assert.Null(Loaded);
+				}
+			}
+			finally
+			{
+				DorviLin.AppCommon.Send = send;
 			}
 		}
 

@@ -51,12 +51,13 @@ namespace @async
 				Debug.LogException(e);
 				Information = e.Message;
 				IsWaitingForDecision = true;
+				steps = null;	// the failure ended the enumeration: Continue runs it again from its start
 			}
 		}
 
 		public abstract void ProvideUserDecision(global::MessageBoxWindow.UserDecisionEnum decision, Func<bool, bool> externalConfirmation);
 
-		/// <summary>Goes on with the operation.</summary>
+		/// <summary>Goes on with the operation (after a failure, from its start).</summary>
 		public void Continue()
 		{
 			IsWaitingForDecision = false;

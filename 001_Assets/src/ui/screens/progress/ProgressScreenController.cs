@@ -10,7 +10,7 @@ namespace ui.screens
 	/// The progress screen: runs the queued long operations (ProgressScreen.Run) one after the other, a step a
 	/// frame, showing their name, information and progress; shown while one runs. A failed step asks the user
 	/// whether to go on: its question, and the errors and questions of aux.Trace while it shows, in its user
-	/// interaction, whose answer goes to the running operation.
+	/// interaction; the answer to its question goes to the running operation (Continue runs it again).
 	/// </summary>
 	public sealed class ProgressScreenController : ui.common.Screen
 	{
@@ -38,8 +38,8 @@ namespace ui.screens
 			userInteraction.Initialize();
 			userInteraction.OnUserMadeDicision += (decision, action) =>
 			{
-				if (current != null)
-					current.ProvideUserDecision(decision, action);
+				if (current != null && asked)	// only the answer to its own question (not to an earlier message the box shows)
+					current.ProvideUserDecision(decision, ok => !ok);	// Continue runs the failed operation again, Cancel ends it
 				asked = false;
 			};
 		}
@@ -92,6 +92,7 @@ namespace ui.screens
 			{
 				asked = true;
 				Trace.Confirmation(current.Information, UserText.Continue, UserText.Cancel);
+				userInteraction.Refresh();	// the question replaces what the box shows
 			}
 
 			if (!current.IsFinished)
