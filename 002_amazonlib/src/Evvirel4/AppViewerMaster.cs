@@ -186,7 +186,7 @@ namespace DorviLin
             Action on_lock = () => {
                 try
                 {
-                    if (lockProgress == null) return;
+                    lock (wrapProgress) if (lockProgress == null) return;	// stored below once requestLock returns, which the lock's answer can overtake
 
                     Log.Write("BEGIN LOCK SyncV4");
 
@@ -242,7 +242,7 @@ namespace DorviLin
             else
             {
                 string folderName = ProjectReference.GetFolderName(projectReference.FilePath);
-                lockProgress = appShare.rpc.requestLock("rpcLockHostDB", MsgArg.SerializeToBytes(new MsgArg() { asString = folderName }), (RPC.Result res) =>
+                lock (wrapProgress) lockProgress = appShare.rpc.requestLock("rpcLockHostDB", MsgArg.SerializeToBytes(new MsgArg() { asString = folderName }), (RPC.Result res) =>
                 {
                     if (res != RPC.Result.RESULT_OK) { string msg = string.Format("DorviLin rpc.error {0}", res.ToString()); answer(null, new ResultInfo(Result.ERR_NO_UPLOADER, msg),false); return; }
                     ThreadPool.QueueUserWorkItem(_state => { on_lock(); });
