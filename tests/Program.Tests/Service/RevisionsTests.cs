@@ -10,7 +10,8 @@ using Xunit;
 namespace Program.Tests.Service
 {
 	// Job 6 (a cloud project's revision history) through the viewer's start with the cloud stand-in: the gallery's
-	// "show log" button on the focused cloud project opens the revisions screen, which lists the stand-in's revisions.
+	// "show log" button on the focused cloud project opens the revisions screen, which lists the stand-in's revisions;
+	// its search finds them by number, and a revision picked opens.
 	[Collection("PlayerLoop")]
 	public class RevisionsTests
 	{
@@ -46,7 +47,15 @@ namespace Program.Tests.Service
 				Assert.Equal(new[] { "1 Bo Lind", "2 Ann Berg" }, revisions.Select(r => Shown(r) + " " + r.Author).OrderBy(s => s).ToArray());
 				Assert.Equal("2", Shown(panel.LatestRevision));
 
-				// the older revision's row clicked, then open: the progress names the revision opened
+				// the search finds a revision by the number its row shows; cleared, every row is back
+				var search = ((SimpleFilterViewImpl)CloudStart.Get(panel, "searchView")).TextField;
+				search.Value = "2";	// as typed
+				UnityEngine.PlayerLoopHost.Run(5);
+				Assert.Equal(new[] { "2" }, revisions.Where(r => r.View != null).Select(Shown).ToArray());
+				search.Value = "";
+				UnityEngine.PlayerLoopHost.Run(5);
+
+				// the older revision's row (hidden by the search) clicked, then open: the progress names the revision opened
 				((Area)CloudStart.Get(revisions.Single(r => Shown(r) == "1").View, "Holder")).FireOnClick();
 				((Area)CloudStart.Get(panel, "openRevisionElement")).FireOnClick();
 				var operation = (Element)CloudStart.Get(ProgressScreenController.Instance, "operation");

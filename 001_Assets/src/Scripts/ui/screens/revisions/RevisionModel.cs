@@ -96,9 +96,6 @@ namespace ui.screens.revisions
 		public void Release()
 		{
 			View = null;
-
-			OnWasOpened = null;
-			OnWasSelected = null;
 		}
 
 		private void Select()

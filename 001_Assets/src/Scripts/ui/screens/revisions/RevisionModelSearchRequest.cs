@@ -15,7 +15,7 @@ namespace ui.screens.revisions
 
 			string lower = StringRequest.ToLower();
 
-			if (item.Revision.ToString() == lower)
+			if ((item.Revision + 1L).ToString() == lower)
 				return true;
 
 			if (item.Author.ToLower().Contains(lower))
