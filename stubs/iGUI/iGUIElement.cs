@@ -18,7 +18,8 @@ namespace iGUI
 		public Rect positionAndSize = new Rect(0f, 0f, 1f, 1f);
 		public Rect rect;
 		public Rect baseRect;
-		public Rect containerRect;
+		// The rect the element is placed in: its container's content rect, or the screen.
+		public Rect containerRect { get { return container != null ? container.contentRect : new Rect(0f, 0f, Screen.width, Screen.height); } }
 		public Rect scaledRect;
 		public Vector2 scaledCenter;
 		// The rect's centre, kept with the rect.
@@ -123,7 +124,6 @@ namespace iGUI
 
 		public virtual void refreshRect()
 		{
-			containerRect = container != null ? container.contentRect : new Rect(0f, 0f, Screen.width, Screen.height);
 			baseRect = generateRect(containerRect, positionAndSize);
 			rect = baseRect;
 			scaledRect = rect;

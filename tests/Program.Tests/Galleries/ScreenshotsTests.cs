@@ -21,12 +21,19 @@ namespace Program.Tests.Galleries
 			return list;
 		}
 
-		// A double click on an item's row (its element view) in a gallery.
+		// A double click with the mouse at an item's row (its element view) in a gallery.
 		internal static void DoubleClick(GalleryElementModel element)
 		{
 			Assert.True(element.View != null, element.Title + " has no row on screen");
 			var row = (ui.common.Area)typeof(GalleryElementView).GetProperty("Holder", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(element.View, null);
-			row.FireOnDoubleClick();
+			ObjectInfoTests.Click(At(row), 2);
+		}
+
+		// The middle of an element's place on the screen (pixels, y up, as the mouse gives it).
+		internal static Vector3 At(iGUI.iGUIElement element)
+		{
+			var place = element.getAbsoluteRect();
+			return new Vector3(place.center.x, Screen.height - place.center.y, 0);
 		}
 
 		[Fact]

@@ -12,7 +12,7 @@ namespace Program.Tests.Tools
 	[Collection("PlayerLoop")]
 	public class ObjectInfoTests
 	{
-		static void Click(Vector3 at, int clicks)
+		internal static void Click(Vector3 at, int clicks)
 		{
 			Input.mousePosition = at;
 			PlayerLoopHost.Run(1);
