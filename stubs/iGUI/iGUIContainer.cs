@@ -72,6 +72,8 @@ namespace iGUI
 				if (layout == iGUILayout.Vertical) { at += itemsMargin.top; r.y = contentRect.y + at + el.margin.top; at += r.height + el.margin.vertical + itemsMargin.bottom; }
 				else { at += itemsMargin.left; r.x = contentRect.x + at + el.margin.left; at += r.width + el.margin.horizontal + itemsMargin.right; }
 				el.rect = r;
+				if (el is iGUIContainer)
+					((iGUIContainer)el).initItems();	// its items follow it to its place
 			}
 		}
 		protected virtual void afterInitItems() { }

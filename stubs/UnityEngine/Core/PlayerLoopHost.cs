@@ -151,7 +151,9 @@ namespace UnityEngine
 		static void OnGUI(Event e)
 		{
 			Event.current = e;
+			GUIUtility.BeginEvent(true);
 			foreach (var b in Behaviours()) if (b.m_on && b.m_started) { GUILayout.Reset(); CallMessage(b, "OnGUI", null); }
+			GUIUtility.BeginEvent(false);
 		}
 
 		// The scene's lists are locked: the engine forbids touching the scene off its thread, some callers do anyway.

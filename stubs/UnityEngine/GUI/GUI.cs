@@ -32,14 +32,18 @@ namespace UnityEngine
 
 	public static class GUIUtility
 	{
-		static int nextControlId;
+		static int nextControlId, eventControlId;
+		// Inside OnGUI the controls are counted from the event's start (above the ids given outside OnGUI), so a control
+		// has the same id in each event while the controls before it stay, as the player gives it.
+		static int NextControlId() { return eventControlId > 0 ? ++eventControlId : ++nextControlId; }
+		internal static void BeginEvent(bool begin) { eventControlId = begin ? 1 << 24 : 0; }
 		public static int hotControl { get; set; }
 		public static int keyboardControl { get; set; }
 		public static string systemCopyBuffer { get; set; } = "";
-		public static int GetControlID(FocusType focus) { return ++nextControlId; }
-		public static int GetControlID(int hint, FocusType focus) { return ++nextControlId; }
-		public static int GetControlID(int hint, FocusType focus, Rect position) { return ++nextControlId; }
-		public static int GetControlID(GUIContent contents, FocusType focus) { return ++nextControlId; }
+		public static int GetControlID(FocusType focus) { return NextControlId(); }
+		public static int GetControlID(int hint, FocusType focus) { return NextControlId(); }
+		public static int GetControlID(int hint, FocusType focus, Rect position) { return NextControlId(); }
+		public static int GetControlID(GUIContent contents, FocusType focus) { return NextControlId(); }
 		public static Vector2 GUIToScreenPoint(Vector2 p) { return p + GUI.Offset; }
 		public static Vector2 ScreenToGUIPoint(Vector2 p) { return p - GUI.Offset; }
 		public static Rect GUIToScreenRect(Rect r) { return new Rect(r.position + GUI.Offset, r.size); }

@@ -7,9 +7,10 @@ using Xunit;
 namespace Program.Tests.Markers
 {
 	// The issue tracker on a cloud project's issues held by the stand-in (opened as opening a cloud project does:
-	// Markers2.OpenProject; a cloud project's own sync stops at the service here, README): the list lists them, the
-	// filter's text and the filters panel's rows narrow it, a status picked in the info of the issue whose row is
-	// clicked is what the stand-in then holds, and its chat shows another user's comment once.
+	// Markers2.OpenProject; a cloud project's own sync stops at the service here, README), shown by the top toolbar's
+	// tracker button over the demo project's 3D view: the list lists them, the filter's text and the filters panel's
+	// rows (clicked with the mouse) narrow it, a status picked in the info of the issue whose row is clicked is what
+	// the stand-in then holds, and its chat shows another user's comment once.
 	[Collection("PlayerLoop")]
 	public class IssueListTests
 	{
@@ -35,7 +36,13 @@ namespace Program.Tests.Markers
 			});
 		}
 
-		// a row of a list of toggles (a filter, a tag) clicked
+		// a click with the mouse at an element's place
+		static void ClickAt(iGUI.iGUIElement element)
+		{
+			Program.Tests.Tools.ObjectInfoTests.Click(Program.Tests.Galleries.ScreenshotsTests.At(element), 1);
+		}
+
+		// a tag's row clicked (its toggle's callback)
 		static void Tap(object row, string toggle)
 		{
 			var area = ((iGUIToggleButtonController)CloudStart.Get(row, toggle)).area;
@@ -46,13 +53,11 @@ namespace Program.Tests.Markers
 		[Fact]
 		public void TheTrackerListsTheCloudsIssuesFiltersThemAndAStatusChangeReachesTheCloud()
 		{
-			using (var start = new CloudStart())
+			using (var start = Program.Tests.Tools.DemoStart.Open())
 			{
 				string bucket = "p-school-" + Guid.NewGuid().ToString("N");
 				Hold(start, bucket, 1, "Leak in the roof", "ann@example.org", "roof");
 				Hold(start, bucket, 2, "Crack in the wall", "bo@example.org");
-				start.StartViewer();
-				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.True(RunUntil(() => start.Cloud.Notifier.Actors().Any()));
 				Assert.True(RunUntil(() => DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null));
 				string path = vib.ProjectReference.MakeFilePath(bucket);
@@ -61,6 +66,7 @@ namespace Program.Tests.Markers
 					aux.Singleton<Markers2>.Instance.OpenProject(project);
 					try
 					{
+						Program.Tests.Tools.DemoStart.Click("SuperTopToolbar", "modeIssueTracker");
 						var guiMarkers = aux.Singleton<GUIMarkers>.Instance;
 						var list = guiMarkers.markersList;
 						Assert.True(RunUntil(() => list.GetList().Count == 2));
@@ -84,9 +90,11 @@ namespace Program.Tests.Markers
 						var complex = CloudStart.Get(guiMarkers.markerFilters, "filters");
 						var radios = (System.Collections.IList)CloudStart.Get(CloudStart.Get(complex, "radioFilters"), "radioFilters");
 						Func<string[]> listed = () => list.GetList().Where(m => !m.isFiltered).Select(m => m.markerComponent.data.Title).ToArray();
-						Tap(radios[(int)MarkerFilers.PredefinedFilter.ReportedByMe], "toggle");
+						var reportedByMe = radios[(int)MarkerFilers.PredefinedFilter.ReportedByMe];
+						Assert.Equal("Reported by me", ((iGUI.iGUILabel)CloudStart.Get(reportedByMe, "label")).label.text);
+						ClickAt(((iGUIToggleButtonController)CloudStart.Get(reportedByMe, "toggle")).area);
 						Assert.Equal(new[] { "Crack in the wall" }, listed());
-						Tap(radios[(int)MarkerFilers.PredefinedFilter.All], "toggle");
+						ClickAt(((iGUIToggleButtonController)CloudStart.Get(radios[(int)MarkerFilers.PredefinedFilter.All], "toggle")).area);
 						Assert.Equal(2, listed().Length);
 						var tags = (System.Collections.IList)CloudStart.Get(CloudStart.Get(guiMarkers.markerFilters, "tagsFilter"), "toggleFilters");
 						var roofTag = tags.Cast<ToggleStrokeButton>().Single(t => t.Text() == "roof");
@@ -111,10 +119,13 @@ namespace Program.Tests.Markers
 							return records.Add(r);
 						});
 						var row = (iGUIAreaButton)CloudStart.Get(list.GetList().Single(m => m.markerComponent == roof).view, "area");
-						row.clickCallback(row);
-						row.clickCallback(row);	// again before the first click's comments came
+						ClickAt(row);	// the second row
+						System.Threading.Thread.Sleep(400);	// (not a double click)
+						ClickAt(row);	// again before the first click's comments came
+						Assert.Same(roof, list.selectedMarker.markerComponent);
 						CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "infoButton"), "clickerOn"));	// the info panel shown
 						var ge = (MarkerInfoGuiElements)CloudStart.Get(guiMarkers.markerInfo, "ge");
+						Assert.Equal("Leak in the roof", ((iGUI.iGUILabel)CloudStart.Get(ge.title, "text")).label.text);
 						CloudStart.Click(CloudStart.Get(ge.status, "editButton"));
 						var statuses = (System.Collections.IList)CloudStart.Get(ge.guiEditStatus, "statuses");
 						var wip = statuses.Cast<SelectableStatus>().Single(s => s.eType == vim.Marker.StatusEnum.wip);
