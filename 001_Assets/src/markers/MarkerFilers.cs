@@ -182,7 +182,7 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2>
 	{
 		var parts = new List<string>();
 		if (selected != null && selected.filterType != PredefinedFilter.All)
-			parts.Add(selected.name);
+			parts.Add(Singleton<Daltalia.Localization.LocalizationImpl>.Instance.Localize(selected.name));
 		if (selectedSheets.Count > 0)
 			parts.Add("Sheets: " + string.Join(", ", selectedSheets.ConvertAll(s => s.Name).ToArray()));
 		if (selectedTags.Count > 0)
