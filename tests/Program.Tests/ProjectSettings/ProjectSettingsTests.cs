@@ -15,11 +15,25 @@ namespace Program.Tests.ProjectSettings
 	public class ProjectSettingsTests : IDisposable
 	{
 		readonly RuntimePlatform hostPlatform = Application.platform;
+		// The exceptions the engine logs while a test runs (the screens' busy indicator, with no frames, threw each frame).
+		readonly System.Collections.Generic.List<string> exceptions = new System.Collections.Generic.List<string>();
+
+		public ProjectSettingsTests()
+		{
+			Application.logMessageReceived += OnLog;
+		}
+
+		void OnLog(string message, string stack, LogType type)
+		{
+			if (type == LogType.Exception)
+				exceptions.Add(message);
+		}
 
 		// What the viewer's quit frees (the project's lock at the service, its issues), so that the next test's viewer
 		// opens its own; no editor and the host's platform again, for the next test.
 		public void Dispose()
 		{
+			Application.logMessageReceived -= OnLog;
 			OpenProjectTests.CloseLoaded();
 			InstallEditor(null);
 			Application.platform = hostPlatform;
@@ -292,6 +306,7 @@ namespace Program.Tests.ProjectSettings
 				Assert.True(Loaded.Prj4_PropAsBool(vib.db.ProjectPropType.title_need_commit));
 				Assert.Equal("Riverside school", (string)Record(start, "p-school")["title"]);
 				Assert.Equal(aux.UserText.Title + aux.UserText.ChangesApplied + "\n", Field<Text>(tab, "messageText").text);
+				Assert.Empty(exceptions);	// none while the settings waited for the cloud
 			}
 		}
 
