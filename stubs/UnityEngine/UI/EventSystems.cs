@@ -89,14 +89,14 @@ namespace UnityEngine.EventSystems
 			if (data.scrollDelta.sqrMagnitude > 0f) ExecuteEvents.ExecuteHierarchy<IScrollHandler>(hit, data, (h, d) => h.OnScroll((PointerEventData)d));
 		}
 
-		// The topmost active raycast target whose rect holds the screen point: later canvases (by sorting order) and
+		// The topmost active raycast target of shown canvases whose rect holds the screen point: later canvases (by sorting order) and
 		// later objects in the hierarchy lie on top; a CanvasGroup that does not block raycasts hides its objects.
 		internal static GameObject Raycast(Vector2 screen)
 		{
 			GameObject best = null; var bestKey = new List<int>();
 			foreach (var g in Object.FindObjectsOfType<UI.Graphic>())
 			{
-				if (!g.raycastTarget || !g.isActiveAndEnabled || g.rectTransform == null) continue;
+				if (!g.raycastTarget || !g.isActiveAndEnabled || g.rectTransform == null || g.GetComponentsInParent<Canvas>().Any(c => !c.enabled)) continue;	// a hidden canvas takes no pointer
 				var canvas = g.canvas; if (canvas == null || !Holds(g.rectTransform, canvas.rootCanvas, screen) || !Blocks(g.transform)) continue;
 				var key = new List<int> { canvas.rootCanvas.sortingOrder };
 				for (var t = g.transform; t != null; t = t.parent) key.Insert(1, t.GetSiblingIndex());

@@ -46,14 +46,20 @@ namespace Program.Tests.Sheets
 				PlayerLoopHost.Run(10);
 				var import = (UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "importSheets");
 				var selectMode = (UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "selectModeBtn");
-				// the select mode greys the import; its cancel leaves it
-				SheetsImportTests.Click(selectMode);
+				var cancel = (UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "cancelSelectModeBtn");
+				// the select mode (clicked with the mouse) shows its toolbar in place of the default one and greys the
+				// import; its cancel leaves it
+				SheetsImportTests.ClickAt(selectMode);
+				Assert.True(cancel.gameObject.activeInHierarchy);
+				Assert.False(selectMode.gameObject.activeInHierarchy);
 				Assert.False(import.interactable);
-				SheetsImportTests.Click((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "cancelSelectModeBtn"));
+				SheetsImportTests.ClickAt(cancel);
+				Assert.True(selectMode.gameObject.activeInHierarchy);
+				Assert.False(cancel.gameObject.activeInHierarchy);
 				Assert.False(((DocumentNode)SheetsImportTests.Member(gallery, "tree")).isMultiSelectMode);
 				Assert.True(import.interactable);
 
-				SheetsImportTests.Click(selectMode);
+				SheetsImportTests.ClickAt(selectMode);
 				PlayerLoopHost.Run(2);
 				UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
 				PlayerLoopHost.Run(2);
