@@ -13,17 +13,15 @@ namespace Program.Tests.Tools
 		static void Press(KeyCode key)
 		{
 			Input.HostPress(key);
-			PlayerLoopHost.QueueEvent(new Event { type = EventType.KeyDown, keyCode = key });
 			PlayerLoopHost.Run(1);
 			Input.HostRelease(key);
 			PlayerLoopHost.Run(1);
 		}
 
-		// A click of the left button at a point of the screen (pixels, y up), as the GUI event and the mouse give it.
+		// A click of the left button at a point of the screen (pixels, y up); the Unity stand-in sends its GUI events.
 		static void ClickAt(Vector2 at)
 		{
 			Input.mousePosition = at;
-			PlayerLoopHost.QueueEvent(new Event { type = EventType.MouseDown, button = 0, mousePosition = new Vector2(at.x, Screen.height - at.y) });
 			Input.HostPress(KeyCode.Mouse0);
 			PlayerLoopHost.Run(1);
 			Input.HostRelease(KeyCode.Mouse0);
