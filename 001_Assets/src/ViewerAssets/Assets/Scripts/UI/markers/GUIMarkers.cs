@@ -425,11 +425,11 @@ public class GUIMarkers : MonoBehaviour
 					bool isBCF = System.IO.Path.GetExtension(s) == ".bcfzip";
 					if (isBCF)
 					{
-						ImportFile(s, true);
+						ImportFile(s, () => Marker.api.ImportFromBCF(s, false));
 					}
 					else
 					{
-						ImportFile(s);
+						ImportFile(s, () => Marker.api.Import(s));
 					}
 
 					Statistics.AddStat(StatActionType.Tool_MarkerImported, "type", isBCF ? "BCF" : "Vimmrk");
@@ -448,14 +448,11 @@ public class GUIMarkers : MonoBehaviour
 	}
 
 	// A file of issues that cannot be read is told to the user (its name and the reason), as a failed sheet import is.
-	private static void ImportFile(string path, bool isBCF = false)
+	private static void ImportFile(string path, Action import)
 	{
 		try
 		{
-			if (isBCF)
-				Marker.api.ImportFromBCF(path, false);
-			else
-				Marker.api.Import(path);
+			import();
 		}
 		catch (Exception e)
 		{
