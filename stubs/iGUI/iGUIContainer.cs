@@ -159,8 +159,26 @@ namespace iGUI
 		[NonSerialized] public iGUIEventCallback afterDrawCallback;
 
 		protected virtual void Awake() { instance = this; }
-		// The scene's elements are initialized (their actions too) before the first frame, shown or not.
-		protected virtual void Start() { foreach (var el in GetComponentsInChildren<iGUIElement>(true)) el.init(); }
+		// The scene's elements are initialized (their actions too) before the first frame, shown or not, and placed: the
+		// scene file holds each element's rect, a hidden one's too (the layout events then place the shown ones).
+		protected virtual void Start()
+		{
+			foreach (var el in GetComponentsInChildren<iGUIElement>(true)) el.init();
+			base.refreshRect();
+			Place(this);
+		}
+
+		// Refreshes the rects of a container's items (each element on an item's object), hidden ones too, and of theirs.
+		static void Place(iGUIContainer container)
+		{
+			foreach (var item in container.items)
+				foreach (var el in item.GetComponents<iGUIElement>())
+				{
+					el.refreshRect();
+					if (el is iGUIContainer)
+						Place((iGUIContainer)el);
+				}
+		}
 		protected virtual void OnDestroy() { if (instance == this) instance = null; }
 		/// <summary>Lays the whole GUI out again (after the screen's resolution changed).</summary>
 		public void refresh() { refreshRect(); }
