@@ -69,7 +69,7 @@ namespace Program.Tests.Galleries
 				Assert.Equal(Screen.width, picture.width);
 				Assert.Equal(taken.Name, ((ui.common.Element)CloudStart.Get(fullView, "titleElement")).Title);
 
-				DemoStart.Click("ui.screens.gallery.mvc.ScreenShotFullViewScreen", "delete");
+				ObjectInfoTests.Click(At((iGUI.iGUIElement)CloudStart.Get(fullView, "delete")), 1);
 				DemoStart.Click("MessageBoxWindow", "okButton");
 				Assert.DoesNotContain(Elements(), e => e.Id == taken.UUID);
 				Assert.DoesNotContain(project.Prj4_GetScreenshots(), s => s.UUID == taken.UUID);

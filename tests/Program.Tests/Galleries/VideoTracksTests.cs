@@ -20,6 +20,12 @@ namespace Program.Tests.Galleries
 	{
 		static Vector3 CameraAt { get { return aux.UnityHelpers.Camera3d.transform.position; } }
 
+		// a click with the mouse at a screen's element's place
+		static void ClickAt(string screen, string element)
+		{
+			ObjectInfoTests.Click(ScreenshotsTests.At((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance(screen), element)), 1);
+		}
+
 		[Fact]
 		public void ATrackRecordedOverACameraMoveIsListedPlayedAndExportedWithItsFrames()
 		{
@@ -41,7 +47,7 @@ namespace Program.Tests.Galleries
 				Assert.StartsWith("Video ", track.Name);
 				Assert.InRange(track.body.DurationMS, 1000, 2000);
 				// back in the scene, the left panel's tracks button lists it
-				DemoStart.Click("ui.screens.gallery.mvc.VideoTracksScreen", "closeButton");
+				ClickAt("ui.screens.gallery.mvc.VideoTracksScreen", "closeButton");
 				DemoStart.Click("ui.screens.TrackRecorderScreen", "closeButton");
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
 				DemoStart.Click("ui.screens.LeftPanel", "minimizeButton");
@@ -58,7 +64,7 @@ namespace Program.Tests.Galleries
 				Assert.Equal("TRACK_FULLVIEW_SCREEN", CloudStart.State);
 				Assert.True((CameraAt - from).magnitude < 0.2f, CameraAt + " for " + from);
 				var fullView = CloudStart.Instance("ui.screens.gallery.mvc.VideoTrackFullViewScreen");
-				DemoStart.Click("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "bigPlayButton");
+				ClickAt("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "bigPlayButton");
 				Assert.True((bool)CloudStart.Get(fullView, "isPlaying"));
 				Assert.True(ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(fullView, "isPlaying"), 5000));
 				Assert.True((CameraAt - to).magnitude < 0.2f, CameraAt + " for " + to);
@@ -69,7 +75,7 @@ namespace Program.Tests.Galleries
 				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
 				try
 				{
-					DemoStart.Click("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "exportButton");
+					ClickAt("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "exportButton");
 					Assert.True(ServiceLinkTests.RunUntil(() => CloudStart.State == "TRACK_FULLVIEW_SCREEN"
 						&& VideoTrackExporter.Instance.state == VideoTrackExporter.State.IDLE, 20000));
 				}

@@ -86,7 +86,7 @@ namespace Program.Tests.Markers
 						Assert.Equal(2, list.GetList().Count(m => !m.isFiltered));
 
 						// the filters panel: a predefined filter (reported by me) and a tag picked narrow the list, unpicked widen it
-						CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "filtersButton"), "clickerOn"));
+						ClickAt(((Component)CloudStart.Get(guiMarkers, "filtersButton")).GetComponent<iGUI.iGUIElement>());
 						var complex = CloudStart.Get(guiMarkers.markerFilters, "filters");
 						var radios = (System.Collections.IList)CloudStart.Get(CloudStart.Get(complex, "radioFilters"), "radioFilters");
 						Func<string[]> listed = () => list.GetList().Where(m => !m.isFiltered).Select(m => m.markerComponent.data.Title).ToArray();
@@ -123,7 +123,7 @@ namespace Program.Tests.Markers
 						System.Threading.Thread.Sleep(400);	// (not a double click)
 						ClickAt(row);	// again before the first click's comments came
 						Assert.Same(roof, list.selectedMarker.markerComponent);
-						CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "infoButton"), "clickerOn"));	// the info panel shown
+						ClickAt(((Component)CloudStart.Get(guiMarkers, "infoButton")).GetComponent<iGUI.iGUIElement>());	// the info panel shown
 						var ge = (MarkerInfoGuiElements)CloudStart.Get(guiMarkers.markerInfo, "ge");
 						Assert.Equal("Leak in the roof", ((iGUI.iGUILabel)CloudStart.Get(ge.title, "text")).label.text);
 						CloudStart.Click(CloudStart.Get(ge.status, "editButton"));
@@ -137,7 +137,7 @@ namespace Program.Tests.Markers
 							.Any(r => (string)r["uuid"] == roof.data.GUID.ToString() && (int)r["status"] == roof.data.data.status)));
 
 						// the chat shown: ann's comment, once
-						CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "chatButton"), "clickerOn"));
+						ClickAt(((Component)CloudStart.Get(guiMarkers, "chatButton")).GetComponent<iGUI.iGUIElement>());	// (the info panel open)
 						var shown = ((System.Collections.IList)CloudStart.Get(guiMarkers.markerChat, "visibleChatElements")).Cast<iChatElement>();
 						Assert.Equal(new[] { "Water on level 2" }, shown.SelectMany(e => e.GetComments()).OfType<vim.Marker.TextComment>().Select(c => c.Text));
 					}

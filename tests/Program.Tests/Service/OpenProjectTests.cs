@@ -45,9 +45,7 @@ namespace Program.Tests.Service
 				GalleryTests.LogIn("bo@example.org", "secret");
 				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.View != null)));
 
-				var element = GalleryTests.Elements().Single(e => e.Title == "Harbour office");
-				var holder = (Area)typeof(GalleryElementView).GetProperty("Holder", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(element.View, null);
-				holder.FireOnDoubleClick();
+				Program.Tests.Galleries.ScreenshotsTests.DoubleClick(GalleryTests.Elements().Single(e => e.Title == "Harbour office"));
 
 				Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null));
 				Assert.Equal("Harbour office", Loaded.Title);
@@ -128,11 +126,10 @@ namespace Program.Tests.Service
 					GalleryTests.LogIn("bo@example.org", "secret");
 					Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.View != null)));
 					var element = GalleryTests.Elements().Single();
-					var holder = (Area)typeof(GalleryElementView).GetProperty("Holder", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(element.View, null);
 					int seen;
 					lock (service.Output)
 						seen = service.Output.Count;	// the service's lines of this open only
-					holder.FireOnDoubleClick();
+					Program.Tests.Galleries.ScreenshotsTests.DoubleClick(element);
 
 					Func<string, bool> logged = text => { lock (service.Output) return service.Output.Skip(seen).Any(l => l.Contains(text)); };
 					Assert.True(ServiceLinkTests.RunUntil(() => logged("no uploader"), 15000), string.Join("\n", service.Output));

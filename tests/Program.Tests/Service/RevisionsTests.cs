@@ -34,10 +34,11 @@ namespace Program.Tests.Service
 				});
 				start.StartViewer();
 				GalleryTests.LogIn("bo@example.org", "secret");
-				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Count == 1));
+				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Count == 1 && GalleryTests.Elements()[0].View != null));
 
-				ProjectsScreen.Instance.Controller.FocusedItem = GalleryTests.Elements()[0];	// a click on the element
-				((Area)CloudStart.Get(ProjectsScreen.Instance, "showLog")).FireOnClick();
+				ClickAt(CloudStart.Get(GalleryTests.Elements()[0].View, "Holder"));	// the element focused
+				Assert.Same(GalleryTests.Elements()[0], ProjectsScreen.Instance.Controller.FocusedItem);
+				ClickAt(CloudStart.Get(ProjectsScreen.Instance, "showLog"));
 				UnityEngine.PlayerLoopHost.Run(5);
 
 				Assert.Equal("PROJECT_REVISINS_SCREEN", CloudStart.State);
@@ -46,6 +47,8 @@ namespace Program.Tests.Service
 				var revisions = ((IDictionary<long, RevisionModel>)CloudStart.Get(panel, "revisions")).Values;
 				Assert.Equal(new[] { "1 Bo Lind", "2 Ann Berg" }, revisions.Select(r => Shown(r) + " " + r.Author).OrderBy(s => s).ToArray());
 				Assert.Equal("2", Shown(panel.LatestRevision));
+				ClickAt(CloudStart.Get(panel.LatestRevision.View, "Holder"));	// its row picked as the panel opened
+				Assert.Same(panel.LatestRevision, CloudStart.Get(panel, "SelectedRevision"));
 
 				// the search finds a revision by the number its row shows; cleared, every row is back
 				var search = ((SimpleFilterViewImpl)CloudStart.Get(panel, "searchView")).TextField;
@@ -56,11 +59,18 @@ namespace Program.Tests.Service
 				UnityEngine.PlayerLoopHost.Run(5);
 
 				// the older revision's row (hidden by the search) clicked, then open: the progress names the revision opened
-				((Area)CloudStart.Get(revisions.Single(r => Shown(r) == "1").View, "Holder")).FireOnClick();
-				((Area)CloudStart.Get(panel, "openRevisionElement")).FireOnClick();
+				ClickAt(CloudStart.Get(revisions.Single(r => Shown(r) == "1").View, "Holder"));
+				Assert.Equal("1", Shown((RevisionModel)CloudStart.Get(panel, "SelectedRevision")));
+				ClickAt(CloudStart.Get(panel, "openRevisionElement"));
 				var operation = (Element)CloudStart.Get(ProgressScreenController.Instance, "operation");
 				Assert.True(ServiceLinkTests.RunUntil(() => operation.Title.EndsWith("Riverside school (revision 1)")), operation.Title);
 			}
+		}
+
+		// a click with the mouse at an element's place
+		static void ClickAt(object element)
+		{
+			Program.Tests.Tools.ObjectInfoTests.Click(Program.Tests.Galleries.ScreenshotsTests.At((iGUI.iGUIElement)element), 1);
 		}
 
 		// the revision's number as its row shows it

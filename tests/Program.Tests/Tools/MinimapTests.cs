@@ -28,6 +28,13 @@ namespace Program.Tests.Tools
 			PlayerLoopHost.Run(1);
 		}
 
+		// A click at a screen's element's place.
+		static void ClickAt(string screen, string element)
+		{
+			ClickAt(Program.Tests.Galleries.ScreenshotsTests.At((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance(screen), element)));
+			PlayerLoopHost.Run(5);
+		}
+
 		// The map is left by its own button, by Escape, and by a double click on the map, which moves the camera to the
 		// place clicked (at the camera's height).
 		[Fact]
@@ -39,10 +46,10 @@ namespace Program.Tests.Tools
 				Assert.True(SceneBuilder2.Instance.IsSceneLoaded);
 				var minimap = CloudStart.Instance("iGUIMinimap");
 
-				DemoStart.Click("ui.screens.MainToolbar", "mapMode");
+				ClickAt("ui.screens.MainToolbar", "mapMode");
 				Assert.Equal("MAP_SCREEN", CloudStart.State);
 				Assert.False((bool)CloudStart.Get(minimap, "Minimized"));
-				DemoStart.Click("iGUIMinimap", "minimizeButton");
+				ClickAt("iGUIMinimap", "minimizeButton");
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
 				Assert.True((bool)CloudStart.Get(minimap, "Minimized"));
 

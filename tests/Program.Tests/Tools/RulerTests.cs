@@ -15,8 +15,7 @@ namespace Program.Tests.Tools
 		{
 			using (DemoStart.Open())
 			{
-				DemoStart.Click("ui.screens.MainToolbar", "rullerMode");
-				PlayerLoopHost.Run(2);
+				ObjectInfoTests.Click(Program.Tests.Galleries.ScreenshotsTests.At((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("ui.screens.MainToolbar"), "rullerMode")), 1);
 				Assert.Equal("RULER_SCREEN", CloudStart.State);
 				var ruler = aux.Singleton<Ruler>.Instance;
 				Assert.Equal(Ruler.Mode.NORMALS, ruler.currentMode);
@@ -59,7 +58,7 @@ namespace Program.Tests.Tools
 		{
 			using (DemoStart.Open(navigationMode: settings.NavigationModeEnum.Revit))	// the mouse turns the view only with a button held
 			{
-				DemoStart.Click("ui.screens.MainToolbar", "rullerMode");
+				ObjectInfoTests.Click(Program.Tests.Galleries.ScreenshotsTests.At((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("ui.screens.MainToolbar"), "rullerMode")), 1);
 				var ruler = aux.Singleton<Ruler>.Instance;
 				var data = CloudStart.Get(ruler, "data");
 				var label = ((iGUI.iGUILabel)CloudStart.Get(ruler, "sceneLabel")).label;

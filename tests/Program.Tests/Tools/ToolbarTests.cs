@@ -31,7 +31,7 @@ namespace Program.Tests.Tools
 				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
 
-				CloudStart.Click(Button("ui.screens.MainToolbar", "mapMode"));
+				ObjectInfoTests.Click(Program.Tests.Galleries.ScreenshotsTests.At((iGUI.iGUIElement)Button("ui.screens.MainToolbar", "mapMode")), 1);
 
 				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
 				Assert.True((bool)CloudStart.Get(CloudStart.Instance("iGUIMinimap"), "Minimized"));
@@ -48,7 +48,7 @@ namespace Program.Tests.Tools
 				start.StartViewer();
 				CloudStart.LogIn("bo@example.org", "secret");
 
-				CloudStart.Click(Button("ui.screens.MainToolbar", "viewPoints"));
+				ObjectInfoTests.Click(Program.Tests.Galleries.ScreenshotsTests.At((iGUI.iGUIElement)Button("ui.screens.MainToolbar", "viewPoints")), 1);
 				Assert.Same(CloudStart.Instance("ui.panel.ViewPointsPanel"), RightPanelChild());
 
 				CloudStart.Click(Button("ui.screens.MainMenu", "objects"));
