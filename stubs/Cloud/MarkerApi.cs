@@ -181,7 +181,8 @@ namespace Cloud
 			var account = call.User;
 			string pid = project(call);
 			string uuid = call.Require("issue_uuid");
-			if (find(call.Store.ReadRecords("markers"), pid, uuid) == null)
+			var issue = find(call.Store.ReadRecords("markers"), pid, uuid);
+			if (issue == null)
 				throw new ApiException(amazon.lib.Result.NotFound, "no such issue: " + uuid);
 			var comments = JsonMapper.ToObject(call.Require("comments"));
 			if (comments == null || !comments.IsArray)
@@ -189,7 +190,12 @@ namespace Cloud
 			var answers = array();
 			call.Store.UpdateRecords("marker_comments", records =>
 			{
-				int order = records.Cast<JsonData>().Count(r => (string)r["project_id"] == pid && (string)r["issue_uuid"] == uuid);
+				// numbered after the issue's comments: those kept here and those its fields carry (the markups comment it was made with)
+				var held = records.Cast<JsonData>().Where(r => (string)r["project_id"] == pid && (string)r["issue_uuid"] == uuid).Select(r => (string)r["uuid"]);
+				JsonData own;
+				if (issue.TryGetValue("comments", out own) && own != null && own.IsArray)
+					held = held.Union(own.Cast<JsonData>().Select(c => (string)c["uuid"]));
+				int order = held.Distinct().Count();
 				foreach (JsonData c in comments)
 				{
 					var r = new JsonData();

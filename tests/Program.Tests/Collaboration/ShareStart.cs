@@ -33,9 +33,17 @@ namespace Program.Tests.Collaboration
 			CloudStart.LogIn("bo@example.org", "secret");
 			// signed in, its notifier client is connected (quit while connecting, its connection would stay open)
 			Program.Tests.Service.ServiceLinkTests.RunUntil(() => start.Cloud.Notifier.Actors().Any(), 10000);
-			// the viewer quits (its notifier client leaves: the stand-in closes its connection) and starts again
+			Restart(start);
+			return start;
+		}
+
+		/// <summary>The viewer quits (its notifier client leaves: the stand-in closes its connection) and starts again,
+		/// opening the project in 3D and joining its room.</summary>
+		public static void Restart(CloudStart start)
+		{
+			var project = Path.Combine(start.ViewerFolder, "Persistent", Bucket + ".vimproj");
 			aux.Singleton<NetworkControl>.Instance.OnAppQuit();
-			Program.Tests.Service.ServiceLinkTests.RunUntil(() => !start.Cloud.Notifier.Actors().Any(), 10000);
+			Program.Tests.Service.ServiceLinkTests.RunUntil(() => !start.Cloud.Notifier.Actors().Any(a => a.Account.Email == "bo@example.org"), 10000);
 			NewProcess();
 			start.StartViewer(10, null, "<setting name=\"ProjectToOpen\">" + project + "</setting>"
 				+ "<setting name=\"AfterLoadingSceneMode\">Mode3d</setting>");
@@ -43,7 +51,6 @@ namespace Program.Tests.Collaboration
 			CloudStart.Click(CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "nextButton"));
 			var client = aux.Singleton<NetworkControl>.Instance.Client;
 			Program.Tests.Service.ServiceLinkTests.RunUntil(() => client.IsReady && client.RoomName == Bucket, 10000);
-			return start;
 		}
 
 		// a new viewer process has no notifier client yet (the last start's stays the static one)

@@ -42,6 +42,12 @@ namespace Program.Tests.Markers
 			return loaded;
 		}
 
+		// a click with the mouse at an element's place
+		static void ClickAt(iGUI.iGUIElement element)
+		{
+			ObjectInfoTests.Click(Program.Tests.Galleries.ScreenshotsTests.At(element), 1);
+		}
+
 		// a drag of the left mouse button over the view, from and to screen points (pixels, y up)
 		static void drag(Vector2 from, Vector2 to)
 		{
@@ -120,8 +126,9 @@ namespace Program.Tests.Markers
 
 		// on a cloud project (its synced copy open in 3D) a new issue's row shows the number the cloud gave it, also after
 		// a comment of ann's (a member in the project's room) and a re-sync (as the project's opening runs it); ann's viewer
-		// is sent the issue as the cloud numbered it, and nothing else: the viewer's reads of its comments (each carrying
-		// the viewer's copy, which her viewer would take) go to no one
+		// is sent the issue as the cloud numbered it and bo's comment, and nothing else: the viewer's reads of its comments
+		// (each carrying the viewer's copy, which her viewer would take) go to no one; bo's comment, numbered by the cloud
+		// after the issue's markups comment, is read again after the re-sync and after bo's restart
 		[Fact]
 		public void ANewCloudIssuesRowShowsTheNumberTheCloudGave()
 		{
@@ -138,6 +145,14 @@ namespace Program.Tests.Markers
 				PlayerLoopHost.Run(15);
 				Assert.Equal("#" + (int)held["id"], ((iGUI.iGUILabel)CloudStart.Get(issue.view, "idLabel")).label.text);
 
+				// bo's comment, sent from the issue's chat (its row clicked, the chat shown), is held by the cloud
+				ClickAt((iGUI.iGUIElement)CloudStart.Get(issue.view, "area"));
+				var guiMarkers = aux.Singleton<GUIMarkers>.Instance;
+				CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "chatButton"), "clickerOn"));
+				guiMarkers.markerChat.messageController.SetText("I will check the drain");
+				CloudStart.Click(CloudStart.Get(guiMarkers.markerChat.messageController, "sendButton"));
+				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => start.Cloud.Store.ReadRecords("marker_comments").Cast<LitJson.JsonData>().Any(r => (string)r["text"] == "I will check the drain"), 15000));
+
 				Func<IEnumerable<vim.SMarkerOperation>> annGot = () => ann.Got.Where(m => m.eventCode != null && m.eventCode.val == (int)Notifier.protocol.EventEnum.Marker_Operation).Select(m => vim.SMarkerOperation.Deserialize(m.args));
 				var annsCopy = new vim.Marker(annGot().First(op => op.code == vim.SMarkerOperation.Code.MarkerAdd).out_marker);
 				annsCopy.Comments.Add(new vim.Marker.TextComment("ann@example.org", "Water on level 2"));
@@ -148,9 +163,25 @@ namespace Program.Tests.Markers
 				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => !vim.Marker.api.IsSyncingList(), 15000));
 				PlayerLoopHost.Run(15);
 				Assert.Equal("#" + (int)held["id"], ((iGUI.iGUILabel)CloudStart.Get(issue.view, "idLabel")).label.text);
-				var got = annGot().Single();	// the new issue, as the cloud numbered it: the viewer's reads went to no one
-				Assert.Equal(vim.SMarkerOperation.Code.MarkerAdd, got.code);
-				Assert.Equal((int)held["id"], got.out_marker.id);
+				var got = annGot().ToList();	// the new issue, as the cloud numbered it, and bo's comment: the viewer's reads went to no one
+				Assert.Equal(new[] { vim.SMarkerOperation.Code.MarkerAdd, vim.SMarkerOperation.Code.CommentAdds }, got.Select(op => op.code).ToArray());
+				Assert.Equal((int)held["id"], got[0].out_marker.id);
+				// bo's comment stays with the issue: read again with its row clicked, after the re-sync and after a restart
+				// of bo's viewer (the chat lists it behind the issue's markups comment)
+				Func<MarkerElement2, bool> drainRead = row =>
+				{
+					System.Threading.Thread.Sleep(400);	// (not a double click)
+					ClickAt((iGUI.iGUIElement)CloudStart.Get(row.view, "area"));
+					return Program.Tests.Service.ServiceLinkTests.RunUntil(() => row.markerComponent.data.Comments.OfType<vim.Marker.TextComment>().Any(c => c.Text == "I will check the drain"), 5000);
+				};
+				Assert.True(drainRead(issue));
+				Program.Tests.Collaboration.ShareStart.Restart(start);
+				var again = aux.Singleton<GUIMarkers>.Instance.markersList.GetList().Single();
+				Assert.True(drainRead(again));
+				CloudStart.Click(CloudStart.Get(CloudStart.Get(aux.Singleton<GUIMarkers>.Instance, "chatButton"), "clickerOn"));
+				var shown = ((System.Collections.IList)CloudStart.Get(aux.Singleton<GUIMarkers>.Instance.markerChat, "visibleChatElements")).Cast<iChatElement>().SelectMany(e => e.GetComments()).ToList();
+				Assert.IsType<vim.Marker.MarkupsComment>(shown.First());
+				Assert.Equal(new[] { "I will check the drain" }, shown.OfType<vim.Marker.TextComment>().Select(c => c.Text));
 			}
 			finally
 			{
