@@ -36,6 +36,33 @@ namespace Program.Tests.Galleries
 			return new Vector3(place.center.x, Screen.height - place.center.y, 0);
 		}
 
+		// select mode (the gallery's select button): two shots' selection marks picked, the group export and delete are
+		// open; the group delete (confirmed) takes the two out, select mode ends and the rows are back to normal. (The
+		// buttons and marks are fired by their callbacks: the rows' views cover the gallery, their marks have no size.)
+		static void SelectModePicksTwoRowsAndDeletesThem(vib.Project project, string kept)
+		{
+			var screen = CloudStart.Instance("ui.screens.gallery.mvc.ScreenShotsScreen");
+			System.Func<GalleryElementModel, ui.common.MultistateButton> mark = e => (ui.common.MultistateButton)CloudStart.Get(e.View, "selectionElement");
+			CloudStart.Click(CloudStart.Get(screen, "selectButton"));
+			Assert.All(Elements(), e => Assert.True(mark(e).enabled, e.Title + "'s selection mark is off"));
+			Assert.False(((ui.common.Element)CloudStart.Get(screen, "deleteGroupButton")).Active);
+			var picked = Elements().Where(e => e.Id != kept).ToList();
+			Assert.Equal(2, picked.Count);
+			foreach (var e in picked)
+				CloudStart.Click(mark(e));
+			Assert.All(picked, e => Assert.Equal(1, mark(e).CurrentState));
+			Assert.True(((ui.common.Element)CloudStart.Get(screen, "exportGroupButton")).Active);
+			Assert.True(((ui.common.Element)CloudStart.Get(screen, "deleteGroupButton")).Active);
+
+			CloudStart.Click(CloudStart.Get(screen, "deleteGroupButton"));
+			DemoStart.Click("MessageBoxWindow", "okButton");
+			Assert.Equal(new[] { kept }, Elements().Select(e => e.Id));
+			Assert.Equal(new[] { kept }, project.Prj4_GetScreenshots().Select(x => x.UUID));
+			var row = Elements().Single();
+			Assert.False(row.VisualState.Has(GalleryElementModel.VisualStateEnum.InSelecionMode));
+			Assert.False(mark(row).enabled);
+		}
+
 		[Fact]
 		public void AScreenshotTakenIsListedOpensInFullViewAndIsDeleted()
 		{
@@ -45,8 +72,11 @@ namespace Program.Tests.Galleries
 				var project = ProjectOpener.Instance.LoadedProject;
 				int before = project.Prj4_GetScreenshots().Count;
 
-				DemoStart.Click("ui.screens.MainMenu", "screenShot");
-				Program.Tests.Service.ServiceLinkTests.RunUntil(() => project.Prj4_GetScreenshots().Count > before, 3000);
+				for (int i = 1; i <= 3; i++)	// the last one's way is followed; select mode takes the other two
+				{
+					DemoStart.Click("ui.screens.MainMenu", "screenShot");
+					Program.Tests.Service.ServiceLinkTests.RunUntil(() => project.Prj4_GetScreenshots().Count >= before + i, 3000);
+				}
 				var taken = project.Prj4_GetScreenshots().Last();
 				Assert.StartsWith("Screen Shot ", taken.Name);
 				Assert.True(taken.Body.IsLocalExist(vib.Project.ContentSubtype.imgStilStream));
@@ -59,6 +89,7 @@ namespace Program.Tests.Galleries
 				Assert.False(((ui.common.Screen)CloudStart.Instance("ui.screens.gallery.mvc.ScreenShotsScreen")).Minimized);
 				var element = Elements().Single(e => e.Id == taken.UUID);
 				Assert.Equal(taken.Name, element.Title);
+				SelectModePicksTwoRowsAndDeletesThem(project, taken.UUID);
 
 				DoubleClick(element);
 				PlayerLoopHost.Run(30);

@@ -62,7 +62,7 @@ namespace ui.screens.gallery.mvc
 			else
 			{
 				model.VisualState &= ~GalleryElementModel.VisualStateEnum.Selected;
-				model.VisualState &= ~GalleryElementModel.VisualStateEnum.Selectable;
+				model.VisualState &= ~GalleryElementModel.VisualStateEnum.InSelecionMode;
 			}
 		}
 
