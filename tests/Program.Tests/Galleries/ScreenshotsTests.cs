@@ -37,24 +37,25 @@ namespace Program.Tests.Galleries
 		}
 
 		// select mode (the gallery's select button): two shots' selection marks picked, the group export and delete are
-		// open; the group delete (confirmed) takes the two out, select mode ends and the rows are back to normal. (The
-		// buttons and marks are fired by their callbacks: the rows' views cover the gallery, their marks have no size.)
+		// open; the group delete (confirmed) takes the two out, select mode ends and the rows are back to normal. Clicked
+		// with the mouse at their places.
 		static void SelectModePicksTwoRowsAndDeletesThem(vib.Project project, string kept)
 		{
 			var screen = CloudStart.Instance("ui.screens.gallery.mvc.ScreenShotsScreen");
 			System.Func<GalleryElementModel, ui.common.MultistateButton> mark = e => (ui.common.MultistateButton)CloudStart.Get(e.View, "selectionElement");
-			CloudStart.Click(CloudStart.Get(screen, "selectButton"));
+			System.Action<string> press = name => ObjectInfoTests.Click(At((iGUI.iGUIElement)CloudStart.Get(screen, name)), 1);
+			press("selectButton");
 			Assert.All(Elements(), e => Assert.True(mark(e).enabled, e.Title + "'s selection mark is off"));
 			Assert.False(((ui.common.Element)CloudStart.Get(screen, "deleteGroupButton")).Active);
 			var picked = Elements().Where(e => e.Id != kept).ToList();
 			Assert.Equal(2, picked.Count);
 			foreach (var e in picked)
-				CloudStart.Click(mark(e));
+				ObjectInfoTests.Click(At(mark(e)), 1);
 			Assert.All(picked, e => Assert.Equal(1, mark(e).CurrentState));
 			Assert.True(((ui.common.Element)CloudStart.Get(screen, "exportGroupButton")).Active);
 			Assert.True(((ui.common.Element)CloudStart.Get(screen, "deleteGroupButton")).Active);
 
-			CloudStart.Click(CloudStart.Get(screen, "deleteGroupButton"));
+			press("deleteGroupButton");
 			DemoStart.Click("MessageBoxWindow", "okButton");
 			Assert.Equal(new[] { kept }, Elements().Select(e => e.Id));
 			Assert.Equal(new[] { kept }, project.Prj4_GetScreenshots().Select(x => x.UUID));
