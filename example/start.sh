@@ -16,7 +16,7 @@ trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 start() { "$@" & pids+=($!); }
 
 # the stand-ins, one a line
-start node stubs/Cloud/storage.js "$data/storage" 8602
+start node stubs/Cloud/storage.js "$data/storage" 8602 >"$data/storage.log" 2>&1	# its own output: node makes it non-blocking, a shared one the viewer's too
 start mono stubs/Service/bin/Debug/Service.exe --viewer "$PWD/example/Viewer/bin/Debug/Viewer.exe"
 start mono stubs/Cloud/bin/Debug/Cloud.exe --port 8600 --notifier-port 8601 --storage-port 8602 --data "$data"
 sleep 2
