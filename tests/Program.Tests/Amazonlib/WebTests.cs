@@ -16,14 +16,16 @@ namespace Program.Tests.Amazonlib
 		public void RequestPostsFieldsAndReadsResultAndData()
 		{
 			int port;
-			var listener = LocalServer.Start(out port);
+			// its own address under the port: a request meant for another server that had this port is not its own
+			string root = "/" + Guid.NewGuid().ToString("N");
+			var listener = LocalServer.Start(out port, root);
 			string path = null, body = null;
 			var server = Task.Run(() =>
 			{
 				for (int i = 0; i < 2; i++)
 				{
 					var ctx = listener.GetContext();
-					path = ctx.Request.Url.AbsolutePath;
+					path = ctx.Request.Url.AbsolutePath.Substring(root.Length);
 					using (var r = new StreamReader(ctx.Request.InputStream)) body = r.ReadToEnd();
 					string answer = path == "/project/getList"
 						? "{\"result\":0,\"data\":[{\"id\":\"b1\"}]}"
@@ -36,7 +38,7 @@ namespace Program.Tests.Amazonlib
 			});
 			try
 			{
-				Web.ServerUrl = "http://127.0.0.1:" + port + "/";
+				Web.ServerUrl = "http://127.0.0.1:" + port + root + "/";
 				bool invalidTicket = false;
 				Action onInvalid = () => invalidTicket = true;
 				Web.OnInvalidTicket += onInvalid;
