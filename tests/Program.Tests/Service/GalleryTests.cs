@@ -16,11 +16,7 @@ namespace Program.Tests.Service
 	{
 		internal static void LogIn(string email, string password)
 		{
-			var screen = CloudStart.Instance("ui.screens.LoginScreen");
-			((TextControl)CloudStart.Get(screen, "login")).Value = email;
-			((TextControl)CloudStart.Get(screen, "password")).Value = password;
-			((Element)CloudStart.Get(screen, "loginButton")).FireOnClick();
-			UnityEngine.PlayerLoopHost.Run(10);
+			CloudStart.LogIn(email, password);
 		}
 
 		/// <summary>A new start knows no project yet: the library's project list (static, one a process) is emptied.</summary>
