@@ -45,7 +45,7 @@ namespace Program.Tests.Markers
 		{
 			using (var start = DemoStart.Open())
 			{
-				DemoStart.Click("SuperTopToolbar", "modeIssueTracker");	// the tracker, whose toolbar's import button is used
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "modeIssueTracker"));	// the tracker, whose toolbar's import button is used
 				// a file that is not one of issues is told (its name, the reason) and adds nothing
 				var broken = Path.Combine(start.ViewerFolder, "broken.vimmrk");
 				File.WriteAllText(broken, "[{ \"title\": ");

@@ -66,7 +66,7 @@ namespace Program.Tests.Markers
 					aux.Singleton<Markers2>.Instance.OpenProject(project);
 					try
 					{
-						Program.Tests.Tools.DemoStart.Click("SuperTopToolbar", "modeIssueTracker");
+						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "modeIssueTracker"));
 						var guiMarkers = aux.Singleton<GUIMarkers>.Instance;
 						var list = guiMarkers.markersList;
 						Assert.True(RunUntil(() => list.GetList().Count == 2));

@@ -21,8 +21,13 @@ namespace Program.Tests.Service
 				GalleryTests.ForgetProjects();
 				start.StartViewer();
 				GalleryTests.LogIn("bo@example.org", "secret");
+				// the top toolbar's project menu opened, its new project button pressed, with the mouse at their places
 				var toolbar = CloudStart.Instance("SuperTopToolbar");
-				((ui.common.Area)CloudStart.Get(toolbar, "projectMenuNewProject")).FireOnClick();
+				var menu = (ui.common.ExpandableComboBox)CloudStart.Get(toolbar, "projectMenuComboBox");
+				CloudStart.ClickAt(menu.ToggleButon);
+				UnityEngine.PlayerLoopHost.Run(10);
+				Assert.True(menu.Expanded);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "projectMenuNewProject"));
 				UnityEngine.PlayerLoopHost.Run(5);
 				Assert.Equal("NEW_PROJECT_SCREEN", CloudStart.State);
 
