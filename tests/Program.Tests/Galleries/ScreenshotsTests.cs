@@ -56,7 +56,7 @@ namespace Program.Tests.Galleries
 			Assert.True(((ui.common.Element)CloudStart.Get(screen, "deleteGroupButton")).Active);
 
 			press("deleteGroupButton");
-			DemoStart.Click("MessageBoxWindow", "okButton");
+			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("MessageBoxWindow"), "okButton"));
 			Assert.Equal(new[] { kept }, Elements().Select(e => e.Id));
 			Assert.Equal(new[] { kept }, project.Prj4_GetScreenshots().Select(x => x.UUID));
 			var row = Elements().Single();
@@ -101,8 +101,14 @@ namespace Program.Tests.Galleries
 				Assert.Equal(Screen.width, picture.width);
 				Assert.Equal(taken.Name, ((ui.common.Element)CloudStart.Get(fullView, "titleElement")).Title);
 
+				// the delete's message box (the mouse at its buttons): Cancel keeps the shot, OK deletes it
+				var box = CloudStart.Instance("MessageBoxWindow");
 				ObjectInfoTests.Click(At((iGUI.iGUIElement)CloudStart.Get(fullView, "delete")), 1);
-				DemoStart.Click("MessageBoxWindow", "okButton");
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(box, "cancelButton"));
+				Assert.Contains(project.Prj4_GetScreenshots(), s => s.UUID == taken.UUID);
+				Assert.Equal("SCREENSHOT_FULLVIEW_SCREEN", CloudStart.State);
+				ObjectInfoTests.Click(At((iGUI.iGUIElement)CloudStart.Get(fullView, "delete")), 1);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(box, "okButton"));
 				Assert.DoesNotContain(Elements(), e => e.Id == taken.UUID);
 				Assert.DoesNotContain(project.Prj4_GetScreenshots(), s => s.UUID == taken.UUID);
 			}

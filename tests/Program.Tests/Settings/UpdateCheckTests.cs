@@ -8,8 +8,8 @@ namespace Program.Tests.Settings
 {
 	// The update check (job 33): on leaving INITIALIZATiON the Updater asks the update server (the cloud stand-in, its
 	// address the viewer's UpdateServerUrl setting) for the latest build and, when it is newer than the viewer's
-	// (viewer.config's Revision, 4021), for the changelog since: the update message box shows it. An equal build
-	// shows nothing.
+	// (viewer.config's Revision, 4021), for the changelog since: the update message box shows it (its later keeps the
+	// update offered, its skip skips that build). An equal build shows nothing.
 	[Collection("PlayerLoop")]
 	public class UpdateCheckTests
 	{
@@ -45,6 +45,15 @@ namespace Program.Tests.Settings
 				Assert.Contains("Version : 4.1", message);
 				Assert.Contains("<color=black>Faster</color> sheets", message);
 				Assert.DoesNotContain("first", message);
+
+				// later (the mouse at its button) leaves the update offered at the next start; skip skips it
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(box, "laterButton"));
+				Assert.False(box.Visible);
+				box = StartAndWait(start);
+				Assert.True(box.Visible);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(box, "skipButton"));
+				Assert.False(box.Visible);
+				Assert.False(StartAndWait(start).Visible);
 			}
 		}
 
