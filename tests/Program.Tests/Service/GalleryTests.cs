@@ -107,6 +107,21 @@ namespace Program.Tests.Service
 				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 3), string.Join(", ", Elements().Select(e => e.Title)));
 				Assert.Equal(new[] { "Harbour office", "Old bridge", "Riverside school" }, Shown());
 
+				// the search (text typed into it with the mouse at its place) narrows the list; the order's button folds out
+				// its items, by name picked (by date at start)
+				var search = Field<SimpleFilterViewImpl>(ProjectsScreen.Instance, "searchView").TextField;
+				CloudStart.Type(search, "river");
+				UnityEngine.PlayerLoopHost.Run(5);
+				Assert.Equal(new[] { "Riverside school" }, Shown());
+				search.Value = "";
+				UnityEngine.PlayerLoopHost.Run(5);
+				var order = Field<ExpandableComboBox>(ProjectsScreen.Instance, "orderBy");
+				CloudStart.ClickAt(order.ToggleButon);
+				Assert.True(order.Expanded);
+				CloudStart.ClickAt(order.Items.Find((int)GalleryScrollView.SortingTypeEnum.ByName).holder);
+				Assert.Equal(GalleryScrollView.SortingTypeEnum.ByName, ProjectsScreen.Instance.Controller.SortingType);
+				Assert.False(order.Expanded);
+
 				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 2);	// local
 				Assert.Equal(new[] { "Harbour office" }, Shown());
 				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 1);	// cloud
@@ -119,17 +134,22 @@ namespace Program.Tests.Service
 			return (T)CloudStart.Get(target, name);
 		}
 
-		/// <summary>Clicks a button of an element's view (its edit menu), then OK in the confirmation that asks.</summary>
+		/// <summary>Clicks a button of an element's view (its edit menu, in edit mode: the gallery's edit button, then the
+		/// element's), then OK in the confirmation that asks, with the mouse at their places.</summary>
 		static void ClickAndConfirm(GalleryElementModel element, string button)
 		{
-			Field<Area>(element.View, button).FireOnClick();
-			UnityEngine.PlayerLoopHost.Run(2);
-			Field<Element>(CloudStart.Instance("MessageBoxWindow"), "okButton").FireOnClick();
-			UnityEngine.PlayerLoopHost.Run(5);
+			if (!Field<bool>(ProjectsScreen.Instance, "AreElementsInEditMode"))
+				CloudStart.ClickAt(Field<Area>(ProjectsScreen.Instance, "editButton"));
+			CloudStart.ClickAt(Field<Area>(element.View, "editButton"));
+			CloudStart.ClickAt(Field<Area>(element.View, button));
+			var box = CloudStart.Instance("MessageBoxWindow");
+			Assert.True(((MessageBoxWindow)box).Visible);
+			CloudStart.ClickAt(Field<Element>(box, "okButton"));
 		}
 
 		// The owner deletes a cloud project from its element: the stand-in archives it and the gallery shows it archived
-		// (among the inactive projects, no longer among the cloud ones). Clearing a local project's cache removes its folder and its element.
+		// (among the inactive projects, no longer among the cloud ones). Deleting a local project removes its folder and its
+		// element. Each from the element's menu in edit mode, with the mouse.
 		[Fact]
 		public void ArchivingACloudProjectAndClearingALocalOneChangeTheCloudAndTheFolder()
 		{
@@ -142,7 +162,12 @@ namespace Program.Tests.Service
 				LogIn("bo@example.org", "secret");
 				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 2 && Elements().All(e => e.View != null)));
 
-				ClickAndConfirm(Elements().Single(e => e.Title == "Riverside school"), "deleteElement");
+				var harbour = Elements().Single(e => e.Title == "Harbour office");
+				ClickAndConfirm(harbour, "deleteElement");	// its delete (a local project's: its menu's one item)
+				Assert.False(Directory.Exists(Path.ChangeExtension(local, null)));
+				Assert.DoesNotContain("Harbour office", Elements().Select(e => e.Title));
+
+				ClickAndConfirm(Elements().Single(e => e.Title == "Riverside school"), "deleteFromCloudElement");	// its delete (a cloud project's)
 				var record = start.Cloud.Store.ReadRecords("projects")[0];
 				Assert.True((bool)record["archived"]);
 				var school = (ProjectElementModel)Elements().Single(e => e.Title == "Riverside school");
@@ -151,13 +176,6 @@ namespace Program.Tests.Service
 				Assert.Empty(Shown());
 				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 4);	// inactive: archived or suspended
 				Assert.Equal(new[] { "Riverside school" }, Shown());
-
-				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 2);	// local
-				var harbour = Elements().Single(e => e.Title == "Harbour office");
-				Assert.True(ServiceLinkTests.RunUntil(() => harbour.View != null));
-				ClickAndConfirm(harbour, "clearCacheElement");
-				Assert.False(Directory.Exists(Path.ChangeExtension(local, null)));
-				Assert.DoesNotContain("Harbour office", Elements().Select(e => e.Title));
 			}
 		}
 
