@@ -61,6 +61,11 @@ namespace Program.Tests.Service
 				// the older revision's row (hidden by the search) clicked, then open: the progress names the revision opened
 				ClickAt(CloudStart.Get(revisions.Single(r => Shown(r) == "1").View, "Holder"));
 				Assert.Equal("1", Shown((RevisionModel)CloudStart.Get(panel, "SelectedRevision")));
+				// make current needs the editor (RevisionControl.IsEditorAvalable: none here): greyed, a click at it leaves the panel open
+				var makeCurrent = (Element)CloudStart.Get(panel, "makeCurrentElement");
+				Assert.True(makeCurrent.Passive);
+				ClickAt(makeCurrent);
+				Assert.Equal("PROJECT_REVISINS_SCREEN", CloudStart.State);
 				ClickAt(CloudStart.Get(panel, "openRevisionElement"));
 				var operation = (Element)CloudStart.Get(ProgressScreenController.Instance, "operation");
 				Assert.True(ServiceLinkTests.RunUntil(() => operation.Title.EndsWith("Riverside school (revision 1)")), operation.Title);
