@@ -45,6 +45,19 @@ namespace Program.Tests.Tools
 				DemoStart.Click("ui.screens.MainMenu", "objects");
 				Assert.Equal(new[] { "layer_Floors", "layer_Walls" }, Rows("layers.LayersWindow"));	// the rooms have their own window
 
+				// with the panel open (the mouse at their places): the main toolbar's map button opens the map; the layers'
+				// close closes the panel
+				System.Func<string, string, iGUI.iGUIElement> element = (screen, name) => (iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance(screen), name);
+				CloudStart.ClickAt(element("ui.screens.MainToolbar", "mapMode"));
+				Assert.Equal("MAP_SCREEN", CloudStart.State);
+				CloudStart.ClickAt(element("iGUIMinimap", "minimizeButton"));
+				Assert.Equal("SCENE_SCREEN", CloudStart.State);
+				DemoStart.Click("ui.screens.MainMenu", "objects");
+				Assert.False(ui.screens.RightPanel.Instance.Minimized);
+				CloudStart.ClickAt(element("layers.LayersWindow", "closeWindowButton"));
+				Assert.True(ui.screens.RightPanel.Instance.Minimized);
+				DemoStart.Click("ui.screens.MainMenu", "objects");
+
 				// through the upper north wall, from outside: the wall, then (the walls hidden) the room behind it
 				var ray = new Ray(new Vector3(0, 4.4f, 10), Vector3.back);
 				Assert.Equal("Wall North L2", HitName(ray));
