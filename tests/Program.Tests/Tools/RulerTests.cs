@@ -27,6 +27,19 @@ namespace Program.Tests.Tools
 				var label = (iGUI.iGUILabel)CloudStart.Get(ruler, "sceneLabel");
 				Assert.Equal(Ruler.GetDistanceText((p1 - p2).magnitude, Ruler.LabelMode.RULER), label.label.text);
 				Assert.True((p1 - p2).magnitude > 0.01f);
+
+				// the units' box (the mouse at it) folds out its list; a unit picked there is the settings' unit, and one the
+				// settings take shows in the box
+				var units = (ui.common.ExpandableComboBox)CloudStart.Get(CloudStart.Instance("ui.screens.RulerWindow"), "units");
+				var current = aux.Singleton<SettingsService>.Instance.CurrentSettings;
+				Assert.Equal(settings.UnitsEnum.Feets, current.Units);
+				CloudStart.ClickAt(units.ToggleButon);
+				Assert.True(units.Expanded);
+				CloudStart.ClickAt(units.Items.Find((int)settings.UnitsEnum.Meters).holder);
+				Assert.Equal(settings.UnitsEnum.Meters, current.Units);
+				Assert.False(units.Expanded);
+				current.Units = settings.UnitsEnum.Millimeters;
+				Assert.Equal((int)settings.UnitsEnum.Millimeters, units.Items.SelectedItemId);
 			}
 		}
 
