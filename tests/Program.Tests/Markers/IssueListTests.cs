@@ -102,6 +102,22 @@ namespace Program.Tests.Markers
 						Assert.Equal(new[] { "Leak in the roof" }, listed());
 						Tap(roofTag, "toggle");
 						Assert.Equal(2, listed().Length);
+						// the tags' section opened by its edit button, a tag picked, its clear button unpicks it, a done button
+						// closes the section (each done button in turn), with the mouse
+						var tagsFilter = (ToggleFiltersController)CloudStart.Get(guiMarkers.markerFilters, "tagsFilter");
+						var tagsHeader = CloudStart.Get(tagsFilter, "header");
+						foreach (var done in new[] { "doneButton", "doneButton2" })
+						{
+							ClickAt(((iGUIElementController)CloudStart.Get(tagsHeader, "editButton")).container);
+							Assert.True(RunUntil(() => !tagsFilter.contentHidden && CloudStart.Get(tagsFilter, "anim") == null));
+							Tap(roofTag, "toggle");
+							Assert.Equal(new[] { "Leak in the roof" }, listed());
+							ClickAt((iGUI.iGUIElement)CloudStart.Get(tagsHeader, "clearButton"));
+							Assert.Equal(2, listed().Length);
+							Assert.False(roofTag.IsOn());
+							ClickAt((iGUI.iGUIElement)CloudStart.Get(tagsHeader, done));
+							Assert.True(RunUntil(() => tagsFilter.contentHidden && CloudStart.Get(tagsFilter, "anim") == null));
+						}
 
 						// the roof's row clicked, its info shown, its status field's edit, the "in progress" status picked
 						var roof = list.GetList().Single(m => m.markerComponent.data.Title == "Leak in the roof").markerComponent;
@@ -140,6 +156,17 @@ namespace Program.Tests.Markers
 						ClickAt(((Component)CloudStart.Get(guiMarkers, "chatButton")).GetComponent<iGUI.iGUIElement>());	// (the info panel open)
 						var shown = ((System.Collections.IList)CloudStart.Get(guiMarkers.markerChat, "visibleChatElements")).Cast<iChatElement>();
 						Assert.Equal(new[] { "Water on level 2" }, shown.SelectMany(e => e.GetComments()).OfType<vim.Marker.TextComment>().Select(c => c.Text));
+
+						// the tracker closed (the top toolbar's 3D button): a click on the 3D view where its filters button was
+						// does not reach it
+						PlayerLoopHost.Run(30);	// (the chat's panel slides in)
+						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "mode3d"));
+						Assert.True(RunUntil(() => !aux.Singleton<IssueTrackerScreen>.Instance.Visible));
+						var filtersButton = (ui.common.ToggleButton2)CloudStart.Get(guiMarkers, "filtersButton");
+						int filterClicks = 0;
+						filtersButton.clickCallback += () => filterClicks++;
+						ClickAt(filtersButton.GetComponent<iGUI.iGUIElement>());
+						Assert.Equal(0, filterClicks);
 					}
 					finally
 					{

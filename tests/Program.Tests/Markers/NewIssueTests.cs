@@ -148,9 +148,10 @@ namespace Program.Tests.Markers
 				// bo's comment, sent from the issue's chat (its row clicked, the chat shown), is held by the cloud
 				ClickAt((iGUI.iGUIElement)CloudStart.Get(issue.view, "area"));
 				var guiMarkers = aux.Singleton<GUIMarkers>.Instance;
-				CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "chatButton"), "clickerOn"));
-				guiMarkers.markerChat.messageController.SetText("I will check the drain");
-				CloudStart.Click(CloudStart.Get(guiMarkers.markerChat.messageController, "sendButton"));
+				CloudStart.ClickAt(((Component)CloudStart.Get(guiMarkers, "chatButton")).GetComponent<iGUI.iGUIElement>());
+				var message = guiMarkers.markerChat.messageController;
+				CloudStart.Type((ui.text.TextControl)CloudStart.Get(CloudStart.Get(message, "content"), "text"), "I will check the drain");
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(message, "sendButton"));
 				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => start.Cloud.Store.ReadRecords("marker_comments").Cast<LitJson.JsonData>().Any(r => (string)r["text"] == "I will check the drain"), 15000));
 
 				Func<IEnumerable<vim.SMarkerOperation>> annGot = () => ann.Got.Where(m => m.eventCode != null && m.eventCode.val == (int)Notifier.protocol.EventEnum.Marker_Operation).Select(m => vim.SMarkerOperation.Deserialize(m.args));
@@ -178,7 +179,7 @@ namespace Program.Tests.Markers
 				Program.Tests.Collaboration.ShareStart.Restart(start);
 				var again = aux.Singleton<GUIMarkers>.Instance.markersList.GetList().Single();
 				Assert.True(drainRead(again));
-				CloudStart.Click(CloudStart.Get(CloudStart.Get(aux.Singleton<GUIMarkers>.Instance, "chatButton"), "clickerOn"));
+				CloudStart.ClickAt(((Component)CloudStart.Get(aux.Singleton<GUIMarkers>.Instance, "chatButton")).GetComponent<iGUI.iGUIElement>());
 				var shown = ((System.Collections.IList)CloudStart.Get(aux.Singleton<GUIMarkers>.Instance.markerChat, "visibleChatElements")).Cast<iChatElement>().SelectMany(e => e.GetComments()).ToList();
 				Assert.IsType<vim.Marker.MarkupsComment>(shown.First());
 				Assert.Equal(new[] { "I will check the drain" }, shown.OfType<vim.Marker.TextComment>().Select(c => c.Text));
