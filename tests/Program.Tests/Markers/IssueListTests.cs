@@ -42,14 +42,6 @@ namespace Program.Tests.Markers
 			Program.Tests.Tools.ObjectInfoTests.Click(Program.Tests.Galleries.ScreenshotsTests.At(element), 1);
 		}
 
-		// a tag's row clicked (its toggle's callback)
-		static void Tap(object row, string toggle)
-		{
-			var area = ((iGUIToggleButtonController)CloudStart.Get(row, toggle)).area;
-			area.clickCallback(area);
-			PlayerLoopHost.Run(2);
-		}
-
 		[Fact]
 		public void TheTrackerListsTheCloudsIssuesFiltersThemAndAStatusChangeReachesTheCloud()
 		{
@@ -98,19 +90,15 @@ namespace Program.Tests.Markers
 						Assert.Equal(2, listed().Length);
 						var tags = (System.Collections.IList)CloudStart.Get(CloudStart.Get(guiMarkers.markerFilters, "tagsFilter"), "toggleFilters");
 						var roofTag = tags.Cast<ToggleStrokeButton>().Single(t => t.Text() == "roof");
-						Tap(roofTag, "toggle");
-						Assert.Equal(new[] { "Leak in the roof" }, listed());
-						Tap(roofTag, "toggle");
-						Assert.Equal(2, listed().Length);
-						// the tags' section opened by its edit button, a tag picked, its clear button unpicks it, a done button
-						// closes the section (each done button in turn), with the mouse
+						// the tags' section opened by its edit button, a tag's row picked, its clear button unpicks it, a done
+						// button closes the section (each done button in turn), with the mouse
 						var tagsFilter = (ToggleFiltersController)CloudStart.Get(guiMarkers.markerFilters, "tagsFilter");
 						var tagsHeader = CloudStart.Get(tagsFilter, "header");
 						foreach (var done in new[] { "doneButton", "doneButton2" })
 						{
 							ClickAt(((iGUIElementController)CloudStart.Get(tagsHeader, "editButton")).container);
 							Assert.True(RunUntil(() => !tagsFilter.contentHidden && CloudStart.Get(tagsFilter, "anim") == null));
-							Tap(roofTag, "toggle");
+							ClickAt(((iGUIToggleButtonController)CloudStart.Get(roofTag, "toggle")).area);	// the roof's row
 							Assert.Equal(new[] { "Leak in the roof" }, listed());
 							ClickAt((iGUI.iGUIElement)CloudStart.Get(tagsHeader, "clearButton"));
 							Assert.Equal(2, listed().Length);
@@ -159,7 +147,7 @@ namespace Program.Tests.Markers
 
 						// the tracker closed (the top toolbar's 3D button): a click on the 3D view where its filters button was
 						// does not reach it
-						PlayerLoopHost.Run(30);	// (the chat's panel slides in)
+						Assert.True(RunUntil(() => !(bool)CloudStart.Get(guiMarkers.GetComponent<GUIMarkersAnimation>(), "animationRunning")));	// (the chat's panel slid in)
 						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "mode3d"));
 						Assert.True(RunUntil(() => !aux.Singleton<IssueTrackerScreen>.Instance.Visible));
 						var filtersButton = (ui.common.ToggleButton2)CloudStart.Get(guiMarkers, "filtersButton");
