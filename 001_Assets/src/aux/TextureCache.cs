@@ -104,7 +104,14 @@ namespace aux
 		/// <summary>Gets the image at the address (a file or a web address) and answers on the main thread.</summary>
 		public static void Request(string url, bool makeNoLongerReadable, FilterMode filterMode, Action<Texture, byte[]> answer)
 		{
-			if (Contains(url))
+			Request(url, makeNoLongerReadable, filterMode, answer, true);
+		}
+
+		/// <summary>A kept texture answers at once only a caller that wants no bytes (the cache keeps none): the bytes
+		/// are read again.</summary>
+		private static void Request(string url, bool makeNoLongerReadable, FilterMode filterMode, Action<Texture, byte[]> answer, bool wantsBytes)
+		{
+			if (!wantsBytes && Contains(url))
 			{
 				answer(Use(url), null);
 				return;
@@ -134,12 +141,12 @@ namespace aux
 
 		public static void Request(string url, bool makeNoLongerReadable, FilterMode filterMode, Action<Texture> answer)
 		{
-			Request(url, makeNoLongerReadable, filterMode, (texture, bytes) => answer(texture));
+			Request(url, makeNoLongerReadable, filterMode, (texture, bytes) => answer(texture), false);
 		}
 
 		public static void Request(string url, bool makeNoLongerReadable, FilterMode filterMode, Action<byte[]> answer)
 		{
-			Request(url, makeNoLongerReadable, filterMode, (texture, bytes) => answer(bytes));
+			Request(url, makeNoLongerReadable, filterMode, (texture, bytes) => { UnUse(texture); answer(bytes); }, true);
 		}
 
 		/// <summary>The bytes the kept textures take (4 a pixel).</summary>

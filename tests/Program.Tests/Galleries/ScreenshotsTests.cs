@@ -36,6 +36,39 @@ namespace Program.Tests.Galleries
 			return new Vector3(place.center.x, Screen.height - place.center.y, 0);
 		}
 
+		// An export: the mouse at its button once the screens have stopped moving (a click on a moving button is no
+		// click), the native file or folder dialog answering the path, the frames until the export's progress screen
+		// has left; the files it wrote.
+		internal static void Export(iGUI.iGUIElement button, string answer, params string[] files)
+		{
+			Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => !Object.FindObjectsOfType<ui.common.Animatable>().Any(a => a.IsInTheProcessOfAnimation), 3000));
+			var answers = System.IO.Path.GetTempFileName();
+			System.IO.File.WriteAllText(answers, answer + "\n");
+			System.Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
+			try
+			{
+				ObjectInfoTests.Click(At(button), 1);
+			}
+			finally
+			{
+				System.Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
+				System.IO.File.Delete(answers);
+			}
+			Program.Tests.Service.ServiceLinkTests.RunUntil(() => files.All(System.IO.File.Exists) && CloudStart.State != "PROGRESS_SCREEN", 5000);
+			Assert.All(files, f => Assert.True(System.IO.File.Exists(f), f + " not written"));
+		}
+
+		// The picture a shot keeps in the project.
+		static byte[] Picture(vib.Project.IContent body)
+		{
+			using (var stream = body.GetStream(vib.Project.ContentSubtype.imgStilStream))
+			using (var bytes = new System.IO.MemoryStream())
+			{
+				stream.CopyTo(bytes);
+				return bytes.ToArray();
+			}
+		}
+
 		// select mode (the gallery's select button): two shots' selection marks picked, the group export and delete are
 		// open; the group delete (confirmed) takes the two out, select mode ends and the rows are back to normal. Clicked
 		// with the mouse at their places.
@@ -64,10 +97,24 @@ namespace Program.Tests.Galleries
 			Assert.False(mark(row).enabled);
 		}
 
+		// select mode: the kept shot's selection mark picked, the group export (its folder chosen) writes the shot as
+		// <title>.jpg holding its picture; select mode ends.
+		static void SelectModeExportsARow(vib.Project.Screenshot shot, string folder)
+		{
+			var screen = CloudStart.Instance("ui.screens.gallery.mvc.ScreenShotsScreen");
+			ObjectInfoTests.Click(At((iGUI.iGUIElement)CloudStart.Get(screen, "selectButton")), 1);
+			var row = Elements().Single(e => e.Id == shot.UUID);
+			ObjectInfoTests.Click(At((iGUI.iGUIElement)CloudStart.Get(row.View, "selectionElement")), 1);
+			var file = System.IO.Path.Combine(folder, shot.Name.Replace(':', '.') + ".jpg");
+			Export((iGUI.iGUIElement)CloudStart.Get(screen, "exportGroupButton"), folder, file);
+			Assert.Equal(Picture(shot.Body), System.IO.File.ReadAllBytes(file));
+			Assert.False(row.VisualState.Has(GalleryElementModel.VisualStateEnum.InSelecionMode));
+		}
+
 		[Fact]
 		public void AScreenshotTakenIsListedOpensInFullViewAndIsDeleted()
 		{
-			using (DemoStart.Open())
+			using (var start = DemoStart.Open())
 			{
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
 				var project = ProjectOpener.Instance.LoadedProject;
@@ -91,6 +138,7 @@ namespace Program.Tests.Galleries
 				var element = Elements().Single(e => e.Id == taken.UUID);
 				Assert.Equal(taken.Name, element.Title);
 				SelectModePicksTwoRowsAndDeletesThem(project, taken.UUID);
+				SelectModeExportsARow(taken, start.ViewerFolder);
 
 				DoubleClick(element);
 				PlayerLoopHost.Run(30);
@@ -99,6 +147,9 @@ namespace Program.Tests.Galleries
 				Program.Tests.Service.ServiceLinkTests.RunUntil(() => ((iGUI.iGUIImage)CloudStart.Get(fullView, "fullViewImage")).image != null, 3000);
 				var picture = (Texture2D)((iGUI.iGUIImage)CloudStart.Get(fullView, "fullViewImage")).image;
 				Assert.Equal(Screen.width, picture.width);
+				var one = System.IO.Path.Combine(start.ViewerFolder, "one.jpg");	// the full view's export, the picture shown
+				Export((iGUI.iGUIElement)CloudStart.Get(fullView, "export"), one, one);
+				Assert.Equal(Picture(taken.Body), System.IO.File.ReadAllBytes(one));
 				Assert.Equal(taken.Name, ((ui.common.Element)CloudStart.Get(fullView, "titleElement")).Title);
 
 				ObjectInfoTests.Click(At((iGUI.iGUIElement)CloudStart.Get(fullView, "delete")), 1);
