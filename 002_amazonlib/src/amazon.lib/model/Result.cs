@@ -18,7 +18,7 @@ namespace amazon.lib
 		Cancelled = Canceled,
 		CANCELED = Canceled,
 
-		ACTION_COMPLETE = 1,
+		ACTION_COMPLETE = OK,
 		AccessDenied = -2,
 		AlreadyExists = -3,
 		ArgumentError = -4,
