@@ -12,15 +12,42 @@ namespace Program.Tests.Tools
 	[Collection("PlayerLoop")]
 	public class ObjectInfoTests
 	{
+		// A click (clicks 1) or a double click (2) with the mouse at the place, a frame between each press and release.
+		// A GUI area takes a second click for a double click only within its window (0.3 s of real time) of the first;
+		// on a busy machine the frames between two clicks can take longer, and the area takes the second as a first
+		// click. The user then double-clicks again, quicker than the busy player's frames: the four events reach the
+		// GUI in one frame (the window since the last click passed first, so that the first of them is a first click).
+		// (The 3D view counts frame time, which the tests' player loop steps by a fixed amount.)
 		internal static void Click(Vector3 at, int clicks)
 		{
 			Input.mousePosition = at;
 			PlayerLoopHost.Run(1);
+			// an area keeps a first click's time, and 0 after a double click
+			var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static;
+			var last = typeof(ui.common.Area).GetField("lastClickTime", flags);
+			var window = (float)typeof(ui.common.Area).GetField("clickBetweenTime", flags).GetValue(null);
+			ui.common.Area area = null;	// the area that took the first click
+			float pressed = 0;
 			for (int i = 0; i < clicks; i++)
 			{
+				pressed = Time.realtimeSinceStartup;
 				Input.HostPress(KeyCode.Mouse0);
 				PlayerLoopHost.Run(1);
 				Input.HostRelease(KeyCode.Mouse0);
+				PlayerLoopHost.Run(1);
+				if (i == 0)
+					area = Object.FindObjectsOfType<ui.common.Area>().FirstOrDefault(a => (float)last.GetValue(a) >= pressed);
+			}
+			for (int again = 0; clicks == 2 && area != null && (float)last.GetValue(area) >= pressed && again < 3; again++)
+			{
+				while (Time.realtimeSinceStartup - (float)last.GetValue(area) < window)
+					PlayerLoopHost.Run(1);
+				pressed = Time.realtimeSinceStartup;
+				for (int i = 0; i < 2; i++)
+				{
+					Input.HostPress(KeyCode.Mouse0);
+					Input.HostRelease(KeyCode.Mouse0);
+				}
 				PlayerLoopHost.Run(1);
 			}
 			PlayerLoopHost.Run(2);
