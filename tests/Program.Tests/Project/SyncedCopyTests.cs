@@ -36,7 +36,7 @@ namespace Program.Tests.Project
 					p.Prj4_PropSet(vib.db.ProjectPropType.server_region, "local");	// the stand-in's region (region/services)
 				}
 				start.StartViewer();
-				GalleryTests.LogIn("bo@example.org", "secret");
+				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.Title == "Riverside school"), 5000), CloudStart.State + ": " + string.Join(", ", GalleryTests.Elements().Select(e => e.Title)));
 				UnityEngine.PlayerLoopHost.Run(20);
 				var elements = GalleryTests.Elements().Cast<ProjectElementModel>().Select(e => e.Project.Reference.ToString());

@@ -85,7 +85,7 @@ namespace Program.Tests.ProjectSettings
 		{
 			string path = GalleryTests.MakeLocalProject(start, title);
 			start.StartViewer();
-			GalleryTests.LogIn("bo@example.org", "secret");
+			CloudStart.LogIn("bo@example.org", "secret");
 			Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.Title == title), 5000), "not in the gallery");
 			GalleryTests.Elements().First(e => e.Title == title).Action();
 			Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null, 10000), "not loaded; state " + CloudStart.State);
@@ -113,7 +113,7 @@ namespace Program.Tests.ProjectSettings
 				copy.Prj4_PropSet(vib.db.ProjectPropType.title_need_commit, false);
 			}
 			start.StartViewer();
-			GalleryTests.LogIn("bo@example.org", "secret");
+			CloudStart.LogIn("bo@example.org", "secret");
 			config.StartupSettings.ProjectToOpen = path;
 			try
 			{

@@ -14,11 +14,6 @@ namespace Program.Tests.Service
 	[Collection("PlayerLoop")]
 	public class GalleryTests
 	{
-		internal static void LogIn(string email, string password)
-		{
-			CloudStart.LogIn(email, password);
-		}
-
 		/// <summary>A new start knows no project yet: the library's project list (static, one a process) is emptied.</summary>
 		internal static void ForgetProjects()
 		{
@@ -101,7 +96,7 @@ namespace Program.Tests.Service
 				AddCloudProject(start, "p-bridge", "Old bridge", 2, 1);
 				AddCloudProject(start, "p-other", "Not shared", 2);
 				start.StartViewer();
-				LogIn("bo@example.org", "secret");
+				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
 
 				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 3), string.Join(", ", Elements().Select(e => e.Title)));
@@ -159,7 +154,7 @@ namespace Program.Tests.Service
 				var local = MakeLocalProject(start, "Harbour office");
 				AddCloudProject(start, "p-school", "Riverside school", 1);
 				start.StartViewer();
-				LogIn("bo@example.org", "secret");
+				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 2 && Elements().All(e => e.View != null)));
 
 				var harbour = Elements().Single(e => e.Title == "Harbour office");
@@ -189,7 +184,7 @@ namespace Program.Tests.Service
 				ForgetProjects();
 				AddCloudProject(start, "p-bridge", "Old bridge", 2, 1);
 				start.StartViewer();
-				LogIn("bo@example.org", "secret");
+				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Any(e => e.Title == "Old bridge" && e.View != null)));
 				var errors = new List<string>();
 				UnityEngine.Application.LogCallback onLog = (message, stack, type) => { if (type != UnityEngine.LogType.Log && type != UnityEngine.LogType.Warning) errors.Add(message); };

@@ -20,7 +20,7 @@ namespace Program.Tests.Service
 			{
 				GalleryTests.ForgetProjects();
 				start.StartViewer();
-				GalleryTests.LogIn("bo@example.org", "secret");
+				CloudStart.LogIn("bo@example.org", "secret");
 				// the top toolbar's project menu opened, its new project button pressed, with the mouse at their places
 				var toolbar = CloudStart.Instance("SuperTopToolbar");
 				var menu = (ui.common.ExpandableComboBox)CloudStart.Get(toolbar, "projectMenuComboBox");
@@ -50,7 +50,7 @@ namespace Program.Tests.Service
 			start.Cloud.Store.WriteRecords("licenses", LitJson.JsonMapper.ToObject("[{\"id\": 7, \"name\": \"Studio\", \"members\": [\"bo@example.org\"]}]"));
 			GalleryTests.ForgetProjects();
 			start.StartViewer();
-			GalleryTests.LogIn("bo@example.org", "secret");
+			CloudStart.LogIn("bo@example.org", "secret");
 		}
 
 		// Signed in with a licence, the screen's cloud choice: an empty title leaves "create" greyed; a title and

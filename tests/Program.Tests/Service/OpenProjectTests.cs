@@ -42,7 +42,7 @@ namespace Program.Tests.Service
 				GalleryTests.ForgetProjects();
 				GalleryTests.MakeLocalProject(start, "Harbour office");
 				start.StartViewer();
-				GalleryTests.LogIn("bo@example.org", "secret");
+				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.View != null)));
 
 				Program.Tests.Galleries.ScreenshotsTests.DoubleClick(GalleryTests.Elements().Single(e => e.Title == "Harbour office"));
@@ -88,7 +88,7 @@ namespace Program.Tests.Service
 				}
 				Assert.Equal("Demo building", Loaded.Title);
 
-				GalleryTests.LogIn("bo@example.org", "secret");
+				CloudStart.LogIn("bo@example.org", "secret");
 				((Area)CloudStart.Get(UnityEngine.Object.FindObjectOfType<SuperTopToolbar>(), "mode3d")).FireOnClick();
 				PlayerLoopHost.Run(1);
 				Assert.Equal("PROGRESS_SCREEN", CloudStart.State);
@@ -123,7 +123,7 @@ namespace Program.Tests.Service
 					GalleryTests.ForgetProjects();
 					GalleryTests.AddCloudProject(start, "p-school", "Riverside school", 1);
 					start.StartViewer();
-					GalleryTests.LogIn("bo@example.org", "secret");
+					CloudStart.LogIn("bo@example.org", "secret");
 					Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Any(e => e.View != null)));
 					var element = GalleryTests.Elements().Single();
 					int seen;

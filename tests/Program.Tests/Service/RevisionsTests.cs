@@ -33,7 +33,7 @@ namespace Program.Tests.Service
 					return records[0]["revisions"].Add(rev);
 				});
 				start.StartViewer();
-				GalleryTests.LogIn("bo@example.org", "secret");
+				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.True(ServiceLinkTests.RunUntil(() => GalleryTests.Elements().Count == 1 && GalleryTests.Elements()[0].View != null));
 
 				ClickAt(CloudStart.Get(GalleryTests.Elements()[0].View, "Holder"));	// the element focused
