@@ -134,12 +134,17 @@ namespace Program.Tests.ProjectSettings
 			return start.Cloud.Store.ReadRecords("projects").Cast<LitJson.JsonData>().Single(p => p["id"].ToString() == id);
 		}
 
-		// The toolbar's edit-project menu: "properties", "scenes and scheduler" or "visuals".
+		// The toolbar's edit-project menu: "properties", "scenes and scheduler" or "visuals", picked in the list its box
+		// folds out, with the mouse at their places.
 		static void EditMenu(string element)
 		{
 			var toolbar = CloudStart.Instance("SuperTopToolbar");
 			var menu = CloudStart.Get(toolbar, "editProjectMenuController");
-			Do(() => Field<ui.common.Element>(menu, element).FireOnClick());
+			var box = Field<ui.common.ExpandableComboBox>(menu, "editMenuComboBox");
+			CloudStart.ClickAt(box.ToggleButon);
+			Run(10);
+			Assert.True(box.Expanded);
+			Do(() => CloudStart.ClickAt(Field<ui.common.Element>(menu, element)));
 			Run(30);
 		}
 
@@ -204,6 +209,10 @@ namespace Program.Tests.ProjectSettings
 			InstallEditor("/opt/Evvirel4/Editor.exe");
 			using (Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
 			{
+				// a CAD file in the project (the visuals act on its geometry: without one the item is greyed), the toolbar
+				// refreshed as on the project's change
+				Loaded.Prj4_AddCad(new System.Collections.Generic.List<string> { "model.rvt" });
+				typeof(SuperTopToolbar).GetMethod("Refresh", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, System.Type.EmptyTypes, null).Invoke(CloudStart.Instance("SuperTopToolbar"), null);
 				var tab = EditorTab("visualsElement", "PROJECT_VISUAL_SETTINGS_SCREEN", "ui5.VisualSettingsScreen");
 				var shadows = Field<ui5.RadioGroup5>(tab, "areShadowsActiveElement");
 				Assert.Equal(1, shadows.SelectedItemId);	// off, as the demo scene has them

@@ -27,7 +27,13 @@ namespace Program.Tests.Service
 				CloudStart.ClickAt(menu.ToggleButon);
 				UnityEngine.PlayerLoopHost.Run(10);
 				Assert.True(menu.Expanded);
-				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "projectMenuNewProject"));
+				CloudStart.ClickAt(menu.ToggleButon);	// a second click at the box folds the list back
+				UnityEngine.PlayerLoopHost.Run(10);
+				Assert.False(menu.Expanded);
+				CloudStart.ClickAt(menu.ToggleButon);
+				UnityEngine.PlayerLoopHost.Run(10);
+				Assert.True(menu.Expanded);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "projectMenuNewProject"));	// in the list
 				UnityEngine.PlayerLoopHost.Run(5);
 				Assert.Equal("NEW_PROJECT_SCREEN", CloudStart.State);
 

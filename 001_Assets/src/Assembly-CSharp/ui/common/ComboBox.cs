@@ -60,7 +60,7 @@ namespace ui.common
             itemsGroup.Holder.clickCallback += () => { };
             itemsGroup.Holder.clickCallbackWithDetails += (EventWrapper details) => { };
             itemsGroup.Holder.doubleClickCallback += () => { };
-            itemsGroup.Holder.OnExternalClick += () => { StartCoroutine(FoldWithDelay()); };
+            itemsGroup.Holder.OnExternalClick += () => { if (!expandButton.isMouseOver) StartCoroutine(FoldWithDelay()); };	// the box's own click toggles
 
             itemsGroup.OnItemClicked += (RadioGroupItem item) => { Expanded = false; };
 
