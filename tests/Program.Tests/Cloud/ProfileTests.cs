@@ -9,6 +9,17 @@ namespace Program.Tests.Cloud
 	[Collection("PlayerLoop")]
 	public class ProfileTests
 	{
+		/// <summary>The account menu's item picked with the mouse: the top toolbar's user button folds out the menu, the
+		/// item at its place in it.</summary>
+		internal static void AccountMenu(AccountToolbarItemsEnum item)
+		{
+			var menu = UnityEngine.Object.FindObjectOfType<AccountToolbar>().GetComponent<ComboBox>();
+			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "user"));
+			UnityEngine.PlayerLoopHost.Run(10);	// it folds out after a moment (ComboBox.ToggleWithDelay)
+			Assert.True(menu.Expanded);
+			CloudStart.ClickAt(menu.Items.Find((int)item).holder);
+		}
+
 		[Fact]
 		public void TheProfileShowsTheAccountsNamesAndSavesAChangedOne()
 		{
@@ -16,8 +27,7 @@ namespace Program.Tests.Cloud
 			{
 				start.StartViewer();
 				CloudStart.LogIn("bo@example.org", "secret");
-				var items = UnityEngine.Object.FindObjectOfType<AccountToolbar>().GetComponent<ComboBox>().Items;
-				CloudStart.Click(items.Find((int)AccountToolbarItemsEnum.ItemProfile).holder);
+				AccountMenu(AccountToolbarItemsEnum.ItemProfile);
 
 				var profile = UnityEngine.Object.FindObjectOfType<ProfileScreen>();
 				Assert.False(profile.Minimized);
@@ -42,8 +52,7 @@ namespace Program.Tests.Cloud
 			{
 				start.StartViewer();
 				CloudStart.LogIn("bo@example.org", "secret");
-				var items = UnityEngine.Object.FindObjectOfType<AccountToolbar>().GetComponent<ComboBox>().Items;
-				CloudStart.Click(items.Find((int)AccountToolbarItemsEnum.ItemProfile).holder);
+				AccountMenu(AccountToolbarItemsEnum.ItemProfile);
 				var profile = UnityEngine.Object.FindObjectOfType<ProfileScreen>();
 				var passwordTab = ((System.Collections.Generic.List<iGUIElementController>)CloudStart.Get(CloudStart.Get(profile, "animator"), "switchButtons"))[1];
 				passwordTab.clickCallback(passwordTab.container);
@@ -76,8 +85,7 @@ namespace Program.Tests.Cloud
 				{
 					start.StartViewer();
 					CloudStart.LogIn("bo@example.org", "secret");
-					var items = UnityEngine.Object.FindObjectOfType<AccountToolbar>().GetComponent<ComboBox>().Items;
-					CloudStart.Click(items.Find((int)AccountToolbarItemsEnum.ItemProfile).holder);
+					AccountMenu(AccountToolbarItemsEnum.ItemProfile);
 					var profile = UnityEngine.Object.FindObjectOfType<ProfileScreen>();
 
 					CloudStart.Click(CloudStart.Get(profile, "changeAvatarBtn"));

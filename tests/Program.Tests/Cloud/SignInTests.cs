@@ -73,8 +73,7 @@ namespace Program.Tests.Cloud
 				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
 
-				var items = UnityEngine.Object.FindObjectOfType<AccountToolbar>().GetComponent<ComboBox>().Items;
-				CloudStart.Click(items.Find((int)AccountToolbarItemsEnum.ItemLogout).holder);
+				ProfileTests.AccountMenu(AccountToolbarItemsEnum.ItemLogout);
 
 				Assert.Equal("MODAL_SCREEN", CloudStart.State);
 				Assert.False((bool)CloudStart.Get(CloudStart.Instance("ui.screens.LoginScreen"), "Minimized"));
