@@ -15,10 +15,12 @@ namespace Program.Tests.Cloud
 		internal static ServerSettingsView Apply(string url)
 		{
 			var login = CloudStart.Instance("ui.screens.LoginScreen");
-			CloudStart.Click(CloudStart.Get(login, "serverSettingsButton"));
+			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(login, "serverSettingsButton"));
 			var view = (ServerSettingsView)CloudStart.Get(login, "serverSettings");
-			((TextControl)CloudStart.Get(view, "serverUrl")).Title = url;
-			CloudStart.Click(CloudStart.Get(view, "applyButton"));
+			var field = (TextControl)CloudStart.Get(view, "serverUrl");
+			field.Title = "";	// the address shown (the one kept) cleared, the new one typed
+			CloudStart.Type(field, url);
+			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(view, "applyButton"));
 			for (int i = 0; i < 150 && !((Element)CloudStart.Get(view, "applyButton")).enabled; i++)
 			{
 				System.Threading.Thread.Sleep(20);
@@ -80,6 +82,10 @@ namespace Program.Tests.Cloud
 					Assert.True(view.Visible);
 					Assert.Equal(string.Format(aux.UserText.WrongCloudServer, wrong), ((Element)CloudStart.Get(view, "errorMessage")).Title);
 					Assert.Equal(start.Cloud.Url, amazon.lib.Web.ServerUrl);
+					// its close (the mouse at it) hides it, the kept address unchanged
+					CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(view, "closeButton"));
+					Assert.False(view.Visible);
+					Assert.Equal(start.Cloud.Url, aux.Singleton<SettingsService>.Instance.CurrentSettings.ServerUrl);
 				}
 			});
 		}
