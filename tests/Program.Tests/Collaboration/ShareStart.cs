@@ -48,7 +48,7 @@ namespace Program.Tests.Collaboration
 			start.StartViewer(10, null, "<setting name=\"ProjectToOpen\">" + project + "</setting>"
 				+ "<setting name=\"AfterLoadingSceneMode\">Mode3d</setting>");
 			Program.Tests.Service.ServiceLinkTests.RunUntil(() => CloudStart.State == "SELECT_NAVIGATION_MODE_SCREEN", 20000);
-			CloudStart.Click(CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "nextButton"));
+			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "nextButton"));
 			var client = aux.Singleton<NetworkControl>.Instance.Client;
 			Program.Tests.Service.ServiceLinkTests.RunUntil(() => client.IsReady && client.RoomName == Bucket, 10000);
 		}

@@ -44,7 +44,7 @@ namespace Program.Tests.Scene
 				Assert.Equal(new[] { "Slab L1", "Wall North L1", "Wall South L1", "Office 101", "Slab L2", "Wall North L2", "Meeting 201" },
 					SceneBuilder2.Instance.GetAllObjects().Select(o => o.def.name).ToArray());
 				var screen = UnityEngine.Object.FindObjectOfType<ui.screens.SelectNavigationModeScreen>();
-				((ui.common.Area)SceneStart.Get(screen, "nextButton")).FireOnClick();
+				Program.Tests.Cloud.CloudStart.ClickAt((ui.common.Area)SceneStart.Get(screen, "nextButton"));
 				PlayerLoopHost.Run(2);
 				Assert.Equal("SCENE_SCREEN", SceneStart.State);
 				// the camera stands at the project's home view point
@@ -166,9 +166,9 @@ namespace Program.Tests.Scene
 				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SELECT_NAVIGATION_MODE_SCREEN"), SceneStart.State);
 				var screen = UnityEngine.Object.FindObjectOfType<ui.screens.SelectNavigationModeScreen>();
 				var items = (ui.common.RadioGroupItem[])SceneStart.Get(SceneStart.Get(screen, "navigationModeRadioGroup"), "items");
-				items[(int)settings.NavigationModeEnum.Revit].holder.FireOnClick();
+				Program.Tests.Cloud.CloudStart.ClickAt(items[(int)settings.NavigationModeEnum.Revit].holder);
 				PlayerLoopHost.Run(1);
-				((ui.common.Area)SceneStart.Get(screen, "nextButton")).FireOnClick();
+				Program.Tests.Cloud.CloudStart.ClickAt((ui.common.Area)SceneStart.Get(screen, "nextButton"));
 				Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2, 0);
 				PlayerLoopHost.Run(2);
 				Assert.Equal("SCENE_SCREEN", SceneStart.State);
@@ -211,15 +211,22 @@ namespace Program.Tests.Scene
 				// pick Revit, then Game, and go on to the scene
 				var screen = UnityEngine.Object.FindObjectOfType<ui.screens.SelectNavigationModeScreen>();
 				var items = (ui.common.RadioGroupItem[])SceneStart.Get(SceneStart.Get(screen, "navigationModeRadioGroup"), "items");
-				items[(int)settings.NavigationModeEnum.Revit].holder.FireOnClick();
+				Program.Tests.Cloud.CloudStart.ClickAt(items[(int)settings.NavigationModeEnum.Revit].holder);
 				PlayerLoopHost.Run(1);
 				Assert.Equal(settings.NavigationModeEnum.Revit, SettingsService.Instance.CurrentSettings.NavigationMode);
-				items[(int)settings.NavigationModeEnum.Game].holder.FireOnClick();
-				((ui.common.Area)SceneStart.Get(screen, "nextButton")).FireOnClick();
+				Program.Tests.Cloud.CloudStart.ClickAt(items[(int)settings.NavigationModeEnum.Game].holder);
+				Program.Tests.Cloud.CloudStart.ClickAt((ui.common.Area)SceneStart.Get(screen, "nextButton"));
 				PlayerLoopHost.Run(2);
 				Assert.Equal(settings.NavigationModeEnum.Game, SettingsService.Instance.CurrentSettings.NavigationMode);
 				Assert.Equal("SCENE_SCREEN", SceneStart.State);
 				Assert.False(SettingsService.Instance.CurrentSettings.ShowNavigationModeOn3D);
+				// the camera's turn from the mouse's way to the next button (Game: the mouse looks) settles
+				var settled = Quaternion.identity;
+				for (int i = 0; i < 300 && aux.UnityHelpers.Camera3d.transform.rotation != settled; i++)
+				{
+					settled = aux.UnityHelpers.Camera3d.transform.rotation;
+					PlayerLoopHost.Run(1);
+				}
 
 				// W held: each frame the camera flies forward by its speed times the frame's time
 				var camera = aux.Singleton<AdvancedCamera>.Instance;
@@ -231,9 +238,10 @@ namespace Program.Tests.Scene
 				for (int i = 0; i < 3; i++)
 				{
 					var before = rig.position;
+					var forward = aux.UnityHelpers.Camera3d.transform.forward;	// the mouse's way to the next button turned it (Game: the mouse looks)
 					PlayerLoopHost.Run(1);
 					var moved = rig.position - before;
-					Assert.True((moved - Vector3.right * step).magnitude < 1e-3f, moved + " for " + step);
+					Assert.True((moved - forward * step).magnitude < 1e-3f, moved + " for " + step + " along " + forward);
 					// while the camera moves the 3D camera draws the objects (as streamed in) with their meshes, boxes of 24 vertices
 					foreach (var d in PlayerLoopHost.Drawn.Where(d => d.camera != null && d.camera.name == "MainCamera"))
 					{
@@ -259,7 +267,7 @@ namespace Program.Tests.Scene
 				Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2, 0);
 				Input.HostPress(KeyCode.Mouse1);
 				PlayerLoopHost.Run(2);
-				Assert.Equal(yaw, rig.eulerAngles.y);
+				Assert.Equal(yaw, rig.eulerAngles.y, 2);	// (the mouse's way to the next button left a turn of a thousandth of a degree)
 				Input.mousePosition += new Vector3(20, 0, 0);
 				PlayerLoopHost.Run(60);
 				Input.HostRelease(KeyCode.Mouse1);

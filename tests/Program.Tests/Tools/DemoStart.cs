@@ -31,9 +31,9 @@ namespace Program.Tests.Tools
 			if (navigationMode != null)	// the mode picked on the navigation mode screen
 			{
 				var group = CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "navigationModeRadioGroup");
-				CloudStart.Click(((ui.common.RadioGroupItem[])CloudStart.Get(group, "items"))[(int)navigationMode.Value].holder);
+				CloudStart.ClickAt(((ui.common.RadioGroupItem[])CloudStart.Get(group, "items"))[(int)navigationMode.Value].holder);
 			}
-			CloudStart.Click(CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "nextButton"));
+			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("ui.screens.SelectNavigationModeScreen"), "nextButton"));
 			return start;
 		}
 
