@@ -92,6 +92,7 @@ namespace Program.Tests.Service
 			{
 				ForgetProjects();
 				MakeLocalProject(start, "Harbour office");
+				MakeLocalProject(start, "Depot");	// a fourth tile: the first row's last lies under the order's "by name"
 				AddCloudProject(start, "p-school", "Riverside school", 1);
 				AddCloudProject(start, "p-bridge", "Old bridge", 2, 1);
 				AddCloudProject(start, "p-other", "Not shared", 2);
@@ -99,8 +100,8 @@ namespace Program.Tests.Service
 				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
 
-				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 3), string.Join(", ", Elements().Select(e => e.Title)));
-				Assert.Equal(new[] { "Harbour office", "Old bridge", "Riverside school" }, Shown());
+				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 4), string.Join(", ", Elements().Select(e => e.Title)));
+				Assert.Equal(new[] { "Depot", "Harbour office", "Old bridge", "Riverside school" }, Shown());
 
 				// the search (text typed into it with the mouse at its place) narrows the list; the order's button folds out
 				// its items, by name picked (by date at start)
@@ -118,7 +119,7 @@ namespace Program.Tests.Service
 				Assert.False(order.Expanded);
 
 				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 2);	// local
-				Assert.Equal(new[] { "Harbour office" }, Shown());
+				Assert.Equal(new[] { "Depot", "Harbour office" }, Shown());
 				Pick("Scene/ProjectsScreen/filter/storageFilterComboBox", 1);	// cloud
 				Assert.Equal(new[] { "Old bridge", "Riverside school" }, Shown());
 			}
@@ -152,10 +153,12 @@ namespace Program.Tests.Service
 			{
 				ForgetProjects();
 				var local = MakeLocalProject(start, "Harbour office");
+				for (int i = 1; i <= 7; i++)	// tiles enough for the second row's to lie under the confirmation's OK
+					MakeLocalProject(start, "Depot " + i);
 				AddCloudProject(start, "p-school", "Riverside school", 1);
 				start.StartViewer();
 				CloudStart.LogIn("bo@example.org", "secret");
-				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 2 && Elements().All(e => e.View != null)));
+				Assert.True(ServiceLinkTests.RunUntil(() => Elements().Count == 9 && Elements().All(e => e.View != null)));
 
 				var harbour = Elements().Single(e => e.Title == "Harbour office");
 				ClickAndConfirm(harbour, "deleteElement");	// its delete (a local project's: its menu's one item)
