@@ -52,7 +52,7 @@ namespace Program.Tests.Service
 
 				// the search finds a revision by the number its row shows; cleared, every row is back
 				var search = ((SimpleFilterViewImpl)CloudStart.Get(panel, "searchView")).TextField;
-				search.Value = "2";	// as typed
+				CloudStart.Type(search, "2");	// typed with the mouse at its place (under the top toolbar)
 				UnityEngine.PlayerLoopHost.Run(5);
 				Assert.Equal(new[] { "2" }, revisions.Where(r => r.View != null).Select(Shown).ToArray());
 				search.Value = "";
