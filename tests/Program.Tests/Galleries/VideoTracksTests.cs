@@ -66,6 +66,11 @@ namespace Program.Tests.Galleries
 				var fullView = CloudStart.Instance("ui.screens.gallery.mvc.VideoTrackFullViewScreen");
 				ClickAt("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "bigPlayButton");
 				Assert.True((bool)CloudStart.Get(fullView, "isPlaying"));
+				// paused at the small play and pause button (the picture's click area lies above it), played on there
+				ClickAt("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "smallPlayPauseButton");
+				Assert.False((bool)CloudStart.Get(fullView, "isPlaying"));
+				ClickAt("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "smallPlayPauseButton");
+				Assert.True((bool)CloudStart.Get(fullView, "isPlaying"));
 				Assert.True(ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(fullView, "isPlaying"), 5000));
 				Assert.True((CameraAt - to).magnitude < 0.2f, CameraAt + " for " + to);
 
