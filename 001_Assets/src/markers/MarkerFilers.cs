@@ -72,6 +72,7 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2>
 	{
 		filters.InitRadioFilters(predefined, 0);
 		filters.radioFilters.OnUserChangedFilter += SelectPredefined;
+		filters.onDone += () => GetComponentInParent<GUIMarkers>().SendMessage("OnFlitersClicked");	// the panel's done closes it, as the tracker's filters button does
 		filters.AddFilter(tagsFilter);
 		tagsFilter.SetCaptionKey("Tags");
 		tagsFilter.onSelectedChanged += () =>

@@ -106,6 +106,11 @@ namespace Program.Tests.Markers
 							ClickAt((iGUI.iGUIElement)CloudStart.Get(tagsHeader, done));
 							Assert.True(RunUntil(() => tagsFilter.contentHidden && CloudStart.Get(tagsFilter, "anim") == null));
 						}
+						// the filters panel closed by its own done, as by the tracker's filters button
+						var animation = guiMarkers.GetComponent<GUIMarkersAnimation>();
+						ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(complex, "header"), "doneButton"));
+						Assert.True(RunUntil(() => !animation.IsVisible(GUIMarkersAnimation.ePanel.FILTERS) && !(bool)CloudStart.Get(animation, "animationRunning")));
+						Assert.Equal(0, ((ui.common.ToggleButton2)CloudStart.Get(guiMarkers, "filtersButton")).CurrentState);
 
 						// the roof's row clicked, its info shown, its status field's edit, the "in progress" status picked
 						var roof = list.GetList().Single(m => m.markerComponent.data.Title == "Leak in the roof").markerComponent;
@@ -144,6 +149,29 @@ namespace Program.Tests.Markers
 						ClickAt(((Component)CloudStart.Get(guiMarkers, "chatButton")).GetComponent<iGUI.iGUIElement>());	// (the info panel open)
 						var shown = ((System.Collections.IList)CloudStart.Get(guiMarkers.markerChat, "visibleChatElements")).Cast<iChatElement>();
 						Assert.Equal(new[] { "Water on level 2" }, shown.SelectMany(e => e.GetComments()).OfType<vim.Marker.TextComment>().Select(c => c.Text));
+
+						// the crack's row clicked, the chat shows it; its message field clicked (an issue's marker in the 3D view
+						// lies under it: the roof's), typed into, a picture attached (the file dialog's stand-in answers with
+						// it), sent: the cloud holds the comment and the picture on the crack, the roof keeps only ann's comment
+						var crack = list.GetList().Single(m => m.markerComponent.data.Title == "Crack in the wall").markerComponent;
+						System.Threading.Thread.Sleep(400);	// (not a double click)
+						ClickAt((iGUI.iGUIElement)CloudStart.Get(list.GetList().Single(m => m.markerComponent == crack).view, "area"));
+						Assert.Same(crack.data, guiMarkers.selectedVimMarker);
+						var message = guiMarkers.markerChat.messageController;
+						CloudStart.Type((ui.text.TextControl)CloudStart.Get(CloudStart.Get(message, "content"), "text"), "Filled on Monday");
+						Assert.Same(crack.data, guiMarkers.selectedVimMarker);
+						var png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "crack-" + Guid.NewGuid().ToString("N") + ".png");
+						System.IO.File.WriteAllBytes(png, new Texture2D(4, 3).EncodeToPNG());
+						System.IO.File.WriteAllText(png + ".answers", png + "\n");
+						Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", png + ".answers");
+						try { CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(message, "attachButton")); }
+						finally { Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null); }
+						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(message, "sendButton"));
+						Func<string, LitJson.JsonData[]> commentsOn = uuid => start.Cloud.Store.ReadRecords("marker_comments").Cast<LitJson.JsonData>().Where(r => (string)r["issue_uuid"] == uuid).ToArray();
+						Assert.True(RunUntil(() => commentsOn(crack.data.GUID.ToString()).Length == 2));
+						Assert.Contains(commentsOn(crack.data.GUID.ToString()), r => r.ContainsKey("text") && (string)r["text"] == "Filled on Monday");
+						Assert.Contains(commentsOn(crack.data.GUID.ToString()), r => r.ContainsKey("filename") && (string)r["filename"] == System.IO.Path.GetFileName(png));
+						Assert.Single(commentsOn(roof.data.GUID.ToString()));
 
 						// the tracker closed (the top toolbar's 3D button): a click on the 3D view where its filters button was
 						// does not reach it
