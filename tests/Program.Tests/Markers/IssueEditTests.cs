@@ -22,17 +22,16 @@ namespace Program.Tests.Markers
 			return start.Cloud.Store.ReadRecords("markers").Cast<LitJson.JsonData>().Single(r => (string)r["uuid"] == issue.data.GUID.ToString());
 		}
 
-		// bo's viewer with the project (ann a member) open on its one issue, clicked in the list; test(start, issue) runs then
+		// bo's viewer with the project (ann a member) open on its one issue in the tracker over the demo project's 3D view
+		// (the top toolbar's tracker button), its row clicked with the mouse; test(start, issue) runs then
 		static void WithIssue(Action<CloudStart, MarkerComponent> test)
 		{
-			using (var start = new CloudStart())
+			using (var start = Program.Tests.Tools.DemoStart.Open())
 			{
 				string bucket = "p-depot-" + Guid.NewGuid().ToString("N");
 				Program.Tests.Service.GalleryTests.AddCloudProject(start, bucket, "Depot", 1, 2);
 				// its issue, as IssueListTests has the stand-in hold one
 				IssueListTests.Hold(start, bucket, 1, "Leak in the roof", "bo@example.org");
-				start.StartViewer();
-				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.True(RunUntil(() => start.Cloud.Notifier.Actors().Any()));
 				Assert.True(RunUntil(() => DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null));
 				using (var project = vib.Project.OpenOrCreateFolderStorage(vib.ProjectReference.MakeFilePath(bucket), bucket))
@@ -40,10 +39,13 @@ namespace Program.Tests.Markers
 					aux.Singleton<Markers2>.Instance.OpenProject(project);
 					try
 					{
+						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "modeIssueTracker"));
 						var list = aux.Singleton<GUIMarkers>.Instance.markersList;
 						Assert.True(RunUntil(() => list.GetList().Count == 1 && services.AccountController.Instance.Users.Count == 2));
+						PlayerLoopHost.Run(15);
 						var issue = list.GetList()[0].markerComponent;
-						aux.Singleton<Markers2>.Instance.MarkerClickedInGUI(issue);
+						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(list.GetList()[0].view, "area"));
+						Assert.Same(issue, list.selectedMarker.markerComponent);
 						test(start, issue);
 					}
 					finally
@@ -54,12 +56,17 @@ namespace Program.Tests.Markers
 			}
 		}
 
-		// a row of an edit's list (a toggle stroke button) clicked
+		// a row of an edit's list (a toggle stroke button) clicked with the mouse
 		static void Tap(ToggleStrokeButton row)
 		{
-			var area = ((iGUIToggleButtonController)CloudStart.Get(row, "toggle")).area;
-			area.clickCallback(area);
-			PlayerLoopHost.Run(5);
+			CloudStart.ClickAt(((iGUIToggleButtonController)CloudStart.Get(row, "toggle")).area);
+		}
+
+		// a button of a tracker's panel clicked with the mouse at its place, once the panels have stopped sliding
+		static void ClickAt(object element)
+		{
+			Assert.True(RunUntil(() => !(bool)CloudStart.Get(aux.Singleton<GUIMarkers>.Instance.GetComponent<GUIMarkersAnimation>(), "animationRunning")));
+			CloudStart.ClickAt(element as iGUI.iGUIElement ?? ((Component)element).GetComponent<iGUI.iGUIElement>());
 		}
 
 		[Fact]
@@ -68,11 +75,18 @@ namespace Program.Tests.Markers
 			WithIssue((start, issue) =>
 			{
 				var guiMarkers = aux.Singleton<GUIMarkers>.Instance;
-				CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "infoButton"), "clickerOn"));
+				ClickAt(CloudStart.Get(guiMarkers, "infoButton"));	// the info panel shown
 				var ge = (MarkerInfoGuiElements)CloudStart.Get(guiMarkers.markerInfo, "ge");
 
+				// the title's edit button, a new title typed, its return
+				ClickAt(CloudStart.Get(ge.title, "editButton"));
+				CloudStart.Type((ui.text.TextControl)CloudStart.Get(ge.guiEditTitle, "textField"), "Leak in the east roof");
+				ClickAt(CloudStart.Get(ge.guiEditTitle, "returnButton"));
+				Assert.Equal("Leak in the east roof", issue.data.Title);
+				Assert.True(RunUntil(() => (string)Held(start, issue)["title"] == "Leak in the east roof"));
+
 				// the assignee's field, ann's row
-				CloudStart.Click(CloudStart.Get(ge.assignee, "button"));
+				ClickAt(CloudStart.Get(ge.assignee, "button"));
 				var rows = (System.Collections.IList)CloudStart.Get(ge.guiEditAssignee, "toggleUsers");
 				var ann = rows.Cast<ToggleStrokeButton>().Single(b => b.Text() == "Ann Berg");
 				Tap(ann);
@@ -80,24 +94,32 @@ namespace Program.Tests.Markers
 				Assert.True(RunUntil(() => (string)Held(start, issue)["assigned"] == "ann@example.org"));
 
 				// the deadline's field, the 20th of next month in its day picker, done
-				CloudStart.Click(CloudStart.Get(ge.deadline, "button"));
+				ClickAt(CloudStart.Get(ge.deadline, "button"));
 				var picker = (DayPicker)CloudStart.Get(ge.guiEditDate, "dayPicker");
-				CloudStart.Click(CloudStart.Get(picker, "next"));
+				ClickAt(CloudStart.Get(picker, "next"));
 				var day = DateTime.Today.AddMonths(1);
 				var digit = (CalendarDigit)typeof(DayPicker).GetMethod("GetDigitByDate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
 					.Invoke(picker, new object[] { new DateTime(day.Year, day.Month, 20) });
-				digit.clickCallback();
-				CloudStart.Click(CloudStart.Get(ge.guiEditDate, "doneButton"));
+				ClickAt(CloudStart.Get(digit, "button"));	// the 20th's day
+				ClickAt(CloudStart.Get(ge.guiEditDate, "doneButton"));
 				Assert.Equal(new DateTime(day.Year, day.Month, 20), issue.data.Deadline.ToLocalTime().Date);
 				Assert.True(RunUntil(() => DateTime.Parse((string)Held(start, issue)["deadline"]).ToLocalTime().Date == new DateTime(day.Year, day.Month, 20)));
 
 				// the tags' field, a new tag typed and added, done
-				CloudStart.Click(CloudStart.Get(ge.tags, "editButton"));
-				((ui.text.TextControl)CloudStart.Get(ge.guiEditTags, "inputField")).Value = "roof";
-				CloudStart.Click(CloudStart.Get(ge.guiEditTags, "addTagButton"));
-				CloudStart.Click(CloudStart.Get(ge.guiEditTags, "doneButton"));
+				ClickAt(CloudStart.Get(ge.tags, "editButton"));
+				CloudStart.Type((ui.text.TextControl)CloudStart.Get(ge.guiEditTags, "inputField"), "roof");
+				ClickAt(CloudStart.Get(ge.guiEditTags, "addTagButton"));
+				ClickAt(CloudStart.Get(ge.guiEditTags, "doneButton"));
 				Assert.Equal(new[] { "roof" }, issue.data.Tags);
 				Assert.True(RunUntil(() => Held(start, issue)["tags"].Count == 1 && (string)Held(start, issue)["tags"][0] == "roof"));
+
+				// the watchers' edit button, ann's row, done
+				ClickAt(CloudStart.Get(ge.watchers, "editButton"));
+				var watchers = (System.Collections.IList)CloudStart.Get(ge.guiEditWatchers, "toggleWatchers");
+				Tap(watchers.Cast<ToggleStrokeButton>().Single(b => b.Text() == "Ann Berg"));
+				ClickAt(CloudStart.Get(ge.guiEditWatchers, "doneButton"));
+				Assert.Contains("ann@example.org", issue.data.Watchers);
+				Assert.True(RunUntil(() => Enumerable.Range(0, Held(start, issue)["watchers"].Count).Any(i => (string)Held(start, issue)["watchers"][i] == "ann@example.org")));
 			});
 		}
 
@@ -108,14 +130,14 @@ namespace Program.Tests.Markers
 			WithIssue((start, issue) =>
 			{
 				var chat = aux.Singleton<GUIMarkers>.Instance.markerChat;
-				CloudStart.Click(CloudStart.Get(CloudStart.Get(aux.Singleton<GUIMarkers>.Instance, "chatButton"), "clickerOn"));	// the chat shown
+				ClickAt(CloudStart.Get(aux.Singleton<GUIMarkers>.Instance, "chatButton"));	// the chat shown
 				var message = chat.messageController;
 				var send = CloudStart.Get(message, "sendButton");
-				CloudStart.Click(send);
+				ClickAt(send);
 				Assert.Empty(start.Cloud.Store.ReadRecords("marker_comments"));
 
-				message.SetText("The gutter is blocked");
-				CloudStart.Click(send);
+				CloudStart.Type((ui.text.TextControl)CloudStart.Get(CloudStart.Get(message, "content"), "text"), "The gutter is blocked");
+				ClickAt(send);
 				Assert.True(RunUntil(() => start.Cloud.Store.ReadRecords("marker_comments").Cast<LitJson.JsonData>()
 					.Any(r => (string)r["issue_uuid"] == issue.data.GUID.ToString() && (string)r["text"] == "The gutter is blocked")));
 				var shown = (System.Collections.IList)CloudStart.Get(chat, "visibleChatElements");
@@ -131,15 +153,15 @@ namespace Program.Tests.Markers
 			WithIssue((start, issue) =>
 			{
 				var chat = aux.Singleton<GUIMarkers>.Instance.markerChat;
-				CloudStart.Click(CloudStart.Get(CloudStart.Get(aux.Singleton<GUIMarkers>.Instance, "chatButton"), "clickerOn"));
+				ClickAt(CloudStart.Get(aux.Singleton<GUIMarkers>.Instance, "chatButton"));
 				var png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gutter-" + Guid.NewGuid().ToString("N") + ".png");
 				System.IO.File.WriteAllBytes(png, new Texture2D(4, 3).EncodeToPNG());
 				var answers = png + ".answers";
 				System.IO.File.WriteAllText(answers, png + "\n");
 				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
-				try { CloudStart.Click(CloudStart.Get(chat.messageController, "attachButton")); }
+				try { ClickAt(CloudStart.Get(chat.messageController, "attachButton")); }
 				finally { Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null); }
-				CloudStart.Click(CloudStart.Get(chat.messageController, "sendButton"));
+				ClickAt(CloudStart.Get(chat.messageController, "sendButton"));
 
 				Func<LitJson.JsonData> held = () => start.Cloud.Store.ReadRecords("marker_comments").Cast<LitJson.JsonData>().SingleOrDefault(r => (string)r["issue_uuid"] == issue.data.GUID.ToString());
 				Assert.True(RunUntil(() => held() != null));
@@ -175,7 +197,7 @@ namespace Program.Tests.Markers
 					return records.Add(r);
 				});
 				var guiMarkers = aux.Singleton<GUIMarkers>.Instance;
-				CloudStart.Click(CloudStart.Get(CloudStart.Get(guiMarkers, "chatButton"), "clickerOn"));	// the chat shown
+				ClickAt(CloudStart.Get(guiMarkers, "chatButton"));	// the chat shown
 				var image = guiMarkers.markerChat.GetComponentsInChildren<MarkerAttachImage>(true).Where(m => m.commentData != null);
 				Assert.True(RunUntil(() => image.Any(m => ((iGUI.iGUIImage)CloudStart.Get(m, "image")).image != null)));
 				var shown = (Texture)((iGUI.iGUIImage)CloudStart.Get(image.Single(), "image")).image;

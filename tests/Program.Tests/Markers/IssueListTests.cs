@@ -48,6 +48,13 @@ namespace Program.Tests.Markers
 			using (var start = Program.Tests.Tools.DemoStart.Open())
 			{
 				string bucket = "p-school-" + Guid.NewGuid().ToString("N");
+				start.Cloud.Store.UpdateRecords("marker_permissions", records =>	// the project lets any member change any issue
+				{
+					var r = new LitJson.JsonData();
+					r["project_id"] = bucket;
+					r["permissions"] = LitJson.JsonMapper.ToObject("[" + string.Join(",", Enumerable.Repeat("{\"author\": true, \"assigned\": true, \"user\": true}", 14)) + "]");
+					return records.Add(r);
+				});
 				Hold(start, bucket, 1, "Leak in the roof", "ann@example.org", "roof");
 				Hold(start, bucket, 2, "Crack in the wall", "bo@example.org");
 				Assert.True(RunUntil(() => start.Cloud.Notifier.Actors().Any()));
@@ -135,12 +142,11 @@ namespace Program.Tests.Markers
 						ClickAt(((Component)CloudStart.Get(guiMarkers, "infoButton")).GetComponent<iGUI.iGUIElement>());	// the info panel shown
 						var ge = (MarkerInfoGuiElements)CloudStart.Get(guiMarkers.markerInfo, "ge");
 						Assert.Equal("Leak in the roof", ((iGUI.iGUILabel)CloudStart.Get(ge.title, "text")).label.text);
-						CloudStart.Click(CloudStart.Get(ge.status, "editButton"));
+						Assert.True(RunUntil(() => !(bool)CloudStart.Get(guiMarkers.GetComponent<GUIMarkersAnimation>(), "animationRunning")));	// (the info's panel slid in)
+						ClickAt((iGUI.iGUIElement)CloudStart.Get(ge.status, "editButton"));
 						var statuses = (System.Collections.IList)CloudStart.Get(ge.guiEditStatus, "statuses");
 						var wip = statuses.Cast<SelectableStatus>().Single(s => s.eType == vim.Marker.StatusEnum.wip);
-						var area = (iGUIAreaButton)CloudStart.Get(wip, "area");
-						area.clickCallback(area);	// the status's row clicked
-						PlayerLoopHost.Run(2);
+						ClickAt((iGUIAreaButton)CloudStart.Get(wip, "area"));	// the status's row
 						Assert.Equal(vim.Marker.StatusEnum.wip, roof.data.Status);
 						Assert.True(RunUntil(() => start.Cloud.Store.ReadRecords("markers").Cast<LitJson.JsonData>()
 							.Any(r => (string)r["uuid"] == roof.data.GUID.ToString() && (int)r["status"] == roof.data.data.status)));

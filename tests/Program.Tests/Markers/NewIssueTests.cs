@@ -106,9 +106,7 @@ namespace Program.Tests.Markers
 
 				PlayerLoopHost.Run(15);
 				var rows = list.GetList().Where(m => m.view != null).OrderBy(m => ((iGUI.iGUIElement)CloudStart.Get(m.view, "area")).positionAndSize.y).ToList();
-				var area = (iGUIAreaButton)CloudStart.Get(rows[1].view, "area");
-				area.clickCallback(area);
-				PlayerLoopHost.Run(2);
+				ClickAt((iGUIAreaButton)CloudStart.Get(rows[1].view, "area"));
 				Assert.Same(rows[1], list.selectedMarker);
 				var title = (MarkerInfoTitle)CloudStart.Get(CloudStart.Get(aux.Singleton<GUIMarkers>.Instance.markerInfo, "ge"), "title");
 				Assert.Equal(rows[1].markerComponent.data.Title, ((iGUI.iGUILabel)CloudStart.Get(title, "text")).label.text);
