@@ -179,6 +179,26 @@ namespace Program.Tests.Markers
 						Assert.Contains(commentsOn(crack.data.GUID.ToString()), r => r.ContainsKey("filename") && (string)r["filename"] == System.IO.Path.GetFileName(png));
 						Assert.Single(commentsOn(roof.data.GUID.ToString()));
 
+						// three more issues (a sync lists them): the list's 5th row lies under its fold, inside the tracker; the wheel
+						// over the list scrolls it into view and it is picked with the mouse
+						for (int id = 3; id <= 5; id++)
+							Hold(start, bucket, id, "Stain on the ceiling " + id, "ann@example.org");
+						vim.Marker.api.SyncList(null, true);
+						Assert.True(RunUntil(() => list.GetList().Count == 5));
+						PlayerLoopHost.Run(15);
+						var scrollView = (iGUI.iGUIScrollView)CloudStart.Get(list, "scrollView");
+						var listed5 = scrollView.getAbsoluteRect();
+						Assert.True(listed5.yMax <= 36 + 547, listed5.ToString());	// the list ends inside the tracker
+						PlayerLoopHost.QueueEvent(new Event { type = EventType.ScrollWheel, mousePosition = listed5.center, delta = new Vector2(0f, 5f) });
+						PlayerLoopHost.Run(15);
+						var fifth = list.GetList().Where(m => m.view != null).OrderBy(m => ((iGUI.iGUIElement)CloudStart.Get(m.view, "area")).positionAndSize.y).ToList();
+						Assert.Equal(5, fifth.Count);
+						var fifthRow = (iGUI.iGUIElement)CloudStart.Get(fifth[4].view, "area");
+						Assert.True(listed5.Contains(fifthRow.getAbsoluteRect().center), fifthRow.getAbsoluteRect().ToString());
+						System.Threading.Thread.Sleep(400);	// (not a double click)
+						ClickAt(fifthRow);
+						Assert.Same(fifth[4], list.selectedMarker);
+
 						// the tracker closed (the top toolbar's 3D button): a click on the 3D view where its filters button was
 						// does not reach it
 						Assert.True(RunUntil(() => !(bool)CloudStart.Get(guiMarkers.GetComponent<GUIMarkersAnimation>(), "animationRunning")));	// (the chat's panel slid in)
