@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Program.Tests.Cloud;
 using Program.Tests.Service;
 using Program.Tests.Tools;
@@ -65,10 +66,14 @@ namespace Program.Tests.Markers
 				var toolbar = aux.Singleton<ClashToolbar>.Instance;
 				Assert.True(toolbar.Visible);
 
-				CloudStart.Click(CloudStart.Get(toolbar, "isolateToggle"));
+				// its isolate toggle clicked with the mouse (once the toolbar has faded in and the tracker's panels stopped)
+				var isolate = (iGUI.iGUIElement)CloudStart.Get(toolbar, "isolateToggle");
+				Assert.True(ServiceLinkTests.RunUntil(() => !UnityEngine.Object.FindObjectsOfType<ui.common.Animatable>().Any(a => a.IsInTheProcessOfAnimation)
+					&& !(bool)CloudStart.Get(aux.Singleton<GUIMarkers>.Instance.GetComponent<GUIMarkersAnimation>(), "animationRunning"), 5000));
+				CloudStart.ClickAt(isolate);
 				Assert.False(SceneBuilder2.doRender);
 				Assert.True(service.WaitFor("marker view: no CAD app connected"), string.Join("\n", service.Output));
-				CloudStart.Click(CloudStart.Get(toolbar, "isolateToggle"));	// the whole model again
+				CloudStart.ClickAt(isolate);	// the whole model again
 				Assert.True(SceneBuilder2.doRender);
 
 				// a BCF file that cannot be read is told as well, and a good one picked after it is imported
