@@ -105,6 +105,8 @@ namespace Program.Tests.Markers
 						{
 							ClickAt(((iGUIElementController)CloudStart.Get(tagsHeader, "editButton")).container);
 							Assert.True(RunUntil(() => !tagsFilter.contentHidden && CloudStart.Get(tagsFilter, "anim") == null));
+							Assert.True(tagsFilter.container.getAbsoluteRect().yMax <= 36 + 547, tagsFilter.container.getAbsoluteRect().ToString());	// opened inside the tracker
+							Assert.False(iGUIHelper.IsVisible(((iGUIElementController)CloudStart.Get(tagsHeader, "editButton")).container));	// its edit hidden, clear and done shown
 							ClickAt(((iGUIToggleButtonController)CloudStart.Get(roofTag, "toggle")).area);	// the roof's row
 							Assert.Equal(new[] { "Leak in the roof" }, listed());
 							ClickAt((iGUI.iGUIElement)CloudStart.Get(tagsHeader, "clearButton"));
@@ -112,6 +114,7 @@ namespace Program.Tests.Markers
 							Assert.False(roofTag.IsOn());
 							ClickAt((iGUI.iGUIElement)CloudStart.Get(tagsHeader, done));
 							Assert.True(RunUntil(() => tagsFilter.contentHidden && CloudStart.Get(tagsFilter, "anim") == null));
+							Assert.False(iGUIHelper.IsVisible((iGUI.iGUIElement)CloudStart.Get(tagsHeader, "clearButton")));	// closed: its clear and done hidden
 						}
 						// the filters panel closed by its own done, as by the tracker's filters button
 						var animation = guiMarkers.GetComponent<GUIMarkersAnimation>();
