@@ -48,6 +48,13 @@ namespace Program.Tests.Markers
 			using (var start = Program.Tests.Tools.DemoStart.Open())
 			{
 				string bucket = "p-school-" + Guid.NewGuid().ToString("N");
+				start.Cloud.Store.UpdateRecords("marker_permissions", records =>	// the project lets any member change any issue
+				{
+					var r = new LitJson.JsonData();
+					r["project_id"] = bucket;
+					r["permissions"] = LitJson.JsonMapper.ToObject("[" + string.Join(",", Enumerable.Repeat("{\"author\": true, \"assigned\": true, \"user\": true}", 14)) + "]");
+					return records.Add(r);
+				});
 				Hold(start, bucket, 1, "Leak in the roof", "ann@example.org", "roof");
 				Hold(start, bucket, 2, "Crack in the wall", "bo@example.org");
 				Assert.True(RunUntil(() => start.Cloud.Notifier.Actors().Any()));
@@ -98,6 +105,8 @@ namespace Program.Tests.Markers
 						{
 							ClickAt(((iGUIElementController)CloudStart.Get(tagsHeader, "editButton")).container);
 							Assert.True(RunUntil(() => !tagsFilter.contentHidden && CloudStart.Get(tagsFilter, "anim") == null));
+							Assert.True(tagsFilter.container.getAbsoluteRect().yMax <= 36 + 547, tagsFilter.container.getAbsoluteRect().ToString());	// opened inside the tracker
+							Assert.False(iGUIHelper.IsVisible(((iGUIElementController)CloudStart.Get(tagsHeader, "editButton")).container));	// its edit hidden, clear and done shown
 							ClickAt(((iGUIToggleButtonController)CloudStart.Get(roofTag, "toggle")).area);	// the roof's row
 							Assert.Equal(new[] { "Leak in the roof" }, listed());
 							ClickAt((iGUI.iGUIElement)CloudStart.Get(tagsHeader, "clearButton"));
@@ -105,7 +114,13 @@ namespace Program.Tests.Markers
 							Assert.False(roofTag.IsOn());
 							ClickAt((iGUI.iGUIElement)CloudStart.Get(tagsHeader, done));
 							Assert.True(RunUntil(() => tagsFilter.contentHidden && CloudStart.Get(tagsFilter, "anim") == null));
+							Assert.False(iGUIHelper.IsVisible((iGUI.iGUIElement)CloudStart.Get(tagsHeader, "clearButton")));	// closed: its clear and done hidden
 						}
+						// the filters panel closed by its own done, as by the tracker's filters button
+						var animation = guiMarkers.GetComponent<GUIMarkersAnimation>();
+						ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(complex, "header"), "doneButton"));
+						Assert.True(RunUntil(() => !animation.IsVisible(GUIMarkersAnimation.ePanel.FILTERS) && !(bool)CloudStart.Get(animation, "animationRunning")));
+						Assert.Equal(0, ((ui.common.ToggleButton2)CloudStart.Get(guiMarkers, "filtersButton")).CurrentState);
 
 						// the roof's row clicked, its info shown, its status field's edit, the "in progress" status picked
 						var roof = list.GetList().Single(m => m.markerComponent.data.Title == "Leak in the roof").markerComponent;
@@ -130,12 +145,11 @@ namespace Program.Tests.Markers
 						ClickAt(((Component)CloudStart.Get(guiMarkers, "infoButton")).GetComponent<iGUI.iGUIElement>());	// the info panel shown
 						var ge = (MarkerInfoGuiElements)CloudStart.Get(guiMarkers.markerInfo, "ge");
 						Assert.Equal("Leak in the roof", ((iGUI.iGUILabel)CloudStart.Get(ge.title, "text")).label.text);
-						CloudStart.Click(CloudStart.Get(ge.status, "editButton"));
+						Assert.True(RunUntil(() => !(bool)CloudStart.Get(guiMarkers.GetComponent<GUIMarkersAnimation>(), "animationRunning")));	// (the info's panel slid in)
+						ClickAt((iGUI.iGUIElement)CloudStart.Get(ge.status, "editButton"));
 						var statuses = (System.Collections.IList)CloudStart.Get(ge.guiEditStatus, "statuses");
 						var wip = statuses.Cast<SelectableStatus>().Single(s => s.eType == vim.Marker.StatusEnum.wip);
-						var area = (iGUIAreaButton)CloudStart.Get(wip, "area");
-						area.clickCallback(area);	// the status's row clicked
-						PlayerLoopHost.Run(2);
+						ClickAt((iGUIAreaButton)CloudStart.Get(wip, "area"));	// the status's row
 						Assert.Equal(vim.Marker.StatusEnum.wip, roof.data.Status);
 						Assert.True(RunUntil(() => start.Cloud.Store.ReadRecords("markers").Cast<LitJson.JsonData>()
 							.Any(r => (string)r["uuid"] == roof.data.GUID.ToString() && (int)r["status"] == roof.data.data.status)));
@@ -144,6 +158,49 @@ namespace Program.Tests.Markers
 						ClickAt(((Component)CloudStart.Get(guiMarkers, "chatButton")).GetComponent<iGUI.iGUIElement>());	// (the info panel open)
 						var shown = ((System.Collections.IList)CloudStart.Get(guiMarkers.markerChat, "visibleChatElements")).Cast<iChatElement>();
 						Assert.Equal(new[] { "Water on level 2" }, shown.SelectMany(e => e.GetComments()).OfType<vim.Marker.TextComment>().Select(c => c.Text));
+
+						// the crack's row clicked, the chat shows it; its message field clicked (an issue's marker in the 3D view
+						// lies under it: the roof's), typed into, a picture attached (the file dialog's stand-in answers with
+						// it), sent: the cloud holds the comment and the picture on the crack, the roof keeps only ann's comment
+						var crack = list.GetList().Single(m => m.markerComponent.data.Title == "Crack in the wall").markerComponent;
+						System.Threading.Thread.Sleep(400);	// (not a double click)
+						ClickAt((iGUI.iGUIElement)CloudStart.Get(list.GetList().Single(m => m.markerComponent == crack).view, "area"));
+						Assert.Same(crack.data, guiMarkers.selectedVimMarker);
+						var message = guiMarkers.markerChat.messageController;
+						CloudStart.Type((ui.text.TextControl)CloudStart.Get(CloudStart.Get(message, "content"), "text"), "Filled on Monday");
+						Assert.Same(crack.data, guiMarkers.selectedVimMarker);
+						var png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "crack-" + Guid.NewGuid().ToString("N") + ".png");
+						System.IO.File.WriteAllBytes(png, new Texture2D(4, 3).EncodeToPNG());
+						System.IO.File.WriteAllText(png + ".answers", png + "\n");
+						Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", png + ".answers");
+						try { CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(message, "attachButton")); }
+						finally { Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null); }
+						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(message, "sendButton"));
+						Func<string, LitJson.JsonData[]> commentsOn = uuid => start.Cloud.Store.ReadRecords("marker_comments").Cast<LitJson.JsonData>().Where(r => (string)r["issue_uuid"] == uuid).ToArray();
+						Assert.True(RunUntil(() => commentsOn(crack.data.GUID.ToString()).Length == 2));
+						Assert.Contains(commentsOn(crack.data.GUID.ToString()), r => r.ContainsKey("text") && (string)r["text"] == "Filled on Monday");
+						Assert.Contains(commentsOn(crack.data.GUID.ToString()), r => r.ContainsKey("filename") && (string)r["filename"] == System.IO.Path.GetFileName(png));
+						Assert.Single(commentsOn(roof.data.GUID.ToString()));
+
+						// three more issues (a sync lists them): the list's 5th row lies under its fold, inside the tracker; the wheel
+						// over the list scrolls it into view and it is picked with the mouse
+						for (int id = 3; id <= 5; id++)
+							Hold(start, bucket, id, "Stain on the ceiling " + id, "ann@example.org");
+						vim.Marker.api.SyncList(null, true);
+						Assert.True(RunUntil(() => list.GetList().Count == 5));
+						PlayerLoopHost.Run(15);
+						var scrollView = (iGUI.iGUIScrollView)CloudStart.Get(list, "scrollView");
+						var listed5 = scrollView.getAbsoluteRect();
+						Assert.True(listed5.yMax <= 36 + 547, listed5.ToString());	// the list ends inside the tracker
+						PlayerLoopHost.QueueEvent(new Event { type = EventType.ScrollWheel, mousePosition = listed5.center, delta = new Vector2(0f, 5f) });
+						PlayerLoopHost.Run(15);
+						var fifth = list.GetList().Where(m => m.view != null).OrderBy(m => ((iGUI.iGUIElement)CloudStart.Get(m.view, "area")).positionAndSize.y).ToList();
+						Assert.Equal(5, fifth.Count);
+						var fifthRow = (iGUI.iGUIElement)CloudStart.Get(fifth[4].view, "area");
+						Assert.True(listed5.Contains(fifthRow.getAbsoluteRect().center), fifthRow.getAbsoluteRect().ToString());
+						System.Threading.Thread.Sleep(400);	// (not a double click)
+						ClickAt(fifthRow);
+						Assert.Same(fifth[4], list.selectedMarker);
 
 						// the tracker closed (the top toolbar's 3D button): a click on the 3D view where its filters button was
 						// does not reach it
