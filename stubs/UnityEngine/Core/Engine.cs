@@ -266,7 +266,8 @@ namespace UnityEngine
 		public static void HostSetButton(string name, params KeyCode[] keys) { buttons[name] = keys; }
 		// an input manager axis of keys (also a button of them)
 		public static void HostSetAxisKeys(string name, KeyCode[] positive, KeyCode[] negative) { keyAxes[name] = new[] { positive, negative }; buttons[name] = positive.Concat(negative).ToArray(); }
-		public static void HostType(string text) { typed += text; }
+		// typed text: each character is also the GUI's key-down event with the character (no key code), as the player sends it
+		public static void HostType(string text) { typed += text; foreach (var c in text) PlayerLoopHost.QueueEvent(new Event { type = EventType.KeyDown, character = c }); }
 		internal static void NextFrame()
 		{
 			prev.Clear(); prev.UnionWith(cur);

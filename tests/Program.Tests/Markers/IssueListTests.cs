@@ -70,10 +70,10 @@ namespace Program.Tests.Markers
 
 						// the filter's text field: the list keeps the issues whose title (or number) has it
 						var filterInput = (SimpleFilterViewImpl)CloudStart.Get(guiMarkers, "filterInput");
-						filterInput.TextField.Value = "roof";
+						CloudStart.Type(filterInput.TextField, "roof");
 						PlayerLoopHost.Run(2);
 						Assert.Equal(new[] { "Leak in the roof" }, list.GetList().Where(m => !m.isFiltered).Select(m => m.markerComponent.data.Title));
-						filterInput.TextField.Value = "";
+						CloudStart.Type(filterInput.TextField, "");
 						PlayerLoopHost.Run(2);
 						Assert.Equal(2, list.GetList().Count(m => !m.isFiltered));
 

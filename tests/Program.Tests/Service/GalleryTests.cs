@@ -108,7 +108,7 @@ namespace Program.Tests.Service
 				CloudStart.Type(search, "river");
 				UnityEngine.PlayerLoopHost.Run(5);
 				Assert.Equal(new[] { "Riverside school" }, Shown());
-				search.Value = "";
+				CloudStart.Type(search, "");
 				UnityEngine.PlayerLoopHost.Run(5);
 				var order = Field<ExpandableComboBox>(ProjectsScreen.Instance, "orderBy");
 				CloudStart.ClickAt(order.ToggleButon);

@@ -26,9 +26,9 @@ namespace Program.Tests.Settings
 			{
 				start.StartViewer();
 				var login = Find<ui.screens.LoginScreen>();
-				Get<ui.text.TextControl>(login, "login").Value = "bo@example.org";
-				Get<ui.text.TextControl>(login, "password").Value = "secret";
-				Get<ui.common.Element>(login, "loginButton").FireOnClick();
+				Program.Tests.Cloud.CloudStart.Type(Get<ui.text.TextControl>(login, "login"), "bo@example.org");
+				Program.Tests.Cloud.CloudStart.Type(Get<ui.text.TextControl>(login, "password"), "secret");
+				Program.Tests.Cloud.CloudStart.ClickAt(Get<ui.common.Element>(login, "loginButton"));
 				PlayerLoopHost.Run(10);
 				Assert.Equal(ScreensEnum.PROJECTS_GALLERY_SCREEN, FeaturesController.Instance.CurrentState);
 

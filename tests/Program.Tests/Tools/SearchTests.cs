@@ -13,7 +13,7 @@ namespace Program.Tests.Tools
 		static void Search(string text)
 		{
 			var field = (SimpleFilterViewImpl)CloudStart.Get(CloudStart.Instance("layers.LayersWindow"), "objectsFilterView");
-			field.TextField.Value = text;	// as typed
+			CloudStart.Type(field.TextField, text);
 			PlayerLoopHost.Run(5);
 		}
 

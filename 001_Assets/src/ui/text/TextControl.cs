@@ -78,8 +78,11 @@ namespace ui.text
 		{
 			if (Focused)
 				return;
+			var focusManager = aux.Singleton<FocusManager>.Instance;
+			if (focusManager.FocusedControl != null)
+				focusManager.FocusedControl.unFocus();
 			Focused = true;
-			aux.Singleton<FocusManager>.Instance.FocusedControl = this;
+			focusManager.FocusedControl = this;
 			PlaceCompositionCursor();
 			if (focusCallback != null)
 				focusCallback(this);
@@ -102,6 +105,7 @@ namespace ui.text
 			base.Awake();
 			shouldBeLocalized = false;
 			clickCallback += focus;
+			OnExternalClick += unFocus;
 		}
 
 		public override void ProcessEvent(EventWrapper current)
@@ -114,6 +118,19 @@ namespace ui.text
 			}
 			else
 				base.ProcessEvent(current);
+		}
+
+		// The focused field takes the key-down events (the keyboard's control); Area passes a key on to hot keys only,
+		// which stay off while a field has the focus.
+		protected override void EventDispatcher(EventType eventTypeForControl)
+		{
+			if (eventTypeForControl != EventType.KeyDown || !Focused || readOnly)
+			{
+				base.EventDispatcher(eventTypeForControl);
+				return;
+			}
+			ProcessEvent(new EventWrapper(e));
+			e.Use();
 		}
 
 		/// <summary>
