@@ -17,7 +17,7 @@ namespace Program.Tests.Cloud
 			var login = CloudStart.Instance("ui.screens.LoginScreen");
 			CloudStart.Click(CloudStart.Get(login, "serverSettingsButton"));
 			var view = (ServerSettingsView)CloudStart.Get(login, "serverSettings");
-			((TextControl)CloudStart.Get(view, "serverUrl")).Title = url;
+			CloudStart.Type((TextControl)CloudStart.Get(view, "serverUrl"), url);
 			CloudStart.Click(CloudStart.Get(view, "applyButton"));
 			for (int i = 0; i < 150 && !((Element)CloudStart.Get(view, "applyButton")).enabled; i++)
 			{
