@@ -17,9 +17,7 @@ namespace Program.Tests.Cloud
 			var login = CloudStart.Instance("ui.screens.LoginScreen");
 			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(login, "serverSettingsButton"));
 			var view = (ServerSettingsView)CloudStart.Get(login, "serverSettings");
-			var field = (TextControl)CloudStart.Get(view, "serverUrl");
-			field.Title = "";	// the address shown (the one kept) cleared, the new one typed
-			CloudStart.Type(field, url);
+			CloudStart.Type((TextControl)CloudStart.Get(view, "serverUrl"), url);
 			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(view, "applyButton"));
 			for (int i = 0; i < 150 && !((Element)CloudStart.Get(view, "applyButton")).enabled; i++)
 			{
