@@ -25,6 +25,42 @@ namespace Program.Tests.Tools
 			return scrollView.transform.Cast<Transform>().Single(t => t.gameObject.activeSelf && t.name == name);
 		}
 
+		static iGUI.iGUIElement Element(object screen, string name)
+		{
+			return (iGUI.iGUIElement)CloudStart.Get(screen, name);
+		}
+
+		// Once the panels have stopped sliding (a click on a moving button is no click), a click at an element's middle.
+		internal static void ClickAt(iGUI.iGUIElement element)
+		{
+			Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => !Object.FindObjectsOfType<ui.common.Animatable>().Any(a => a.IsInTheProcessOfAnimation), 3000));
+			CloudStart.ClickAt(element);
+		}
+
+		// The left panel opened by its minimize button (it is minimized), and its menu's button clicked, with the mouse.
+		internal static void Menu(string button)
+		{
+			Assert.True(ui.screens.LeftPanel.Instance.Minimized);
+			ClickAt(Element(ui.screens.LeftPanel.Instance, "minimizeButton"));
+			Assert.False(ui.screens.LeftPanel.Instance.Minimized);
+			ClickAt(Element(CloudStart.Instance("ui.screens.MainMenu"), button));
+		}
+
+		static layers.LayerElement Layer(string name)
+		{
+			return Row("layers.LayersWindow", name).GetComponent<layers.LayerElement>();
+		}
+
+		static bool[] Visible()
+		{
+			return aux.Singleton<LayersTable>.Instance.layersStates.Take(2).Select(l => l.Visible).ToArray();	// the floors', the walls'
+		}
+
+		static bool[] Opaque()
+		{
+			return aux.Singleton<LayersTable>.Instance.layersStates.Take(2).Select(l => l.Opaque).ToArray();
+		}
+
 		static object RightPanelChild()
 		{
 			return CloudStart.Get(CloudStart.Instance("ui.screens.RightPanel"), "Child");
@@ -42,8 +78,9 @@ namespace Program.Tests.Tools
 		{
 			using (DemoStart.Open())
 			{
-				DemoStart.Click("ui.screens.MainMenu", "objects");
+				Menu("objects");
 				Assert.Equal(new[] { "layer_Floors", "layer_Walls" }, Rows("layers.LayersWindow"));	// the rooms have their own window
+				Assert.True(ui.screens.LeftPanel.Instance.Minimized);	// the right panel opened, the left one closed
 
 				// with the panel open (the mouse at their places): the main toolbar's map button opens the map; the layers'
 				// close closes the panel
@@ -52,28 +89,81 @@ namespace Program.Tests.Tools
 				Assert.Equal("MAP_SCREEN", CloudStart.State);
 				CloudStart.ClickAt(element("iGUIMinimap", "minimizeButton"));
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
-				DemoStart.Click("ui.screens.MainMenu", "objects");
+				Menu("objects");
 				Assert.False(ui.screens.RightPanel.Instance.Minimized);
-				CloudStart.ClickAt(element("layers.LayersWindow", "closeWindowButton"));
+				ClickAt(element("layers.LayersWindow", "closeWindowButton"));
 				Assert.True(ui.screens.RightPanel.Instance.Minimized);
-				DemoStart.Click("ui.screens.MainMenu", "objects");
+				Menu("objects");
+				// the panel minimized by its button and opened again by it: it stays on screen
+				var minimize = element("ui.screens.RightPanel", "minimizeButton");
+				ClickAt(minimize);
+				Assert.True(ui.screens.RightPanel.Instance.Minimized);
+				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => !ui.screens.RightPanel.Instance.IsInTheProcessOfAnimation, 3000));
+				Assert.True(new Rect(0, 0, Screen.width, Screen.height).Contains(minimize.getAbsoluteRect().center));
+				ClickAt(minimize);
+				Assert.False(ui.screens.RightPanel.Instance.Minimized);
+				Assert.Same(CloudStart.Instance("layers.LayersWindow"), RightPanelChild());
 
 				// through the upper north wall, from outside: the wall, then (the walls hidden) the room behind it
 				var ray = new Ray(new Vector3(0, 4.4f, 10), Vector3.back);
 				Assert.Equal("Wall North L2", HitName(ray));
-				var walls = Row("layers.LayersWindow", "layer_Walls").GetComponent<layers.LayerElement>();
-				CloudStart.Click(walls.visibilityButton);
+				ClickAt(Layer("layer_Walls").visibilityButton);
 
 				Assert.False(aux.Singleton<LayersTable>.Instance.layersStates[1].Visible);
-				Assert.Equal(1, walls.visibilityButton.CurrentState);	// the eye shows the layer hidden
+				Assert.Equal(1, Layer("layer_Walls").visibilityButton.CurrentState);	// the eye shows the layer hidden
 				Assert.Equal(new[] { "Wall North L1", "Wall South L1", "Wall North L2" },
 					SceneBuilder2.Instance.GetAllObjects().Where(o => !o.enabled).Select(o => o.def.name).ToArray());
 				Assert.Equal("Meeting 201", HitName(ray));
 
-				// the layer's title lists its objects in the layer items window
-				CloudStart.Click(walls.titleButton);
+				// the floors hidden too, both shown again by their eyes
+				ClickAt(Layer("layer_Floors").visibilityButton);
+				Assert.Equal(new[] { false, false }, Visible());
+				ClickAt(Layer("layer_Walls").visibilityButton);
+				ClickAt(Layer("layer_Floors").visibilityButton);
+				Assert.Equal(new[] { true, true }, Visible());
+				Assert.Equal("Wall North L2", HitName(ray));
+				// both made transparent by their opacity buttons, the walls opaque again; opaque all makes the floors so
+				var window = CloudStart.Instance("layers.LayersWindow");
+				ClickAt(Layer("layer_Walls").opacityButton);
+				ClickAt(Layer("layer_Floors").opacityButton);
+				Assert.Equal(new[] { false, false }, Opaque());
+				ClickAt(Layer("layer_Walls").opacityButton);
+				Assert.Equal(new[] { false, true }, Opaque());
+				ClickAt(Element(window, "transparencyOffAll"));
+				Assert.Equal(new[] { true, true }, Opaque());
+				Assert.Equal(new[] { true, true }, Visible());
+				ClickAt(Element(window, "transparencyOnAll"));
+				Assert.Equal(new[] { false, false }, Opaque());
+				ClickAt(Element(window, "transparencyOffAll"));
+				Assert.Equal(new[] { true, true }, Opaque());
+				// hide all hides both, show all shows them, neither touching their opacity
+				ClickAt(Element(window, "hideAll"));
+				Assert.Equal(new[] { false, false }, Visible());
+				ClickAt(Element(window, "makeVisibleAll"));
+				Assert.Equal(new[] { true, true }, Visible());
+				Assert.Equal(new[] { true, true }, Opaque());
+
+				// the filters shown by their button (the window widens to the left, on screen with its close), hidden by it again
+				var filters = Element(window, "filters");
+				var objectsFilters = ((Component)CloudStart.Get(window, "objectsFilters")).GetComponent<iGUI.iGUIElement>();
+				ClickAt(filters);
+				Assert.True(objectsFilters.enabled);
+				var screen = new Rect(0, 0, Screen.width, Screen.height);
+				Assert.True(screen.Contains(Element(window, "closeWindowButton").getAbsoluteRect().center));
+				Assert.True(screen.Contains(objectsFilters.getAbsoluteRect().center));
+				ClickAt(filters);
+				Assert.False(objectsFilters.enabled);
+				Assert.Equal(256, ((iGUI.iGUIElement)((Component)window).GetComponent<iGUI.iGUIContainer>()).getAbsoluteRect().width);
+
+				// the walls hidden again; the layer's title lists its objects in the layer items window, one picked there
+				ClickAt(Layer("layer_Walls").visibilityButton);
+				ClickAt(Layer("layer_Walls").titleButton);
 				Assert.Same(CloudStart.Instance("layers.LayerItemsWindow"), RightPanelChild());
 				Assert.Equal(new[] { "item_Wall North L1", "item_Wall North L2", "item_Wall South L1" }, Rows("layers.LayerItemsWindow"));
+				var items = (layers.LayerItemsWindow)CloudStart.Instance("layers.LayerItemsWindow");
+				Assert.False(items.HasSelectedItem());
+				ClickAt(Row("layers.LayerItemsWindow", "item_Wall North L2").GetComponent<ItemElement>().titleButton);
+				Assert.True(items.HasSelectedItem());
 			}
 		}
 
@@ -82,9 +172,14 @@ namespace Program.Tests.Tools
 		{
 			using (DemoStart.Open())
 			{
-				DemoStart.Click("ui.screens.MainMenu", "rooms");
+				Menu("rooms");
 				Assert.Same(CloudStart.Instance("layers.RoomsWindow"), RightPanelChild());
 				Assert.Equal(new[] { "item_Meeting 201", "item_Office 101" }, Rows("layers.RoomsWindow"));
+				// a room picked in it (its row's title)
+				var rooms = (layers.RoomsWindow)CloudStart.Instance("layers.RoomsWindow");
+				Assert.False(rooms.HasSelectedItem());
+				ClickAt(Row("layers.RoomsWindow", "item_Office 101").GetComponent<ItemElement>().titleButton);
+				Assert.True(rooms.HasSelectedItem());
 			}
 		}
 	}

@@ -13,7 +13,7 @@ namespace Program.Tests.Tools
 		static void Search(string text)
 		{
 			var field = (SimpleFilterViewImpl)CloudStart.Get(CloudStart.Instance("layers.LayersWindow"), "objectsFilterView");
-			field.TextField.Value = text;	// as typed
+			CloudStart.Type(field.TextField, text);	// typed into it, clicked at its middle
 			PlayerLoopHost.Run(5);
 		}
 
@@ -22,7 +22,7 @@ namespace Program.Tests.Tools
 		{
 			using (DemoStart.Open())
 			{
-				DemoStart.Click("ui.screens.MainMenu", "objects");
+				LayersTests.Menu("objects");
 
 				Search("north");
 				Assert.Equal(new[] { "layer_Walls", "item_Wall North L1", "item_Wall North L2" }, LayersTests.Rows("layers.LayersWindow"));

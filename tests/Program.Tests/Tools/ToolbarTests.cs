@@ -38,10 +38,10 @@ namespace Program.Tests.Tools
 			}
 		}
 
-		// Job 16: the view points button puts the view points panel in the right panel; job 14: the objects button
-		// puts the layers window there.
+		// Job 16: the view points button puts the view points panel in the right panel (job 14's objects button, in the
+		// left panel, is reached in the scene: LayersTests).
 		[Fact]
-		public void TheViewPointsAndObjectsButtonsFillTheRightPanel()
+		public void TheViewPointsButtonFillsTheRightPanel()
 		{
 			using (var start = new CloudStart())
 			{
@@ -50,9 +50,6 @@ namespace Program.Tests.Tools
 
 				ObjectInfoTests.Click(Program.Tests.Galleries.ScreenshotsTests.At((iGUI.iGUIElement)Button("ui.screens.MainToolbar", "viewPoints")), 1);
 				Assert.Same(CloudStart.Instance("ui.panel.ViewPointsPanel"), RightPanelChild());
-
-				CloudStart.Click(Button("ui.screens.MainMenu", "objects"));
-				Assert.Same(CloudStart.Instance("layers.LayersWindow"), RightPanelChild());
 			}
 		}
 	}
