@@ -5,9 +5,10 @@ using Xunit;
 
 namespace Program.Tests.Tools
 {
-	// Job 14 through the start with the demo project open in 3D: the menu's objects button lists the project's layers
-	// in the right panel, a layer's eye button hides its objects and its title lists them; the rooms button lists the
-	// project's rooms.
+	// Job 14 through the start with the demo project open in 3D, with the mouse at each element's middle: the left
+	// panel's menu's objects button lists the project's layers in the right panel, a layer's eye button hides its objects,
+	// its opacity button makes them transparent, the window's all buttons do so for all, and its title lists them; the
+	// rooms button lists the project's rooms.
 	[Collection("PlayerLoop")]
 	public class LayersTests
 	{
@@ -33,7 +34,7 @@ namespace Program.Tests.Tools
 		// Once the panels have stopped sliding (a click on a moving button is no click), a click at an element's middle.
 		internal static void ClickAt(iGUI.iGUIElement element)
 		{
-			Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => !Object.FindObjectsOfType<ui.common.Animatable>().Any(a => a.IsInTheProcessOfAnimation), 3000));
+			Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => !Object.FindObjectsOfType<ui.common.Animatable>().Any(a => a.IsInTheProcessOfAnimation), 3000), "still moving: " + string.Join(", ", Object.FindObjectsOfType<ui.common.Animatable>().Where(a => a.IsInTheProcessOfAnimation).Select(a => a.name)));
 			CloudStart.ClickAt(element);
 		}
 
