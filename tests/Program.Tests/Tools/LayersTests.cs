@@ -130,18 +130,20 @@ namespace Program.Tests.Tools
 				Assert.Equal(new[] { false, false }, Opaque());
 				ClickAt(Layer("layer_Walls").opacityButton);
 				Assert.Equal(new[] { false, true }, Opaque());
+				// with the floors transparent, hide all hides both and show all shows them, neither touching their opacity;
+				// opaque all makes the floors opaque, transparent all both transparent
+				ClickAt(Element(window, "hideAll"));
+				Assert.Equal(new[] { false, false }, Visible());
+				Assert.Equal(new[] { false, true }, Opaque());
+				ClickAt(Element(window, "makeVisibleAll"));
+				Assert.Equal(new[] { true, true }, Visible());
+				Assert.Equal(new[] { false, true }, Opaque());
 				ClickAt(Element(window, "transparencyOffAll"));
 				Assert.Equal(new[] { true, true }, Opaque());
 				Assert.Equal(new[] { true, true }, Visible());
 				ClickAt(Element(window, "transparencyOnAll"));
 				Assert.Equal(new[] { false, false }, Opaque());
 				ClickAt(Element(window, "transparencyOffAll"));
-				Assert.Equal(new[] { true, true }, Opaque());
-				// hide all hides both, show all shows them, neither touching their opacity
-				ClickAt(Element(window, "hideAll"));
-				Assert.Equal(new[] { false, false }, Visible());
-				ClickAt(Element(window, "makeVisibleAll"));
-				Assert.Equal(new[] { true, true }, Visible());
 				Assert.Equal(new[] { true, true }, Opaque());
 
 				// the filters shown by their button (the window widens to the left, on screen with its close), hidden by it again
@@ -165,6 +167,14 @@ namespace Program.Tests.Tools
 				Assert.False(items.HasSelectedItem());
 				ClickAt(Row("layers.LayerItemsWindow", "item_Wall North L2").GetComponent<ItemElement>().titleButton);
 				Assert.True(items.HasSelectedItem());
+
+				// back to the layers by the items window's button; with the walls hidden, the close closes the panel (the walls
+				// stay hidden)
+				ClickAt(Element(items, "returnToLayerWindowButton"));
+				Assert.Same(window, RightPanelChild());
+				ClickAt(Element(window, "closeWindowButton"));
+				Assert.True(ui.screens.RightPanel.Instance.Minimized);
+				Assert.Equal(new[] { true, false }, Visible());
 			}
 		}
 
