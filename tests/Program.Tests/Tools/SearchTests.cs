@@ -22,7 +22,7 @@ namespace Program.Tests.Tools
 		{
 			using (DemoStart.Open())
 			{
-				DemoStart.Click("ui.screens.MainMenu", "objects");
+				LayersTests.Menu("objects");
 
 				Search("north");
 				Assert.Equal(new[] { "layer_Walls", "item_Wall North L1", "item_Wall North L2" }, LayersTests.Rows("layers.LayersWindow"));
