@@ -73,22 +73,25 @@ namespace Program.Tests.Tools
 			}
 		}
 
-		// The minimap's right panel lists the demo project's levels (sceneDef.levels), highest first; clicking a level
-		// selects it and cuts the map at its elevation (SceneBuilder2's map clipping, reached over 0.4 s); the zoom
-		// buttons make the map's view smaller (in) and larger (out).
+		// The minimap's right panel lists the demo project's levels (sceneDef.levels), highest first, one under another;
+		// clicking a level's row selects it and cuts the map at its elevation (SceneBuilder2's map clipping, reached over
+		// 0.4 s); the zoom buttons make the map's view smaller (in) and larger (out); the panel's toggle folds and unfolds it.
+		// All with the mouse at the elements' places.
 		[Fact]
 		public void TheMinimapListsTheLevelsSwitchesLevelAndZooms()
 		{
 			using (DemoStart.Open())
 			{
-				DemoStart.Click("ui.screens.MainToolbar", "mapMode");
+				ClickAt("ui.screens.MainToolbar", "mapMode");
 				Assert.Equal("MAP_SCREEN", CloudStart.State);
 				var minimap = CloudStart.Instance("iGUIMinimap");
 				var rows = ((System.Collections.Generic.List<LevelElement>)CloudStart.Get(minimap, "levels")).ToArray();
 				Assert.Equal(new[] { "Level 2", "Level 1" }, rows.Select(r => ((iGUI.iGUILabel)CloudStart.Get(r, "labelName")).label.text));
 				Assert.All(rows, r => Assert.True(r.gameObject.activeInHierarchy));
+				var buttons = rows.Select(r => (iGUI.iGUIElement)CloudStart.Get(r, "areaButton")).ToArray();
+				Assert.True(buttons[0].getAbsoluteRect().yMax <= buttons[1].getAbsoluteRect().yMin);	// Level 2 above Level 1
 
-				((iGUI.iGUIButton)CloudStart.Get(rows[0], "areaButton")).click();
+				ClickAt(Program.Tests.Galleries.ScreenshotsTests.At(buttons[0]));
 				PlayerLoopHost.Run(40);
 				var controller = aux.Singleton<MinimapController>.Instance;
 				Assert.Same(rows[0].level, controller.SelectedLevel);
@@ -96,17 +99,23 @@ namespace Program.Tests.Tools
 
 				var camera = (Camera)CloudStart.Get(controller, "MainCamera");
 				float size = camera.orthographicSize;
-				((iGUI.iGUIButton)CloudStart.Get(minimap, "zoomInButton")).click();
+				ClickAt("iGUIMinimap", "zoomInButton");
 				Assert.True(camera.orthographicSize < size, camera.orthographicSize + " after " + size);
-				((iGUI.iGUIButton)CloudStart.Get(minimap, "zoomOutButton")).click();
+				ClickAt("iGUIMinimap", "zoomOutButton");
 				Assert.Equal(size, camera.orthographicSize);
 
-				// the panel's toggle closes and opens it
-				var toggle = (iGUI.iGUIButton)CloudStart.Get(minimap, "panelToggle");
-				toggle.click();
+				// the panel's toggle folds it (its rows with it: a click at Level 1's row picks nothing) and unfolds it
+				ClickAt("iGUIMinimap", "panelToggle");
 				Assert.False(((iGUIMinimap)minimap).IsRightPanelOpen());
-				toggle.click();
+				ClickAt(Program.Tests.Galleries.ScreenshotsTests.At(buttons[1]));
+				PlayerLoopHost.Run(40);
+				Assert.Same(rows[0].level, controller.SelectedLevel);
+				Assert.Equal("MAP_SCREEN", CloudStart.State);
+				ClickAt("iGUIMinimap", "panelToggle");
 				Assert.True(((iGUIMinimap)minimap).IsRightPanelOpen());
+				ClickAt(Program.Tests.Galleries.ScreenshotsTests.At(buttons[1]));
+				PlayerLoopHost.Run(40);
+				Assert.Same(rows[1].level, controller.SelectedLevel);
 			}
 		}
 	}

@@ -44,7 +44,8 @@ namespace Program.Tests.Tools
 			{
 				var builder = SceneBuilder2.Instance;
 				DemoStart.Click("ui.screens.MainMenu", "sectionCut");
-				CloudStart.Click(CloudStart.Get(CloudStart.Get(CloudStart.Instance("SectionCutScreen"), "togglePlaneCube"), "clickerOff"));
+				var toggle = ((Component)CloudStart.Get(CloudStart.Instance("SectionCutScreen"), "togglePlaneCube")).GetComponent<iGUI.iGUIElement>();
+				CloudStart.ClickAt(toggle);	// the plane / box toggle, with the mouse at it
 				var box = aux.Singleton<SectionCube>.Instance;
 				Assert.True(box.IsActive() && !aux.Singleton<SectionCut>.Instance.IsActive());
 				var cube = (Transform)CloudStart.Get(box, "cubeTransform");	// around Office 101's west face (x -4.8), 8 wide
@@ -52,7 +53,8 @@ namespace Program.Tests.Tools
 				Assert.Equal("Meeting 201 (2.0, 5.8, 1.0)", Picked(new Ray(new Vector3(2, 10, 1), Vector3.down)));
 
 				// the scale-all mode, the box dragged from 100 pixels right of its centre 60 pixels towards it
-				CloudStart.Click(CloudStart.Get(CloudStart.Get(box, "scaleAllMode"), "clickerOff"));
+				CloudStart.ClickAt(((Component)CloudStart.Get(box, "scaleAllMode")).GetComponent<iGUI.iGUIElement>());
+				Assert.True(((ui.common.ToggleButton2)CloudStart.Get(box, "scaleAllMode")).IsOn);
 				Drag(new Vector3(Screen.width / 2f + 100, Screen.height / 2f, 0), new Vector3(-60, 0, 0));
 				Assert.True(cube.localScale.x < 6 && cube.localScale.x > 1, cube.localScale.ToString());
 				Assert.True(builder.Clipping && builder.IsSectionClipping && builder.IsClippingCube);
@@ -62,6 +64,10 @@ namespace Program.Tests.Tools
 				// outside the box nothing is picked; inside it, below its top, Meeting 201's floor under the roof cut away
 				Assert.Null(Picked(new Ray(new Vector3(2, 10, 1), Vector3.down)));
 				Assert.Equal("Meeting 201 (-4.0, 3.0, 1.0)", Picked(new Ray(new Vector3(-4, 10, 1), Vector3.down)));
+
+				// the toggle again: back to the plane
+				CloudStart.ClickAt(toggle);
+				Assert.True(aux.Singleton<SectionCut>.Instance.IsActive() && !box.IsActive());
 			}
 		}
 
