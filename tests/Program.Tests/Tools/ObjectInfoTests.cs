@@ -8,7 +8,8 @@ namespace Program.Tests.Tools
 	// Job 15's object info through the start with the demo project open in 3D (navigation mode Revit: the mouse turns
 	// the view only with a button held): a double click on an object in the view (Scene2) selects it, the object info
 	// (ToolTip) loads its properties from the project's props.db and its panel shows them: the object's name, then each
-	// group's rows. A click on empty space deselects it: the panel hides, the 3D screen stays.
+	// group's rows. A click on empty space deselects it: the panel hides, the 3D screen stays, and the next click on a
+	// button is the button's.
 	[Collection("PlayerLoop")]
 	public class ObjectInfoTests
 	{
@@ -75,6 +76,12 @@ namespace Program.Tests.Tools
 				Assert.False(tip.descriptionPanel.enabled);
 				Assert.Null(tip.SceneObject);
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
+
+				// the next click reaches its target: the top toolbar's preferences (the view took it as the second click of a
+				// double click on the model, whose picked object's header took the click)
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "preferences"));
+				Assert.Equal("SETTINGS_SCREEN", CloudStart.State);
+				Assert.Null(tip.SceneObject);
 			}
 		}
 	}
