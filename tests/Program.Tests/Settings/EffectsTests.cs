@@ -4,15 +4,16 @@ using static Program.Tests.Settings.ViewerHost;
 
 namespace Program.Tests.Settings
 {
-	// The visual effects (job 32): the HDR, SSAO and tone mapping buttons of the settings window switch the effects
-	// on the scene camera, and the next start switches them as they were left.
+	// The visual effects (job 32): the HDR, SSAO and tone mapping buttons of the settings window (opened by the top
+	// toolbar's preferences), clicked with the mouse, switch the effects on the scene camera, and the next start switches
+	// them as they were left.
 	[Collection("PlayerLoop")]
 	public class EffectsTests
 	{
 		static void Click(string button)
 		{
 			var controller = Find<ui.screens.SettingsWindow>().transform.Find("settingsContainer/" + button).GetComponent<iGUIToggleButtonController>();
-			controller.area.clickCallback(controller.area);
+			Program.Tests.Cloud.CloudStart.ClickAt(controller.area);
 		}
 
 		static bool[] Effects()
@@ -24,26 +25,29 @@ namespace Program.Tests.Settings
 		[Fact]
 		public void TheEffectButtonsSwitchTheSceneCameraEffectsAndAreKept()
 		{
-			var data = NewDataFolder();
-			Start(data);
-			var before = Effects();
-			var settings = SettingsService.Instance.CurrentSettings;
-			Assert.Equal(new[] { settings.HDR, settings.SSAO, settings.ToneMapping }, before);
+			using (var start = new Program.Tests.Cloud.CloudStart())
+			{
+				start.StartViewer();
+				Program.Tests.Cloud.CloudStart.LogIn("bo@example.org", "secret");	// signed in (the login screen takes the clicks before)
+				var before = Effects();
+				var settings = SettingsService.Instance.CurrentSettings;
+				Assert.Equal(new[] { settings.HDR, settings.SSAO, settings.ToneMapping }, before);
+				Program.Tests.Cloud.CloudStart.ClickAt(Get<ui.common.ToggleButton>(Find<SuperTopToolbar>(), "preferences"));
+				PlayerLoopHost.Run(30);	// the window's opening animation
 
-			Click("hdr");
-			Click("ssao");
-			Click("toneMapping");
-			PlayerLoopHost.Run(1);
+				Click("hdr");
+				Click("ssao");
+				Click("toneMapping");
+				PlayerLoopHost.Run(1);
 
-			var after = Effects();
-			Assert.Equal(new[] { !before[0], !before[1], !before[2] }, after);
-			Assert.Equal(after[0], Find<EffectsService>().GetComponent<AntialiasingAsPostEffect>().enabled);
-			Assert.Equal(after[0] ? 1 : 0, Find<ui.screens.SettingsWindow>().transform.Find("settingsContainer/hdr").GetComponent<iGUIToggleButtonController>().CurrentState);
-			Quit();
+				var after = Effects();
+				Assert.Equal(new[] { !before[0], !before[1], !before[2] }, after);
+				Assert.Equal(after[0], Find<EffectsService>().GetComponent<AntialiasingAsPostEffect>().enabled);
+				Assert.Equal(after[0] ? 1 : 0, Find<ui.screens.SettingsWindow>().transform.Find("settingsContainer/hdr").GetComponent<iGUIToggleButtonController>().CurrentState);
 
-			Start(data);
-			Assert.Equal(after, Effects());
-			Quit();
+				start.StartViewer();	// the next start (the session kept)
+				Assert.Equal(after, Effects());
+			}
 		}
 	}
 }

@@ -32,7 +32,7 @@ namespace Program.Tests.Settings
 				PlayerLoopHost.Run(10);
 				Assert.Equal(ScreensEnum.PROJECTS_GALLERY_SCREEN, FeaturesController.Instance.CurrentState);
 
-				Get<ui.common.ToggleButton>(Find<SuperTopToolbar>(), "preferences").FireOnClick();
+				Program.Tests.Cloud.CloudStart.ClickAt(Get<ui.common.ToggleButton>(Find<SuperTopToolbar>(), "preferences"));
 				PlayerLoopHost.Run(30);	// the window's opening animation (no input meanwhile)
 				Assert.Equal(ScreensEnum.SETTINGS_SCREEN, FeaturesController.Instance.CurrentState);
 
@@ -42,9 +42,9 @@ namespace Program.Tests.Settings
 				var current = SettingsService.Instance.CurrentSettings;
 				current.MouseSensitivity = 0.9f;
 				var navigation = Get<System.Collections.Generic.List<iGUIElementController>>(Find<SettingsScreenAnimation>(), "switchButtons")[1];
-				navigation.clickCallback(navigation.container);
+				Program.Tests.Cloud.CloudStart.ClickAt(navigation.container);	// the navigation tab
 				PlayerLoopHost.Run(10);
-				Get<ui.common.Area>(Find<SettingsScreenAnimation>(), "resetButton").FireOnClick();	// the navigation's reset asks for a confirmation
+				Program.Tests.Cloud.CloudStart.ClickAt(Get<ui.common.Area>(Find<SettingsScreenAnimation>(), "resetButton"));	// the navigation's reset asks for a confirmation
 				Assert.Equal(ScreensEnum.MEASSAGE_BOX, FeaturesController.Instance.CurrentState);
 				Press(KeyCode.Return);
 				Assert.False(Find<MessageBoxWindow>().Visible);

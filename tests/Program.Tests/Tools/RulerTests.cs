@@ -6,7 +6,7 @@ namespace Program.Tests.Tools
 {
 	// Job 13 through the start with the demo project open in 3D: the toolbar's ruler button opens the ruler window
 	// (RULER_SCREEN) and switches the ruler on in its normals mode: two end points placed in the view, its label
-	// showing the distance between them.
+	// showing the distance between them; its units are the settings' (picked in either's box).
 	[Collection("PlayerLoop")]
 	public class RulerTests
 	{
@@ -38,7 +38,17 @@ namespace Program.Tests.Tools
 				CloudStart.ClickAt(units.Items.Find((int)settings.UnitsEnum.Meters).holder);
 				Assert.Equal(settings.UnitsEnum.Meters, current.Units);
 				Assert.False(units.Expanded);
-				current.Units = settings.UnitsEnum.Millimeters;
+				// millimeters picked in the settings window's units box (opened by the top toolbar's preferences), the window
+				// closed: the ruler's box shows them
+				var window = CloudStart.Instance("ui.screens.SettingsWindow");
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "preferences"));
+				PlayerLoopHost.Run(30);	// the window's opening animation
+				var box = (ui.common.ExpandableComboBox)CloudStart.Get(((Component)window).GetComponentInChildren<ui.screens.GeneralSettingsControler>(), "measureUnitsComboBox");
+				CloudStart.ClickAt(box.ToggleButon);
+				CloudStart.ClickAt(box.Items.Find((int)settings.UnitsEnum.Millimeters).holder);
+				Assert.Equal(settings.UnitsEnum.Millimeters, current.Units);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(window, "close"));
+				Assert.Equal("RULER_SCREEN", CloudStart.State);
 				Assert.Equal((int)settings.UnitsEnum.Millimeters, units.Items.SelectedItemId);
 			}
 		}
