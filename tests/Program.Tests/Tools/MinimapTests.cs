@@ -53,7 +53,7 @@ namespace Program.Tests.Tools
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
 				Assert.True((bool)CloudStart.Get(minimap, "Minimized"));
 
-				DemoStart.Click("ui.screens.MainToolbar", "mapMode");
+				ClickAt("ui.screens.MainToolbar", "mapMode");
 				Assert.Equal("MAP_SCREEN", CloudStart.State);
 				Press(KeyCode.Escape);
 				PlayerLoopHost.Run(5);
@@ -61,7 +61,7 @@ namespace Program.Tests.Tools
 
 				var rig = GameObject.Find("InteractiveCamera").transform;
 				var before = rig.position;
-				DemoStart.Click("ui.screens.MainToolbar", "mapMode");
+				ClickAt("ui.screens.MainToolbar", "mapMode");
 				Assert.Equal("MAP_SCREEN", CloudStart.State);
 				var at = new Vector2(Screen.width / 2 - 150, Screen.height / 2);
 				ClickAt(at);

@@ -69,6 +69,11 @@ namespace Program.Tests.Tools
 				Assert.Equal(-y + 0.02f, Shader.GetGlobalFloat("_ClipD1"), 4);
 				Assert.Equal("Office 101", PickedFromAbove(out distance));
 				Assert.Equal(10f, distance, 3);
+
+				// the screen's close (the mouse at it) leaves the section cut
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SectionCutScreen"), "close"));
+				Assert.Equal("SCENE_SCREEN", CloudStart.State);
+				Assert.False(cut.IsActive());
 			}
 		}
 	}
