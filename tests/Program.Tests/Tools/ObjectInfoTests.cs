@@ -77,11 +77,13 @@ namespace Program.Tests.Tools
 				Assert.Null(tip.SceneObject);
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
 
-				// the next click reaches its target: the top toolbar's preferences (the view took it as the second click of a
-				// double click on the model, whose picked object's header took the click)
+				// the next click reaches its target, the top toolbar's preferences, and the view takes it not as the second click
+				// of a double click on the model behind the button (whose picked object's header, full screen, took the click)
+				SceneBuilder2.Obj picked = null;
+				tip.BacklightObjectChanged += o => picked = picked ?? o;
 				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "preferences"));
 				Assert.Equal("SETTINGS_SCREEN", CloudStart.State);
-				Assert.Null(tip.SceneObject);
+				Assert.Null(picked);
 			}
 		}
 	}
