@@ -30,9 +30,9 @@ namespace Program.Tests.Markers
 		static void enterTitleAndPressDone(string title)
 		{
 			var titleView = CloudStart.Get(markupScreen, "enterTitleContainer");
-			((ui.text.TextControl)CloudStart.Get(titleView, "titleInput")).Value = title;
-			CloudStart.Click(CloudStart.Get(titleView, "doneButton"));
-			PlayerLoopHost.Run(10);
+			CloudStart.Type((ui.text.TextControl)CloudStart.Get(titleView, "titleInput"), title);
+			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(titleView, "doneButton"));
+			PlayerLoopHost.Run(2);
 		}
 
 		static List<vim.Marker> issues()
@@ -77,6 +77,7 @@ namespace Program.Tests.Markers
 				// an empty title is refused: the title's outline flashes red, no issue is made
 				enterTitleAndPressDone("");
 				Assert.True((bool)CloudStart.Get(markupScreen, "Visible"));
+				Assert.True(((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(markupScreen, "enterTitleContainer"), "redTextOutluine")).opacity > 0);
 				Assert.Empty(issues());
 
 				enterTitleAndPressDone("Crack over the door");

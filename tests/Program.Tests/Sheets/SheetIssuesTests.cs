@@ -30,9 +30,9 @@ namespace Program.Tests.Sheets
 				CloudStart.Click(CloudStart.Get(CloudStart.Get(fullView, "addMarker"), "addMarker"));
 				PlayerLoopHost.Run(5);
 				var titleView = CloudStart.Get(CloudStart.Instance("GUICreateIssueMarkup"), "enterTitleContainer");
-				((ui.text.TextControl)CloudStart.Get(titleView, "titleInput")).Value = "Door swing";
-				CloudStart.Click(CloudStart.Get(titleView, "doneButton"));
-				PlayerLoopHost.Run(10);
+				CloudStart.Type((ui.text.TextControl)CloudStart.Get(titleView, "titleInput"), "Door swing");
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(titleView, "doneButton"));
+				PlayerLoopHost.Run(2);
 				CloudStart.Click(CloudStart.Get(ToggleIssueModes.Instance, "toggle2D"));
 				PlayerLoopHost.Run(5);
 
