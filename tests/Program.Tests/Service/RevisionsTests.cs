@@ -55,7 +55,7 @@ namespace Program.Tests.Service
 				CloudStart.Type(search, "2");	// typed with the mouse at its place (under the top toolbar)
 				UnityEngine.PlayerLoopHost.Run(5);
 				Assert.Equal(new[] { "2" }, revisions.Where(r => r.View != null).Select(Shown).ToArray());
-				search.Value = "";
+				CloudStart.Type(search, "");	// cleared with Backspace
 				UnityEngine.PlayerLoopHost.Run(5);
 
 				// the older revision's row (hidden by the search) clicked, then open: the progress names the revision opened

@@ -61,11 +61,13 @@ namespace Program.Tests.Tools
 				var title = (ui.text.TextControl)CloudStart.Get(model.View, "title");
 				Assert.Equal(model.Name, title.Title);
 
-				// named as the user types into the focused title and leaves it
+				// named as the user types into the focused title and leaves it (a click elsewhere: the list's empty place)
+				System.Action elsewhere = () => LayersTests.ClickAt(element(panel, "scrollView"));
 				Assert.True(title.Focused);
-				title.Value = "Entrance";
-				title.unFocus();
-				PlayerLoopHost.Run(2);
+				CloudStart.Type(title, "Entrance");
+				Assert.Equal("Entrance", title.Value);
+				elsewhere();
+				Assert.False(title.Focused);
 				Assert.Equal("Entrance", model.Name);
 				var search = ((SimpleFilterViewImpl)CloudStart.Get(panel, "searchView")).TextField;
 				// the project holds it under its new name, at the camera's place
@@ -83,7 +85,8 @@ namespace Program.Tests.Tools
 				PlayerLoopHost.Run(2);
 				Assert.Equal(1, filtered.Count);
 				Assert.NotNull(model.View);
-				search.unFocus();	// the keys move the camera again
+				elsewhere();	// the filter left: the keys move the camera again
+				Assert.False(search.Focused);
 
 				Input.HostPress(KeyCode.S);
 				PlayerLoopHost.Run(20);
@@ -100,9 +103,8 @@ namespace Program.Tests.Tools
 				PlayerLoopHost.Run(20);
 				LayersTests.ClickAt(title);
 				Assert.True(title.Focused);
-				title.Value = "Main entrance";
-				title.unFocus();
-				PlayerLoopHost.Run(2);
+				CloudStart.Type(title, "Main entrance");
+				elsewhere();
 				Assert.Equal("Main entrance", model.Name);
 				Assert.Equal("Main entrance", ProjectOpener.Instance.LoadedProject.Prj4_GetViewPoints().Single(v => v.UUID == model.GUID).sViewPoint.name);
 
@@ -116,12 +118,13 @@ namespace Program.Tests.Tools
 				// deleted: the delete mode's mark on another one's row, then its delete (the home one has no mark: a second
 				// one is saved to delete)
 				CloudStart.Type(search, "");	// the filter cleared
-				search.unFocus();
+				elsewhere();
 				LayersTests.ClickAt(element(panel, "addViewPoint"));
 				var second = ((System.Collections.Generic.IDictionary<string, ui.panel.ViewPointModel>)CloudStart.Get(panel, "viewPoints")).Values.Single(m => m.GUID != model.GUID && m.GUID != "demo-home");
 				var secondTitle = (ui.text.TextControl)CloudStart.Get(second.View, "title");
-				secondTitle.Value = "Stairs";
-				secondTitle.unFocus();
+				CloudStart.Type(secondTitle, "Stairs");
+				elsewhere();
+				Assert.Equal("Stairs", second.Name);
 				LayersTests.ClickAt(element(panel, "deleteViewPoint"));
 				Assert.Equal("DeleteView", CloudStart.Get(panel, "VisualState").ToString());
 				var deleteMode = CloudStart.Get(panel, "deleteModeToolbar");
