@@ -6,7 +6,7 @@ using Xunit;
 namespace Program.Tests.Cloud
 {
 	// Job 2 (sign in, sign out) through the viewer's start against the cloud stand-in: the login screen's fields and
-	// button as a user uses them.
+	// button (or Return in its password) as a user uses them.
 	[Collection("PlayerLoop")]
 	public class SignInTests
 	{
@@ -18,9 +18,12 @@ namespace Program.Tests.Cloud
 				start.StartViewer();
 				Assert.Equal("MODAL_SCREEN", CloudStart.State);
 
-				CloudStart.LogIn("bo@example.org", "secret");
-
-				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
+				// the e-mail and the password typed, Return in the password signs in
+				var screen = CloudStart.Instance("ui.screens.LoginScreen");
+				CloudStart.Type((TextControl)CloudStart.Get(screen, "login"), "bo@example.org");
+				CloudStart.Type((TextControl)CloudStart.Get(screen, "password"), "secret");
+				CloudStart.Press(UnityEngine.KeyCode.Return);
+				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => CloudStart.State == "PROJECTS_GALLERY_SCREEN", 5000));
 				Assert.True((bool)CloudStart.Get(CloudStart.Instance("ui.screens.LoginScreen"), "Minimized"));
 				Assert.Equal(new[] { "bo@example.org" }, start.Cloud.Store.SessionEmails());
 
