@@ -198,7 +198,8 @@ namespace Program.Tests.Markers
 				openNewIssue();
 				var markups = (MarkupManager)CloudStart.Get(markupScreen, "markups");
 				var rectangle = CloudStart.Get(CloudStart.Get(markups, "toolbar"), "rectangle");
-				CloudStart.Click(CloudStart.Get(rectangle, "clickerOn"));
+				ClickAt(((Component)rectangle).GetComponent<iGUI.iGUIElement>());	// the toolbar's rectangle, at its place
+				Assert.True(((ui.common.ToggleButton2)rectangle).IsOn);
 				drag(new Vector2(300, 300), new Vector2(500, 150));
 				Assert.Single(markups.markups);
 
