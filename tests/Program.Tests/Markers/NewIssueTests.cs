@@ -30,9 +30,9 @@ namespace Program.Tests.Markers
 		static void enterTitleAndPressDone(string title)
 		{
 			var titleView = CloudStart.Get(markupScreen, "enterTitleContainer");
-			((ui.text.TextControl)CloudStart.Get(titleView, "titleInput")).Value = title;
-			CloudStart.Click(CloudStart.Get(titleView, "doneButton"));
-			PlayerLoopHost.Run(10);
+			CloudStart.Type((ui.text.TextControl)CloudStart.Get(titleView, "titleInput"), title);
+			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(titleView, "doneButton"));
+			PlayerLoopHost.Run(2);
 		}
 
 		static List<vim.Marker> issues()
@@ -77,6 +77,7 @@ namespace Program.Tests.Markers
 				// an empty title is refused: the title's outline flashes red, no issue is made
 				enterTitleAndPressDone("");
 				Assert.True((bool)CloudStart.Get(markupScreen, "Visible"));
+				Assert.True(((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(markupScreen, "enterTitleContainer"), "redTextOutluine")).opacity > 0);
 				Assert.Empty(issues());
 
 				enterTitleAndPressDone("Crack over the door");
@@ -197,7 +198,8 @@ namespace Program.Tests.Markers
 				openNewIssue();
 				var markups = (MarkupManager)CloudStart.Get(markupScreen, "markups");
 				var rectangle = CloudStart.Get(CloudStart.Get(markups, "toolbar"), "rectangle");
-				CloudStart.Click(CloudStart.Get(rectangle, "clickerOn"));
+				ClickAt(((Component)rectangle).GetComponent<iGUI.iGUIElement>());	// the toolbar's rectangle, at its place
+				Assert.True(((ui.common.ToggleButton2)rectangle).IsOn);
 				drag(new Vector2(300, 300), new Vector2(500, 150));
 				Assert.Single(markups.markups);
 
