@@ -36,8 +36,8 @@ namespace Program.Tests.Cloud
 				Assert.Equal("Lind", ((ProfileTextField)CloudStart.Get(profile, "lastNameField")).Value);
 				Assert.Equal("bo@example.org", ((ProfileTextField)CloudStart.Get(profile, "emailField")).Value);
 
-				firstName.SetText("Robert");
-				CloudStart.Click(CloudStart.Get(profile, "saveProfile"));
+				CloudStart.Type(firstName.text, "Robert");
+				CloudStart.ClickAt((Element)CloudStart.Get(profile, "saveProfile"));
 
 				Assert.Equal("Robert", start.Cloud.Store.AccountByEmail("bo@example.org").FirstName);
 				Assert.Equal("Robert", vim.UserInfo.CurrentUser.FirstName);
@@ -55,13 +55,13 @@ namespace Program.Tests.Cloud
 				AccountMenu(AccountToolbarItemsEnum.ItemProfile);
 				var profile = UnityEngine.Object.FindObjectOfType<ProfileScreen>();
 				var passwordTab = ((System.Collections.Generic.List<iGUIElementController>)CloudStart.Get(CloudStart.Get(profile, "animator"), "switchButtons"))[1];
-				passwordTab.clickCallback(passwordTab.container);
-				UnityEngine.PlayerLoopHost.Run(10);
-				((ProfileTextField)CloudStart.Get(profile, "oldPassField")).SetText("wrong!");
-				((ProfileTextField)CloudStart.Get(profile, "newPassField")).SetText("better1");
-				((ProfileTextField)CloudStart.Get(profile, "confirmPassField")).SetText("better1");
+				CloudStart.ClickAt(passwordTab.container);
+				UnityEngine.PlayerLoopHost.Run(10);	// the tab slides in
+				CloudStart.Type(((ProfileTextField)CloudStart.Get(profile, "oldPassField")).text, "wrong!");
+				CloudStart.Type(((ProfileTextField)CloudStart.Get(profile, "newPassField")).text, "better1");
+				CloudStart.Type(((ProfileTextField)CloudStart.Get(profile, "confirmPassField")).text, "better1");
 
-				CloudStart.Click(CloudStart.Get(profile, "saveSecurity"));
+				CloudStart.ClickAt((Element)CloudStart.Get(profile, "saveSecurity"));
 
 				Assert.Equal("secret", start.Cloud.Store.AccountByEmail("bo@example.org").Password);
 				Assert.Equal("Password: wrong password", ((Element)CloudStart.Get(profile, "errorPassword")).label.text);
@@ -88,8 +88,8 @@ namespace Program.Tests.Cloud
 					AccountMenu(AccountToolbarItemsEnum.ItemProfile);
 					var profile = UnityEngine.Object.FindObjectOfType<ProfileScreen>();
 
-					CloudStart.Click(CloudStart.Get(profile, "changeAvatarBtn"));
-					CloudStart.Click(CloudStart.Get(profile, "saveProfile"));
+					CloudStart.ClickAt((Element)CloudStart.Get(profile, "changeAvatarBtn"));
+					CloudStart.ClickAt((Element)CloudStart.Get(profile, "saveProfile"));
 
 					var account = start.Cloud.Store.AccountByEmail("bo@example.org");
 					Assert.NotNull(account.Avatar);
