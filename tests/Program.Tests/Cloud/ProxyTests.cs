@@ -14,16 +14,16 @@ namespace Program.Tests.Cloud
 		static GUIProxySettings OpenProxyDialog(string host, int port)
 		{
 			var login = CloudStart.Instance("ui.screens.LoginScreen");
-			CloudStart.Click(CloudStart.Get(login, "serverSettingsButton"));
+			CloudStart.ClickAt((iGUIElement)CloudStart.Get(login, "serverSettingsButton"));
 			var serverSettings = (ui.screens.login.ServerSettingsView)CloudStart.Get(login, "serverSettings");
 			Assert.True(serverSettings.Visible);
-			CloudStart.Click(serverSettings.proxyButton);
+			CloudStart.ClickAt(serverSettings.proxyButton);
 			var dialog = UnityEngine.Object.FindObjectOfType<GUIProxySettings>();
 			Assert.True(((iGUIContainer)CloudStart.Get(dialog, "container")).enabled);
-			CloudStart.Click(CloudStart.Get(dialog, "useProxySettingsButton"));
-			((ProfileTextField)CloudStart.Get(dialog, "proxyAddress")).SetText(host);
-			((ProfileTextField)CloudStart.Get(dialog, "port")).SetText(port.ToString());
-			CloudStart.Click(CloudStart.Get(dialog, "okButton"));
+			CloudStart.ClickAt((iGUIElement)CloudStart.Get(dialog, "useProxySettingsButton"));
+			CloudStart.Type(((ProfileTextField)CloudStart.Get(dialog, "proxyAddress")).text, host);
+			CloudStart.Type(((ProfileTextField)CloudStart.Get(dialog, "port")).text, port.ToString());
+			CloudStart.ClickAt((iGUIElement)CloudStart.Get(dialog, "okButton"));
 			return dialog;
 		}
 

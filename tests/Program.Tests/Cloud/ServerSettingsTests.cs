@@ -15,8 +15,9 @@ namespace Program.Tests.Cloud
 		internal static ServerSettingsView Apply(string url)
 		{
 			var login = CloudStart.Instance("ui.screens.LoginScreen");
-			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(login, "serverSettingsButton"));
 			var view = (ServerSettingsView)CloudStart.Get(login, "serverSettings");
+			if (!view.Visible)	// (left open after the proxy dialog: its box lies over the button)
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(login, "serverSettingsButton"));
 			CloudStart.Type((TextControl)CloudStart.Get(view, "serverUrl"), url);
 			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(view, "applyButton"));
 			for (int i = 0; i < 150 && !((Element)CloudStart.Get(view, "applyButton")).enabled; i++)
