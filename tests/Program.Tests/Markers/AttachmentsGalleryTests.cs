@@ -13,7 +13,7 @@ namespace Program.Tests.Markers
 {
 	// Job 28 through the start with the demo project open in 3D: an issue with two pictures attached to its comments
 	// (imported with the issue tracker's import button from a file of issues) is listed by the attachments gallery,
-	// which the left panel's attachments button opens; select mode's group export writes both into a folder; a
+	// which the tracker toolbar's attachments button opens; select mode's group export writes both into a folder; a
 	// picture's row, double-clicked, opens it in the full view, whose export writes it to the file chosen.
 	[Collection("PlayerLoop")]
 	public class AttachmentsGalleryTests
@@ -38,17 +38,17 @@ namespace Program.Tests.Markers
 				File.WriteAllText(answers, file + "\n");
 				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
 				var toolbar = CloudStart.Get(aux.Singleton<IssueTrackerScreen>.Instance, "toolbar");
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "modeIssueTracker"));	// the tracker
 				try
 				{
-					CloudStart.Click(CloudStart.Get(toolbar, "importButton"));
+					CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "importButton"));
 				}
 				finally
 				{
 					Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null);
 				}
 
-				DemoStart.Click("ui.screens.LeftPanel", "minimizeButton");	// the left panel's attachments button
-				DemoStart.Click("ui.screens.MainMenu", "documents");
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "attachesButton"));	// the tracker toolbar's attachments button
 				Assert.Equal("ATTACHMENTS_GALLERY_SCREEN", CloudStart.State);
 				Assert.False(AttachmentsScreen.Instance.Minimized);
 				var elements = new List<GalleryElementModel>();

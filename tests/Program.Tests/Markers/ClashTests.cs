@@ -33,7 +33,7 @@ namespace Program.Tests.Markers
 			Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
 			try
 			{
-				CloudStart.Click(CloudStart.Get(CloudStart.Get(aux.Singleton<IssueTrackerScreen>.Instance, "toolbar"), "importButton"));
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(aux.Singleton<IssueTrackerScreen>.Instance, "toolbar"), "importButton"));
 			}
 			finally
 			{

@@ -94,7 +94,9 @@ namespace Program.Tests.Markers
 				var comp = aux.Singleton<Markers2>.Instance.markers.Single(m => m.data.GUID == issue.GUID);
 				Assert.True(RunUntil(() => comp.data.UnreadComments == 1));
 
-				CloudStart.Click(CloudStart.Get(CloudStart.Get(aux.Singleton<IssueTrackerScreen>.Instance, "toolbar"), "markAllRead"));
+				// the tracker's element shown (no scene opened here, so no top toolbar's tracker button), mark-all-read clicked at its place
+				((iGUI.iGUIElement)CloudStart.Get(aux.Singleton<IssueTrackerScreen>.Instance, "container")).setEnabled(true);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(aux.Singleton<IssueTrackerScreen>.Instance, "toolbar"), "markAllRead"));
 				Assert.Equal(0, comp.data.UnreadComments);
 				Assert.True(RunUntil(() => start.Cloud.Store.ReadRecords("marker_reads").Cast<LitJson.JsonData>()
 					.Any(r => (string)r["email"] == "bo@example.org" && (string)r["uuid"] == issue.GUID.ToString() && (int)r["comments_read"] == 1)));
