@@ -11,14 +11,6 @@ namespace Program.Tests.Settings
 	[Collection("PlayerLoop")]
 	public class HotkeyTests
 	{
-		static void Press(KeyCode key)
-		{
-			Input.HostPress(key);
-			PlayerLoopHost.Run(1);
-			Input.HostRelease(key);
-			PlayerLoopHost.Run(1);
-		}
-
 		[Fact]
 		public void ReturnConfirmsAMessageBoxAndEscapeClosesTheSettingsWindow()
 		{
@@ -36,7 +28,7 @@ namespace Program.Tests.Settings
 				PlayerLoopHost.Run(30);	// the window's opening animation (no input meanwhile)
 				Assert.Equal(ScreensEnum.SETTINGS_SCREEN, FeaturesController.Instance.CurrentState);
 
-				Press(KeyCode.F1);
+				Program.Tests.Cloud.CloudStart.Press(KeyCode.F1);
 				Assert.Equal(ScreensEnum.SETTINGS_SCREEN, FeaturesController.Instance.CurrentState);
 
 				var current = SettingsService.Instance.CurrentSettings;
@@ -46,12 +38,12 @@ namespace Program.Tests.Settings
 				PlayerLoopHost.Run(10);
 				Program.Tests.Cloud.CloudStart.ClickAt(Get<ui.common.Area>(Find<SettingsScreenAnimation>(), "resetButton"));	// the navigation's reset asks for a confirmation
 				Assert.Equal(ScreensEnum.MEASSAGE_BOX, FeaturesController.Instance.CurrentState);
-				Press(KeyCode.Return);
+				Program.Tests.Cloud.CloudStart.Press(KeyCode.Return);
 				Assert.False(Find<MessageBoxWindow>().Visible);
 				Assert.Equal(SettingsService.Instance.DefaultSettings.MouseSensitivity, current.MouseSensitivity);
 				Assert.Equal(ScreensEnum.SETTINGS_SCREEN, FeaturesController.Instance.CurrentState);
 
-				Press(KeyCode.Escape);
+				Program.Tests.Cloud.CloudStart.Press(KeyCode.Escape);
 				Assert.Equal(ScreensEnum.PROJECTS_GALLERY_SCREEN, FeaturesController.Instance.CurrentState);
 				Assert.True(Find<ui.screens.SettingsWindow>().Minimized);
 			}

@@ -10,14 +10,6 @@ namespace Program.Tests.Tools
 	[Collection("PlayerLoop")]
 	public class MinimapTests
 	{
-		static void Press(KeyCode key)
-		{
-			Input.HostPress(key);
-			PlayerLoopHost.Run(1);
-			Input.HostRelease(key);
-			PlayerLoopHost.Run(1);
-		}
-
 		// A click of the left button at a point of the screen (pixels, y up); the Unity stand-in sends its GUI events.
 		static void ClickAt(Vector2 at)
 		{
@@ -55,7 +47,7 @@ namespace Program.Tests.Tools
 
 				ClickAt("ui.screens.MainToolbar", "mapMode");
 				Assert.Equal("MAP_SCREEN", CloudStart.State);
-				Press(KeyCode.Escape);
+				CloudStart.Press(KeyCode.Escape);
 				PlayerLoopHost.Run(5);
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
 
