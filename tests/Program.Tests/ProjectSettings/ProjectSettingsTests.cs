@@ -146,6 +146,7 @@ namespace Program.Tests.ProjectSettings
 			Assert.True(box.Expanded);
 			Do(() => CloudStart.ClickAt(Field<ui.common.Element>(menu, element)));
 			Run(30);
+			Assert.False(box.Expanded);	// the pick folded the list
 		}
 
 		// With the demo project open, the edit-project menu's item (enabled: the editor is installed) opens its screen in
