@@ -36,18 +36,32 @@ namespace Program.Tests.Service
 				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "projectMenuNewProject"));	// in the list
 				UnityEngine.PlayerLoopHost.Run(5);
 				Assert.Equal("NEW_PROJECT_SCREEN", CloudStart.State);
+				Assert.False(menu.Expanded);	// the pick folded the list
 
+				// the screen's create (greyed while the name is empty: a click makes nothing), its name typed, local, create
 				var screen = CloudStart.Instance("ui5.NewProjectScreen");
-				((UnityEngine.UI.InputField)CloudStart.Get(screen, "projectNameElement")).text = "Depot";
-				var publishTo = CloudStart.Get(screen, "publishToGroup");
-				publishTo.GetType().GetProperty("SelectedItemId").SetValue(publishTo, 2, null);	// local
-				((UnityEngine.UI.Button)CloudStart.Get(screen, "createProjectButton")).onClick.Invoke();
+				var create = (UnityEngine.UI.Button)CloudStart.Get(screen, "createProjectButton");
+				Sheets.SheetsImportTests.ClickAt(create);
+				UnityEngine.PlayerLoopHost.Run(5);
+				Assert.Null(ProjectOpener.Instance.LoadedProject);
+				Assert.Equal("NEW_PROJECT_SCREEN", CloudStart.State);
+				TypeName(screen, "Depot");
+				Sheets.SheetsImportTests.ClickAt(((UnityEngine.Component[])CloudStart.Get(CloudStart.Get(screen, "publishToGroup"), "items"))[2]);	// local
+				Sheets.SheetsImportTests.ClickAt(create);
 
 				Assert.True(ServiceLinkTests.RunUntil(() => ProjectOpener.Instance.LoadedProject != null));
 				Assert.Equal("Depot", ProjectOpener.Instance.LoadedProject.Title);
 				Assert.True(Directory.Exists(Path.Combine(start.ViewerFolder, "Persistent", "P_Depot")));
 				OpenProjectTests.CloseLoaded();
 			}
+		}
+
+		// The new project screen's name typed at its field, with the mouse at its place.
+		static void TypeName(object screen, string name)
+		{
+			Sheets.SheetsImportTests.ClickAt((UnityEngine.Component)CloudStart.Get(screen, "projectNameElement"));
+			UnityEngine.Input.HostType(name);
+			UnityEngine.PlayerLoopHost.Run(2);
 		}
 
 		// The viewer started with no projects remembered, bo signed in, a member of the licence "Studio" (7).
@@ -69,18 +83,19 @@ namespace Program.Tests.Service
 			using (CloudStart.StartStorage(start))
 			{
 				StartWithLicence(start);
-				CloudStart.Click(CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "projectMenuNewProject"));
+				var menu = (ui.common.ExpandableComboBox)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "projectMenuComboBox");
+				CloudStart.ClickAt(menu.ToggleButon);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "projectMenuNewProject"));
 				var screen = CloudStart.Instance("ui5.NewProjectScreen");
-				var publishTo = CloudStart.Get(screen, "publishToGroup");
-				publishTo.GetType().GetProperty("SelectedItemId").SetValue(publishTo, 0, null);	// cloud
+				Sheets.SheetsImportTests.ClickAt(((UnityEngine.Component[])CloudStart.Get(CloudStart.Get(screen, "publishToGroup"), "items"))[0]);	// cloud
 				var create = (UnityEngine.UI.Button)CloudStart.Get(screen, "createProjectButton");
 				var name = (UnityEngine.UI.InputField)CloudStart.Get(screen, "projectNameElement");
 				Assert.True(ServiceLinkTests.RunUntil(() => (bool)CloudStart.Get(CloudStart.Get(CloudStart.Get(screen, "licensesController"), "Model"), "IsValid")));
 				Assert.Equal("", name.text);
 				Assert.False(create.interactable);
-				name.text = "Depot";
+				TypeName(screen, "Depot");
 				Assert.True(ServiceLinkTests.RunUntil(() => create.interactable));
-				create.onClick.Invoke();
+				Sheets.SheetsImportTests.ClickAt(create);
 
 				Assert.True(ServiceLinkTests.RunUntil(() => ProjectOpener.Instance.LoadedProject != null, 30000));
 				var record = start.Cloud.Store.ReadRecords("projects")[0];
