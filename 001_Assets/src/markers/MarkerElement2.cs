@@ -115,18 +115,22 @@ public class MarkerElement2 : IViewLogic<MarkerElementView>
 			onSelect(this, selected);
 	}
 
+	// the issue in the list's export, delete or multi-select mode, picked or not (a mode shown, its pick all, its unselect)
 	public void ToggleSelectForExport(bool on)
 	{
-		RefreshState(on ? State.SELECT : State.NORMAL);
+		RefreshState(State.SELECT);
+		selected = on;
 	}
 
 	public void ToggleSelectForDelete(bool on)
 	{
-		RefreshState(on ? State.DELETE : State.NORMAL);
+		RefreshState(State.DELETE);
+		selected = on;
 	}
 
 	public void ToggleMultiSelect(bool on)
 	{
-		RefreshState(on ? State.MULTI_SELECT : State.NORMAL);
+		RefreshState(State.MULTI_SELECT);
+		selected = on;
 	}
 }

@@ -5,7 +5,7 @@ using UnityEngine;
 /// <summary>
 /// The row that shows one issue in the issue tracker's list (pooled: ListViewBuilder hands it from issue to issue
 /// while the list scrolls): its number, title, status color, due date (red when overdue) and highlight. A click on
-/// it, or a double click, is the shown issue's.
+/// it, or a double click, is the shown issue's; in the list's selection modes a click picks it.
 /// </summary>
 public class MarkerElementView : MonoBehaviour, IView
 {
@@ -32,7 +32,25 @@ public class MarkerElementView : MonoBehaviour, IView
 
 	void Awake()
 	{
-		area.clickCallback += c => { if (element != null && element.onAreaClicked != null) element.onAreaClicked(element); };
+		area.clickCallback += c =>
+		{
+			if (element == null)
+				return;
+			// in the list's delete, export and multi-select modes a click picks the issue or drops it (with Shift: the
+			// issues from the selected one to it)
+			if (element.state != MarkerElement2.State.NORMAL)
+			{
+				if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))
+				{
+					if (element.onAreaSelectShiftClicked != null)
+						element.onAreaSelectShiftClicked(element);
+				}
+				else
+					element.Select(!element.IsSelected());
+			}
+			else if (element.onAreaClicked != null)
+				element.onAreaClicked(element);
+		};
 		area.doubleClickCallback += c => { if (element != null && element.onAreaDoubleClicked != null) element.onAreaDoubleClicked(element); };
 	}
 
