@@ -220,5 +220,144 @@ namespace Program.Tests.Markers
 				}
 			}
 		}
+
+		// The list's modes by the tracker toolbar's buttons, each bar's buttons clicked at their places, the rows picked with the
+		// mouse: two issues edited at once (the cloud holds the status on both), all picked, the mode cancelled (the tracker
+		// closed in the mode logs no exception); a delete with nothing picked leaves the mode, then two deleted (the cloud
+		// holds them deleted); two exported (the file holds them).
+		[Fact]
+		public void TheListsModesEditDeleteAndExportThePickedIssues()
+		{
+			using (var start = Program.Tests.Tools.DemoStart.Open())
+			{
+				string bucket = "p-school-" + Guid.NewGuid().ToString("N");
+				start.Cloud.Store.UpdateRecords("marker_permissions", records =>	// the project lets any member change any issue
+				{
+					var r = new LitJson.JsonData();
+					r["project_id"] = bucket;
+					r["permissions"] = LitJson.JsonMapper.ToObject("[" + string.Join(",", Enumerable.Repeat("{\"author\": true, \"assigned\": true, \"user\": true}", 14)) + "]");
+					return records.Add(r);
+				});
+				for (int id = 1; id <= 5; id++)
+					Hold(start, bucket, id, "Issue " + id, "bo@example.org");
+				Assert.True(RunUntil(() => DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null));
+				var exceptions = new System.Collections.Generic.List<string>();
+				Application.LogCallback onLog = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message + stack); };
+				Application.logMessageReceived += onLog;
+				using (var project = vib.Project.OpenOrCreateFolderStorage(vib.ProjectReference.MakeFilePath(bucket), bucket))
+				{
+					aux.Singleton<Markers2>.Instance.OpenProject(project);
+					try
+					{
+						var trackerButton = (iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "modeIssueTracker");
+						CloudStart.ClickAt(trackerButton);
+						var guiMarkers = aux.Singleton<GUIMarkers>.Instance;
+						var list = guiMarkers.markersList;
+						Assert.True(RunUntil(() => list.GetList().Count == 5));
+						PlayerLoopHost.Run(15);
+						var toolbar = (IssueTrackerToolbar)CloudStart.Instance("IssueTrackerToolbar");
+						Func<string, iGUI.iGUIElement> button = name => (iGUI.iGUIElement)CloudStart.Get(list, name);
+						// the list's i-th row from the top, its issue's title, the row clicked (not as a double click)
+						Func<int, MarkerElement2> rowAt = i => list.GetList().Where(m => m.view != null)
+							.OrderBy(m => ((iGUI.iGUIElement)CloudStart.Get(m.view, "area")).positionAndSize.y).ElementAt(i);
+						Func<int, string> titleAt = i => rowAt(i).markerComponent.data.Title;
+						Action<int> pick = i =>
+						{
+							CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(rowAt(i).view, "area"));
+							System.Threading.Thread.Sleep(400);
+						};
+						Func<string> picked = () => ((iGUI.iGUIElement)CloudStart.Get(list, "selectedCountLabel")).label.text;
+						Func<string, LitJson.JsonData> held = title => start.Cloud.Store.ReadRecords("markers").Cast<LitJson.JsonData>()
+							.Single(r => (string)r["project_id"] == bucket && (string)r["title"] == title);
+						Func<bool> still = () => !(bool)CloudStart.Get(guiMarkers.GetComponent<GUIMarkersAnimation>(), "animationRunning");
+
+						// multi-select: the top two rows picked, their edit started, a status picked in the info, applied
+						CloudStart.ClickAt(toolbar.multiSelectButton);
+						Assert.True(list.IsInMultiSelectMode() && RunUntil(still));	// (the info's panel slid in)
+						string a = titleAt(0), b = titleAt(1), c = titleAt(2);
+						pick(0);
+						pick(1);
+						Assert.Equal("2 of 5 selected", picked());
+						CloudStart.ClickAt(button("multiSelectStartEditButton"));
+						var ge = (MarkerInfoGuiElements)CloudStart.Get(guiMarkers.markerInfo, "ge");
+						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(ge.status, "editButton"));
+						var wip = ((System.Collections.IList)CloudStart.Get(ge.guiEditStatus, "statuses")).Cast<SelectableStatus>().Single(s => s.eType == vim.Marker.StatusEnum.wip);
+						CloudStart.ClickAt((iGUIAreaButton)CloudStart.Get(wip, "area"));
+						CloudStart.ClickAt(guiMarkers.markerInfo.applyButton);
+						Func<string, bool> inProgress = title => (int)held(title)["status"] == (int)vim.Marker.StatusEnum.wip;
+						Assert.True(RunUntil(() => inProgress(a) && inProgress(b)));
+						Assert.False(inProgress(c) || list.IsInMultiSelectMode());
+						// all picked, cancelled; the info's panel closed
+						CloudStart.ClickAt(toolbar.multiSelectButton);
+						CloudStart.ClickAt(button("multiSelectPickAllButton"));
+						Assert.Equal("5 of 5 selected", picked());
+						CloudStart.ClickAt(button("multiSelectCancelButton"));
+						Assert.False(list.IsInMultiSelectMode());
+						ClickAt(((Component)CloudStart.Get(guiMarkers, "infoButton")).GetComponent<iGUI.iGUIElement>());
+						Assert.True(RunUntil(still));
+
+						// delete: with nothing picked it leaves the mode and deletes nothing; two picked and confirmed; all picked, cancelled
+						CloudStart.ClickAt(toolbar.deleteButton);
+						Assert.True(list.IsInDeleteMode());
+						CloudStart.ClickAt(button("deleteSelectedButton"));
+						Assert.False(list.IsInDeleteMode());
+						Assert.Equal(5, list.GetList().Count);
+						CloudStart.ClickAt(toolbar.deleteButton);
+						a = titleAt(0);
+						b = titleAt(1);
+						c = titleAt(2);
+						pick(0);
+						pick(1);
+						CloudStart.ClickAt(button("deleteSelectedButton"));
+						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("MessageBoxWindow"), "okButton"));
+						Assert.True(RunUntil(() => (bool)held(a)["deleted"] && (bool)held(b)["deleted"]));
+						Assert.False((bool)held(c)["deleted"]);
+						Assert.Equal(3, list.GetList().Count);
+						CloudStart.ClickAt(toolbar.deleteButton);
+						CloudStart.ClickAt(button("deleteSelectAllButton"));
+						Assert.Equal("3 of 3 selected", picked());
+						CloudStart.ClickAt(button("deleteCancelButton"));
+						Assert.False(list.IsInDeleteMode());
+						Assert.Equal(3, list.GetList().Count);
+
+						// export: all picked at first, unselected, the first and third rows picked, done: the save dialog's file holds them
+						CloudStart.ClickAt(toolbar.exportButton);
+						Assert.Equal("3 of 3 selected", picked());
+						CloudStart.ClickAt(button("exportUnselectButton"));
+						string[] exported = { titleAt(0), titleAt(2) };
+						pick(0);
+						pick(2);
+						Assert.Equal("2 of 3 selected", picked());
+						var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "issues-" + Guid.NewGuid().ToString("N") + ".vimmrk");
+						System.IO.File.WriteAllText(file + ".answers", file + "\n");
+						Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", file + ".answers");
+						try { CloudStart.ClickAt(button("exportDoneButton")); }
+						finally { Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null); }
+						Assert.True(RunUntil(() => System.IO.File.Exists(file) && !list.IsInExportMode()));
+						PlayerLoopHost.Run(30);	// (the export's progress screen left: back in the 3D view)
+						var titles = LitJson.JsonMapper.ToObject(System.IO.File.ReadAllText(file)).Cast<LitJson.JsonData>().Select(r => (string)r["title"]);
+						Assert.Equal(exported.OrderBy(t => t), titles.OrderBy(t => t));
+						// the export's mode cancelled
+						if (!aux.Singleton<IssueTrackerScreen>.Instance.Visible)
+							CloudStart.ClickAt(trackerButton);
+						CloudStart.ClickAt(toolbar.exportButton);
+						CloudStart.ClickAt(button("exportCancelButton"));
+						Assert.False(list.IsInExportMode());
+
+						// the tracker closed in the multi-select mode (the top toolbar's 3D button)
+						CloudStart.ClickAt(toolbar.multiSelectButton);
+						Assert.True(list.IsInMultiSelectMode());
+						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "mode3d"));
+						Assert.True(RunUntil(() => !aux.Singleton<IssueTrackerScreen>.Instance.Visible));
+						Assert.Empty(exceptions);
+					}
+					finally
+					{
+						Application.logMessageReceived -= onLog;
+						vim.Marker.api.CloseProject();
+					}
+				}
+			}
+		}
 	}
 }
