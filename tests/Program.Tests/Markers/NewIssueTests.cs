@@ -22,8 +22,7 @@ namespace Program.Tests.Markers
 
 		static void openNewIssue()
 		{
-			CloudStart.Click(CloudStart.Get(CloudStart.Get(CloudStart.Instance("ui.screens.MainToolbar"), "addMarker"), "addMarker"));
-			PlayerLoopHost.Run(5);
+			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(CloudStart.Instance("ui.screens.MainToolbar"), "addMarker"), "addMarker"));	// the tools' toolbar's new issue
 			Assert.True((bool)CloudStart.Get(markupScreen, "Visible"));
 		}
 
