@@ -12,14 +12,17 @@ namespace Program.Tests.Cloud
 	[Collection("PlayerLoop")]
 	public class ServerSettingsTests
 	{
-		internal static ServerSettingsView Apply(string url)
+		internal static ServerSettingsView Apply(string url, bool byReturn = false)
 		{
 			var login = CloudStart.Instance("ui.screens.LoginScreen");
 			var view = (ServerSettingsView)CloudStart.Get(login, "serverSettings");
 			if (!view.Visible)	// (left open after the proxy dialog: its box lies over the button)
 				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(login, "serverSettingsButton"));
 			CloudStart.Type((TextControl)CloudStart.Get(view, "serverUrl"), url);
-			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(view, "applyButton"));
+			if (byReturn)
+				CloudStart.Press(UnityEngine.KeyCode.Return);
+			else
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(view, "applyButton"));
 			for (int i = 0; i < 150 && !((Element)CloudStart.Get(view, "applyButton")).enabled; i++)
 			{
 				System.Threading.Thread.Sleep(20);
@@ -55,7 +58,7 @@ namespace Program.Tests.Cloud
 				{
 					start.StartViewer(serverUrl: "http://127.0.0.1:" + CloudStart.FreePort());
 
-					var view = Apply(start.Cloud.Url);
+					var view = Apply(start.Cloud.Url, true);	// Return in the address checks it
 
 					Assert.False(view.Visible);
 					Assert.Equal(start.Cloud.Url, amazon.lib.Web.ServerUrl);
@@ -85,6 +88,9 @@ namespace Program.Tests.Cloud
 					CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(view, "closeButton"));
 					Assert.False(view.Visible);
 					Assert.Equal(start.Cloud.Url, aux.Singleton<SettingsService>.Instance.CurrentSettings.ServerUrl);
+					// opened again, its address field shows the kept address
+					CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("ui.screens.LoginScreen"), "serverSettingsButton"));
+					Assert.Equal(start.Cloud.Url, ((TextControl)CloudStart.Get(view, "serverUrl")).Value);
 				}
 			});
 		}

@@ -60,6 +60,9 @@ namespace ui.text
 			}
 		}
 
+		/// <summary>The value, under the element's name for its text (first-commit code sets and reads a field's Title).</summary>
+		public override string Title { get { return Value; } set { Value = value; } }
+
 		/// <summary>What the field shows: its value (a password field masks it).</summary>
 		public virtual GUIContent Content
 		{
