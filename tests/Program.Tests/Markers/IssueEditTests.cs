@@ -105,13 +105,20 @@ namespace Program.Tests.Markers
 				Assert.Equal(new DateTime(day.Year, day.Month, 20), issue.data.Deadline.ToLocalTime().Date);
 				Assert.True(RunUntil(() => DateTime.Parse((string)Held(start, issue)["deadline"]).ToLocalTime().Date == new DateTime(day.Year, day.Month, 20)));
 
-				// the tags' field, a new tag typed and added, done
+				// the tags' field: new tags typed, each ended by Return ("hinge", "closer", an empty one adds none) or added by
+				// the add button ("roof"), done
 				ClickAt(CloudStart.Get(ge.tags, "editButton"));
-				CloudStart.Type((ui.text.TextControl)CloudStart.Get(ge.guiEditTags, "inputField"), "roof");
+				var tag = (ui.text.TextControl)CloudStart.Get(ge.guiEditTags, "inputField");
+				foreach (var typed in new[] { "hinge", "closer", "" })
+				{
+					CloudStart.Type(tag, typed);
+					CloudStart.Press(UnityEngine.KeyCode.Return);
+				}
+				CloudStart.Type(tag, "roof");
 				ClickAt(CloudStart.Get(ge.guiEditTags, "addTagButton"));
 				ClickAt(CloudStart.Get(ge.guiEditTags, "doneButton"));
-				Assert.Equal(new[] { "roof" }, issue.data.Tags);
-				Assert.True(RunUntil(() => Held(start, issue)["tags"].Count == 1 && (string)Held(start, issue)["tags"][0] == "roof"));
+				Assert.Equal(new[] { "closer", "hinge", "roof" }, issue.data.Tags.OrderBy(t => t));
+				Assert.True(RunUntil(() => Held(start, issue)["tags"].Count == 3));
 
 				// the watchers' edit button, ann's row, done
 				ClickAt(CloudStart.Get(ge.watchers, "editButton"));
