@@ -258,8 +258,8 @@ namespace UnityEngine
 
 		// The host's side: what the user presses; a press and a release before the next frame still count. A key pressed
 		// is also the GUI's key-down event, a mouse button pressed or released the GUI's mouse down or up where the
-		// pointer is, as the player sends them to OnGUI.
-		public static void HostPress(KeyCode key) { held.Add(key); queuedDown.Add(key); PlayerLoopHost.QueueEvent(key < KeyCode.Mouse0 ? new Event { type = EventType.KeyDown, keyCode = key } : MouseEvent(EventType.MouseDown, key)); }
+		// pointer is, as the player sends them to OnGUI. Return and Backspace are also typed text ("\n", "\b"), as the player gives them.
+		public static void HostPress(KeyCode key) { held.Add(key); queuedDown.Add(key); typed += key == KeyCode.Return || key == KeyCode.KeypadEnter ? "\n" : key == KeyCode.Backspace ? "\b" : ""; PlayerLoopHost.QueueEvent(key < KeyCode.Mouse0 ? new Event { type = EventType.KeyDown, keyCode = key } : MouseEvent(EventType.MouseDown, key)); }
 		public static void HostRelease(KeyCode key) { held.Remove(key); queuedUp.Add(key); if (key >= KeyCode.Mouse0) PlayerLoopHost.QueueEvent(MouseEvent(EventType.MouseUp, key)); }
 		static Event MouseEvent(EventType type, KeyCode button) { return new Event { type = type, button = button - KeyCode.Mouse0, mousePosition = new Vector2(pointer.x, Screen.height - pointer.y) }; }
 		public static void HostSetAxis(string name, float value) { axes[name] = value; }
