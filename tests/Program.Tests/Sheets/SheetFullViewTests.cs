@@ -85,6 +85,54 @@ namespace Program.Tests.Sheets
 			});
 		}
 
+		// Job 25's gallery fields (Unity UI): the filter typed at its place lists the sheets that match, Backspace clears it;
+		// a picked sheet's rename (its button at its place) takes the name typed into its field, Return ends it (an empty
+		// name keeps the old one).
+		[Fact]
+		public void TheFilterTypedListsTheSheetsThatMatchAndAReturnEndsARename()
+		{
+			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			{
+				var gallery = SheetsImportTests.Instance("DocumentsGallery");
+				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				PlayerLoopHost.Run(10);
+				Func<string[]> listed = () =>
+				{
+					var names = new System.Collections.Generic.List<string>();
+					((DocumentNode)SheetsImportTests.Member(gallery, "tree")).RunAction(n => { if (n.isFile && !n.isFiltered) names.Add(n.name); });
+					return names.OrderBy(n => n).ToArray();
+				};
+				var filter = ((SimpleFilterViewImpl5)SheetsImportTests.Member(gallery, "filterInput")).TextField;
+				SheetsImportTests.ClickAt(filter);
+				PlayerLoopHost.Run(2);
+				Input.HostType("a-102");
+				PlayerLoopHost.Run(2);
+				Assert.Equal(new[] { "Sheet A-102" }, listed());
+				for (int i = 0; i < 5; i++)
+					CloudStart.Press(KeyCode.Backspace);
+				Assert.Equal(new[] { "Sheet A-101", "Sheet A-102" }, listed());
+
+				Action<string> rename = name =>
+				{
+					UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
+					PlayerLoopHost.Run(2);
+					SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "renameBtn"));
+					PlayerLoopHost.Run(3);
+					var field = UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().Single(r => r.inputNameField.isFocused).inputNameField;
+					for (int i = field.text.Length; i > 0; i--)
+						CloudStart.Press(KeyCode.Backspace);
+					Input.HostType(name);
+					CloudStart.Press(KeyCode.Return);
+					PlayerLoopHost.Run(5);
+				};
+				rename("");
+				Assert.Equal(new[] { "Sheet A-101", "Sheet A-102" }, listed());
+				rename("Ground floor");
+				Assert.Equal(new[] { "Ground floor", "Sheet A-102" }, listed());
+				Assert.Contains(ProjectOpener.Instance.LoadedProject.Prj4_GetListSheets(), s => s.Name == "Ground floor");
+			});
+		}
+
 		// Job 25's revisions: a sheet picked in the gallery, its preview's revisions button lists the project revisions
 		// that brought its drawing (the import's).
 		[Fact]
