@@ -10,6 +10,12 @@ namespace Program.Tests.Sheets
 	[Collection("PlayerLoop")]
 	public class SheetFullViewTests
 	{
+		// A sheet's row in the gallery's list.
+		static DocumentFileItemView Row(string name)
+		{
+			return UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == name);
+		}
+
 		[Fact]
 		public void AnImportedSheetOpensInFullViewFromItsRow()
 		{
@@ -17,9 +23,7 @@ namespace Program.Tests.Sheets
 			{
 				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
 				PlayerLoopHost.Run(10);
-				var rows = UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>();
-				var row = rows.First(r => r.textName.text == "Sheet A-102");
-				row.doubleClickBtn.onDoubleClick.Invoke();
+				SheetsImportTests.ClickAt(Row("Sheet A-102").clickAreaBtn, 2);
 				Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "isLoadingSheet"), 5000);
 				Assert.Equal("SHEET_FULLVIEW_SCREEN", CloudStart.State);
 				var fullView = CloudStart.Instance("SheetFullViewScreen");
@@ -61,7 +65,7 @@ namespace Program.Tests.Sheets
 
 				SheetsImportTests.ClickAt(selectMode);
 				PlayerLoopHost.Run(2);
-				UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
+				SheetsImportTests.ClickAt(Row("Sheet A-101").clickAreaBtn);
 				PlayerLoopHost.Run(2);
 
 				var folder = System.IO.Path.Combine(data, "exported");
@@ -86,8 +90,8 @@ namespace Program.Tests.Sheets
 		}
 
 		// Job 25's gallery fields (Unity UI): the filter typed at its place lists the sheets that match, Backspace clears it;
-		// a picked sheet's rename (its button at its place) takes the name typed into its field, Return ends it (an empty
-		// name keeps the old one).
+		// a sheet's row clicked, its rename (the button at its place) takes the name typed into the row's name field, clicked,
+		// and Return ends it (an empty name keeps the old one).
 		[Fact]
 		public void TheFilterTypedListsTheSheetsThatMatchAndAReturnEndsARename()
 		{
@@ -114,11 +118,12 @@ namespace Program.Tests.Sheets
 
 				Action<string> rename = name =>
 				{
-					UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
+					SheetsImportTests.ClickAt(Row("Sheet A-102").clickAreaBtn);
 					PlayerLoopHost.Run(2);
 					SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "renameBtn"));
 					PlayerLoopHost.Run(3);
-					var field = UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().Single(r => r.inputNameField.isFocused).inputNameField;
+					var field = Row("Sheet A-102").inputNameField;
+					SheetsImportTests.ClickAt(field);
 					for (int i = field.text.Length; i > 0; i--)
 						CloudStart.Press(KeyCode.Backspace);
 					Input.HostType(name);
@@ -128,7 +133,7 @@ namespace Program.Tests.Sheets
 				rename("");
 				Assert.Equal(new[] { "Sheet A-101", "Sheet A-102" }, listed());
 				rename("Ground floor");
-				Assert.Equal(new[] { "Ground floor", "Sheet A-102" }, listed());
+				Assert.Equal(new[] { "Ground floor", "Sheet A-101" }, listed());
 				Assert.Contains(ProjectOpener.Instance.LoadedProject.Prj4_GetListSheets(), s => s.Name == "Ground floor");
 			});
 		}
@@ -143,7 +148,7 @@ namespace Program.Tests.Sheets
 				var gallery = SheetsImportTests.Instance("DocumentsGallery");
 				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
 				PlayerLoopHost.Run(10);
-				UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
+				SheetsImportTests.ClickAt(Row("Sheet A-101").clickAreaBtn);
 				PlayerLoopHost.Run(5);
 				var preview = SheetsImportTests.Member(SheetsImportTests.Member(gallery, "rightPanel"), "documentPanel");
 				((UnityEngine.UI.Button)SheetsImportTests.Member(preview, "revisionsButton")).onClick.Invoke();

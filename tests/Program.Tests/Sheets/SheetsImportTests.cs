@@ -46,13 +46,13 @@ namespace Program.Tests.Sheets
 			button.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
 		}
 
-		// A click with the mouse at a Unity UI element's place (its middle, where its screen canvas shows it).
-		internal static void ClickAt(UnityEngine.Component element)
+		// A click (clicks 2: a double click) with the mouse at a Unity UI element's place (its middle, where its screen canvas shows it).
+		internal static void ClickAt(UnityEngine.Component element, int clicks = 1)
 		{
 			var corners = new Vector3[4];
 			((RectTransform)element.transform).GetWorldCorners(corners);
 			var canvas = element.GetComponentInParent<Canvas>().rootCanvas.transform;
-			Program.Tests.Tools.ObjectInfoTests.Click(canvas.InverseTransformPoint((corners[0] + corners[2]) / 2) + new Vector3(Screen.width / 2f, Screen.height / 2f), 1);
+			Program.Tests.Tools.ObjectInfoTests.Click(canvas.InverseTransformPoint((corners[0] + corners[2]) / 2) + new Vector3(Screen.width / 2f, Screen.height / 2f), clicks);
 		}
 
 		// A PDF of two sheets, each titled in large letters over smaller notes and a frame.
