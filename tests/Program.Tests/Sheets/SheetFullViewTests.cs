@@ -10,6 +10,12 @@ namespace Program.Tests.Sheets
 	[Collection("PlayerLoop")]
 	public class SheetFullViewTests
 	{
+		// A sheet's row in the gallery's list.
+		static DocumentFileItemView Row(string name)
+		{
+			return UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == name);
+		}
+
 		[Fact]
 		public void AnImportedSheetOpensInFullViewFromItsRow()
 		{
@@ -17,9 +23,7 @@ namespace Program.Tests.Sheets
 			{
 				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
 				PlayerLoopHost.Run(10);
-				var rows = UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>();
-				var row = rows.First(r => r.textName.text == "Sheet A-102");
-				row.doubleClickBtn.onDoubleClick.Invoke();
+				SheetsImportTests.ClickAt(Row("Sheet A-102").clickAreaBtn, 2);
 				Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "isLoadingSheet"), 5000);
 				Assert.Equal("SHEET_FULLVIEW_SCREEN", CloudStart.State);
 				var fullView = CloudStart.Instance("SheetFullViewScreen");
@@ -61,7 +65,7 @@ namespace Program.Tests.Sheets
 
 				SheetsImportTests.ClickAt(selectMode);
 				PlayerLoopHost.Run(2);
-				UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
+				SheetsImportTests.ClickAt(Row("Sheet A-101").clickAreaBtn);
 				PlayerLoopHost.Run(2);
 
 				var folder = System.IO.Path.Combine(data, "exported");
@@ -85,6 +89,55 @@ namespace Program.Tests.Sheets
 			});
 		}
 
+		// Job 25's gallery fields (Unity UI): the filter typed at its place lists the sheets that match, Backspace clears it;
+		// a sheet's row clicked, its rename (the button at its place) takes the name typed into the row's name field, clicked,
+		// and Return ends it (an empty name keeps the old one).
+		[Fact]
+		public void TheFilterTypedListsTheSheetsThatMatchAndAReturnEndsARename()
+		{
+			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			{
+				var gallery = SheetsImportTests.Instance("DocumentsGallery");
+				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				PlayerLoopHost.Run(10);
+				Func<string[]> listed = () =>
+				{
+					var names = new System.Collections.Generic.List<string>();
+					((DocumentNode)SheetsImportTests.Member(gallery, "tree")).RunAction(n => { if (n.isFile && !n.isFiltered) names.Add(n.name); });
+					return names.OrderBy(n => n).ToArray();
+				};
+				var filter = ((SimpleFilterViewImpl5)SheetsImportTests.Member(gallery, "filterInput")).TextField;
+				SheetsImportTests.ClickAt(filter);
+				PlayerLoopHost.Run(2);
+				Input.HostType("a-102");
+				PlayerLoopHost.Run(2);
+				Assert.Equal(new[] { "Sheet A-102" }, listed());
+				for (int i = 0; i < 5; i++)
+					CloudStart.Press(KeyCode.Backspace);
+				Assert.Equal(new[] { "Sheet A-101", "Sheet A-102" }, listed());
+
+				Action<string> rename = name =>
+				{
+					SheetsImportTests.ClickAt(Row("Sheet A-102").clickAreaBtn);
+					PlayerLoopHost.Run(2);
+					SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "renameBtn"));
+					PlayerLoopHost.Run(3);
+					var field = Row("Sheet A-102").inputNameField;
+					SheetsImportTests.ClickAt(field);
+					for (int i = field.text.Length; i > 0; i--)
+						CloudStart.Press(KeyCode.Backspace);
+					Input.HostType(name);
+					CloudStart.Press(KeyCode.Return);
+					PlayerLoopHost.Run(5);
+				};
+				rename("");
+				Assert.Equal(new[] { "Sheet A-101", "Sheet A-102" }, listed());
+				rename("Ground floor");
+				Assert.Equal(new[] { "Ground floor", "Sheet A-101" }, listed());
+				Assert.Contains(ProjectOpener.Instance.LoadedProject.Prj4_GetListSheets(), s => s.Name == "Ground floor");
+			});
+		}
+
 		// Job 25's revisions: a sheet picked in the gallery, its preview's revisions button lists the project revisions
 		// that brought its drawing (the import's).
 		[Fact]
@@ -95,7 +148,7 @@ namespace Program.Tests.Sheets
 				var gallery = SheetsImportTests.Instance("DocumentsGallery");
 				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
 				PlayerLoopHost.Run(10);
-				UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-101").clickAreaBtn.onClick.Invoke();
+				SheetsImportTests.ClickAt(Row("Sheet A-101").clickAreaBtn);
 				PlayerLoopHost.Run(5);
 				var preview = SheetsImportTests.Member(SheetsImportTests.Member(gallery, "rightPanel"), "documentPanel");
 				((UnityEngine.UI.Button)SheetsImportTests.Member(preview, "revisionsButton")).onClick.Invoke();
