@@ -194,14 +194,14 @@ namespace iGUI
 			if (afterDrawCallback != null) afterDrawCallback(this);
 		}
 
-		// The topmost enabled element under a point.
+		// The topmost enabled element under a point. A holder that ignores the mouse is not hit itself, but its elements are.
 		static iGUIElement Hit(iGUIContainer c, Vector2 p)
 		{
 			foreach (var el in c.items.Reverse())
 			{
-				if (!el.enabled || !el.gameObject.activeInHierarchy || el.ignoreMouseOver || !el.getAbsoluteRect().Contains(p)) continue;
+				if (!el.enabled || !el.gameObject.activeInHierarchy || !el.getAbsoluteRect().Contains(p)) continue;
 				var inner = el is iGUIContainer ? Hit((iGUIContainer)el, p) : null;
-				return inner ?? el;
+				if (inner != null || !el.ignoreMouseOver) return inner ?? el;
 			}
 			return null;
 		}

@@ -8,8 +8,8 @@ namespace Program.Tests.Tools
 	// Job 15's object info through the start with the demo project open in 3D (navigation mode Revit: the mouse turns
 	// the view only with a button held): a double click on an object in the view (Scene2) selects it, the object info
 	// (ToolTip) loads its properties from the project's props.db and its panel shows them: the object's name, then each
-	// group's rows. A click on empty space deselects it: the panel hides, the 3D screen stays, and the next click on a
-	// button is the button's.
+	// group's rows; its header's eye and opacity buttons hide the object's layer and make it transparent. A click on empty
+	// space deselects it: the panel hides, the 3D screen stays, and the next click on a button is the button's.
 	[Collection("PlayerLoop")]
 	public class ObjectInfoTests
 	{
@@ -72,7 +72,20 @@ namespace Program.Tests.Tools
 				Assert.Equal(new[] { "Object Name = Office 101", "Level = Level 1", "Area = 72.96 m2", "Name = Office 101",
 					"Category = Rooms", "Building Name = Demo building", "Address = 1 Example Street" }, rows);
 
-				Click(camera.WorldToScreenPoint(new Vector3(-4, 1.7f, 5.5f)), 1);	// past the building's north-west corner
+				// its header's opacity button makes its layer transparent, the info staying; hidden by the eye, the layer's
+				// opacity is greyed and a click on it changes nothing
+				var header = tip.visibilitySettings;
+				CloudStart.ClickAt(header.opacityButton);
+				Assert.True(tip.descriptionPanel.enabled);
+				Assert.False(header.Model.Opaque);
+				CloudStart.ClickAt(header.visibilityButton);
+				Assert.False(header.Model.Visible);
+				CloudStart.ClickAt(header.opacityButton);
+				Assert.False(header.Model.Opaque);
+				CloudStart.ClickAt(header.visibilityButton);
+				Assert.True(header.Model.Visible);
+
+				Click(camera.WorldToScreenPoint(new Vector3(-4, 1.7f, -5.5f)), 1);	// past the building's south-west corner
 				Assert.False(tip.descriptionPanel.enabled);
 				Assert.Null(tip.SceneObject);
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
