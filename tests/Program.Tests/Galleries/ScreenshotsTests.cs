@@ -9,8 +9,8 @@ using Xunit;
 namespace Program.Tests.Galleries
 {
 	// Job 26 through the start with the demo project open in 3D: the main menu's screen shot button keeps a screenshot
-	// in the project, the screenshots gallery lists it, it opens in full view (its picture read from the project) and
-	// the full view's delete (confirmed) takes it out of the gallery and the project.
+	// in the project, the screenshots gallery lists it (ordered by name by its order's list), it opens in full view (its
+	// picture read from the project) and the full view's delete (confirmed) takes it out of the gallery and the project.
 	[Collection("PlayerLoop")]
 	public class ScreenshotsTests
 	{
@@ -69,8 +69,8 @@ namespace Program.Tests.Galleries
 			}
 		}
 
-		// select mode (the gallery's select button): two shots' selection marks picked, the group export and delete are
-		// open; the group delete (confirmed) takes the two out, select mode ends and the rows are back to normal. Clicked
+		// select mode (the gallery's select button): three shots' selection marks picked, the group export and delete are
+		// open; the group delete (confirmed) takes the three out, select mode ends and the rows are back to normal. Clicked
 		// with the mouse at their places.
 		static void SelectModePicksTwoRowsAndDeletesThem(vib.Project project, string kept)
 		{
@@ -81,7 +81,7 @@ namespace Program.Tests.Galleries
 			Assert.All(Elements(), e => Assert.True(mark(e).enabled, e.Title + "'s selection mark is off"));
 			Assert.False(((ui.common.Element)CloudStart.Get(screen, "deleteGroupButton")).Active);
 			var picked = Elements().Where(e => e.Id != kept).ToList();
-			Assert.Equal(2, picked.Count);
+			Assert.Equal(3, picked.Count);
 			foreach (var e in picked)
 				ObjectInfoTests.Click(At(mark(e)), 1);
 			Assert.All(picked, e => Assert.Equal(1, mark(e).CurrentState));
@@ -120,7 +120,7 @@ namespace Program.Tests.Galleries
 				var project = ProjectOpener.Instance.LoadedProject;
 				int before = project.Prj4_GetScreenshots().Count;
 
-				for (int i = 1; i <= 3; i++)	// the last one's way is followed; select mode takes the other two
+				for (int i = 1; i <= 4; i++)	// the last one's way is followed; select mode takes the other three
 				{
 					DemoStart.Click("ui.screens.MainMenu", "screenShot");
 					Program.Tests.Service.ServiceLinkTests.RunUntil(() => project.Prj4_GetScreenshots().Count >= before + i, 3000);
@@ -137,6 +137,13 @@ namespace Program.Tests.Galleries
 				Assert.False(((ui.common.Screen)CloudStart.Instance("ui.screens.gallery.mvc.ScreenShotsScreen")).Minimized);
 				var element = Elements().Single(e => e.Id == taken.UUID);
 				Assert.Equal(taken.Name, element.Title);
+				// the order's button folds out its items over the tiles (the 4th lies under them), by name picked (by date at start)
+				var screen = (ScreenShotsScreen)CloudStart.Instance("ui.screens.gallery.mvc.ScreenShotsScreen");
+				var order = (ui.common.ExpandableComboBox)CloudStart.Get(screen, "orderBy");
+				CloudStart.ClickAt(order.ToggleButon);
+				CloudStart.ClickAt(order.Items.Find((int)GalleryScrollView.SortingTypeEnum.ByName).holder);
+				Assert.Equal(GalleryScrollView.SortingTypeEnum.ByName, screen.Controller.SortingType);
+				Assert.False(order.Expanded);
 				SelectModePicksTwoRowsAndDeletesThem(project, taken.UUID);
 				SelectModeExportsARow(taken, start.ViewerFolder);
 
