@@ -20,9 +20,11 @@ namespace Program.Tests.Galleries
 	{
 		static Vector3 CameraAt { get { return aux.UnityHelpers.Camera3d.transform.position; } }
 
-		// a click with the mouse at a screen's element's place
+		// a click with the mouse at a screen's element's place, once the screens have stopped moving (a click on a moving
+		// screen is no click)
 		static void ClickAt(string screen, string element)
 		{
+			Assert.True(ServiceLinkTests.RunUntil(() => !UnityEngine.Object.FindObjectsOfType<ui.common.Animatable>().Any(a => a.IsInTheProcessOfAnimation), 3000));
 			ObjectInfoTests.Click(ScreenshotsTests.At((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance(screen), element)), 1);
 		}
 
@@ -33,7 +35,9 @@ namespace Program.Tests.Galleries
 			{
 				DemoStart.Click("ui.screens.MainMenu", "video");
 				Assert.Equal("TRACK_RECORDER_SCREEN", CloudStart.State);
-				DemoStart.Click("ui.screens.TrackRecorderScreen", "record");
+				ObjectInfoTests.Click(new Vector3(Screen.width / 2, Screen.height / 2, 0), 1);	// a click on the view records nothing
+				Assert.False(TrackingPresenter.Instance.IsRecording);
+				ClickAt("ui.screens.TrackRecorderScreen", "record");
 				var from = CameraAt;
 				Input.HostPress(KeyCode.W);
 				PlayerLoopHost.Run(20);
@@ -41,14 +45,14 @@ namespace Program.Tests.Galleries
 				PlayerLoopHost.Run(1);
 				var to = CameraAt;
 				Assert.True((to - from).magnitude > 1f);
-				DemoStart.Click("ui.screens.TrackRecorderScreen", "record");
+				ClickAt("ui.screens.TrackRecorderScreen", "record");
 				Assert.True(ServiceLinkTests.RunUntil(() => CloudStart.State == "TRACKS_GALLERY_SCREEN", 3000));
 				var track = ProjectOpener.Instance.LoadedProject.Prj4_GetTracks().Single();
 				Assert.StartsWith("Video ", track.Name);
 				Assert.InRange(track.body.DurationMS, 1000, 2000);
-				// back in the scene, the left panel's tracks button lists it
+				// back in the recorder, its close goes to the scene, where the left panel's tracks button lists it
 				ClickAt("ui.screens.gallery.mvc.VideoTracksScreen", "closeButton");
-				DemoStart.Click("ui.screens.TrackRecorderScreen", "closeButton");
+				ClickAt("ui.screens.TrackRecorderScreen", "closeButton");
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
 				DemoStart.Click("ui.screens.LeftPanel", "minimizeButton");
 				DemoStart.Click("ui.screens.MainMenu", "videotracks");
