@@ -20,10 +20,10 @@ namespace Program.Tests.Tools
 			return CloudStart.Get(CloudStart.Instance("ui.screens.RightPanel"), "Child");
 		}
 
-		// Job 11: the minimap opens from the scene only; from the projects gallery (no scene open) the map button
-		// leaves the state as it is.
+		// The tools' toolbar is the scene's (SceneScreen's common content): in the projects gallery with no project open
+		// it is not there, and a click at its map or view points button's place opens neither.
 		[Fact]
-		public void TheMapButtonWithNoSceneLeavesTheGallery()
+		public void TheToolsToolbarIsNotInTheGallery()
 		{
 			using (var start = new CloudStart())
 			{
@@ -31,25 +31,33 @@ namespace Program.Tests.Tools
 				CloudStart.LogIn("bo@example.org", "secret");
 				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
 
-				ObjectInfoTests.Click(Program.Tests.Galleries.ScreenshotsTests.At((iGUI.iGUIElement)Button("ui.screens.MainToolbar", "mapMode")), 1);
+				CloudStart.ClickAt((iGUI.iGUIElement)Button("ui.screens.MainToolbar", "mapMode"));
+				CloudStart.ClickAt((iGUI.iGUIElement)Button("ui.screens.MainToolbar", "viewPoints"));
 
 				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
 				Assert.True((bool)CloudStart.Get(CloudStart.Instance("iGUIMinimap"), "Minimized"));
+				Assert.Null(RightPanelChild());
 			}
 		}
 
-		// Job 16: the view points button puts the view points panel in the right panel (job 14's objects button, in the
-		// left panel, is reached in the scene: LayersTests).
+		// Job 16: the view points button puts the view points panel in the right panel; the about and settings windows,
+		// opened over it, take their closes' clicks (the panel's minimize button lay under each close).
 		[Fact]
-		public void TheViewPointsButtonFillsTheRightPanel()
+		public void TheViewPointsButtonFillsTheRightPanelUnderTheAboutAndSettingsWindows()
 		{
-			using (var start = new CloudStart())
+			using (DemoStart.Open())
 			{
-				start.StartViewer();
-				CloudStart.LogIn("bo@example.org", "secret");
-
-				ObjectInfoTests.Click(Program.Tests.Galleries.ScreenshotsTests.At((iGUI.iGUIElement)Button("ui.screens.MainToolbar", "viewPoints")), 1);
+				LayersTests.ClickAt((iGUI.iGUIElement)Button("ui.screens.MainToolbar", "viewPoints"));
 				Assert.Same(CloudStart.Instance("ui.panel.ViewPointsPanel"), RightPanelChild());
+
+				foreach (var window in new[] { new { button = "about", screen = "AboutWindow", close = "closeButton", state = "ABOUT_SCREEN" },
+					new { button = "preferences", screen = "ui.screens.SettingsWindow", close = "close", state = "SETTINGS_SCREEN" } })
+				{
+					LayersTests.ClickAt((iGUI.iGUIElement)Button("SuperTopToolbar", window.button));
+					Assert.Equal(window.state, CloudStart.State);
+					LayersTests.ClickAt((iGUI.iGUIElement)Button(window.screen, window.close));
+					Assert.Equal("SCENE_SCREEN", CloudStart.State);
+				}
 			}
 		}
 	}
