@@ -8,7 +8,8 @@ namespace Program.Tests.Tools
 	// Job 14 through the start with the demo project open in 3D, with the mouse at each element's middle: the left
 	// panel's menu's objects button lists the project's layers in the right panel, a layer's eye button hides its objects,
 	// its opacity button makes them transparent, the window's all buttons do so for all, and its title lists them; the
-	// rooms button lists the project's rooms, one picked there; the screenshots button opens their gallery.
+	// rooms button lists the project's rooms, one picked there; the screenshots button opens their gallery, and the
+	// menu reached there the tracks' gallery.
 	[Collection("PlayerLoop")]
 	public class LayersTests
 	{
@@ -192,9 +193,12 @@ namespace Program.Tests.Tools
 				ClickAt(Row("layers.RoomsWindow", "item_Office 101").GetComponent<ItemElement>().titleButton);
 				Assert.True(rooms.HasSelectedItem());
 
-				// the menu's galleries: the screenshots' (the others are as it: one under another under it)
+				// the menu's galleries: the screenshots' (the others are as it: one under another under it); in the gallery the
+				// menu is reached again (its toggle beside the gallery's close), the tracks' gallery picked there
 				Menu("screenshots");
 				Assert.Equal("SCREENSHOTS_GALLERY_SCREEN", CloudStart.State);
+				Menu("videotracks");
+				Assert.Equal("TRACKS_GALLERY_SCREEN", CloudStart.State);
 			}
 		}
 	}

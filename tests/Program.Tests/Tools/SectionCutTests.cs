@@ -31,7 +31,7 @@ namespace Program.Tests.Tools
 			{
 				var builder = SceneBuilder2.Instance;
 				var camera = aux.UnityHelpers.Camera3d;
-				DemoStart.Click("ui.screens.MainMenu", "sectionCut");
+				LayersTests.Menu("sectionCut");
 				Assert.Equal("SECTION_CUT", CloudStart.State);
 				var cut = aux.Singleton<SectionCut>.Instance;
 				Assert.True(cut.IsActive());
@@ -70,7 +70,11 @@ namespace Program.Tests.Tools
 				Assert.Equal("Office 101", PickedFromAbove(out distance));
 				Assert.Equal(10f, distance, 3);
 
-				// the screen's close (the mouse at it) leaves the section cut
+				// the left panel's toggle (beside the screen's plane / box toggle) opens the menu; the screen's close (the mouse
+				// at it) leaves the section cut
+				LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(ui.screens.LeftPanel.Instance, "minimizeButton"));
+				Assert.False(ui.screens.LeftPanel.Instance.Minimized);
+				Assert.Equal("SECTION_CUT", CloudStart.State);
 				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SectionCutScreen"), "close"));
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
 				Assert.False(cut.IsActive());
