@@ -8,8 +8,8 @@ namespace Program.Tests.Tools
 	// Job 14 through the start with the demo project open in 3D, with the mouse at each element's middle: the left
 	// panel's menu's objects button lists the project's layers in the right panel, a layer's eye button hides its objects,
 	// its opacity button makes them transparent, the window's all buttons do so for all, and its title lists them; the
-	// rooms button lists the project's rooms, one picked there; the screenshots button opens their gallery, and the
-	// menu reached there the tracks' gallery.
+	// rooms button lists the project's rooms, one picked there, its switch hides them; the screenshots button opens
+	// their gallery, and the menu reached there the tracks' gallery.
 	[Collection("PlayerLoop")]
 	public class LayersTests
 	{
@@ -171,7 +171,11 @@ namespace Program.Tests.Tools
 
 				// back to the layers by the items window's button; with the walls hidden, the close closes the panel (the walls
 				// stay hidden)
-				ClickAt(Element(items, "returnToLayerWindowButton"));
+				var back = Element(items, "returnToLayerWindowButton");
+				Input.mousePosition = Program.Tests.Galleries.ScreenshotsTests.At(back);
+				PlayerLoopHost.Run(2);
+				Assert.Same(back, iGUI.iGUIRoot.mouseOverElement);	// the mouse is over it (the rows' holder lay over the window's top)
+				ClickAt(back);
 				Assert.Same(window, RightPanelChild());
 				ClickAt(Element(window, "closeWindowButton"));
 				Assert.True(ui.screens.RightPanel.Instance.Minimized);
@@ -192,6 +196,11 @@ namespace Program.Tests.Tools
 				Assert.False(rooms.HasSelectedItem());
 				ClickAt(Row("layers.RoomsWindow", "item_Office 101").GetComponent<ItemElement>().titleButton);
 				Assert.True(rooms.HasSelectedItem());
+				// the rooms' switch at the window's top (the mouse over it: the rows' holder lay over the top) hides them in the view
+				var toggle = Element(rooms, "toggleRooms");
+				ClickAt(toggle);
+				Assert.Same(toggle, iGUI.iGUIRoot.mouseOverElement);
+				Assert.False(rooms.RoomsOnSceneShouldBeVisible());
 
 				// the menu's galleries: the screenshots' (the others are as it: one under another under it); in the gallery the
 				// menu is reached again (its toggle beside the gallery's close), the tracks' gallery picked there
