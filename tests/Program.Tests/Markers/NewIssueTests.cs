@@ -22,7 +22,10 @@ namespace Program.Tests.Markers
 
 		static void openNewIssue()
 		{
-			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(CloudStart.Instance("ui.screens.MainToolbar"), "addMarker"), "addMarker"));	// the tools' toolbar's new issue
+			// the tools' toolbar's new issue; with the issue tracker open (as a new issue leaves it), the tracker strip's
+			var tracker = CloudStart.Instance("IssueTrackerScreen");
+			var button = (bool)CloudStart.Get(tracker, "Visible") ? CloudStart.Get(CloudStart.Get(tracker, "toolbar"), "addNewMarkerButton") : CloudStart.Get(CloudStart.Instance("ui.screens.MainToolbar"), "addMarker");
+			CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(button, "addMarker"));
 			Assert.True((bool)CloudStart.Get(markupScreen, "Visible"));
 		}
 
