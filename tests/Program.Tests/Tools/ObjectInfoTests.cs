@@ -72,6 +72,18 @@ namespace Program.Tests.Tools
 				Assert.Equal(new[] { "Object Name = Office 101", "Level = Level 1", "Area = 72.96 m2", "Name = Office 101",
 					"Category = Rooms", "Building Name = Demo building", "Address = 1 Example Street" }, rows);
 
+				// a group folds at its expand button, its rows hidden and the next group moved up into their place, and unfolds
+				var buttons = table.scrollview.GetComponentsInChildren<DescriptionGroup>().ToDictionary(g =>
+					((ui.common.ToggleButton)CloudStart.Get(g, "expandButton")).Title, g => (ui.common.ToggleButton)CloudStart.Get(g, "expandButton"));
+				var identity = table.scrollview.GetComponentsInChildren<DecriptionRow>().Where(r => r.GetGroupParent() == buttons["Identity Data"].transform.parent.GetComponent<DescriptionGroup>()).ToArray();
+				float projectAt = buttons["Project"].getAbsoluteRect().y;
+				CloudStart.ClickAt(buttons["Identity Data"]);
+				Assert.Equal(new[] { true, true }, identity.Select(r => r.IsHided()));
+				Assert.Equal(projectAt - 96, buttons["Project"].getAbsoluteRect().y);
+				CloudStart.ClickAt(buttons["Identity Data"]);
+				Assert.Equal(new[] { false, false }, identity.Select(r => r.IsHided()));
+				Assert.Equal(projectAt, buttons["Project"].getAbsoluteRect().y);
+
 				// its header's opacity button makes its layer transparent, the info staying; hidden by the eye, the layer's
 				// opacity is greyed and a click on it changes nothing
 				var header = tip.visibilitySettings;
