@@ -118,10 +118,14 @@ namespace Program.Tests.Sheets
 
 				Action<string> rename = name =>
 				{
+					Func<string, bool[]> shows = row => new[] { Row(row).textName.gameObject.activeSelf, Row(row).inputNameField.gameObject.activeSelf };
 					SheetsImportTests.ClickAt(Row("Sheet A-102").clickAreaBtn);
 					PlayerLoopHost.Run(2);
+					Assert.Equal(new[] { true, false }, shows("Sheet A-102"));	// a row shows its name, not its field
 					SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "renameBtn"));
 					PlayerLoopHost.Run(3);
+					Assert.Equal(new[] { false, true }, shows("Sheet A-102"));	// the renamed one its field in its name's stead
+					Assert.Equal(new[] { true, false }, shows("Sheet A-101"));
 					var field = Row("Sheet A-102").inputNameField;
 					SheetsImportTests.ClickAt(field);
 					for (int i = field.text.Length; i > 0; i--)
