@@ -130,9 +130,7 @@ namespace Program.Tests.Galleries
 				Assert.True(taken.Body.IsLocalExist(vib.Project.ContentSubtype.imgStilStream));
 				Assert.True(taken.Body.IsLocalExist(vib.Project.ContentSubtype.imgThumb));
 
-				DemoStart.Click("ui.screens.LeftPanel", "minimizeButton");	// the left panel opened, its gallery button
-				Assert.False(ui.screens.LeftPanel.Instance.Minimized);
-				DemoStart.Click("ui.screens.MainMenu", "screenshots");
+				LayersTests.Menu("screenshots");	// the left panel opened, its gallery button
 				Assert.Equal("SCREENSHOTS_GALLERY_SCREEN", CloudStart.State);
 				Assert.False(((ui.common.Screen)CloudStart.Instance("ui.screens.gallery.mvc.ScreenShotsScreen")).Minimized);
 				var element = Elements().Single(e => e.Id == taken.UUID);
@@ -158,6 +156,22 @@ namespace Program.Tests.Galleries
 				Export((iGUI.iGUIElement)CloudStart.Get(fullView, "export"), one, one);
 				Assert.Equal(Picture(taken.Body), System.IO.File.ReadAllBytes(one));
 				Assert.Equal(taken.Name, ((ui.common.Element)CloudStart.Get(fullView, "titleElement")).Title);
+				// the left panel's toggle (beside the full view's back) opens the menu and closes it; back goes to the gallery
+				var toggle = (iGUI.iGUIElement)CloudStart.Get(ui.screens.LeftPanel.Instance, "minimizeButton");
+				LayersTests.ClickAt(toggle);
+				Assert.False(ui.screens.LeftPanel.Instance.Minimized);
+				LayersTests.ClickAt(toggle);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(fullView, "backToGallery"));
+				Assert.Equal("SCREENSHOTS_GALLERY_SCREEN", CloudStart.State);
+				// there the menu opened over the tiles: its section cut (over the first tile); there its objects (over the
+				// strip's plane / box toggle) list the layers; its screenshots back to the gallery
+				LayersTests.Menu("sectionCut");
+				Assert.Equal("SECTION_CUT", CloudStart.State);
+				LayersTests.Menu("objects");
+				Assert.Same(CloudStart.Instance("layers.LayersWindow"), CloudStart.Get(CloudStart.Instance("ui.screens.RightPanel"), "Child"));
+				LayersTests.Menu("screenshots");
+				DoubleClick(element);
+				PlayerLoopHost.Run(30);
 
 				// the delete's message box (the mouse at its buttons): Cancel keeps the shot, OK deletes it
 				var box = CloudStart.Instance("MessageBoxWindow");

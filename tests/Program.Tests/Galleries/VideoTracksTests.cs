@@ -33,7 +33,7 @@ namespace Program.Tests.Galleries
 		{
 			using (var start = DemoStart.Open())
 			{
-				DemoStart.Click("ui.screens.MainMenu", "video");
+				LayersTests.Menu("video");
 				Assert.Equal("TRACK_RECORDER_SCREEN", CloudStart.State);
 				ObjectInfoTests.Click(new Vector3(Screen.width / 2, Screen.height / 2, 0), 1);	// a click on the view records nothing
 				Assert.False(TrackingPresenter.Instance.IsRecording);
@@ -54,8 +54,7 @@ namespace Program.Tests.Galleries
 				ClickAt("ui.screens.gallery.mvc.VideoTracksScreen", "closeButton");
 				ClickAt("ui.screens.TrackRecorderScreen", "closeButton");
 				Assert.Equal("SCENE_SCREEN", CloudStart.State);
-				DemoStart.Click("ui.screens.LeftPanel", "minimizeButton");
-				DemoStart.Click("ui.screens.MainMenu", "videotracks");
+				LayersTests.Menu("videotracks");
 				Assert.Equal("TRACKS_GALLERY_SCREEN", CloudStart.State);
 				var gallery = (VideoTracksScreen)CloudStart.Instance("ui.screens.gallery.mvc.VideoTracksScreen");
 				Assert.False(gallery.Minimized);
@@ -97,6 +96,14 @@ namespace Program.Tests.Galleries
 				Assert.Equal("avih", System.Text.Encoding.ASCII.GetString(avi, 24, 4));
 				Assert.Equal(Math.Round(track.body.DurationMS / 40.0), at(48));	// frames
 				Assert.Equal(new[] { 640, 360 }, new[] { at(64), at(68) });
+				// the left panel's toggle (beside the full view's gallery button) opens the menu and closes it; that button goes
+				// to the gallery
+				var toggle = (iGUI.iGUIElement)CloudStart.Get(ui.screens.LeftPanel.Instance, "minimizeButton");
+				LayersTests.ClickAt(toggle);
+				Assert.False(ui.screens.LeftPanel.Instance.Minimized);
+				LayersTests.ClickAt(toggle);
+				ClickAt("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "galleryButton");
+				Assert.Equal("TRACKS_GALLERY_SCREEN", CloudStart.State);
 			}
 		}
 	}

@@ -76,6 +76,13 @@ namespace Program.Tests.Markers
 				var one = Path.Combine(start.ViewerFolder, "one.png");	// the full view's export, the picture shown
 				Export((iGUI.iGUIElement)CloudStart.Get(AttachmentFullViewScreen.Instance, "export"), one, one);
 				Assert.Equal(png, File.ReadAllBytes(one));
+				// the left panel's toggle (beside the full view's back) opens the menu and closes it; back goes to the gallery
+				var toggle = (iGUI.iGUIElement)CloudStart.Get(ui.screens.LeftPanel.Instance, "minimizeButton");
+				LayersTests.ClickAt(toggle);
+				Assert.False(ui.screens.LeftPanel.Instance.Minimized);
+				LayersTests.ClickAt(toggle);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(AttachmentFullViewScreen.Instance, "backToGallery"));
+				Assert.Equal("ATTACHMENTS_GALLERY_SCREEN", CloudStart.State);
 			}
 		}
 	}
