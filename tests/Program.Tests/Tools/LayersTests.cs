@@ -191,6 +191,16 @@ namespace Program.Tests.Tools
 				Menu("rooms");
 				Assert.Same(CloudStart.Instance("layers.RoomsWindow"), RightPanelChild());
 				Assert.Equal(new[] { "item_Meeting 201", "item_Office 101" }, Rows("layers.RoomsWindow"));
+				// the order's box (the mouse at it) folds out its items over the search and rows: by levels, by name again
+				var order = (ui.common.ExpandableComboBox)CloudStart.Get(CloudStart.Instance("layers.RoomsWindow"), "sortingComboBox");
+				ClickAt(order.ToggleButon);
+				Assert.True(order.Expanded);
+				ClickAt(order.Items.Find(2).holder);
+				Assert.False(order.Expanded);
+				Assert.Equal(new[] { "layer_Current", "layer_Level 2", "layer_Level 1" }, Rows("layers.RoomsWindow"));	// the current level and each level
+				ClickAt(order.ToggleButon);
+				ClickAt(order.Items.Find(0).holder);
+				Assert.Equal(new[] { "item_Meeting 201", "item_Office 101" }, Rows("layers.RoomsWindow"));
 				// a room picked in it (its row's title)
 				var rooms = (layers.RoomsWindow)CloudStart.Instance("layers.RoomsWindow");
 				Assert.False(rooms.HasSelectedItem());
