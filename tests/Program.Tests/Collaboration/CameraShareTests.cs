@@ -122,7 +122,7 @@ namespace Program.Tests.Collaboration
 					// bo's main menu: its camera share button counts one user online and opens the users list, with ann's row
 					var menu = CloudStart.Instance("ui.screens.MainMenu");
 					Assert.Equal(1, ((ui.common.ToggleButton)CloudStart.Get(menu, "cameraShare")).CurrentState);
-					CloudStart.Click(CloudStart.Get(menu, "cameraShare"));
+					Program.Tests.Tools.LayersTests.Menu("cameraShare");
 					var rows = (System.Collections.Generic.List<collaboration.CollaborationUserElement2>)CloudStart.Get(CloudStart.Instance("collaboration.CollaborationListOfUsers"), "userElements");
 					var row = Assert.Single(rows);
 					Assert.Equal("Ann", row.textLabel.Value);
@@ -182,7 +182,7 @@ namespace Program.Tests.Collaboration
 
 		static collaboration.CollaborationUserElement2 AnnsRow()
 		{
-			CloudStart.Click(CloudStart.Get(CloudStart.Instance("ui.screens.MainMenu"), "cameraShare"));
+			Program.Tests.Tools.LayersTests.Menu("cameraShare");
 			var rows = (List<collaboration.CollaborationUserElement2>)CloudStart.Get(CloudStart.Instance("collaboration.CollaborationListOfUsers"), "userElements");
 			return rows.SingleOrDefault(r => r.textLabel.Value == "Ann");
 		}

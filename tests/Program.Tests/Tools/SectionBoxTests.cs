@@ -43,7 +43,7 @@ namespace Program.Tests.Tools
 			using (DemoStart.Open(navigationMode: settings.NavigationModeEnum.Revit))
 			{
 				var builder = SceneBuilder2.Instance;
-				DemoStart.Click("ui.screens.MainMenu", "sectionCut");
+				LayersTests.Menu("sectionCut");
 				var toggle = ((Component)CloudStart.Get(CloudStart.Instance("SectionCutScreen"), "togglePlaneCube")).GetComponent<iGUI.iGUIElement>();
 				CloudStart.ClickAt(toggle);	// the plane / box toggle, with the mouse at it
 				var box = aux.Singleton<SectionCube>.Instance;
@@ -77,7 +77,7 @@ namespace Program.Tests.Tools
 			using (DemoStart.Open(navigationMode: settings.NavigationModeEnum.Revit))
 			{
 				var builder = SceneBuilder2.Instance;
-				DemoStart.Click("ui.screens.MainMenu", "sectionCut");
+				LayersTests.Menu("sectionCut");
 				var cutTransform = (Transform)CloudStart.Get(aux.Singleton<SectionCut>.Instance, "cutTransform");
 				var mouse = new Vector3(Screen.width / 2f, Screen.height / 2f - 20, 0);
 				var ray = aux.UnityHelpers.Camera3d.ScreenPointToRay(mouse);
