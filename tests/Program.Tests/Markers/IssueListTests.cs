@@ -19,6 +19,18 @@ namespace Program.Tests.Markers
 			return Program.Tests.Service.ServiceLinkTests.RunUntil(done, 15000);
 		}
 
+		// the project lets any member change any issue (by default the stand-in lets only the author or assignee)
+		static void LetAnyMemberChangeAnyIssue(CloudStart start, string bucket)
+		{
+			start.Cloud.Store.UpdateRecords("marker_permissions", records =>
+			{
+				var r = new LitJson.JsonData();
+				r["project_id"] = bucket;
+				r["permissions"] = LitJson.JsonMapper.ToObject("[" + string.Join(",", Enumerable.Repeat("{\"author\": true, \"assigned\": true, \"user\": true}", 14)) + "]");
+				return records.Add(r);
+			});
+		}
+
 		// an issue the stand-in holds, as marker/add keeps it
 		internal static void Hold(CloudStart start, string bucket, int id, string title, string reporter, params string[] tags)
 		{
@@ -48,13 +60,7 @@ namespace Program.Tests.Markers
 			using (var start = Program.Tests.Tools.DemoStart.Open())
 			{
 				string bucket = "p-school-" + Guid.NewGuid().ToString("N");
-				start.Cloud.Store.UpdateRecords("marker_permissions", records =>	// the project lets any member change any issue
-				{
-					var r = new LitJson.JsonData();
-					r["project_id"] = bucket;
-					r["permissions"] = LitJson.JsonMapper.ToObject("[" + string.Join(",", Enumerable.Repeat("{\"author\": true, \"assigned\": true, \"user\": true}", 14)) + "]");
-					return records.Add(r);
-				});
+				LetAnyMemberChangeAnyIssue(start, bucket);
 				Hold(start, bucket, 1, "Leak in the roof", "ann@example.org", "roof");
 				Hold(start, bucket, 2, "Crack in the wall", "bo@example.org");
 				Assert.True(RunUntil(() => start.Cloud.Notifier.Actors().Any()));
@@ -231,13 +237,7 @@ namespace Program.Tests.Markers
 			using (var start = Program.Tests.Tools.DemoStart.Open())
 			{
 				string bucket = "p-school-" + Guid.NewGuid().ToString("N");
-				start.Cloud.Store.UpdateRecords("marker_permissions", records =>	// the project lets any member change any issue
-				{
-					var r = new LitJson.JsonData();
-					r["project_id"] = bucket;
-					r["permissions"] = LitJson.JsonMapper.ToObject("[" + string.Join(",", Enumerable.Repeat("{\"author\": true, \"assigned\": true, \"user\": true}", 14)) + "]");
-					return records.Add(r);
-				});
+				LetAnyMemberChangeAnyIssue(start, bucket);
 				for (int id = 1; id <= 5; id++)
 					Hold(start, bucket, id, "Issue " + id, "bo@example.org");
 				Assert.True(RunUntil(() => DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.appShare != null));
