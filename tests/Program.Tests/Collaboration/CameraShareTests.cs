@@ -163,7 +163,7 @@ namespace Program.Tests.Collaboration
 				// longer leads
 				Program.Tests.Tools.ObjectInfoTests.Click(new Vector3(Screen.width / 2, Screen.height / 2, 0), 1);
 				Assert.Equal(amazon.lib.Notifier.NetworkUser.CameraShareState.Slave, Client.LocalUser.CameraShare_State);
-				ClickAt(CloudStart.Get(CloudStart.Instance("collaboration.iGUICollaborationUserPanelWindow"), "endSessionButton"));
+				Program.Tests.Tools.LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("collaboration.iGUICollaborationUserPanelWindow"), "endSessionButton"));
 				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Free);
 				Assert.Equal(amazon.lib.Notifier.NetworkUser.CameraShareState.Free, Client.LocalUser.CameraShare_State);
 				Assert.Equal(0, start.Cloud.Notifier.Actors().Single(a => a.Id == annId).Props[2].asInt.val & 8);	// ann's Master flag
@@ -171,13 +171,6 @@ namespace Program.Tests.Collaboration
 				PlayerLoopHost.Run(20);
 				Assert.True(Vector3.Distance(CameraPosition, new Vector3(8, 1.7f, 3)) < 0.05f, CameraPosition.ToString());
 			}
-		}
-
-		// a click with the mouse at an element's place once the panels have stopped sliding (a click then is no click)
-		static void ClickAt(object element)
-		{
-			RunUntil(() => !UnityEngine.Object.FindObjectsOfType<ui.common.Animatable>().Any(a => a.IsInTheProcessOfAnimation));
-			CloudStart.ClickAt((iGUI.iGUIElement)element);
 		}
 
 		static collaboration.CollaborationUserElement2 AnnsRow()
@@ -197,7 +190,7 @@ namespace Program.Tests.Collaboration
 				int bo = ActorId(start, "bo@example.org"), annId = ActorId(start, "ann@example.org");
 				// bo asks the users online to join his camera (the users list's add-all): ann's viewer gets the request
 				var row = AnnsRow();
-				ClickAt(CloudStart.Get(CloudStart.Instance("collaboration.CollaborationListOfUsers"), "AddAll"));
+				Program.Tests.Tools.LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("collaboration.CollaborationListOfUsers"), "AddAll"));
 				RunUntil(() => ann.Event(EventEnum.CameraRequest_Join) != null);
 				Assert.Equal(bo, ann.Event(EventEnum.CameraRequest_Join).actorId.val);
 				Assert.Equal(collaboration.CollaborationUserElement2.StateEnum.IsRequestingToJoin, row.State);
@@ -219,7 +212,7 @@ namespace Program.Tests.Collaboration
 				RunUntil(() => row.State == collaboration.CollaborationUserElement2.StateEnum.HaveSentRequestToSwap);
 				var shown = (List<NotificationModel>)CloudStart.Get(CloudStart.Instance("notifications.NotificationViewer"), "notifications");
 				var request = (CameraShareNotification)shown.Single(n => n.Source.Value == "Ann_Berg_" + aux.UserText.RequestingControl).Source;
-				ClickAt(request.actionElements[(int)CameraShareNotification.StateEnum.HaveSentRequestToSwap]);
+				Program.Tests.Tools.LayersTests.ClickAt((iGUI.iGUIElement)request.actionElements[(int)CameraShareNotification.StateEnum.HaveSentRequestToSwap]);
 				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Slave);
 				Assert.Equal("Ann", Client.LocalUser.CameraShare_Master.FirstName);
 				Assert.Equal(annId, start.Cloud.Notifier.Actors().Single(a => a.Id == bo).Props[3].asInt.val);

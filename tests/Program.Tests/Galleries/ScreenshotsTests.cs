@@ -157,10 +157,7 @@ namespace Program.Tests.Galleries
 				Assert.Equal(Picture(taken.Body), System.IO.File.ReadAllBytes(one));
 				Assert.Equal(taken.Name, ((ui.common.Element)CloudStart.Get(fullView, "titleElement")).Title);
 				// the left panel's toggle (beside the full view's back) opens the menu and closes it; back goes to the gallery
-				var toggle = (iGUI.iGUIElement)CloudStart.Get(ui.screens.LeftPanel.Instance, "minimizeButton");
-				LayersTests.ClickAt(toggle);
-				Assert.False(ui.screens.LeftPanel.Instance.Minimized);
-				LayersTests.ClickAt(toggle);
+				LayersTests.OpenAndCloseTheMenu();
 				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(fullView, "backToGallery"));
 				Assert.Equal("SCREENSHOTS_GALLERY_SCREEN", CloudStart.State);
 				// there the menu opened over the tiles: its section cut (over the first tile); there its objects (over the

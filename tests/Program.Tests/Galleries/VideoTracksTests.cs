@@ -98,10 +98,7 @@ namespace Program.Tests.Galleries
 				Assert.Equal(new[] { 640, 360 }, new[] { at(64), at(68) });
 				// the left panel's toggle (beside the full view's gallery button) opens the menu and closes it; that button goes
 				// to the gallery
-				var toggle = (iGUI.iGUIElement)CloudStart.Get(ui.screens.LeftPanel.Instance, "minimizeButton");
-				LayersTests.ClickAt(toggle);
-				Assert.False(ui.screens.LeftPanel.Instance.Minimized);
-				LayersTests.ClickAt(toggle);
+				LayersTests.OpenAndCloseTheMenu();
 				ClickAt("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "galleryButton");
 				Assert.Equal("TRACKS_GALLERY_SCREEN", CloudStart.State);
 			}

@@ -77,10 +77,7 @@ namespace Program.Tests.Markers
 				Export((iGUI.iGUIElement)CloudStart.Get(AttachmentFullViewScreen.Instance, "export"), one, one);
 				Assert.Equal(png, File.ReadAllBytes(one));
 				// the left panel's toggle (beside the full view's back) opens the menu and closes it; back goes to the gallery
-				var toggle = (iGUI.iGUIElement)CloudStart.Get(ui.screens.LeftPanel.Instance, "minimizeButton");
-				LayersTests.ClickAt(toggle);
-				Assert.False(ui.screens.LeftPanel.Instance.Minimized);
-				LayersTests.ClickAt(toggle);
+				LayersTests.OpenAndCloseTheMenu();
 				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(AttachmentFullViewScreen.Instance, "backToGallery"));
 				Assert.Equal("ATTACHMENTS_GALLERY_SCREEN", CloudStart.State);
 			}

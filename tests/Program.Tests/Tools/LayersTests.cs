@@ -48,6 +48,16 @@ namespace Program.Tests.Tools
 			ClickAt(Element(CloudStart.Instance("ui.screens.MainMenu"), button));
 		}
 
+		// The left panel's toggle (it is minimized) opens the menu and closes it again, with the mouse.
+		internal static void OpenAndCloseTheMenu()
+		{
+			var toggle = Element(ui.screens.LeftPanel.Instance, "minimizeButton");
+			ClickAt(toggle);
+			Assert.False(ui.screens.LeftPanel.Instance.Minimized);
+			ClickAt(toggle);
+			Assert.True(ui.screens.LeftPanel.Instance.Minimized);
+		}
+
 		static layers.LayerElement Layer(string name)
 		{
 			return Row("layers.LayersWindow", name).GetComponent<layers.LayerElement>();

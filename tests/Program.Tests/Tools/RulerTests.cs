@@ -39,11 +39,7 @@ namespace Program.Tests.Tools
 				Assert.Equal(settings.UnitsEnum.Meters, current.Units);
 				Assert.False(units.Expanded);
 				// the left panel's toggle (beside the units' box) opens the menu and closes it
-				var toggle = (iGUI.iGUIElement)CloudStart.Get(ui.screens.LeftPanel.Instance, "minimizeButton");
-				LayersTests.ClickAt(toggle);
-				Assert.False(ui.screens.LeftPanel.Instance.Minimized);
-				LayersTests.ClickAt(toggle);
-				Assert.True(ui.screens.LeftPanel.Instance.Minimized);
+				LayersTests.OpenAndCloseTheMenu();
 				// millimeters picked in the settings window's units box (opened by the top toolbar's preferences), the window
 				// closed: the ruler's box shows them
 				var window = CloudStart.Instance("ui.screens.SettingsWindow");
