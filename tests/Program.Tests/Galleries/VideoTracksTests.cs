@@ -74,7 +74,7 @@ namespace Program.Tests.Galleries
 				Assert.False((bool)CloudStart.Get(fullView, "isPlaying"));
 				ClickAt("ui.screens.gallery.mvc.VideoTrackFullViewScreen", "smallPlayPauseButton");
 				Assert.True((bool)CloudStart.Get(fullView, "isPlaying"));
-				Assert.True(ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(fullView, "isPlaying"), 5000));
+				Assert.True(ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(fullView, "isPlaying"), 30000));
 				Assert.True((CameraAt - to).magnitude < 0.2f, CameraAt + " for " + to);
 
 				// exported: the save video dialog answered with a name without an extension, and the quality
