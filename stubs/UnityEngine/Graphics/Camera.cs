@@ -193,28 +193,19 @@ namespace UnityEngine
 		public string name { get; set; }
 		public bool isFrontFacing { get; set; }
 	}
-	// No camera device here: devices is empty and Play leaves isPlaying false.
+	// A camera is a picture file on this machine: the environment variable WEBCAMTEXTURE_DEVICES names them as
+	// "name=picture file" pairs separated by '|' (no camera without it). Play takes the picture as the texture's frame.
 	public sealed class WebCamTexture : Texture
 	{
-		public static WebCamDevice[] devices { get { return new WebCamDevice[0]; } }
-		public string deviceName { get; set; } = "";
-		public float requestedFPS { get; set; }
-		public int requestedWidth { get; set; }
-		public int requestedHeight { get; set; }
-		public bool isPlaying { get; private set; }
-		public bool didUpdateThisFrame { get { return false; } }
-		public int videoRotationAngle { get { return 0; } }
-		public bool videoVerticallyMirrored { get { return false; } }
-		public WebCamTexture() { }
+		static string[][] cameras { get { return (Environment.GetEnvironmentVariable("WEBCAMTEXTURE_DEVICES") ?? "").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).Select(c => c.Split(new[] { '=' }, 2)).ToArray(); } }
+		public static WebCamDevice[] devices { get { return cameras.Select(c => new WebCamDevice { name = c[0] }).ToArray(); } }
+		readonly string deviceName;
+		readonly Texture2D frame = new Texture2D(0, 0);
 		public WebCamTexture(string deviceName) { this.deviceName = deviceName; }
-		public WebCamTexture(int requestedWidth, int requestedHeight) { this.requestedWidth = requestedWidth; this.requestedHeight = requestedHeight; }
-		public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight) : this(requestedWidth, requestedHeight) { this.deviceName = deviceName; }
-		public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight, int requestedFPS) : this(deviceName, requestedWidth, requestedHeight) { this.requestedFPS = requestedFPS; }
-		public void Play() { isPlaying = devices.Any(d => d.name == deviceName); }
-		public void Pause() { isPlaying = false; }
-		public void Stop() { isPlaying = false; }
-		public Color32[] GetPixels32() { return new Color32[width * height]; }
-		public Color[] GetPixels() { return new Color[width * height]; }
+		public void Play() { frame.LoadImage(System.IO.File.ReadAllBytes(cameras.First(c => c[0] == deviceName)[1])); width = frame.width; height = frame.height; }
+		public void Pause() { }	// (the frame taken stays)
+		public void Stop() { }
+		public Color[] GetPixels() { return frame.GetPixels(); }
 	}
 }
 
