@@ -192,6 +192,50 @@ namespace Program.Tests.Markers
 			}
 		}
 
+		// with two pictures named as two cameras (WEBCAMTEXTURE_DEVICES), the new issue's photo opens the camera window on
+		// the first; the next camera, take, retake, take and apply make the second picture the issue's, which the cloud holds
+		[Fact]
+		public void APhotoTakenThroughTheCameraWindowIsTheNewIssuesPicture()
+		{
+			var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+			System.IO.Directory.CreateDirectory(folder);
+			var pictures = new[] { "front", "back" }.Select((name, i) =>
+			{
+				var picture = new Texture2D(64, 48);
+				picture.SetPixels32(Enumerable.Range(0, 64 * 48).Select(p => new Color32((byte)(p % 64 * 4), (byte)(p / 64 * 5), (byte)(i * 255), 255)).ToArray());
+				System.IO.File.WriteAllBytes(System.IO.Path.Combine(folder, name + ".png"), picture.EncodeToPNG());
+				return picture;
+			}).ToArray();
+			Environment.SetEnvironmentVariable("WEBCAMTEXTURE_DEVICES", "front=" + folder + "/front.png|back=" + folder + "/back.png");
+			var start = Program.Tests.Collaboration.ShareStart.Open();
+			try
+			{
+				openNewIssue();
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(markupScreen, "photoButton"));
+				var window = CloudStart.Instance("WebCameraPhotoTaker");
+				Assert.Equal("front", ((ui.common.Element)CloudStart.Get(window, "cameraName")).Title);
+				foreach (var button in new[] { "nextCameraBtn", "takeBtn", "retakeBtn", "takeBtn", "applyBtn" })
+				{
+					Assert.True(((iGUI.iGUIElement)CloudStart.Get(window, "container")).enabled);
+					CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(window, button));
+				}
+				Assert.False(((iGUI.iGUIElement)CloudStart.Get(window, "container")).enabled);
+				Assert.Equal("back", ((ui.common.Element)CloudStart.Get(window, "cameraName")).Title);
+				enterTitleAndPressDone("Crack over the door");
+				var issue = aux.Singleton<GUIMarkers>.Instance.markersList.GetList().Single();
+				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => issue.markerComponent.data.Id > 0, 15000));
+				var held = start.Cloud.Store.ReadRecords("markers").Cast<LitJson.JsonData>().Single(r => (string)r["uuid"] == issue.markerComponent.data.GUID.ToString());
+				var preview = new Texture2D(2, 2);
+				Assert.True(preview.LoadImage(System.IO.File.ReadAllBytes(System.IO.Path.Combine(start.Cloud.Store.Folder, (string)held["preview_file"]))));
+				Assert.Equal(pictures[1].GetPixels32(), preview.GetPixels32());
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("WEBCAMTEXTURE_DEVICES", null);
+				Program.Tests.Collaboration.ShareStart.Quit(start);
+			}
+		}
+
 		[Fact]
 		public void ARectangleDrawnWithTheMarkupToolbarIsRenderedAndKeptWithTheIssue()
 		{
