@@ -184,6 +184,29 @@ namespace Program.Tests.ProjectSettings
 					Assert.Equal("Harbour office, east wing", held.Title);
 			}
 		}
+		// The project menu's save as on a local project: its box offers "<title> - <copy suffix>"; a name typed and its
+		// confirm copy the project into the working folder, and the copy opens under that name.
+		[Fact]
+		public void ALocalProjectSavedAsATypedNameOpensItsCopy()
+		{
+			using (var start = new CloudStart())
+			{
+				OpenLocalProject(start, "Depot");
+				var toolbar = CloudStart.Instance("SuperTopToolbar");
+				CloudStart.ClickAt(Field<ui.common.ExpandableComboBox>(toolbar, "projectMenuComboBox").ToggleButon);
+				CloudStart.ClickAt(Field<iGUI.iGUIElement>(toolbar, "projectMenuSaveAsElement"));
+				var box = CloudStart.Instance("ProjectSaveAsMessage");
+				var name = Field<ui.text.TextControl>(box, "textField");
+				Assert.Equal("Depot - " + aux.UserText.copySuffix, name.Value);
+				CloudStart.Type(name, "Depot annex");
+				CloudStart.ClickAt(Field<iGUI.iGUIElement>(box, "confirm"));
+
+				Assert.True(ServiceLinkTests.RunUntil(() => Loaded != null && Loaded.Title == "Depot annex"));
+				Assert.Equal(System.IO.Path.Combine(start.ViewerFolder, "Persistent", "P_Depot_01.vimproj"), Loaded.ProjectPath);
+				Assert.Empty(exceptions);
+			}
+		}
+
 		// The demo project's scene in the Windows player with no editor installed (no location recorded): the edit-project
 		// menu offers what the viewer edits itself, the properties; the scenes and scheduler, lighting and materials and
 		// visuals items need the editor (RevisionControl.IsEditorAvalable) and are greyed.
