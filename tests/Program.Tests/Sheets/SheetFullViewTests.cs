@@ -19,9 +19,9 @@ namespace Program.Tests.Sheets
 		[Fact]
 		public void AnImportedSheetOpensInFullViewFromItsRow()
 		{
-			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			SheetsImportTests.ImportFromTheStart(SheetsImportTests.MakePdf, data =>
 			{
-				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done"));
 				PlayerLoopHost.Run(10);
 				SheetsImportTests.ClickAt(Row("Sheet A-102").clickAreaBtn, 2);
 				Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "isLoadingSheet"), 5000);
@@ -43,10 +43,10 @@ namespace Program.Tests.Sheets
 		[Fact]
 		public void ASelectedSheetIsExportedToAPictureInTheFolderChosen()
 		{
-			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			SheetsImportTests.ImportFromTheStart(SheetsImportTests.MakePdf, data =>
 			{
 				var gallery = SheetsImportTests.Instance("DocumentsGallery");
-				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done"));
 				PlayerLoopHost.Run(10);
 				var import = (UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "importSheets");
 				var selectMode = (UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "selectModeBtn");
@@ -95,10 +95,10 @@ namespace Program.Tests.Sheets
 		[Fact]
 		public void TheFilterTypedListsTheSheetsThatMatchAndAReturnEndsARename()
 		{
-			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			SheetsImportTests.ImportFromTheStart(SheetsImportTests.MakePdf, data =>
 			{
 				var gallery = SheetsImportTests.Instance("DocumentsGallery");
-				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done"));
 				PlayerLoopHost.Run(10);
 				Func<string[]> listed = () =>
 				{
@@ -147,10 +147,10 @@ namespace Program.Tests.Sheets
 		[Fact]
 		public void APickedSheetsRevisionsAreListed()
 		{
-			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			SheetsImportTests.ImportFromTheStart(SheetsImportTests.MakePdf, data =>
 			{
 				var gallery = SheetsImportTests.Instance("DocumentsGallery");
-				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done"));
 				PlayerLoopHost.Run(10);
 				SheetsImportTests.ClickAt(Row("Sheet A-101").clickAreaBtn);
 				PlayerLoopHost.Run(5);

@@ -19,9 +19,9 @@ namespace Program.Tests.Sheets
 		[Fact]
 		public void AnIssueMadeOnASheetIsShownOnItInFullView()
 		{
-			SheetsImportTests.ImportFromTheStart(true, SheetsImportTests.MakePdf, data =>
+			SheetsImportTests.ImportFromTheStart(SheetsImportTests.MakePdf, data =>
 			{
-				((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done")).onClick.Invoke();
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done"));
 				PlayerLoopHost.Run(10);
 				Object.FindObjectsOfType<DocumentFileItemView>().First(r => r.textName.text == "Sheet A-102").doubleClickBtn.onDoubleClick.Invoke();
 				var fullView = CloudStart.Instance("SheetFullViewScreen");

@@ -40,12 +40,6 @@ namespace Program.Tests.Sheets
 			throw new MissingMemberException(target.GetType().Name, name);
 		}
 
-		// A click on a Unity UI button (a greyed one does nothing).
-		internal static void Click(UnityEngine.UI.Button button)
-		{
-			button.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
-		}
-
 		// A click (clicks 2: a double click) with the mouse at a Unity UI element's place (its middle, where its screen canvas shows it).
 		internal static void ClickAt(UnityEngine.Component element, int clicks = 1)
 		{
@@ -73,9 +67,9 @@ namespace Program.Tests.Sheets
 		}
 
 		// The README's start (the cloud and service stand-ins, then the viewer): logs in, opens a local project from the
-		// projects gallery (when asked), goes to the sheets (the toolbar's 2D button), answers the next file dialog with
-		// the file, presses the gallery's import button and runs the frames the import takes.
-		internal static void ImportFromTheStart(bool openProject, Func<string, string> makeFile, Action<string> check)
+		// projects gallery, goes to the sheets (the toolbar's 2D button), answers the next file dialog with the file,
+		// clicks at the gallery's import button and runs the frames the import takes.
+		internal static void ImportFromTheStart(Func<string, string> makeFile, Action<string> check)
 		{
 			using (var start = new CloudStart())
 			{
@@ -84,31 +78,27 @@ namespace Program.Tests.Sheets
 				Program.Tests.Service.GalleryTests.MakeLocalProject(start, name);
 				start.StartViewer();
 				CloudStart.LogIn("bo@example.org", "secret");
-				if (openProject)
+				// opening waits on the local service's link: fail here, not hang, if an earlier start in this
+				// process ended it (ServiceClient.End at quit: a new process would start a new one)
+				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => DorviLin.ServiceClient.Singleton.IsConnected, 5000),
+					"the viewer is not linked to the local service");
+				Program.Tests.Service.ServiceLinkTests.RunUntil(() => Program.Tests.Service.GalleryTests.Elements().Any(e => e.Title == name), 5000);
+				Program.Tests.Service.GalleryTests.Elements().First(e => e.Title == name).Action();
+				for (int frame = 0; frame < 300 && CloudStart.State != "SCENE_SCREEN"; frame++)
 				{
-					// opening waits on the local service's link: fail here, not hang, if an earlier start in this
-					// process ended it (ServiceClient.End at quit: a new process would start a new one)
-					Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => DorviLin.ServiceClient.Singleton.IsConnected, 5000),
-						"the viewer is not linked to the local service");
-					Program.Tests.Service.ServiceLinkTests.RunUntil(() => Program.Tests.Service.GalleryTests.Elements().Any(e => e.Title == name), 5000);
-					Program.Tests.Service.GalleryTests.Elements().First(e => e.Title == name).Action();
-					for (int frame = 0; frame < 300 && CloudStart.State != "SCENE_SCREEN"; frame++)
-					{
-						PlayerLoopHost.Step();
-						System.Threading.Thread.Sleep(10);
-					}
-					CloudStart.Click(CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "mode2d"));
-					Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
+					PlayerLoopHost.Step();
+					System.Threading.Thread.Sleep(10);
 				}
+				CloudStart.Click(CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "mode2d"));
+				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
 
 				var answers = Path.Combine(start.ViewerFolder, "dialog-answers.txt");
 				File.WriteAllText(answers, makeFile(start.ViewerFolder) + "\n");
 				Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
 				try
 				{
-					Click((UnityEngine.UI.Button)Member(Instance("DocumentsGallery"), "importSheets"));
-					// the frames until the progress screen leaves (with no project open the toolbar goes back to the
-					// projects gallery a frame later)
+					ClickAt((UnityEngine.UI.Button)Member(Instance("DocumentsGallery"), "importSheets"));
+					// the frames until the progress screen leaves
 					PlayerLoopHost.Step();
 					for (int frame = 0; frame < 30 && CloudStart.State == "PROGRESS_SCREEN"; frame++)
 						PlayerLoopHost.Step();
@@ -121,10 +111,14 @@ namespace Program.Tests.Sheets
 			}
 		}
 
+		// A row's name edited (its edit, its name field typed into, its confirm) and done, all at their places: no exception.
 		[Fact]
 		public void APdfOfTwoPagesGivesTwoSheetsToImportWithPreviewsRenderedFromIt()
 		{
-			ImportFromTheStart(true, MakePdf, data =>
+			var exceptions = new System.Collections.Generic.List<string>();
+			Application.LogCallback onLog = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
+			Application.logMessageReceived += onLog;
+			ImportFromTheStart(MakePdf, data =>
 			{
 				Assert.Equal("SHEETS_IMPORT_SCREEN", CloudStart.State);
 				var items = ((IEnumerable)Member(Instance("SheetsImport"), "items")).Cast<object>().ToList();
@@ -141,18 +135,32 @@ namespace Program.Tests.Sheets
 					Assert.Contains(pixels, p => p.r == 255 && p.g == 255 && p.b == 255);
 				}
 
+				// the second row renamed: its edit shows its name field in its name's stead, the name typed, its confirm
+				var row = ((SheetImportElementModel)items[1]).View;
+				ClickAt((UnityEngine.UI.Button)Member(row, "startEditBtn"));
+				var field = (UnityEngine.UI.InputField)Member(row, "nameInputField");
+				Assert.False(((UnityEngine.UI.Text)Member(row, "nameText")).gameObject.activeSelf);
+				ClickAt(field);
+				for (int i = field.text.Length; i > 0; i--)
+					CloudStart.Press(KeyCode.Backspace);
+				Input.HostType("Ground floor");
+				ClickAt((UnityEngine.UI.Button)Member(row, "confirmEditBtn"));
+				Assert.Equal("Ground floor", ((UnityEngine.UI.Text)Member(row, "nameText")).text);
+
 				// Done: the project holds two sheets, each a page of the PDF, and the gallery lists them
-				((UnityEngine.UI.Button)Member(Instance("SheetsImport"), "Done")).onClick.Invoke();
+				ClickAt((UnityEngine.UI.Button)Member(Instance("SheetsImport"), "Done"));
 				PlayerLoopHost.Run(10);
 				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
 				var sheets = ProjectOpener.Instance.LoadedProject.Prj4_GetListSheets().OrderBy(sheet => sheet.PageNumber).ToList();
-				Assert.Equal(new[] { "Sheet A-101", "Sheet A-102" }, sheets.Select(sheet => sheet.Name).ToArray());
+				Assert.Equal(new[] { "Sheet A-101", "Ground floor" }, sheets.Select(sheet => sheet.Name).ToArray());
 				Assert.Equal(new[] { 0, 1 }, sheets.Select(sheet => sheet.PageNumber).ToArray());
 				Assert.True(File.Exists(sheets[1].Body.FullLocalPath(vib.Project.ContentSubtype.RASTER)));
 				var listed = new System.Collections.Generic.List<string>();
 				((DocumentNode)Member(Instance("DocumentsGallery"), "tree")).RunAction(node => { if (node.isFile) listed.Add(node.name); });
-				Assert.Equal(new[] { "Sheet A-101", "Sheet A-102" }, listed.OrderBy(n => n).ToArray());
+				Assert.Equal(new[] { "Ground floor", "Sheet A-101" }, listed.OrderBy(n => n).ToArray());
 			});
+			Application.logMessageReceived -= onLog;
+			Assert.Empty(exceptions);
 		}
 
 		[Fact]
@@ -163,7 +171,7 @@ namespace Program.Tests.Sheets
 			Application.logMessageReceived += onLog;
 			try
 			{
-				ImportFromTheStart(false, data =>
+				ImportFromTheStart(data =>
 				{
 					var path = Path.Combine(data, "notes.pdf");
 					File.WriteAllText(path, "not a PDF");
