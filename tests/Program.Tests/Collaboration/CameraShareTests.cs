@@ -217,11 +217,25 @@ namespace Program.Tests.Collaboration
 				Assert.Equal("Ann", Client.LocalUser.CameraShare_Master.FirstName);
 				Assert.Equal(annId, start.Cloud.Notifier.Actors().Single(a => a.Id == bo).Props[3].asInt.val);
 
-				// ann, now the leader, ends the session (op 4 MasterBreak): bo is free
+				// ann, now the leader, ends the session (op 4 MasterBreak): bo is free, his panel's strip slides down
+				bool minimized = false;
+				((ui.screens.BottomPanel)CloudStart.Instance("ui.screens.BottomPanel")).AnimationFinished += m => minimized = m;
 				ann.Op(OperationEnum.CameraShare, new Dictionary<int, Obj> { { (int)ArgId.CameraShareCommand, new Obj((int)CameraShareCommandEnum.MasterBreak) },
 					{ (int)ArgId.CameraShareMaster, new Obj(annId) }, { (int)ArgId.CameraShareSlave, new Obj(annId) } });
+				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Free && minimized);
+				Assert.Equal(amazon.lib.Notifier.NetworkUser.CameraShareState.Free, Client.LocalUser.CameraShare_State);
+
+				// she joins bo again: he leads (his panel comes up in the strip above the tools' toolbar), and ends the session at
+				// his panel's end session (op 4 MasterBreak): both are free, she follows no one
+				ann.Op(OperationEnum.CameraShare, new Dictionary<int, Obj> { { (int)ArgId.CameraShareCommand, new Obj((int)CameraShareCommandEnum.Join) },
+					{ (int)ArgId.CameraShareMaster, new Obj(bo) }, { (int)ArgId.CameraShareSlave, new Obj(annId) } });
+				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Master && !minimized);
+				Assert.Equal(bo, start.Cloud.Notifier.Actors().Single(a => a.Id == annId).Props[3].asInt.val);
+				Program.Tests.Tools.LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("collaboration.iGUICollaborationAdminPanelWindow"), "endSessionButton"));
 				RunUntil(() => Client.LocalUser.CameraShare_State == amazon.lib.Notifier.NetworkUser.CameraShareState.Free);
 				Assert.Equal(amazon.lib.Notifier.NetworkUser.CameraShareState.Free, Client.LocalUser.CameraShare_State);
+				Assert.Equal(0, start.Cloud.Notifier.Actors().Single(a => a.Id == annId).Props[3].asInt.val);	// ann's MasterCameraActorID
+				Assert.Equal(0, start.Cloud.Notifier.Actors().Single(a => a.Id == bo).Props[2].asInt.val & 8);	// bo's Master flag
 			}
 		}
 
