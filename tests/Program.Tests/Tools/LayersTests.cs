@@ -201,15 +201,23 @@ namespace Program.Tests.Tools
 				Menu("rooms");
 				Assert.Same(CloudStart.Instance("layers.RoomsWindow"), RightPanelChild());
 				Assert.Equal(new[] { "item_Meeting 201", "item_Office 101" }, Rows("layers.RoomsWindow"));
-				// the order's box (the mouse at it) folds out its items over the search and rows: by levels, by name again
+				// the order's box (the mouse at it), titled with its choice, folds out its items, each titled, over the search and
+				// rows: by levels, by number, by name again
 				var order = (ui.common.ExpandableComboBox)CloudStart.Get(CloudStart.Instance("layers.RoomsWindow"), "sortingComboBox");
+				Assert.Equal("Name", order.ToggleButon.Title);
 				ClickAt(order.ToggleButon);
 				Assert.True(order.Expanded);
+				Assert.Equal(new[] { "Name", "Number", "Levels" }, new[] { 0, 1, 2 }.Select(i => order.Items.Find(i).Title));
 				ClickAt(order.Items.Find(2).holder);
 				Assert.False(order.Expanded);
+				Assert.Equal("Levels", order.ToggleButon.Title);
 				Assert.Equal(new[] { "layer_Current", "layer_Level 2", "layer_Level 1" }, Rows("layers.RoomsWindow"));	// the current level and each level
 				ClickAt(order.ToggleButon);
+				ClickAt(order.Items.Find(1).holder);
+				Assert.Equal("Number", order.ToggleButon.Title);	// (the demo's rooms have no number: their order stays)
+				ClickAt(order.ToggleButon);
 				ClickAt(order.Items.Find(0).holder);
+				Assert.Equal("Name", order.ToggleButon.Title);
 				Assert.Equal(new[] { "item_Meeting 201", "item_Office 101" }, Rows("layers.RoomsWindow"));
 				// a room picked in it (its row's title)
 				var rooms = (layers.RoomsWindow)CloudStart.Instance("layers.RoomsWindow");
