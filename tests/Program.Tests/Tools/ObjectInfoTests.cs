@@ -85,7 +85,7 @@ namespace Program.Tests.Tools
 				Assert.Equal(projectAt, buttons["Project"].getAbsoluteRect().y);
 
 				// its header's opacity button makes its layer transparent, the info staying; hidden by the eye, the layer's
-				// opacity is greyed and a click on it changes nothing
+				// opacity is greyed and a click on it changes nothing (the list, below the header, folds no group)
 				var header = tip.visibilitySettings;
 				CloudStart.ClickAt(header.opacityButton);
 				Assert.True(tip.descriptionPanel.enabled);
@@ -94,6 +94,7 @@ namespace Program.Tests.Tools
 				Assert.False(header.Model.Visible);
 				CloudStart.ClickAt(header.opacityButton);
 				Assert.False(header.Model.Opaque);
+				Assert.DoesNotContain(table.scrollview.GetComponentsInChildren<DecriptionRow>(), r => r.IsHided());
 				CloudStart.ClickAt(header.visibilityButton);
 				Assert.True(header.Model.Visible);
 
