@@ -209,9 +209,9 @@ namespace Program.Tests.ProjectSettings
 
 		// The demo project's scene in the Windows player with no editor installed (no location recorded): the edit-project
 		// menu offers what the viewer edits itself, the properties; the scenes and scheduler, lighting and materials and
-		// visuals items need the editor (RevisionControl.IsEditorAvalable) and are greyed.
+		// visuals items need the editor (RevisionControl.IsEditorAvalable) and are hidden (EditProjectMenuController.Initialize).
 		[Fact]
-		public void WithoutTheEditorTheMenusEditorItemsAreGreyedAndThePropertiesOffered()
+		public void WithoutTheEditorTheMenusEditorItemsAreHiddenAndThePropertiesOffered()
 		{
 			InstallEditor(null);
 			using (var start = Program.Tests.Tools.DemoStart.Open(RuntimePlatform.WindowsPlayer))
