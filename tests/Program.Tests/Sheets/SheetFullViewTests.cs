@@ -143,7 +143,7 @@ namespace Program.Tests.Sheets
 		}
 
 		// Job 25's revisions: a sheet picked in the gallery, its preview's revisions button lists the project revisions
-		// that brought its drawing (the import's).
+		// that brought its drawing (the import's); the revisions' back returns to the gallery (both by the mouse).
 		[Fact]
 		public void APickedSheetsRevisionsAreListed()
 		{
@@ -155,7 +155,7 @@ namespace Program.Tests.Sheets
 				SheetsImportTests.ClickAt(Row("Sheet A-101").clickAreaBtn);
 				PlayerLoopHost.Run(5);
 				var preview = SheetsImportTests.Member(SheetsImportTests.Member(gallery, "rightPanel"), "documentPanel");
-				((UnityEngine.UI.Button)SheetsImportTests.Member(preview, "revisionsButton")).onClick.Invoke();
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(preview, "revisionsButton"));
 				PlayerLoopHost.Run(5);
 
 				Assert.Equal("DOCUMENT_REVISIONS_SCREEN", CloudStart.State);
@@ -165,6 +165,10 @@ namespace Program.Tests.Sheets
 				Assert.Equal(sheet.Revisions().Select(r => r.id), items.Select(i => i.revision.id));
 				Assert.NotEmpty(items);
 				Assert.Contains("Sheet A-101", ((UnityEngine.UI.Text)SheetsImportTests.Member(revisions, "docRevisionText")).text);
+				// its back returns to the gallery
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(revisions, "back"));
+				PlayerLoopHost.Run(5);
+				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
 			});
 		}
 	}
