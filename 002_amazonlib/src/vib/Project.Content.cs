@@ -130,7 +130,7 @@ namespace vib
 			public int GetIndexBySubtype(ContentSubtype subtype)
 			{
 				int i = Array.IndexOf(subtypes, subtype);
-				return i >= 0 ? i : (subtype == ContentSubtype._ ? 0 : -1);
+				return i >= 0 ? i : (subtype == ContentSubtype._ || subtype == ContentSubtype.VDF ? 0 : -1);	// VDF: a sheet's drawing, its first file (the revision preview asks so)
 			}
 
 			public string LocalPath(ContentSubtype subtype = ContentSubtype._) { return LocalPathByIndex(GetIndexBySubtype(subtype)); }

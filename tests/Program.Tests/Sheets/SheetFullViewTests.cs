@@ -143,7 +143,7 @@ namespace Program.Tests.Sheets
 		}
 
 		// Job 25's revisions: a sheet picked in the gallery, its preview's revisions button lists the project revisions
-		// that brought its drawing (the import's); the revisions' back returns to the gallery (both by the mouse).
+		// that brought its drawing (the import's), view draws the picked one's page; back returns to the gallery (by the mouse).
 		[Fact]
 		public void APickedSheetsRevisionsAreListed()
 		{
@@ -165,7 +165,15 @@ namespace Program.Tests.Sheets
 				Assert.Equal(sheet.Revisions().Select(r => r.id), items.Select(i => i.revision.id));
 				Assert.NotEmpty(items);
 				Assert.Contains("Sheet A-101", ((UnityEngine.UI.Text)SheetsImportTests.Member(revisions, "docRevisionText")).text);
-				// its back returns to the gallery
+				// view shows the picked revision's page drawn (dark on white); the preview's back, then the revisions' back
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(revisions, "view"));
+				var revisionPreview = SheetsImportTests.Member(revisions, "previewScreen");
+				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(revisionPreview, "isLoadingSheet"), 5000));
+				PlayerLoopHost.Run(5);
+				var pixels = ((Texture2D)((ui.common.Element)CloudStart.Get(CloudStart.Get(revisionPreview, "pdvfView"), "img")).Image).GetPixels32();
+				Assert.Contains(pixels, p => p.r < 100 && p.g < 100 && p.b < 100);
+				Assert.Contains(pixels, p => p.r == 255 && p.g == 255 && p.b == 255);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(revisionPreview, "back"));
 				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(revisions, "back"));
 				PlayerLoopHost.Run(5);
 				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
