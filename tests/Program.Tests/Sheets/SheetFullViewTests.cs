@@ -32,9 +32,7 @@ namespace Program.Tests.Sheets
 				PlayerLoopHost.Run(5);
 				var view = CloudStart.Get(fullView, "pdvfView");
 				var picture = (Texture2D)((ui.common.Element)CloudStart.Get(view, "img")).Image;
-				var pixels = picture.GetPixels32();
-				Assert.Contains(pixels, p => p.r < 100 && p.g < 100 && p.b < 100);
-				Assert.Contains(pixels, p => p.r == 255 && p.g == 255 && p.b == 255);
+				SheetsImportTests.AssertPageDrawn(picture);
 			});
 		}
 
@@ -170,9 +168,7 @@ namespace Program.Tests.Sheets
 				var revisionPreview = SheetsImportTests.Member(revisions, "previewScreen");
 				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(revisionPreview, "isLoadingSheet"), 5000));
 				PlayerLoopHost.Run(5);
-				var pixels = ((Texture2D)((ui.common.Element)CloudStart.Get(CloudStart.Get(revisionPreview, "pdvfView"), "img")).Image).GetPixels32();
-				Assert.Contains(pixels, p => p.r < 100 && p.g < 100 && p.b < 100);
-				Assert.Contains(pixels, p => p.r == 255 && p.g == 255 && p.b == 255);
+				SheetsImportTests.AssertPageDrawn((Texture2D)((ui.common.Element)CloudStart.Get(CloudStart.Get(revisionPreview, "pdvfView"), "img")).Image);
 				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(revisionPreview, "back"));
 				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(revisions, "back"));
 				PlayerLoopHost.Run(5);

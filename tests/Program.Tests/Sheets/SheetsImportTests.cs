@@ -40,6 +40,14 @@ namespace Program.Tests.Sheets
 			throw new MissingMemberException(target.GetType().Name, name);
 		}
 
+		// A page drawn into a picture: its frame and title dark on white.
+		internal static void AssertPageDrawn(Texture2D picture)
+		{
+			var pixels = picture.GetPixels32();
+			Assert.Contains(pixels, p => p.r < 100 && p.g < 100 && p.b < 100);
+			Assert.Contains(pixels, p => p.r == 255 && p.g == 255 && p.b == 255);
+		}
+
 		// A click (clicks 2: a double click) with the mouse at a Unity UI element's place (its middle, where its screen canvas shows it).
 		internal static void ClickAt(UnityEngine.Component element, int clicks = 1)
 		{
@@ -130,9 +138,7 @@ namespace Program.Tests.Sheets
 					var preview = new Texture2D(2, 2);
 					Assert.True(preview.LoadImage(File.ReadAllBytes((string)Member(item, "thumbPath"))));
 					Assert.True(preview.width > preview.height);
-					var pixels = preview.GetPixels32();
-					Assert.Contains(pixels, p => p.r < 100 && p.g < 100 && p.b < 100);
-					Assert.Contains(pixels, p => p.r == 255 && p.g == 255 && p.b == 255);
+					AssertPageDrawn(preview);
 				}
 
 				// the second row renamed: its edit shows its name field in its name's stead, the name typed, its confirm
