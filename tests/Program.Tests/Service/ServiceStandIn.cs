@@ -48,6 +48,12 @@ namespace Program.Tests.Service
 				throw new InvalidOperationException("the service stand-in did not start:\n" + string.Join("\n", Output));
 		}
 
+		/// <summary>Whether the service stopped (as a job asks it to) within the time.</summary>
+		public bool Stopped(int timeoutMs)
+		{
+			return process.WaitForExit(timeoutMs);
+		}
+
 		void line(string text)
 		{
 			if (text == null)

@@ -89,6 +89,7 @@ namespace Program.Tests.Settings
 				Assert.Equal(target, vib.Utils.GlobalConfig.WorkingFolder);
 				Assert.Equal("a project's file", File.ReadAllText(Path.Combine(target, "kept.txt")));
 
+				Assert.True(service.Stopped(30000));	// as it was told (under load after the quit): the next start starts one
 				vib.Utils.GlobalConfig.WorkingFolder = null;	// the next start (a new process) reads it from the config
 				NewProcess();
 				Start(data, 10, RuntimePlatform.WindowsPlayer);
