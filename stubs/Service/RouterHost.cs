@@ -22,6 +22,7 @@ namespace DorviLin.Service
 
 		readonly string name;
 		readonly Dictionary<byte, Peer> peers = new Dictionary<byte, Peer>();
+		readonly object joining = new object();
 		byte lastId;
 
 		public RouterHost(string name)
@@ -145,26 +146,31 @@ namespace DorviLin.Service
 			}
 		}
 
+		// One join at a time: an app is told its own id before it hears of an app that joins after it (002
+		// ServiceClient drops those before its own), as the viewer that started the service joins beside its share app.
 		void join(Peer p, MsgConnect mc)
 		{
-			List<Peer> others;
-			lock (peers)
+			lock (joining)
 			{
-				if (p.connect != null)
-					return;
-				p.connect = mc;
-				others = new List<Peer>();
-				foreach (var q in peers.Values)
-					if (q != p && q.connect != null)
-						others.Add(q);
-			}
-			SLog.Write("Service: app {0} ({1} {2}) connected", p.id, mc.config != null ? mc.config.type.ToString() : "?",
-				mc.config != null ? mc.config.custom_id : "");
-			send(p, connectMsg(p, p, true, true));
-			foreach (var q in others)
-			{
-				send(p, connectMsg(q, p, false, true));
-				send(q, connectMsg(p, q, false, true));
+				List<Peer> others;
+				lock (peers)
+				{
+					if (p.connect != null)
+						return;
+					p.connect = mc;
+					others = new List<Peer>();
+					foreach (var q in peers.Values)
+						if (q != p && q.connect != null)
+							others.Add(q);
+				}
+				SLog.Write("Service: app {0} ({1} {2}) connected", p.id, mc.config != null ? mc.config.type.ToString() : "?",
+					mc.config != null ? mc.config.custom_id : "");
+				send(p, connectMsg(p, p, true, true));
+				foreach (var q in others)
+				{
+					send(p, connectMsg(q, p, false, true));
+					send(q, connectMsg(p, q, false, true));
+				}
 			}
 		}
 
