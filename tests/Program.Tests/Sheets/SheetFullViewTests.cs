@@ -70,12 +70,12 @@ namespace Program.Tests.Sheets
 				System.IO.Directory.CreateDirectory(folder);
 				// the folder dialog cancelled first (an empty answer): nothing is exported
 				System.IO.File.AppendAllText(Environment.GetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS"), "\n" + folder + "\n");
-				((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "exportBtn")).onClick.Invoke();
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "exportBtn"));
 				PlayerLoopHost.Run(10);
 				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
 				Assert.Empty(System.IO.Directory.GetFiles(folder));
 
-				((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "exportBtn")).onClick.Invoke();
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(gallery, "exportBtn"));
 				var file = System.IO.Path.Combine(folder, "Sheet A-101.png");
 				Program.Tests.Service.ServiceLinkTests.RunUntil(() => System.IO.File.Exists(file) && CloudStart.State == "SHEETS_GALLERY_SCREEN", 10000);
 
