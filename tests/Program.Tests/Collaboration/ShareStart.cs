@@ -54,7 +54,7 @@ namespace Program.Tests.Collaboration
 		}
 
 		// a new viewer process has no notifier client yet (the last start's stays the static one)
-		static void NewProcess()
+		internal static void NewProcess()
 		{
 			typeof(amazon.lib.Notifier.NetworkBaseClient).GetProperty("Instance").SetValue(null, null);
 		}

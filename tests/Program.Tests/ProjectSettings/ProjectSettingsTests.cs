@@ -114,6 +114,8 @@ namespace Program.Tests.ProjectSettings
 			}
 			start.StartViewer();
 			CloudStart.LogIn("bo@example.org", "secret");
+			aux.Singleton<NetworkControl>.Instance.OnAppQuit();	// it quits: the next start is a new process
+			Program.Tests.Collaboration.ShareStart.NewProcess();
 			config.StartupSettings.ProjectToOpen = path;
 			try
 			{
