@@ -98,8 +98,7 @@ namespace Program.Tests.Sheets
 					System.Threading.Thread.Sleep(10);
 				}
 				// the mouse at the toolbar's 2D button once the screens have stopped moving (no input is taken before)
-				Program.Tests.Service.ServiceLinkTests.RunUntil(() => !UnityEngine.Object.FindObjectsOfType<ui.common.Animatable>().Any(a => a.IsInTheProcessOfAnimation), 3000);
-				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "mode2d"));
+				Program.Tests.Tools.LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "mode2d"));
 				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
 
 				var answers = Path.Combine(start.ViewerFolder, "dialog-answers.txt");
