@@ -75,6 +75,38 @@ namespace Program.Tests.ProjectSettings
 			Run();
 		}
 
+		// A click with the mouse at a Unity UI element's middle, once the screen it lies on has stopped sliding in.
+		static void ClickAt(Component element)
+		{
+			var screen = element.GetComponentInParent<ui5.Screen5>();
+			Assert.True(ServiceLinkTests.RunUntil(() => !screen.IsInTheProcessOfAnimation, 3000), screen.name + " still moves");
+			Program.Tests.Sheets.SheetsImportTests.ClickAt(element);
+			Run();
+		}
+
+		// A text field clicked with the mouse at its middle, emptied with Backspace and the text typed.
+		static void Type(InputField field, string text)
+		{
+			ClickAt(field);
+			for (int i = field.text.Length; i > 0; i--)
+				CloudStart.Press(KeyCode.Backspace);
+			Input.HostType(text);
+			Run();
+			Assert.Equal(text, field.text);
+		}
+
+		// The top toolbar's share button, with the mouse at its place: the share screen (its busy indicator hidden: no
+		// request runs); answers its panel.
+		static object OpenShare()
+		{
+			CloudStart.ClickAt(Field<ui.common.Element>(CloudStart.Instance("SuperTopToolbar"), "shareProjectElement"));
+			Run(30);
+			Assert.Equal("PROJECT_SHARE_SETTINGS_SCREEN", CloudStart.State);
+			var screen = CloudStart.Instance("ui5.ShareProjectScreen");
+			Assert.False(Field<Component>(screen, "indicator").GetComponent<RawImage>().enabled, "busy with no request running");
+			return CloudStart.Get(screen, "sharePanel");
+		}
+
 		static T Field<T>(object target, string name)
 		{
 			return (T)CloudStart.Get(target, name);
@@ -162,6 +194,9 @@ namespace Program.Tests.ProjectSettings
 			return CloudStart.Get(CloudStart.Instance(screen), "contentPanelController");
 		}
 
+		// A local project's properties by the mouse: the name typed and applied is the project's, its close returns to
+		// where the menu was used; its share (the toolbar's share button) shows the local panel, whose upload opens the new
+		// project screen for it.
 		[Fact]
 		public void ALocalProjectsTitleEditedInItsPropertiesIsWhatTheProjectHolds()
 		{
@@ -169,6 +204,7 @@ namespace Program.Tests.ProjectSettings
 			{
 				string path = OpenLocalProject(start, "Harbour office");
 
+				string opened = CloudStart.State;
 				EditMenu("projectPropertiesElement");
 				Assert.Equal("PROJECT_PROPERTIES_SETTINGS_SCREEN", CloudStart.State);
 				var screen = CloudStart.Instance("ui5.ProjectPropertiesSettingsScreen");
@@ -177,13 +213,21 @@ namespace Program.Tests.ProjectSettings
 				var name = Field<InputField>(tab, "projectNameFiled");
 				Assert.Equal("Harbour office", name.text);
 
-				name.text = "Harbour office, east wing";
-				var apply = Field<Button>(tab, "applyBtn");
-				Click(apply);
+				Type(name, "Harbour office, east wing");
+				ClickAt(Field<Button>(tab, "applyBtn"));
 
 				Assert.Equal("Harbour office, east wing", Loaded.Title);
 				using (var held = vib.Project.Open(path, null, true, false))
 					Assert.Equal("Harbour office, east wing", held.Title);
+				ClickAt(Field<Button>(screen, "close"));
+				Assert.Equal(opened, CloudStart.State);
+
+				var panel = OpenShare();
+				Assert.True(Field<RectTransform>(panel, "localPanel").gameObject.activeSelf);
+				Assert.False(Field<RectTransform>(panel, "cloudPanel").gameObject.activeSelf);
+				ClickAt(Field<Button>(panel, "uploadOnTheCloud"));
+				Assert.Equal("NEW_PROJECT_SCREEN", CloudStart.State);
+				Assert.Same(Loaded, aux.Singleton<ui5.NewProjectScreen>.Instance.ProjectToUpload);
 			}
 		}
 		// The project menu's save as on a local project: its box offers "<title> - <copy suffix>"; a name typed and its
@@ -333,8 +377,8 @@ namespace Program.Tests.ProjectSettings
 				var name = Field<InputField>(tab, "projectNameFiled");
 				Assert.Equal("Riverside school", name.text);
 
-				name.text = "Riverside school, gym";
-				Click(Field<Button>(tab, "applyBtn"));
+				Type(name, "Riverside school, gym");
+				ClickAt(Field<Button>(tab, "applyBtn"));
 
 				Assert.Equal("Riverside school, gym", Loaded.Title);
 				Assert.Equal("Riverside school, gym", Loaded.Prj4_PropAsString(vib.db.ProjectPropType.title));
@@ -362,56 +406,60 @@ namespace Program.Tests.ProjectSettings
 				Assert.True(ServiceLinkTests.RunUntil(() => owners.selected != null, 5000), "no owner list");
 				Assert.Equal("bo@example.org", owners.selected.user.EMail);
 
-				Click(Field<ui5.TextButton5>(owners, "toggleBtn").button);
+				ClickAt(Field<ui5.TextButton5>(owners, "toggleBtn").button);
 				var ann = ((System.Collections.IEnumerable)CloudStart.Get(owners, "items")).Cast<PickUserModel>().Single(m => m.user.EMail == "ann@example.org");
-				Click(ann.View.btn.button);
-				Click(Field<Button>(tab, "applyBtn"));
+				Assert.True(ServiceLinkTests.RunUntil(() => ann.View != null, 3000), "no row for ann");
+				ClickAt(ann.View.btn.button);
+				Assert.Equal("ann@example.org", owners.selected.user.EMail);
+				Assert.False(owners.Visible);	// the pick folded the list
+				ClickAt(Field<Button>(tab, "applyBtn"));
 
 				Assert.True(ServiceLinkTests.RunUntil(() => (int)Record(start, "p-school")["owner"] == 2, 5000), "the owner is not handed on");
 				Assert.True(ServiceLinkTests.RunUntil(() => Field<Text>(tab, "messageText").text.Contains(aux.UserText.Owner + aux.UserText.ChangesApplied), 5000), Field<Text>(tab, "messageText").text);
 			}
 		}
 
-		// Signed in, on a cloud project the account owns, the share screen (the toolbar's share button): an e-mail
-		// invited with the view access waits invited in the stand-in's team, its row's access button gives it the
-		// edit access, its remove button takes the invitation back; each time the list shows what the team holds.
+		// Signed in, on a cloud project the account owns, the share screen (the toolbar's share button), by the mouse and
+		// keys: an e-mail invited with the view access waits invited in the stand-in's team, its row's access button gives
+		// it the edit access, its remove button takes the invitation back; each time the list shows what the team holds.
 		// An empty e-mail sends nothing (the code returns); a name that is not an e-mail is refused by the cloud, and the
-		// panel shows the code's message for it: the team stays as it was.
+		// panel shows the code's message for it: the team stays as it was. The close returns to where share was used.
 		[Fact]
 		public void AnInvitedEmailsAccessChangedThenRemovedIsWhatTheStandInsTeamHolds()
 		{
 			using (var start = new CloudStart())
 			{
 				OpenCloudProject(start, "p-school", "Riverside school", 1);
-				var toolbar = CloudStart.Instance("SuperTopToolbar");
-				Do(() => Field<ui.common.Element>(toolbar, "shareProjectElement").FireOnClick());
-				Run(30);
-				Assert.Equal("PROJECT_SHARE_SETTINGS_SCREEN", CloudStart.State);
-				var screen = CloudStart.Instance("ui5.ShareProjectScreen");
-				var panel = CloudStart.Get(screen, "sharePanel");
+				string opened = CloudStart.State;
+				var panel = OpenShare();
 				Func<LitJson.JsonData> invitations = () => { var r = Record(start, "p-school"); return r.ContainsKey("invitations") ? r["invitations"] : new LitJson.JsonData(); };
+				var input = Field<InputField>(panel, "inviteInput");
+				var invite = Field<Button>(panel, "inviteBtn");
 
-				Field<InputField>(panel, "inviteInput").text = "";
-				Click(Field<Button>(panel, "inviteBtn"));
+				ClickAt(invite);	// the field empty
 				Assert.Equal(0, invitations().Count);
 				Assert.Equal("", Field<Text>(panel, "resultText").text);
-				Field<InputField>(panel, "inviteInput").text = "carl";	// not an e-mail: the cloud refuses it, the panel says so
-				Click(Field<Button>(panel, "inviteBtn"));
+				Type(input, "carl");	// not an e-mail: the cloud refuses it, the panel says so
+				ClickAt(invite);
 				Assert.True(ServiceLinkTests.RunUntil(() => Field<Text>(panel, "resultText").text == aux.UserText.InvalidShareEmails, 5000), Field<Text>(panel, "resultText").text);
 				Assert.Equal(0, invitations().Count);
 
-				Field<InputField>(panel, "inviteInput").text = "carl@example.org";
-				Click(Field<Button>(panel, "inviteBtn"));
+				Type(input, "carl@example.org");
+				ClickAt(invite);
 				Assert.True(ServiceLinkTests.RunUntil(() => invitations().Count == 1 && Rows(panel).Count == 2, 5000), "not invited");
 				Assert.Equal("carl@example.org", (string)invitations()[0]["email"]);
 				Assert.Equal((int)amazon.lib.ProjectAccess.View, (int)invitations()[0]["access"]);
 
-				Click(Row(panel, "carl@example.org").changeRightsBtn.button);
+				Assert.True(ServiceLinkTests.RunUntil(() => Row(panel, "carl@example.org") != null, 3000), "no row for carl");
+				ClickAt(Row(panel, "carl@example.org").changeRightsBtn.button);
 				Assert.True(ServiceLinkTests.RunUntil(() => (int)invitations()[0]["access"] == (int)amazon.lib.ProjectAccess.Edit, 5000), "access not changed");
 				Assert.True(ServiceLinkTests.RunUntil(() => Row(panel, "carl@example.org").user.AccessLevel == (int)amazon.lib.ProjectAccess.Edit, 5000));
 
-				Click(Row(panel, "carl@example.org").removeBtn);
+				ClickAt(Row(panel, "carl@example.org").removeBtn);
 				Assert.True(ServiceLinkTests.RunUntil(() => invitations().Count == 0 && Rows(panel).Count == 1, 5000), "not removed");
+
+				ClickAt(Field<Button>(CloudStart.Instance("ui5.ShareProjectScreen"), "close"));
+				Assert.Equal(opened, CloudStart.State);
 			}
 		}
 
@@ -424,19 +472,19 @@ namespace Program.Tests.ProjectSettings
 			using (var start = new CloudStart())
 			{
 				OpenCloudProject(start, "p-school", "Riverside school", 1);
-				Do(() => Field<ui.common.Element>(CloudStart.Instance("SuperTopToolbar"), "shareProjectElement").FireOnClick());
-				Run(30);
-				var panel = CloudStart.Get(CloudStart.Instance("ui5.ShareProjectScreen"), "sharePanel");
+				var panel = OpenShare();
 				var group = Field<ui5.MyRadioGroup>(panel, "canViewEditGroup");
 				Assert.Equal(0, group.GetSelected());
 
-				Click(Field<System.Collections.Generic.List<ui5.Toggle5>>(group, "toggles")[1].GetComponent<Button>());
-				Field<InputField>(panel, "inviteInput").text = "ann@example.org";
-				Click(Field<Button>(panel, "inviteBtn"));
+				ClickAt(Field<System.Collections.Generic.List<ui5.Toggle5>>(group, "toggles")[1].GetComponent<Button>());
+				Assert.Equal(1, group.GetSelected());
+				Type(Field<InputField>(panel, "inviteInput"), "ann@example.org");
+				ClickAt(Field<Button>(panel, "inviteBtn"));
 
 				Assert.True(ServiceLinkTests.RunUntil(() => Field<Text>(panel, "resultText").text != "", 5000), "no message");
 				Assert.Equal("'Ann Berg' joined the team. Team size: 2 of 10.", Field<Text>(panel, "resultText").text);
 				Assert.Equal((int)amazon.lib.ProjectAccess.Edit, (int)Record(start, "p-school")["access"]["2"]);
+				Assert.True(ServiceLinkTests.RunUntil(() => Rows(panel).Any(m => m.user.EMail == "ann@example.org" && m.View != null), 5000), "ann is not in the team list");
 			}
 		}
 
@@ -450,7 +498,8 @@ namespace Program.Tests.ProjectSettings
 		// A member's row as shown.
 		static ShareUserView Row(object panel, string email)
 		{
-			return Rows(panel).Single(m => m.user.EMail == email).View;
+			var row = Rows(panel).SingleOrDefault(m => m.user.EMail == email);
+			return row != null ? row.View : null;
 		}
 	}
 }
