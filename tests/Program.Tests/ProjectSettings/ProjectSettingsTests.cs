@@ -390,8 +390,8 @@ namespace Program.Tests.ProjectSettings
 		}
 
 		// Signed in, on a cloud project the account owns under its licence (the stand-in's licenses.json), the properties
-		// screen picks the licence and its members, the owner selected; another member picked in the owner's list and
-		// applied is the project's owner that the stand-in then holds (project/edit team_member_id).
+		// screen picks the licence and its members, the owner selected; another member of the licence (not of the project's
+		// team) picked in the owner's list and applied is the project's owner that the stand-in then holds (project/edit team_member_id).
 		[Fact]
 		public void AMemberPickedAsOwnerAndAppliedIsTheOwnerTheStandInHolds()
 		{
@@ -399,7 +399,7 @@ namespace Program.Tests.ProjectSettings
 			{
 				start.Cloud.Store.WriteRecords("licenses", LitJson.JsonMapper.ToObject(
 					"[{\"id\": 7, \"name\": \"Studio\", \"role\": 2, \"frozen\": false, \"members\": [\"bo@example.org\", \"ann@example.org\"]}]"));
-				OpenCloudProject(start, "p-school", "Riverside school", 1, 2);
+				OpenCloudProject(start, "p-school", "Riverside school", 1);
 				EditMenu("projectPropertiesElement");
 				var tab = CloudStart.Get(CloudStart.Instance("ui5.ProjectPropertiesSettingsScreen"), "contentPanelController");
 				var owners = Field<FilteredScrollPickUser>(tab, "usersList");
