@@ -9,12 +9,15 @@ namespace licenses
 {
 	/// <summary>
 	/// The licences of the logged-in user that a new project can be made under (NewProjectScreen): asks the cloud
-	/// for them, keeps the chosen one, and lists them in its dropdown.
+	/// for them, keeps the chosen one, and lists them in its dropdown and in the screen's licence list (the
+	/// FilteredScrollPickLicense the screen requires: its box shows the chosen one, its rows pick one, its field filters them).
 	/// </summary>
 	public sealed class LicensesController : MonoBehaviour
 	{
 		[SerializeField]
 		private Dropdown licensesDropdown;
+
+		private FilteredScrollPickLicense licensesList;
 
 		public LicensesModel Model { get; private set; } = new LicensesModel();
 
@@ -23,6 +26,12 @@ namespace licenses
 			aux.Singleton<RevisionControl>.Instance.TicketChanged += ticket => { ResetModel(); RefreshModel(); };
 			if (licensesDropdown != null)
 				licensesDropdown.onValueChanged.AddListener(index => Model.Select(index));
+			licensesList = GetComponentInParent<FilteredScrollPickLicense>();
+			if (licensesList != null)
+			{
+				licensesList.OnSelectedChanged += picked => { if (picked != null) Model.Select(Model.Licenses.FindIndex(license => license.id == picked.license.id)); };
+				licensesList.Init();
+			}
 		}
 
 		public void ResetModel()
@@ -45,6 +54,12 @@ namespace licenses
 
 		public void RefreshView()
 		{
+			if (licensesList != null)
+			{
+				licensesList.Refresh(Model.Licenses);
+				if (Model.CurrentLicense != null)
+					licensesList.Select(Model.CurrentLicense, true);
+			}
 			if (licensesDropdown == null)
 				return;
 			licensesDropdown.ClearOptions();

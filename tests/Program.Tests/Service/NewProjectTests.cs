@@ -37,9 +37,17 @@ namespace Program.Tests.Service
 				UnityEngine.PlayerLoopHost.Run(5);
 				Assert.Equal("NEW_PROJECT_SCREEN", CloudStart.State);
 				Assert.False(menu.Expanded);	// the pick folded the list
+				// its close returns to the gallery it was opened from; opened again
+				var screen = CloudStart.Instance("ui5.NewProjectScreen");
+				Sheets.SheetsImportTests.ClickAt((UnityEngine.Component)CloudStart.Get(screen, "close"));
+				UnityEngine.PlayerLoopHost.Run(10);
+				Assert.Equal("PROJECTS_GALLERY_SCREEN", CloudStart.State);
+				CloudStart.ClickAt(menu.ToggleButon);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "projectMenuNewProject"));
+				UnityEngine.PlayerLoopHost.Run(5);
+				Assert.Equal("NEW_PROJECT_SCREEN", CloudStart.State);
 
 				// the screen's create (greyed while the name is empty: a click makes nothing), its name typed, local, create
-				var screen = CloudStart.Instance("ui5.NewProjectScreen");
 				var create = (UnityEngine.UI.Button)CloudStart.Get(screen, "createProjectButton");
 				Sheets.SheetsImportTests.ClickAt(create);
 				UnityEngine.PlayerLoopHost.Run(5);
@@ -114,6 +122,65 @@ namespace Program.Tests.Service
 				var panel = (RevisionsHistoryPanel)CloudStart.Get(ProjectRevisionsScreen.Instance, "panel");
 				Assert.True(ServiceLinkTests.RunUntil(() => panel.LatestRevision != null));
 				Assert.Equal("1", ((ui.common.Element)CloudStart.Get(panel.LatestRevision.View, "revisionElement")).Title);	// its row shows revision 1
+			}
+		}
+
+		// The licence list's rows shown (a row a licence of the account's, in the list's view), top first.
+		static string[] LicenceRows()
+		{
+			var view = ((UnityEngine.Component)CloudStart.Get(CloudStart.Get(CloudStart.Instance("FilteredScrollPickLicense"), "listBuilder"), "scrollView")).transform;
+			return UnityEngine.Object.FindObjectsOfType<PickLicenseView>().Where(v => v.gameObject.activeInHierarchy && v.transform.IsChildOf(view))
+				.OrderByDescending(v => v.transform.position.y).Select(v => v.btn.text).ToArray();
+		}
+
+		// An account with two licences: the screen's licence box shows the first; clicked, it shows the list of both, whose
+		// filter narrows it to the text typed (one that matches none empties it); the second's row picked (the box shows it),
+		// a title and create make the cloud project under the second licence, all with the mouse at their places.
+		[Fact]
+		public void ANewCloudProjectIsMadeUnderTheLicencePickedInTheList()
+		{
+			using (var start = new CloudStart())
+			using (CloudStart.StartStorage(start))
+			{
+				start.Cloud.Store.WriteRecords("licenses", LitJson.JsonMapper.ToObject("[{\"id\": 7, \"name\": \"Studio\", \"members\": [\"bo@example.org\"]}, {\"id\": 8, \"name\": \"Office\", \"members\": [\"bo@example.org\"]}]"));
+				GalleryTests.ForgetProjects();
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+				var menu = (ui.common.ExpandableComboBox)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "projectMenuComboBox");
+				CloudStart.ClickAt(menu.ToggleButon);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "projectMenuNewProject"));
+				var screen = CloudStart.Instance("ui5.NewProjectScreen");
+				Sheets.SheetsImportTests.ClickAt(((UnityEngine.Component[])CloudStart.Get(CloudStart.Get(screen, "publishToGroup"), "items"))[0]);	// cloud
+				var model = (licenses.LicensesModel)CloudStart.Get(CloudStart.Get(screen, "licensesController"), "Model");
+				Assert.True(ServiceLinkTests.RunUntil(() => model.IsValid));
+				var list = ((UnityEngine.Component)screen).GetComponent<FilteredScrollPickLicense>();
+				var box = (ui5.TextButton5)CloudStart.Get(list, "toggleBtn");
+				Assert.Equal("Studio", box.text);
+
+				Sheets.SheetsImportTests.ClickAt(box.button);
+				UnityEngine.PlayerLoopHost.Run(5);
+				Assert.Equal(new[] { "Studio", "Office" }, LicenceRows());
+				Sheets.SheetsImportTests.ClickAt((UnityEngine.Component)CloudStart.Get(list, "filterInput"));
+				UnityEngine.Input.HostType("x");
+				UnityEngine.PlayerLoopHost.Run(5);
+				Assert.Empty(LicenceRows());
+				CloudStart.Press(UnityEngine.KeyCode.Backspace);
+				UnityEngine.Input.HostType("off");
+				UnityEngine.PlayerLoopHost.Run(5);
+				Assert.Equal(new[] { "Office" }, LicenceRows());
+				Sheets.SheetsImportTests.ClickAt(UnityEngine.Object.FindObjectsOfType<PickLicenseView>().Single(v => v.btn.text == "Office" && v.gameObject.activeInHierarchy).btn.button);	// its row
+				UnityEngine.PlayerLoopHost.Run(5);
+				Assert.Equal("Office", box.text);
+				Assert.Equal(8, model.CurrentLicense.id);
+
+				TypeName(screen, "Depot");
+				var create = (UnityEngine.UI.Button)CloudStart.Get(screen, "createProjectButton");
+				Assert.True(ServiceLinkTests.RunUntil(() => create.interactable));
+				Sheets.SheetsImportTests.ClickAt(create);
+				Assert.True(ServiceLinkTests.RunUntil(() => ProjectOpener.Instance.LoadedProject != null, 30000));
+				var record = start.Cloud.Store.ReadRecords("projects")[0];
+				Assert.Equal("Depot 8", (string)record["title"] + " " + (string)record["license"]);
+				OpenProjectTests.CloseLoaded();
 			}
 		}
 	}
