@@ -143,14 +143,14 @@ namespace DorviLin.Service
 			}
 		}
 
-		/// <summary>The path in its UNC form: a local path is its full form (no mapped drives here).</summary>
+		/// <summary>The path in its UNC form: a local path is its full form (no mapped drives here), a UNC path itself.</summary>
 		public void rpcRequestValidateUNC(AppCommon from, byte[] data, Action<byte[]> answer)
 		{
 			string path = MsgArg.Deserialize(data).asString;
 			string unc = path;
 			try
 			{
-				if (!string.IsNullOrEmpty(path))
+				if (!string.IsNullOrEmpty(path) && !path.StartsWith(@"\\"))
 					unc = Path.GetFullPath(path);
 			}
 			catch (Exception ex)
