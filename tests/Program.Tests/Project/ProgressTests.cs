@@ -29,7 +29,7 @@ namespace Program.Tests.Project
 		}
 
 		// The failed step asks whether to go on, with its reason: Continue runs the open again (which fails and asks
-		// again), Cancel ends it (no project, the progress screen gone).
+		// again), Cancel ends it (no project, the progress screen gone); each clicked with the mouse at its place.
 		[Fact]
 		public void AFailedOpenAsksAndGoesOnOnlyOnContinue()
 		{
@@ -44,12 +44,13 @@ namespace Program.Tests.Project
 				Assert.Equal("not a v4 project: " + start.DemoProject, message.Title);
 				Assert.Equal(aux.UserText.Continue, ((ui.common.Element)SceneStart.Get(ask, "okElement")).Title);
 
-				((ui.common.Element)SceneStart.Get(ask, "okElement")).FireOnClick();
-				Assert.False(ask.DoesSomethingHappen);
-				Assert.True(SceneStart.RunUntil(() => ask.DoesSomethingHappen), SceneStart.State);
+				int asked = 0;
+				ask.OnDoesSomethingHappenWasChanged += shown => asked += shown ? 1 : 0;	// the question shown anew
+				Program.Tests.Tools.LayersTests.ClickAt((ui.common.Element)SceneStart.Get(ask, "okElement"));
+				Assert.True(SceneStart.RunUntil(() => asked == 1 && ask.DoesSomethingHappen), SceneStart.State);
 				Assert.Equal("PROGRESS_SCREEN", SceneStart.State);
 
-				((ui.common.Element)SceneStart.Get(ask, "cancelElement")).FireOnClick();
+				Program.Tests.Tools.LayersTests.ClickAt((ui.common.Element)SceneStart.Get(ask, "cancelElement"));
 				Assert.True(SceneStart.RunUntil(() => progress.Minimized), SceneStart.State);
 				Assert.NotEqual("PROGRESS_SCREEN", SceneStart.State);
 				Assert.False(ask.DoesSomethingHappen);
