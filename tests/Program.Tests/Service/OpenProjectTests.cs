@@ -56,6 +56,20 @@ namespace Program.Tests.Service
 			}
 		}
 
+		/// <summary>A copy of the shipped demo project, passed as fileToOpenUrl= passes it.</summary>
+		static void PassDemoCopy(CloudStart start)
+		{
+			GalleryTests.ForgetProjects();
+			var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "demo_project");
+			foreach (var file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+			{
+				var copy = Path.Combine(start.ViewerFolder, "demo copy", file.Substring(shipped.Length + 1));
+				Directory.CreateDirectory(Path.GetDirectoryName(copy));
+				File.Copy(file, copy);
+			}
+			config.StartupSettings.ProjectToOpen = Path.Combine(start.ViewerFolder, "demo copy", "demo.vimproj");
+		}
+
 		// With no stored session, a copy of the demo project passed at start opens under the login screen, whose
 		// expiry message the progress screen's box shows; signed in, the 3D button loads the scene: that box's OK,
 		// pressed while the scene loads, only closes it (the answer goes to no load but the one that asked).
@@ -64,15 +78,7 @@ namespace Program.Tests.Service
 		{
 			using (var start = new CloudStart())
 			{
-				GalleryTests.ForgetProjects();
-				var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "StreamingAssets", "demo_project");
-				foreach (var file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
-				{
-					var copy = Path.Combine(start.ViewerFolder, "demo copy", file.Substring(shipped.Length + 1));
-					Directory.CreateDirectory(Path.GetDirectoryName(copy));
-					File.Copy(file, copy);
-				}
-				config.StartupSettings.ProjectToOpen = Path.Combine(start.ViewerFolder, "demo copy", "demo.vimproj");
+				PassDemoCopy(start);
 				UserInteractionController ask;
 				Element message;
 				try
@@ -89,12 +95,44 @@ namespace Program.Tests.Service
 				Assert.Equal("Demo building", Loaded.Title);
 
 				CloudStart.LogIn("bo@example.org", "secret");
-				((Area)CloudStart.Get(UnityEngine.Object.FindObjectOfType<SuperTopToolbar>(), "mode3d")).FireOnClick();
-				PlayerLoopHost.Run(1);
+				Program.Tests.Tools.LayersTests.ClickAt((Area)CloudStart.Get(UnityEngine.Object.FindObjectOfType<SuperTopToolbar>(), "mode3d"));
 				Assert.Equal("PROGRESS_SCREEN", CloudStart.State);
 				Assert.False(((Animatable)CloudStart.Get(ask, "containerAnimation")).OriginalState);	// the box shows
-				((Element)CloudStart.Get(ask, "cancelElement")).FireOnClick();	// its one button, OK
+				Program.Tests.Tools.LayersTests.ClickAt((Element)CloudStart.Get(ask, "cancelElement"));	// its one button, OK
 				Assert.True(ServiceLinkTests.RunUntil(() => CloudStart.State == "SELECT_NAVIGATION_MODE_SCREEN"), CloudStart.State);
+				Assert.True(SceneBuilder2.Instance.IsSceneLoaded);
+				SceneBuilder2.Instance.Close();
+				CloseLoaded();
+			}
+		}
+
+		// With no stored session, the demo project passed at start to open in 3D shows the login over the navigation mode
+		// screen: signed in with the mouse and keys, a mode picked and the next button, the scene screen shows the project.
+		[Fact]
+		public void ALocalProjectPassedAtStartIn3DOpensAfterTheSignInAndTheNavigationMode()
+		{
+			using (var start = new CloudStart())
+			{
+				PassDemoCopy(start);
+				try
+				{
+					start.StartViewer(settings: "<setting name=\"AfterLoadingSceneMode\">Mode3d</setting>");
+					Assert.True(ServiceLinkTests.RunUntil(() => CloudStart.State == "SELECT_NAVIGATION_MODE_SCREEN"), CloudStart.State);
+				}
+				finally
+				{
+					config.StartupSettings.ProjectToOpen = null;
+				}
+
+				CloudStart.LogIn("bo@example.org", "secret");
+				Assert.Equal(new[] { "bo@example.org" }, start.Cloud.Store.SessionEmails());
+				var screen = CloudStart.Instance("ui.screens.SelectNavigationModeScreen");
+				var modes = (RadioGroupItem[])CloudStart.Get(CloudStart.Get(screen, "navigationModeRadioGroup"), "items");
+				Program.Tests.Tools.LayersTests.ClickAt(modes[(int)settings.NavigationModeEnum.Revit].holder);
+				Program.Tests.Tools.LayersTests.ClickAt((Area)CloudStart.Get(screen, "nextButton"));
+				Assert.Equal("SCENE_SCREEN", CloudStart.State);
+				Assert.Equal(settings.NavigationModeEnum.Revit, aux.Singleton<SettingsService>.Instance.CurrentSettings.NavigationMode);
+				Assert.Equal("Demo building", Loaded.Title);
 				Assert.True(SceneBuilder2.Instance.IsSceneLoaded);
 				SceneBuilder2.Instance.Close();
 				CloseLoaded();
