@@ -192,7 +192,8 @@ namespace Program.Tests.Markers
 			}
 		}
 
-		// with two pictures named as two cameras (WEBCAMTEXTURE_DEVICES), the new issue's photo opens the camera window on
+		// with two pictures named as two cameras (WEBCAMTEXTURE_DEVICES), the markup toolbar's set-position toggle switches
+		// set-position (the photo button lies under the toolbar) and the new issue's photo opens the camera window on
 		// the first; the next camera, take, retake, take and apply make the second picture the issue's, which the cloud holds
 		[Fact]
 		public void APhotoTakenThroughTheCameraWindowIsTheNewIssuesPicture()
@@ -211,8 +212,12 @@ namespace Program.Tests.Markers
 			try
 			{
 				openNewIssue();
-				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(markupScreen, "photoButton"));
 				var window = CloudStart.Instance("WebCameraPhotoTaker");
+				var setPosition = (ui.common.ToggleButton2)CloudStart.Get(CloudStart.Get(CloudStart.Get(markupScreen, "markups"), "toolbar"), "setPositionMode");
+				CloudStart.ClickAt(setPosition.GetComponent<iGUI.iGUIElement>());	// the markup toolbar's last button, above the photo
+				Assert.True(setPosition.IsOn);
+				Assert.False(((iGUI.iGUIElement)CloudStart.Get(window, "container")).enabled);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(markupScreen, "photoButton"));
 				Assert.Equal("front", ((ui.common.Element)CloudStart.Get(window, "cameraName")).Title);
 				foreach (var button in new[] { "nextCameraBtn", "takeBtn", "retakeBtn", "takeBtn", "applyBtn" })
 				{
