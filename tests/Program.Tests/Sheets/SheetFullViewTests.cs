@@ -36,6 +36,77 @@ namespace Program.Tests.Sheets
 			});
 		}
 
+		// Job 25's full view by the mouse, each button at its place: next and previous, zoom in, zoom out, fit, the sheet's
+		// issues shown and hidden, a new issue made on the sheet (it counts on that sheet), its markup edit entered and left,
+		// back to the gallery.
+		[Fact]
+		public void TheFullViewsButtonsAreReachedByTheMouse()
+		{
+			SheetsImportTests.ImportFromTheStart(SheetsImportTests.MakePdf, data =>
+			{
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done"));
+				PlayerLoopHost.Run(10);
+				SheetsImportTests.ClickAt(Row("Sheet A-101").clickAreaBtn, 2);
+				var fullView = CloudStart.Instance("SheetFullViewScreen");
+				Func<string> shown = () =>
+				{
+					Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(fullView, "isLoadingSheet"), 5000);
+					return ((vib.Project.Sheet)CloudStart.Get(fullView, "sheetDocument")).Name;
+				};
+				Func<string, iGUI.iGUIElement> button = name => (iGUI.iGUIElement)CloudStart.Get(fullView, name);
+				Assert.Equal("Sheet A-101", shown());
+				Tools.LayersTests.ClickAt(button("next"));
+				Assert.Equal("Sheet A-102", shown());
+				Tools.LayersTests.ClickAt(button("prev"));
+				Assert.Equal("Sheet A-101", shown());
+
+				// the page's zoom: in, out, and fit back to where it opened
+				var page = SheetsImportTests.Member(CloudStart.Get(fullView, "pdvfView"), "docView");
+				Func<float> zoom = () => (float)SheetsImportTests.Member(page, "Zoom");
+				float fitted = zoom();
+				Tools.LayersTests.ClickAt(button("zoomIn"));
+				Assert.True(zoom() > fitted, zoom() + " after zoom in, " + fitted + " fitted");
+				Tools.LayersTests.ClickAt(button("zoomOut"));
+				Tools.LayersTests.ClickAt(button("zoomOut"));
+				Assert.True(zoom() < fitted, zoom() + " after zoom out, " + fitted + " fitted");
+				Tools.LayersTests.ClickAt(button("fitToScreen"));
+				Assert.Equal(fitted, zoom(), 3);
+
+				// the sheet's issues shown (the tracker opens on them) and hidden
+				Tools.LayersTests.ClickAt(button("toggleIssues"));
+				Assert.True(IssueTrackerScreen.Instance.Visible, "the tracker is not open");
+				Tools.LayersTests.ClickAt(button("toggleIssues"));
+				Assert.False(IssueTrackerScreen.Instance.Visible);
+
+				// a new issue on the sheet: its markup screen's title and done
+				Tools.LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(fullView, "addMarker"), "addMarker"));
+				var markup = CloudStart.Instance("GUICreateIssueMarkup");
+				Assert.True((bool)CloudStart.Get(markup, "Visible"), "no new issue's markup");
+				var titleView = CloudStart.Get(markup, "enterTitleContainer");
+				CloudStart.Type((ui.text.TextControl)CloudStart.Get(titleView, "titleInput"), "Door swing");
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(titleView, "doneButton"));
+				PlayerLoopHost.Run(5);
+				System.Collections.Generic.List<vim.Marker> issues;
+				vim.Marker.api.GetAllLoaded(out issues);
+				Assert.Equal("Sheet A-101", ProjectOpener.Instance.LoadedProject.Prj4_GetSheet(issues.Single().sheet.UUID).Name);
+				Assert.Equal("Issues (1)", ((ui.common.ToggleButton)button("toggleIssues")).Title);
+
+				// its markup edited: the edit entered (the markup screen in its edit mode) and left by its cancel
+				Tools.LayersTests.ClickAt(button("editMarkup"));
+				Assert.True((bool)CloudStart.Get(markup, "Visible"), "no markup edit");
+				Tools.LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(markup, "cancelEditMode"));
+				Assert.False((bool)CloudStart.Get(markup, "Visible"));
+
+				// the tracker stays open on the new issue: the issues button narrows it to the sheet's issues, then closes it
+				Tools.LayersTests.ClickAt(button("toggleIssues"));
+				Assert.Equal("Sheet A-101", MarkerFilers.Instance.SelectedSheets.Single().Name);
+				Tools.LayersTests.ClickAt(button("toggleIssues"));
+				Assert.False(IssueTrackerScreen.Instance.Visible);
+				Tools.LayersTests.ClickAt(button("backToGallery"));
+				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
+			});
+		}
+
 		// Job 25's export: in the gallery's select mode a sheet's row is picked, the export button asks for a folder (the
 		// dialog's stand-in answers) and the sheet's page is written there as a PNG named after the sheet.
 		[Fact]
