@@ -234,6 +234,23 @@ namespace Program.Tests.Sheets
 				Assert.Equal(sheet.Revisions().Select(r => r.id), items.Select(i => i.revision.id));
 				Assert.NotEmpty(items);
 				Assert.Contains("Sheet A-101", ((UnityEngine.UI.Text)SheetsImportTests.Member(revisions, "docRevisionText")).text);
+				// the filter typed at its place: the revision's number keeps its row, a text no revision has empties the list;
+				// cleared with Backspace, the rows are back
+				Func<string[]> rows = () =>
+				{
+					PlayerLoopHost.Run(3);
+					return items.Where(i => !i.isFiltered && i.View != null && i.View.gameObject.activeInHierarchy).Select(i => i.revisionString).ToArray();
+				};
+				var all = rows();
+				var filter = ((SimpleFilterViewImpl5)SheetsImportTests.Member(revisions, "filterInput")).TextField;
+				SheetsImportTests.ClickAt(filter);
+				Input.HostType(items[0].revisionString);
+				Assert.Equal(new[] { items[0].revisionString }, rows());
+				Input.HostType("zz");
+				Assert.Empty(rows());
+				for (int i = filter.text.Length; i > 0; i--)
+					CloudStart.Press(KeyCode.Backspace);
+				Assert.Equal(all, rows());
 				// view shows the picked revision's page drawn (dark on white); the preview's back, then the revisions' back
 				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(revisions, "view"));
 				var revisionPreview = SheetsImportTests.Member(revisions, "previewScreen");
