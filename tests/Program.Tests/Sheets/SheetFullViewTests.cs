@@ -60,9 +60,9 @@ namespace Program.Tests.Sheets
 				Tools.LayersTests.ClickAt(button("prev"));
 				Assert.Equal("Sheet A-101", shown());
 
-				// the page's zoom: in, out, and fit back to where it opened
-				var page = SheetsImportTests.Member(CloudStart.Get(fullView, "pdvfView"), "docView");
-				Func<float> zoom = () => (float)SheetsImportTests.Member(page, "Zoom");
+				// the page's zoom: fit, in, out, and fit again
+				Func<float> zoom = () => (float)SheetsImportTests.Member(SheetsImportTests.Member(CloudStart.Get(fullView, "pdvfView"), "docView"), "Zoom");
+				Tools.LayersTests.ClickAt(button("fitToScreen"));
 				float fitted = zoom();
 				Tools.LayersTests.ClickAt(button("zoomIn"));
 				Assert.True(zoom() > fitted, zoom() + " after zoom in, " + fitted + " fitted");
