@@ -6,7 +6,8 @@ using Xunit;
 
 namespace Program.Tests.Sheets
 {
-	// Job 25 past the import: a sheet of the imported PDF opens in full view from its row in the sheets gallery.
+	// Job 25 past the import: a sheet of the imported PDF opens in full view from its preview and from its row in the
+	// sheets gallery.
 	[Collection("PlayerLoop")]
 	public class SheetFullViewTests
 	{
@@ -23,6 +24,23 @@ namespace Program.Tests.Sheets
 			{
 				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done"));
 				PlayerLoopHost.Run(10);
+				// a sheet picked, its preview hidden and shown again by the preview's toggle, its preview's double click opens it
+				var gallery = SheetsImportTests.Instance("DocumentsGallery");
+				var preview = SheetsImportTests.Member(SheetsImportTests.Member(gallery, "rightPanel"), "documentPanel");
+				var previewToggle = (ui5.ButtonToggle5)SheetsImportTests.Member(gallery, "togglePreviewBtn");
+				SheetsImportTests.ClickAt(Row("Sheet A-101").clickAreaBtn);
+				PlayerLoopHost.Run(5);
+				SheetsImportTests.ClickAt(previewToggle);
+				Assert.False(((Component)preview).gameObject.activeInHierarchy);
+				SheetsImportTests.ClickAt(previewToggle);
+				PlayerLoopHost.Run(2);
+				Assert.True(((Component)preview).gameObject.activeInHierarchy);
+				SheetsImportTests.ClickAt((Component)SheetsImportTests.Member(preview, "previewArea"), 2);
+				Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "isLoadingSheet"), 5000);
+				Assert.Equal("SHEET_FULLVIEW_SCREEN", CloudStart.State);
+				Assert.Equal("Sheet A-101", ((vib.Project.Sheet)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "sheetDocument")).Name);
+				Tools.LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "backToGallery"));
+
 				SheetsImportTests.ClickAt(Row("Sheet A-102").clickAreaBtn, 2);
 				Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "isLoadingSheet"), 5000);
 				Assert.Equal("SHEET_FULLVIEW_SCREEN", CloudStart.State);
