@@ -6,7 +6,8 @@ using Xunit;
 
 namespace Program.Tests.Sheets
 {
-	// Job 25 past the import: a sheet of the imported PDF opens in full view from its row in the sheets gallery.
+	// Job 25 past the import: a sheet of the imported PDF opens in full view from its preview and from its row in the
+	// sheets gallery.
 	[Collection("PlayerLoop")]
 	public class SheetFullViewTests
 	{
@@ -23,6 +24,23 @@ namespace Program.Tests.Sheets
 			{
 				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done"));
 				PlayerLoopHost.Run(10);
+				// a sheet picked, its preview hidden and shown again by the preview's toggle, its preview's double click opens it
+				var gallery = SheetsImportTests.Instance("DocumentsGallery");
+				var preview = SheetsImportTests.Member(SheetsImportTests.Member(gallery, "rightPanel"), "documentPanel");
+				var previewToggle = (ui5.ButtonToggle5)SheetsImportTests.Member(gallery, "togglePreviewBtn");
+				SheetsImportTests.ClickAt(Row("Sheet A-101").clickAreaBtn);
+				PlayerLoopHost.Run(5);
+				SheetsImportTests.ClickAt(previewToggle);
+				Assert.False(((Component)preview).gameObject.activeInHierarchy);
+				SheetsImportTests.ClickAt(previewToggle);
+				PlayerLoopHost.Run(2);
+				Assert.True(((Component)preview).gameObject.activeInHierarchy);
+				SheetsImportTests.ClickAt((Component)SheetsImportTests.Member(preview, "previewArea"), 2);
+				Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "isLoadingSheet"), 5000);
+				Assert.Equal("SHEET_FULLVIEW_SCREEN", CloudStart.State);
+				Assert.Equal("Sheet A-101", ((vib.Project.Sheet)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "sheetDocument")).Name);
+				Tools.LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "backToGallery"));
+
 				SheetsImportTests.ClickAt(Row("Sheet A-102").clickAreaBtn, 2);
 				Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(CloudStart.Instance("SheetFullViewScreen"), "isLoadingSheet"), 5000);
 				Assert.Equal("SHEET_FULLVIEW_SCREEN", CloudStart.State);
@@ -33,6 +51,77 @@ namespace Program.Tests.Sheets
 				var view = CloudStart.Get(fullView, "pdvfView");
 				var picture = (Texture2D)((ui.common.Element)CloudStart.Get(view, "img")).Image;
 				SheetsImportTests.AssertPageDrawn(picture);
+			});
+		}
+
+		// Job 25's full view by the mouse, each button at its place: next and previous, zoom in, zoom out, fit, the sheet's
+		// issues shown and hidden, a new issue made on the sheet (it counts on that sheet), its markup edit entered and left,
+		// back to the gallery.
+		[Fact]
+		public void TheFullViewsButtonsAreReachedByTheMouse()
+		{
+			SheetsImportTests.ImportFromTheStart(SheetsImportTests.MakePdf, data =>
+			{
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done"));
+				PlayerLoopHost.Run(10);
+				SheetsImportTests.ClickAt(Row("Sheet A-101").clickAreaBtn, 2);
+				var fullView = CloudStart.Instance("SheetFullViewScreen");
+				Func<string> shown = () =>
+				{
+					Program.Tests.Service.ServiceLinkTests.RunUntil(() => !(bool)CloudStart.Get(fullView, "isLoadingSheet"), 5000);
+					return ((vib.Project.Sheet)CloudStart.Get(fullView, "sheetDocument")).Name;
+				};
+				Func<string, iGUI.iGUIElement> button = name => (iGUI.iGUIElement)CloudStart.Get(fullView, name);
+				Assert.Equal("Sheet A-101", shown());
+				Tools.LayersTests.ClickAt(button("next"));
+				Assert.Equal("Sheet A-102", shown());
+				Tools.LayersTests.ClickAt(button("prev"));
+				Assert.Equal("Sheet A-101", shown());
+
+				// the page's zoom: fit, in, out, and fit again
+				Func<float> zoom = () => (float)SheetsImportTests.Member(SheetsImportTests.Member(CloudStart.Get(fullView, "pdvfView"), "docView"), "Zoom");
+				Tools.LayersTests.ClickAt(button("fitToScreen"));
+				float fitted = zoom();
+				Tools.LayersTests.ClickAt(button("zoomIn"));
+				Assert.True(zoom() > fitted, zoom() + " after zoom in, " + fitted + " fitted");
+				Tools.LayersTests.ClickAt(button("zoomOut"));
+				Tools.LayersTests.ClickAt(button("zoomOut"));
+				Assert.True(zoom() < fitted, zoom() + " after zoom out, " + fitted + " fitted");
+				Tools.LayersTests.ClickAt(button("fitToScreen"));
+				Assert.Equal(fitted, zoom(), 3);
+
+				// the sheet's issues shown (the tracker opens on them) and hidden
+				Tools.LayersTests.ClickAt(button("toggleIssues"));
+				Assert.True(IssueTrackerScreen.Instance.Visible, "the tracker is not open");
+				Tools.LayersTests.ClickAt(button("toggleIssues"));
+				Assert.False(IssueTrackerScreen.Instance.Visible);
+
+				// a new issue on the sheet: its markup screen's title and done
+				Tools.LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(fullView, "addMarker"), "addMarker"));
+				var markup = CloudStart.Instance("GUICreateIssueMarkup");
+				Assert.True((bool)CloudStart.Get(markup, "Visible"), "no new issue's markup");
+				var titleView = CloudStart.Get(markup, "enterTitleContainer");
+				CloudStart.Type((ui.text.TextControl)CloudStart.Get(titleView, "titleInput"), "Door swing");
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(titleView, "doneButton"));
+				PlayerLoopHost.Run(5);
+				System.Collections.Generic.List<vim.Marker> issues;
+				vim.Marker.api.GetAllLoaded(out issues);
+				Assert.Equal("Sheet A-101", ProjectOpener.Instance.LoadedProject.Prj4_GetSheet(issues.Single().sheet.UUID).Name);
+				Assert.Equal("Issues (1)", ((ui.common.ToggleButton)button("toggleIssues")).Title);
+
+				// its markup edited: the edit entered (the markup screen in its edit mode) and left by its cancel
+				Tools.LayersTests.ClickAt(button("editMarkup"));
+				Assert.True((bool)CloudStart.Get(markup, "Visible"), "no markup edit");
+				Tools.LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(markup, "cancelEditMode"));
+				Assert.False((bool)CloudStart.Get(markup, "Visible"));
+
+				// the tracker stays open on the new issue: the issues button narrows it to the sheet's issues, then closes it
+				Tools.LayersTests.ClickAt(button("toggleIssues"));
+				Assert.Equal("Sheet A-101", MarkerFilers.Instance.SelectedSheets.Single().Name);
+				Tools.LayersTests.ClickAt(button("toggleIssues"));
+				Assert.False(IssueTrackerScreen.Instance.Visible);
+				Tools.LayersTests.ClickAt(button("backToGallery"));
+				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
 			});
 		}
 
@@ -163,6 +252,23 @@ namespace Program.Tests.Sheets
 				Assert.Equal(sheet.Revisions().Select(r => r.id), items.Select(i => i.revision.id));
 				Assert.NotEmpty(items);
 				Assert.Contains("Sheet A-101", ((UnityEngine.UI.Text)SheetsImportTests.Member(revisions, "docRevisionText")).text);
+				// the filter typed at its place: the revision's number keeps its row, a text no revision has empties the list;
+				// cleared with Backspace, the rows are back
+				Func<string[]> rows = () =>
+				{
+					PlayerLoopHost.Run(3);
+					return items.Where(i => !i.isFiltered && i.View != null && i.View.gameObject.activeInHierarchy).Select(i => i.revisionString).ToArray();
+				};
+				var all = rows();
+				var filter = ((SimpleFilterViewImpl5)SheetsImportTests.Member(revisions, "filterInput")).TextField;
+				SheetsImportTests.ClickAt(filter);
+				Input.HostType(items[0].revisionString);
+				Assert.Equal(new[] { items[0].revisionString }, rows());
+				Input.HostType("zz");
+				Assert.Empty(rows());
+				for (int i = filter.text.Length; i > 0; i--)
+					CloudStart.Press(KeyCode.Backspace);
+				Assert.Equal(all, rows());
 				// view shows the picked revision's page drawn (dark on white); the preview's back, then the revisions' back
 				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(revisions, "view"));
 				var revisionPreview = SheetsImportTests.Member(revisions, "previewScreen");
