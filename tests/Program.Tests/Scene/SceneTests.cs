@@ -133,7 +133,7 @@ namespace Program.Tests.Scene
 				PlayerLoopHost.Run(20);
 				Assert.Equal("PROGRESS_SCREEN", SceneStart.State);
 
-				((ui.common.Element)SceneStart.Get(ask, "cancelElement")).FireOnClick();
+				Program.Tests.Tools.LayersTests.ClickAt((ui.common.Element)SceneStart.Get(ask, "cancelElement"));	// each clicked at its place
 				// the code's way for a project with no scene: the scene screen with the issue tracker open
 				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SCENE_SCREEN" && progress.Minimized), SceneStart.State);
 				Assert.False(ask.DoesSomethingHappen);
@@ -142,14 +142,15 @@ namespace Program.Tests.Scene
 
 				Press3d();
 				Assert.True(SceneStart.RunUntil(() => ask.DoesSomethingHappen), SceneStart.State);
-				((ui.common.Element)SceneStart.Get(ask, "okElement")).FireOnClick();
-				Assert.False(ask.DoesSomethingHappen);
-				Assert.True(SceneStart.RunUntil(() => ask.DoesSomethingHappen), SceneStart.State);
+				int asked = 0;
+				ask.OnDoesSomethingHappenWasChanged += shown => asked += shown ? 1 : 0;	// the question shown anew
+				Program.Tests.Tools.LayersTests.ClickAt((ui.common.Element)SceneStart.Get(ask, "okElement"));
+				Assert.True(SceneStart.RunUntil(() => asked == 1 && ask.DoesSomethingHappen), SceneStart.State);
 				Assert.Contains(scene, message.Title);
 				Assert.Equal("PROGRESS_SCREEN", SceneStart.State);
 
 				File.Move(scene + ".away", scene);
-				((ui.common.Element)SceneStart.Get(ask, "okElement")).FireOnClick();
+				Program.Tests.Tools.LayersTests.ClickAt((ui.common.Element)SceneStart.Get(ask, "okElement"));
 				Assert.True(SceneStart.RunUntil(() => SceneStart.State == "SELECT_NAVIGATION_MODE_SCREEN"), SceneStart.State);
 				Assert.True(SceneBuilder2.Instance.IsSceneLoaded);
 			}
