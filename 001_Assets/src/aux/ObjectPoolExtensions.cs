@@ -3,7 +3,7 @@ using UnityEngine;
 
 /// <summary>
 /// Pools of copies of a prefab (list items, labels): spawned copies come from the pool, recycled ones go back
-/// (inactive) instead of being destroyed.
+/// (inactive, out of their parent) instead of being destroyed.
 /// </summary>
 public static class ObjectPoolExtensions
 {
@@ -60,6 +60,7 @@ public static class ObjectPoolExtensions
 		}
 		spawned.Remove(copy);
 		copy.SetActive(false);
+		copy.transform.SetParent(null, false);	// the pool holds it apart: its last parent may destroy its children (Description.ClearTable)
 		Pool(prefab).Push(copy);
 	}
 

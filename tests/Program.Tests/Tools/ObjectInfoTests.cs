@@ -112,5 +112,36 @@ namespace Program.Tests.Tools
 				Assert.Null(picked);
 			}
 		}
+
+		// A second pick with the info open shows the new object's own rows (the first pick's rows and groups went back to
+		// their pools, out of the list, which was then emptied), and so does a third.
+		[Fact]
+		public void ASecondPickWithTheInfoOpenShowsItsOwnRows()
+		{
+			using (DemoStart.Open(navigationMode: settings.NavigationModeEnum.Revit))
+			{
+				var camera = aux.UnityHelpers.Camera3d;
+				var table = Object.FindObjectOfType<Description>();
+				System.Func<string[]> listed = () => table.scrollview.GetComponentsInChildren<DecriptionRow>().Select(r =>
+					((ui.text.TextControl)CloudStart.Get(r, "key")).Value + " = " + ((ui.text.TextControl)CloudStart.Get(r, "value")).Value).ToArray();
+				System.Func<int> groups = () => table.scrollview.GetComponentsInChildren<DescriptionGroup>().Length;
+
+				Click(camera.WorldToScreenPoint(new Vector3(-5, 1.7f, 3.9f)), 2);	// Wall North L1's west end
+				Assert.Equal("Wall North L1", table.nameLabel.Value);
+				Assert.Equal(6, listed().Length);
+				Assert.Equal(3, groups());
+				Click(camera.WorldToScreenPoint(new Vector3(-4.8f, 1.7f, 0)), 2);	// Office 101, the info still open
+				PlayerLoopHost.Run(5);
+				Assert.Equal("Office 101", table.nameLabel.Value);
+				Assert.Equal(7, listed().Length);
+				Assert.Equal(4, groups());
+				Click(camera.WorldToScreenPoint(new Vector3(-4.8f, 4.4f, 0)), 2);	// Meeting 201, above it
+				PlayerLoopHost.Run(5);
+				Assert.Equal("Meeting 201", table.nameLabel.Value);
+				Assert.Equal(new[] { "Object Name = Meeting 201", "Level = Level 2", "Area = 72.96 m2", "Name = Meeting 201",
+					"Category = Rooms", "Building Name = Demo building", "Address = 1 Example Street" }, listed());
+				Assert.Equal(4, groups());
+			}
+		}
 	}
 }
