@@ -8,6 +8,7 @@ namespace Program.Tests.Project
 {
 	// A revision's item goes to the project's storage and comes back into another copy of the project: the storage
 	// is a shared location (S3Sample.LocalClient on a folder).
+	[Collection("Transfer score")] // the item put is counted into the process-wide ScoreCounter: the tests that count take turns
 	public class CloudStorageTests : IDisposable
 	{
 		readonly string dir = Path.Combine(Path.GetTempPath(), "vib-tests-" + Guid.NewGuid().ToString("N"));
