@@ -176,18 +176,21 @@ namespace vim
 				cache.Flush(null, true);
 		}
 
-		/// <summary>Runs an operation through the web API; done ones are passed on to the other members.</summary>
+		/// <summary>Runs an operation through the web API; done ones are passed on to the other members. One that cannot
+		/// be sent (a local project: no notifier room; offline) is kept in the open project's cache as a local change.</summary>
 		public void Exec(SMarkerOperation op, Action<Result, SMarkerOperation> answer)
 		{
-			if (web == null)
+			bool read = op.code == SMarkerOperation.Code.MarkerRead || op.code == SMarkerOperation.Code.CommentGets || op.code == SMarkerOperation.Code.CommentFastGet;	// a read changes no issue
+			if (web == null || (!read && !web.MarkerOperationEnabled()))
 			{
+				if (!read && cache != null) cache.Apply(op, true);
 				if (answer != null) answer(Result.Failed, op);
 				return;
 			}
 			op.projectReference = op.projectReference ?? projectReference;
 			web.MarkerOperationExec(op, (res, done) =>
 			{
-				if (res == Result.Ok && op.code != SMarkerOperation.Code.MarkerRead && op.code != SMarkerOperation.Code.CommentGets && op.code != SMarkerOperation.Code.CommentFastGet)	// a read changes no issue
+				if (res == Result.Ok && !read)
 				{
 					if (cache != null) cache.Apply(done, true);
 					var ev = OnMarkerOperation;

@@ -227,6 +227,51 @@ namespace Program.Tests.Markers
 			}
 		}
 
+		// A local project's issue (signed in, a local project has no notifier room: its operations are not sent) is kept in
+		// the project's issues cache: made in the tracker by the mouse and keys, it is listed again when the project is
+		// opened again from the gallery (the top toolbar's project menu, its open project) after another project.
+		[Fact]
+		public void ALocalProjectsIssueIsListedAfterReopening()
+		{
+			using (var start = new CloudStart())
+			{
+				Program.Tests.Service.GalleryTests.ForgetProjects();
+				Program.Tests.Service.GalleryTests.MakeLocalProject(start, "Harbour office");
+				Program.Tests.Service.GalleryTests.MakeLocalProject(start, "Depot");
+				start.StartViewer();
+				CloudStart.LogIn("bo@example.org", "secret");
+				var toolbar = CloudStart.Instance("SuperTopToolbar");
+				var list = aux.Singleton<GUIMarkers>.Instance.markersList;
+				Action<string> open = name =>	// the project's element double-clicked in the gallery, then the top toolbar's tracker
+				{
+					if (CloudStart.State != "PROJECTS_GALLERY_SCREEN")
+					{
+						CloudStart.ClickAt(((ui.common.ExpandableComboBox)CloudStart.Get(toolbar, "projectMenuComboBox")).ToggleButon);
+						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "projectMenuOpenProject"));
+					}
+					Assert.True(RunUntil(() => Program.Tests.Service.GalleryTests.Elements().Any(e => e.View != null)), CloudStart.State);
+					Program.Tests.Galleries.ScreenshotsTests.DoubleClick(Program.Tests.Service.GalleryTests.Elements().Single(e => e.Title == name));
+					Assert.True(RunUntil(() => ProjectOpener.Instance.LoadedProject != null && ProjectOpener.Instance.LoadedProject.Title == name && vim.Marker.api.IsOpen()), CloudStart.State);
+					PlayerLoopHost.Run(10);
+					CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "modeIssueTracker"));
+				};
+				open("Harbour office");
+				// the tracker's new issue, its title typed, done
+				ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(CloudStart.Get(CloudStart.Instance("IssueTrackerScreen"), "toolbar"), "addNewMarkerButton"), "addMarker"));
+				var title = CloudStart.Get(CloudStart.Instance("GUICreateIssueMarkup"), "enterTitleContainer");
+				CloudStart.Type((ui.text.TextControl)CloudStart.Get(title, "titleInput"), "Cracked sill");
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(title, "doneButton"));
+				Assert.True(RunUntil(() => list.GetList().Count == 1));
+
+				open("Depot");
+				Assert.True(RunUntil(() => list.GetList().Count == 0));
+				open("Harbour office");
+				Assert.True(RunUntil(() => list.GetList().Count > 0));
+				Assert.Equal(new[] { "Cracked sill" }, list.GetList().Select(m => m.markerComponent.data.Title));
+				Program.Tests.Service.OpenProjectTests.CloseLoaded();
+			}
+		}
+
 		// The list's modes by the tracker toolbar's buttons, each bar's buttons clicked at their places, the rows picked with the
 		// mouse: two issues edited at once (the cloud holds the status on both), all picked, the mode cancelled (the tracker
 		// closed in the mode logs no exception); a delete with nothing picked leaves the mode, then two deleted (the cloud
