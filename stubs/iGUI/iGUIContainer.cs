@@ -144,7 +144,14 @@ namespace iGUI
 				setVerticalScrollPosition(scrollPosition.y + e.delta.y * 20f);
 				e.Use();
 			}
-			base.draw();
+			// its items take the mouse as GUI.BeginScrollView gives it to them: moved by the scroll (their rects are
+			// unscrolled), and out of their reach outside the view (clipped: a row scrolled out of it takes no click)
+			var ev = e;
+			var mouse = ev == null ? Vector2.zero : ev.mousePosition;
+			if (ev != null)
+				ev.mousePosition = getAbsoluteRect().Contains(mouse) ? mouse + scrollPosition : new Vector2(-10000f, -10000f);
+			try { base.draw(); }
+			finally { if (ev != null) ev.mousePosition = mouse; }
 		}
 	}
 
