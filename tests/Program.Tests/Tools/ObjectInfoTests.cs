@@ -114,9 +114,10 @@ namespace Program.Tests.Tools
 		}
 
 		// A second pick with the info open shows the new object's own rows (the first pick's rows and groups went back to
-		// their pools, out of the list, which was then emptied), and so does a third.
+		// their pools, out of the list, which was then emptied), and so does a third, whose long info scrolls above the tools'
+		// toolbar.
 		[Fact]
-		public void ASecondPickWithTheInfoOpenShowsItsOwnRows()
+		public void ASecondPickWithTheInfoOpenShowsItsOwnRowsAndALongInfoScrollsAboveTheToolbar()
 		{
 			using (DemoStart.Open(navigationMode: settings.NavigationModeEnum.Revit))
 			{
@@ -141,6 +142,21 @@ namespace Program.Tests.Tools
 				Assert.Equal(new[] { "Object Name = Meeting 201", "Level = Level 2", "Area = 72.96 m2", "Name = Meeting 201",
 					"Category = Rooms", "Building Name = Demo building", "Address = 1 Example Street" }, listed());
 				Assert.Equal(4, groups());
+
+				// its long info (11 entries) ends above the tools' toolbar; the wheel over its list brings its last row into view,
+				// and the toolbar's view points and ruler below it take their clicks
+				var viewPoints = (iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("ui.screens.MainToolbar"), "viewPoints");
+				var list = table.scrollview.getAbsoluteRect();
+				Assert.True(list.yMax <= viewPoints.getAbsoluteRect().y, list.ToString());
+				var last = table.scrollview.GetComponentsInChildren<DecriptionRow>().Last().GetComponent<iGUI.iGUIElement>();
+				Assert.False(list.Contains(last.getAbsoluteRect().center));
+				PlayerLoopHost.QueueEvent(new Event { type = EventType.ScrollWheel, mousePosition = list.center, delta = new Vector2(0f, 5f) });
+				PlayerLoopHost.Run(2);
+				Assert.True(list.Contains(last.getAbsoluteRect().center), last.getAbsoluteRect().ToString());
+				LayersTests.ClickAt(viewPoints);
+				Assert.Same(CloudStart.Instance("ui.panel.ViewPointsPanel"), CloudStart.Get(CloudStart.Instance("ui.screens.RightPanel"), "Child"));
+				LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("ui.screens.MainToolbar"), "rullerMode"));
+				Assert.Equal("RULER_SCREEN", CloudStart.State);
 			}
 		}
 	}
