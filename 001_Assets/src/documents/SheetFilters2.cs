@@ -1,15 +1,28 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 /// <summary>
 /// The documents gallery's filters panel: one category per sheet description key (with more than one value), one
-/// toggle per value; a node passes when, in every category with values on, its description has one of them.
+/// toggle per value; a node passes when, in every category with values on, its description has one of them. Its rows:
+/// each category's, and under an expanded one its values', one under another in its scroll view.
 /// </summary>
 public class SheetFilters2 : MonoBehaviour, FilterRequest<DocumentNode>
 {
 	[SerializeField]
 	private GameObject container;
+
+	[SerializeField]
+	private ScrollRect scrollView;
+
+	[SerializeField]
+	private SheetFilterCategoryView categoryPrefab;
+
+	[SerializeField]
+	private SheetFilterItemView itemPrefab;
+
+	private const float rowHeight = 48f;
 
 	private readonly List<SheetFilterCategoryModel> categories = new List<SheetFilterCategoryModel>();
 
@@ -50,7 +63,10 @@ public class SheetFilters2 : MonoBehaviour, FilterRequest<DocumentNode>
 	{
 		bool wasOn = AnyFilterSelected();
 		foreach (var category in categories)
+		{
 			category.Clear();
+			category.ViewRefresh();
+		}
 		if (wasOn)
 			OnFilterValueChanged();
 	}
@@ -86,6 +102,7 @@ public class SheetFilters2 : MonoBehaviour, FilterRequest<DocumentNode>
 				continue;
 			changed |= IsOn(category);
 			category.ReleaseItems();
+			category.Release();
 			categories.RemoveAt(i);
 		}
 
@@ -99,8 +116,35 @@ public class SheetFilters2 : MonoBehaviour, FilterRequest<DocumentNode>
 			changed |= category.Refresh(values);
 		}
 
+		if (Visible)
+			Repaint();
 		if (changed)
 			OnFilterValueChanged();
+	}
+
+	/// <summary>Lays out the categories' rows one under another, an expanded one's values under it.</summary>
+	private void Repaint()
+	{
+		float y = 0;
+		bool afterValues = false;
+		foreach (var category in categories)
+		{
+			category.DrawTopBorder = afterValues;
+			category.Repaint(categoryPrefab, scrollView.content, y);
+			y += rowHeight;
+			foreach (var item in category.items)
+			{
+				if (!category.Expanded)
+				{
+					item.Release();
+					continue;
+				}
+				item.Repaint(itemPrefab, scrollView.content, y);
+				y += rowHeight;
+			}
+			afterValues = category.Expanded;
+		}
+		scrollView.content.sizeDelta = new Vector2(scrollView.content.sizeDelta.x, y);
 	}
 
 	private static bool IsCategory(string key, ICollection<string> values)
@@ -124,7 +168,12 @@ public class SheetFilters2 : MonoBehaviour, FilterRequest<DocumentNode>
 			category.Clear();
 			category.ViewRefresh();
 		};
-		category.OnExpandCollapse += () => category.ExpandedByUser = !category.Expanded;
+		category.OnExpandCollapse += () =>
+		{
+			category.ExpandedByUser = !category.Expanded;
+			category.ViewRefresh();
+			Repaint();
+		};
 		categories.Add(category);
 		categories.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
 		return category;
