@@ -281,5 +281,76 @@ namespace Program.Tests.Sheets
 				Assert.Equal("SHEETS_GALLERY_SCREEN", CloudStart.State);
 			});
 		}
+
+		// Job 25's gallery by the mouse, with five sheets: two described by the rename as on levels 1 and 2 (a PDF's sheets
+		// have no description: the filters' categories are the descriptions' keys), the filters shown, the level's category
+		// expanded and its 2 picked (the rows follow it: the one sheet), picked again (all back); a new folder named by
+		// typing, a sheet moved into it by the move toolbar (the folder's row picked).
+		[Fact]
+		public void TheFiltersPickASheetAndASheetMovesIntoANewFolder()
+		{
+			SheetsImportTests.ImportFromTheStart(data => SheetsImportTests.MakePdf(data, "A-101", "A-102", "A-103", "A-104", "A-105"), data =>
+			{
+				var gallery = SheetsImportTests.Instance("DocumentsGallery");
+				Func<string, UnityEngine.UI.Button> button = name => (UnityEngine.UI.Button)SheetsImportTests.Member(gallery, name);
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done"));
+				PlayerLoopHost.Run(10);
+				foreach (var level in new[] { "1", "2" })
+				{
+					var row = Row("Sheet A-10" + level);
+					SheetsImportTests.ClickAt(row.clickAreaBtn);
+					PlayerLoopHost.Run(2);
+					SheetsImportTests.ClickAt(button("renameBtn"));
+					PlayerLoopHost.Run(3);
+					SheetsImportTests.ClickAt(row.inputDescField);
+					Input.HostType("Level: " + level);
+					CloudStart.Press(KeyCode.Return);
+					PlayerLoopHost.Run(5);
+				}
+				Func<string[]> listed = () =>
+				{
+					PlayerLoopHost.Run(3);
+					var names = new System.Collections.Generic.List<string>();
+					((DocumentNode)SheetsImportTests.Member(gallery, "tree")).RunAction(n => { if (n.isFile && !n.isFiltered) names.Add(n.name); });
+					return names.ToArray();
+				};
+
+				SheetsImportTests.ClickAt((Component)SheetsImportTests.Member(gallery, "toggleFiltersBtn"));
+				var category = UnityEngine.Object.FindObjectsOfType<SheetFilterCategoryView>().Single(c => c.gameObject.activeInHierarchy);
+				Assert.Equal("Level", category.name);
+				SheetsImportTests.ClickAt((Component)SheetsImportTests.Member(category, "expandCollapseButton"));
+				var values = UnityEngine.Object.FindObjectsOfType<SheetFilterItemView>().Where(v => v.gameObject.activeInHierarchy).ToList();
+				Assert.Equal(new[] { "1", "2" }, values.Select(v => v.name.Trim()).OrderBy(n => n).ToArray());
+				var two = values.Single(v => v.name.Trim() == "2");
+				SheetsImportTests.ClickAt(two.toggle);
+				Assert.Equal(new[] { "Sheet A-102" }, listed());
+				Assert.Equal("Sheet A-102 - Level: 2", UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().Single(r => r.gameObject.activeInHierarchy).textName.text);
+				SheetsImportTests.ClickAt(two.toggle);
+				Assert.Equal(5, listed().Length);
+
+				SheetsImportTests.ClickAt(button("createNewFolderBtn"));
+				PlayerLoopHost.Run(3);
+				var folder = UnityEngine.Object.FindObjectsOfType<DocumentFolderItemView>().Single(r => r.inputField.gameObject.activeInHierarchy);
+				SheetsImportTests.ClickAt(folder.inputField);
+				for (int i = folder.inputField.text.Length; i > 0; i--)
+					CloudStart.Press(KeyCode.Backspace);
+				Input.HostType("Plans");
+				CloudStart.Press(KeyCode.Return);
+				PlayerLoopHost.Run(5);
+				Assert.Equal("Plans", folder.textName.text);
+
+				SheetsImportTests.ClickAt(button("selectModeBtn"));
+				PlayerLoopHost.Run(2);
+				SheetsImportTests.ClickAt(Row("Sheet A-101 - Level: 1").clickAreaBtn);
+				PlayerLoopHost.Run(2);
+				SheetsImportTests.ClickAt(button("moveToBtn"));
+				PlayerLoopHost.Run(3);
+				SheetsImportTests.ClickAt(UnityEngine.Object.FindObjectsOfType<DocumentFolderItemView>().Single(r => r.textName.text == "Plans").clickAreaBtn);
+				PlayerLoopHost.Run(2);
+				SheetsImportTests.ClickAt(button("moveToApplyBtn"));
+				PlayerLoopHost.Run(5);
+				Assert.Equal(new[] { "Plans", "Sheet A-101" }, ProjectOpener.Instance.LoadedProject.Prj4_GetListSheets().Single(s => s.Name == "Sheet A-101").path);
+			});
+		}
 	}
 }

@@ -57,12 +57,17 @@ namespace Program.Tests.Sheets
 			Program.Tests.Tools.ObjectInfoTests.Click(canvas.InverseTransformPoint((corners[0] + corners[2]) / 2) + new Vector3(Screen.width / 2f, Screen.height / 2f), clicks);
 		}
 
-		// A PDF of two sheets, each titled in large letters over smaller notes and a frame.
+		// A PDF of two sheets (or of the sheets numbered), each titled in large letters over smaller notes and a frame.
 		internal static string MakePdf(string folder)
+		{
+			return MakePdf(folder, "A-101", "A-102");
+		}
+
+		internal static string MakePdf(string folder, params string[] numbers)
 		{
 			var builder = new PdfDocumentBuilder();
 			var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-			foreach (var number in new[] { "A-101", "A-102" })
+			foreach (var number in numbers)
 			{
 				var page = builder.AddPage(PageSize.A4, false);
 				page.DrawRectangle(new PdfPoint(20, 20), 800, 550, 4);
