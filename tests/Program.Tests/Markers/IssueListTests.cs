@@ -227,9 +227,10 @@ namespace Program.Tests.Markers
 			}
 		}
 
-		// A local project's issue (signed in, a local project has no notifier room: its operations are not sent) is kept in
-		// the project's issues cache: made in the tracker by the mouse and keys, it is listed again when the project is
-		// opened again from the gallery (the top toolbar's project menu, its open project) after another project.
+		// A local project's issues (signed in, a local project has no notifier room: its operations are not sent) are kept in
+		// the project's issues cache: made in the tracker by the mouse and keys, one's status changed in the info and one
+		// deleted in the list's delete mode, they are listed so again when the project is opened again from the gallery (the
+		// top toolbar's project menu, its open project) after another project.
 		[Fact]
 		public void ALocalProjectsIssueIsListedAfterReopening()
 		{
@@ -256,18 +257,34 @@ namespace Program.Tests.Markers
 					CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "modeIssueTracker"));
 				};
 				open("Harbour office");
-				// the tracker's new issue, its title typed, done
-				ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(CloudStart.Get(CloudStart.Instance("IssueTrackerScreen"), "toolbar"), "addNewMarkerButton"), "addMarker"));
-				var title = CloudStart.Get(CloudStart.Instance("GUICreateIssueMarkup"), "enterTitleContainer");
-				CloudStart.Type((ui.text.TextControl)CloudStart.Get(title, "titleInput"), "Cracked sill");
-				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(title, "doneButton"));
+				// the tracker's new issues, each title typed, done (the info shows the new issue)
+				foreach (var t in new[] { "Cracked sill", "Loose rail" })
+				{
+					ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(CloudStart.Get(CloudStart.Instance("IssueTrackerScreen"), "toolbar"), "addNewMarkerButton"), "addMarker"));
+					var title = CloudStart.Get(CloudStart.Instance("GUICreateIssueMarkup"), "enterTitleContainer");
+					CloudStart.Type((ui.text.TextControl)CloudStart.Get(title, "titleInput"), t);
+					CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(title, "doneButton"));
+					Assert.True(RunUntil(() => list.GetList().Any(m => m.markerComponent.data.Title == t)));
+					PlayerLoopHost.Run(20);
+				}
+				// Loose rail's status (its info's status edit, the wip status); Cracked sill deleted in the list's delete mode
+				var ge = (MarkerInfoGuiElements)CloudStart.Get(aux.Singleton<GUIMarkers>.Instance.markerInfo, "ge");
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(ge.status, "editButton"));
+				var wip = ((System.Collections.IList)CloudStart.Get(ge.guiEditStatus, "statuses")).Cast<SelectableStatus>().Single(s => s.eType == vim.Marker.StatusEnum.wip);
+				CloudStart.ClickAt((iGUIAreaButton)CloudStart.Get(wip, "area"));
+				CloudStart.ClickAt(((IssueTrackerToolbar)CloudStart.Instance("IssueTrackerToolbar")).deleteButton);
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(list.GetList().Single(m => m.markerComponent.data.Title == "Cracked sill").view, "area"));
+				System.Threading.Thread.Sleep(400);	// (not a double click)
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(list, "deleteSelectedButton"));
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("MessageBoxWindow"), "okButton"));
 				Assert.True(RunUntil(() => list.GetList().Count == 1));
 
 				open("Depot");
 				Assert.True(RunUntil(() => list.GetList().Count == 0));
 				open("Harbour office");
 				Assert.True(RunUntil(() => list.GetList().Count > 0));
-				Assert.Equal(new[] { "Cracked sill" }, list.GetList().Select(m => m.markerComponent.data.Title));
+				Assert.Equal(new[] { "Loose rail" }, list.GetList().Select(m => m.markerComponent.data.Title));
+				Assert.Equal(vim.Marker.StatusEnum.wip, list.GetList()[0].markerComponent.data.Status);
 				Program.Tests.Service.OpenProjectTests.CloseLoaded();
 			}
 		}
