@@ -143,9 +143,7 @@ namespace Cloud
 				data["revision"]["project_version"] = "v4.00";
 			}
 			// the owner's membership in the licence the project is under (licenses.json: the first that names the owner)
-			var ownerAccount = call.Store.AccountById(owner(r));
-			var license = ownerAccount == null ? null : call.Store.ReadRecords("licenses").Cast<JsonData>().FirstOrDefault(l =>
-				l.ContainsKey("members") && l["members"].Cast<JsonData>().Any(m => string.Equals((string)m, ownerAccount.Email, StringComparison.OrdinalIgnoreCase)));
+			var license = call.Store.LicenseOf(call.Store.AccountById(owner(r)));
 			if (license != null)
 			{
 				data["member"] = new JsonData();

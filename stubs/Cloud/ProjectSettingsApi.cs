@@ -147,8 +147,8 @@ namespace Cloud
 					if (user.Id != owner(record))
 						throw new ApiException(amazon.lib.Result.AccessDenied, "only the owner hands the project on");
 					int next = int.Parse(field.Value);
-					var account = call.Store.AccountById(next);	// a member of the project, or of a licence (the properties' owner list is its licence's team)
-					if (!members(record).Contains(next) && (account == null || !call.Store.ReadRecords("licenses").Cast<JsonData>().Any(l => l["members"].Cast<JsonData>().Any(e => (string)e == account.Email))))
+					// a member of the project, or of a licence (the properties' owner list is its licence's team)
+					if (!members(record).Contains(next) && call.Store.LicenseOf(call.Store.AccountById(next)) == null)
 						throw new ApiException(amazon.lib.Result.UserUnknown, "no member " + next);
 					int before = owner(record);
 					setMembers(record, members(record).Where(m => m != next).Concat(new[] { before }));

@@ -85,6 +85,13 @@ namespace Cloud
 			return Accounts().FirstOrDefault(a => a.Id == id);
 		}
 
+		/// <summary>The first licence (licenses.json) that names the account among its members; null for none (or no account).</summary>
+		public JsonData LicenseOf(Account account)
+		{
+			return account == null ? null : ReadRecords("licenses").Cast<JsonData>().FirstOrDefault(l =>
+				l.ContainsKey("members") && l["members"].Cast<JsonData>().Any(m => string.Equals((string)m, account.Email, StringComparison.OrdinalIgnoreCase)));
+		}
+
 		/// <summary>Writes an account's changed fields back into accounts.txt (the header comments stay).</summary>
 		public void SaveAccount(Account account)
 		{
