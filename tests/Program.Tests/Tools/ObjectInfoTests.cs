@@ -136,6 +136,8 @@ namespace Program.Tests.Tools
 				Assert.Equal("Office 101", table.nameLabel.Value);
 				Assert.Equal(7, listed().Length);
 				Assert.Equal(4, groups());
+				System.Func<DescriptionGroup, ui.common.ToggleButton> button = g => (ui.common.ToggleButton)CloudStart.Get(g, "expandButton");
+				CloudStart.ClickAt(button(table.scrollview.GetComponentsInChildren<DescriptionGroup>().First(g => button(g).Title == "Identity Data")));	// left folded
 				Click(camera.WorldToScreenPoint(new Vector3(-4.8f, 4.4f, 0)), 2);	// Meeting 201, above it
 				PlayerLoopHost.Run(5);
 				Assert.Equal("Meeting 201", table.nameLabel.Value);
@@ -143,7 +145,22 @@ namespace Program.Tests.Tools
 					"Category = Rooms", "Building Name = Demo building", "Address = 1 Example Street" }, listed());
 				Assert.Equal(4, groups());
 
-				// its long info (11 entries) ends above the tools' toolbar; the wheel over its list brings its last row into view,
+				// Office 101 again: each group (its copy from the pool, folded or not before) folds and unfolds its own rows
+				// only, and the object's name, of no group, stays (issue 70.1)
+				Click(camera.WorldToScreenPoint(new Vector3(-4.8f, 1.7f, 0)), 2);
+				PlayerLoopHost.Run(5);
+				var rows = table.scrollview.GetComponentsInChildren<DecriptionRow>();
+				Assert.Equal(new[] { null, "Constraints", "Dimensions", "Identity Data", "Identity Data", "Project", "Project" },
+					rows.Select(r => r.GetGroupParent() == null ? null : button(r.GetGroupParent()).Title));
+				foreach (var group in table.scrollview.GetComponentsInChildren<DescriptionGroup>())
+				{
+					CloudStart.ClickAt(button(group));
+					Assert.Equal(rows.Where(r => r.GetGroupParent() == group), rows.Where(r => r.IsHided()));
+					CloudStart.ClickAt(button(group));
+					Assert.DoesNotContain(rows, r => r.IsHided());
+				}
+
+				// its long info (11 entries, as Meeting 201's) ends above the tools' toolbar; the wheel over its list brings its last row into view,
 				// and the toolbar's view points and ruler below it take their clicks
 				var viewPoints = (iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("ui.screens.MainToolbar"), "viewPoints");
 				var list = table.scrollview.getAbsoluteRect();

@@ -90,5 +90,9 @@ public class DescriptionGroup : MonoBehaviour
     public void RestoreVisibility()
     {
         holder.enabled = true;
+        descriptions.Clear();
+        if (!expanded)
+            expandButton.Toggle();
+        expanded = true;
     }
 }

@@ -227,6 +227,7 @@ public class DescriptionsWrapper
             var row = rowObject.GetComponent<DecriptionRow>();
             row.RestoreVisibility();
             row.RemoveHighlighting();
+            row.descriptionGroupParent = null;
             return row;
         }
 
