@@ -192,9 +192,10 @@ namespace Program.Tests.Markers
 			}
 		}
 
-		// with two pictures named as two cameras (WEBCAMTEXTURE_DEVICES), the markup toolbar's set-position toggle switches
-		// set-position (the photo button lies under the toolbar) and the new issue's photo opens the camera window on
-		// the first; the next camera, take, retake, take and apply make the second picture the issue's, which the cloud holds
+		// with two pictures named as two cameras (WEBCAMTEXTURE_DEVICES), the markup toolbar's set-position toggle is
+		// hidden on a 3D issue (a click at its place turns nothing on, the toolbar is shorter) and the new issue's photo
+		// (under the toolbar) opens the camera window on the first; the next camera, take, retake, take and apply make the
+		// second picture the issue's, which the cloud holds
 		[Fact]
 		public void APhotoTakenThroughTheCameraWindowIsTheNewIssuesPicture()
 		{
@@ -214,8 +215,10 @@ namespace Program.Tests.Markers
 				openNewIssue();
 				var window = CloudStart.Instance("WebCameraPhotoTaker");
 				var setPosition = (ui.common.ToggleButton2)CloudStart.Get(CloudStart.Get(CloudStart.Get(markupScreen, "markups"), "toolbar"), "setPositionMode");
-				CloudStart.ClickAt(setPosition.GetComponent<iGUI.iGUIElement>());	// the markup toolbar's last button, above the photo
-				Assert.True(setPosition.IsOn);
+				CloudStart.ClickAt(setPosition.GetComponent<iGUI.iGUIElement>());	// the markup toolbar's last button's place, above the photo
+				Assert.False(setPosition.GetComponent<iGUI.iGUIElement>().enabled);
+				Assert.False(setPosition.IsOn);
+				Assert.Equal(408, ((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(CloudStart.Get(markupScreen, "markups"), "toolbar"), "panel")).positionAndSize.height);	// seven buttons
 				Assert.False(((iGUI.iGUIElement)CloudStart.Get(window, "container")).enabled);
 				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(markupScreen, "photoButton"));
 				Assert.Equal("front", ((ui.common.Element)CloudStart.Get(window, "cameraName")).Title);

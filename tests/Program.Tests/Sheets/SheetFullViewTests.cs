@@ -55,8 +55,8 @@ namespace Program.Tests.Sheets
 		}
 
 		// Job 25's full view by the mouse, each button at its place: next and previous, zoom in, zoom out, fit, the sheet's
-		// issues shown and hidden, a new issue made on the sheet (it counts on that sheet), its markup edit entered and left,
-		// back to the gallery.
+		// issues shown and hidden, a new issue made on the sheet (its markup's set-position switched; it counts on that
+		// sheet), its markup edit entered and left, back to the gallery.
 		[Fact]
 		public void TheFullViewsButtonsAreReachedByTheMouse()
 		{
@@ -100,6 +100,13 @@ namespace Program.Tests.Sheets
 				Tools.LayersTests.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(fullView, "addMarker"), "addMarker"));
 				var markup = CloudStart.Instance("GUICreateIssueMarkup");
 				Assert.True((bool)CloudStart.Get(markup, "Visible"), "no new issue's markup");
+				// its markup toolbar's set-position (on as it opens) switched off by the default mode and on again
+				var toolbar = CloudStart.Get(CloudStart.Get(markup, "markups"), "toolbar");
+				var setPosition = (ui.common.ToggleButton2)CloudStart.Get(toolbar, "setPositionMode");
+				Tools.LayersTests.ClickAt(((UnityEngine.Component)CloudStart.Get(toolbar, "deafultMode")).GetComponent<iGUI.iGUIElement>());
+				Assert.False(setPosition.IsOn);
+				Tools.LayersTests.ClickAt(setPosition.GetComponent<iGUI.iGUIElement>());
+				Assert.True(setPosition.IsOn);
 				var titleView = CloudStart.Get(markup, "enterTitleContainer");
 				CloudStart.Type((ui.text.TextControl)CloudStart.Get(titleView, "titleInput"), "Door swing");
 				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(titleView, "doneButton"));
