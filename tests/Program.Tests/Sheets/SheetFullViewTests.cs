@@ -56,7 +56,7 @@ namespace Program.Tests.Sheets
 
 		// Job 25's full view by the mouse, each button at its place: next and previous, zoom in, zoom out, fit, the sheet's
 		// issues shown and hidden, a new issue made on the sheet (its markup's set-position switched; it counts on that
-		// sheet), its markup edit entered and left, back to the gallery.
+		// sheet), its markup edit (shown once an issue is picked) entered and left, back to the gallery.
 		[Fact]
 		public void TheFullViewsButtonsAreReachedByTheMouse()
 		{
@@ -90,9 +90,10 @@ namespace Program.Tests.Sheets
 				Tools.LayersTests.ClickAt(button("fitToScreen"));
 				Assert.Equal(fitted, zoom(), 3);
 
-				// the sheet's issues shown (the tracker opens on them) and hidden
+				// the sheet's issues shown (the tracker opens on them; none picked: no markup edit) and hidden
 				Tools.LayersTests.ClickAt(button("toggleIssues"));
 				Assert.True(IssueTrackerScreen.Instance.Visible, "the tracker is not open");
+				Assert.False(button("editMarkup").enabled, "a markup edit with no issue picked");
 				Tools.LayersTests.ClickAt(button("toggleIssues"));
 				Assert.False(IssueTrackerScreen.Instance.Visible);
 
