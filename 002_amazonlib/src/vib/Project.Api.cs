@@ -293,9 +293,11 @@ namespace vib
 		#endregion
 
 		#region documents
-		Document loadDocument<T>(db.Document row) where T : Document, new()
+		// the document as its row tells (doc: the one held, read again)
+		Document loadDocument<T>(db.Document row, T doc = null) where T : Document, new()
 		{
-			var doc = new T { project = this, id = row.id, uuid = row.uuid, external_uuid = row.external_uuid, type = row.type, name = row.name, description = row.description, created_project_revision_id = row.created_project_revision_id };
+			doc = doc ?? new T();
+			doc.project = this; doc.id = row.id; doc.uuid = row.uuid; doc.external_uuid = row.external_uuid; doc.type = row.type; doc.name = row.name; doc.description = row.description; doc.created_project_revision_id = row.created_project_revision_id;
 			doc.path = string.IsNullOrEmpty(row.name) ? new List<string>() : row.name.Split('/').ToList();
 			var rev = db4.Find<db.ProjectRev>(row.created_project_revision_id);
 			doc.created = rev == null ? DateTime.MinValue : rev.created;

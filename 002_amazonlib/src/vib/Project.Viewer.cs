@@ -314,10 +314,16 @@ namespace vib
 			return loadSheet(row, null);
 		}
 
-		// the sheet with its drawing at that revision (null: the current one)
+		// one sheet per document, read again at each list: the sheet a caller holds is the one the lists give
+		readonly Dictionary<string, Sheet> sheets = new Dictionary<string, Sheet>();
+
+		// the sheet with its drawing at that revision (null: the current one, the one held)
 		internal Sheet loadSheet(db.Document row, db.ProjectRev rev)
 		{
-			var s = (Sheet)loadDocument<Sheet>(row);
+			Sheet held = null;
+			var s = (Sheet)loadDocument(row, rev == null && sheets.TryGetValue(row.uuid, out held) ? held : null);
+			if (rev == null)
+				sheets[row.uuid] = s;
 			var tiles = queryDocumentContent(row.id, db.DocumentContentType.PATH, rev);
 			s.Body = tiles == null ? null : createDocumentContent(tiles.id, row.type, tiles.type, tiles.sub_type, tiles.location, tiles);
 			s.BodyType = tiles != null && tiles.sub_type == db.DocumentContentSubType.SHEET ? Sheet.BodyTypeEnum.Tiles : Sheet.BodyTypeEnum.LEGACY;
