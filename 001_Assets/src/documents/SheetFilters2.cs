@@ -5,7 +5,8 @@ using UnityEngine.UI;
 
 /// <summary>
 /// The documents gallery's filters panel: one category per sheet description key (with more than one value), one
-/// toggle per value; a node passes when, in every category with values on, its description has one of them. Its rows:
+/// toggle per value; a node passes when, in every category with values on, its description has one of them or has not
+/// that key (as SheetFilters.MatchFilter passes over it). Its rows:
 /// each category's, and under an expanded one its values', one under another in its scroll view.
 /// </summary>
 public class SheetFilters2 : MonoBehaviour, FilterRequest<DocumentNode>
@@ -159,8 +160,8 @@ public class SheetFilters2 : MonoBehaviour, FilterRequest<DocumentNode>
 		{
 			string value;
 			var description = node.description;
-			return description != null && description.TryGetValue(key, out value)
-				&& category.items.Exists(i => i.state && string.Equals(i.name, value, StringComparison.OrdinalIgnoreCase));
+			return description != null && (!description.TryGetValue(key, out value)
+				|| category.items.Exists(i => i.state && string.Equals(i.name, value, StringComparison.OrdinalIgnoreCase)));
 		};
 		category.OnChange += () => OnFilterValueChanged();
 		category.OnClear += () =>
