@@ -282,10 +282,12 @@ namespace Program.Tests.Sheets
 			});
 		}
 
-		// Job 25's gallery by the mouse, with five sheets: two described by the rename as on levels 1 and 2 (a PDF's sheets
-		// have no description: the filters' categories are the descriptions' keys), the filters shown, the level's category
-		// expanded and its 2 picked (the rows follow it: the one sheet), picked again (all back); a new folder named by
-		// typing, a sheet moved into it by the move toolbar (the folder's row picked).
+		// Job 25's gallery by the mouse, with five sheets: at the import (each of its rows shown) three described as on levels
+		// 1, 2, 1 and the last one with no level (a PDF's sheets have no description: the filters' categories are the
+		// descriptions' keys); straight after done the rows read with their descriptions and a sheet's preview shows its
+		// own; the filters shown, the level's category expanded and its 2 picked (the rows follow it: the one sheet and those
+		// with no level), picked again (all back); a new folder named by typing, two sheets picked in one select pass and
+		// moved into it by the move toolbar (the folder's row picked): the project keeps their descriptions.
 		[Fact]
 		public void TheFiltersPickASheetAndASheetMovesIntoANewFolder()
 		{
@@ -293,20 +295,27 @@ namespace Program.Tests.Sheets
 			{
 				var gallery = SheetsImportTests.Instance("DocumentsGallery");
 				Func<string, UnityEngine.UI.Button> button = name => (UnityEngine.UI.Button)SheetsImportTests.Member(gallery, name);
-				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(SheetsImportTests.Instance("SheetsImport"), "Done"));
+				var import = SheetsImportTests.Instance("SheetsImport");
+				var items = ((System.Collections.IEnumerable)SheetsImportTests.Member(import, "items")).Cast<SheetImportElementModel>().ToList();
+				Assert.All(items, item => Assert.NotNull(item.View));	// every row shown
+				var descriptions = new[] { "Level: 1", "Level: 2", "Level: 1", null, "North gate" };
+				for (int i = 0; i < items.Count; i++)
+					if (descriptions[i] != null)
+					{
+						// the row's edit, its description field typed into, its confirm
+						SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(items[i].View, "startEditBtn"));
+						SheetsImportTests.ClickAt((UnityEngine.UI.InputField)SheetsImportTests.Member(items[i].View, "descInputField"));
+						Input.HostType(descriptions[i]);
+						SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(items[i].View, "confirmEditBtn"));
+					}
+				SheetsImportTests.ClickAt((UnityEngine.UI.Button)SheetsImportTests.Member(import, "Done"));
 				PlayerLoopHost.Run(10);
-				foreach (var level in new[] { "1", "2" })
-				{
-					var row = Row("Sheet A-10" + level);
-					SheetsImportTests.ClickAt(row.clickAreaBtn);
-					PlayerLoopHost.Run(2);
-					SheetsImportTests.ClickAt(button("renameBtn"));
-					PlayerLoopHost.Run(3);
-					SheetsImportTests.ClickAt(row.inputDescField);
-					Input.HostType("Level: " + level);
-					CloudStart.Press(KeyCode.Return);
-					PlayerLoopHost.Run(5);
-				}
+				Func<string[]> rows = () => UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().Where(r => r.gameObject.activeInHierarchy).Select(r => r.textName.text).OrderBy(n => n).ToArray();
+				Assert.Equal(new[] { "Sheet A-101 - Level: 1", "Sheet A-102 - Level: 2", "Sheet A-103 - Level: 1", "Sheet A-104", "Sheet A-105 - North gate" }, rows());
+				SheetsImportTests.ClickAt(Row("Sheet A-102 - Level: 2").clickAreaBtn);
+				PlayerLoopHost.Run(5);
+				var preview = SheetsImportTests.Member(SheetsImportTests.Member(gallery, "rightPanel"), "documentPanel");
+				Assert.Equal("Level: 2", ((UnityEngine.UI.Text)SheetsImportTests.Member(preview, "descriptionText")).text);
 				Func<string[]> listed = () =>
 				{
 					PlayerLoopHost.Run(3);
@@ -323,8 +332,8 @@ namespace Program.Tests.Sheets
 				Assert.Equal(new[] { "1", "2" }, values.Select(v => v.name.Trim()).OrderBy(n => n).ToArray());
 				var two = values.Single(v => v.name.Trim() == "2");
 				SheetsImportTests.ClickAt(two.toggle);
-				Assert.Equal(new[] { "Sheet A-102" }, listed());
-				Assert.Equal("Sheet A-102 - Level: 2", UnityEngine.Object.FindObjectsOfType<DocumentFileItemView>().Single(r => r.gameObject.activeInHierarchy).textName.text);
+				Assert.Equal(new[] { "Sheet A-102", "Sheet A-104", "Sheet A-105" }, listed().OrderBy(n => n).ToArray());
+				Assert.Equal(new[] { "Sheet A-102 - Level: 2", "Sheet A-104", "Sheet A-105 - North gate" }, rows());
 				SheetsImportTests.ClickAt(two.toggle);
 				Assert.Equal(5, listed().Length);
 
@@ -341,15 +350,25 @@ namespace Program.Tests.Sheets
 
 				SheetsImportTests.ClickAt(button("selectModeBtn"));
 				PlayerLoopHost.Run(2);
-				SheetsImportTests.ClickAt(Row("Sheet A-101 - Level: 1").clickAreaBtn);
-				PlayerLoopHost.Run(2);
+				foreach (var picked in new[] { "Sheet A-101 - Level: 1", "Sheet A-105 - North gate" })
+				{
+					SheetsImportTests.ClickAt(Row(picked).clickAreaBtn);
+					PlayerLoopHost.Run(2);
+				}
 				SheetsImportTests.ClickAt(button("moveToBtn"));
 				PlayerLoopHost.Run(3);
 				SheetsImportTests.ClickAt(UnityEngine.Object.FindObjectsOfType<DocumentFolderItemView>().Single(r => r.textName.text == "Plans").clickAreaBtn);
 				PlayerLoopHost.Run(2);
 				SheetsImportTests.ClickAt(button("moveToApplyBtn"));
 				PlayerLoopHost.Run(5);
-				Assert.Equal(new[] { "Plans", "Sheet A-101" }, ProjectOpener.Instance.LoadedProject.Prj4_GetListSheets().Single(s => s.Name == "Sheet A-101").path);
+				// the project's database: the two in the folder, with their descriptions
+				var kept = new System.Collections.Generic.List<string>();
+				ProjectOpener.Instance.LoadedProject.try_transaction_rollback(dbc =>
+				{
+					kept.AddRange(dbc.Table<vib.db.Document>().ToList().Where(d => d.name.StartsWith("Plans/")).Select(d => d.name + " - " + d.description).OrderBy(n => n));
+					return amazon.lib.ResultInfo.Ok;
+				});
+				Assert.Equal(new[] { "Plans/Sheet A-101 - Level: 1", "Plans/Sheet A-105 - North gate" }, kept);
 			});
 		}
 	}
