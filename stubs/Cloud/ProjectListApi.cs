@@ -142,8 +142,10 @@ namespace Cloud
 				data["revision"]["author"] = author(call, r, rev);
 				data["revision"]["project_version"] = "v4.00";
 			}
-			// the owner's membership in the licence the project is under (licenses.json: the first that names the owner)
-			var license = call.Store.LicenseOf(call.Store.AccountById(owner(r)));
+			// the owner's membership in the licence the project is under (licenses.json: the project's own, made under it
+			// by project/create; else the first that names the owner)
+			var license = has(r, "license") ? call.Store.ReadRecords("licenses").Cast<JsonData>().FirstOrDefault(l => l["id"].ToString() == r["license"].ToString())
+				: call.Store.LicenseOf(call.Store.AccountById(owner(r)));
 			if (license != null)
 			{
 				data["member"] = new JsonData();

@@ -128,16 +128,19 @@ namespace Program.Tests.ProjectSettings
 		// A cloud project of the stand-in (its owner and members by account id) with its local copy in the working
 		// folder, as the uploader's sync leaves it (the project's files, its bucket the cloud's id; the uploader is the
 		// WPF GUI and does not run here); signed in, the viewer is started again with that copy passed to it
-		// (fileToOpenUrl=, which sets StartupSettings.ProjectToOpen) and opens it.
+		// (fileToOpenUrl=, which sets StartupSettings.ProjectToOpen) and opens it. license: the licence's id the project
+		// was made under, as project/create records it (null: none).
 		static void OpenCloudProject(CloudStart start, string id, string title, int owner, params int[] members)
 		{
-			OpenCloudProject(start, RuntimePlatform.OSXPlayer, id, title, owner, members);
+			OpenCloudProject(start, RuntimePlatform.OSXPlayer, null, id, title, owner, members);
 		}
 
-		static void OpenCloudProject(CloudStart start, RuntimePlatform platform, string id, string title, int owner, params int[] members)
+		static void OpenCloudProject(CloudStart start, RuntimePlatform platform, string license, string id, string title, int owner, params int[] members)
 		{
 			GalleryTests.ForgetProjects();
 			GalleryTests.AddCloudProject(start, id, title, owner, members);
+			if (license != null)
+				start.Cloud.Store.UpdateRecords("projects", records => records.Cast<LitJson.JsonData>().Single(p => p["id"].ToString() == id)["license"] = license);
 			string path = GalleryTests.MakeLocalProject(start, title);
 			using (var copy = vib.Project.Open(path, null, false, true))
 			{
@@ -344,7 +347,7 @@ namespace Program.Tests.ProjectSettings
 			InstallEditor("/opt/Evvirel4/Editor.exe");
 			using (var start = new CloudStart())
 			{
-				OpenCloudProject(start, RuntimePlatform.WindowsPlayer, "p-school", "Riverside school", 1);
+				OpenCloudProject(start, RuntimePlatform.WindowsPlayer, null, "p-school", "Riverside school", 1);
 				EditMenu("sceneAndShedulerElement");
 				Assert.Equal("PROJECT_SCENES_AND_SCHEDULER_SETTINGS_SCREEN", CloudStart.State);
 				var sync = CloudStart.Get(CloudStart.Get(CloudStart.Instance("ui5.ScenesAndScheluderProjectScreen"), "contentPanelController"), "syncSettingsController");
@@ -389,17 +392,19 @@ namespace Program.Tests.ProjectSettings
 			}
 		}
 
-		// Signed in, on a cloud project the account owns under its licence (the stand-in's licenses.json), the properties
-		// screen picks the licence and its members, the owner selected; another member of the licence (not of the project's
-		// team) picked in the owner's list and applied is the project's owner that the stand-in then holds (project/edit team_member_id).
+		// Signed in, on a cloud project the account owns, made under the second of its two licences (the stand-in's
+		// licenses.json), the properties screen picks that licence and its members, the owner selected; another member of
+		// it (not of the project's team nor of the first licence) picked in the owner's list and applied is the project's
+		// owner that the stand-in then holds (project/edit team_member_id).
 		[Fact]
 		public void AMemberPickedAsOwnerAndAppliedIsTheOwnerTheStandInHolds()
 		{
 			using (var start = new CloudStart())
 			{
 				start.Cloud.Store.WriteRecords("licenses", LitJson.JsonMapper.ToObject(
-					"[{\"id\": 7, \"name\": \"Studio\", \"role\": 2, \"frozen\": false, \"members\": [\"bo@example.org\", \"ann@example.org\"]}]"));
-				OpenCloudProject(start, "p-school", "Riverside school", 1);
+					"[{\"id\": 7, \"name\": \"Alm Studio\", \"role\": 2, \"frozen\": false, \"members\": [\"bo@example.org\"]}," +
+					" {\"id\": 8, \"name\": \"Harbour Board\", \"role\": 2, \"frozen\": false, \"members\": [\"bo@example.org\", \"ann@example.org\"]}]"));
+				OpenCloudProject(start, RuntimePlatform.OSXPlayer, "8", "p-quarry", "Quarry Hall", 1);
 				EditMenu("projectPropertiesElement");
 				var tab = CloudStart.Get(CloudStart.Instance("ui5.ProjectPropertiesSettingsScreen"), "contentPanelController");
 				var owners = Field<FilteredScrollPickUser>(tab, "usersList");
@@ -414,7 +419,7 @@ namespace Program.Tests.ProjectSettings
 				Assert.False(owners.Visible);	// the pick folded the list
 				ClickAt(Field<Button>(tab, "applyBtn"));
 
-				Assert.True(ServiceLinkTests.RunUntil(() => (int)Record(start, "p-school")["owner"] == 2, 5000), "the owner is not handed on");
+				Assert.True(ServiceLinkTests.RunUntil(() => (int)Record(start, "p-quarry")["owner"] == 2, 5000), "the owner is not handed on");
 				Assert.True(ServiceLinkTests.RunUntil(() => Field<Text>(tab, "messageText").text.Contains(aux.UserText.Owner + aux.UserText.ChangesApplied), 5000), Field<Text>(tab, "messageText").text);
 			}
 		}
