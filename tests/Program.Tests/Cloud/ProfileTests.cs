@@ -63,8 +63,10 @@ namespace Program.Tests.Cloud
 
 				CloudStart.ClickAt((Element)CloudStart.Get(profile, "saveSecurity"));
 
+				var error = ((Element)CloudStart.Get(profile, "errorPassword")).label;
+				Assert.True(Program.Tests.Service.ServiceLinkTests.RunUntil(() => !string.IsNullOrEmpty(error.text), 5000), "no answer from the cloud");
 				Assert.Equal("secret", start.Cloud.Store.AccountByEmail("bo@example.org").Password);
-				Assert.Equal("Password: wrong password", ((Element)CloudStart.Get(profile, "errorPassword")).label.text);
+				Assert.Equal("Password: wrong password", error.text);
 			}
 		}
 	
