@@ -183,7 +183,11 @@ namespace vim
 			bool read = op.code == SMarkerOperation.Code.MarkerRead || op.code == SMarkerOperation.Code.CommentGets || op.code == SMarkerOperation.Code.CommentFastGet;	// a read changes no issue
 			if (web == null || (!read && !web.MarkerOperationEnabled()))
 			{
-				if (!read && cache != null) cache.Apply(op, true);
+				if (!read && cache != null)
+				{
+					cache.Apply(op, true);
+					cache.Flush(null, true);	// written now: a quit does not close the project, whose close writes it
+				}
 				if (answer != null) answer(Result.Failed, op);
 				return;
 			}
