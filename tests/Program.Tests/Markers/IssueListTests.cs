@@ -228,63 +228,74 @@ namespace Program.Tests.Markers
 		}
 
 		// A local project's issues (signed in, a local project has no notifier room: its operations are not sent) are kept in
-		// the project's issues cache: made in the tracker by the mouse and keys, one's status changed in the info and one
-		// deleted in the list's delete mode, they are listed so again when the project is opened again from the gallery (the
-		// top toolbar's project menu, its open project) after another project.
+		// the project's issues cache: made in the tracker by the mouse and keys, one commented in its chat, one's status changed
+		// in the info and one deleted in the list's delete mode, they are listed so again when the viewer, quit by the quit box
+		// and started again (a new process: the tracker's memory gone with the old one), opens the project from the gallery.
 		[Fact]
-		public void ALocalProjectsIssueIsListedAfterReopening()
+		public void ALocalProjectsIssuesAreListedAfterTheViewerQuitAndStartedAgain()
 		{
 			using (var start = new CloudStart())
 			{
 				Program.Tests.Service.GalleryTests.ForgetProjects();
 				Program.Tests.Service.GalleryTests.MakeLocalProject(start, "Harbour office");
-				Program.Tests.Service.GalleryTests.MakeLocalProject(start, "Depot");
 				start.StartViewer();
 				CloudStart.LogIn("bo@example.org", "secret");
-				var toolbar = CloudStart.Instance("SuperTopToolbar");
-				var list = aux.Singleton<GUIMarkers>.Instance.markersList;
-				Action<string> open = name =>	// the project's element double-clicked in the gallery, then the top toolbar's tracker
+				Func<GUIMarkersList> list = () => aux.Singleton<GUIMarkers>.Instance.markersList;
+				Action open = () =>	// the project's element double-clicked in the gallery, then the top toolbar's tracker
 				{
-					if (CloudStart.State != "PROJECTS_GALLERY_SCREEN")
-					{
-						CloudStart.ClickAt(((ui.common.ExpandableComboBox)CloudStart.Get(toolbar, "projectMenuComboBox")).ToggleButon);
-						CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "projectMenuOpenProject"));
-					}
 					Assert.True(RunUntil(() => Program.Tests.Service.GalleryTests.Elements().Any(e => e.View != null)), CloudStart.State);
-					Program.Tests.Galleries.ScreenshotsTests.DoubleClick(Program.Tests.Service.GalleryTests.Elements().Single(e => e.Title == name));
-					Assert.True(RunUntil(() => ProjectOpener.Instance.LoadedProject != null && ProjectOpener.Instance.LoadedProject.Title == name && vim.Marker.api.IsOpen()), CloudStart.State);
+					Program.Tests.Galleries.ScreenshotsTests.DoubleClick(Program.Tests.Service.GalleryTests.Elements().Single(e => e.Title == "Harbour office"));
+					Assert.True(RunUntil(() => ProjectOpener.Instance.LoadedProject != null && vim.Marker.api.IsOpen()), CloudStart.State);
 					PlayerLoopHost.Run(10);
-					CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(toolbar, "modeIssueTracker"));
+					CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "modeIssueTracker"));
 				};
-				open("Harbour office");
+				open();
 				// the tracker's new issues, each title typed, done (the info shows the new issue)
-				foreach (var t in new[] { "Cracked sill", "Loose rail" })
+				foreach (var t in new[] { "Cracked sill", "Damp wall", "Loose rail" })
 				{
 					ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Get(CloudStart.Get(CloudStart.Instance("IssueTrackerScreen"), "toolbar"), "addNewMarkerButton"), "addMarker"));
 					var title = CloudStart.Get(CloudStart.Instance("GUICreateIssueMarkup"), "enterTitleContainer");
 					CloudStart.Type((ui.text.TextControl)CloudStart.Get(title, "titleInput"), t);
 					CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(title, "doneButton"));
-					Assert.True(RunUntil(() => list.GetList().Any(m => m.markerComponent.data.Title == t)));
+					Assert.True(RunUntil(() => list().GetList().Any(m => m.markerComponent.data.Title == t)));
 					PlayerLoopHost.Run(20);
 				}
-				// Loose rail's status (its info's status edit, the wip status); Cracked sill deleted in the list's delete mode
-				var ge = (MarkerInfoGuiElements)CloudStart.Get(aux.Singleton<GUIMarkers>.Instance.markerInfo, "ge");
+				// Loose rail's status (its info's status edit, the wip status); Damp wall's row, its chat, a message typed and sent (Enter);
+				// Cracked sill deleted in the list's delete mode
+				var guiMarkers = aux.Singleton<GUIMarkers>.Instance;
+				var ge = (MarkerInfoGuiElements)CloudStart.Get(guiMarkers.markerInfo, "ge");
 				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(ge.status, "editButton"));
 				var wip = ((System.Collections.IList)CloudStart.Get(ge.guiEditStatus, "statuses")).Cast<SelectableStatus>().Single(s => s.eType == vim.Marker.StatusEnum.wip);
 				CloudStart.ClickAt((iGUIAreaButton)CloudStart.Get(wip, "area"));
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(list().GetList().Single(m => m.markerComponent.data.Title == "Damp wall").view, "area"));
+				ClickAt(((Component)CloudStart.Get(guiMarkers, "chatButton")).GetComponent<iGUI.iGUIElement>());
+				Assert.True(RunUntil(() => !(bool)CloudStart.Get(guiMarkers.GetComponent<GUIMarkersAnimation>(), "animationRunning")));	// (the chat's panel slid in)
+				var message = guiMarkers.markerChat.messageController;
+				CloudStart.Type((ui.text.TextControl)CloudStart.Get(CloudStart.Get(message, "content"), "text"), "Mould behind the radiator");
+				CloudStart.Press(KeyCode.Return);
 				CloudStart.ClickAt(((IssueTrackerToolbar)CloudStart.Instance("IssueTrackerToolbar")).deleteButton);
-				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(list.GetList().Single(m => m.markerComponent.data.Title == "Cracked sill").view, "area"));
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(list().GetList().Single(m => m.markerComponent.data.Title == "Cracked sill").view, "area"));
 				System.Threading.Thread.Sleep(400);	// (not a double click)
-				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(list, "deleteSelectedButton"));
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(list(), "deleteSelectedButton"));
 				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("MessageBoxWindow"), "okButton"));
-				Assert.True(RunUntil(() => list.GetList().Count == 1));
+				Assert.True(RunUntil(() => list().GetList().Count == 2));
 
-				open("Depot");
-				Assert.True(RunUntil(() => list.GetList().Count == 0));
-				open("Harbour office");
-				Assert.True(RunUntil(() => list.GetList().Count > 0));
-				Assert.Equal(new[] { "Loose rail" }, list.GetList().Select(m => m.markerComponent.data.Title));
-				Assert.Equal(vim.Marker.StatusEnum.wip, list.GetList()[0].markerComponent.data.Status);
+				// the quit box (the top toolbar's quit hot key: its element has no place) and its ok
+				CloudStart.Click(CloudStart.Get(CloudStart.Instance("SuperTopToolbar"), "quitHotKeyElement"));
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("MessageBoxWindow"), "okButton"));
+				Assert.True(PlayerLoopHost.HasQuit);
+				// a new process: no notifier client, service link or issue tracker of the ended one
+				Program.Tests.Collaboration.ShareStart.NewProcess();
+				typeof(DorviLin.ServiceClient).GetField("singleton", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, new DorviLin.ServiceClient());
+				typeof(DorviLin.ViewerMaster).GetProperty("instance").SetValue(null, null);
+				vim.Marker.api = new vim.MarkerAPI();
+				start.StartViewer();
+				open();
+				Assert.True(RunUntil(() => list().GetList().Count > 0));
+				var listed = list().GetList().Select(m => m.markerComponent.data).OrderBy(m => m.Title).ToArray();
+				Assert.Equal(new[] { "Damp wall", "Loose rail" }, listed.Select(m => m.Title));
+				Assert.Equal(new[] { "Mould behind the radiator" }, listed[0].Comments.OfType<vim.Marker.TextComment>().Select(c => c.Text));
+				Assert.Equal(vim.Marker.StatusEnum.wip, listed[1].Status);
 				Program.Tests.Service.OpenProjectTests.CloseLoaded();
 			}
 		}
