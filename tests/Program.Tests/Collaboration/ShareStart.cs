@@ -59,6 +59,13 @@ namespace Program.Tests.Collaboration
 			typeof(amazon.lib.Notifier.NetworkBaseClient).GetProperty("Instance").SetValue(null, null);
 		}
 
+		// a new viewer process has no service link yet (the ended one's went with it)
+		internal static void NewServiceLink()
+		{
+			typeof(DorviLin.ServiceClient).GetField("singleton", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, new DorviLin.ServiceClient());
+			typeof(DorviLin.ViewerMaster).GetProperty("instance").SetValue(null, null);
+		}
+
 		/// <summary>The viewer quits (its notifier client leaves, its project lock and service link end), then the
 		/// stand-in stops: the next start is a new process.</summary>
 		public static void Quit(CloudStart start)
@@ -66,8 +73,7 @@ namespace Program.Tests.Collaboration
 			aux.Singleton<NetworkControl>.Instance.OnAppQuit();
 			NewProcess();
 			DorviLin.ViewerMaster.OnAppQuit();
-			typeof(DorviLin.ServiceClient).GetField("singleton", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, new DorviLin.ServiceClient());
-			typeof(DorviLin.ViewerMaster).GetProperty("instance").SetValue(null, null);
+			NewServiceLink();
 			start.Dispose();
 			Program.Tests.Viewer.FreshStart.ClearStaticEvents();	// what the ended process's objects left on static events goes with it
 		}

@@ -286,8 +286,7 @@ namespace Program.Tests.Markers
 				Assert.True(PlayerLoopHost.HasQuit);
 				// a new process: no notifier client, service link or issue tracker of the ended one
 				Program.Tests.Collaboration.ShareStart.NewProcess();
-				typeof(DorviLin.ServiceClient).GetField("singleton", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, new DorviLin.ServiceClient());
-				typeof(DorviLin.ViewerMaster).GetProperty("instance").SetValue(null, null);
+				Program.Tests.Collaboration.ShareStart.NewServiceLink();
 				vim.Marker.api = new vim.MarkerAPI();
 				start.StartViewer();
 				open();
