@@ -54,6 +54,7 @@ namespace Program.Tests.Cloud
 				CloudStart.LogIn("bo@example.org", "secret");
 				AccountMenu(AccountToolbarItemsEnum.ItemProfile);
 				var profile = UnityEngine.Object.FindObjectOfType<ProfileScreen>();
+				Assert.False(profile.Minimized);
 				var passwordTab = ((System.Collections.Generic.List<iGUIElementController>)CloudStart.Get(CloudStart.Get(profile, "animator"), "switchButtons"))[1];
 				CloudStart.ClickAt(passwordTab.container);
 				UnityEngine.PlayerLoopHost.Run(10);	// the tab slides in
