@@ -42,7 +42,7 @@ namespace Cloud
 		{
 			var account = call.User;
 			string title = call.Require("title"), lid = call.Require("lid");
-			var license = call.Store.ReadRecords("licenses").Cast<JsonData>().FirstOrDefault(l => l["id"].ToString() == lid);
+			var license = call.Store.License(lid);
 			if (license == null || !license["members"].Cast<JsonData>().Any(m => string.Equals((string)m, account.Email, StringComparison.OrdinalIgnoreCase)))
 				throw new ApiException(amazon.lib.Result.LicenseError, "no licence " + lid + " for " + account.Email);
 			string id = "p-" + Guid.NewGuid().ToString("N").Substring(0, 12);

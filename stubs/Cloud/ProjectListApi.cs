@@ -144,7 +144,7 @@ namespace Cloud
 			}
 			// the owner's membership in the licence the project is under (licenses.json: the project's own, made under it
 			// by project/create; else the first that names the owner)
-			var license = has(r, "license") ? call.Store.ReadRecords("licenses").Cast<JsonData>().FirstOrDefault(l => l["id"].ToString() == r["license"].ToString())
+			var license = has(r, "license") ? call.Store.License(r["license"].ToString())
 				: call.Store.LicenseOf(call.Store.AccountById(owner(r)));
 			if (license != null)
 			{

@@ -338,7 +338,7 @@ namespace Cloud
 		{
 			var user = call.User;
 			string lid = call.Require("lid");
-			var license = call.Store.ReadRecords("licenses").Cast<JsonData>().FirstOrDefault(l => l["id"].ToString() == lid);
+			var license = call.Store.License(lid);
 			if (license == null)
 				throw new ApiException(amazon.lib.Result.ERROR_SERVER_OBJECT_NOT_FOUND, "no licence " + lid);
 			var list = new JsonData();

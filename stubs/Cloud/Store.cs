@@ -85,6 +85,12 @@ namespace Cloud
 			return Accounts().FirstOrDefault(a => a.Id == id);
 		}
 
+		/// <summary>The licence (licenses.json) of that id; null for none.</summary>
+		public JsonData License(string id)
+		{
+			return ReadRecords("licenses").Cast<JsonData>().FirstOrDefault(l => l["id"].ToString() == id);
+		}
+
 		/// <summary>The first licence (licenses.json) that names the account among its members; null for none (or no account).</summary>
 		public JsonData LicenseOf(Account account)
 		{
