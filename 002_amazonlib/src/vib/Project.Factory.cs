@@ -46,17 +46,28 @@ namespace vib
 
 		public static Project Create(string pathOrName, string bucketName = null, FileAccess access = FileAccess.ReadWrite)
 		{
-			return amazon.lib.BelbevikProject.Create(pathOrName, bucketName, access);
+			return localOrCloud(pathOrName, p => p.OpenFromFile(bucketName, access), () => amazon.lib.BelbevikProject.Create(pathOrName, bucketName, access));
 		}
 
 		public static Project OpenOrCreateFolderStorage(string pathOrName, string bucketName = null)
 		{
-			return amazon.lib.BelbevikProject.OpenOrCreateFolderStorage(pathOrName, bucketName);
+			return localOrCloud(pathOrName, p => p.openOrCreateFolderStorage(bucketName), () => amazon.lib.BelbevikProject.OpenOrCreateFolderStorage(pathOrName, bucketName));
 		}
 
 		public static Project OpenFolderStorage(string pathOrName, string bucketName = null)
 		{
-			return amazon.lib.BelbevikProject.OpenFolderStorage(pathOrName, bucketName);
+			return localOrCloud(pathOrName, p => p.openFolderStorage(bucketName), () => amazon.lib.BelbevikProject.OpenFolderStorage(pathOrName, bucketName));
+		}
+
+		// made, opened or created as a local project, kept so when it has no bucket (as Open gives), else made again as a cloud one
+		static Project localOrCloud(string pathOrName, System.Action<Project> open, System.Func<Project> cloud)
+		{
+			var local = new LocalProject(pathOrName);
+			open(local);
+			if (string.IsNullOrEmpty(local.Params.bucketName))
+				return local;
+			local.Dispose();
+			return cloud();
 		}
 
 		// a project of the 3.99 layout: the folder storage alone

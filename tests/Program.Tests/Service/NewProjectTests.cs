@@ -60,6 +60,12 @@ namespace Program.Tests.Service
 				Assert.True(ServiceLinkTests.RunUntil(() => ProjectOpener.Instance.LoadedProject != null));
 				Assert.Equal("Depot", ProjectOpener.Instance.LoadedProject.Title);
 				Assert.True(Directory.Exists(Path.Combine(start.ViewerFolder, "Persistent", "P_Depot")));
+				// in its own session it is a local project, its maker's own: the edit-project menu's properties opens its screen
+				var editMenu = CloudStart.Get(toolbar, "editProjectMenuController");
+				CloudStart.ClickAt(((ui.common.ExpandableComboBox)CloudStart.Get(editMenu, "editMenuComboBox")).ToggleButon);
+				UnityEngine.PlayerLoopHost.Run(10);
+				CloudStart.ClickAt((ui.common.Element)CloudStart.Get(editMenu, "projectPropertiesElement"));
+				Assert.True(ServiceLinkTests.RunUntil(() => CloudStart.State == "PROJECT_PROPERTIES_SETTINGS_SCREEN"), "state " + CloudStart.State);
 				OpenProjectTests.CloseLoaded();
 			}
 		}
