@@ -32,7 +32,7 @@ namespace Program.Tests.Project
 			scene.Objects.Add(new vib.scene.Object { Id = 0, name = "wall", Mesh = mesh });
 			var ms = new MemoryStream();
 			Serializer.Write(scene, ms, true);
-			using (var p = (BelbevikProject)vib.Project.Create(Path.Combine(dir, "a.vimproj")))
+			using (var p = BelbevikProject.Create(Path.Combine(dir, "a.vimproj")))
 			{
 				p.ReplaceFileInZIP("tower.vim", ms);
 				var date = DateTime.MinValue;
