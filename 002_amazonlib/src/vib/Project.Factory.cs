@@ -46,22 +46,25 @@ namespace vib
 
 		public static Project Create(string pathOrName, string bucketName = null, FileAccess access = FileAccess.ReadWrite)
 		{
-			return localOrCloud(pathOrName, p => p.OpenFromFile(bucketName, access), () => amazon.lib.BelbevikProject.Create(pathOrName, bucketName, access));
+			return localOrCloud(pathOrName, bucketName, p => p.OpenFromFile(bucketName, access), () => amazon.lib.BelbevikProject.Create(pathOrName, bucketName, access));
 		}
 
 		public static Project OpenOrCreateFolderStorage(string pathOrName, string bucketName = null)
 		{
-			return localOrCloud(pathOrName, p => p.openOrCreateFolderStorage(bucketName), () => amazon.lib.BelbevikProject.OpenOrCreateFolderStorage(pathOrName, bucketName));
+			return localOrCloud(pathOrName, bucketName, p => p.openOrCreateFolderStorage(bucketName), () => amazon.lib.BelbevikProject.OpenOrCreateFolderStorage(pathOrName, bucketName));
 		}
 
 		public static Project OpenFolderStorage(string pathOrName, string bucketName = null)
 		{
-			return localOrCloud(pathOrName, p => p.openFolderStorage(bucketName), () => amazon.lib.BelbevikProject.OpenFolderStorage(pathOrName, bucketName));
+			return localOrCloud(pathOrName, bucketName, p => p.openFolderStorage(bucketName), () => amazon.lib.BelbevikProject.OpenFolderStorage(pathOrName, bucketName));
 		}
 
-		// made, opened or created as a local project, kept so when it has no bucket (as Open gives), else made again as a cloud one
-		static Project localOrCloud(string pathOrName, System.Action<Project> open, System.Func<Project> cloud)
+		// made, opened or created as a local project, kept so when it has no bucket (as Open gives), else made again as a cloud
+		// one; a bucket given is the project's (each call sets it), so that one is made as a cloud project at once
+		static Project localOrCloud(string pathOrName, string bucketName, System.Action<Project> open, System.Func<Project> cloud)
 		{
+			if (!string.IsNullOrEmpty(bucketName))
+				return cloud();
 			var local = new LocalProject(pathOrName);
 			open(local);
 			if (string.IsNullOrEmpty(local.Params.bucketName))
