@@ -102,6 +102,10 @@ public sealed partial class RevisionControl : MonoBehaviour, IDisposable
 				{
 						return true;
 				}
+				if((sslPolicyErrors & (System.Net.Security.SslPolicyErrors.RemoteCertificateNotAvailable | System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch)) != 0)
+				{
+						return false;
+				}
 				if(sender is System.Net.HttpWebRequest)
 				{
 						if((sslPolicyErrors & (System.Net.Security.SslPolicyErrors.RemoteCertificateNotAvailable | System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch)) != 0)
@@ -457,6 +461,7 @@ public sealed partial class RevisionControl : MonoBehaviour, IDisposable
                     backgroudUpdateProjectProgress = null;
                     return;
                 }
+                backgroudUpdateProjectProgress = null;
             }
             
             vim.MainThreadActions.Add(delegate {
@@ -464,8 +469,10 @@ public sealed partial class RevisionControl : MonoBehaviour, IDisposable
                     if(res.IsOk && aux.Singleton<ProjectOpener>.Instance != null && ReferenceEquals(aux.Singleton<ProjectOpener>.Instance.LoadedProject, project))
                         project.Prj4_updateViewerRevizionBranch(true);
                 }
-                backgroudUpdateProject       = null;
-                backgroudUpdateProjectProgress = null;
+                if(backgroudUpdateProjectProgress == null) {
+                    backgroudUpdateProject       = null;
+                    backgroudUpdateProjectProgress = null;
+                }
             });
         }, backgroudUpdateProjectProgress);
     }
