@@ -148,7 +148,7 @@ public class ReusableItemController5<M, V> : MonoBehaviour, IReusableItemControl
 
         float maxShowOffset = minShowOffset + height;
 
-        float minElemOffset = top + indx * elemHeight;
+        float minElemOffset = bottom + indx * (elemHeight + spacing);
 		float maxElemOffset = minElemOffset + elemHeight;
         #endregion caculate position of element
 
