@@ -164,11 +164,11 @@ namespace ui.common
             }
             iTweeniGUI.Stop(gameObject);
             IsInTheProcessOfAnimation = false;
-            if (HideInOriginalState && OriginalState)
-            {
-                Visible = false;
-            }
             _originalState = !_originalState;
+            if (HideInOriginalState)
+            {
+                Visible = !OriginalState;
+            }
             SetTarget();
         }
 
