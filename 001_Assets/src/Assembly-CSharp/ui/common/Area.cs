@@ -183,7 +183,7 @@ namespace ui.common
                 Area element_area = element as Area;
                 if (element_area == null)
                 {
-                    return false;
+                    return true;
                 }
                 element_area.Blocked = !Active;
                 return true;
