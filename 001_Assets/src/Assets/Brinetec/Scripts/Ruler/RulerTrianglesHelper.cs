@@ -432,8 +432,12 @@ public class TrianlgesHelper
 		float sc = (b*f - c*d) /  denominator;
 		float tc = (a*f - b*d) /  denominator;
 		
-		mp = e1 + (Mathf.Clamp01(sc) * e);
-		mq = v1 + (Mathf.Clamp01(tc) * v);
+		sc = Mathf.Clamp01(sc);
+		tc = Mathf.Clamp01((b*sc + f) / c);
+		sc = Mathf.Clamp01((b*tc - d) / a);
+		
+		mp = e1 + (sc * e);
+		mq = v1 + (tc * v);
 		
 		// calculate new distance
 		return ReplaceOutputIfCloser( ref output, mp, mq);
