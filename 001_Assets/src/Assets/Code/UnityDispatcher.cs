@@ -67,8 +67,16 @@ public class UnityDispatcher : MonoBehaviour
 
         bool done = false;
 
-        while (!ActionsInProgreess.TryGetValue(c, out done) || !done)
+        while (true)
         {
+            lock (coroutineLocker)
+            {
+                if (ActionsInProgreess.TryGetValue(c, out done) && done)
+                {
+                    break;
+                }
+            }
+
             System.Threading.Thread.Sleep(0);
         }
     }
@@ -82,7 +90,7 @@ public class UnityDispatcher : MonoBehaviour
 
         while (enumerator.MoveNext())
         {
-            yield return new WaitForEndOfFrame();
+            yield return enumerator.Current;
         }
 
         lock (coroutineLocker)
