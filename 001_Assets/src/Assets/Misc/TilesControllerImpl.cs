@@ -25,6 +25,7 @@ public class TilesControllerImpl : iGUI.iGUICustomContainer
     private TiledImageCoordinateHelper coordinateHelper;
 
     private bool IsMoving = false;
+    private int moveId = 0;
     
     public int Zoom { get { return zoom; } }
     public float Scale { get { return scale.x; } }
@@ -347,6 +348,7 @@ public class TilesControllerImpl : iGUI.iGUICustomContainer
 
     public System.Collections.IEnumerator MoveTilesWithAnimation(Vector2 sheetView)
     {
+        int myMoveId = ++moveId;
         if(IsMoving)
         {
             IsMoving = false;
@@ -394,7 +396,7 @@ public class TilesControllerImpl : iGUI.iGUICustomContainer
         float time = 0f;
         while (time < 1f)
         {
-            if(!IsMoving)
+            if(!IsMoving || myMoveId != moveId)
             {
                 break;
             }
@@ -411,8 +413,11 @@ public class TilesControllerImpl : iGUI.iGUICustomContainer
             yield return null;
         }
 
-        EndMovingTiles();
-        IsMoving = false;
+        if (myMoveId == moveId)
+        {
+            EndMovingTiles();
+            IsMoving = false;
+        }
     }
 
     float easeInCubic(float start, float end, float value)
