@@ -134,6 +134,12 @@ public class TilesTextureCache : MonoBehaviour
                                                                          }
                                                                      }
                                                                  }
+                                                                 else if (textureByID.ContainsKey(key) && textureByID[key] == null)
+                                                                 {
+                                                                     textureByID.Remove(key);
+                                                                     callbacksByID.Remove(key);
+                                                                     texturesForLateRemoval.Remove(key);
+                                                                 }
                                                              };
         RevisionControl.RequestSheetTile(tiledImageDescriptor, tileID, requestSheetTileCallback);
         yield return null;
