@@ -24,6 +24,11 @@ public class CameraHeightUpdater : MonoBehaviour
         }
     }
 
+    void OnDestroy()
+    {
+        Singleton<SettingsService>.Instance.CurrentSettings.CameraHeightChanged -= UpdateValue;
+    }
+
     void UpdateValue(float value)
     {
         info.label.text = string.Format("{0:0.00} ft / {1:0.00} m", value, value / 3.28084f);
