@@ -107,6 +107,11 @@ public class DayPicker : MonoBehaviour
 		next.clickCallback += ShowNextMonthCallback;
 	}
 	
+	void OnDestroy()
+	{
+		aux.Singleton<Daltalia.Localization.LocalizationImpl>.Instance.OnLanguageWasChanged -= HandleOnLanguageWasChanged;
+	}
+	
 	void RefreshWeekLabels ()
 	{
 		System.Globalization.CultureInfo ci = aux.Singleton<Daltalia.Localization.LocalizationImpl>.Instance.currentCulture;
