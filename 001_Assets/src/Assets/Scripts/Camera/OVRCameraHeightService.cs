@@ -20,6 +20,11 @@ public class OVRCameraHeightService : MonoBehaviour
     CameraHeightChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.CameraHeight);
   }
 
+  private void OnDestroy()
+  {
+    Singleton<SettingsService>.Instance.CurrentSettings.CameraHeightChanged -= CameraHeightChangedHandler;
+  }
+
   private void CameraHeightChangedHandler(float value)
   {
     if (!Singleton<OVRWrapper>.Instance.OVRActive)
