@@ -27,7 +27,7 @@ public class LocationService : MonoBehaviour
 				Vector3 position = new Vector3();
 
 				Vector3 sceneSize = GetSceneSize();
-				double locationPixel = sceneSize.y / 360.0;
+				double locationPixel = sceneSize.z / 360.0;
 				double latitudePixel = sceneSize.x / 360.0;
 
 				Vector3 sceneCenter = new Vector3();
