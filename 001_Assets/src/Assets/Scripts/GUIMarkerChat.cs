@@ -852,6 +852,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel
             Comment curr = list[i];
             if (!(curr is MarkupsComment) && //we never want marker events to be stacked
                 splitList.Any() &&
+                !(splitList.Last().msgs.First() is MarkupsComment) &&
                 comparer.Compare(splitList.Last().msgs.First(), curr) == 0)
             {
                 var lastMsgs = splitList.Last().msgs;
