@@ -109,6 +109,7 @@ public class MarkerSnapshotPreview : MonoBehaviour {
   }
 
   vim.Marker lastMarker ;
+  int previewRequestId ;
   List<vim.Marker.Markup> vimMarkups2Show ;
 
   public void Refresh(vim.Marker marker, List<vim.Marker.Markup> vimMarkups) {
@@ -161,6 +162,7 @@ public class MarkerSnapshotPreview : MonoBehaviour {
 
 
   public void Clear() {
+    previewRequestId++;
     gestureEnableFlags.Set((int)eGestureEnableFlags.ImgLoaded, false);
     SetPreview(null);
     markups.Visible = false;
@@ -177,7 +179,14 @@ public class MarkerSnapshotPreview : MonoBehaviour {
     }
     ToggleIndicator(true);
 
-    ProjectHelper.RequestToDownloadImage(path, true, FilterMode.Point, OnRequestComplete);
+    var requestId = previewRequestId ;
+    ProjectHelper.RequestToDownloadImage(path, true, FilterMode.Point, delegate(Texture texture) {
+      if (requestId != previewRequestId) {
+        TextureCache.UnUse(texture);
+        return ;
+      }
+      OnRequestComplete(texture);
+    });
   }
 
   void ToggleBackgrounds(bool showImage) {
