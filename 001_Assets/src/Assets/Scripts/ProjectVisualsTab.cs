@@ -278,13 +278,6 @@ public class ProjectVisualsTab : TabScreen
 			return;
 		}
 
-		if ( Model == null)
-		{
-			Model = new VisualTabModelImpl( ProjectOpener.Instance.LoadedProject);
-		}
-		else
-		{
-			Subscribe( Model);
-		}
+		Model = new VisualTabModelImpl( ProjectOpener.Instance.LoadedProject);
 	}
 }
