@@ -375,7 +375,7 @@ public class MouseLookAdvanced : MonoBehaviour
 		//Don't smooth if move is smaller than epsilon.
 		//We dont need to smooth the movement for really small iterations.
 		if (Quaternion.Dot(q1, q2) > smoothEpsilon)
-			return q1;
+			return q2;
 
 		float normalizedInertia = Mathf.Clamp(Time.deltaTime / (rotationSensitivity * rotationInertia), 0, 1);
 		return Quaternion.Slerp(q1, q2, normalizedInertia);
