@@ -787,7 +787,7 @@ public sealed partial class SceneBuilder2 {
         }
 
         RaycastHit h;
-        if (Physics.Raycast(ray, out h, distance, layerMask)) {
+        if (usePhysics && Physics.Raycast(ray, out h, distance, layerMask)) {
             if (hit.obj == null || hit.distance >= h.distance) {
                 if ("InteractiveCamera".Equals(h.transform.gameObject.name)) {
                     float distSkip = h.distance + 0.1f;
