@@ -158,14 +158,14 @@ public class ChatMessageController : MonoBehaviour {
 				Destroy(_t);
 				break;
 			}
-			case ExifLib.ExifOrientation.TopRight:
+			case ExifLib.ExifOrientation.RightTop:
 			{
 				var _t = LoadImage(path);
 				t = RotateClockwise(_t);
 				Destroy(_t);
 				break;
 			}
-			case ExifLib.ExifOrientation.BottomLeft:
+			case ExifLib.ExifOrientation.LeftBottom:
 			{
 				var _t = LoadImage(path);
 				t = RotateConterClockwise(_t);
@@ -316,7 +316,7 @@ public class ChatMessageController : MonoBehaviour {
 		for (int i=0; i<orig.width; ++i)
 			for (int j=0; j<orig.height; ++j) {
 				var pixel = orig.GetPixel(i, j);
-				dest.SetPixel(j, i, pixel);
+				dest.SetPixel(orig.height - 1 - j, i, pixel);
 			}
 		dest.Apply(false, false);
 		return dest;
