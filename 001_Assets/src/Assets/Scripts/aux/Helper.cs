@@ -63,7 +63,7 @@ namespace aux
             if(y.childs!=null && y.childs.Count == 0 && x.childs == null)
                 return true;
 
-            if(x.childs.Count != y.childs.Count)
+            if(x.childs == null || y.childs == null || x.childs.Count != y.childs.Count)
                 return false;
 
             for(int i = 0; i < x.childs.Count; ++i)
