@@ -920,9 +920,15 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 					{
 						if(texture != null)
 							OpenEditGui(texture as Texture2D);
+						else
+							isInNewIssueState = false;
 					};
 					
 					ProjectHelper.RequestToDownloadImage(path, false, FilterMode.Point, setTexture);
+				}
+				else
+				{
+					isInNewIssueState = false;
 				}
 			};
 			Marker.api.RequestSnapshot(marker, false, onSnapshotLoaded);
