@@ -55,6 +55,11 @@ namespace ui5
 					return;
 				}
 
+				if ( value == AnimationStateEnum.ReadyToStart)
+				{
+					AbortAnimation();
+				}
+
 				AnimationStateEnum previousState = AnimationStateSilent;
 				AnimationStateSilent = value;
 
