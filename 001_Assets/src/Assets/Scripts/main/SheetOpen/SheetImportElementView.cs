@@ -284,7 +284,7 @@ public class SheetImportElementView : MonoBehaviour, IView5
         this.startEditBtn.gameObject.SetActive(!model.isExcluded);
         this.rotateBtn.gameObject.SetActive(!model.isExcluded);
         this.disconnectBtn.gameObject.SetActive(!model.isExcluded);
-        this.changeConnectionBtn.gameObject.SetActive(model.isExcluded);
+        this.changeConnectionBtn.gameObject.SetActive(!model.isExcluded);
 
         bool hasOldSheet = SheetsHelper.GetSheets().Count > 0;
         this.connectBtn.gameObject.SetActive(hasOldSheet && !model.isExcluded);
