@@ -429,7 +429,7 @@ namespace ui.common
 
                     IsProgressVisible = false;
 
-                    if (!isErrorPresent)
+                    if (!isErrorPresent && !IsPlaying)
                     {
                         Play();
                     }
