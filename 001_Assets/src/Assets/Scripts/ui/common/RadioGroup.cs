@@ -20,7 +20,7 @@ namespace ui.common
         {
             get
             {
-                return Holder.Active;
+                return Holder.Passive;
             }
 
             set
