@@ -181,7 +181,7 @@ public class iGUIMarkerInfo : MonoBehaviour, iMarkerPanel
 
     public void Refresh(MarkerComponent comp)
     {
-        Refresh(comp);
+        guiSingle.Refresh(comp);
     }
 
     public void SetSingleView(MarkerComponent markerComp)
