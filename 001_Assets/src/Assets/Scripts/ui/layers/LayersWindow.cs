@@ -325,7 +325,7 @@ namespace layers
             var currentlevelDummyLayer = new CategoryRoomLayerWrapper(currentLevel)
             {
                 LayerPrefab = layerPrefab,
-                Elevation = cameraPositionProvider.GetCurrentCameraElevation()
+                Elevation = cameraPositionProvider != null ? cameraPositionProvider.GetCurrentCameraElevation() : 0f
             };
             currentLevelID = currentlevelDummyLayer.ID;
             this.layers.Insert(0, currentlevelDummyLayer);
