@@ -225,6 +225,7 @@ public class EditMarkupsMode: IGestureHandler, IMarkupMode
             if (shape.IsClicked (mouseTransformed))
             {
                 ChangeSelectedMarkup (shape);
+                selectedMarkup.SavePositionData();
                 lastHandle.isValid = true;
                 isDragging = true;
                 return true;
