@@ -109,7 +109,7 @@ public class DocumentFolder : DocumentNode
 			if (isSelectedInMultiSelectMode && !child.isSelectedInMultiSelectMode)
 			{
 				isSelectedInMultiSelectMode = false;
-				break;
+				continue;
 			}
 		}
 	}
