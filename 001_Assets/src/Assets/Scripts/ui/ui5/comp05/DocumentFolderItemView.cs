@@ -107,7 +107,7 @@ public class DocumentFolderItemView : DocumentItemView
 
 	protected void RenameFinishedHandler(string s)
 	{
-		if (gameObject.activeSelf)
+		if (gameObject.activeInHierarchy)
 			StartCoroutine(DeferredCallBack(s));
 		else
 			FireOnRenameFinished(s);
