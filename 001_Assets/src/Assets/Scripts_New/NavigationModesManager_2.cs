@@ -116,6 +116,9 @@ public class NavigationModesManager2 : MonoBehaviour {
         if(SettingsService.Instance == null)
             return;
 
+        if(this.gameModeAdditionalSettingPanel == null)
+            return;
+
         this.gameModeAdditionalSettingPanel.setEnabled(!flyMode || SettingsService.Instance.CurrentSettings.NavigationMode == NavigationModeEnum.Game);
         this.gameModeAdditionalSettingPanel.container.refreshRect();
     }
