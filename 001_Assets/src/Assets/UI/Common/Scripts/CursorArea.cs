@@ -42,6 +42,10 @@ public class CursorArea : MonoBehaviour
 	{
 		area.mouseOverCallback += (iGUIElement x) => 
 		{
+			if (!isActive)
+			{
+				return;
+			}
 			SetCursor(areaCursor);
 			isMouseOverHandArea = true;
 		};
