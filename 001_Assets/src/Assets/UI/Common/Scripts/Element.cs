@@ -178,6 +178,12 @@ namespace ui.common
 			}
 		}
 		
+		protected override void OnDestroy()
+		{
+			base.OnDestroy();
+			Singleton<Daltalia.Localization.LocalizationImpl>.Instance.OnLanguageWasChanged -= LocalizeVisibleText;
+		}
+		
 		[NonSerialized]
 		private GUIContent clippedContent = new GUIContent();
 		
