@@ -162,6 +162,7 @@ namespace ui5
 		public void Refresh()
 		{
 			panelBlocker.interactable = ! ( Model == null );
+			if( Model == null ) return;
 			IsLocalProject = Model.IsLocal;
 
 			syncTypeView.SelectedItemId = (int)Model.SyncType;
