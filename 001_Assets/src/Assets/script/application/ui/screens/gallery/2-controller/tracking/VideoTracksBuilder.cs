@@ -61,7 +61,7 @@ namespace ui.screens.gallery.mvc
                 return;
 
             var tracks = project.Prj4_GetTracks();
-            var added = tracks.Where(Add);
+            var added = tracks.Where(Add).ToList();
             if (Controller.IsVisible && added.Count() > 0)
             {
                 Controller.ReorderElements();
