@@ -18,6 +18,11 @@ public class MarkerDateElement : MonoBehaviour
         aux.Singleton<LocalizationImpl>.Instance.OnLanguageWasChanged += RefreshDateLabel;
     }
 
+    private void OnDestroy()
+    {
+        aux.Singleton<LocalizationImpl>.Instance.OnLanguageWasChanged -= RefreshDateLabel;
+    }
+
     public void Init(DateTime date)
     {
         initDate = date;
