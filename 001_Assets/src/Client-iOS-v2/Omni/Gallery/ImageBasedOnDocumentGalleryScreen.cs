@@ -67,6 +67,17 @@ namespace ui.screens.gallery.mvc
 							toDelete.Add(model);
 						}
                 
+						totalCount = toDelete.Count;
+						if (totalCount == 0)
+						{
+							if (removeState)
+							{
+								Controller.Refresh();
+							}
+							AreElementsInSelectMode = false;
+							return;
+						}
+
 						Action<bool> delFinish = (state) =>
 						{
 							totalCount--;
