@@ -140,7 +140,8 @@ namespace collaboration
         void OnClose()
         {
 
-            objectsFilterView.TextField.Value = string.Empty;
+            if (objectsFilterView != null)
+                objectsFilterView.TextField.Value = string.Empty;
             FireClosed();
         }
 
@@ -254,7 +255,7 @@ namespace collaboration
         void ClearList()
         {
             UpdateEmptyMessage();
-            if (scrollView == null || scrollView.itemCount == 0)
+            if (scrollView == null || (scrollView.itemCount == 0 && userElements.Count == 0))
                 return;
 
             scrollView.removeAll();
