@@ -166,6 +166,7 @@ namespace DropDownList
             if (coroutine != null)
                 return;
             string selectedId = Title;
+            bool finished = false;
             Action<bool> FinishCallback = result =>
             {
                 if (result)
@@ -174,9 +175,12 @@ namespace DropDownList
                     Select(selectedId);
                 }
                 coroutine = null;
+                finished = true;
             };
             IEnumerator enumerator = BuildList(FinishCallback);
-            coroutine = StartCoroutine(enumerator);
+            Coroutine started = StartCoroutine(enumerator);
+            if (!finished)
+                coroutine = started;
         }
 
         private void AddItem2Gallery(iGUIListItem item)
