@@ -181,6 +181,11 @@ public class OGGMaker
 					DebugConsole.Log("Decode audio to file: {0}", rawAudioName);
 				}
 				
+				if (audioStream != null)
+				{
+					audioStream.Close();
+				}
+				
 				audioStream = File.OpenRead(rawAudioName);
 				nAudioPosition = 0;
 				
@@ -230,7 +235,7 @@ public class OGGMaker
 		try
 		{
 			AudioClip audioClip = null;
-			audioClip = AudioClip.Create(name, (int)stream.Length / 2, 1, 16000, true, OnAudioRead, OnAudioSetPosition);
+			audioClip = AudioClip.Create(name, (int)stream.Length / 4, 1, 16000, true, OnAudioRead, OnAudioSetPosition);
 			return audioClip;
 		}
 		catch (Exception e)
