@@ -673,6 +673,8 @@ public class SectionCut : MonoBehaviour
         var v2 = new Vector3(b.x, 0, b.y);
         var c = minIntersection(planeNormal.x, planeNormal.y, size.x, size.y);
         var v3 = new Vector3(c.x, c.y, 0);
+        if (float.IsNaN(b.x) || float.IsNaN(b.y))
+            v2 = v3;
 
         Vector3 X1, X2;
         if (Mathf.Abs(Vector3.Dot(v1.normalized, v2.normalized)) < 0.5)
