@@ -185,7 +185,13 @@ namespace ui.screens.gallery.mvc
 		private void RemoveElement(FilterElementModel model)
 		{
 			HideElement(model);
-			allElements.Remove(model.Name);
+			allElements.Remove(ElementKey(model));
+		}
+
+		private static string ElementKey(FilterElementModel model)
+		{
+			var value = model as ValueOfFilterModel;
+			return value != null ? value.Name + "|" + value.Category.Name : model.Name;
 		}
 
 		private void ShowElement(FilterElementModel model)
@@ -215,8 +221,8 @@ namespace ui.screens.gallery.mvc
 
 		private void AddElement(FilterElementModel model)
 		{
-			if (!allElements.ContainsKey(model.Name))
-				allElements.Add(model.Name, model);
+			if (!allElements.ContainsKey(ElementKey(model)))
+				allElements.Add(ElementKey(model), model);
 
 			ShowElement(model);
 		}
@@ -275,7 +281,7 @@ namespace ui.screens.gallery.mvc
 					values.Remove(item);
 					RemoveElement(item);
 					if (item.Selected)
-						ProcessValueAction(name, item);
+						ProcessValueAction(name, item, EventModifiers.Control);
 				}
 			}
 			else
@@ -309,6 +315,7 @@ namespace ui.screens.gallery.mvc
 			{
 				values.ForEach(v => { v.Selected = false; });
 				values.Clear();
+				categoryModel.NumberOfSelectedValues = 0;
 
 				Refresh();
 				FireOnFilterValueChanged();
