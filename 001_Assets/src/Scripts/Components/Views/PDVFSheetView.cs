@@ -205,6 +205,9 @@ public class PDVFSheetView : MonoBehaviour, ISheetView, IBasicSheetView, IGestur
 
 	public void FinishDrag()
 	{
+		if (docView == null)
+			return;
+
 		docView.InvalidateRender();
 	}
 
