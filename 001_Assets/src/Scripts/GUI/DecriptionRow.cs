@@ -140,13 +140,13 @@ public class DecriptionRow : MonoBehaviour, SearchableItem
        
         if (value.IsClipped)
         {
-            expandButton.CurrentState = 1;
+            if (expandButton != null) expandButton.CurrentState = 1;
             if (expandButton != null) expandButton.enabled = true;
             fullHeight = value.RequiredHeight() + 20;
         }
         else
         {
-            expandButton.CurrentState = 0;
+            if (expandButton != null) expandButton.CurrentState = 0;
             if (expandButton != null) expandButton.enabled = false;
             fullHeight = initialHeight;
         }
