@@ -290,6 +290,10 @@ public class Description: MonoBehaviour
             EmptyPanel.setEnabled(true);
             yield return null;
         }
+        else if (EmptyPanel)
+        {
+            EmptyPanel.setEnabled(false);
+        }
 
         IEnumerator enumerator = properties.Generate(scrollview.transform, rowPrefab, groupPrefab);
 
