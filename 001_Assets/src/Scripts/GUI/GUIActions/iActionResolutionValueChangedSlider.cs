@@ -19,6 +19,11 @@ public class iActionResolutionValueChangedSlider : iGUIAction
 		Refresh(Singleton< SettingsService >.Instance.CurrentSettings.VideoResolution);
 	}
 	
+	private void OnDestroy()
+	{
+		Singleton< SettingsService >.Instance.CurrentSettings.VideoResulutionChanged -= Refresh;
+	}
+	
 	public override void act(iGUIElement caller)
 	{
 		Singleton< SettingsService >.Instance.CurrentSettings.VideoResolution = (VideoResolutionEnum)(slider.value);
