@@ -1015,6 +1015,10 @@ public sealed partial class SceneBuilder2
 			try
 			{
 				HashMapExt copy = (HashMapExt)base.MemberwiseClone();
+				copy.head = new Entry(-1, null, null, null);
+				copy.tail = new Entry(0, null, null, null);
+				copy.head.lNext = copy.tail;
+				copy.tail.lPrev = copy.head;
 				copy.table = new Entry[table.Length];
 				int i = table.Length;
 				while (i-- > 0)
