@@ -459,7 +459,7 @@ namespace aux
 
         public static Color32 abgr2color(int color)
         {
-            byte aa = (byte)(color & Byte.MaxValue);
+            byte aa = (byte)((color >> 24) & Byte.MaxValue);
             byte bb = (byte)((color >> 16) & Byte.MaxValue);
             byte gg = (byte)((color >> 8) & Byte.MaxValue);
             byte rr = (byte)(color & Byte.MaxValue);
@@ -469,7 +469,7 @@ namespace aux
 
         public static Color32 argb2color(int color)
         {
-            byte aa = (byte)(color & Byte.MaxValue);
+            byte aa = (byte)((color >> 24) & Byte.MaxValue);
             byte rr = (byte)((color >> 16) & Byte.MaxValue);
             byte gg = (byte)((color >> 8) & Byte.MaxValue);
             byte bb = (byte)(color & Byte.MaxValue);
