@@ -462,6 +462,7 @@ public class UISharing : MonoBehaviour
     private void UpdateMessagePanel(ResultInfo resInfo, List<string> messages4, string[] users)
     {
         var textToView = String.Empty;
+        links.Clear();
         Color colorForText;
         if (resInfo.res == Result.OK)
         {
