@@ -36,7 +36,9 @@ namespace ui.common {
 		protected virtual IEnumerator MinimizeWithDelay(float delay) {
 			yield return new WaitForSeconds(delay);
 			var originalAnimationType = AnimationType;
+			var offScreenPosition = minimizedPosition;
 			AnimationType = AnimationEnum.None;
+			minimizedPosition = offScreenPosition;
 			Minimized = true;
 			AnimationType = originalAnimationType;
 		}
