@@ -55,7 +55,7 @@ namespace ui.common
         }
 
         protected virtual int Index {
-            get { return System.Convert.ToInt32(Mathf.Repeat(Time.time * framesPerSecond, (textures.Length - 1))); }
+            get { return Mathf.FloorToInt(Mathf.Repeat(Time.time * framesPerSecond, textures.Length)); }
         }
     }
 }
