@@ -345,8 +345,8 @@ public class GUIReporting : Screen
             return;
         }
 
-        from = from.ToUniversalTime();
-        to = to.ToUniversalTime();
+        from = DateTime.SpecifyKind(from.Date, DateTimeKind.Utc);
+        to = DateTime.SpecifyKind(to.Date, DateTimeKind.Utc);
 
         string strFrom = string.Format("{0:0000}-{1:00}-{2:00}", from.Year, from.Month, from.Day);
         string strTo = string.Format("{0:0000}-{1:00}-{2:00}", to.Year, to.Month, to.Day);
