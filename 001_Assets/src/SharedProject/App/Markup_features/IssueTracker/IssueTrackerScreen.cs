@@ -86,7 +86,7 @@ public partial class IssueTrackerScreen : MonoBehaviour
 		selectedMarkups = mrkp;
 		IsChangeMarkupOnNewCommnets = changeMarkupOnNewComments;
 		
-		if (forceUpdate || (!silent && currentHandler != null && markupCommentGuid != commentGuid)) {
+		if (currentHandler != null && (forceUpdate || (!silent && markupCommentGuid != commentGuid))) {
             currentHandler.HandleSelectedMarkupChanged();
         }
 		markupCommentGuid = commentGuid;
