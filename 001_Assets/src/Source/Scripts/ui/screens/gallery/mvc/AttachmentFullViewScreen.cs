@@ -222,9 +222,14 @@ namespace ui.screens.gallery.mvc{
 				this.export.Blocked = true;
 
 				this.progressFullView.setEnabled(true);
+				var requestedId = this.VisualizedModelId;
 				model.RequestImage(false, 
 					(texture) => {
 					
+					if(requestedId != this.VisualizedModelId) {
+						return;
+					}
+
 					this.export.Blocked = false;
 					this.progressFullView.setEnabled(false);
 
