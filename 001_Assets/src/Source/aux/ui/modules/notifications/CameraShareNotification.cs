@@ -190,10 +190,15 @@ public class CameraShareNotification : BaseNotification
     {
         if (getUserInfoCoroutine != null)
         {
-            return;
+            StopCoroutine(getUserInfoCoroutine);
+            getUserInfoCoroutine = null;
         }
         UpdateActionUI(state);
         var coroutine = aux.Singleton<RevisionControl>.Instance.GetUserInfo(user != null ? user.UserId : string.Empty, (vim.UserInfo info) => {
+            if (user != _user)
+            {
+                return;
+            }
             RefreshUI(info);
             getUserInfoCoroutine = null;
         });
