@@ -176,7 +176,13 @@ public class TrackingModelImplementation : IDisposable, TrackingModel
 					return;
 		        
 				byte[] myByte = new byte[file.Length];
-		        file.Read(myByte, 0, myByte.Length);
+		        int read = 0;
+		        while (read < myByte.Length) {
+		            int n = file.Read(myByte, read, myByte.Length - read);
+		            if (n <= 0)
+		                break;
+		            read += n;
+		        }
 				
 			    char[] chars = new char[Encoding.UTF8.GetCharCount(myByte, 0, myByte.Length)];
 			    Encoding.UTF8.GetChars(myByte, 0, myByte.Length, chars, 0);
@@ -241,7 +247,7 @@ public class TrackingModelImplementation : IDisposable, TrackingModel
 		try {
 			using(var file = presentTrack.Body.GetStream(Project.ContentSubtype.TrackingSoundFile)) {
 				DebugConsole.Log("Serialize Sound to path: " + SoundFilePath);
-				using(var output = File.OpenWrite(SoundFilePath)) {
+				using(var output = File.Create(SoundFilePath)) {
 					ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(file, output, new byte[1024*64]);
 				}
 			}
