@@ -428,7 +428,7 @@ namespace ui.panel
 
                         if (res != Result.Ok && res != Result.NoSuchObject && res != Result.PermissionDenied)
                         {
-                            Debug.LogError("Result of deleting " + FocusedViewPoint.Name + " is " + res);
+                            Debug.LogError("Result of deleting " + (FocusedViewPoint != null ? FocusedViewPoint.Name : string.Empty) + " is " + res);
                             int viewpointsCount = multipleSelectedElements.Count;
                             if (viewpointsCount != 0)
                             {
