@@ -105,8 +105,8 @@ public class SheetExporter : MonoBehaviour {
         int columnsCount = tiledImage.mip[zoom].row[0].tileId.Count;
         int rowsCount = tiledImage.mip[zoom].row.Count;
         int tileSize = tiledImage.tileSize + tiledImage.borderSize * 2;
-        int width = columnsCount * tileSize;
-        int height = rowsCount * tileSize;
+        int width = columnsCount * (tileSize - 2 * tiledImage.borderSize) + 2 * tiledImage.borderSize;
+        int height = rowsCount * (tileSize - 2 * tiledImage.borderSize) + 2 * tiledImage.borderSize;
 
         if (width > 4096 || height > 4096)
         {
@@ -115,8 +115,8 @@ public class SheetExporter : MonoBehaviour {
             {
                 columnsCount = tiledImage.mip[zoom].row[0].tileId.Count;
                 rowsCount = tiledImage.mip[zoom].row.Count;
-                width = columnsCount * tileSize;
-                height = rowsCount * tileSize;
+                width = columnsCount * (tileSize - 2 * tiledImage.borderSize) + 2 * tiledImage.borderSize;
+                height = rowsCount * (tileSize - 2 * tiledImage.borderSize) + 2 * tiledImage.borderSize;
                 if (width <= 4096 && height <= 4096)
                 {
                     break;
@@ -178,7 +178,12 @@ public class SheetExporter : MonoBehaviour {
                     {
                         ImagePostLoaded(stream, textureForExport, i1, j1, tiledImage.borderSize, path, tileCount, isPng, tileSize);
                     }
-                    catch { }
+                    catch
+                    {
+                        finishedTiles = 0;
+                        streamCount--;
+                        currentState = state.idle;
+                    }
                     numTasks--;
                 };
                 numTasks++;
@@ -202,6 +207,7 @@ public class SheetExporter : MonoBehaviour {
             {
                 Debug.Log(" null stream ");
                 finishedTiles++;
+                FinishExportIfComplete(textureForExport, path, tileCount, isPng);
                 streamCount--;
                 return;
             }
@@ -209,6 +215,7 @@ public class SheetExporter : MonoBehaviour {
             {
                 Debug.Log(" !stream.CanSeek stream ");
                 finishedTiles++;
+                FinishExportIfComplete(textureForExport, path, tileCount, isPng);
                 streamCount--;
                 return;
             }
@@ -262,6 +269,22 @@ public class SheetExporter : MonoBehaviour {
     public void Cancel()
     {
         currentState = state.idle;
+        finishedTiles = 0;
+    }
+
+    private void FinishExportIfComplete(Texture2D textureForExport, string path, int tileCount, bool isPng)
+    {
+        if (finishedTiles >= tileCount)
+        {
+            textureForExport.Apply();
+            byte[] pngExport = isPng ? textureForExport.EncodeToPNG() : textureForExport.EncodeToJPG();
+
+            File.WriteAllBytes(path, pngExport);
+            Debug.Log(string.Format("Took screenshot to: {0}", path));
+            finishedTiles = 0;
+            currentState = state.idle;
+            DisposeTexture(textureForExport);
+        }
     }
 
     void DisposeTexture(Texture2D texture)
