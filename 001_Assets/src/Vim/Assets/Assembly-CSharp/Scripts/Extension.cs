@@ -476,9 +476,9 @@ static public class Extension
 			float w = UnityEngine.Vector3.Dot(UnityEngine.Vector3.Cross(mesh.normals[i1], tangent), bitangent) < 0.0f ? -1.0f : 1.0f;
 			var tangent1 = CalculateTangent(mesh.normals[i1], tangent, w);
 
-			tangents[a] = tangent1;
-			tangents[a + 1] = tangent1;
-			tangents[a + 2] = tangent1;
+			tangents[i1] = tangent1;
+			tangents[i2] = tangent1;
+			tangents[i3] = tangent1;
 		}
 
 		mesh.tangents = tangents;
