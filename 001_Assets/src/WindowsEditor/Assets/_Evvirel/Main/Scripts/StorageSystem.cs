@@ -214,7 +214,7 @@ public sealed class StorageSystem : MonoBehaviour
 
             string message = aux.NetworkHelper.ToMessage(result,
                 aux.Singleton<ProjectOpener>.Instance.ProjectTitle,
-                aux.Singleton<ProjectOpener>.Instance.LoadedProject.GetProjectReference().LocalStoragePath,
+                aux.Singleton<ProjectOpener>.Instance.LoadedProject != null ? aux.Singleton<ProjectOpener>.Instance.LoadedProject.GetProjectReference().LocalStoragePath : string.Empty,
                 info);
 
             aux.Trace.Error(message);
