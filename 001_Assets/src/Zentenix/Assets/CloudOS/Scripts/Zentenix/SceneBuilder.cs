@@ -755,6 +755,8 @@ public sealed partial class SceneBuilder2 {
 			else
 			if (IsNative)
 			{
+				if (native == IntPtr.Zero)
+					return;
 				if (native != IntPtr.Zero)
 				{
 					var fmt = TextureFormat.DXT1;
