@@ -102,7 +102,7 @@ public class SceneSheet : MonoBehaviour {
         foreach (var list in zoom2tiles) {
             foreach (var t in list) {
                 if (t != null) {
-                    UnityEngine.Object.Destroy(t);
+                    DestroyTile(t);
                 }
             }
         }
@@ -111,7 +111,7 @@ public class SceneSheet : MonoBehaviour {
 
         tilesContainer.SetActive(false);
         if (tiledImageDescriptor != null) {
-            for (int manySizedImagesCounter = 0; manySizedImagesCounter < tiledImageDescriptor.mip.Count - generateZoomFrom; ++manySizedImagesCounter) {
+            for (int manySizedImagesCounter = 0; tiledImageDescriptor.mip != null && manySizedImagesCounter < tiledImageDescriptor.mip.Count - generateZoomFrom; ++manySizedImagesCounter) {
                 int width = tiledImageDescriptor.mip[manySizedImagesCounter].row[0].tileId.Count;
                 int rows = tiledImageDescriptor.mip[manySizedImagesCounter].row.Count;
 
@@ -383,7 +383,7 @@ public class SceneSheet : MonoBehaviour {
 
         GameObject tile = zoom2tiles[zoom][arrInd];
         if (tile != null) {
-            Destroy(tile.gameObject);
+            DestroyTile(tile.gameObject);
             string tileId = tiledImageDescriptor.mip[zoom].row[h].tileId[w];
             Singleton<TilesTextureCache>.Instance.RemoveTileTextureFromCache(tileId);
             zoom2tiles[zoom][arrInd] = null;
@@ -576,6 +576,19 @@ public class SceneSheet : MonoBehaviour {
         };
 
         yield return StartCoroutine(Singleton<TilesTextureCache>.Instance.GetTexture(tiledImageDescriptor, sheetGuid, tileID, onLoaded));
+    }
+
+    private void DestroyTile(GameObject tile) {
+        foreach (var r in tile.GetComponentsInChildren<Renderer>(true)) {
+            if (r.sharedMaterial != null) {
+                Destroy(r.sharedMaterial);
+            }
+        }
+        MeshFilter mf = tile.GetComponent<MeshFilter>();
+        if (mf != null && mf.sharedMesh != null) {
+            Destroy(mf.sharedMesh);
+        }
+        Destroy(tile);
     }
 
     private GameObject CreateTileObj(Vector2 size, Rect uv) {
