@@ -49,9 +49,24 @@ public class EffectsService : MonoBehaviour
     AntiAliasingChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.AntiAliasing);
     SunShaftsChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.SunShafts);
     FogChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.Fog);
+    LightingChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.Lighting);
     FOVChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.FOV);
     VisibilityDistanceChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.VisibilityDistance);
     CameraHeightChangedHandler(Singleton<SettingsService>.Instance.CurrentSettings.CameraHeight);
+  }
+
+  private void OnDestroy()
+  {
+    Singleton<SettingsService>.Instance.CurrentSettings.SSAOChanged -= SSAOChangedHandler;
+    Singleton<SettingsService>.Instance.CurrentSettings.ToneMappingChanged -= ToneMappingChangedHandler;
+    Singleton<SettingsService>.Instance.CurrentSettings.HDRChanged -= HDRChangedHandler;
+    Singleton<SettingsService>.Instance.CurrentSettings.AntiAliasingChanged -= AntiAliasingChangedHandler;
+    Singleton<SettingsService>.Instance.CurrentSettings.SunShaftsChanged -= SunShaftsChangedHandler;
+    Singleton<SettingsService>.Instance.CurrentSettings.FogChanged -= FogChangedHandler;
+    Singleton<SettingsService>.Instance.CurrentSettings.LightingChanged -= LightingChangedHandler;
+    Singleton<SettingsService>.Instance.CurrentSettings.FOVChanged -= FOVChangedHandler;
+    Singleton<SettingsService>.Instance.CurrentSettings.VisibilityDistanceChanged -= VisibilityDistanceChangedHandler;
+    Singleton<SettingsService>.Instance.CurrentSettings.CameraHeightChanged -= CameraHeightChangedHandler;
   }
 
   private void SSAOChangedHandler(bool value)
