@@ -203,7 +203,7 @@ namespace ui.screens.gallery.mvc
 				count = Controller.SelectedItems.Count;
 				var anyRemoved = count > 0;
 				var list = new List<GalleryElementModel>(count);
-				foreach (var elementId in Controller.SelectedItems)
+				foreach (var elementId in new List<string>(Controller.SelectedItems))
 				{
 					var element = Controller.Find(elementId) as ImageElementModel;
 					if (element == null)
@@ -218,6 +218,12 @@ namespace ui.screens.gallery.mvc
 					list.Add(element);
 				}
 
+				count = list.Count;
+				if (count == 0)
+				{
+					AreElementsInSelectMode = false;
+					return;
+				}
 				Action<bool> prunedHandler = (state =>
 				{
 					count--;
@@ -234,7 +240,8 @@ namespace ui.screens.gallery.mvc
 				});
 				foreach (var element in list)
 				{
-					Controller.RemoveElement(element, false, prunedHandler);
+					if (!Controller.RemoveElement(element, false, prunedHandler))
+						prunedHandler(false);
 				}
 			});
 
