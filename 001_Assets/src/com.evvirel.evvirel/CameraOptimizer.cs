@@ -49,6 +49,8 @@ public class CameraOptimizer : MonoBehaviour
 			case ScreensEnum.TUTORIAL_SCREEN:
 			case ScreensEnum.SHEETS_GALLERY_SCREEN:
 			case ScreensEnum.SHEET_FULLVIEW_SCREEN:
+				if (disableEnumerator != null)
+					StopCoroutine(disableEnumerator);
 				disableEnumerator = DisableCamera();
                 StartCoroutine(disableEnumerator);
 				break;
@@ -115,6 +117,8 @@ public class CameraOptimizer : MonoBehaviour
 	void OnWindowStateWasChangedHandler (SettingsWindow.WindowStateEnum state)
 	{
 		if (state == SettingsWindow.WindowStateEnum.Closed) {
+			if (disableEnumerator != null)
+				StopCoroutine (disableEnumerator);
 			disableEnumerator = DisableCamera ();
 			StartCoroutine (disableEnumerator);
 		} else
