@@ -29,8 +29,9 @@ public class MyScroll : UnityEngine.UI.ScrollRect
 		base.OnBeginDrag(e);
 	}
 
-	protected virtual void LateUpdate()
+	protected override void LateUpdate()
 	{
+		base.LateUpdate();
 		upd();
 	}
 }

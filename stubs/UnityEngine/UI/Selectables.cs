@@ -336,6 +336,7 @@ namespace UnityEngine.UI
 		}
 		public virtual void OnEndDrag(PointerEventData e) { }
 		public virtual void Rebuild(CanvasUpdate executing) { }
+		protected virtual void LateUpdate() { }
 	}
 
 	public class Dropdown : Selectable, IPointerClickHandler
