@@ -81,6 +81,7 @@ public sealed partial class VectorDocumentProcessor
 				var image = new UnityEngine.Texture2D(w, h);
 				image.SetPixels32(rows);
 				var png = image.EncodeToPNG();
+				UnityEngine.Object.Destroy(image);
 				desc = new VectorDocumentRenderedSheetDesc { sheet = sheet, imageSize = new UnityEngine.Vector2(w, h), pixels = png, length = png.Length };
 			}
 			catch (Exception e)
