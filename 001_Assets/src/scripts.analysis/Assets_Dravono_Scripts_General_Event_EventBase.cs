@@ -71,7 +71,7 @@ public class EventBase<T> : EventBaseParent where T : EventBase<T>
             {
                 Debug.Log("EventSystem. Exception \"" + exception.InnerException.Message +
                     "\" occurs in invocation event \"" + handler.Method.Name + "\" for \"" +
-                    handler.Target.GetType().Name + "\". Exception occurs in function \"" +
+                    (handler.Target != null ? handler.Target.GetType() : handler.Method.DeclaringType).Name + "\". Exception occurs in function \"" +
                     exception.InnerException.TargetSite.Name + "\" in \"" +
                     exception.InnerException.TargetSite.DeclaringType + "\".");
             }
