@@ -52,7 +52,9 @@ public sealed partial class VectorDocumentProcessor
 			Array.Copy(pixels, (y + j) * w + x, rows, (ch - 1 - j) * cw, cw);
 		var image = new Texture2D(cw, ch);
 		image.SetPixels32(rows);
-		return image.EncodeToPNG();
+		var png = image.EncodeToPNG();
+		UnityEngine.Object.DestroyImmediate(image);
+		return png;
 	}
 
 	/// <summary>The words set in the page's largest letters, in reading order; empty when the page has no text.</summary>
