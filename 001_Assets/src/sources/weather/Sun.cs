@@ -60,7 +60,7 @@ public class Sun
 		FromSun = -ToSun;
 
 		// приближенный расчет луны
-		float q = Mathf.Floor ((Month * 30 + Day) / 29.53f) / 29.53f; 		// отрезок доли таблицы дней луны
+		float q = (Month * 30 + Day) / 29.53f - Mathf.Floor ((Month * 30 + Day) / 29.53f); 		// отрезок доли таблицы дней луны
 		tm = 2.0f * Mathf.PI * (-q + TimeOfDay / 24);				// Фаза луны
 		ToMoon = CalculateDirection (cos_alpha, sin_alpha, Month, Day, tm, Rotation);
 		bool Sunny = true;	// безлунная ночь или не безлунная
