@@ -152,7 +152,8 @@ namespace ui.text
 					Value = rest;
 					return true;
 				}
-				ValueSilent = rest;
+				Value = rest + currentEvent.Character;
+				return true;
 			}
 
 			if (currentEvent.KeyCode == KeyCode.Backspace)
