@@ -186,7 +186,7 @@ namespace DorviLin
             Action on_lock = () => {
                 try
                 {
-                    lock (wrapProgress) if (lockProgress == null) return;	// stored below once requestLock returns, which the lock's answer can overtake
+                    lock (wrapProgress) if (lockProgress == null && !alreadyLocked) return;	// stored below once requestLock returns, which the lock's answer can overtake
 
                     Log.Write("BEGIN LOCK SyncV4");
 
