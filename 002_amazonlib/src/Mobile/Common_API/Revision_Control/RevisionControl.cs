@@ -53,8 +53,6 @@ namespace amazon.lib
               {
                 Log.Write("FAILED : {0} : null data", op);
                 res.res = Result.InvalidData;
-                if(answer != null)
-                  answer(res.res, op);
                 return res;
               }
 
