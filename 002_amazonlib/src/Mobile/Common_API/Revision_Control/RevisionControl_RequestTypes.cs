@@ -354,9 +354,13 @@ namespace amazon.lib
             {
                 if(fileType == Project.FileType.VIEWPOINT)
                 {
+                    vim.MiscFilesAPI.Instance.OnMiscFileAdded -= RevisionControl.AddVP;
                     vim.MiscFilesAPI.Instance.OnMiscFileAdded += RevisionControl.AddVP;
+                    vim.MiscFilesAPI.Instance.OnMiscFileDeleted -= RevisionControl.DeleteVP;
                     vim.MiscFilesAPI.Instance.OnMiscFileDeleted += RevisionControl.DeleteVP;
+                    vim.MiscFilesAPI.Instance.OnMiscFileChanged   -= RevisionControl.ChangeVP;
                     vim.MiscFilesAPI.Instance.OnMiscFileChanged   += RevisionControl.ChangeVP;
+                    vim.MiscFilesAPI.Instance.OnChangeHomeViewpoint -= RevisionControl.ChangeHomeVP;
                     vim.MiscFilesAPI.Instance.OnChangeHomeViewpoint += RevisionControl.ChangeHomeVP;
                 }
                 else if(fileType == Project.FileType.SHEET)
