@@ -202,7 +202,12 @@ namespace amazon.lib
                 {
                     var maps = new List<LightMapTexture>();
                     foreach (var l in o.lightMaps)
+                    {
+                        foreach (var id in lst)
+                            if (l.LightMapTextureId == id.Key)
+                                l.LightMapTextureId = id.Value;
                         maps.Add(LightMaps[l.LightMapTextureId]);
+                    }
                     if (lst.Count > 0)
                         map.Add(o, maps);
                 }
@@ -643,7 +648,9 @@ namespace amazon.lib
 
             LoadLights(sc2, ph, ref res);
 
-            List<Material> materials = loadMeshes.EndInvoke(ref res, loadMeshesRes);
+            var bThread = false;
+            List<Material> materials = loadMeshes.EndInvoke(ref bThread, loadMeshesRes);
+            res |= bThread;
 
             foreach (var o in objects)
             {
@@ -652,7 +659,8 @@ namespace amazon.lib
             }
 
             //Wait loading textures
-            loadTextures.EndInvoke(ref res, loadTexRes);
+            loadTextures.EndInvoke(ref bThread, loadTexRes);
+            res |= bThread;
 
             if (materials != null)
             {
@@ -668,7 +676,8 @@ namespace amazon.lib
             }
 
             //Wait LoadLightmaps
-            loadLightmaps.EndInvoke(ref res, loadLightmapsRes);
+            loadLightmaps.EndInvoke(ref bThread, loadLightmapsRes);
+            res |= bThread;
 
             return res;
         }
