@@ -212,7 +212,7 @@ namespace DorviLin
 		{
 			try
 			{
-				while (this.pipe_in != IntPtr.Zero)
+				while (this.pipe_in != IntPtr.Zero && this.thread == Thread.CurrentThread)
 				{
 					Msg msg = new Msg();
 					if (!read(ref msg))
@@ -228,12 +228,21 @@ namespace DorviLin
 			}
 			finally
 			{
+				bool current;
 				lock (this)
 				{
-					close();
-					this.thread = null;
+					current = this.thread == Thread.CurrentThread;
+					if (current)
+					{
+						close();
+						this.thread = null;
+						this.connected = false;
+					}
 				}
-				onDisconnect();
+				if (current)
+				{
+					onDisconnect();
+				}
 			}
 		}
 
@@ -304,8 +313,10 @@ namespace DorviLin
 				}
 				else
 				{
+					this.close();
 					return false;
 				}
+				Utils.CloseHandle(this.pipe_in);
 				this.pipe_in = IntPtr.Zero;
 
 				fileName = @"\\.\pipe\" + PIPE_NAME + "in" + peerId;
