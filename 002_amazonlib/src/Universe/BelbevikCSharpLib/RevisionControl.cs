@@ -775,8 +775,13 @@ namespace amazon.lib
 
                                 changedVimFiles = new List<ProjectFile>();
                                 changedVimFilesOld = new List<ProjectFile>();
-                                newItems.ForEach(vimItem => changedVimFilesOld.Add(new ProjectFile(vimItem)));
-                                modifiedItems.ForEach(vimItem => changedVimFiles.Add(new ProjectFile(vimItem)));
+                                modifiedItems.ForEach(vimItem =>
+                                                          {
+                                                              var pf = new ProjectFile(vimItem);
+                                                              changedVimFiles.Add(pf);
+                                                              var oldPf = newVimedFiles.Find(f => f.name == pf.name);
+                                                              changedVimFilesOld.Add(oldPf ?? new ProjectFile { name = pf.name, revision = "0" });
+                                                          });
                                 deletedItems.ForEach(vimItem =>
                                                          {
                                                              string name = ProjectFile.ExtractName(vimItem);
