@@ -40,7 +40,7 @@ namespace DorviLin
         public static readonly UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002);
         public static readonly UIntPtr HKEY_CURRENT_USER = new UIntPtr(0x80000001);
        
-        [DllImport("Shell32.dll")]
+        [DllImport("Shell32.dll", CharSet = CharSet.Unicode)]
         extern private static int SHGetFolderPath(IntPtr hwndOwner, int nFolder, IntPtr hToken, uint dwFlags, [Out] StringBuilder pszPath);
         
 		[DllImport("Advapi32.dll", EntryPoint = "RegOpenKeyExW", CharSet = CharSet.Unicode)]    
