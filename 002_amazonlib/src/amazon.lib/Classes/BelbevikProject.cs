@@ -60,12 +60,13 @@ namespace amazon.lib
                 tmpFileNames.Add(tempFile);
             }
 
-            res = EndUploadFile(ar);
+            var uploadRes = EndUploadFile(ar);
+            res = uploadRes;
             if(streamSize > 104857600L)
                 Web.Request(Web.Methods.projectGetAccess, out res, new[] { Web.PROJECT_ID_TAG, Params.bucketName });
             else
             {
-                res = Result.Succ;
+                res = uploadRes;
             }
 
             return true;
@@ -143,7 +144,7 @@ namespace amazon.lib
                     }
                     else
                     {
-                        res = Result.Succ;
+                        res = EndUploadFile(ar);
                     }
 
                     return true;
