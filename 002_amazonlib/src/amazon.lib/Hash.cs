@@ -98,7 +98,7 @@ namespace amazon.lib
     public static ulong Long(MemoryStream stream)
     {
       if (stream == null) return 0;
-      var arr = stream.GetBuffer();
+      var arr = stream.ToArray();
       if (arr == null) return 0;
       return incLong(0, arr, (int)stream.Length);
     }
@@ -106,21 +106,22 @@ namespace amazon.lib
 		public static ulong file(ulong hash, string fileSystemFullName, int len = -1, byte[] buff = null, bool rethrow=false)
 		{
 			var fileInfo = new FileInfo(fileSystemFullName);
-			int bytesRead = (int)fileInfo.Length;
-			if (bytesRead == 0) return 0;
-			if (len == -1) len = bytesRead;
+			long fileLength = fileInfo.Length;
+			int bytesRead;
+			if (fileLength == 0) return 0;
+			long remaining = len == -1 ? fileLength : len;
 			byte[] buf = buff ?? new byte[16384];
 
 			try{
 				using (var stream = new FileStream(fileSystemFullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				{
-					while (len > 0)
+					while (remaining > 0)
 					{
 						bytesRead = buf.Length;
-						if (bytesRead > len) bytesRead = len;
+						if (bytesRead > remaining) bytesRead = (int)remaining;
 						stream.Read(buf, 0, bytesRead);
 						hash = incLong(hash, buf, bytesRead);
-						len -= bytesRead;
+						remaining -= bytesRead;
 					}
 				};
 				}catch(Exception ex) {
