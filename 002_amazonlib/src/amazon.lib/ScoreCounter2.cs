@@ -39,6 +39,7 @@ namespace amazon.lib
         public bool IsExpired(long lifeTime) { return scoreCounter.stopWatch.ElapsedMilliseconds - startTimeMs > lifeTime; }
 
         long totalTransfered;
+        long totalTransfered2;
         public bool Completed { get;set; }
 
         int numElements;
@@ -66,6 +67,7 @@ namespace amazon.lib
             this.startTransfered2 = ToUncompressedSize(startTransfered, compressRatio);
 
             this.totalTransfered = totalTransfered;
+            this.totalTransfered2 = ToUncompressedSize(totalTransfered, compressRatio);
 
             this.numElements = numElements;
             this.startTimeMs = currentTimeMs;
@@ -84,7 +86,7 @@ namespace amazon.lib
             if(scoreCounter!=null)
             {
                 var size_byte = Completed? totalTransfered:transferred;
-                var size2_byte = Completed? totalTransfered:transferred2;
+                var size2_byte = Completed? totalTransfered2:transferred2;
 
                 scoreCounter.Add(size_byte > 0 ? size_byte - startTransfered : size, size2_byte > 0 ? size2_byte - startTransfered2 : size2, numElements, startTimeMs, category);
             }
@@ -95,7 +97,7 @@ namespace amazon.lib
             if(scoreCounter!=null)
             {
                 var size_byte = Completed ? totalTransfered : transferred;
-                var size2_byte = Completed ? totalTransfered : transferred2;
+                var size2_byte = Completed ? totalTransfered2 : transferred2;
 
                 scoreCounter.Add(size_byte > 0 ? size_byte - startTransfered : size, size2_byte > 0 ? size2_byte - startTransfered2 : size2, numElements, startTimeMs, category);
             }
