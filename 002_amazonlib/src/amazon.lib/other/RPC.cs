@@ -542,6 +542,7 @@ namespace DorviLin
                 _msgRPC.result = (int)Result.Dublicate;
 
                 owner.Post(makeMsg(_msgRPC));
+                return;
             }
 
             Action<byte[]> answer = delegate(byte[] data)
