@@ -612,7 +612,7 @@ namespace amazon.lib
 
         public static Result ResolveConflict(string projectPath, ITicket ticket, bool bUseMine)
         {
-            return Update(projectPath, ticket, (bUseMine ? UpdateMode.ResolveTheirs : UpdateMode.ResolveMine));
+            return Update(projectPath, ticket, (bUseMine ? UpdateMode.ResolveMine : UpdateMode.ResolveTheirs));
         }
 
         public static Result OverwriteProject(string projectPath, ITicket ticket)
@@ -738,7 +738,12 @@ namespace amazon.lib
                 string strA = BelbevikProject.getRemoteVimTable(vimTableName, revA, 0, ref remoteStringA, progress), 
                             strB = BelbevikProject.getRemoteVimTable(vimTableName, revB, 0, ref remoteStringB, progress);
 
-                Belbevik.GetChangedChunks(strA, strB, false, out categoryMap);
+                IDictionary<string, vib.difference.Changes> sceneChunksMap;
+                Belbevik.GetChangedChunks(strA, strB, false, out sceneChunksMap);
+                foreach (KeyValuePair<string, vib.difference.Changes> chunkChanges in sceneChunksMap)
+                {
+                    categoryMap[chunkChanges.Key] = chunkChanges.Value;
+                }
             }
             categoryMap.Add(catScenes, changesInfo);
             return Result.OK;
