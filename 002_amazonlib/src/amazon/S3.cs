@@ -607,6 +607,10 @@ namespace amazon.lib {
                 long size = 0;
                 lock (remotedFilesLock) {
                     if (remotedFiles != null) {
+                        MiscFileInfo srcInfo;
+                        if (remotedFiles.GetList().TryGetValue(keyFullName, out srcInfo)) {
+                            size = srcInfo.size;
+                        }
                         NameValueCollection nvl = null;
                         if (cor.ResponseMetadata.Metadata != null) {
                             nvl = new NameValueCollection();
@@ -1109,6 +1113,7 @@ namespace amazon.lib {
             int attemp = 0;
             const int attemps = 3;
             IOException lastException = null;
+            long streamStart = (ui.stream != null && ui.stream.CanSeek) ? ui.stream.Position : -1;
             while (true) {
                 try {
                     ui._transferUtility = new TransferUtility(client);
@@ -1159,6 +1164,10 @@ namespace amazon.lib {
                     }
                     Log.Write("FAILED threadedDownloadFile : {0}, attemp {1}", e.Message, attemp);
                     if (attemp++ < attemps) {
+                        if (streamStart >= 0) {
+                            ui.stream.SetLength(streamStart);
+                            ui.stream.Position = streamStart;
+                        }
                         continue;
                     }
                     throw lastException;
@@ -1737,6 +1746,7 @@ namespace amazon.lib {
             res = ListingObjectsInProject(project.Params.bucketName, out fII, ListingObjectsFlags.SkipEmpty, bAsync: true).res;
             remotedFiles = fII;
             if (res != Result.Success) {
+                cWrapper.Dispose();
                 return null;
             }
             return cWrapper;
@@ -2015,7 +2025,9 @@ namespace amazon.lib {
                             string key = GetKey(fi);
                             var s3Object = new S3Object { Key = key, Size = fi.Length };
                             s3Object.LastModified = fi.LastWriteTimeUtc;
-                            lst.S3Objects.Add(s3Object);
+                            lock (lst) {
+                                lst.S3Objects.Add(s3Object);
+                            }
                         }, 50);
                         return lst;
                     }
@@ -2327,6 +2339,7 @@ namespace amazon.lib {
                     }
                     if (info.accessLevel < ProjectAccessLevel.ManageUsers) {
                         convertingStatus = Result.AccessDenied;
+                        res = convertingStatus;
                         RevisionControl.ReportConvertFailed(res, project.Params.bucketName);
                         return res;
                     }
