@@ -105,6 +105,8 @@ namespace amazon.lib
                             }
                             else//get from disk cache
                             {
+                                streams[c] = stream;
+                                c++;
                                 {
                                     progress.Increment(progressStep);//inc process cout
                                 }
@@ -259,7 +261,7 @@ namespace amazon.lib
                                             }
                                             catch (Exception)
                                             {
-                                                return;
+                                                throw;
                                             }
                                         }
                                         else
