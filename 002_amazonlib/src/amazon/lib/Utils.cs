@@ -1581,8 +1581,7 @@ namespace amazon.lib
 
         static ResultInfo traverseSheets(vim.SSheets sheets, List<string> fullName, Func<vim.SSheet, List<string>, ResultInfo> action)
         {
-            if (fullName == null)
-                fullName = new List<string>();
+            fullName = fullName == null ? new List<string>() : new List<string>(fullName);
 
             if (sheets.documents != null)
             {
@@ -2306,7 +2305,7 @@ namespace amazon.lib
             projectDef.viewer_scene_def_name = prj.Prj4_ViewerScene_DefinitionLocalFileName();
 
             // get CadScenes
-            List<vib.Project.Cad> cads = prj.Prj4_GetCads(null);
+            List<vib.Project.Cad> cads = prj.Prj4_GetCads(null) ?? new List<vib.Project.Cad>();
 
 
             Log.Write("LoadProjectInfo : has {0} cad scenes", cads == null ? 0 : cads.Count);
@@ -2338,7 +2337,7 @@ namespace amazon.lib
                 // if empty
                 if (cad.body.Pathes() == 0 && cad.property.Pathes() == 0)
                 {
-                    Log.Write("no cad locs for '{0}'", cad.path[0]);
+                    Log.Write("no cad locs for '{0}'", cadScene.source == null ? "" : cadScene.source.source_id);
                     if (progress != null)
                         progress.inc(progress_scale);
                     continue;
