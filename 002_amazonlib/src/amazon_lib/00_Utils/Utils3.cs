@@ -119,7 +119,11 @@ namespace amazon.lib
                                             }
                                         }
                                         else
+                                        {
+                                            if (File.Exists(outputFileName))
+                                                File.Delete(outputFileName);
                                             File.Move(outputFileNameTmp, outputFileName);
+                                        }
                                     }
                                     catch (Exception e)
                                     {
