@@ -891,6 +891,8 @@ namespace amazon.lib
             const string blobItemsBaseName = "items";
             const string blobTextsBaseName = "texs";
             const string blobLightsBaseName = "lights";
+            const string blobTextsDxtBaseName = "texs_dxt";
+            const string blobTextsPvrtcBaseName = "texs_pvrtc";
             string blobNameSuffix = ".zip";
 
             const long MaxBlobSize = 32 * 1024 * 1024;
@@ -974,6 +976,34 @@ namespace amazon.lib
                         texBlobFileStream = _PutSceneFmt2_nextFile(false, texBlobFileStream, tempDirectory, blobLightsBaseName, blobNameSuffix, newBlobs, ref texBlobIndex, out texBlobNameN, buff);
                 }
                 texBlobFileStream = _PutSceneFmt2_nextFile(false, texBlobFileStream, tempDirectory, null, blobNameSuffix, newBlobs, ref texBlobIndex, out texBlobNameN, buff);
+
+                if (currentSceneDef.textures_dxt != null)
+                {
+                    texBlobIndex = 0;
+                    texBlobFileStream = _PutSceneFmt2_nextFile(false, null, tempDirectory, blobTextsDxtBaseName, blobNameSuffix, newBlobs, ref texBlobIndex, out texBlobNameN, buff);
+
+                    foreach (vim.TextureDef tex in currentSceneDef.textures_dxt)
+                    {
+                        _PutSceneFmt2_entryCopy(localSceneStorage, tex.storage, texBlobFileStream, buff, newBlobs.Count - 1);
+                        if (texBlobFileStream.Position > MaxBlobSize)
+                            texBlobFileStream = _PutSceneFmt2_nextFile(false, texBlobFileStream, tempDirectory, blobTextsDxtBaseName, blobNameSuffix, newBlobs, ref texBlobIndex, out texBlobNameN, buff);
+                    }
+                    texBlobFileStream = _PutSceneFmt2_nextFile(false, texBlobFileStream, tempDirectory, null, blobNameSuffix, newBlobs, ref texBlobIndex, out texBlobNameN, buff);
+                }
+
+                if (currentSceneDef.textures_pvrtc != null)
+                {
+                    texBlobIndex = 0;
+                    texBlobFileStream = _PutSceneFmt2_nextFile(false, null, tempDirectory, blobTextsPvrtcBaseName, blobNameSuffix, newBlobs, ref texBlobIndex, out texBlobNameN, buff);
+
+                    foreach (vim.TextureDef tex in currentSceneDef.textures_pvrtc)
+                    {
+                        _PutSceneFmt2_entryCopy(localSceneStorage, tex.storage, texBlobFileStream, buff, newBlobs.Count - 1);
+                        if (texBlobFileStream.Position > MaxBlobSize)
+                            texBlobFileStream = _PutSceneFmt2_nextFile(false, texBlobFileStream, tempDirectory, blobTextsPvrtcBaseName, blobNameSuffix, newBlobs, ref texBlobIndex, out texBlobNameN, buff);
+                    }
+                    texBlobFileStream = _PutSceneFmt2_nextFile(false, texBlobFileStream, tempDirectory, null, blobNameSuffix, newBlobs, ref texBlobIndex, out texBlobNameN, buff);
+                }
 
                 currentSceneDef.blobs = newBlobs;
 
