@@ -56,7 +56,7 @@ namespace amazon.lib
 					}
 					else if (cA is Light)
 					{
-						Light l = cA as Light;
+						Light l = cB as Light;
 						t = " Light";
 						s2 = difference.Utils.chunk2string(l);
 					}
