@@ -379,6 +379,7 @@ namespace amazon.lib.Notifier
 				}
 				if (need_new) {
 					socket_id = new object();
+					wakeGuard_stop();
 					socket_setProxy();
 					wakeGuard_is_timeout = false;
 					return;
