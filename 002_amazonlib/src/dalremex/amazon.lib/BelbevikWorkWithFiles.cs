@@ -503,12 +503,19 @@ namespace amazon.lib
                                         if (_r.IsSucceeded)
                                         {
                                             uploadItem.noRemoveCompress = _r.res == Result.Item_Already_Exists;
-                                            res = uploadActionFunc(uploadItem);
+                                            _r = uploadActionFunc(uploadItem);
                                         }
                                         else
-                                            res = _r;
+                                            Interlocked.Decrement(ref uploadState.numProcessedItems);
+                                        if (!_r.IsSucceeded)
+                                            uploadState.uploadRes = _r.res;
                                     }
-                                    catch { }
+                                    catch (Exception exc)
+                                    {
+                                        Log.Write("ERROR compressing item '{1}' : [{0}]", exc.ToString(), toRelPath(uploadItem.LocalPath));
+                                        uploadState.exception = exc;
+                                        uploadState.uploadRes = Result.Error;
+                                    }
                                     finally
                                     {
                                         Interlocked.Decrement(ref uploadState.doCompressEndInvokeInProcess);
