@@ -35,7 +35,7 @@ namespace amazon.lib
 					res = owner.categoryLoadedTextChunks.TryGetValue(category, out loadedDBChunks);
 				}
 				hasMoreItems = false;
-				if (iter == null && chunksSet != null)
+				if (iter == null && chunksSet != null && !res)
 				{
 					iter = chunksSet.GetEnumerator();
 				}
@@ -304,7 +304,8 @@ namespace amazon.lib
 
 			public override int GetHashCode(string obj)
 			{
-				return obj.GetHashCode();
+				MiscFileItem item = JsonMapper.ToObject<MiscFileItem>(obj);
+				return EqualityComparer<object>.Default.GetHashCode(item.title);
 			}
 		}
 
@@ -483,6 +484,8 @@ namespace amazon.lib
 		{
 			private string bucketName;
 
+			private bool locked;
+
 			public ProjectLocker(string bucketName)
 			{
 				Result res;
@@ -492,11 +495,15 @@ namespace amazon.lib
 					bucketName
 				});
 				this.bucketName = bucketName;
+				locked = res == Result.OK;
 			}
 
 			public void Dispose()
 			{
-				Unlock(bucketName);
+				if (locked)
+				{
+					Unlock(bucketName);
+				}
 			}
 		}
 
@@ -645,7 +652,7 @@ namespace amazon.lib
 					header = null;
 					if (UserInfo.CurrentUser == null)
 					{
-						header = new BelbevikProjectInfo(null, null){bucketName = bucketName};
+						_currentHeader = new BelbevikProjectInfo(null, null){bucketName = bucketName};
 						header = _currentHeader;
 						return new ResultInfo(Result.NotLoggedIn);
 					}
