@@ -470,6 +470,12 @@ namespace amazon.lib {
                         Log.Write(e.ToString());
                         result = new ResultInfo(Result.Error, "Can't reopen project");
                     }
+                } else {
+                    try {
+                        project.ReOpenStorage();
+                    } catch (System.Exception e) {
+                        Log.Write(e.ToString());
+                    }
                 }
                 if (answerInMainThread) {
                     MainThreadActions.Add(() => { answer.Invoke(result); });
