@@ -149,13 +149,16 @@ namespace amazon.lib
             bool loadedFromStorage = false;
             // SCENE JSON
             byte[] msJsonLocBytes;
-            if (string.IsNullOrEmpty(json_scene_local))
+            string baseJson = json_scene_local;
+            if (string.IsNullOrEmpty(json_scene_local) || lastRevVersion > localRevision)
             {
                 using (MemoryStream msJsonLocal = new MemoryStream())
                 {
                     S3Sample.ReadingAnObject(vimTableKeyPrefix + lastRevVersion.ToString(CultureInfo.InvariantCulture), msJsonLocal, "", null);
                     msJsonLocBytes = Utils.Decompress(msJsonLocal, null, null);
-                    json_scene_local = Encoding.UTF8.GetString(msJsonLocBytes);
+                    baseJson = Encoding.UTF8.GetString(msJsonLocBytes);
+                    if (string.IsNullOrEmpty(json_scene_local))
+                        json_scene_local = baseJson;
                     loadedFromStorage = true;
                 }
             }
@@ -165,7 +168,7 @@ namespace amazon.lib
                 using (StringWriter resJson = new StringWriter(CultureInfo.InvariantCulture))
                 {
                     resJson.NewLine = "\n";
-                    resJson.Write(json_scene_local);
+                    resJson.Write(baseJson);
 
                     progress.SetValue(0.4f);
                     if (lastRevVersion != revision)
@@ -236,7 +239,7 @@ namespace amazon.lib
                     }
                     else if (loadedFromStorage)
                     {
-                        ret = json_scene_local;
+                        ret = baseJson;
                     }
                     else
                     {
