@@ -24,7 +24,7 @@ namespace vib
 		IAsyncResult beginTransfer(Transfer transfer, AsyncCallback callback, object state)
 		{
 			var r = new TransferResult { transfer = transfer };
-			r.inner = transfer.BeginInvoke(callback == null ? (AsyncCallback)null : _ => callback(r), state);
+			r.inner = transfer.BeginInvoke(callback == null ? (AsyncCallback)null : ar => { r.inner = ar; callback(r); }, state);
 			return r;
 		}
 
