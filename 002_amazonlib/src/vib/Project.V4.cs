@@ -405,9 +405,12 @@ namespace vib
 				if (c != null)
 					list.Add(c);
 			}
-			int rev = currentProjectRev == null ? 0 : currentProjectRev.id;
-			foreach (var r in db4.Table<db.DocumentContent>().Where(r => r.project_revision_id == rev).ToList())
-				list.Add(createDocumentContent(r.id, default(db.DocumentType), r.type, r.sub_type, r.location));
+			var chain = currentProjectRev == null ? new List<int> { 0 } : revisionChain(currentProjectRev);
+			var seen = new HashSet<Tuple<int, db.DocumentContentType>>();
+			foreach (var rev in chain)
+				foreach (var r in db4.Table<db.DocumentContent>().Where(r => r.project_revision_id == rev).ToList())
+					if (seen.Add(Tuple.Create(r.document_id, r.type)))
+						list.Add(createDocumentContent(r.id, default(db.DocumentType), r.type, r.sub_type, r.location));
 			return list;
 		}
 		#endregion
