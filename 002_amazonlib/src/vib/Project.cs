@@ -159,7 +159,8 @@ namespace vib
 		{
 			if (zip == null && File.Exists(ProjectPath))
 				OpenStorage(ProjectPath, FileAccess.ReadWrite, true);
-			storage = FolderStorage.Open(FolderPath);
+			if (storage == null)
+				storage = FolderStorage.Open(FolderPath);
 			if (zip == null)
 				CreateZIPStorage(ProjectPath);	// the folder alone (a copy: Prj4_Dublicate) is the project: its file is made as a new project's is
 			Prj4_getRevisionParamsLocal(bucketName);	// its parameters (its bucket, revision) as the project holds them
