@@ -86,5 +86,19 @@ namespace vib
 		public void Write(Stream stream) { serializer.WriteObject(stream, this); }
 
 		public static ProjectParams Read(Stream stream) { return (ProjectParams)serializer.ReadObject(stream); }
+
+		[OnSerializing]
+		private void OnSerializing(StreamingContext context)
+		{
+			lastSceneDate = MinDateAsUtc(lastSceneDate);
+			localDate = MinDateAsUtc(localDate);
+			Vimed = MinDateAsUtc(Vimed);
+		}
+
+		// an unset date is written as UTC so it is not shifted below the minimum
+		private static DateTime MinDateAsUtc(DateTime date)
+		{
+			return date == DateTime.MinValue ? DateTime.SpecifyKind(date, DateTimeKind.Utc) : date;
+		}
 	}
 }
