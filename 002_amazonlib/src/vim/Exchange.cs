@@ -135,7 +135,7 @@ namespace vim
 				code = (Code)(int)o["code"],
 				small = (bool)o["small"],
 				result = (int)o["result"],
-				arg_string = (string)o["arg_string"],
+				arg_string = o["arg_string"] == null ? null : (string)o["arg_string"],
 				arg_file_size = (long)o["arg_file_size"],
 				revision_id = (int)o["revision_id"],
 			};
