@@ -86,6 +86,7 @@ namespace vim
 					timed.RemoveAll(p => p.Key <= now);
 					listeners = exceptionListeners;
 				}
+				int done = 0;
 				foreach (var a in run)
 				{
 					try
@@ -94,9 +95,15 @@ namespace vim
 					}
 					catch (Exception e)
 					{
-						if (listeners == null) throw;
+						if (listeners == null)
+						{
+							lock (actions)
+								actions.InsertRange(0, run.GetRange(done + 1, run.Count - done - 1));
+							throw;
+						}
 						listeners(e);
 					}
+					done++;
 				}
 				return run.Count;
 			}
