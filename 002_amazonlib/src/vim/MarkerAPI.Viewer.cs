@@ -111,7 +111,7 @@ namespace vim
 
 		void cacheOnly(Marker marker, List<Marker.Comment> comments)
 		{
-			int order = marker.Comments.Count;
+			int order = marker.Comments.FindAll(k => !comments.Contains(k)).Count;
 			foreach (var c in comments)
 			{
 				c.Order = order++;
@@ -201,7 +201,7 @@ namespace vim
 					{
 						if (marker.Comments.Exists(k => k.GUID == new Guid(c.guid))) continue;	// an overlapping sync's
 						// a file's comment keeps its address: its content is downloaded when it is asked for (RequestAttachment)
-						var a = c.type == SMarker.Comment.CommentType.File || c.type == SMarker.Comment.CommentType.Image
+						var a = c.type == SMarker.Comment.CommentType.File || c.type == SMarker.Comment.CommentType.Image || c.type == SMarker.Comment.CommentType.Markup
 							? new Marker.AttachmentComment(c.author, c.mime_type, 0, c.filename, null, null) { Url = c.url }
 							: (Marker.Comment)new Marker.TextComment(c.author, c.text);
 						a.GUID = new Guid(c.guid); a.Created = c.created; a.Unread = true;
