@@ -263,6 +263,8 @@ namespace vim
 
 			internal static DateTime LastWrite(vib.ProjectReference reference)
 			{
+				if (reference.FolderName == null)
+					return DateTime.MinValue;	// a cloud project with no local copy has no cache
 				string path = Path.Combine(folderOf(reference), markersFile);
 				return File.Exists(path) ? File.GetLastWriteTime(path) : DateTime.MinValue;
 			}
