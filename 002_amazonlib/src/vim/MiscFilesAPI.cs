@@ -367,8 +367,9 @@ namespace vim
 			{
 				if (res == Result.OK && done.out_items != null)
 					merge(type, done.out_items);
-				if (done.sheets != null)
+				if (res == Result.OK && done.sheets != null)
 				{
+					cache.sheets = done.sheets;
 					var ev = OnSheetsUpdated;
 					if (ev != null) ev();
 				}
