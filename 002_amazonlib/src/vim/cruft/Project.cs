@@ -107,7 +107,10 @@ namespace amazon.lib
 		public override Result EndDownloadFile(IAsyncResult asyncResult)
 		{
 			var s3AsyncResult = asyncResult as S3Sample.BeginDownloadFileFunc;
-
+			if(s3AsyncResult == null) {
+				Log.Write("EndDownloadFile : s3AsyncResult == null");
+				return Result.ArgumentError;
+			}
 			var rez = s3AsyncResult.EndInvoke();
 			Log.Write("EndDownloadFile : {0}", rez);
 			return rez;
