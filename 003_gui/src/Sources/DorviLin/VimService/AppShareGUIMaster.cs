@@ -574,7 +574,7 @@ namespace BribeRo
                 switch (res)
                 {
                     case RPC.Result.Ok:
-                        switch (result.res)
+                        switch (result?.res)
                         {
                             case amazon.lib.Result.Ok:
                                 if (App.THIS.markersWindow != null)
