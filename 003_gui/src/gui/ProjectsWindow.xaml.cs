@@ -239,6 +239,7 @@ namespace BribeRo
 
             //filter: category
             var category = lstProjects_CategoryFilter.SelectedIndex;
+            if (vim.HostApp.IsEnterprise && category >= 3) category++;
             switch (category) {
                 case 0:
                     if (i.CloudArchived || i.CloudSuspended) return false;
