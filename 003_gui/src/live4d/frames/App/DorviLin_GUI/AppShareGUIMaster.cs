@@ -511,6 +511,10 @@ namespace BribeRo {
 							try {
 								if (!Project.IsExistProjectReference(projectReference)) { //way to work with older evvirel-projects (before intergation by DB)
 									resave(projectReference, (retryResult) => {
+										if (!retryResult) {
+											answer(RPC.Result.OK, new ResultInfo(Result.NO_PROJECT_FILE, "bad reference to project"), lockProgressDB, null);
+											return;
+										}
 										convertProjectDB2Local(projectReference, viewerLockProgress, (_rpcRes, resInfo, _lockToLocalProgress, convertedProject) => {
 											if (resInfo.IsOk) {
 												answer(RPC.Result.OK, resInfo, null, convertedProject);
