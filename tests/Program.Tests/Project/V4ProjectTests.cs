@@ -68,5 +68,24 @@ namespace Program.Tests.Project
 				Assert.Equal(new[] { p.currentProjectRev.id }, stored.Revisions().Select(r => r.id).ToArray());
 			}
 		}
+		// The project's contents (what an offline open downloads: RequestAllContent) list the files of its documents
+		// as the current revision has them, also those a document kept from an earlier revision.
+		[Fact]
+		public void AllContentListsTheSheetOfAnEarlierRevision()
+		{
+			Directory.CreateDirectory(dir);
+			var path = Path.Combine(dir, "tower.vimproj");
+			var pdf = Path.Combine(dir, "a.pdf");
+			File.WriteAllText(pdf, "first");
+			using (var p = vib.Project.OpenOrCreateFolderStorage(path))
+			{
+				p.initProjectV4("Tower", true);
+				var ground = p.Prj4_AddSheetPDF(new System.Collections.Generic.List<string> { "Plans", "Ground" }, null, pdf, 0, "", 0);
+				p.Prj4_CreateViewerRevision();
+
+				var sheet = p.Prj4_GetListSheets().Single(s => s.uuid == ground.uuid);
+				Assert.Contains(p.Prj4_AllContent(), c => c.Pathes() > 0 && c.FullLocalPathByIndex(0) == sheet.Body.FullLocalPathByIndex(0));
+			}
+		}
 	}
 }
