@@ -60,5 +60,29 @@ namespace Program.Tests.Amazonlib
 				Web.ServerUrl = null;
 			}
 		}
+		// An answer that throws on the main thread (no exception listener: the drain throws) does not take the answers
+		// queued behind it: the next drain runs them.
+		[Fact]
+		public void AnswersQueuedBehindOneThatThrowsRunAtTheNextDrain()
+		{
+			var queue = new vim.MainThreadActions.Queue();
+			var savedQueue = vim.MainThreadActions.cur;
+			vim.MainThreadActions.cur = queue;
+			try
+			{
+				bool answered = false;
+				vim.MainThreadActions.Add(() => { throw new System.InvalidOperationException("bad answer"); });
+				vim.MainThreadActions.Add(() => answered = true);
+
+				Assert.Throws<System.InvalidOperationException>(() => queue.Drain());
+				queue.Drain();
+
+				Assert.True(answered);
+			}
+			finally
+			{
+				vim.MainThreadActions.cur = savedQueue;
+			}
+		}
 	}
 }
