@@ -28,5 +28,17 @@ namespace Program.Tests.Amazonlib
 			Assert.False(ScoreCounter.InitIfNotExist(50, SyncOperation.Commit));
 			ScoreCounter.Reset();
 		}
+
+		[Fact]
+		public void ACompletedCompressedFileCountsItsUncompressedSize()
+		{
+			ScoreCounter.Init(1000, SyncOperation.Update);
+			ScoreCounter.ProcessFile(400, 400, 2f, ScoreCounter.objType.downloadFile).Dispose();
+
+			var info = ScoreCounter.GetScoreInfo();
+			Assert.Equal(400, info.transferredBytes);
+			Assert.Equal(800, info.transferredBytes2);
+			ScoreCounter.Reset();
+		}
 	}
 }
