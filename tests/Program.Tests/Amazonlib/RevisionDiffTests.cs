@@ -25,6 +25,22 @@ namespace Program.Tests.Amazonlib
 		}
 
 		[Fact]
+		public void ChangedLightBetweenTwoScenesGivesItsChangedFields()
+		{
+			var sceneA = new amazon.lib.Scene2(null);
+			var sceneB = new amazon.lib.Scene2(null);
+			sceneA.chunksHashMap[1] = new vib.scene.Light { Id = 3, intensity = 1 };
+			sceneB.chunksHashMap[2] = new vib.scene.Light { Id = 3, intensity = 2 };
+
+			Result res;
+			var diff = amazon.lib.RevisionControl.ShowSceneDiff2(sceneA, sceneB, "scene", out res, new[] { "1", "2" });
+
+			Assert.Equal(Result.Ok, res);
+			Changes changes = Assert.Single(diff).Value;
+			Assert.Equal(new[] { "\"intensity\":2.0" }, changes.inserted.ConvertAll(s => s.Trim()));
+		}
+
+		[Fact]
 		public void TablesOfTwoRevisionsGiveTheChunksEachCategoryGained()
 		{
 			const string rev1 = "{\"Version\":1,\"Meshes\":[\"11\",\"12\"],\"Textures\":[\"5\"]}";
