@@ -94,6 +94,11 @@ public class MonthPicker : MonoBehaviour
 		next.clickCallback += ShowNextMonthCallback;
 	}
 	
+	void OnDestroy()
+	{
+		aux.Singleton<Daltalia.Localization.LocalizationImpl>.Instance.OnLanguageWasChanged -= HandleOnLanguageWasChanged;
+	}
+	
 	void HandleOnLanguageWasChanged ()
 	{
 		if (months.Count != 12) {
