@@ -14,6 +14,11 @@ public class MySteamVR_PlayAreaPosition : MonoBehaviour
 				}
 		}
 
+		void OnDestroy()
+		{
+				aux.Singleton<SettingsService>.Instance.CurrentSettings.CameraHeightChanged -= HandleCameraHeightChanged;
+		}
+
 		private void HandleCameraHeightChanged(float height)
 		{
 				Vector3 pos = transform.localPosition;
