@@ -181,6 +181,47 @@ namespace Program.Tests.Markers
 			});
 		}
 
+		// two phone photos (32x16 JPEGs, the top left quarter red, the rest blue) whose EXIF orientation says to turn them
+		// clockwise (6) and counter-clockwise (8), attached in the chat and sent: the stand-in holds each upright, 16x32,
+		// the red quarter at the top right and at the bottom left
+		[Fact]
+		public void APhonePhotoAttachedInTheChatIsTurnedUprightByItsExifOrientation()
+		{
+			WithIssue((start, issue) =>
+			{
+				var chat = aux.Singleton<GUIMarkers>.Instance.markerChat;
+				ClickAt(CloudStart.Get(aux.Singleton<GUIMarkers>.Instance, "chatButton"));
+				var photo = new Texture2D(32, 16);
+				for (int x = 0; x < 32; x++)
+					for (int y = 0; y < 16; y++)
+						photo.SetPixel(x, y, x < 16 && y >= 8 ? Color.red : Color.blue);
+				var jpeg = photo.EncodeToJPG();
+				foreach (var turn in new[] { new { orientation = 6, redX = 12, redY = 24 }, new { orientation = 8, redX = 4, redY = 8 } })
+				{
+					// the EXIF segment (APP1, big-endian TIFF, one IFD0 entry: orientation) after the JPEG's start
+					var exif = new byte[] { 0xFF, 0xE1, 0, 34, (byte)'E', (byte)'x', (byte)'i', (byte)'f', 0, 0, (byte)'M', (byte)'M', 0, 42, 0, 0, 0, 8,
+						0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, (byte)turn.orientation, 0, 0, 0, 0, 0, 0 };
+					var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "phone-" + Guid.NewGuid().ToString("N") + ".jpg");
+					System.IO.File.WriteAllBytes(path, jpeg.Take(2).Concat(exif).Concat(jpeg.Skip(2)).ToArray());
+					var answers = path + ".answers";
+					System.IO.File.WriteAllText(answers, path + "\n");
+					Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", answers);
+					try { ClickAt(CloudStart.Get(chat.messageController, "attachButton")); }
+					finally { Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_ANSWERS", null); }
+					ClickAt(CloudStart.Get(chat.messageController, "sendButton"));
+
+					Func<LitJson.JsonData> held = () => start.Cloud.Store.ReadRecords("marker_comments").Cast<LitJson.JsonData>().SingleOrDefault(r => (string)r["issue_uuid"] == issue.data.GUID.ToString() && (string)r["filename"] == System.IO.Path.GetFileName(path));
+					Assert.True(RunUntil(() => held() != null));
+					var upright = new Texture2D(2, 2);
+					Assert.True(upright.LoadImage(System.IO.File.ReadAllBytes(System.IO.Path.Combine(start.Cloud.Store.Folder, (string)held()["file"]))));
+					Assert.Equal(16, upright.width);
+					Assert.Equal(32, upright.height);
+					var red = upright.GetPixel(turn.redX, turn.redY);
+					Assert.True(red.r > 0.5f && red.b < 0.5f, "orientation " + turn.orientation + ": " + red);
+				}
+			});
+		}
+
 		// ann's picture on the issue, held by the stand-in: the chat opened lists it and shows it, downloaded by its url
 		[Fact]
 		public void AnotherUsersPictureInTheChatIsDownloadedByItsUrl()
