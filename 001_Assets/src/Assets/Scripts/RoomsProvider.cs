@@ -29,7 +29,7 @@ public partial class RoomsProvider : MonoBehaviour {
 
     public List<SceneBuilder2.ObjectColliderMem> GetObjectsForLevel(int levelID) {
         List<SceneBuilder2.ObjectColliderMem> result = new List<SceneBuilder2.ObjectColliderMem>();
-        float currentCameraElevation = cameraPositionProvider.GetCurrentCameraElevation();
+        float currentCameraElevation = cameraPositionProvider != null ? cameraPositionProvider.GetCurrentCameraElevation() : 0f;
         foreach (var room in roomObjects) {
             if (levelID == -1) {
                 if (cameraPositionProvider == null) continue;
