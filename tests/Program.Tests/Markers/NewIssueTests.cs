@@ -274,5 +274,34 @@ namespace Program.Tests.Markers
 				Assert.Equal(150f / Screen.width, markup.rect.size.y, 2);
 			}
 		}
+
+		// a drawn rectangle, unselected by a click beside it, dragged by its side: the move is undone by Ctrl+Z, which puts
+		// it back where it was drawn
+		[Fact]
+		public void ARectangleDraggedWhenNotSelectedIsPutBackByUndo()
+		{
+			using (DemoStart.Open())
+			{
+				openNewIssue();
+				var markups = (MarkupManager)CloudStart.Get(markupScreen, "markups");
+				var rectangle = CloudStart.Get(CloudStart.Get(markups, "toolbar"), "rectangle");
+				ClickAt(((Component)rectangle).GetComponent<iGUI.iGUIElement>());
+				drag(new Vector2(300, 300), new Vector2(500, 150));
+				var shape = markups.markups.Single();
+				var drawn = shape.GetBounds();
+				ObjectInfoTests.Click(new Vector3(800, 500, 0), 1);
+				drag(new Vector2(300, 225), new Vector2(400, 225));
+				Assert.NotEqual(drawn, shape.GetBounds());
+
+				Input.HostPress(KeyCode.LeftControl);
+				Input.HostPress(KeyCode.Z);
+				PlayerLoopHost.Run(2);
+				Input.HostRelease(KeyCode.Z);
+				Input.HostRelease(KeyCode.LeftControl);
+				PlayerLoopHost.Run(2);
+				Assert.Same(shape, markups.markups.Single());
+				Assert.Equal(drawn, shape.GetBounds());
+			}
+		}
 	}
 }
