@@ -103,5 +103,35 @@ namespace Program.Tests.Galleries
 				Assert.Equal("TRACKS_GALLERY_SCREEN", CloudStart.State);
 			}
 		}
+
+		// the tracks gallery's select mode: the track's selection mark picked, the group delete (confirmed) takes it out of
+		// the project and the gallery, and select mode ends.
+		[Fact]
+		public void ATrackPickedInSelectModeIsDeletedAndSelectModeEnds()
+		{
+			using (var start = DemoStart.Open())
+			{
+				LayersTests.Menu("video");
+				ClickAt("ui.screens.TrackRecorderScreen", "record");
+				Input.HostPress(KeyCode.W);
+				PlayerLoopHost.Run(20);
+				Input.HostRelease(KeyCode.W);
+				PlayerLoopHost.Run(1);
+				ClickAt("ui.screens.TrackRecorderScreen", "record");
+				Assert.True(ServiceLinkTests.RunUntil(() => CloudStart.State == "TRACKS_GALLERY_SCREEN", 3000));
+				var track = ProjectOpener.Instance.LoadedProject.Prj4_GetTracks().Single();
+				var gallery = (VideoTracksScreen)CloudStart.Instance("ui.screens.gallery.mvc.VideoTracksScreen");
+				var select = (ui.common.ToggleButton)CloudStart.Get(gallery, "selectButton");
+				ClickAt("ui.screens.gallery.mvc.VideoTracksScreen", "selectButton");
+				Assert.Equal(1, select.CurrentState);
+				var row = gallery.Controller.Find(track.UUID);
+				ObjectInfoTests.Click(ScreenshotsTests.At((iGUI.iGUIElement)CloudStart.Get(row.View, "selectionElement")), 1);
+				ClickAt("ui.screens.gallery.mvc.VideoTracksScreen", "deleteGroupButton");
+				CloudStart.ClickAt((iGUI.iGUIElement)CloudStart.Get(CloudStart.Instance("MessageBoxWindow"), "okButton"));
+				Assert.Empty(ProjectOpener.Instance.LoadedProject.Prj4_GetTracks());
+				Assert.Null(gallery.Controller.Find(track.UUID));
+				Assert.True(ServiceLinkTests.RunUntil(() => select.CurrentState == 0, 3000), "select mode stays");
+			}
+		}
 	}
 }
