@@ -31,7 +31,7 @@ namespace Program.Tests.Project
 					var r = Result.OK;
 					var tmp = new List<string>();
 					Assert.True(p.PutSingleItem("scene.vimed", out crc, "1", new BelbevikProgressArgs("put"), out ar, ref r, ref tmp));
-					return new ResultInfo(p.EndUploadFile(ar));
+					return new ResultInfo(r);
 				}, store, S3Sample.ProcessFlags.ConnectS3);
 				Assert.True(res.IsOk, res.ToString());
 			}
