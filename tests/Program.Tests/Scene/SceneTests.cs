@@ -100,15 +100,15 @@ namespace Program.Tests.Scene
 				var moved = rig.position - before;
 				Assert.True((moved - forward * step).magnitude < 1e-3f, moved + " for " + forward * step);
 
-				// one finger dragged right a tenth of the screen's width: the body's look turns towards 18 degrees (180 per
+				// one finger dragged right a tenth of the screen's width: the body's look turns to 18 degrees (180 per
 				// screen width) x the user's mouse sensitivity, by the frame's share of the inertia (0.2 x the user's
-				// inertia) in the frame, and no more (closer than 5.1 degrees it stops smoothing)
+				// inertia) in a frame, and closer than 5.1 degrees it stops smoothing and takes the target
 				float yaw = rig.eulerAngles.y;
 				Drag(new Vector2(Screen.width / 10f, 0), 1);
 				PlayerLoopHost.Run(60);
 				var user = SettingsService.Instance.CurrentSettings;
 				float target = 18 * user.MouseSensitivity;
-				Assert.Equal(target * Time.deltaTime / (0.2f * user.MouseInertia), Mathf.DeltaAngle(yaw, rig.eulerAngles.y), 2);
+				Assert.Equal(target, Mathf.DeltaAngle(yaw, rig.eulerAngles.y), 2);
 			}
 		}
 
