@@ -2,7 +2,7 @@
 // (net45) lack, added in the fewest lines: new types in the fork's namespace Amazon.Util, and C# 14 extension members
 // where the code calls a member on a package type (AWSSDKUtils.ResetDispatcher, IClientConfig.Canceled,
 // IAmazonS3.BeginListObjects/EndListObjects, TransferProgressArgs.IncrementTransferred). Written from their callers
-// in 002; issue 3 lists the mends.
+// in 002.
 using System;
 using System.Linq;
 using System.Reflection;

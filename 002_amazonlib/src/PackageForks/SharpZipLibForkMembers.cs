@@ -1,6 +1,6 @@
 // Members of the SharpZipLib build the product was written against that the served SharpZipLib 1.4.2 lacks, added as
 // C# 14 static extension members of ZipConstants: a temporary folder setting (001's Platform sets it to the app's
-// cache) and the temporary files and folders 002 makes under it. Written from their callers; issue 3 lists the mends.
+// cache) and the temporary files and folders 002 makes under it. Written from their callers.
 using System;
 using System.IO;
 

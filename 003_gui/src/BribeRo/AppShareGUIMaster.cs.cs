@@ -321,7 +321,7 @@ namespace BribeRo
         
         void tryConvert2to4AndSync(ProjectReference projectReference, bool lockBefore, ExportType exportType, Action<RPC.Result, ResultInfo, ProgressAsyncInterface, Project> syncAnswer)
         {
-            ProgressAsyncInterface lockDBProgress = null; // (mend) the body names these three, no piece declares them: see AppShareGUIMaster.Sync.cs
+            ProgressAsyncInterface lockDBProgress = null; // the body names these three, no piece declares them: see AppShareGUIMaster.Sync.cs
             Action<ProgressAsyncInterface, Project> viewerUpdate = (lockProgress, prj) => lockAndAnswer(projectReference, lockBefore, prj, syncAnswer);
             Action<Project, ProgressAsyncInterface> convert = (prj, lockProgress) => convertAndAnswer(projectReference, lockBefore, prj, syncAnswer);
             ThreadPool.QueueUserWorkItem(_state2 =>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Program.Tests.Cloud
 {
-	// Job 3 (the profile) through the viewer's start against the cloud stand-in: opened from the account menu, its
+	// The profile through the viewer's start against the cloud stand-in: opened from the account menu, its
 	// fields show what the cloud holds, and a saved change is what the cloud then holds.
 	[Collection("PlayerLoop")]
 	public class ProfileTests

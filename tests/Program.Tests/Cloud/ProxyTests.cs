@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests.Cloud
 {
-	// Job 2's proxy: the login screen's server settings open the proxy dialog; a proxy set there is applied to the
+	// The proxy: the login screen's server settings open the proxy dialog; a proxy set there is applied to the
 	// web requests and checked against the cloud through it. The viewer names the cloud by a name only the proxy
 	// knows (Mono sends requests for 127.0.0.1 past any proxy), so without the proxy the cloud cannot be reached.
 	[Collection("PlayerLoop")]

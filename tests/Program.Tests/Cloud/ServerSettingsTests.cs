@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Program.Tests.Cloud
 {
-	// Job 2's server setting: the login screen's server settings take the cloud's address, check it, and the viewer's
+	// The server setting: the login screen's server settings take the cloud's address, check it, and the viewer's
 	// web requests go there from then on (the address is kept in the global config: here a folder of the test's own).
 	[Collection("PlayerLoop")]
 	public class ServerSettingsTests

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests.Cloud
 {
-	// Job 2 (sign in, sign out) through the viewer's start against the cloud stand-in: the login screen's fields and
+	// Sign in and sign out through the viewer's start against the cloud stand-in: the login screen's fields and
 	// button (or Return in its password) as a user uses them.
 	[Collection("PlayerLoop")]
 	public class SignInTests

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Program.Tests.Galleries
 {
-	// Job 26 through the start with the demo project open in 3D: the main menu's screen shot button keeps a screenshot
+	// Screenshots through the start with the demo project open in 3D: the main menu's screen shot button keeps a screenshot
 	// in the project, the screenshots gallery lists it (ordered by name by its order's list), it opens in full view (its
 	// picture read from the project) and the full view's delete (confirmed) takes it out of the gallery and the project.
 	[Collection("PlayerLoop")]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Program.Tests.Galleries
 {
-	// Job 27 through the start with the demo project open in 3D: the main menu's video button shows the track recorder,
+	// Video tracks through the start with the demo project open in 3D: the main menu's video button shows the track recorder,
 	// whose record button records the camera while W flies it forward and, pressed again, keeps the track in the
 	// project; the tracks gallery lists it, its full view plays it (the camera back along the recorded move) and exports
 	// it to the file the save video dialog answers: an AVI of the quality picked there, with a frame each 1/25 s of the

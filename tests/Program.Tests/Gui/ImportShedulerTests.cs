@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Program.Tests.Gui
 {
-	// Job 40 (the scheduled import): the GUI's ImportSheduler finds the CAD files of the working folder's projects whose
+	// The scheduled import: the GUI's ImportSheduler finds the CAD files of the working folder's projects whose
 	// import is due (days and time of day), waits for one due within 15 minutes, and keeps its progress (the login
 	// marker, errors) in the working folder's database. The GUI is WPF and does not run here: its master is made without
 	// its WPF start (App.ShareGUI), and the working folder and project list path are set as App's start sets them.

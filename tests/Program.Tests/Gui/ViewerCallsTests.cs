@@ -10,10 +10,10 @@ using Xunit;
 
 namespace Program.Tests.Gui
 {
-	// Jobs 35, 38, 39, 44 (the export GUI's calls of the viewer): the viewer started as the README starts it, after the
+	// The export GUI's calls of the viewer: the viewer started as the README starts it, after the
 	// service stand-in, and an app connected to the service as the GUI connects (tests/GuiCalls) calling the viewer's
 	// handlers as 003's AppShareGUIMaster does. Both find the working folder in one config folder (the viewer as a
-	// Windows player). Opening a project in the viewer is issue 13's: the test hands the viewer its project as
+	// Windows player). Opening a project in the viewer is OpenProjectTests': the test hands the viewer its project as
 	// ProjectOpener does once it opens one (LoadedProjectLock, the issues opened).
 	[Collection("PlayerLoop")]
 	public class ViewerCallsTests : IDisposable

@@ -11,7 +11,7 @@ using static Program.Tests.Galleries.ScreenshotsTests;
 
 namespace Program.Tests.Markers
 {
-	// Job 28 through the start with the demo project open in 3D: an issue with two pictures attached to its comments
+	// The attachments gallery through the start with the demo project open in 3D: an issue with two pictures attached to its comments
 	// (imported with the issue tracker's import button from a file of issues) is listed by the attachments gallery,
 	// which the tracker toolbar's attachments button opens; select mode's group export writes both into a folder; a
 	// picture's row, double-clicked, opens it in the full view, whose export writes it to the file chosen.

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Program.Tests.Markers
 {
-	// Job 23 through the start with the demo project open in 3D: a file of issues that cannot be read (a .vimmrk, a BCF
+	// Issue import and clashes through the start with the demo project open in 3D: a file of issues that cannot be read (a .vimmrk, a BCF
 	// zip) is told, and the good ones picked with it are imported; a clash
 	// issue (a file of issues exported with its clash test) imported with the issue tracker's import button is selected
 	// in the tracker, which shows the clash toolbar; its isolate button isolates the clash and asks the CAD app, through

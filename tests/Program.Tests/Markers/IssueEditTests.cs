@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Program.Tests.Markers
 {
-	// Jobs 19 and 20 on a cloud project's issue held by the stand-in (opened as IssueListTests opens it): the issue
+	// Issue edits and chat on a cloud project's issue held by the stand-in (opened as IssueListTests opens it): the issue
 	// info's assignee, deadline and tags edits reach marker/sync; a comment sent from the issue's chat reaches
 	// marker/commentAdd and shows in the chat; another user's picture in the chat is downloaded by its url.
 	[Collection("PlayerLoop")]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Program.Tests.Markers
 {
-	// Jobs 21 and 22 through the start with the demo project open in 3D: the toolbar's new issue button takes a
+	// New issues and their markups through the start with the demo project open in 3D: the toolbar's new issue button takes a
 	// snapshot of the 3D camera's view (ScreenshotMaker) and opens the new issue's markup screen on it; a shape drawn
 	// with the markup toolbar is rendered over the picture (VectorDocumentProcessor.AsyncRenderMarkups); the title's
 	// done button makes the issue, with the snapshot's bytes and the markups.

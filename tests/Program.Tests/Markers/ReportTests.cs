@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Program.Tests.Markers
 {
-	// Job 24 through the start: the issue tracker toolbar's reporting button opens the project's report page on the
+	// Reporting through the start: the issue tracker toolbar's reporting button opens the project's report page on the
 	// cloud's site (Application.OpenURL); the in-app report screen (GUIReporting, REPORTING_SCREEN) is reached by no
 	// element of this version (no FeaturesController change names REPORTING_SCREEN). The button is greyed on a local
 	// project (no cloud project to report on).

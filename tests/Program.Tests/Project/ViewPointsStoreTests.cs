@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Program.Tests.Project
 {
-	// Job 16's store: a view point the panel saves is a document part of the project's current revision, kept with its
+	// The view points' store: a view point the panel saves is a document part of the project's current revision, kept with its
 	// name and what it shows; renamed, it is read back under the new name; removed, it is no longer listed.
 	public class ViewPointsStoreTests : IDisposable
 	{

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests.ProjectSettings
 {
-	// Job 8 (the project settings) through the viewer's start, with the local service and the cloud stand-in running:
+	// The project settings through the viewer's start, with the local service and the cloud stand-in running:
 	// a project opened from the gallery, its settings screens reached through the toolbar's edit-project menu.
 	[Collection("PlayerLoop")]
 	public class ProjectSettingsTests : IDisposable

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Program.Tests.Scene
 {
-	// Jobs 9 (the 3D scene) and 10 (navigation) through the viewer's start: the shipped demo project (two levels of
+	// The 3D scene and navigation through the viewer's start: the shipped demo project (two levels of
 	// slabs, walls and rooms) opened as fileToOpenUrl= opens it, its scene built by SceneBuilder2 on the StreamVIM
 	// stand-in, then the navigation mode picked and the camera moved with the host's keys and mouse.
 	[Collection("PlayerLoop")]
@@ -156,7 +156,7 @@ namespace Program.Tests.Scene
 			}
 		}
 
-		// The Revit mode (job 10): the navigation manager takes the mouse buttons held as the camera's way of moving: a
+		// The Revit mode of navigation: the navigation manager takes the mouse buttons held as the camera's way of moving: a
 		// middle drag pans the view (the rig moves against the drag, it does not turn), Shift and a right drag turns it.
 		[Fact]
 		public void InTheRevitModeAMiddleDragPansAndAShiftRightDragTurns()

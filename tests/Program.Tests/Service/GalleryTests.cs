@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Program.Tests.Service
 {
-	// Job 4 (the projects gallery) through the viewer's start, with the local service and the cloud stand-in running.
+	// The projects gallery through the viewer's start, with the local service and the cloud stand-in running.
 	[Collection("PlayerLoop")]
 	public class GalleryTests
 	{

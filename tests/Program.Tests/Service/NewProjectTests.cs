@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Program.Tests.Service
 {
-	// Job 7 (a new project) through the viewer's start: the top toolbar's "new project" opens the new project screen;
+	// A new project through the viewer's start: the top toolbar's "new project" opens the new project screen;
 	// a name, "local" and "create" make the project in the working folder, and it is the loaded one.
 	[Collection("PlayerLoop")]
 	public class NewProjectTests

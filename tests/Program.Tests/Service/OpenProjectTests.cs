@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests.Service
 {
-	// Job 5 (open a project) through the viewer's start with the local service and the cloud stand-in running: a local
+	// Opening a project through the viewer's start with the local service and the cloud stand-in running: a local
 	// project picked in the gallery, or passed at start (fileToOpenUrl=, which sets StartupSettings.ProjectToOpen),
 	// opens under the progress screen and ends loaded; the service holds its lock for the viewer.
 	[Collection("PlayerLoop")]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests.Service
 {
-	// Job 6 (a cloud project's revision history) through the viewer's start with the cloud stand-in: the gallery's
+	// A cloud project's revision history through the viewer's start with the cloud stand-in: the gallery's
 	// "show log" button on the focused cloud project opens the revisions screen, which lists the stand-in's revisions;
 	// its search finds them by number, and a revision picked opens.
 	[Collection("PlayerLoop")]

@@ -8,7 +8,7 @@ using static Program.Tests.Settings.ViewerHost;
 
 namespace Program.Tests.Settings
 {
-	// The about window and a confirmation message box (job 33), from the start, with the mouse at each element.
+	// The about window and a confirmation message box, from the start, with the mouse at each element.
 	[Collection("PlayerLoop")]
 	public class AboutAndMessageBoxTests
 	{

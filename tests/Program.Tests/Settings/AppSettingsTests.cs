@@ -9,9 +9,9 @@ using static Program.Tests.Settings.ViewerHost;
 
 namespace Program.Tests.Settings
 {
-	// The app settings (job 31): the top toolbar's preferences button opens the settings window; quality, mouse
+	// The app settings: the top toolbar's preferences button opens the settings window; quality, mouse
 	// sensitivity, language and units changed there (the mouse at each element) apply and are what the next start
-	// reads back; its close closes it, as the about window's closes that window (job 33).
+	// reads back; its close closes it, as the about window's closes that window.
 	[Collection("PlayerLoop")]
 	public class AppSettingsTests
 	{

@@ -4,7 +4,7 @@ using static Program.Tests.Settings.ViewerHost;
 
 namespace Program.Tests.Settings
 {
-	// The visual effects (job 32): the HDR, SSAO and tone mapping buttons of the settings window (opened by the top
+	// The visual effects: the HDR, SSAO and tone mapping buttons of the settings window (opened by the top
 	// toolbar's preferences), clicked with the mouse, switch the effects on the scene camera, and the next start switches
 	// them as they were left.
 	[Collection("PlayerLoop")]

@@ -5,7 +5,7 @@ using static Program.Tests.Settings.ViewerHost;
 
 namespace Program.Tests.Settings
 {
-	// Hot keys (job 33): a key pressed through the host's input reaches the scene's areas through the GUI root; the
+	// Hot keys: a key pressed through the host's input reaches the scene's areas through the GUI root; the
 	// area whose hot key it is queues its action with the HotkeysController, which runs it: Return confirms a message
 	// box, Escape closes the settings window.
 	[Collection("PlayerLoop")]

@@ -6,7 +6,7 @@ using Program.Tests.Cloud;
 
 namespace Program.Tests.Settings
 {
-	// The update check (job 33): on leaving INITIALIZATiON the Updater asks the update server (the cloud stand-in, its
+	// The update check: on leaving INITIALIZATiON the Updater asks the update server (the cloud stand-in, its
 	// address the viewer's UpdateServerUrl setting) for the latest build and, when it is newer than the viewer's
 	// (viewer.config's Revision, 4021), for the changelog since: the update message box shows it (its later keeps the
 	// update offered, its skip skips that build). An equal build shows nothing.

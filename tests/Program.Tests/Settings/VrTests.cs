@@ -3,7 +3,7 @@ using static Program.Tests.Settings.ViewerHost;
 
 namespace Program.Tests.Settings
 {
-	// VR (job 32): the scene's VRManager wakes at the start; no headset is attached here (the SteamVR stand-in has
+	// VR: the scene's VRManager wakes at the start; no headset is attached here (the SteamVR stand-in has
 	// none, the Oculus device is none), so VR stays off and the top toolbar keeps its VR-less buttons.
 	[Collection("PlayerLoop")]
 	public class VrTests

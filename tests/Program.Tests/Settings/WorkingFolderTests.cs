@@ -8,7 +8,7 @@ using static Program.Tests.Settings.ViewerHost;
 
 namespace Program.Tests.Settings
 {
-	// The working folder (job 31): the settings' browse button opens the system's folder dialog (its stand-in answers
+	// The working folder: the settings' browse button opens the system's folder dialog (its stand-in answers
 	// with the path this test gives it); the chosen folder goes to ProjectOpener.ChangeWorkingFolder, which asks the
 	// local service (connected, ValidateUNC), copies the working folder there, keeps it for the next start and quits.
 	[Collection("PlayerLoop")]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Program.Tests.Sheets
 {
-	// Job 25 past the import: a sheet of the imported PDF opens in full view from its preview and from its row in the
+	// Sheets past the import: a sheet of the imported PDF opens in full view from its preview and from its row in the
 	// sheets gallery.
 	[Collection("PlayerLoop")]
 	public class SheetFullViewTests
@@ -54,7 +54,7 @@ namespace Program.Tests.Sheets
 			});
 		}
 
-		// Job 25's full view by the mouse, each button at its place: next and previous, zoom in, zoom out, fit, the sheet's
+		// The sheet's full view by the mouse, each button at its place: next and previous, zoom in, zoom out, fit, the sheet's
 		// issues shown and hidden, a new issue made on the sheet (its markup's set-position switched; it counts on that
 		// sheet), its markup edit (shown once an issue is picked) entered and left, back to the gallery.
 		[Fact]
@@ -133,7 +133,7 @@ namespace Program.Tests.Sheets
 			});
 		}
 
-		// Job 25's export: in the gallery's select mode a sheet's row is picked, the export button asks for a folder (the
+		// The sheets' export: in the gallery's select mode a sheet's row is picked, the export button asks for a folder (the
 		// dialog's stand-in answers) and the sheet's page is written there as a PNG named after the sheet.
 		[Fact]
 		public void ASelectedSheetIsExportedToAPictureInTheFolderChosen()
@@ -184,7 +184,7 @@ namespace Program.Tests.Sheets
 			});
 		}
 
-		// Job 25's gallery fields (Unity UI): the filter typed at its place lists the sheets that match, Backspace clears it;
+		// The sheets gallery's fields (Unity UI): the filter typed at its place lists the sheets that match, Backspace clears it;
 		// a sheet's row clicked, its rename (the button at its place) takes the name typed into the row's name field, clicked,
 		// and Return ends it (an empty name keeps the old one).
 		[Fact]
@@ -237,7 +237,7 @@ namespace Program.Tests.Sheets
 			});
 		}
 
-		// Job 25's revisions: a sheet picked in the gallery, its preview's revisions button lists the project revisions
+		// A sheet's revisions: a sheet picked in the gallery, its preview's revisions button lists the project revisions
 		// that brought its drawing (the import's), view draws the picked one's page; back returns to the gallery (by the mouse).
 		[Fact]
 		public void APickedSheetsRevisionsAreListed()
@@ -290,7 +290,7 @@ namespace Program.Tests.Sheets
 			});
 		}
 
-		// Job 25's gallery by the mouse, with five sheets: at the import (each of its rows shown) three described as on levels
+		// The sheets gallery by the mouse, with five sheets: at the import (each of its rows shown) three described as on levels
 		// 1, 2, 1 and the last one with no level (a PDF's sheets have no description: the filters' categories are the
 		// descriptions' keys); straight after done the rows read with their descriptions and a sheet's preview shows its
 		// own; the filters shown, the level's category expanded and its 2 picked (the rows follow it: the one sheet and those

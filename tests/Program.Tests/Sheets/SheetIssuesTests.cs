@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Program.Tests.Sheets
 {
-	// Job 25's issues on sheets: an issue made on a sheet in full view (its new issue button, the markup screen's title)
+	// Issues on sheets: an issue made on a sheet in full view (its new issue button, the markup screen's title)
 	// is shown on that sheet, at its place, by the issue modes' 2D view; not on the project's other sheet. The issue modes'
 	// toggles (an issue's sheet, 3D view, picture) are clicked at their places beside the tracker.
 	[Collection("PlayerLoop")]

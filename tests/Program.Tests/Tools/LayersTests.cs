@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests.Tools
 {
-	// Job 14 through the start with the demo project open in 3D, with the mouse at each element's middle: the left
+	// The layers through the start with the demo project open in 3D, with the mouse at each element's middle: the left
 	// panel's menu's objects button lists the project's layers in the right panel, a layer's eye button hides its objects,
 	// its opacity button makes them transparent, the window's all buttons do so for all, and its title lists them; the
 	// rooms button lists the project's rooms, one picked there, its switch hides them; the screenshots button opens

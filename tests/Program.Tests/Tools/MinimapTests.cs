@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests.Tools
 {
-	// Job 11 through the start with the demo project open in 3D: the toolbar's map button opens the minimap screen
+	// The minimap through the start with the demo project open in 3D: the toolbar's map button opens the minimap screen
 	// (MAP_SCREEN), and leaving it closes the minimap again.
 	[Collection("PlayerLoop")]
 	public class MinimapTests

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests.Tools
 {
-	// Job 15's object info through the start with the demo project open in 3D (navigation mode Revit: the mouse turns
+	// The object info through the start with the demo project open in 3D (navigation mode Revit: the mouse turns
 	// the view only with a button held): a double click on an object in the view (Scene2) selects it, the object info
 	// (ToolTip) loads its properties from the project's props.db and its panel shows them: the object's name, then each
 	// group's rows; its header's eye and opacity buttons hide the object's layer and make it transparent. A click on empty
@@ -146,7 +146,7 @@ namespace Program.Tests.Tools
 				Assert.Equal(4, groups());
 
 				// Office 101 again: each group (its copy from the pool, folded or not before) folds and unfolds its own rows
-				// only, and the object's name, of no group, stays (issue 70.1)
+				// only, and the object's name, of no group, stays
 				Click(camera.WorldToScreenPoint(new Vector3(-4.8f, 1.7f, 0)), 2);
 				PlayerLoopHost.Run(5);
 				var rows = table.scrollview.GetComponentsInChildren<DecriptionRow>();

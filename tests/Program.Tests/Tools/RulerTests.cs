@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Program.Tests.Tools
 {
-	// Job 13 through the start with the demo project open in 3D: the toolbar's ruler button opens the ruler window
+	// The ruler through the start with the demo project open in 3D: the toolbar's ruler button opens the ruler window
 	// (RULER_SCREEN) and switches the ruler on in its normals mode: two end points placed in the view, its label
 	// showing the distance between them; its units are the settings' (picked in either's box).
 	[Collection("PlayerLoop")]

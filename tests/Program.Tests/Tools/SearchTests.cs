@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Program.Tests.Tools
 {
-	// Job 15's search through the start with the demo project open in 3D: the objects window's search field
+	// The objects' search through the start with the demo project open in 3D: the objects window's search field
 	// (LayerObjectsFilterRequest, a SearchRequest) finds objects by name under their layer; a search with no match
 	// lists nothing and says so.
 	[Collection("PlayerLoop")]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Program.Tests.Tools
 {
-	// Job 12 through the start with the demo project open in 3D (navigation mode Revit), the main menu's section cut
+	// The section box through the start with the demo project open in 3D (navigation mode Revit), the main menu's section cut
 	// button pressed: the section cut screen's box mode puts a box around what the view's centre shows, and the box,
 	// scaled with the mouse, clips the scene to it (SceneBuilder2's clipping box: what the renderer and the picking are
 	// told); in plane mode a double click on the model moves the cut onto the clicked face.

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests.Tools
 {
-	// Job 12 through the start with the demo project open in 3D (navigation mode Revit: the mouse turns the view only
+	// The section cut through the start with the demo project open in 3D (navigation mode Revit: the mouse turns the view only
 	// with a button held): the main menu's section cut button opens the section cut screen, which puts the cut's
 	// gizmo (a horizontal plane two thirds of the way to what the view's centre shows, its mover above it) in the
 	// view; dragging the mover down cuts the scene there (SceneBuilder2 clipping: what the renderer and the picking

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests.Tools
 {
-	// The tools on the model (jobs 11-16) as far as they go without a scene: the README's start (the cloud stand-in,
+	// The tools on the model as far as they go without a scene: the README's start (the cloud stand-in,
 	// the viewer, signed in with the sample account), then the toolbar's and the menu's buttons as a user presses them.
 	[Collection("PlayerLoop")]
 	public class ToolbarTests
@@ -40,7 +40,7 @@ namespace Program.Tests.Tools
 			}
 		}
 
-		// Job 16: the view points button puts the view points panel in the right panel; the about and settings windows,
+		// The view points button puts the view points panel in the right panel; the about and settings windows,
 		// opened over it, take their closes' clicks (the panel's minimize button lay under each close).
 		[Fact]
 		public void TheViewPointsButtonFillsTheRightPanelUnderTheAboutAndSettingsWindows()

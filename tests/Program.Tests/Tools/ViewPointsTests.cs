@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests.Tools
 {
-	// Job 16 through the start with the demo project open in 3D, with the mouse at each element's middle: the toolbar's
+	// The view points through the start with the demo project open in 3D, with the mouse at each element's middle: the toolbar's
 	// view points button shows the view points panel; its add button saves the camera's place as a view point of the
 	// project (Prj4_AddUserViewPoint), listed in the panel; its title named, found by the panel's filter (a filter with
 	// no match: the panel says "no matches"), a click on it flies the camera back there; renamed, made the home one, a
