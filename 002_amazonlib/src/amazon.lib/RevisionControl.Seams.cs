@@ -7,7 +7,7 @@ namespace amazon.lib
 	{
 		/// <summary>progressCallback's handlers (amazon.res piece).</summary>
 		static EventHandler<BelbevikProgressArgs> pz;
-		/// <summary>OnCurrentUserLogin's and OnCurrentUserLogout's handlers (app-version4 piece).</summary>
+		/// <summary>OnCurrentUserLogin's and OnCurrentUserLogout's handlers (RevisionControl.ProjectsAndLogin.cs piece).</summary>
 		static Action qa, qb;
 
 		/// <summary>A root progress changed: progressCallback's handlers are told.</summary>
