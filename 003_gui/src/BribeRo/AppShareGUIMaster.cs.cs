@@ -28,7 +28,7 @@ namespace BribeRo
             Markers = 4,
             Edit = 5,
             User = Export, // rpcRequestExport's name for a user's export
-            ViewerUpdate, ConvertViewerUpdate, ConvertToDB // exportMarkers' kinds (live4d piece)
+            ViewerUpdate, ConvertViewerUpdate, ConvertToDB // exportMarkers' kinds (AppShareGUIMaster.MarkersToViewer.cs piece)
         };
 
     

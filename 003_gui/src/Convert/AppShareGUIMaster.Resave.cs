@@ -6,7 +6,7 @@ using vim;
 
 namespace BribeRo
 {
-    // Projects made before the working folders' DB (live4d/frames/App/DorviLin_GUI/AppShareGUIMaster.cs): their
+    // Projects made before the working folders' DB (BribeRo/AppShareGUIMaster.MarkersToViewer.cs): their
     // reference names no project file or folder storage yet.
     public partial class AppShareGUIMaster
     {

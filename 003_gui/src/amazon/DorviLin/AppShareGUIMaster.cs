@@ -161,7 +161,7 @@ namespace BribeRo {
             public bool commit;
             public string cad_file_path;
             public string project_title;
-            public bool isShowCadUI; // launch the CAD with its window (gui4's doLaunchCad asks); hidden by default
+            public bool isShowCadUI; // launch the CAD with its window (ImportTask's doLaunchCad asks); hidden by default
 
             public string key {
                 get { return folderName + cad_uuid; }
