@@ -250,17 +250,7 @@ public class SheetExporter : MonoBehaviour {
                 {
                     Debug.Log("Exported tiles count: " + finishedTiles);
                 }
-                if (finishedTiles >= tileCount)
-                {
-                    textureForExport.Apply();
-                    byte[] pngExport = isPng ? textureForExport.EncodeToPNG() : textureForExport.EncodeToJPG();
-
-                    File.WriteAllBytes(path, pngExport);
-                    Debug.Log(string.Format("Took screenshot to: {0}", path));
-                    finishedTiles = 0;
-                    currentState = state.idle;
-                    DisposeTexture(textureForExport);
-                }
+                FinishExportIfComplete(textureForExport, path, tileCount, isPng);
             }
             streamCount--;
         }
