@@ -108,10 +108,6 @@ public sealed partial class RevisionControl : MonoBehaviour, IDisposable
 				}
 				if(sender is System.Net.HttpWebRequest)
 				{
-						if((sslPolicyErrors & (System.Net.Security.SslPolicyErrors.RemoteCertificateNotAvailable | System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch)) != 0)
-						{
-								return false;
-						}
 						var request = sender as System.Net.HttpWebRequest;
 						var address = request.Address;
 						if(!IsHostInDomain(address.Host, "evvirel.com") && !IsHostInDomain(address.Host, "amazonaws.com"))
