@@ -60,14 +60,9 @@ namespace amazon.lib
                 tmpFileNames.Add(tempFile);
             }
 
-            var uploadRes = EndUploadFile(ar);
-            res = uploadRes;
+            res = EndUploadFile(ar);
             if(streamSize > 104857600L)
                 Web.Request(Web.Methods.projectGetAccess, out res, new[] { Web.PROJECT_ID_TAG, Params.bucketName });
-            else
-            {
-                res = uploadRes;
-            }
 
             return true;
         }
