@@ -140,14 +140,20 @@ public class DecriptionRow : MonoBehaviour, SearchableItem
        
         if (value.IsClipped)
         {
-            if (expandButton != null) expandButton.CurrentState = 1;
-            if (expandButton != null) expandButton.enabled = true;
+            if (expandButton != null)
+            {
+                expandButton.CurrentState = 1;
+                expandButton.enabled = true;
+            }
             fullHeight = value.RequiredHeight() + 20;
         }
         else
         {
-            if (expandButton != null) expandButton.CurrentState = 0;
-            if (expandButton != null) expandButton.enabled = false;
+            if (expandButton != null)
+            {
+                expandButton.CurrentState = 0;
+                expandButton.enabled = false;
+            }
             fullHeight = initialHeight;
         }
     }
