@@ -902,10 +902,10 @@ public partial class AdvancedCamera : MonoBehaviour
             if (isNewSide != this._collisionSide) {
                 var normal = this._collisionSide ? _collisionPlane.normal : -_collisionPlane.normal;
                 if (SceneBuilder2.Instance != null) {
-                    _characterController2.Move(normal * _collisionPlane.GetDistanceToPoint(_transform.position));
+                    _characterController2.Move(normal * Mathf.Abs(_collisionPlane.GetDistanceToPoint(_transform.position)));
                 }
                 else {
-                    _characterController1.Move(normal * _collisionPlane.GetDistanceToPoint(_transform.position));
+                    _characterController1.Move(normal * Mathf.Abs(_collisionPlane.GetDistanceToPoint(_transform.position)));
                 }
                 OnPositionChanged(this._transform.position);
             }
