@@ -429,7 +429,7 @@ public partial class AdvancedCamera : MonoBehaviour
 
         float vertFOV = this.controlledCamera.fieldOfView * Mathf.Deg2Rad;
         float horFOV = this.GetCameraHorisontalFOV_RAD();
-        var val1 = (bounds_max.x - bounds_min.x) / (2 * Mathf.Tan(horFOV * 0.5f));
+        var val1 = (bounds_max.z - bounds_min.z) / (2 * Mathf.Tan(horFOV * 0.5f));
         var val2 = (bounds_max.y - bounds_min.y) / (2 * Mathf.Tan(vertFOV * 0.5f));
         var distToBB = Mathf.Min(Mathf.Max(val1, val2), Mathf.Max(0, this.controlledCamera.farClipPlane - size));
         Debug.LogWarning(distToBB);
@@ -557,7 +557,7 @@ public partial class AdvancedCamera : MonoBehaviour
 
         float vertFOV = this.controlledCamera.fieldOfView * Mathf.Deg2Rad;
         float horFOV = this.GetCameraHorisontalFOV_RAD();
-        var val1 = (bounds_max.z - bounds_min.z) / (2 * Mathf.Tan(horFOV * 0.5f));
+        var val1 = (bounds_max.x - bounds_min.x) / (2 * Mathf.Tan(horFOV * 0.5f));
         var val2 = (bounds_max.y - bounds_min.y) / (2 * Mathf.Tan(vertFOV * 0.5f));
         var distToBB = Mathf.Min(Mathf.Max(val1, val2), Mathf.Max(0, this.controlledCamera.farClipPlane - size));
         FlyCamera(lookAtPoint - direction * distToBB, rotation2);
