@@ -602,26 +602,26 @@ namespace amazon.lib
 				bool any_tex = true;
 				if( can_pvr )
 				{
-					if( arrContent[ 5 ] == null )
-						can_pvr = false;
-					else
-						any_tex = false;
-				}
-				else
-					arrContent[ 5 ] = null;
-
-				if( can_etc )
-				{
 					if( arrContent[ 6 ] == null )
-						can_etc = false;
+						can_pvr = false;
 					else
 						any_tex = false;
 				}
 				else
 					arrContent[ 6 ] = null;
 
+				if( can_etc )
+				{
+					if( arrContent[ 7 ] == null )
+						can_etc = false;
+					else
+						any_tex = false;
+				}
+				else
+					arrContent[ 7 ] = null;
+
 				if( !any_tex )
-					arrContent[ 3 ] = null;
+					arrContent[ 5 ] = null;
 			}
 
 			{
