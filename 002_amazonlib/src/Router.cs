@@ -395,7 +395,6 @@ namespace DorviLin
 					return;
 				}
 
-				pathToService = null;
 				var p = string.IsNullOrEmpty(pathToService)?getServiceLocation():pathToService;
 				if (string.IsNullOrEmpty(p))
 				{
