@@ -198,11 +198,11 @@ namespace BribeRo
 			{
 				if (hide != tab)
 					hide.Visibility = Visibility.Collapsed;
-				if (!IsVisible)
-				{
-					Show();
-					ShowInTaskbar = true;
-				}
+			}
+			if (!IsVisible)
+			{
+				Show();
+				ShowInTaskbar = true;
 			}
 		}
 
