@@ -42,7 +42,15 @@ namespace ui5
         }
         protected virtual void Start()
         {
-            aux.Singleton<ProjectOpener>.Instance.OnProjectPropertiesWereChanged += project => Refresh();
+            aux.Singleton<ProjectOpener>.Instance.OnProjectPropertiesWereChanged += OnProjectPropertiesWereChanged;
+        }
+        protected virtual void OnDestroy()
+        {
+            aux.Singleton<ProjectOpener>.Instance.OnProjectPropertiesWereChanged -= OnProjectPropertiesWereChanged;
+        }
+        void OnProjectPropertiesWereChanged(vib.Project project)
+        {
+            Refresh();
         }
         #endregion
 
