@@ -76,7 +76,8 @@ namespace ui.screens.gallery.mvc
 
         private bool AbortSheetExport(MessageBoxWindow.UserDecisionEnum userDecision)
         {
-            aux.Singleton<SheetExporter>.Instance.Cancel();
+            if (userDecision == MessageBoxWindow.UserDecisionEnum.Cancel)
+                aux.Singleton<SheetExporter>.Instance.Cancel();
             return false;
         }
 
