@@ -281,7 +281,10 @@ namespace amazon.lib
                                                     }
                                                 }
                                             }
-                                            catch { }
+                                            catch (Exception)
+                                            {
+                                                throw;
+                                            }
                                         }
                                     }
                                     break;
