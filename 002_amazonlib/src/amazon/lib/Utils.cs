@@ -178,7 +178,9 @@ namespace amazon.lib
                 int rev;
                 int.TryParse(prj2.Params.revision, out rev);
 
-                LoadProjectInfo(prj2, out projectDef, null);
+                var loadInfo = LoadProjectInfo(prj2, out projectDef, null);
+                if (!loadInfo.IsSucceeded)
+                    return loadInfo;
 
                 if (projectDef == null || projectDef.scenes.Count == 0)
                     return new ResultInfo(Result.NoData);
@@ -2488,8 +2490,7 @@ namespace amazon.lib
                     vim.ProjectDef projectDef_ = null;
                     res2 = RevisionControl.Try(() =>
                     {
-                        LoadProjectInfo(prj, out projectDef_, null);
-                        return ResultInfo.Ok;
+                        return LoadProjectInfo(prj, out projectDef_, null);
                     }, "saveViewerScene4");
                     projectDef = projectDef_;
                 }
