@@ -149,6 +149,11 @@ namespace amazon.lib
                         {
                             if (updatedVimed || updateMode == UpdateMode.Checkout || (revision != -1 && localRevision != revision))
                             {
+                                if (revision == -1)
+                                {
+                                    revision = S3Sample.RemoteHeader.revision.number;
+                                    author = S3Sample.RemoteHeader.revision.author.fullName;
+                                }
                                 project.Params.revision = revision.ToString(CultureInfo.InvariantCulture);
                                 project.Params.author = author;
                                 Web.UpdateCloudStorageParam(ref project.Params.cloudStorage);
