@@ -41,7 +41,13 @@ namespace ui5
 			syncSchedulerViewController.Init();
 			syncSchedulerViewController.OnBackgroundProcessWasStarted += this.ApplyChangesProcess;
 
-            aux.Singleton<ProjectOpener>.Instance.OnProjectPropertiesWereChanged += ( project ) => Refresh();
+            aux.Singleton<ProjectOpener>.Instance.OnProjectPropertiesWereChanged += OnProjectPropertiesWereChanged;
+		}
+
+		protected override void OnDestroy()
+		{
+			base.OnDestroy();
+			aux.Singleton<ProjectOpener>.Instance.OnProjectPropertiesWereChanged -= OnProjectPropertiesWereChanged;
 		}
 
 		protected override void Refresh()

@@ -48,7 +48,7 @@ namespace ui5
         {
             aux.Singleton<ProjectOpener>.Instance.OnProjectPropertiesWereChanged -= OnProjectPropertiesWereChanged;
         }
-        void OnProjectPropertiesWereChanged(vib.Project project)
+        protected void OnProjectPropertiesWereChanged(vib.Project project)
         {
             Refresh();
         }
