@@ -267,6 +267,12 @@ namespace vib
 					Utils.DirectoryCopy(from, Path.Combine(FolderPath, branch.branch_folder), true, null);
 				else
 					Utils.EnsureDirectory(Path.Combine(FolderPath, branch.branch_folder));
+				if (from == null && parent != null)	// its files lie in the project folder, beside the database and the branches' folders
+					foreach (var rel in Directory.GetFiles(FolderPath, "*", SearchOption.AllDirectories).Select(toRelPath).Where(r => !r.StartsWith(FolderStorage.DbFileName) && !r.StartsWith("branch_")))
+					{
+						Utils.EnsureDirectory(Path.GetDirectoryName(Path.Combine(FolderPath, branch.branch_folder, rel)));
+						File.Copy(Path.Combine(FolderPath, rel), Path.Combine(FolderPath, branch.branch_folder, rel), true);
+					}
 				db4.Update(branch);
 			}
 			if (syncProjectToBranch)

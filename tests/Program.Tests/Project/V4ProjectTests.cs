@@ -87,5 +87,28 @@ namespace Program.Tests.Project
 				Assert.Contains(p.Prj4_AllContent(), c => c.Pathes() > 0 && c.FullLocalPathByIndex(0) == sheet.Body.FullLocalPathByIndex(0));
 			}
 		}
+		// A branch made with a copy of a main revision's files (the GUI's import branch) gets the files the revision keeps
+		// in the project folder, not the project's database nor an earlier branch's folder.
+		[Fact]
+		public void ABranchWithCopyOfAMainRevisionGetsItsFiles()
+		{
+			Directory.CreateDirectory(dir);
+			var path = Path.Combine(dir, "tower.vimproj");
+			var settings = Path.Combine(dir, "settings.json");
+			File.WriteAllText(settings, "{\"units\":\"m\"}");
+			using (var p = vib.Project.OpenOrCreateFolderStorage(path))
+			{
+				p.initProjectV4("Tower", true);
+				p.Prj4_createRevisionBranch(ProjectBranchType.main, false, true);
+				p.Prj4_UpdateContent("settings.json", settings, ContentType.APP_SETTINGS);
+				p.Prj4_createRevisionBranch(ProjectBranchType.vt_sync_folder, true, false);
+				p.Prj4_createRevisionBranch(ProjectBranchType.vt_sync_folder, true, true);
+
+				var branch = p.Prj4_currentBranchFolderPath();
+				Assert.Equal("{\"units\":\"m\"}", File.ReadAllText(Path.Combine(branch, "settings.json")));
+				Assert.False(File.Exists(Path.Combine(branch, vib.FolderStorage.DbFileName)));
+				Assert.Empty(Directory.GetDirectories(branch, "branch_*"));
+			}
+		}
 	}
 }
