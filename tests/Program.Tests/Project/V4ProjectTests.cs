@@ -87,6 +87,7 @@ namespace Program.Tests.Project
 				Assert.Contains(p.Prj4_AllContent(), c => c.Pathes() > 0 && c.FullLocalPathByIndex(0) == sheet.Body.FullLocalPathByIndex(0));
 			}
 		}
+
 		// A branch made with a copy of a main revision's files (the GUI's import branch) gets the files the revision keeps
 		// in the project folder, not the project's database nor an earlier branch's folder.
 		[Fact]
