@@ -276,7 +276,7 @@ namespace Program.Tests.Markers
 		}
 
 		// a drawn rectangle, unselected by a click beside it, dragged by its side: the move is undone by Ctrl+Z, which puts
-		// it back where it was drawn
+		// it back where it was drawn; a resize of the window then destroys the markups' image of the old size
 		[Fact]
 		public void ARectangleDraggedWhenNotSelectedIsPutBackByUndo()
 		{
@@ -301,6 +301,11 @@ namespace Program.Tests.Markers
 				PlayerLoopHost.Run(2);
 				Assert.Same(shape, markups.markups.Single());
 				Assert.Equal(drawn, shape.GetBounds());
+
+				var image = ((ui.common.Element)CloudStart.Get(markups, "img")).Image;
+				Screen.SetResolution(1600, 900, false);
+				PlayerLoopHost.Run(2);
+				Assert.True(image == null);
 			}
 		}
 	}
