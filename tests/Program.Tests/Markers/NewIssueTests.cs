@@ -276,7 +276,8 @@ namespace Program.Tests.Markers
 		}
 
 		// a drawn rectangle, unselected by a click beside it, dragged by its side: the move is undone by Ctrl+Z, which puts
-		// it back where it was drawn; a resize of the window then destroys the markups' image of the old size
+		// it back where it was drawn; a resize of the window then destroys the markups' image of the old size, and the
+		// markups show one of the new size
 		[Fact]
 		public void ARectangleDraggedWhenNotSelectedIsPutBackByUndo()
 		{
@@ -306,6 +307,8 @@ namespace Program.Tests.Markers
 				Screen.SetResolution(1600, 900, false);
 				PlayerLoopHost.Run(2);
 				Assert.True(image == null);
+				var resized = ((ui.common.Element)CloudStart.Get(markups, "img")).Image;
+				Assert.Equal(new Vector2(1600, 900), new Vector2(resized.width, resized.height));
 			}
 		}
 	}

@@ -33,6 +33,9 @@ namespace Program.Tests.Viewer
 			aux.Trace.ErrorReceiver = null;
 			aux.Trace.WarningReceiver = null;
 			aux.Trace.ConfermationReceiver = null;
+			// nor the vector document processor with the views the last start's screens subscribed to its resizes (a quit
+			// closes it: Platform.OnDisable)
+			VectorDocumentProcessor.CloseInstance();
 			// nor the navigation sub-mode (and its handlers) that NavigationManager keeps static
 			foreach (var field in typeof(NavigationManager).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
 				field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
