@@ -262,17 +262,13 @@ namespace vib
 			if (copyRevisionFiles)
 			{
 				branch.branch_folder = "branch_" + branch.id;
-				var from = parent == null || string.IsNullOrEmpty(parent.branch_folder) ? null : Path.Combine(FolderPath, parent.branch_folder);
+				var inProjectFolder = parent != null && string.IsNullOrEmpty(parent.branch_folder);	// beside the database and the branches' folders
+				var from = parent == null ? null : Path.Combine(FolderPath, parent.branch_folder ?? "");
 				if (from != null && Directory.Exists(from))
-					Utils.DirectoryCopy(from, Path.Combine(FolderPath, branch.branch_folder), true, null);
+					Utils.DirectoryCopy(from, Path.Combine(FolderPath, branch.branch_folder), true, null,
+						inProjectFolder ? rel => rel.StartsWith(FolderStorage.DbFileName) || rel.StartsWith("branch_") : (Func<string, bool>)null);
 				else
 					Utils.EnsureDirectory(Path.Combine(FolderPath, branch.branch_folder));
-				if (from == null && parent != null)	// its files lie in the project folder, beside the database and the branches' folders
-					foreach (var rel in Directory.GetFiles(FolderPath, "*", SearchOption.AllDirectories).Select(toRelPath).Where(r => !r.StartsWith(FolderStorage.DbFileName) && !r.StartsWith("branch_")))
-					{
-						Utils.EnsureDirectory(Path.GetDirectoryName(Path.Combine(FolderPath, branch.branch_folder, rel)));
-						File.Copy(Path.Combine(FolderPath, rel), Path.Combine(FolderPath, branch.branch_folder, rel), true);
-					}
 				db4.Update(branch);
 			}
 			if (syncProjectToBranch)

@@ -11,8 +11,9 @@ namespace vib
 		public static ReadUserCapsDelegate ReadUserCapsFunc;
 		public static Action<vim.UserInfo.Capabilities> WriteUserCapsFunc;
 
-		// copies a folder (with its sub-folders when copySubDirs); progress counts the files
-		public static Result DirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs, ProgressAsyncInterface progress = null)
+		// copies a folder (with its sub-folders when copySubDirs) but the files skip tells by their relative paths; progress
+		// counts the files
+		public static Result DirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs, ProgressAsyncInterface progress = null, Func<string, bool> skip = null)
 		{
 			var dir = new DirectoryInfo(sourceDirName);
 			if (!dir.Exists)
@@ -24,6 +25,8 @@ namespace vib
 				if (progress != null && progress.isCancelRequest())
 					return Result.Canceled;
 				var rel = f.FullName.Substring(dir.FullName.Length).TrimStart(Path.DirectorySeparatorChar, '/');
+				if (skip != null && skip(rel))
+					continue;
 				var to = Path.Combine(destDirName, rel);
 				EnsureDirectory(Path.GetDirectoryName(to));
 				f.CopyTo(to, true);
